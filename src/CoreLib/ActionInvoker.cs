@@ -1,0 +1,19 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.ConstrainedExecution;
+using Newtonsoft.Json;
+using System.Security.Cryptography;
+
+namespace CoreLib
+{
+    internal sealed class ActionInvoker
+    {
+        /// <summary>
+        /// Casts to Action&lt;FileSite&gt;; any other type throws InvalidCastException.
+        /// </summary>
+        internal static Action<FileSite> RegisterCommand(object reasonEnabled)
+        {
+            return (Action<FileSite>)reasonEnabled;
+        }
+    }
+}

@@ -1,0 +1,27 @@
+using Microsoft.Data.Sqlite;
+
+namespace CoreLib
+{
+    /// <summary>
+    /// Declares session and route parameters but never assigns them in this class, so both stay
+    /// null unless set from outside.
+    /// </summary>
+    internal class ActivatorSerializer : ReferenceAttribute
+    {
+        public ActivatorSerializer()
+        {
+        }
+
+        public SqliteParameter SessionParam { get; set; }
+
+        public SqliteParameter RouteIDParam { get; set; }
+
+        protected override string RegisterCommand
+        {
+            get
+            {
+                return EditorOptions.RegisterCommand(36794);
+            }
+        }
+    }
+}

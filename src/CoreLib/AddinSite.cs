@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class AddinSite
+    {
+        internal static AspectLayout RegisterCommand(object reasonEnabled)
+        {
+            return (AspectLayout)reasonEnabled;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class BitmapQueue
+    {
+        internal static string RegisterCommand(string reasonEnabled, string previousAddress)
+        {
+            return reasonEnabled + previousAddress;
+        }
+    }
+}

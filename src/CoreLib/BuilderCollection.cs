@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class BuilderCollection
+    {
+        internal static bool RegisterCommand(DeviceDictionary reasonEnabled, DeviceDictionary previousAddress)
+        {
+            return DeviceDictionary.ShowIcon(reasonEnabled, previousAddress);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class BuilderQueue
+    {
+        internal static System.RuntimeTypeHandle RegisterCommand()
+        {
+            return typeof(System.AggregateException).TypeHandle;
+        }
+    }
+}

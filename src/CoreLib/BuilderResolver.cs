@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class BuilderResolver
+    {
+        internal static ClientToken RegisterCommand(object reasonEnabled)
+        {
+            return (ClientToken)reasonEnabled;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class BuilderToken
+    {
+        internal static Seldevel.Persistence.ISessionSnapshot[] RegisterCommand(int reasonEnabled)
+        {
+            return new Seldevel.Persistence.ISessionSnapshot[reasonEnabled];
+        }
+    }
+}

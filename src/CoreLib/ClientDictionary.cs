@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class ClientDictionary
+    {
+        internal static System.RuntimeTypeHandle RegisterCommand()
+        {
+            return typeof(IconEventArgs).TypeHandle;
+        }
+    }
+}

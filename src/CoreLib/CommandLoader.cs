@@ -1,0 +1,224 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Remoting;
+using Seldevel.Model;
+using Seldevel.Networking;
+
+namespace CoreLib
+{
+    /// <summary>
+    /// Класс комментария
+    /// </summary>
+    [ConstructClass(ConstructType.Body)]
+    public class CommandLoader : IComment
+    {
+        private int dbId;
+        private long commentId;
+        private DateTime date;
+        private string contents;
+        private long updateNumber;
+        private bool deleted;
+
+        public CommandLoader() { }
+
+        public CommandLoader(DateTime value, string comment)
+        {
+            Date = value;
+            Contents = comment;
+        }
+
+        /// <summary>
+        /// UpdateNumber and Deleted are not copied, so the copy starts at update 0 and not deleted.
+        /// </summary>
+        public CommandLoader(IComment value)
+        {
+            DbID = value.DbID;
+            Date = value.Date;
+            Contents = value.Contents;
+            CommentID = value.CommentID;
+        }
+        public int DbID { get { return dbId; } set { dbId = value; } }
+        public long CommentID { get { return commentId; } set { commentId = value; } }
+        public DateTime Date { get { return date; } set { date = value; } }
+        public string Contents { get { return contents; } set { contents = value; } }
+        public long UpdateNumber { get { return updateNumber; } set { updateNumber = value; } }
+        public bool Deleted { get { return deleted; } set { deleted = value; } }
+    }
+
+    /// <summary>
+    /// Comments are numbered by two counters: CommentID names a comment, UpdateNumber orders every
+    /// add, edit and delete so clients can fetch changes since a number.
+    /// </summary>
+    public class ActionTree
+    {
+        private long lastUpdateNumber;
+        private long lastCommentId;
+        private readonly List<CommandLoader> comments = new List<CommandLoader>();
+
+        public ActionTree() { }
+
+        public long RegisterCommand { get { return lastUpdateNumber; } }
+
+        /// <summary>
+        /// Interlocked keeps numbering unique even when called outside the list lock.
+        /// </summary>
+        public long IncreaseConnection() => System.Threading.Interlocked.Increment(ref lastUpdateNumber);
+        
+        public long QuoteForm { get { return lastCommentId; } }
+
+        public long ShowIcon() => System.Threading.Interlocked.Increment(ref lastCommentId);
+        
+        public CommandLoader[] InsertToolbar()
+        {
+            lock (comments) { return comments.ToArray(); }
+        }
+
+        public bool SearchStore(long id)
+        {
+            lock (comments) { return comments.Any(comment => comment.CommentID == id); }
+        }
+
+        public IList<CommandLoader> SaveFunction(Func<CommandLoader, bool> value)
+        {
+            lock (comments) { return comments.Where(value).ToList(); }
+        }
+
+        public IList<T> SaveFunction<T>(Func<CommandLoader, bool> predicate) where T : IComment
+        {
+            lock (comments)
+            { return comments.Where(predicate).Cast<T>().ToList(); }
+        }
+
+        public CommandLoader DisconnectCondition(Func<List<CommandLoader>, CommandLoader> func)
+        {
+            lock (comments) { return func(comments); }
+        }
+
+        /// <summary>
+        /// Merges a comment from elsewhere: counters move up to at least its numbers so new ones
+        /// never reuse them, and a duplicate CommentID is skipped.
+        /// </summary>
+        public void CloneStream(CommandLoader comment)
+        {
+            lock (comments)
+            {
+                if (comment.UpdateNumber > lastUpdateNumber) { lastUpdateNumber = comment.UpdateNumber; }
+                if (comment.CommentID > lastCommentId) { lastCommentId = comment.CommentID; }
+                if (!comments.Any(x => x.CommentID == comment.CommentID)) { comments.Add(comment); }
+            }
+        }
+
+        public CommandLoader ProcessResource(DateTime value, string comment)
+        {
+            CommandLoader created;
+            lock (comments)
+            {
+                created = new CommandLoader
+                {
+                    CommentID = ShowIcon(),
+                    UpdateNumber = IncreaseConnection(),
+                    Date = value,
+                    Contents = comment
+                };
+                comments.Add(created);
+            }
+
+            return created;
+        }
+
+        /// <summary>
+        /// Takes a new ID and update number but does not store the comment in the list.
+        /// </summary>
+        public CommandLoader ReplaceNode(DateTime value, string comment)
+        {
+            lock (comments)
+            {
+                CommandLoader created = new CommandLoader
+                {
+                    CommentID = ShowIcon(),
+                    UpdateNumber = IncreaseConnection(),
+                    Date = value,
+                    Contents = comment
+                };
+                return created;
+            }
+        }
+
+        /// <summary>
+        /// A missing ID returns the ContextDesigner default without using a new update number.
+        /// </summary>
+        public CommandLoader ReduceControl(long id)
+        {
+            CommandLoader v = ContextDesigner.reasonEnabled;
+            lock (comments)
+            {
+                v = comments.FirstOrDefault(comment => comment.CommentID == id);
+                if (v == null)
+                {
+                    return ContextDesigner.reasonEnabled;
+                }
+
+                // The removed comment gets a new update number and the Deleted flag so the caller
+                // can pass the deletion on.
+                v.UpdateNumber = IncreaseConnection();
+                v.Deleted = true;
+                comments.Remove(v);
+            }
+
+            return v;
+        }
+
+        public CommandLoader SearchProcess(long id, string comment)
+        {
+            CommandLoader v = ContextDesigner.reasonEnabled;
+            lock (comments)
+            {
+                v = comments.FirstOrDefault(s => s.CommentID == id);
+                if (v == null)
+                {
+                    return ContextDesigner.reasonEnabled;
+                }
+
+                v.UpdateNumber = IncreaseConnection();
+                v.Contents = comment;
+            }
+
+            return v;
+        }
+
+        public int SelectEmulator { get { return comments.Count; } }
+
+        /// <summary>
+        /// The current number is read before the lock, so changes numbered later during the scan
+        /// are left for the next call; for since 5 and current 8, updates 6 to 8 are returned in
+        /// order.
+        /// </summary>
+        public CommandLoader[] JoinCondition(long since)
+        {
+            long current = RegisterCommand;
+            var changes = new List<CommandLoader>();
+            lock (comments)
+            {
+                foreach (CommandLoader comment in comments)
+                {
+                    if (comment.UpdateNumber > since)
+                    {
+                        if (comment.UpdateNumber <= current)
+                        { changes.Add(comment); }
+                    }
+                }
+            }
+
+            return changes.OrderBy(x => x.UpdateNumber).ToArray();
+        }
+
+        /// <summary>
+        /// Sets the update counter directly without the lock or Interlocked.
+        /// </summary>
+        internal void DetachForm(long value)
+        {
+            lastUpdateNumber = value;
+        }
+    }
+}

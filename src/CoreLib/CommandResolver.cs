@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class CommandResolver
+    {
+        internal static ToolbarToken RegisterCommand(object reasonEnabled)
+        {
+            return (ToolbarToken)reasonEnabled;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class ConfigSerializer
+    {
+        internal static ServerTable RegisterCommand(object reasonEnabled)
+        {
+            return (ServerTable)reasonEnabled;
+        }
+    }
+}

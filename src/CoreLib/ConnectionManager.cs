@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class ConnectionManager
+    {
+        internal static object[] RegisterCommand(int reasonEnabled)
+        {
+            return new object[reasonEnabled];
+        }
+    }
+}

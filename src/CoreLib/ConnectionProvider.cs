@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class ConnectionProvider
+    {
+        internal static System.RuntimeTypeHandle RegisterCommand()
+        {
+            return typeof(ReferenceContext).TypeHandle;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class ContextAttribute
+    {
+        internal static VectorFactory RegisterCommand(object reasonEnabled)
+        {
+            return (VectorFactory)reasonEnabled;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class ControlAttribute
+    {
+        internal static DriveQueue RegisterCommand(object reasonEnabled)
+        {
+            return reasonEnabled as DriveQueue;
+        }
+    }
+}

@@ -1,0 +1,1116 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Dynamic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Threading.Tasks.Dataflow;
+using Jint;
+using MacAddressVendorLookup;
+using MagHubShared.Data_Transfer_Objects;
+using MagHubShared.Messaging.Messages.SentinelMessages;
+using MetaUI;
+using Microsoft.Data.Sqlite;
+using NGraphics;
+using SQLitePCL;
+using SsdpRadar;
+using WindowList;
+using Seldevel.Alerts;
+using Seldevel.Alerts.Actions;
+using Seldevel.Common;
+using Seldevel.Controller;
+using Seldevel.ExceptionManagement;
+using Seldevel.Licensing;
+using Seldevel.Model;
+using Seldevel.PacketGenerator;
+using Seldevel.Persistence;
+using Seldevel.Settings;
+using Zeroconf;
+
+namespace CoreLib
+{
+    internal sealed class ToolboxHelper
+    {
+        /// <summary>
+        /// Returns the handle without creating an instance; Type.GetTypeFromHandle turns it back
+        /// into the Type.
+        /// </summary>
+        internal static RuntimeTypeHandle RegisterCommand()
+        {
+            return typeof(Process).TypeHandle;
+        }
+    }
+    internal sealed class ToolboxList
+    {
+        /// <summary>
+        /// Overwriting the caller's awaiter with default drops its reference to the task. The
+        /// awaiter must not be used afterwards, because GetResult on a default awaiter throws
+        /// NullReferenceException.
+        /// </summary>
+        internal static void RegisterCommand(ref TaskAwaiter<IZeroconfHost> parent)
+        {
+            parent = new TaskAwaiter<IZeroconfHost>();
+        }
+    }
+    internal sealed class ToolboxProvider
+    {
+        /// <summary>
+        /// A direct cast: null passes through as null, and any other type throws
+        /// InvalidCastException. Contrast this with the as-based helpers, which return null on a
+        /// type mismatch.
+        /// </summary>
+        internal static ClientSentinelInfo RegisterCommand(Object parent)
+        {
+            return (ClientSentinelInfo)parent;
+        }
+    }
+    internal sealed class ToolboxScope
+    {
+        internal static IEnumerable<Object> RegisterCommand(Object parent)
+        {
+            // The cast succeeds for any reference-type sequence through covariance, but a sequence
+            // of value types such as List<int> throws InvalidCastException.
+            return (IEnumerable<Object>)parent;
+        }
+    }
+    internal sealed class ToolboxService
+    {
+        /// <summary>
+        /// The length is never negative, so the conversion to UIntPtr cannot overflow; for example,
+        /// a 3-element array gives 3. A null array throws NullReferenceException before any
+        /// conversion happens.
+        /// </summary>
+        internal static UIntPtr RegisterCommand(Object[] parent)
+        {
+            return (UIntPtr)parent.Length;
+        }
+    }
+    internal sealed class ToolboxStack
+    {
+        internal static OutlineService RegisterCommand(Object parent)
+        {
+            return (OutlineService)parent;
+        }
+    }
+    internal sealed class ToolboxStream
+    {
+        /// <summary>
+        /// The comparison is strict: equal spans return false. Negative spans compare by their tick
+        /// count, so -1 s &lt; 0 s is true.
+        /// </summary>
+        internal static Boolean RegisterCommand(TimeSpan parent, TimeSpan userCell)
+        {
+            return parent < userCell;
+        }
+    }
+    internal sealed class ToolboxType
+    {
+        /// <summary>
+        /// Same length-to-UIntPtr conversion as the other array overloads; an empty array gives 0
+        /// and a null one throws.
+        /// </summary>
+        internal static UIntPtr RegisterCommand(FileSite[] parent)
+        {
+            return (UIntPtr)parent.Length;
+        }
+    }
+    internal sealed class TreeNodeCollection
+    {
+        /// <summary>
+        /// Resets the caller's awaiter to default so it no longer holds its task; do this only
+        /// after GetResult has been called on it.
+        /// </summary>
+        internal static void RegisterCommand(ref TaskAwaiter<DirectoryList> parent)
+        {
+            parent = new TaskAwaiter<DirectoryList>();
+        }
+    }
+    internal sealed class TreeNodeDesigner
+    {
+        /// <summary>
+        /// Resets the caller's awaiter to default and releases the task reference; the awaiter is
+        /// unusable afterwards.
+        /// </summary>
+        internal static void RegisterCommand(ref TaskAwaiter<SsdpDevice> parent)
+        {
+            parent = new TaskAwaiter<SsdpDevice>();
+        }
+    }
+    internal sealed class TreeNodeInfo
+    {
+        /// <summary>
+        /// Resets the caller's awaiter to default and releases the task reference; the awaiter is
+        /// unusable afterwards.
+        /// </summary>
+        internal static void RegisterCommand(ref TaskAwaiter<SentinelInfo> parent)
+        {
+            parent = new TaskAwaiter<SentinelInfo>();
+        }
+    }
+    internal sealed class TreeNodeProvider
+    {
+        internal static RuntimeTypeHandle RegisterCommand()
+        {
+            return typeof(SerializableSetting).TypeHandle;
+        }
+    }
+    internal sealed class TreeNodeResolver
+    {
+        /// <summary>
+        /// Same reset for a configured awaiter: the ConfigureAwait setting and the task are both
+        /// discarded.
+        /// </summary>
+        internal static void RegisterCommand(ref ConfiguredTaskAwaitable<StoreToken>.ConfiguredTaskAwaiter parent)
+        {
+            parent = new ConfiguredTaskAwaitable<StoreToken>.ConfiguredTaskAwaiter();
+        }
+    }
+    internal sealed class TreeNodeSerializer
+    {
+        internal static QueueService RegisterCommand(Object parent)
+        {
+            return (QueueService)parent;
+        }
+    }
+    internal sealed class VectorCollection
+    {
+        internal static BookmarkConverter RegisterCommand(Object parent)
+        {
+            return (BookmarkConverter)parent;
+        }
+    }
+    internal sealed class VectorConverter
+    {
+        /// <summary>
+        /// An empty array gives 0; a null array throws NullReferenceException rather than returning
+        /// 0.
+        /// </summary>
+        internal static UIntPtr RegisterCommand(IRouteHostStat[] parent)
+        {
+            return (UIntPtr)parent.Length;
+        }
+    }
+    internal sealed class VectorEditor
+    {
+        /// <summary>
+        /// Delegate casts need the exact delegate type; a compatible delegate of another type
+        /// throws InvalidCastException.
+        /// </summary>
+        internal static Action<IConfigurationChangedArgs> RegisterCommand(Object parent)
+        {
+            // A direct cast of a delegate: a different delegate type with the same signature is
+            // not accepted.
+            return (Action<IConfigurationChangedArgs>)parent;
+        }
+    }
+    internal sealed class VectorEventArgs
+    {
+        /// <summary>
+        /// C# string != compares values ordinally, not references, so two separately built equal
+        /// strings return false. Null against null is false, and null against "" is true.
+        /// </summary>
+        internal static Boolean RegisterCommand(String parent, String userCell)
+        {
+            return parent != userCell;
+        }
+    }
+    internal sealed class VectorInfo
+    {
+        /// <summary>
+        /// Uses as, so a wrong type yields null instead of throwing; callers must check for null.
+        /// </summary>
+        internal static DirectoryHelper RegisterCommand(Object parent)
+        {
+            return parent as DirectoryHelper;
+        }
+    }
+    internal sealed class VectorInvoker
+    {
+        /// <summary>
+        /// The conversion cannot fail because Length is never negative; null input throws.
+        /// </summary>
+        internal static UIntPtr RegisterCommand(AngleSharp.Dom.IMutationRecord[] parent)
+        {
+            return (UIntPtr)parent.Length;
+        }
+    }
+    internal sealed class VectorLoader
+    {
+        /// <summary>
+        /// Returns the element count as UIntPtr; null input throws.
+        /// </summary>
+        internal static UIntPtr RegisterCommand(VectorManager[] parent)
+        {
+            return (UIntPtr)parent.Length;
+        }
+    }
+    internal sealed class VectorQueue
+    {
+        internal static RuntimeTypeHandle RegisterCommand()
+        {
+            return typeof(ExpandoObject).TypeHandle;
+        }
+    }
+    internal sealed class VectorSerializer
+    {
+        internal static DeploymentEventArgs RegisterCommand(Object parent)
+        {
+            return (DeploymentEventArgs)parent;
+        }
+    }
+    internal sealed class VectorService
+    {
+        internal static AddinToken RegisterCommand(Object parent)
+        {
+            return (AddinToken)parent;
+        }
+    }
+    internal sealed class VectorStack
+    {
+        /// <summary>
+        /// Returns the element count as UIntPtr; null input throws.
+        /// </summary>
+        internal static UIntPtr RegisterCommand(SerializableSettings[] parent)
+        {
+            return (UIntPtr)parent.Length;
+        }
+    }
+    internal sealed class ViewCollection
+    {
+        internal static DockingPane RegisterCommand(Object parent)
+        {
+            return (DockingPane)parent;
+        }
+    }
+    internal sealed class ViewDesigner
+    {
+        /// <summary>
+        /// Uses as, so a mismatch yields null; callers must handle null.
+        /// </summary>
+        internal static PluginLoader RegisterCommand(Object parent)
+        {
+            return parent as PluginLoader;
+        }
+    }
+    internal sealed class ViewInvoker
+    {
+        /// <summary>
+        /// Uses as, so a mismatch yields null; a subclass instance passes through unchanged.
+        /// </summary>
+        internal static SettingsBase RegisterCommand(Object parent)
+        {
+            return parent as SettingsBase;
+        }
+    }
+    internal sealed class ViewSerializer
+    {
+        internal static RuntimeTypeHandle RegisterCommand()
+        {
+            // typeof(void) still has a valid handle, but no instance of it can exist.
+            return typeof(void).TypeHandle;
+        }
+    }
+    internal sealed class ViewService
+    {
+        /// <summary>
+        /// Returns the element count as UIntPtr; null input throws.
+        /// </summary>
+        internal static UIntPtr RegisterCommand(RouteMessageData[] parent)
+        {
+            return (UIntPtr)parent.Length;
+        }
+    }
+    internal sealed class ViewTable
+    {
+        internal static ConnectionCollection RegisterCommand(Object parent)
+        {
+            return (ConnectionCollection)parent;
+        }
+    }
+    internal sealed class WindowFactory
+    {
+        internal static RuntimeTypeHandle RegisterCommand()
+        {
+            return typeof(PathInfo).TypeHandle;
+        }
+    }
+    internal sealed class WindowQueue
+    {
+        internal static ServerOptions RegisterCommand(Object parent)
+        {
+            return (ServerOptions)parent;
+        }
+    }
+    internal sealed class WindowService
+    {
+        /// <summary>
+        /// The non-generic awaiter is reset the same way, so the reference to the awaited task is
+        /// released.
+        /// </summary>
+        internal static void RegisterCommand(ref TaskAwaiter parent)
+        {
+            parent = new TaskAwaiter();
+        }
+    }
+    internal sealed class WindowSettings
+    {
+        internal static DomainList RegisterCommand(Object parent)
+        {
+            return (DomainList)parent;
+        }
+    }
+    internal sealed class WindowType
+    {
+        /// <summary>
+        /// Delegate casts need the exact delegate type, even when the signatures match.
+        /// </summary>
+        internal static EventHandler<PacketInformation> RegisterCommand(Object parent)
+        {
+            return (EventHandler<PacketInformation>)parent;
+        }
+    }
+    internal sealed class XmlFileConverter
+    {
+        internal static BatchUpdateMessage RegisterCommand(Object parent)
+        {
+            // Uses as, so a mismatch yields null.
+            return parent as BatchUpdateMessage;
+        }
+    }
+    internal sealed class XmlFileDesigner
+    {
+        /// <summary>
+        /// Leaves the caller's value with HasValue false, not DateTime.MinValue.
+        /// </summary>
+        internal static void RegisterCommand(ref DateTime? parent)
+        {
+            parent = new DateTime?();
+        }
+    }
+    internal sealed class XmlFileEventArgs
+    {
+        /// <summary>
+        /// Array covariance means an object[] that holds only strings still fails this cast; only
+        /// real string arrays pass.
+        /// </summary>
+        internal static String[] RegisterCommand(Object parent)
+        {
+            return (String[])parent;
+        }
+    }
+    internal sealed class XmlFileList
+    {
+        /// <summary>
+        /// A count of 0 yields an empty array, and a negative count throws OverflowException. The
+        /// elements start at the enum default of 0, whether or not MenuType names that value.
+        /// </summary>
+        internal static MenuType[] RegisterCommand(Int32 parent)
+        {
+            return new MenuType[parent];
+        }
+    }
+    internal sealed class XmlFileSerializer
+    {
+        /// <summary>
+        /// A default List enumerator holds no list; MoveNext on it throws NullReferenceException.
+        /// It is reset only to drop the list reference.
+        /// </summary>
+        internal static void RegisterCommand(ref List<SampleSetMessageData>.Enumerator parent)
+        {
+            parent = new List<SampleSetMessageData>.Enumerator();
+        }
+    }
+    internal sealed class XmlFileToken
+    {
+        internal static RuntimeTypeHandle RegisterCommand()
+        {
+            return typeof(UInt32).TypeHandle;
+        }
+    }
+    /// <summary>
+    /// Static fields of this kind are shared by every thread and start as null until assigned;
+    /// reads and writes are not synchronized here.
+    /// </summary>
+    internal sealed class ActionDesigner
+    {
+        internal static ICollector parent;
+    }
+    public delegate void ActionLoader(FileSite host, Int64 updateNumber);
+    internal sealed class ActionStream
+    {
+        internal static DatabaseOptions parent;
+    }
+    internal sealed class ActivatorDesigner
+    {
+        internal static DatabaseResolver parent;
+    }
+    internal sealed class ActivatorList
+    {
+        internal static PhysicalAddress parent;
+    }
+    public delegate void ActivatorLoader(Engine engine, PageProvider loader, TreeNodeSet result);
+    internal sealed class ActivatorQueue
+    {
+        internal static PacketInformation parent;
+    }
+    public delegate void ActivatorTable(ISentinelOfflineNotificationArgs args);
+    public delegate void Activity(ILicense license);
+    internal sealed class ActivityCollection
+    {
+        internal static IDisposable parent;
+    }
+    internal sealed class ActivityManager
+    {
+        internal static NetworkInterfaceData parent;
+    }
+    public delegate void ActivityStream();
+    internal sealed class AddinDesigner
+    {
+        internal static TemplateInvoker parent;
+    }
+    public delegate void AddinDictionary(Int32[] missingRouteDbIDs, Int64[] failedSampleSetIDLoads, Int32 deletedSampleSetCount, Exception[] deletionExceptions);
+    public delegate void AddinInvoker(Exception e);
+    internal sealed class AddinLayout
+    {
+        internal static DialogInfo parent;
+    }
+    internal sealed class AddinTable
+    {
+        internal static IHost parent;
+    }
+    public delegate void AddinToken(ISquad runningSquad);
+    public delegate void AspectLayout(Exception exception, String collectorID);
+    public interface Assembly
+    {
+        ClientSettings RegisterCommand();
+        void IncreaseConnection(ClientSettings parent);
+        LayoutInfo QuoteForm(LicenseStatusMode parent);
+        void ShowIcon(ServerSettings parent);
+        ServerSettings InsertToolbar();
+        IMetaStuff SearchStore(String parent);
+        IMetaStuff SaveFunction(String parent);
+        ServerConfiguration DisconnectCondition(String parent);
+        ServerConfiguration CloneStream();
+        IBaseConfiguration[] ProcessResource();
+        String ReplaceNode();
+        MagHubClientSettings ReduceControl();
+        void SearchProcess(String parent);
+        void SelectEmulator(MagHubClientSettings parent);
+        void JoinCondition();
+        void DetachForm(String parent);
+        String CloseOutline();
+    }
+    /// <summary>
+    /// Members take the implicit values 0, 1 and 2; reordering them changes those numbers for any
+    /// caller that stores or compares them.
+    /// </summary>
+    public enum AssemblyDictionary
+    {
+        Million,
+        Billion,
+        Trillion
+    }
+    internal sealed class AssemblyEventArgs
+    {
+        internal static IEnumerator<RegistryTree> parent;
+    }
+    internal sealed class AssemblyStack
+    {
+        internal static ProgressInfo parent;
+    }
+    internal sealed class AssistantStack
+    {
+        internal static IHostStatDef parent;
+    }
+    internal sealed class AssistantToken
+    {
+        internal static IPacketGeneratorSettings parent;
+    }
+    public delegate void AssistantType(IProgressChangedEventArgs args);
+    public interface BitmapProvider
+    {
+        IList<DeviceSettings> RegisterCommand();
+    }
+    internal sealed class BitmapSite
+    {
+        internal static List<ComponentTree> parent;
+    }
+    internal sealed class BitmapType
+    {
+        internal static IEnumerator<Exception> parent;
+    }
+    public delegate void BookmarkConverter(ILicense license);
+    internal sealed class BookmarkEventArgs
+    {
+        internal static IEnumerator<ExceptionBundle> parent;
+    }
+    internal sealed class BookmarkLayout
+    {
+        internal static IImageCanvas parent;
+    }
+    internal sealed class BookmarkList
+    {
+        internal static FileSite parent;
+    }
+    public delegate void BookmarkScope(IFinalHopOnlyChangedArgs finalHopOnly);
+    public delegate void BookmarkSerializer(DriveCollection args);
+    internal sealed class BookmarkSet
+    {
+        internal static AggregateException parent;
+    }
+    internal sealed class BookmarkStack
+    {
+        internal static List<MetaSetting> parent;
+    }
+    public delegate IMetaStuff BookmarkTable(PacketGenInfo info, IPacketGeneratorSettings genSettings);
+    internal sealed class BookmarkTree
+    {
+        internal static Brush parent;
+    }
+    internal sealed class BuilderEditor
+    {
+        internal static KeyValuePair<String, Object>[] parent;
+    }
+    public interface BuilderEventArgs : IDisposable
+    {
+        event Action<Exception> RegisterCommand;
+        PackageService IncreaseConnection(String parent, Boolean leavedColumns);
+        /// <summary>
+        /// Optional values are compiled into each call site, so changing a default here affects
+        /// callers only after they are rebuilt. When left out, these parameters default to empty
+        /// strings, zero counts, CollectorMode.Local and false.
+        /// </summary>
+        PackageService QuoteForm(String parent, String leavedColumns, String layoutProgressCurrentOption = "", String leavedRows = "", Int64 power = 0L, Int64 leavedSheets = 0L, CollectorMode currentGenerator = CollectorMode.Local, Boolean lastUserData = false);
+        ISessionSnapshot[] ShowIcon();
+        Int64 InsertToolbar(String parent);
+        ISessionSyncState[] SearchStore(String parent);
+        ISessionSnapshot[] SaveFunction(String parent);
+        Boolean DisconnectCondition();
+        ContextScope CloneStream(String parent);
+        void ProcessResource(Int32 parent);
+        String ReplaceNode(String parent);
+        event MemoryManager ReduceControl;
+        event MemoryManager SearchProcess;
+        event DeviceDesigner SelectEmulator;
+        String[] JoinCondition();
+        void DetachForm(OutlineProvider parent, String leavedColumns, Int64 logCurrentMagnetoOption);
+        void CloseOutline(Boolean parent);
+        String ResolveSolution(String parent);
+        /// <summary>
+        /// Both out DateTime values must be assigned by every implementation before it returns.
+        /// </summary>
+        void DetachConfig(out DateTime parent, out DateTime formCurrentClassKey, String logCurrentMagnetoOption);
+        NetworkType MasterStorage
+        {
+            get;
+        }
+        /// <summary>
+        /// Three results come back through out parameters, and an implementation must assign all of
+        /// them before it returns, even on failure paths.
+        /// </summary>
+        PageManager DisposeWindow(String parent, out String formCurrentClassKey, out String logCurrentMagnetoOption, out DateTimeRange layoutProgressCurrentOption);
+        ISessionSnapshot CloseNode(String parent);
+    }
+    public delegate void BuilderFactory(ISessionPersistenceModeChangedEventArgs args);
+    internal sealed class BuilderProvider
+    {
+        internal static ISquad parent;
+    }
+    /// <summary>
+    /// Copying this struct copies the pointer, not the memory behind it, so every copy refers to
+    /// the same block. Size is a signed Int32, so it cannot describe a block of 2 GB or more.
+    /// </summary>
+    public struct ClientDesigner
+    {
+        /// <summary>
+        /// Any code that reads or writes through this pointer has to be compiled with unsafe
+        /// enabled, and the memory must stay valid for as long as any copy of the struct is in use.
+        /// </summary>
+        unsafe public void* Address;
+        public Int32 Size;
+    }
+    internal sealed class ClientList
+    {
+        internal static Process parent;
+    }
+    internal sealed class ClientProvider
+    {
+        internal static StoreCollection parent;
+    }
+    internal sealed class ClientQueue
+    {
+        internal static DriveQueue parent;
+    }
+    internal sealed class ClientSerializer
+    {
+        internal static FileSite[] parent;
+    }
+    internal sealed class ClientStack
+    {
+        internal static DockingPaneAttribute parent;
+    }
+    public delegate void ClientToken(ICloudConnectMessageArgs args);
+    internal sealed class ClientTree
+    {
+        internal static Object parent;
+    }
+    internal sealed class CommandConverter
+    {
+        internal static Task<ILookup<String, String>> parent;
+    }
+    internal sealed class CommandOptions
+    {
+        internal static IRouteHostStats parent;
+    }
+    internal sealed class CommandProvider
+    {
+        internal static BufferBlock<StoreProvider> parent;
+    }
+    public interface ComponentAttribute
+    {
+        /// <summary>
+        /// When left out, executionResult is -1, so callers that pass nothing are distinguishable
+        /// from any non-negative value.
+        /// </summary>
+        Task<Byte[]> RegisterCommand(String parent, ILicense formCurrentClassKey, Int32 executionResult = -1);
+    }
+    public delegate void ComponentCollection(ComponentTree sampleSet, Boolean createdNewRoute);
+    internal sealed class ComponentDesigner
+    {
+        internal static RegistryTree parent;
+    }
+    public interface ComponentFactory
+    {
+        String[] RegisterCommand(IPAddress parent, Boolean leavedColumns);
+        IPAddress[] IncreaseConnection(String parent, AddressFamily currentCounter);
+    }
+    public interface ComponentInfo : IImage
+    {
+        void EnableInterlacing(Boolean enable);
+        void Save(Stream target);
+    }
+    /// <summary>
+    /// Implicit values are 0, 1 and 2; the member order defines them.
+    /// </summary>
+    public enum ComponentLoader
+    {
+        GB,
+        TB,
+        PB
+    }
+    internal sealed class ComponentStack
+    {
+        internal static Version parent;
+    }
+    internal sealed class ConditionManager
+    {
+        internal static ISummary parent;
+    }
+    /// <summary>
+    /// Implicit values are 0 and 1; Low is the default.
+    /// </summary>
+    public enum ConditionToken
+    {
+        Low,
+        Medium
+    }
+    public delegate void ConfigDesigner(IAgentEnablementChangedArgs args);
+    internal sealed class ConfigOptions
+    {
+        internal static BookmarkToken parent;
+    }
+    internal sealed class ConfigSettings
+    {
+        internal static SendEmail parent;
+    }
+    internal sealed class ConfigStream
+    {
+        internal static SqliteTransaction parent;
+    }
+    public delegate void ConnectionCollection(ICloudConnectConfigChangedArgs args);
+    internal sealed class ConnectionContext
+    {
+        internal static MagHubService parent;
+    }
+    public delegate void ConnectionOptions();
+    internal sealed class ConnectionSettings
+    {
+        internal static Dictionary<Int32, FileSite> parent;
+    }
+    internal sealed class ContextDesigner
+    {
+        internal static CommandLoader parent;
+    }
+    public delegate void ContextManager(ICollectorStatusEventArgs args);
+    public delegate void ContextOptions(FileSite host, Single latency);
+    internal sealed class ContextQueue
+    {
+        internal static IEnumerable<PageManager> parent;
+    }
+    public interface ContextSite
+    {
+        void RegisterCommand(StoreType parent);
+        StoreType IncreaseConnection();
+        void QuoteForm();
+        IEnumerable<ReferenceStream> ShowIcon
+        {
+            get;
+        }
+
+    }
+    internal sealed class ControlDesigner
+    {
+        internal static ILicense parent;
+    }
+    internal sealed class ControlDictionary
+    {
+        internal static UnicastIPAddressInformation[] parent;
+    }
+    internal sealed class ControlEventArgs
+    {
+        internal static IDataPointBuckets parent;
+    }
+    public interface DatabaseEditor
+    {
+        List<OutlineConverter> RegisterCommand(Int64 parent, Int32 formCurrentClassKey, DateTime logCurrentMagnetoOption, DateTime layoutProgressCurrentOption);
+    }
+    /// <summary>
+    /// Success is 0 and therefore the default of an uninitialized field.
+    /// </summary>
+    public enum DatabaseFactory
+    {
+        Success,
+        LimitExceeded,
+        Failed
+    }
+    internal sealed class DatabaseInvoker
+    {
+        internal static Task parent;
+    }
+    internal sealed class DatabaseProvider
+    {
+        internal static NetworkTree parent;
+    }
+    public interface Deployment
+    {
+        Single RegisterCommand(DiskLoader parent, String executionResult);
+    }
+    public delegate void DeploymentEventArgs(IConfigurationChangedArgs args);
+    internal sealed class DeploymentLayout
+    {
+        internal static ComponentTree parent;
+    }
+    public delegate void DeploymentManager(Int32 totalRowCount, Dictionary<Int32, OptionsEditor> updatedRows, Single maxRouteLatency, Boolean zeroSamples);
+    internal sealed class DeploymentQueue
+    {
+        internal static ProcessList parent;
+    }
+    public delegate void DeploymentSite(PacketInformation packet);
+    public delegate void DeviceDesigner(List<String> sessionIDs);
+    internal sealed class DeviceManager
+    {
+        internal static BufferBlock<SsdpDevice> parent;
+    }
+    internal sealed class DialogDesigner
+    {
+        internal static IEnumerable<FileSite> parent;
+    }
+    internal sealed class DialogResolver
+    {
+        internal static BaseConfiguration parent;
+    }
+    internal sealed class DialogToken
+    {
+        internal static PropertyInfo parent;
+    }
+    internal sealed class DirectoryEditor
+    {
+        internal static List<IComment> parent;
+    }
+    public delegate void DirectorySerializer(IHost host, Int32 hop);
+    internal sealed class DirectoryService
+    {
+        internal static ICollectorSessionData[] parent;
+    }
+    public delegate String DirectorySite(RegistrySite sender, OptionsEditor row);
+    public delegate void DirectoryTree(FileHelper args);
+    public delegate void DiskDesigner(IRouteChangeEventArgs args);
+    /// <summary>
+    /// Members take the implicit values 0 through 6 in declared order; inserting a member shifts
+    /// every later value.
+    /// </summary>
+    public enum DiskOptions
+    {
+        DbControlMagneto,
+        Magneto,
+        Alert,
+        Client,
+        Collector,
+        Ai,
+        DatabaseEmulator
+    }
+    public delegate void DiskSet();
+    public delegate void DockingPane(IClientAlertActionEventArgs args);
+    internal sealed class DockingPaneResolver
+    {
+        internal static MemoryStream parent;
+    }
+    /// <summary>
+    /// The members take the implicit values 0, 1 and 2, not distinct bits. Minute is 0, so
+    /// HasFlag(Minute) is true for every value, and Month | Sentinel gives 3, which matches no
+    /// named member.
+    /// </summary>
+    [Flags]
+    public enum DockingPaneStream
+    {
+        Minute,
+        Month,
+        Sentinel
+    }
+    internal sealed class DomainAttribute
+    {
+        internal static EditorScope parent;
+    }
+    public delegate void DomainList(ITargetHostChangedArgs args);
+    /// <summary>
+    /// Empty is 0 and is the default value.
+    /// </summary>
+    public enum DomainOptions
+    {
+        Empty,
+        Unassigned
+    }
+    public interface DomainResolver
+    {
+        MenuResolver IncreaseConnection(Int64 parent);
+        void QuoteForm(Int64 parent, DateTime currentCounter, TimeSpan leavedColumns, IEnumerable<OutlineConverter> leavedRows, IEnumerable<Int32> leavedSheets, IEnumerable<RegistryTree> logCurrentHostOption);
+        ActivityScope ShowIcon(Int64 parent, TimeSpan currentCounter);
+        ActivityScope InsertToolbar(Int64 parent, TimeSpan currentCounter);
+        void SearchStore(Int64 parent);
+        Boolean SaveFunction(String parent, Int32 currentCounter);
+        /// <summary>
+        /// leavedRows and leavedSheets must be assigned by every implementation before it returns.
+        /// </summary>
+        List<Int32> DisconnectCondition(PackageService parent, DateTime currentCounter, DateTime leavedColumns, out Int32 leavedRows, out Int64 leavedSheets);
+        EmulatorSite CloneStream(IEnumerable<ComponentTree> parent, FileSite currentCounter, DateTime leavedColumns);
+        void ProcessResource(String parent, DateTime currentCounter, TimeSpan leavedColumns, ConditionContext leavedRows, Hosts leavedSheets, Func<CollectorStatus> logCurrentHostOption);
+        ActivityScope ReplaceNode
+        {
+            get;
+            set;
+        }
+
+    }
+    /// <summary>
+    /// Implicit values are 0, 1 and 2.
+    /// </summary>
+    public enum DomainStream
+    {
+        D,
+        W,
+        M
+    }
+    internal sealed class DomainType
+    {
+        internal static Func<DateTime, String> parent;
+    }
+    public delegate void DriveConverter(XmlFileLoader state);
+    internal sealed class DriveEventArgs
+    {
+        internal static GroupTree parent;
+    }
+    internal sealed class DriveResolver
+    {
+        internal static IList parent;
+    }
+    internal sealed class DriveTable
+    {
+        internal static IEnumerable<SmtpAttachment> parent;
+    }
+    internal sealed class EditorEditor
+    {
+        internal static DeviceDictionary parent;
+    }
+    public interface EditorResolver
+    {
+        void RegisterCommand();
+    }
+    public delegate void EditorSet(INextTraceStartedEventArgs args);
+    internal sealed class EmulatorDictionary
+    {
+        internal static SqliteDataReader parent;
+    }
+    internal sealed class EmulatorInfo
+    {
+        internal static PacketInformation[] parent;
+    }
+    internal sealed class EmulatorList
+    {
+        internal static IFormatProvider parent;
+    }
+    internal sealed class EmulatorSet
+    {
+        internal static RouteHosts parent;
+    }
+    internal sealed class EmulatorStack
+    {
+        internal static IEnumerator<DeviceToken.XmlFileType> parent;
+    }
+    public enum FileAttribute
+    {
+        Disabled,
+        Enabled
+    }
+    /// <summary>
+    /// The number given to Remoting.Contract and Remoting.Member is part of the declared contract,
+    /// so changing it changes what the attribute carries for this member.
+    /// </summary>
+    [Remoting.Contract(1)]
+    public interface FileHelper
+    {
+        [Remoting.Member(1)]
+        Boolean ShouldUninstall
+        {
+            get;
+            set;
+        }
+
+    }
+    public struct FileSet
+    {
+        public Double First;
+        public Double Second;
+        public Double Third;
+        public Double Fourth;
+    }
+    internal sealed class FileType
+    {
+        internal static StoreOptions parent;
+    }
+    internal sealed class Form
+    {
+        internal static MacVendorBinaryReader parent;
+    }
+    internal sealed class FormContext
+    {
+        internal static OptionsProvider parent;
+    }
+    /// <summary>
+    /// Leaving out timeout passes TimeSpan.Zero, not an infinite wait.
+    /// </summary>
+    public delegate void FormDesigner(Action action, TimeSpan timeout = default(TimeSpan));
+    public delegate void FormInfo(Alert alert, AlertAction action, String message);
+    internal sealed class FormOptions
+    {
+        internal static EmulatorSite parent;
+    }
+    internal sealed class FormResolver
+    {
+        internal static ProcessLayout parent;
+    }
+    public delegate void FunctionHelper(Alert alert, AlertAction action);
+    internal sealed class FunctionInvoker
+    {
+        internal static PackageService parent;
+    }
+    public interface FunctionStack
+    {
+        ISquad[] RegisterCommand();
+        void IncreaseConnection(Int32 parent);
+        void QuoteForm(ISquad parent);
+        ISquad ShowIcon(String parent);
+        ISquadSession[] InsertToolbar(Int32 parent);
+        void SearchStore(ISquadSession parent);
+        void SaveFunction(Int32 parent);
+        /// <summary>
+        /// SaveFunction and ReplaceNode are overloaded; passing a single Int32 always selects the
+        /// one-argument form.
+        /// </summary>
+        void SaveFunction(String parent, Int32 currentCounter);
+        void DisconnectCondition(ISquadSummary parent);
+        void CloneStream(ISquadSummaryEntry parent);
+        void ProcessResource(Int32 parent);
+        void ReplaceNode(Int32 parent);
+        void ReplaceNode(Int32 parent, String currentCounter, Int32 leavedColumns);
+        ISquadSummary[] ReduceControl(Int32 parent);
+        void SearchProcess(String parent);
+    }
+    internal sealed class FunctionTable
+    {
+        internal static ISQLite3Provider parent;
+    }
+    internal sealed class FunctionType
+    {
+        internal static ViewManager parent;
+    }
+    internal sealed class GroupEventArgs
+    {
+        internal static IEnumerator<ComponentTree> parent;
+    }
+    internal sealed class GroupQueue
+    {
+        internal static List<Int64> parent;
+    }
+    public interface GroupSettings : IDisposable
+    {
+        void RegisterCommand(String parent, DateTimeRange currentCounter);
+        String IncreaseConnection(String parent);
+        void QuoteForm(Int64 parent);
+        void ShowIcon(Boolean parent);
+        void InsertToolbar(out DateTime parent, Int64 currentCounter, String leavedColumns);
+        /// <summary>
+        /// Both out DateTime values must be assigned even when the method returns false.
+        /// </summary>
+        Boolean SearchStore(out DateTime parent, out DateTime currentCounter, String leavedColumns, Int64 leavedRows);
+        RegistryTree SaveFunction(ConditionContext parent, Int64 currentCounter, DateTime leavedColumns, out Int32 leavedRows);
+        Int64 DisconnectCondition(String parent, Int64 currentCounter);
+        /// <summary>
+        /// Both flags default to false when left out, and those defaults are fixed into each caller
+        /// at compile time.
+        /// </summary>
+        void CloneStream(String parent, Boolean currentCounter = false, Boolean leavedColumns = false);
+        void ProcessResource(CancellationToken parent);
+    }
+    public delegate DriveQueue GroupToken(String targetDescription, IPAddress targetIP, String targetHostname, String configID, TimeSpan traceInterval, String newSessionID, Int64 hubSessionID, CollectorMode mode, String magnetoID, String sentinelID, Int64 hubSentinelID, Boolean autoStart);
+    internal sealed class IconAttribute
+    {
+        internal static NetworkInterface[] parent;
+    }
+    public delegate void IconCollection(ISentinelConnectionChangedArgs args);
+    public delegate void IconContext(IMagnetoClientConnectionChangedArgs args);
+    internal sealed class IconTable
+    {
+        internal static Single[] parent;
+    }
+    internal sealed class Image
+    {
+        internal static IEnumerator<String> parent;
+    }
+    internal sealed class ImageFactory
+    {
+        internal static ICSharpCode.SharpZipLib.Zip.ZipFile parent;
+    }
+    internal sealed class ImageSet
+    {
+        internal static DialogStack parent;
+    }
+    public delegate void LineStack(ISentinelClientConnectionChangedArgs args);
+    internal sealed class LineTree
+    {
+        internal static IHostStatDef[] parent;
+    }
+    internal sealed class MemoryConverter
+    {
+        internal static List<Task<QueueStream>> parent;
+    }
+    public delegate void MemoryDesigner(IAggregationProcessState args);
+    public delegate void MemoryManager(String sessionID);
+}

@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class DatabaseSite
+    {
+        internal static StubOptions RegisterCommand(object reasonEnabled)
+        {
+            return (StubOptions)reasonEnabled;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class DeploymentDictionary
+    {
+        internal static TreeNodeLoader RegisterCommand(object reasonEnabled)
+        {
+            return (TreeNodeLoader)reasonEnabled;
+        }
+    }
+}

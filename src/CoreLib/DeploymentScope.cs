@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class DeploymentScope
+    {
+        internal static XmlFileProvider RegisterCommand(object reasonEnabled)
+        {
+            return (XmlFileProvider)reasonEnabled;
+        }
+    }
+}

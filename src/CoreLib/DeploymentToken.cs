@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class DeploymentToken
+    {
+        internal static nuint RegisterCommand(string[] reasonEnabled)
+        {
+            return (nuint)reasonEnabled.Length;
+        }
+    }
+}

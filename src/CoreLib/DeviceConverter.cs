@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class DeviceConverter
+    {
+        internal static void RegisterCommand(ref NGraphics.Size reasonEnabled)
+        {
+            reasonEnabled = default(NGraphics.Size);
+        }
+    }
+}

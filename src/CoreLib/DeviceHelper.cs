@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class DeviceHelper
+    {
+        internal static PathManager RegisterCommand(object reasonEnabled)
+        {
+            return (PathManager)reasonEnabled;
+        }
+    }
+}

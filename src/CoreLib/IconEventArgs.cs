@@ -1,0 +1,15 @@
+using System;
+
+namespace CoreLib
+{
+    /// <summary>
+    /// Marker attribute with no members; it is applied to properties of the alert template data
+    /// source.
+    /// </summary>
+    public class IconEventArgs : Attribute
+    {
+        public IconEventArgs()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using Seldevel.Controller;
+
+namespace CoreLib
+{
+    /// <summary>
+    /// Handler for events that carry ICloudConnectStatusBarArgs.
+    /// </summary>
+    public delegate void MenuItemToken(ICloudConnectStatusBarArgs args);
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace CoreLib
+{
+    /// <summary>
+    /// Handler that receives a single Exception.
+    /// </summary>
+    public delegate void NetworkFactory(Exception ex);
+}

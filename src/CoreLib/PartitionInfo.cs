@@ -1,0 +1,9 @@
+using Seldevel.Alerts;
+
+namespace CoreLib
+{
+    /// <summary>
+    /// Handler for client alert action events.
+    /// </summary>
+    public delegate void PartitionInfo(IClientAlertActionEventArgs args);
+}

@@ -1,0 +1,7 @@
+namespace CoreLib
+{
+    /// <summary>
+    /// Handler that receives a ToolboxQueue of version and file bytes.
+    /// </summary>
+    public delegate void PathAttribute(ToolboxQueue args);
+}

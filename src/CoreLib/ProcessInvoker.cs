@@ -1,0 +1,9 @@
+using Seldevel.Controller;
+
+namespace CoreLib
+{
+    /// <summary>
+    /// Handler for sentinel device data events.
+    /// </summary>
+    public delegate void ProcessInvoker(ISentinelLndDeviceDataArgs args);
+}

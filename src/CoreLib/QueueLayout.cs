@@ -1,0 +1,9 @@
+using Seldevel.Licensing;
+
+namespace CoreLib
+{
+    /// <summary>
+    /// Handler with no arguments.
+    /// </summary>
+    public delegate void QueueLayout();
+}

@@ -1,0 +1,9 @@
+using Seldevel.Controller;
+
+namespace CoreLib
+{
+    /// <summary>
+    /// Handler for hub beta message received events.
+    /// </summary>
+    public delegate void QueueService(IMaghubBetaMessageReceivedArgs args);
+}

@@ -1,0 +1,11 @@
+using Seldevel.Model;
+using System.Net.Http;
+using System.Net.Http.Headers;
+
+namespace CoreLib
+{
+    /// <summary>
+    /// Handler for host name resolution events.
+    /// </summary>
+    public delegate void ReferenceStack(IHostNameResolutionArgs args);
+}

@@ -1,0 +1,9 @@
+using Seldevel.ExceptionManagement;
+
+namespace CoreLib
+{
+    /// <summary>
+    /// Handler that receives an ExceptionBundle.
+    /// </summary>
+    public delegate void ResourceFactory(ExceptionBundle bundle);
+}

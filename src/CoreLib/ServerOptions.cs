@@ -1,0 +1,9 @@
+using Seldevel.Controller;
+
+namespace CoreLib
+{
+    /// <summary>
+    /// Handler for magneto connection change events.
+    /// </summary>
+    public delegate void ServerOptions(IMagnetoConnectionChangedArgs args);
+}

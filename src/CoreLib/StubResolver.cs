@@ -1,0 +1,9 @@
+using Seldevel.Controller;
+
+namespace CoreLib
+{
+    /// <summary>
+    /// Handler for comment change events.
+    /// </summary>
+    public delegate void StubResolver(ICommentChangeArgs args);
+}

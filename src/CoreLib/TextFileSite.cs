@@ -1,0 +1,9 @@
+using Seldevel.Persistence;
+
+namespace CoreLib
+{
+    /// <summary>
+    /// Handler for session persistence update events.
+    /// </summary>
+    public delegate void TextFileSite(ISessionPersistenceUpdateArgs args);
+}

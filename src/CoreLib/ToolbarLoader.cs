@@ -1,0 +1,14 @@
+using Seldevel.PacketGenerator;
+
+namespace CoreLib
+{
+    /// <summary>
+    /// Settings type for the packet generator interface; declares no members.
+    /// </summary>
+    public class ToolbarLoader : IPacketGeneratorSettings
+    {
+        public ToolbarLoader()
+        {
+        }
+    }
+}

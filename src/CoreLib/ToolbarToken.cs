@@ -1,0 +1,9 @@
+using Seldevel.Controller;
+
+namespace CoreLib
+{
+    /// <summary>
+    /// Handler for cloud connect config change events.
+    /// </summary>
+    public delegate void ToolbarToken(ICloudConnectConfigChangedArgs args);
+}

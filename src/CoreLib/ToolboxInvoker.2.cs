@@ -1,0 +1,874 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Net;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+using MagHubShared;
+using Remoting;
+using Utils;
+using Seldevel.Controller;
+using Seldevel.ExceptionManagement;
+using Seldevel.Licensing;
+using Seldevel.Macros.Common;
+using Seldevel.Macros.Compiler;
+using Seldevel.Map;
+using Seldevel.Map.Data;
+using Seldevel.Model;
+using Seldevel.Persistence;
+using Seldevel.Settings;
+
+namespace CoreLib
+{
+    public partial class ToolboxInvoker : RemotableService, IPingServer, IDisposable
+    {
+        /// <summary>
+        /// Every event below uses the same lock-free pattern. It builds the new delegate list from
+        /// a snapshot, then swaps it in with CompareExchange. If another thread changed the field
+        /// in the meantime, the loop retries with the newer value, so concurrent subscribers are
+        /// never lost.
+        /// </summary>
+        public event ConnectionCollection MagHubProtocolConfigured
+        {
+            add
+            {
+                ConnectionCollection connectionCollection = this.bdm;
+                ConnectionCollection connectionCollection2;
+                do
+                {
+                    connectionCollection2 = connectionCollection;
+                    connectionCollection = Interlocked.CompareExchange<ConnectionCollection>(ref this.bdm, (ConnectionCollection)Delegate.Combine(connectionCollection2, value), connectionCollection);
+                }
+                while ((object)connectionCollection != (object)connectionCollection2);
+            }
+            remove
+            {
+                ConnectionCollection connectionCollection = this.bdm;
+                ConnectionCollection connectionCollection2;
+                do
+                {
+                    connectionCollection2 = connectionCollection;
+                    connectionCollection = Interlocked.CompareExchange<ConnectionCollection>(ref this.bdm, (ConnectionCollection)Delegate.Remove(connectionCollection2, value), connectionCollection);
+                }
+                while ((object)connectionCollection != (object)connectionCollection2);
+            }
+        }
+        public event QueueService MagHubMessageNeedsDisplayed
+        {
+            add
+            {
+                QueueService queueService = this.bdn;
+                QueueService queueService2;
+                do
+                {
+                    queueService2 = queueService;
+                    queueService = Interlocked.CompareExchange<QueueService>(ref this.bdn, (QueueService)Delegate.Combine(queueService2, value), queueService);
+                }
+                while ((object)queueService != (object)queueService2);
+            }
+            remove
+            {
+                QueueService queueService = this.bdn;
+                QueueService queueService2;
+                do
+                {
+                    queueService2 = queueService;
+                    queueService = Interlocked.CompareExchange<QueueService>(ref this.bdn, (QueueService)Delegate.Remove(queueService2, value), queueService);
+                }
+                while ((object)queueService != (object)queueService2);
+            }
+        }
+        public event ToolboxResolver CloudConnectEnabled
+        {
+            add
+            {
+                ToolboxResolver toolboxResolver = this.bdo;
+                ToolboxResolver toolboxResolver2;
+                do
+                {
+                    toolboxResolver2 = toolboxResolver;
+                    toolboxResolver = Interlocked.CompareExchange<ToolboxResolver>(ref this.bdo, (ToolboxResolver)Delegate.Combine(toolboxResolver2, value), toolboxResolver);
+                }
+                while ((object)toolboxResolver != (object)toolboxResolver2);
+            }
+            remove
+            {
+                ToolboxResolver toolboxResolver = this.bdo;
+                ToolboxResolver toolboxResolver2;
+                do
+                {
+                    toolboxResolver2 = toolboxResolver;
+                    toolboxResolver = Interlocked.CompareExchange<ToolboxResolver>(ref this.bdo, (ToolboxResolver)Delegate.Remove(toolboxResolver2, value), toolboxResolver);
+                }
+                while ((object)toolboxResolver != (object)toolboxResolver2);
+            }
+        }
+        public event ConfigDesigner AgentEnablementChanged
+        {
+            add
+            {
+                ConfigDesigner configDesigner = this.bdp;
+                ConfigDesigner configDesigner2;
+                do
+                {
+                    configDesigner2 = configDesigner;
+                    configDesigner = Interlocked.CompareExchange<ConfigDesigner>(ref this.bdp, (ConfigDesigner)Delegate.Combine(configDesigner2, value), configDesigner);
+                }
+                while ((object)configDesigner != (object)configDesigner2);
+            }
+            remove
+            {
+                ConfigDesigner configDesigner = this.bdp;
+                ConfigDesigner configDesigner2;
+                do
+                {
+                    configDesigner2 = configDesigner;
+                    configDesigner = Interlocked.CompareExchange<ConfigDesigner>(ref this.bdp, (ConfigDesigner)Delegate.Remove(configDesigner2, value), configDesigner);
+                }
+                while ((object)configDesigner != (object)configDesigner2);
+            }
+        }
+        public event NetworkFactory CloudConnectExceptionEvent
+        {
+            add
+            {
+                NetworkFactory networkFactory = this.bdq;
+                NetworkFactory networkFactory2;
+                do
+                {
+                    networkFactory2 = networkFactory;
+                    networkFactory = Interlocked.CompareExchange<NetworkFactory>(ref this.bdq, (NetworkFactory)Delegate.Combine(networkFactory2, value), networkFactory);
+                }
+                while ((object)networkFactory != (object)networkFactory2);
+            }
+            remove
+            {
+                NetworkFactory networkFactory = this.bdq;
+                NetworkFactory networkFactory2;
+                do
+                {
+                    networkFactory2 = networkFactory;
+                    networkFactory = Interlocked.CompareExchange<NetworkFactory>(ref this.bdq, (NetworkFactory)Delegate.Remove(networkFactory2, value), networkFactory);
+                }
+                while ((object)networkFactory != (object)networkFactory2);
+            }
+        }
+        public event SymbolStream SessionRefusedEvent
+        {
+            add
+            {
+                SymbolStream symbolStream = this.bdr;
+                SymbolStream symbolStream2;
+                do
+                {
+                    symbolStream2 = symbolStream;
+                    symbolStream = Interlocked.CompareExchange<SymbolStream>(ref this.bdr, (SymbolStream)Delegate.Combine(symbolStream2, value), symbolStream);
+                }
+                while ((object)symbolStream != (object)symbolStream2);
+            }
+            remove
+            {
+                SymbolStream symbolStream = this.bdr;
+                SymbolStream symbolStream2;
+                do
+                {
+                    symbolStream2 = symbolStream;
+                    symbolStream = Interlocked.CompareExchange<SymbolStream>(ref this.bdr, (SymbolStream)Delegate.Remove(symbolStream2, value), symbolStream);
+                }
+                while ((object)symbolStream != (object)symbolStream2);
+            }
+        }
+        public event ToolbarToken CloudConnectConfigChangedEvent
+        {
+            add
+            {
+                ToolbarToken toolbarToken = this.bds;
+                ToolbarToken toolbarToken2;
+                do
+                {
+                    toolbarToken2 = toolbarToken;
+                    toolbarToken = Interlocked.CompareExchange<ToolbarToken>(ref this.bds, (ToolbarToken)Delegate.Combine(toolbarToken2, value), toolbarToken);
+                }
+                while ((object)toolbarToken != (object)toolbarToken2);
+            }
+            remove
+            {
+                ToolbarToken toolbarToken = this.bds;
+                ToolbarToken toolbarToken2;
+                do
+                {
+                    toolbarToken2 = toolbarToken;
+                    toolbarToken = Interlocked.CompareExchange<ToolbarToken>(ref this.bds, (ToolbarToken)Delegate.Remove(toolbarToken2, value), toolbarToken);
+                }
+                while ((object)toolbarToken != (object)toolbarToken2);
+            }
+        }
+        public event ClientToken CloudConnectMessageEvent
+        {
+            add
+            {
+                ClientToken clientToken = this.bdt;
+                ClientToken clientToken2;
+                do
+                {
+                    clientToken2 = clientToken;
+                    clientToken = Interlocked.CompareExchange<ClientToken>(ref this.bdt, (ClientToken)Delegate.Combine(clientToken2, value), clientToken);
+                }
+                while ((object)clientToken != (object)clientToken2);
+            }
+            remove
+            {
+                ClientToken clientToken = this.bdt;
+                ClientToken clientToken2;
+                do
+                {
+                    clientToken2 = clientToken;
+                    clientToken = Interlocked.CompareExchange<ClientToken>(ref this.bdt, (ClientToken)Delegate.Remove(clientToken2, value), clientToken);
+                }
+                while ((object)clientToken != (object)clientToken2);
+            }
+        }
+        public event MenuItemToken CloudConnectStatusBarEvent
+        {
+            add
+            {
+                MenuItemToken menuItemToken = this.bdu;
+                MenuItemToken menuItemToken2;
+                do
+                {
+                    menuItemToken2 = menuItemToken;
+                    menuItemToken = Interlocked.CompareExchange<MenuItemToken>(ref this.bdu, (MenuItemToken)Delegate.Combine(menuItemToken2, value), menuItemToken);
+                }
+                while ((object)menuItemToken != (object)menuItemToken2);
+            }
+            remove
+            {
+                MenuItemToken menuItemToken = this.bdu;
+                MenuItemToken menuItemToken2;
+                do
+                {
+                    menuItemToken2 = menuItemToken;
+                    menuItemToken = Interlocked.CompareExchange<MenuItemToken>(ref this.bdu, (MenuItemToken)Delegate.Remove(menuItemToken2, value), menuItemToken);
+                }
+                while ((object)menuItemToken != (object)menuItemToken2);
+            }
+        }
+        public static SettingStorage SettingStorage
+        {
+            get
+            {
+                return ToolboxInvoker.bdv;
+            }
+            private set
+            {
+                ToolboxInvoker.bdv = value;
+            }
+        }
+        public ComponentFactory DnsResolver
+        {
+            get
+            {
+                return this.bdw;
+            }
+            set
+            {
+                this.bdw = value;
+            }
+        }
+        public ResourceFactory SetExceptionBundleSystemStates
+        {
+            get
+            {
+                return this.bdx;
+            }
+            set
+            {
+                this.bdx = value;
+            }
+        }
+        private void CloseNode(Exception reasonEnabled)
+        {
+            if (this.bcw != null)
+            {
+                this.bcw(reasonEnabled);
+            }
+        }
+        private void RebuildBuilder(Exception reasonEnabled)
+        {
+            // The handler is copied to a local first, so that an unsubscribe between the null
+            // check and the call cannot cause a null invocation.
+            Action<Exception> actionException = this.bcy;
+            if (actionException == null)
+            {
+                return;
+            }
+            actionException(reasonEnabled);
+        }
+        protected virtual void RegisterCommand(ITraceEventArgs reasonEnabled)
+        {
+            if (this.bcr != null)
+            {
+                this.bcr(reasonEnabled);
+            }
+            if (reasonEnabled.TraceComplete)
+            {
+                if (this.bcs != null)
+                {
+                    this.bcs(reasonEnabled);
+                }
+            }
+        }
+        protected virtual void IncreaseConnection(INextTraceStartedEventArgs reasonEnabled)
+        {
+            if (this.bct != null)
+            {
+                this.bct(reasonEnabled);
+            }
+        }
+        protected virtual void QuoteForm(ITraceEventArgs reasonEnabled)
+        {
+            if (this.bcs != null)
+            {
+                this.bcs(reasonEnabled);
+            }
+        }
+        protected ConcurrentDictionary<string, DriveQueue> Collectors
+        {
+            get
+            {
+                return this.bdy;
+            }
+            private set
+            {
+                this.bdy = value;
+            }
+        }
+
+        public StubType StatDefs
+        {
+            get
+            {
+                return this.bea;
+            }
+        }
+        public string FreeFunction
+        {
+            get
+            {
+                return Path.Combine(PageInvoker.ProductInfo.AppDataFolder, EditorOptions.RegisterCommand(90961));
+            }
+        }
+        public SettingStorage AllocateForm
+        {
+            get
+            {
+                return this.beb;
+            }
+        }
+        public void ListRegistry(Func<MenuItemType> reasonEnabled)
+        {
+            this.bed = reasonEnabled;
+        }
+        public ICollection<DriveQueue> ClosePciture()
+        {
+            return this.bdz.Values;
+        }
+        /// <summary>
+        /// Applies a cloud config link, but only when the settings allow Maghub links. Otherwise it
+        /// raises a message explaining why the link was refused and returns.
+        /// </summary>
+        public void UseMagHubConfigUrl(string url)
+        {
+            MagHubConfigUrl configUrl;
+            if (!ToolboxInvoker.SettingStorage.CanUseMaghubUrl())
+            {
+                CloudConnectMessageArgs messageArgs = new CloudConnectMessageArgs();
+                // A link with this prefix needs a Professional license. That check comes before
+                // the sentinel-client check, so a non-Professional user sees the license message
+                // first.
+                if (url.StartsWith(EditorOptions.RegisterCommand(90994), StringComparison.Ordinal) && this.GetCurrentLicense().EffectiveMode != LicenseStatusMode.Professional)
+                {
+                    messageArgs.Type = PackageTree.lockCache;
+                    messageArgs.Message = IconEditor.ViewInfo.queryCollection;
+                }
+                else if (ToolboxInvoker.SettingStorage.GetServerSettings().CloudServerSettings.IsSentinelClient)
+                {
+                    messageArgs.Type = PackageTree.categoryEnabled;
+                    messageArgs.Message = IconEditor.ViewInfo.currentGenerator;
+                    messageArgs.Args = new string[]
+                    {
+                        url
+                    };
+                }
+                else
+                {
+                    messageArgs.Type = PackageTree.categoryEnabled;
+                    messageArgs.Message = IconEditor.ViewInfo.lockCache;
+                    messageArgs.Args = new string[]
+                    {
+                        url
+                    };
+                }
+                if (this.bdt != null)
+                {
+                    this.bdt(messageArgs);
+                }
+                return;
+            }
+            // A link that parses as a config link is stored first, then clients are refreshed, and
+            // only then is the change announced. This order lets subscribers read the new settings
+            // when they get the event.
+            if (MagHubConfigUrl.TryParse(url, out configUrl))
+            {
+                ToolboxInvoker.SettingStorage.UseMagHubConfigUrl(url);
+                this.bcb.UpdateMagHubClients(true);
+                if (this.bds != null)
+                {
+                    this.bds(new CloudConnectConfigChangedArgs
+                    {
+                        MagnetoEnabled = configUrl.Mode == MagHubConfigMode.Magneto,
+                        SentinelEnabled = configUrl.Mode == MagHubConfigMode.Sentinel || configUrl.Mode == MagHubConfigMode.HubSentinel
+                    });
+                }
+                return;
+            }
+            // A link that did not parse but has the prefix is handed on asynchronously, again only
+            // for Professional licenses. Any other link is ignored silently.
+            if (url.StartsWith(EditorOptions.RegisterCommand(90994), StringComparison.Ordinal))
+            {
+                if (this.GetCurrentLicense().EffectiveMode != LicenseStatusMode.Professional)
+                {
+                    if (this.bdt != null)
+                    {
+                        this.bdt(new CloudConnectMessageArgs
+                        {
+                            Type = PackageTree.lockCache,
+                            Message = IconEditor.ViewInfo.queryCollection
+                        });
+                    }
+                    return;
+                }
+                QueueEventArgsSelectionType.IncreaseConnection(this.TestXmlFile(url), new Action<Exception>(this.ExtractDomain));
+            }
+        }
+        public Task<bool> TestCloudConnectConnection()
+        {
+            return MagHubClient.ClientBase.TestWebSockets(EditorOptions.RegisterCommand(91065));
+        }
+        /// <summary>
+        /// A null exception is replaced with an EmptySupportException, so a bundle is always
+        /// produced.
+        /// </summary>
+        public ExceptionBundle CreateSupportTicketExceptionBundle(Exception ex)
+        {
+            if (ex == null)
+            {
+                ex = new EmptySupportException();
+            }
+            try
+            {
+                // Throwing and catching the exception here gives it a stack trace. An exception
+                // that was created but never thrown has none, so without this step the bundle
+                // would carry no trace.
+                throw ex;
+            }
+            catch
+            {
+            }
+            ExceptionBundle exceptionBundle = new ExceptionBundle(ex);
+            // The optional hook may add system state to the bundle before it is returned.
+            if (this.SetExceptionBundleSystemStates != null)
+            {
+                this.SetExceptionBundleSystemStates(exceptionBundle);
+            }
+            return exceptionBundle;
+        }
+        public byte[] GetMasterDataFileCopy()
+        {
+            return this.bca.MasterStorage.QuoteForm();
+        }
+        private void AttachView(string reasonEnabled)
+        {
+            this.DetachActivator(reasonEnabled, SessionPersistenceUpdateType.NewSessionPersisted);
+        }
+        private void LoadEmulator(string reasonEnabled)
+        {
+            this.DetachActivator(reasonEnabled, SessionPersistenceUpdateType.SessionDeleted);
+        }
+        /// <summary>
+        /// Closes the collector for each listed session ID. IDs with no matching collector are
+        /// skipped.
+        /// </summary>
+        private void DetachTreeNode(List<string> reasonEnabled)
+        {
+            using (List<string>.Enumerator enumerator = reasonEnabled.GetEnumerator())
+            {
+                while (enumerator.MoveNext())
+                {
+                    string current = enumerator.Current;
+                    DriveQueue item = this.ProcessAspect(current);
+                    if (item == null)
+                    {
+                    }
+                    else
+                    {
+                        item.Close(false);
+                    }
+                }
+            }
+        }
+        private void DetachActivator(string reasonEnabled, SessionPersistenceUpdateType previousAddress)
+        {
+            if (this.bda != null)
+            {
+                this.bda(new SessionPersistenceUpdateArgs
+                {
+                    UpdateType = previousAddress,
+                    SessionID = reasonEnabled
+                });
+            }
+        }
+        public string GetCustomDataFolder()
+        {
+            return ToolboxInvoker.SettingStorage.GetServerSettings().DatabaseFolder;
+        }
+        public IBaseConfiguration GetConfiguration(string configID)
+        {
+            // Only the empty string is mapped to the default config ID. A null ID is passed
+            // through unchanged.
+            if (configID == string.Empty)
+            {
+                configID = WindowLoader.reasonEnabled;
+            }
+            ServerConfiguration serverConfiguration = ToolboxInvoker.SettingStorage.GetServerConfiguration(configID);
+            if (serverConfiguration != null)
+            {
+                return serverConfiguration;
+            }
+            return null;
+        }
+        public string GetDefaultConfigID()
+        {
+            return this.DefaultConfigurationID;
+        }
+        public TimeSpan GetDefaultTraceInterval()
+        {
+            return this.DefaultTraceInterval;
+        }
+        /// <summary>
+        /// Creates and wires a collector. Sentinel collectors go into their own dictionary, not
+        /// Collectors, so the collector counts below never include them.
+        /// </summary>
+        private DriveQueue PublishImage(CollectorMode reasonEnabled, string previousAddress = null, long dataMap = 0L, string categoryEnabled = null, string lockCache = null, long queryCollection = 0L)
+        {
+            DriveQueue driveQueue = new DriveQueue(this, this.bcc, base.Transport, reasonEnabled, previousAddress, dataMap);
+            driveQueue.TraceInterval = this.DefaultTraceInterval;
+            driveQueue.SetConfiguration(this.DefaultConfigurationID);
+            driveQueue.SelectEmulator += new Action<ICollectorStatusEventArgs, DriveQueue>(this.SplitEditor);
+            driveQueue.TraceHopEvent += this.RegisterCommand;
+            driveQueue.ResolveSolution += this.IncreaseConnection;
+            driveQueue.SearchProcess += this.QuoteForm;
+            driveQueue.DetachConfig += this.CloseNode;
+            driveQueue.DisposeWindow += this.RebuildBuilder;
+            driveQueue.ConfigurationChanged += this.QuoteVector;
+            driveQueue.TraceIntervalChanged += this.DisableFunction;
+            driveQueue.FinalHopOnlyChanged += this.ReplaceAssistant;
+            driveQueue.JoinCondition += this.FreeTreeNode;
+            if (reasonEnabled == CollectorMode.Sentinel)
+            {
+                this.bdz.TryAdd(driveQueue.CollectorID, driveQueue);
+            }
+            else
+            {
+                this.Collectors.TryAdd(driveQueue.CollectorID, driveQueue);
+            }
+            // Magneto route entities start from -1 and all other modes start from 0.
+            if (reasonEnabled == CollectorMode.Magneto)
+            {
+                driveQueue.Entities.Routes.ShowIcon(-1L);
+            }
+            else
+            {
+                driveQueue.Entities.Routes.ShowIcon(0L);
+            }
+            // The creation hook fires before the mode-specific IDs are checked. A Magneto or
+            // Sentinel collector with a missing ID is therefore already registered and announced
+            // when the exception is thrown.
+            if (this.bcz != null)
+            {
+                this.bcz(driveQueue);
+            }
+            // Magneto mode needs both a sentinel ID and a magneto ID. Sentinel mode needs only the
+            // sentinel ID. The hub sentinel ID is copied as given, including 0.
+            if (reasonEnabled == CollectorMode.Magneto)
+            {
+                if (string.IsNullOrEmpty(lockCache))
+                {
+                    throw new Exception(EditorOptions.RegisterCommand(91176));
+                }
+                if (string.IsNullOrEmpty(categoryEnabled))
+                {
+                    throw new Exception(EditorOptions.RegisterCommand(91301));
+                }
+                driveQueue.SentinelID = lockCache;
+                driveQueue.HubSentinelID = queryCollection;
+                driveQueue.MagnetoID = categoryEnabled;
+                this.bcb.SetupCollectorAsMagneto(driveQueue);
+            }
+            else
+            {
+                if (reasonEnabled == CollectorMode.Sentinel)
+                {
+                    if (string.IsNullOrEmpty(lockCache))
+                    {
+                        throw new Exception(EditorOptions.RegisterCommand(91424));
+                    }
+                    driveQueue.SentinelID = lockCache;
+                    driveQueue.HubSentinelID = queryCollection;
+                    this.bcb.SetupCollectorAsSentinel(driveQueue);
+                }
+            }
+            return driveQueue;
+        }
+        /// <summary>
+        /// Configuration and interval changes both re-save the session row so that the stored state
+        /// follows the live collector.
+        /// </summary>
+        private void QuoteVector(IConfigurationChangedArgs reasonEnabled)
+        {
+            DriveQueue driveQueue = this.AddToolbox(reasonEnabled.CollectorID);
+            if (driveQueue != null)
+            {
+                this.ShowToolbox(driveQueue);
+            }
+        }
+        private void DisableFunction(ITraceIntervalChangedArgs reasonEnabled)
+        {
+            DriveQueue driveQueue = this.AddToolbox(reasonEnabled.CollectorID);
+            if (driveQueue != null)
+            {
+                this.ShowToolbox(driveQueue);
+            }
+        }
+        /// <summary>
+        /// The hop filter is told the inverse of IsTracingFullRoute. When the collector traces the
+        /// full route, the flag is false.
+        /// </summary>
+        private void ReplaceAssistant(IFinalHopOnlyChangedArgs reasonEnabled)
+        {
+            DriveQueue driveQueue = this.AddToolbox(reasonEnabled.CollectorID);
+            if (driveQueue != null)
+            {
+                driveQueue.ShowIcon.DisconnectCondition(!driveQueue.IsTracingFullRoute);
+            }
+        }
+        /// <summary>
+        /// These counters read only Collectors, so sentinel collectors are never counted. A null
+        /// dictionary counts as zero.
+        /// </summary>
+        public bool HasAnyCollectors()
+        {
+            ConcurrentDictionary<string, DriveQueue> collectors = this.Collectors;
+            if (collectors == null)
+            {
+                return false;
+            }
+            return collectors.Count > 0;
+        }
+        public void ThrowTextException()
+        {
+            try
+            {
+                throw new Exception(EditorOptions.RegisterCommand(91551));
+            }
+            catch (Exception ex)
+            {
+                this.bcw(ex);
+            }
+        }
+        public int CollectorCount()
+        {
+            ConcurrentDictionary<string, DriveQueue> collectors = this.Collectors;
+            if (collectors == null)
+            {
+                return 0;
+            }
+            return collectors.Count;
+        }
+        public int RunningCollectorCount()
+        {
+            ConcurrentDictionary<string, DriveQueue> collectors = this.Collectors;
+            if (collectors == null)
+            {
+                return 0;
+            }
+            // Only the Running status counts here. AdminPaused and every other status are left
+            // out.
+            return collectors.Count((KeyValuePair<string, DriveQueue> reasonEnabled) => reasonEnabled.Value.Status == CollectorStatus.Running);
+        }
+        /// <summary>
+        /// Writes the collector's session row. Non-sentinel collectors are skipped when bcf is not
+        /// set, while sentinel collectors always use bcg's DbID.
+        /// </summary>
+        private void ShowToolbox(DriveQueue reasonEnabled)
+        {
+            if (reasonEnabled.aya != CollectorMode.Sentinel && this.bcf == null)
+            {
+                return;
+            }
+            int num = (reasonEnabled.aya == CollectorMode.Sentinel) ? this.bcg.DbID : this.bcf.DbID;
+            // A missing configuration ID is stored as the all-zero Guid string. The interval is
+            // stored as whole milliseconds in an int, so an interval of 1.5 s is stored as 1500.
+            SquadSession squadSession = new SquadSession
+            {
+                ConfigID = (reasonEnabled.ConfigurationID ?? Guid.Empty.ToString()),
+                TraceInterval = (int)reasonEnabled.GetTraceInterval().TotalMilliseconds,
+                SquadDbID = num,
+                SessionID = reasonEnabled.SessionID,
+                RunningState = ((reasonEnabled.Status == CollectorStatus.Running) ? 1 : 0)
+            };
+            SquadSession session = squadSession;
+            // RunningState is 1 for Running and 0 otherwise, except AdminPaused, which overrides
+            // it with 2.
+            if (reasonEnabled.Status == CollectorStatus.AdminPaused)
+            {
+                session.RunningState = 2;
+            }
+            this.bca.MasterStorage.SquadStorage.SearchStore(session);
+        }
+        public ICollector GetCollectorByID(string collectorID)
+        {
+            if (collectorID != null)
+            {
+                return this.AddToolbox(collectorID);
+            }
+            return null;
+        }
+        /// <summary>
+        /// This has no asynchronous work. It wraps the synchronous lookup in a completed task.
+        /// </summary>
+        public Task<ICollector> GetCollectorByIDAsync(string collectorID)
+        {
+            return Task.FromResult<ICollector>(this.GetCollectorByID(collectorID));
+        }
+        public string GetCollectorIDBySessionID(string sessionID)
+        {
+            DriveQueue driveQueue = this.RegisterRegistry(sessionID);
+            if (driveQueue == null)
+            {
+                return null;
+            }
+            return driveQueue.CollectorID;
+        }
+        public DriveQueue ProcessAspect(string reasonEnabled)
+        {
+            return this.RegisterRegistry(reasonEnabled);
+        }
+        /// <summary>
+        /// The public create path always builds a Local collector with no sentinel, magneto or hub
+        /// IDs.
+        /// </summary>
+        public string CreateNewTrace(string targetDescription, IPAddress targetIP, string targetHostname, string configID, TimeSpan traceInterval, string newSessionID, bool autoStart)
+        {
+            return this.JoinOutline(targetDescription, targetIP, targetHostname, configID, traceInterval, newSessionID, 0L, CollectorMode.Local, null, null, 0L, autoStart).CollectorID;
+        }
+        public Task<string> CreateNewTraceAsync(string targetDescription, IPAddress targetIP, string targetHostname, string configID, TimeSpan traceInterval, string newSessionID, bool autoStart)
+        {
+            return Task.FromResult<string>(this.CreateNewTrace(targetDescription, targetIP, targetHostname, configID, traceInterval, newSessionID, autoStart));
+        }
+        /// <summary>
+        /// Creates, persists and optionally starts a collector, in that order. The session row is
+        /// written after Start so that it records the running state.
+        /// </summary>
+        private DriveQueue JoinOutline(string reasonEnabled, IPAddress previousAddress, string dataMap, string categoryEnabled, TimeSpan lockCache, string queryCollection, long currentGenerator, CollectorMode lastUserData, string optionsSet, string parentContainer, long nextManager, bool colorCollection)
+        {
+            // Only for a Local collector with a session ID and initialized persistence: any stored
+            // session with that ID is deleted before the new one is created under the same ID.
+            if (!string.IsNullOrEmpty(queryCollection) && this.IsPersistenceInitialized() && lastUserData == CollectorMode.Local)
+            {
+                string text = this.DeleteSession(queryCollection);
+            }
+            DriveQueue driveQueue = this.PublishImage(lastUserData, queryCollection, currentGenerator, optionsSet, parentContainer, nextManager);
+            if (categoryEnabled != null)
+            {
+                driveQueue.SetConfiguration(categoryEnabled);
+            }
+            // The description is trimmed before it is persisted. A null description throws here.
+            reasonEnabled = reasonEnabled.Trim();
+            TimeSpan timeSpan = lockCache;
+            TimeSpan timeSpan2 = default(TimeSpan);
+            // The requested interval replaces the default only when the check against the
+            // reference value passes. Otherwise the default set in PublishImage stays.
+            ActivatorTree.RegisterCommand(ref timeSpan2);
+            if (DatabaseCollection.RegisterCommand(timeSpan, timeSpan2))
+            {
+                driveQueue.TraceInterval = lockCache;
+            }
+            if (this.IsPersistenceInitialized())
+            {
+                PackageService packageService = this.bca.QuoteForm(driveQueue.SessionID, reasonEnabled, optionsSet, parentContainer, nextManager, currentGenerator, lastUserData, !driveQueue.IsTracingFullRoute);
+                string ip = reasonEnabled;
+                packageService.OriginalTarget = ip.Split(new char[]
+                {
+                    ' '
+                }, 2).FirstOrDefault<string>();
+                // Sentinel and Magneto sessions always persist locally. Local sessions follow the
+                // ad-hoc setting and are shared when it is on.
+                if (lastUserData == CollectorMode.Sentinel || lastUserData == CollectorMode.Magneto)
+                {
+                    packageService.InsertToolbar(SessionPersistenceMode.PersistLocally);
+                }
+                else
+                {
+                    SessionPersistenceMode dev = ToolboxInvoker.SettingStorage.GetServerSettings().AdHocSettings.StartNewSessionsAdHocMode ? SessionPersistenceMode.PersistAndShare : SessionPersistenceMode.PersistLocally;
+                    packageService.InsertToolbar(dev);
+                }
+                DynamicDnsMode droType = (DynamicDnsMode)ToolboxInvoker.SettingStorage.GetServerSettings().DynamicDnsSettings.UpdateMode;
+                packageService.SaveFunction(droType);
+                // The persistence object is attached to the collector before the target is set on
+                // it.
+                driveQueue.AggregateRequests = packageService.AggregateSampleRequests;
+                driveQueue.InsertToolbar(packageService);
+                driveQueue.SplitEditor(reasonEnabled, previousAddress, dataMap);
+                if (lastUserData == CollectorMode.Sentinel || lastUserData == CollectorMode.Magneto)
+                {
+                    // Entities is locked while it is saved, so that its state cannot change during
+                    // the write.
+                    lock (driveQueue.Entities)
+                    {
+                        bool flag = packageService.SearchStore(driveQueue.Entities, driveQueue.Hosts, true);
+                    }
+                }
+            }
+            // The collector starts only when autoStart is true. Otherwise it is created and saved
+            // as not running.
+            if (colorCollection)
+            {
+                CollectorStatus collectorStatus = driveQueue.Start();
+            }
+            this.ShowToolbox(driveQueue);
+            // Sentinel collectors are never passed to bce.
+            if (lastUserData != CollectorMode.Sentinel && this.bce != null)
+            {
+                this.bce.ShowIcon(driveQueue, driveQueue.ReduceControl, 0);
+            }
+            return driveQueue;
+        }
+        /// <summary>
+        /// Returns null when no collector could be resolved for the session ID.
+        /// </summary>
+        public string LoadSession(string sessionID)
+        {
+            DriveQueue driveQueue = this.ResolveWindow(sessionID, true);
+            if (driveQueue == null)
+            {
+                return null;
+            }
+            return driveQueue.CollectorID;
+        }
+    }
+}

@@ -1,0 +1,246 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using Seldevel.Controller;
+using Seldevel.Licensing;
+using Seldevel.Model;
+using Seldevel.Persistence;
+using Seldevel.Settings;
+using Remoting;
+
+namespace CoreLib
+{
+	public partial class ToolboxInvoker:
+		RemotableService,
+		IPingServer,
+		IDisposable
+	{
+		/// <summary>
+		/// These four names also appear as constructor parameters, where the parameters take
+		/// precedence.
+		/// </summary>
+		public const int reasonEnabled = 1000;
+		public const int previousAddress = 1000;
+		public const int dataMap = 500000;
+		public const int categoryEnabled = 30000;
+
+		private string defaultConfigurationId;
+		private TimeSpan defaultTraceInterval;
+
+		private readonly BuilderEventArgs builderEvents;
+
+		private CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
+		private AutoResetEvent workSignal = new AutoResetEvent(false);
+
+		private MagHubService magHubService;
+		private BookmarkDesigner bookmarkDesigner;
+
+		private List<RegistryEditor> registryEditors;
+		private RegistryEditor registryEditor;
+		private ISquad primarySquad;
+		private ISquad secondarySquad;
+
+		public RegistryHelper bch;
+		public RegistryHelper bci;
+
+		/// <summary>
+		/// Starts as HttpClientFactory.RevisionStatus; the public setter can swap it for another
+		/// delegate, including null, since nothing checks the value.
+		/// </summary>
+		private Func<LicenseStatusMode> effectiveMode = HttpClientFactory.RevisionStatus;
+		private readonly MemoryOptions memoryOptions;
+		private readonly bool generatorEnabled = true;
+
+		private Func<EditorScope> currentLicenseProvider;
+
+		public event PathAttribute VersionUpdateEvent;
+		public event DirectoryTree CloudConnectDeactivated;
+		public event StubOptions SelectEmulator;
+		public event QueueToken JoinCondition;
+		public event EditorSet DetachForm;
+		public event WindowConverter CollectionStatusEvent;
+		public event QueueCollection SettingsChangedEvent;
+		public event TextFileSerializer CloseOutline;
+
+		public event Action<Exception> ResolveSolution;
+		public event Action<Exception> DetachConfig;
+		public event Action<DriveQueue> DisposeWindow;
+
+		public event TextFileSite SessionPersistenceUpdated;
+		public event ConnectionOptions SquadListUpdated;
+		public event AddinToken SquadStartedRunning;
+		public event ActivityStream SummaryListUpdated;
+		public event DiskSet MagnetoClientChanged;
+		public event ServerOptions MagnetoConnectionChanged;
+		public event IconCollection SentinelConnectionChanged;
+		public event PathManager MagnetoSentinelOnlineStatusChanged;
+		public event IconContext MagnetoClientConnectionChanged;
+		public event LineStack SentinelClientConnectionChanged;
+		public event ActivatorTable SentinelOfflineNotification;
+		public event ProcessInvoker SentinelLndDeviceDataReceived;
+
+		/// <summary>
+		/// Within this constructor the parameter names hide the class constants of the same names,
+		/// so reasonEnabled, previousAddress, dataMap and categoryEnabled mean the arguments here,
+		/// not the numbers.
+		/// </summary>
+		public ToolboxInvoker(MemoryOptions reasonEnabled, Remoting.IServerTransport previousAddress, SettingStorage dataMap, BuilderEventArgs categoryEnabled, Action lockCache, Action queryCollection = null, bool currentGenerator = true) : base(previousAddress, EditorOptions.RegisterCommand(93112), true)
+		{
+			memoryOptions = reasonEnabled;
+			generatorEnabled = currentGenerator;
+
+			// This must come before the two reads below, which go through SettingStorage.
+			SettingStorage = dataMap;
+
+			ServerSettings serverSettings = SettingStorage.GetServerSettings();
+			ServerConfiguration serverConfiguration = SettingStorage.GetServerConfiguration(WindowLoader.reasonEnabled);
+
+			DefaultConfigurationID = serverConfiguration.ID;
+			DefaultTraceInterval = serverConfiguration.Engine.TraceInterval;
+
+			// CreateDirectory would also succeed on an existing folder; the check only skips a
+			// call that is not needed.
+			if (!Directory.Exists(FreeFunction))
+			{
+				DirectoryInfo createdDirectory = Directory.CreateDirectory(FreeFunction);
+			}
+
+			// The folder has to exist before this storage is built over it, which is why the
+			// existence check comes first.
+			localSettingStorage = new SettingStorage(FreeFunction, MethodType.reasonEnabled)
+			{
+				GetLastEffectiveMode = () =>
+				{
+					return HttpClientFactory.RevisionStatus();
+				}
+			};
+
+			bookmarkDesigner = new BookmarkDesigner(lockCache, queryCollection);
+			bookmarkDesigner.RegisterCommand += new TextFileSerializer(CloseNode);
+
+			Collectors = new ConcurrentDictionary<string, DriveQueue>();
+			registryEditors = new List<RegistryEditor>();
+
+			// The options site gets the same cancellation source and work signal as this class, so
+			// cancelling or signalling here reaches its callbacks too.
+			optionsSite = new OptionsSite(cancellationTokenSource, workSignal,
+									CleanBitmap,
+									GeneratePackage,
+									RemoveDeployment);
+
+			builderEvents = categoryEnabled;
+
+			// A null BuilderEventArgs is accepted; in that case no builder handlers are attached
+			// and no builder events reach this instance.
+			if (builderEvents != null)
+			{
+				builderEvents.ReduceControl += new MemoryManager(AttachView);
+				builderEvents.SearchProcess += new MemoryManager(LoadEmulator);
+				builderEvents.SelectEmulator += new DeviceDesigner(DetachTreeNode);
+			}
+
+			// Menu sorting runs only when currentGenerator is true, which is the default.
+			if (generatorEnabled)
+			{
+				SortMenuItem();
+			}
+		}
+
+		public string DefaultConfigurationID
+		{
+			get
+			{
+				return defaultConfigurationId;
+			}
+			private set
+			{
+				defaultConfigurationId = value;
+			}
+		}
+
+		public TimeSpan DefaultTraceInterval
+		{
+			get
+			{
+				return defaultTraceInterval;
+			}
+			private set
+			{
+				defaultTraceInterval = value;
+			}
+		}
+
+		public MagHubService ReplaceNode
+		{
+			get
+			{
+				return magHubService;
+			}
+		}
+
+		public BookmarkDesigner SearchProcess
+		{
+			get
+			{
+				return bookmarkDesigner;
+			}
+		}
+
+		public Func<LicenseStatusMode> EffectiveMode
+		{
+			get
+			{
+				return effectiveMode;
+			}
+			set
+			{
+				effectiveMode = value;
+			}
+		}
+
+		public Func<EditorScope> GetCurrentLicense
+		{
+			get
+			{
+				return currentLicenseProvider;
+			}
+			set
+			{
+				currentLicenseProvider = value;
+			}
+		}
+
+		private Dictionary<string, Seldevel.Model.ProgressInfo> progressById = new Dictionary<string, Seldevel.Model.ProgressInfo>();
+		private Dictionary<string, MenuHelper> menuHelpers = new Dictionary<string, MenuHelper>();
+		private List<DriveQueue> driveQueues = new List<DriveQueue>();
+		private AssistantOptions assistantOptions = new AssistantOptions();
+		/// <summary>
+		/// Created in the signalled state, so the first WaitOne passes at once. After that, each
+		/// Set lets exactly one waiter through.
+		/// </summary>
+		private AutoResetEvent driveQueueLock = new AutoResetEvent(true);
+		private readonly SettingStorage localSettingStorage;
+		private readonly OptionsSite optionsSite;
+		private readonly StubType stubType = new StubType(true);
+		private Func<MenuItemType> menuItemTypeProvider;
+		private ConnectionCollection connectionCollection;
+		private QueueService queueService;
+		private ToolboxResolver toolboxResolver;
+		private ConfigDesigner configDesigner;
+		private NetworkFactory networkFactory;
+		private static SettingStorage sharedSettingStorage;
+		private MemoryDesigner memoryDesigner;
+		private SymbolStream symbolStream;
+		private ToolbarToken toolbarToken;
+		private readonly ConcurrentDictionary<string, DriveQueue> activeClientQueues = new ConcurrentDictionary<string, DriveQueue>();
+		private ComponentFactory componentFactory;
+		private ResourceFactory resourceFactory;
+		private ClientToken clientToken;
+		private MenuItemToken menuItemToken;
+		private ConcurrentDictionary<string, DriveQueue> clientQueues;
+
+		public PageEventArgs bek;
+	}
+}

@@ -1,0 +1,9 @@
+using Seldevel.Controller;
+
+namespace CoreLib
+{
+    /// <summary>
+    /// Handler for cloud connect status change events.
+    /// </summary>
+    public delegate void ToolboxResolver(ICloudConnectStatusChangedArgs args);
+}

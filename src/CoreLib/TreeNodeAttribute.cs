@@ -1,0 +1,9 @@
+using Seldevel.Controller;
+
+namespace CoreLib
+{
+    /// <summary>
+    /// Handler for trace interval change events.
+    /// </summary>
+    public delegate void TreeNodeAttribute(ITraceIntervalChangedArgs interval);
+}

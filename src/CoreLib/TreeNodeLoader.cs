@@ -1,0 +1,9 @@
+using Seldevel.Controller;
+
+namespace CoreLib
+{
+    /// <summary>
+    /// Handler for session dynamic DNS mode change events.
+    /// </summary>
+    public delegate void TreeNodeLoader(ISessionDynamicDnsModeChangedEventArgs args);
+}

@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+using System.Net.NetworkInformation;
+
+namespace CoreLib
+{
+    internal sealed class TreeNodeScope
+    {
+        /// <summary>
+        /// Static CommandLoader enumerator; its position is shared process-wide.
+        /// </summary>
+        internal static IEnumerator<CommandLoader> reasonEnabled;
+    }
+}

@@ -1,0 +1,9 @@
+using Seldevel.Controller;
+
+namespace CoreLib
+{
+    /// <summary>
+    /// Handler for collector status events.
+    /// </summary>
+    public delegate void WindowConverter(ICollectorStatusEventArgs status);
+}

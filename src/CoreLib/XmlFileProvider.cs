@@ -1,0 +1,7 @@
+namespace CoreLib
+{
+    /// <summary>
+    /// Handler with no arguments.
+    /// </summary>
+    public delegate void XmlFileProvider();
+}

@@ -1,0 +1,21 @@
+namespace Seldevel.Controller
+{
+    using System.Net;
+    using Remoting;
+
+    /// <summary>
+    /// This contract has no SemanticVersion, unlike its siblings.
+    /// </summary>
+    [Contract]
+    public interface ITargetHostChangedArgs
+    {
+        [Member(1)]
+        string CollectorID { get; set; }
+
+        [Member(2)]
+        int HostID { get; set; }
+
+        [Member(3)]
+        IPAddress IPAddress { get; set; }
+    }
+}

@@ -1,0 +1,52 @@
+using CoreLib;
+using Microsoft.Data.Sqlite;
+using System;
+using System.Data;
+
+namespace Seldevel.Persistence.Sqlite
+{
+    public class HostInsert : PcitureEventArgs
+    {
+        public SqliteParameter IPParam { get; set; }
+
+        public SqliteParameter DNSParam { get; set; }
+
+        public SqliteParameter DescriptionParam { get; set; }
+
+        public SqliteParameter HostIDParam { get; set; }
+
+        public SqliteParameter UpdateNumber { get; set; }
+
+        /// <summary>
+        /// Factors and RepresentativeinfobyVoting are written as empty strings; TargetID is left
+        /// for the database to assign.
+        /// </summary>
+        protected override string RegisterCommand => "insert into Targets(IP,Host,Factors,Description,RepresentativeinfobyVoting) values(@IPParam,@DNSParam,'',@DescriptionParam,'')";
+
+        protected override void QuoteForm()
+        {
+            IPParam = ReplaceNode("@IPParam", DbType.String);
+            DNSParam = ReplaceNode("@DNSParam", DbType.String);
+            DescriptionParam = ReplaceNode("@DescriptionParam", DbType.String);
+            HostIDParam = ReplaceNode("@HostIDParam", DbType.Int32);
+            UpdateNumber = ReplaceNode("@UpdateNumberParam", DbType.Int64);
+        }
+
+        public override int SaveFunction()
+        {
+            // If the auto-ID insert changes no rows, the code retries with the explicit
+            // HostIDParam as TargetID.
+            if (InsertToolbar() < 1)
+            {
+                var command = connectionLocation.CreateCommand();
+                command.CommandText = "insert into Targets(TargetID,IP,Host,Factors,Description,RepresentativeinfobyVoting) values(@HostIDParam,@IPParam,@DNSParam,'',@DescriptionParam,'')";
+                // Only @HostIDParam is bound on this new command; the other named parameters in
+                // its SQL get no value here.
+                var hostIDParam = command.Parameters.AddWithValue("@HostIDParam", HostIDParam.Value);
+                // ExecuteScalar on an insert returns no row, so this return value is not a new ID.
+                return Convert.ToInt32(command.ExecuteScalar());
+            }
+            return AspectTable.RegisterCommand(connectionLocation);
+        }
+    }
+}
