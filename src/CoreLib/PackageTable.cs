@@ -1,6 +1,6 @@
 using Jint.Parser;
 using AngleSharp.Dom;
-using AngleSharp.Dom.Html;
+using AngleSharp.Html.Dom;
 
 namespace CoreLib
 {

@@ -1,6 +1,6 @@
 namespace CoreLib
 {
-    using AngleSharp.Parser.Html;
+    using AngleSharp.Html.Parser;
     using ICSharpCode.SharpZipLib.Zip;
     using MagHubClient;
     using MessagePack;

@@ -1,4 +1,4 @@
-using AngleSharp.Parser.Html;
+using AngleSharp.Html.Parser;
 using Seldevel.Controller;
 using System.Collections.Generic;
 

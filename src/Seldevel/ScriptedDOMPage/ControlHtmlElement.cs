@@ -1,6 +1,6 @@
 using AngleSharp.Dom;
-using AngleSharp.Dom.Html;
-using AngleSharp.Extensions;
+using AngleSharp.Html.Dom;
+using AngleSharp;
 using AngleSharp.Html;
 using CoreLib;
 using System;
