@@ -441,50 +441,50 @@ namespace CoreLib
     /// </summary>
     internal sealed class ActionDesigner
     {
-        internal static ICollector parent;
+        internal static ICollector reasonEnabled;
     }
     public delegate void ActionLoader(FileSite host, Int64 updateNumber);
     internal sealed class ActionStream
     {
-        internal static DatabaseOptions parent;
+        internal static DatabaseOptions reasonEnabled;
     }
     internal sealed class ActivatorDesigner
     {
-        internal static DatabaseResolver parent;
+        internal static DatabaseResolver reasonEnabled;
     }
     internal sealed class ActivatorList
     {
-        internal static PhysicalAddress parent;
+        internal static PhysicalAddress reasonEnabled;
     }
     public delegate void ActivatorLoader(Engine engine, PageProvider loader, TreeNodeSet result);
     internal sealed class ActivatorQueue
     {
-        internal static PacketInformation parent;
+        internal static PacketInformation reasonEnabled;
     }
     public delegate void ActivatorTable(ISentinelOfflineNotificationArgs args);
     public delegate void Activity(ILicense license);
     internal sealed class ActivityCollection
     {
-        internal static IDisposable parent;
+        internal static IDisposable reasonEnabled;
     }
     internal sealed class ActivityManager
     {
-        internal static NetworkInterfaceData parent;
+        internal static NetworkInterfaceData reasonEnabled;
     }
     public delegate void ActivityStream();
     internal sealed class AddinDesigner
     {
-        internal static TemplateInvoker parent;
+        internal static TemplateInvoker reasonEnabled;
     }
     public delegate void AddinDictionary(Int32[] missingRouteDbIDs, Int64[] failedSampleSetIDLoads, Int32 deletedSampleSetCount, Exception[] deletionExceptions);
     public delegate void AddinInvoker(Exception e);
     internal sealed class AddinLayout
     {
-        internal static DialogInfo parent;
+        internal static DialogInfo reasonEnabled;
     }
     internal sealed class AddinTable
     {
-        internal static IHost parent;
+        internal static IHost reasonEnabled;
     }
     public delegate void AddinToken(ISquad runningSquad);
     public delegate void AspectLayout(Exception exception, String collectorID);
@@ -520,19 +520,19 @@ namespace CoreLib
     }
     internal sealed class AssemblyEventArgs
     {
-        internal static IEnumerator<RegistryTree> parent;
+        internal static IEnumerator<RegistryTree> reasonEnabled;
     }
     internal sealed class AssemblyStack
     {
-        internal static ProgressInfo parent;
+        internal static ProgressInfo reasonEnabled;
     }
     internal sealed class AssistantStack
     {
-        internal static IHostStatDef parent;
+        internal static IHostStatDef reasonEnabled;
     }
     internal sealed class AssistantToken
     {
-        internal static IPacketGeneratorSettings parent;
+        internal static IPacketGeneratorSettings reasonEnabled;
     }
     public delegate void AssistantType(IProgressChangedEventArgs args);
     public interface BitmapProvider
@@ -541,43 +541,43 @@ namespace CoreLib
     }
     internal sealed class BitmapSite
     {
-        internal static List<ComponentTree> parent;
+        internal static List<ComponentTree> reasonEnabled;
     }
     internal sealed class BitmapType
     {
-        internal static IEnumerator<Exception> parent;
+        internal static IEnumerator<Exception> reasonEnabled;
     }
     public delegate void BookmarkConverter(ILicense license);
     internal sealed class BookmarkEventArgs
     {
-        internal static IEnumerator<ExceptionBundle> parent;
+        internal static IEnumerator<ExceptionBundle> reasonEnabled;
     }
     internal sealed class BookmarkLayout
     {
-        internal static IImageCanvas parent;
+        internal static IImageCanvas reasonEnabled;
     }
     internal sealed class BookmarkList
     {
-        internal static FileSite parent;
+        internal static FileSite reasonEnabled;
     }
     public delegate void BookmarkScope(IFinalHopOnlyChangedArgs finalHopOnly);
     public delegate void BookmarkSerializer(DriveCollection args);
     internal sealed class BookmarkSet
     {
-        internal static AggregateException parent;
+        internal static AggregateException reasonEnabled;
     }
     internal sealed class BookmarkStack
     {
-        internal static List<MetaSetting> parent;
+        internal static List<MetaSetting> reasonEnabled;
     }
     public delegate IMetaStuff BookmarkTable(PacketGenInfo info, IPacketGeneratorSettings genSettings);
     internal sealed class BookmarkTree
     {
-        internal static Brush parent;
+        internal static Brush reasonEnabled;
     }
     internal sealed class BuilderEditor
     {
-        internal static KeyValuePair<String, Object>[] parent;
+        internal static KeyValuePair<String, Object>[] reasonEnabled;
     }
     public interface BuilderEventArgs : IDisposable
     {
@@ -622,7 +622,7 @@ namespace CoreLib
     public delegate void BuilderFactory(ISessionPersistenceModeChangedEventArgs args);
     internal sealed class BuilderProvider
     {
-        internal static ISquad parent;
+        internal static ISquad reasonEnabled;
     }
     /// <summary>
     /// Copying this struct copies the pointer, not the memory behind it, so every copy refers to
@@ -639,40 +639,40 @@ namespace CoreLib
     }
     internal sealed class ClientList
     {
-        internal static Process parent;
+        internal static Process reasonEnabled;
     }
     internal sealed class ClientProvider
     {
-        internal static StoreCollection parent;
+        internal static StoreCollection reasonEnabled;
     }
     internal sealed class ClientQueue
     {
-        internal static DriveQueue parent;
+        internal static DriveQueue reasonEnabled;
     }
     internal sealed class ClientSerializer
     {
-        internal static FileSite[] parent;
+        internal static FileSite[] reasonEnabled;
     }
     internal sealed class ClientStack
     {
-        internal static DockingPaneAttribute parent;
+        internal static DockingPaneAttribute reasonEnabled;
     }
     public delegate void ClientToken(ICloudConnectMessageArgs args);
     internal sealed class ClientTree
     {
-        internal static Object parent;
+        internal static Object reasonEnabled;
     }
     internal sealed class CommandConverter
     {
-        internal static Task<ILookup<String, String>> parent;
+        internal static Task<ILookup<String, String>> reasonEnabled;
     }
     internal sealed class CommandOptions
     {
-        internal static IRouteHostStats parent;
+        internal static IRouteHostStats reasonEnabled;
     }
     internal sealed class CommandProvider
     {
-        internal static BufferBlock<StoreProvider> parent;
+        internal static BufferBlock<StoreProvider> reasonEnabled;
     }
     public interface ComponentAttribute
     {
@@ -685,7 +685,7 @@ namespace CoreLib
     public delegate void ComponentCollection(ComponentTree sampleSet, Boolean createdNewRoute);
     internal sealed class ComponentDesigner
     {
-        internal static RegistryTree parent;
+        internal static RegistryTree reasonEnabled;
     }
     public interface ComponentFactory
     {
@@ -708,11 +708,11 @@ namespace CoreLib
     }
     internal sealed class ComponentStack
     {
-        internal static Version parent;
+        internal static Version reasonEnabled;
     }
     internal sealed class ConditionManager
     {
-        internal static ISummary parent;
+        internal static ISummary reasonEnabled;
     }
     /// <summary>
     /// Implicit values are 0 and 1; Low is the default.
@@ -725,35 +725,35 @@ namespace CoreLib
     public delegate void ConfigDesigner(IAgentEnablementChangedArgs args);
     internal sealed class ConfigOptions
     {
-        internal static BookmarkToken parent;
+        internal static BookmarkToken reasonEnabled;
     }
     internal sealed class ConfigSettings
     {
-        internal static SendEmail parent;
+        internal static SendEmail reasonEnabled;
     }
     internal sealed class ConfigStream
     {
-        internal static SqliteTransaction parent;
+        internal static SqliteTransaction reasonEnabled;
     }
     public delegate void ConnectionCollection(ICloudConnectConfigChangedArgs args);
     internal sealed class ConnectionContext
     {
-        internal static MagHubService parent;
+        internal static MagHubService reasonEnabled;
     }
     public delegate void ConnectionOptions();
     internal sealed class ConnectionSettings
     {
-        internal static Dictionary<Int32, FileSite> parent;
+        internal static Dictionary<Int32, FileSite> reasonEnabled;
     }
     internal sealed class ContextDesigner
     {
-        internal static CommandLoader parent;
+        internal static CommandLoader reasonEnabled;
     }
     public delegate void ContextManager(ICollectorStatusEventArgs args);
     public delegate void ContextOptions(FileSite host, Single latency);
     internal sealed class ContextQueue
     {
-        internal static IEnumerable<PageManager> parent;
+        internal static IEnumerable<PageManager> reasonEnabled;
     }
     public interface ContextSite
     {
@@ -768,15 +768,15 @@ namespace CoreLib
     }
     internal sealed class ControlDesigner
     {
-        internal static ILicense parent;
+        internal static ILicense reasonEnabled;
     }
     internal sealed class ControlDictionary
     {
-        internal static UnicastIPAddressInformation[] parent;
+        internal static UnicastIPAddressInformation[] reasonEnabled;
     }
     internal sealed class ControlEventArgs
     {
-        internal static IDataPointBuckets parent;
+        internal static IDataPointBuckets reasonEnabled;
     }
     public interface DatabaseEditor
     {
@@ -793,11 +793,11 @@ namespace CoreLib
     }
     internal sealed class DatabaseInvoker
     {
-        internal static Task parent;
+        internal static Task reasonEnabled;
     }
     internal sealed class DatabaseProvider
     {
-        internal static NetworkTree parent;
+        internal static NetworkTree reasonEnabled;
     }
     public interface Deployment
     {
@@ -806,39 +806,39 @@ namespace CoreLib
     public delegate void DeploymentEventArgs(IConfigurationChangedArgs args);
     internal sealed class DeploymentLayout
     {
-        internal static ComponentTree parent;
+        internal static ComponentTree reasonEnabled;
     }
     public delegate void DeploymentManager(Int32 totalRowCount, Dictionary<Int32, OptionsEditor> updatedRows, Single maxRouteLatency, Boolean zeroSamples);
     internal sealed class DeploymentQueue
     {
-        internal static ProcessList parent;
+        internal static ProcessList reasonEnabled;
     }
     public delegate void DeploymentSite(PacketInformation packet);
     public delegate void DeviceDesigner(List<String> sessionIDs);
     internal sealed class DeviceManager
     {
-        internal static BufferBlock<SsdpDevice> parent;
+        internal static BufferBlock<SsdpDevice> reasonEnabled;
     }
     internal sealed class DialogDesigner
     {
-        internal static IEnumerable<FileSite> parent;
+        internal static IEnumerable<FileSite> reasonEnabled;
     }
     internal sealed class DialogResolver
     {
-        internal static BaseConfiguration parent;
+        internal static BaseConfiguration reasonEnabled;
     }
     internal sealed class DialogToken
     {
-        internal static PropertyInfo parent;
+        internal static PropertyInfo reasonEnabled;
     }
     internal sealed class DirectoryEditor
     {
-        internal static List<IComment> parent;
+        internal static List<IComment> reasonEnabled;
     }
     public delegate void DirectorySerializer(IHost host, Int32 hop);
     internal sealed class DirectoryService
     {
-        internal static ICollectorSessionData[] parent;
+        internal static ICollectorSessionData[] reasonEnabled;
     }
     public delegate String DirectorySite(RegistrySite sender, OptionsEditor row);
     public delegate void DirectoryTree(FileHelper args);
@@ -861,7 +861,7 @@ namespace CoreLib
     public delegate void DockingPane(IClientAlertActionEventArgs args);
     internal sealed class DockingPaneResolver
     {
-        internal static MemoryStream parent;
+        internal static MemoryStream reasonEnabled;
     }
     /// <summary>
     /// The members take the implicit values 0, 1 and 2, not distinct bits. Minute is 0, so
@@ -877,7 +877,7 @@ namespace CoreLib
     }
     internal sealed class DomainAttribute
     {
-        internal static EditorScope parent;
+        internal static EditorScope reasonEnabled;
     }
     public delegate void DomainList(ITargetHostChangedArgs args);
     /// <summary>
@@ -920,24 +920,24 @@ namespace CoreLib
     }
     internal sealed class DomainType
     {
-        internal static Func<DateTime, String> parent;
+        internal static Func<DateTime, String> reasonEnabled;
     }
     public delegate void DriveConverter(XmlFileLoader state);
     internal sealed class DriveEventArgs
     {
-        internal static GroupTree parent;
+        internal static GroupTree reasonEnabled;
     }
     internal sealed class DriveResolver
     {
-        internal static IList parent;
+        internal static IList reasonEnabled;
     }
     internal sealed class DriveTable
     {
-        internal static IEnumerable<SmtpAttachment> parent;
+        internal static IEnumerable<SmtpAttachment> reasonEnabled;
     }
     internal sealed class EditorEditor
     {
-        internal static DeviceDictionary parent;
+        internal static DeviceDictionary reasonEnabled;
     }
     public interface EditorResolver
     {
@@ -946,23 +946,23 @@ namespace CoreLib
     public delegate void EditorSet(INextTraceStartedEventArgs args);
     internal sealed class EmulatorDictionary
     {
-        internal static SqliteDataReader parent;
+        internal static SqliteDataReader reasonEnabled;
     }
     internal sealed class EmulatorInfo
     {
-        internal static PacketInformation[] parent;
+        internal static PacketInformation[] reasonEnabled;
     }
     internal sealed class EmulatorList
     {
-        internal static IFormatProvider parent;
+        internal static IFormatProvider reasonEnabled;
     }
     internal sealed class EmulatorSet
     {
-        internal static RouteHosts parent;
+        internal static RouteHosts reasonEnabled;
     }
     internal sealed class EmulatorStack
     {
-        internal static IEnumerator<DeviceToken.XmlFileType> parent;
+        internal static IEnumerator<DeviceToken.XmlFileType> reasonEnabled;
     }
     public enum FileAttribute
     {
@@ -993,15 +993,15 @@ namespace CoreLib
     }
     internal sealed class FileType
     {
-        internal static StoreOptions parent;
+        internal static StoreOptions reasonEnabled;
     }
     internal sealed class Form
     {
-        internal static MacVendorBinaryReader parent;
+        internal static MacVendorBinaryReader reasonEnabled;
     }
     internal sealed class FormContext
     {
-        internal static OptionsProvider parent;
+        internal static OptionsProvider reasonEnabled;
     }
     /// <summary>
     /// Leaving out timeout passes TimeSpan.Zero, not an infinite wait.
@@ -1010,16 +1010,16 @@ namespace CoreLib
     public delegate void FormInfo(Alert alert, AlertAction action, String message);
     internal sealed class FormOptions
     {
-        internal static EmulatorSite parent;
+        internal static EmulatorSite reasonEnabled;
     }
     internal sealed class FormResolver
     {
-        internal static ProcessLayout parent;
+        internal static ProcessLayout reasonEnabled;
     }
     public delegate void FunctionHelper(Alert alert, AlertAction action);
     internal sealed class FunctionInvoker
     {
-        internal static PackageService parent;
+        internal static PackageService reasonEnabled;
     }
     public interface FunctionStack
     {
@@ -1045,19 +1045,19 @@ namespace CoreLib
     }
     internal sealed class FunctionTable
     {
-        internal static ISQLite3Provider parent;
+        internal static ISQLite3Provider reasonEnabled;
     }
     internal sealed class FunctionType
     {
-        internal static ViewManager parent;
+        internal static ViewManager reasonEnabled;
     }
     internal sealed class GroupEventArgs
     {
-        internal static IEnumerator<ComponentTree> parent;
+        internal static IEnumerator<ComponentTree> reasonEnabled;
     }
     internal sealed class GroupQueue
     {
-        internal static List<Int64> parent;
+        internal static List<Int64> reasonEnabled;
     }
     public interface GroupSettings : IDisposable
     {
@@ -1082,34 +1082,34 @@ namespace CoreLib
     public delegate DriveQueue GroupToken(String targetDescription, IPAddress targetIP, String targetHostname, String configID, TimeSpan traceInterval, String newSessionID, Int64 hubSessionID, CollectorMode mode, String magnetoID, String sentinelID, Int64 hubSentinelID, Boolean autoStart);
     internal sealed class IconAttribute
     {
-        internal static NetworkInterface[] parent;
+        internal static NetworkInterface[] reasonEnabled;
     }
     public delegate void IconCollection(ISentinelConnectionChangedArgs args);
     public delegate void IconContext(IMagnetoClientConnectionChangedArgs args);
     internal sealed class IconTable
     {
-        internal static Single[] parent;
+        internal static Single[] reasonEnabled;
     }
     internal sealed class Image
     {
-        internal static IEnumerator<String> parent;
+        internal static IEnumerator<String> reasonEnabled;
     }
     internal sealed class ImageFactory
     {
-        internal static ICSharpCode.SharpZipLib.Zip.ZipFile parent;
+        internal static ICSharpCode.SharpZipLib.Zip.ZipFile reasonEnabled;
     }
     internal sealed class ImageSet
     {
-        internal static DialogStack parent;
+        internal static DialogStack reasonEnabled;
     }
     public delegate void LineStack(ISentinelClientConnectionChangedArgs args);
     internal sealed class LineTree
     {
-        internal static IHostStatDef[] parent;
+        internal static IHostStatDef[] reasonEnabled;
     }
     internal sealed class MemoryConverter
     {
-        internal static List<Task<QueueStream>> parent;
+        internal static List<Task<QueueStream>> reasonEnabled;
     }
     public delegate void MemoryDesigner(IAggregationProcessState args);
     public delegate void MemoryManager(String sessionID);
