@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class EditorHelper
+    {
+        internal static decimal RegisterCommand(short reasonEnabled)
+        {
+            return reasonEnabled;
+        }
+    }
+}

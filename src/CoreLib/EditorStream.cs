@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class EditorStream
+    {
+        internal static bool RegisterCommand(DeviceDictionary reasonEnabled, DeviceDictionary previousAddress)
+        {
+            return DeviceDictionary.QuoteForm(reasonEnabled, previousAddress);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class GroupAttribute
+    {
+        internal static string RegisterCommand(object reasonEnabled)
+        {
+            return reasonEnabled as string;
+        }
+    }
+}

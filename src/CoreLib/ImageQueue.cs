@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class ImageQueue
+    {
+        internal static System.RuntimeTypeHandle RegisterCommand()
+        {
+            return typeof(System.Reflection.TargetInvocationException).TypeHandle;
+        }
+    }
+}

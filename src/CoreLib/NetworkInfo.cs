@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class NetworkInfo
+    {
+        internal static char[] RegisterCommand(int reasonEnabled)
+        {
+            return new char[reasonEnabled];
+        }
+    }
+}

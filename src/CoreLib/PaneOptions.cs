@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class PaneOptions
+    {
+        internal static System.Net.IPEndPoint RegisterCommand(object reasonEnabled)
+        {
+            return (System.Net.IPEndPoint)reasonEnabled;
+        }
+    }
+}

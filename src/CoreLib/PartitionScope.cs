@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class PartitionScope
+    {
+        internal static bool RegisterCommand(System.Type reasonEnabled, System.Type previousAddress)
+        {
+            return reasonEnabled != previousAddress;
+        }
+    }
+}

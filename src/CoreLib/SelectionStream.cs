@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class SelectionStream
+    {
+        internal static PartitionResolver RegisterCommand(object reasonEnabled)
+        {
+            return reasonEnabled as PartitionResolver;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class TextFileStream
+    {
+        internal static float RegisterCommand(decimal reasonEnabled)
+        {
+            return (float)reasonEnabled;
+        }
+    }
+}
