@@ -514,9 +514,11 @@ namespace CoreLib
     /// </summary>
     public enum AssemblyDictionary
     {
-        Million,
+        Left,
         Billion,
-        Trillion
+        Right,
+        reasonEnabled = Left,
+        dataMap = Right
     }
     internal sealed class AssemblyEventArgs
     {
@@ -702,9 +704,10 @@ namespace CoreLib
     /// </summary>
     public enum ComponentLoader
     {
-        GB,
-        TB,
-        PB
+        None,
+        previousAddress,
+        dataMap,
+        reasonEnabled = None
     }
     internal sealed class ComponentStack
     {
@@ -719,8 +722,9 @@ namespace CoreLib
     /// </summary>
     public enum ConditionToken
     {
-        Low,
-        Medium
+        CheckExisting,
+        MakeNew,
+        previousAddress = MakeNew
     }
     public delegate void ConfigDesigner(IAgentEnablementChangedArgs args);
     internal sealed class ConfigOptions
@@ -787,9 +791,9 @@ namespace CoreLib
     /// </summary>
     public enum DatabaseFactory
     {
-        Success,
-        LimitExceeded,
-        Failed
+        reasonEnabled,
+        previousAddress,
+        dataMap
     }
     internal sealed class DatabaseInvoker
     {
@@ -849,7 +853,7 @@ namespace CoreLib
     /// </summary>
     public enum DiskOptions
     {
-        DbControlMagneto,
+        reasonEnabled,
         Magneto,
         Alert,
         Client,
@@ -872,8 +876,10 @@ namespace CoreLib
     public enum DockingPaneStream
     {
         Minute,
-        Month,
-        Sentinel
+        PinWindow,
+        CIDR,
+        previousAddress = PinWindow,
+        dataMap = CIDR
     }
     internal sealed class DomainAttribute
     {
@@ -914,9 +920,9 @@ namespace CoreLib
     /// </summary>
     public enum DomainStream
     {
-        D,
-        W,
-        M
+        reasonEnabled,
+        previousAddress,
+        dataMap
     }
     internal sealed class DomainType
     {
@@ -966,8 +972,8 @@ namespace CoreLib
     }
     public enum FileAttribute
     {
-        Disabled,
-        Enabled
+        reasonEnabled,
+        previousAddress
     }
     /// <summary>
     /// The number given to Remoting.Contract and Remoting.Member is part of the declared contract,
@@ -986,10 +992,10 @@ namespace CoreLib
     }
     public struct FileSet
     {
-        public Double First;
-        public Double Second;
-        public Double Third;
-        public Double Fourth;
+        public Double reasonEnabled;
+        public Double previousAddress;
+        public Double dataMap;
+        public Double categoryEnabled;
     }
     internal sealed class FileType
     {

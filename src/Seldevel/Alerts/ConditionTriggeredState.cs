@@ -8,13 +8,13 @@ namespace Seldevel.Alerts
     public enum ConditionTriggeredState
     {
         [Display(Name = "Passing")]
-        PassUnchanged,
+        PassAlreadyPassed,
 
         [Display(Name = "Started Passing")]
         PassChanged,
 
         [Display(Name = "Failing")]
-        FailUnchanged,
+        FailAlreadyFailed,
 
         [Display(Name = "Started Failing")]
         FailChanged
