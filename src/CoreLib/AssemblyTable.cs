@@ -10,7 +10,7 @@ namespace CoreLib
     {
         public SqliteParameter SessionParam { get; set; }
 
-        public SqliteConnection SelectEmulator { get => connectionLocation; set => connectionLocation = value; }
+        public SqliteConnection SelectEmulator { get => connection; set => connection = value; }
 
         /// <summary>
         /// row_number ranks each batch's samples by latency; RANK=1 keeps one lowest-latency sample

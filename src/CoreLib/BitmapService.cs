@@ -26,10 +26,10 @@ namespace CoreLib
 
         public override PageEditor SearchStore()
         {
-            // enableBook switches to the time-bounded query; the base call then runs whatever
+            // useAlternateCommand switches to the time-bounded query; the base call then runs whatever
             // CommandText holds.
-            if (enableBook)
-                cacheLocation.CommandText = IncreaseConnection;
+            if (useAlternateCommand)
+                command.CommandText = IncreaseConnection;
             return base.SearchStore();
         }
     }

@@ -29,11 +29,11 @@ namespace CoreLib
         {
             get
             {
-                return zd;
+                return connection;
             }
             set
             {
-                zd = value;
+                connection = value;
             }
         }
 

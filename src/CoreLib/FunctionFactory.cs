@@ -34,11 +34,11 @@ namespace CoreLib
         {
             get
             {
-                return zd;
+                return connection;
             }
             set
             {
-                zd = value;
+                connection = value;
             }
         }
 

@@ -24,7 +24,7 @@ namespace CoreLib
         public SqliteParameter ExtraSamplesBeforeParam { get; set; }
         public SqliteParameter MaxSamplesToLoad { get; set; }
 
-        public SqliteConnection SelectEmulator { get => connectionLocation; set => connectionLocation = value; }
+        public SqliteConnection SelectEmulator { get => connection; set => connection = value; }
 
         protected override string IncreaseConnection => "select DbID,Time,Latencies from (select *,row_number() over(order by Time) as rn,row_number() over(order by Time desc) as rnDesc from SampleSets where TargetID == @SessionParam and Time>=@BeginTimeParam and Time<@EndTimeParam) sales where rn=@ExtraSamplesBefore or rnDesc=@ExtraSamplesBefore or (rn - (@MaxSamplesToLoad - @ExtraSamplesBefore) -1) % ((@MaxSamplesToLoad - @ExtraSamplesBefore) / @ExtraSamplesBefore) == 0 order by Time";
         /// <summary>

@@ -19,11 +19,11 @@ namespace CoreLib
         {
             get
             {
-                return zd;
+                return connection;
             }
             set
             {
-                zd = value;
+                connection = value;
             }
         }
 

@@ -16,7 +16,7 @@ namespace CoreLib
             // exception naming the subclass.
             if (affected < 1)
                 throw new Exception(string.Format("{0}: {1}", GetType().Name, affected));
-            return AspectTable.RegisterCommand(connectionLocation);
+            return AspectTable.RegisterCommand(connection);
         }
 
         public long SearchProcess()
@@ -24,7 +24,7 @@ namespace CoreLib
             int affected = InsertToolbar();
             if (affected < 1)
                 throw new Exception(string.Format("{0}: {1}", GetType().Name, affected));
-            return AspectTable.IncreaseConnection(connectionLocation);
+            return AspectTable.IncreaseConnection(connection);
         }
     }
 }

@@ -10,7 +10,7 @@ namespace CoreLib
     {
         public SqliteParameter SessionParam { get; set; }
 
-        public SqliteConnection SelectEmulator { get => connectionLocation; set => connectionLocation = value; }
+        public SqliteConnection SelectEmulator { get => connection; set => connection = value; }
 
         /// <summary>
         /// Also requires the batch DbID to be no greater than the sample's latency, compared as raw

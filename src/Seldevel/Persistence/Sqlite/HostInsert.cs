@@ -38,7 +38,7 @@ namespace Seldevel.Persistence.Sqlite
             // HostIDParam as TargetID.
             if (InsertToolbar() < 1)
             {
-                var command = connectionLocation.CreateCommand();
+                var command = connection.CreateCommand();
                 command.CommandText = "insert into Targets(TargetID,IP,Host,Factors,Description,RepresentativeinfobyVoting) values(@HostIDParam,@IPParam,@DNSParam,'',@DescriptionParam,'')";
                 // Only @HostIDParam is bound on this new command; the other named parameters in
                 // its SQL get no value here.
@@ -46,7 +46,7 @@ namespace Seldevel.Persistence.Sqlite
                 // ExecuteScalar on an insert returns no row, so this return value is not a new ID.
                 return Convert.ToInt32(command.ExecuteScalar());
             }
-            return AspectTable.RegisterCommand(connectionLocation);
+            return AspectTable.RegisterCommand(connection);
         }
     }
 }
