@@ -488,7 +488,7 @@ namespace CoreLib
     }
     public delegate void AddinToken(ISquad runningSquad);
     public delegate void AspectLayout(Exception exception, String collectorID);
-    public interface Assembly
+    public interface ISettingsService
     {
         ClientSettings RegisterCommand();
         void IncreaseConnection(ClientSettings parent);

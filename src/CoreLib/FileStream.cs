@@ -3,12 +3,12 @@ using CoreLib;
 
 namespace CoreLib
 {
-    public class FileStream
+    public class SessionFile
     {
         public List<PageManager> reasonEnabled = new List<PageManager>();
 
-        public long size = -1L;
+        public long yg = -1L;
 
-        public string path = string.Empty;
+        public string yh = string.Empty;
     }
 }

@@ -248,7 +248,7 @@ namespace CoreLib
                     HubSessionID = hubSessionId
                 };
                 long sessionDbId = _masterStorage.TestXmlFile(sessionInfo);
-                _masterStorage.RebuildBuilder(new FileStream {
+                _masterStorage.RebuildBuilder(new SessionFile {
                     yh = sessionId,
                     yg = sessionDbId,
                     reasonEnabled = new List<PageManager> { page }
@@ -487,7 +487,7 @@ namespace CoreLib
                     return FunctionInvoker.reasonEnabled;
                 }
 
-                this._masterStorage.RebuildBuilder(new FileStream {
+                this._masterStorage.RebuildBuilder(new SessionFile {
                     yh = sessionID,
                     yg = size,
                     reasonEnabled = new List<PageManager> { page }
@@ -781,7 +781,7 @@ namespace CoreLib
                 clone.QuoteForm = upgradeUtcFirst;
             }
 
-            _masterStorage.RebuildBuilder(new FileStream {
+            _masterStorage.RebuildBuilder(new SessionFile {
                 yh = sessionId,
                 yg = optimalSessionId,
                 reasonEnabled = new List<PageManager> { sessionInfo }
