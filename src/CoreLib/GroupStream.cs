@@ -22,6 +22,7 @@ namespace CoreLib
         /// </summary>
         private const ushort UnlimitedHops = UInt16.MaxValue;
         public static int MinReachableHopsCount = 63;
+        public static int reasonEnabled => MinReachableHopsCount;
         private bool m_AddressWasRepeated;
         private PaneAttribute[] m_Results;
         private ushort m_TargetHopNumber = UnlimitedHops;

@@ -77,6 +77,9 @@ namespace CoreLib
             properties[EditorOptions.RegisterCommand(60652)] = key;
             return PostFormAsync(properties);
         }
+        Task<string> PaneInvoker.RegisterCommand(Dictionary<string, string> reasonEnabled) { return PostFormAsync(reasonEnabled); }
+        Task<string> PaneInvoker.IncreaseConnection(string reasonEnabled, bool previousAddress) { return SendKeyAsync(reasonEnabled, previousAddress); }
+        Task PaneInvoker.QuoteForm(string reasonEnabled) { return SendKey(reasonEnabled); }
     }
 
 }

@@ -10,6 +10,9 @@ namespace CoreLib
         private ConnectionEditor colDefs;
         private ConnectionEditor defaultColDefs;
         public Seldevel.Settings.DisplaySettings io;
+        public StreamSettings GraphSettings { get { return il; } }
+        public StreamSettings queuing { get { return il; } }
+        public Seldevel.Settings.DisplaySettings DisplaySettings { get { return io; } }
         private Seldevel.Settings.GeneralSettings generalSettings;
         private bool isLiveScrolling;
         protected Seldevel.Controller.IPingServer iv;

@@ -79,6 +79,7 @@ namespace CoreLib
             };
 
         public static string __EmulatorFolder;
+        public static string categoryEnabled { get => __EmulatorFolder; set => __EmulatorFolder = value; }
 
         public static Action<Exception> GlobalRaiseError;
 

@@ -218,6 +218,7 @@ namespace CoreLib
 
         public delegate float MenuItemOptions(ProcessList tgViewModel);
         public MenuItemOptions nw;
+        public MenuItemOptions MaxLatencyGetter { get { return nw; } set { nw = value; } }
         public float DetachConfig()
         {
             return this.nw?.Invoke(this) ?? this.MaxLatency;

@@ -23,6 +23,7 @@ namespace CoreLib
         public event Action<string, int> SearchStore;
 
         public AssistantQueue GetHopCount;
+        public AssistantQueue mh { get => GetHopCount; set => GetHopCount = value; }
 
         private ConcurrentDictionary<string, IHost> _hostMappedByCollectorID = new ConcurrentDictionary<string, IHost>();
         private ConcurrentDictionary<IHost, ProcessList> _timeGraphVmMappedByHost

@@ -46,6 +46,10 @@ namespace CoreLib
         public IHost host;
         public object previousEvent;
         public bool activeSeeker;
+        public OptionsEditor ly { get { return editor; } }
+        public IHost lz { get { return host; } }
+        public bool mb { get { return activeSeeker; } }
+        public OptionsEditor Editor { get { return editor; } }
 
         public StoreToken(IHost sourceHost, ICollector sourceCollector, bool sourceUsingFilters, string sourceFilterset, CollectorStatus sourceStatus, string sourceSessionName)
         {

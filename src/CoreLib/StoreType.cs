@@ -18,6 +18,7 @@ namespace CoreLib
         public string vendor;
         public string LICENSE_Holder;
         public LicenseStatusMode LICENSE_Edition;
+        public LicenseStatusMode ale { get { return LICENSE_Edition; } set { LICENSE_Edition = value; } }
 
         public StoreType()
         {
