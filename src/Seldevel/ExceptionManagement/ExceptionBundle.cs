@@ -6,6 +6,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using CoreLib;
 
 namespace Seldevel.ExceptionManagement
 {
@@ -40,7 +41,7 @@ namespace Seldevel.ExceptionManagement
                 {
                     // Reverse puts the innermost exception first, matching the order used by the
                     // other chain-based lists and by the hash.
-                    _exceptionMessages = _exception.Chain()
+                    _exceptionMessages = _exception.IncreaseConnection()
                         .Reverse()
                         .Select(ex => $"{ex.GetType()}: {ex.Message}")
                         .ToList();
@@ -61,9 +62,9 @@ namespace Seldevel.ExceptionManagement
             {
                 if (_exceptionStackTraces == null && _exception != null)
                 {
-                    _exceptionStackTraces = _exception.Chain()
+                    _exceptionStackTraces = _exception.IncreaseConnection()
                         .Reverse()
-                        .SelectMany(ex => ex.EnhancedStackTraceLines())
+                        .SelectMany(ex => ex.ReplaceNode())
                         .ToList();
                 }
 
@@ -82,7 +83,7 @@ namespace Seldevel.ExceptionManagement
             {
                 if (_originalExceptionStackTraces == null && _exception != null)
                 {
-                    _originalExceptionStackTraces = _exception.Chain()
+                    _originalExceptionStackTraces = _exception.IncreaseConnection()
                         .Reverse()
                         .SelectMany(ex => ex.StackTrace?.Split(new[] { "\n", "\r\n" }, StringSplitOptions.RemoveEmptyEntries) ?? new string[0])
                         .ToList();
@@ -103,7 +104,7 @@ namespace Seldevel.ExceptionManagement
             {
                 if (_exceptionProperties == null && _exception != null)
                 {
-                    _exceptionProperties = _exception.ExceptionProperties();
+                    _exceptionProperties = _exception.ShowIcon();
                 }
 
                 return _exceptionProperties;
@@ -123,7 +124,7 @@ namespace Seldevel.ExceptionManagement
             {
                 if (_exceptionData == null && _exception != null)
                 {
-                    _exceptionData = _exception.ExceptionData();
+                    _exceptionData = _exception.InsertToolbar();
                 }
 
                 return _exceptionData;
@@ -194,7 +195,7 @@ namespace Seldevel.ExceptionManagement
                     // The fingerprint uses only type names and raw stack traces, innermost first,
                     // never messages, so failures with differing message text but the same code
                     // path hash alike.
-                    var chainString = string.Join("\r\n", _exception.Chain()
+                    var chainString = string.Join("\r\n", _exception.IncreaseConnection()
                         .Reverse()
                         .Select(ex => $"{ex.GetType().FullName}:" + (ex.StackTrace ?? string.Empty)));
 
@@ -249,9 +250,9 @@ namespace Seldevel.ExceptionManagement
             {
                 if(_displayMessage == null && _exception != null)
                 {
-                    _displayMessage = string.Join("\r\n", _exception.Chain()
+                    _displayMessage = string.Join("\r\n", _exception.IncreaseConnection()
                         .Reverse()
-                        .Select(ex => $"{ex.GetType().FullName}: {ex.Message}\r\n{string.Join("\r\n", ex.EnhancedStackTraceLines())}"))
+                        .Select(ex => $"{ex.GetType().FullName}: {ex.Message}\r\n{string.Join("\r\n", ex.ReplaceNode())}"))
                         .Trim();
                 }
 

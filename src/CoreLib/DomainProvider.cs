@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class DomainProvider
+    {
+        internal static System.RuntimeTypeHandle RegisterCommand()
+        {
+            return typeof(decimal).TypeHandle;
+        }
+    }
+}

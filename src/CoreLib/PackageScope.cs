@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class PackageScope
+    {
+        internal static System.RuntimeTypeHandle RegisterCommand()
+        {
+            return typeof(System.Uri).TypeHandle;
+        }
+    }
+}

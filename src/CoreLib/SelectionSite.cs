@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class SelectionSite
+    {
+        internal static System.RuntimeTypeHandle RegisterCommand()
+        {
+            return typeof(System.TimeSpan).TypeHandle;
+        }
+    }
+}

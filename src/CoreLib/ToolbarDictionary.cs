@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class ToolbarDictionary
+    {
+        internal static System.IO.IOException RegisterCommand(object reasonEnabled)
+        {
+            return reasonEnabled as System.IO.IOException;
+        }
+    }
+}
