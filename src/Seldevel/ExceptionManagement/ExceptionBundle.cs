@@ -41,7 +41,7 @@ namespace Seldevel.ExceptionManagement
                 {
                     // Reverse puts the innermost exception first, matching the order used by the
                     // other chain-based lists and by the hash.
-                    _exceptionMessages = _exception.IncreaseConnection()
+                    _exceptionMessages = _exception.Chain()
                         .Reverse()
                         .Select(ex => $"{ex.GetType()}: {ex.Message}")
                         .ToList();
@@ -62,9 +62,9 @@ namespace Seldevel.ExceptionManagement
             {
                 if (_exceptionStackTraces == null && _exception != null)
                 {
-                    _exceptionStackTraces = _exception.IncreaseConnection()
+                    _exceptionStackTraces = _exception.Chain()
                         .Reverse()
-                        .SelectMany(ex => ex.ReplaceNode())
+                        .SelectMany(ex => ex.EnhancedStackTraceLines())
                         .ToList();
                 }
 
@@ -83,7 +83,7 @@ namespace Seldevel.ExceptionManagement
             {
                 if (_originalExceptionStackTraces == null && _exception != null)
                 {
-                    _originalExceptionStackTraces = _exception.IncreaseConnection()
+                    _originalExceptionStackTraces = _exception.Chain()
                         .Reverse()
                         .SelectMany(ex => ex.StackTrace?.Split(new[] { "\n", "\r\n" }, StringSplitOptions.RemoveEmptyEntries) ?? new string[0])
                         .ToList();
@@ -104,7 +104,7 @@ namespace Seldevel.ExceptionManagement
             {
                 if (_exceptionProperties == null && _exception != null)
                 {
-                    _exceptionProperties = _exception.ShowIcon();
+                    _exceptionProperties = _exception.ExceptionProperties();
                 }
 
                 return _exceptionProperties;
@@ -124,7 +124,7 @@ namespace Seldevel.ExceptionManagement
             {
                 if (_exceptionData == null && _exception != null)
                 {
-                    _exceptionData = _exception.InsertToolbar();
+                    _exceptionData = _exception.ExceptionData();
                 }
 
                 return _exceptionData;
@@ -195,7 +195,7 @@ namespace Seldevel.ExceptionManagement
                     // The fingerprint uses only type names and raw stack traces, innermost first,
                     // never messages, so failures with differing message text but the same code
                     // path hash alike.
-                    var chainString = string.Join("\r\n", _exception.IncreaseConnection()
+                    var chainString = string.Join("\r\n", _exception.Chain()
                         .Reverse()
                         .Select(ex => $"{ex.GetType().FullName}:" + (ex.StackTrace ?? string.Empty)));
 
@@ -250,9 +250,9 @@ namespace Seldevel.ExceptionManagement
             {
                 if(_displayMessage == null && _exception != null)
                 {
-                    _displayMessage = string.Join("\r\n", _exception.IncreaseConnection()
+                    _displayMessage = string.Join("\r\n", _exception.Chain()
                         .Reverse()
-                        .Select(ex => $"{ex.GetType().FullName}: {ex.Message}\r\n{string.Join("\r\n", ex.ReplaceNode())}"))
+                        .Select(ex => $"{ex.GetType().FullName}: {ex.Message}\r\n{string.Join("\r\n", ex.EnhancedStackTraceLines())}"))
                         .Trim();
                 }
 
