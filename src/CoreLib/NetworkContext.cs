@@ -69,9 +69,6 @@ namespace CoreLib
                     using (var manufBin = await ManufBinResource.GetStream())
                     {
                         await macVendorBinaryReader.Init(manufBin);
-                        // If GetStream or Init throws, the source is never completed. The
-                        // exception goes to agd, and any later await of RegisterCommand waits
-                        // forever.
                         matcherSource.TrySetResult(new AddressMatcher(macVendorBinaryReader));
                     }
                 }
@@ -80,6 +77,9 @@ namespace CoreLib
             }
             catch (Exception exc)
             {
+                // A failed load completes the source too, so a later await of RegisterCommand
+                // does not wait forever.
+                matcherSource?.TrySetException(exc);
                 agd?.Invoke(exc);
             }
         }
