@@ -49,7 +49,7 @@ namespace CoreLib
 
         public DomainInvoker(string name, IClientTransport transport) : base(name, transport) {}
 
-		public event EventHandler AggregationProcessStateChanged
+		public event MemoryDesigner AggregationProcessStateChanged
 		{
 			// Each event is routed by its own name through nameof, so renaming an event also
 			// changes the name it subscribes with on the service. The same pattern applies to
@@ -58,25 +58,25 @@ namespace CoreLib
 			remove { UnsubscribeEvent(value, nameof(AggregationProcessStateChanged));}
 		}
 		
-		public event EventHandler<SessionPersistenceEventArgs> SessionPersistenceUpdated
+		public event TextFileSite SessionPersistenceUpdated
 		{
 			add {SubscribeEvent(value, nameof(SessionPersistenceUpdated));}
 			remove { UnsubscribeEvent(value, nameof(SessionPersistenceUpdated));}
 		}
 
-		public event EventHandler SquadListUpdated
+		public event ConnectionOptions SquadListUpdated
 		{
 			add {SubscribeEvent(value, nameof(SquadListUpdated));}
 			remove { UnsubscribeEvent(value, nameof(SquadListUpdated));}
 		}
 
-		public event EventHandler SquadStartedRunning
+		public event AddinToken SquadStartedRunning
 		{
 			add {SubscribeEvent(value, nameof(SquadStartedRunning));}
 			remove { UnsubscribeEvent(value, nameof(SquadStartedRunning));}
 		}
 
-		public event EventHandler<ICollectorStatusEventArgs> CollectionStatusEvent
+		public event WindowConverter CollectionStatusEvent
 		{
 			add {SubscribeEvent(value, nameof(CollectionStatusEvent));}
 			remove { UnsubscribeEvent(value, nameof(CollectionStatusEvent));}
@@ -88,127 +88,127 @@ namespace CoreLib
 			remove { UnsubscribeEvent(value, nameof(InsertToolbar));}
 		}
 
-		public event EventHandler<ISummary> SettingsChangedEvent
+		public event QueueCollection SettingsChangedEvent
 		{
 			add {SubscribeEvent(value, nameof(SettingsChangedEvent));}
 			remove { UnsubscribeEvent(value, nameof(SettingsChangedEvent));}
 		}
 
-		public event EventHandler SummaryListUpdated
+		public event ActivityStream SummaryListUpdated
 		{
 			add {SubscribeEvent(value, nameof(SummaryListUpdated));}
 			remove { UnsubscribeEvent(value, nameof(SummaryListUpdated));}
 		}
 		
-		public event EventHandler MagnetoClientChanged
+		public event DiskSet MagnetoClientChanged
 		{
 			add { SubscribeEvent(value, nameof(MagnetoClientChanged)); }
 			remove { UnsubscribeEvent(value, nameof(MagnetoClientChanged)); }
 		}
 
-		public event EventHandler MagnetoConnectionChanged
+		public event ServerOptions MagnetoConnectionChanged
 		{
 			add { SubscribeEvent(value, nameof(MagnetoConnectionChanged)); }
 			remove { UnsubscribeEvent(value, nameof(MagnetoConnectionChanged)); }
 		}
 
-		public event EventHandler SentinelConnectionChanged
+		public event IconCollection SentinelConnectionChanged
 		{
 			add { SubscribeEvent(value, nameof(SentinelConnectionChanged)); }
 			remove { UnsubscribeEvent(value, nameof(SentinelConnectionChanged)); }
 		}
 
-		public event EventHandler MagnetoSentinelOnlineStatusChanged
+		public event PathManager MagnetoSentinelOnlineStatusChanged
 		{
 			add { SubscribeEvent(value, nameof(MagnetoSentinelOnlineStatusChanged)); }
 			remove { UnsubscribeEvent(value, nameof(MagnetoSentinelOnlineStatusChanged)); }
 		}
 
-		public event EventHandler SentinelOfflineNotification
+		public event ActivatorTable SentinelOfflineNotification
 		{
 			add { SubscribeEvent(value, nameof(SentinelOfflineNotification)); }
 			remove { UnsubscribeEvent(value, nameof(SentinelOfflineNotification)); }
 		}
 
-		public event EventHandler MagHubProtocolConfigured
+		public event ConnectionCollection MagHubProtocolConfigured
 		{
 			add { SubscribeEvent(value, nameof(MagHubProtocolConfigured)); }
 			remove { UnsubscribeEvent(value, nameof(MagHubProtocolConfigured)); }
 		}
 
-		public event EventHandler<SentinelInfo> MagnetoClientConnectionChanged
+		public event IconContext MagnetoClientConnectionChanged
 		{
 			add { SubscribeEvent(value, nameof(MagnetoClientConnectionChanged)); }
 			remove { UnsubscribeEvent(value, nameof(MagnetoClientConnectionChanged)); }
 		}
 
-		public event EventHandler<string> SentinelClientConnectionChanged
+		public event LineStack SentinelClientConnectionChanged
 		{
 			add { SubscribeEvent(value, nameof(SentinelClientConnectionChanged)); }
 			remove { UnsubscribeEvent(value, nameof(SentinelClientConnectionChanged)); }
 		}
 
-		public event EventHandler<SentinelLegacyNetworkDeviceProxy> SentinelLndDeviceDataReceived
+		public event ProcessInvoker SentinelLndDeviceDataReceived
 		{
 			add { SubscribeEvent(value, nameof(SentinelLndDeviceDataReceived)); }
 			remove { UnsubscribeEvent(value, nameof(SentinelLndDeviceDataReceived)); }
 		}
 
-		public event EventHandler<HubMessageProxy> MagHubMessageNeedsDisplayed
+		public event QueueService MagHubMessageNeedsDisplayed
 		{
 			add { SubscribeEvent(value, nameof(MagHubMessageNeedsDisplayed)); }
 			remove { UnsubscribeEvent(value, nameof(MagHubMessageNeedsDisplayed)); }
 		}
 
-		public event EventHandler CloudConnectEnabled
+		public event ToolboxResolver CloudConnectEnabled
 		{
 			add { SubscribeEvent(value, nameof(CloudConnectEnabled)); }
 			remove { UnsubscribeEvent(value, nameof(CloudConnectEnabled)); }
 		}
 
-		public event EventHandler<bool> AgentEnablementChanged
+		public event ConfigDesigner AgentEnablementChanged
 		{
 			add { SubscribeEvent(value, nameof(AgentEnablementChanged)); }
 			remove { UnsubscribeEvent(value, nameof(AgentEnablementChanged)); }
 		}
 
-		public event EventHandler<Exception> CloudConnectExceptionEvent
+		public event NetworkFactory CloudConnectExceptionEvent
 		{
 			add { SubscribeEvent(value, nameof(CloudConnectExceptionEvent)); }
 			remove { UnsubscribeEvent(value, nameof(CloudConnectExceptionEvent)); }
 		}
 
-		public event EventHandler<VersionInfoProxy?> VersionUpdateEvent
+		public event PathAttribute VersionUpdateEvent
 		{
 			add { SubscribeEvent(value, nameof(VersionUpdateEvent)); }
 			remove { UnsubscribeEvent(value, nameof(VersionUpdateEvent)); }
 		}
 
-		public event EventHandler CloudConnectDeactivated
+		public event DirectoryTree CloudConnectDeactivated
 		{
 			add { SubscribeEvent(value, nameof(CloudConnectDeactivated)); }
 			remove { UnsubscribeEvent(value, nameof(CloudConnectDeactivated)); }
 		}
 
-		public event EventHandler SessionRefusedEvent
+		public event SymbolStream SessionRefusedEvent
 		{
 			add { SubscribeEvent(value, nameof(SessionRefusedEvent)); }
 			remove { UnsubscribeEvent(value, nameof(SessionRefusedEvent)); }
 		}
 
-		public event EventHandler CloudConnectConfigChangedEvent
+		public event ToolbarToken CloudConnectConfigChangedEvent
 		{
 			add { SubscribeEvent(value, nameof(CloudConnectConfigChangedEvent)); }
 			remove { UnsubscribeEvent(value, nameof(CloudConnectConfigChangedEvent)); }
 		}
 
-		public event EventHandler<IClientMessage> CloudConnectMessageEvent
+		public event ClientToken CloudConnectMessageEvent
 		{
 			add { SubscribeEvent(value, nameof(CloudConnectMessageEvent)); }
 			remove { UnsubscribeEvent(value, nameof(CloudConnectMessageEvent)); }
 		}
 
-		public event EventHandler<string> CloudConnectStatusBarEvent
+		public event MenuItemToken CloudConnectStatusBarEvent
 		{
 			add { SubscribeEvent(value, nameof(CloudConnectStatusBarEvent)); }
 			remove { UnsubscribeEvent(value, nameof(CloudConnectStatusBarEvent)); }
@@ -536,7 +536,7 @@ namespace CoreLib
 			return DoRemoteFunctionAsync<byte[]>(GetMemberName(nameof(SavePP2)), new object[] { collectorID, maxSampleCount, license });
 		}
 
-		public void SaveCsv(string collectorID, Stream csvDataStream, bool wideFormat = false, string dateFormat = "u", FocusRange focusRange = null)
+		public void SaveCsv(string collectorID, Stream csvDataStream, bool wideFormat = false, string dateFormat = "u", DeviceDictionary focusRange = null)
 		{
 			// This always throws and makes no remote call.
 			throw new InvalidOperationException();

@@ -5,7 +5,7 @@ namespace CoreLib
     /// <summary>
     /// Settings type for the packet generator interface; declares no members.
     /// </summary>
-    public class ToolbarLoader : IPacketGeneratorSettings
+    public class ToolbarLoader : Seldevel.Settings.SettingsBase, IPacketGeneratorSettings
     {
         public ToolbarLoader()
         {

@@ -14,7 +14,7 @@ namespace Seldevel.Controller
         /// Type.
         /// </summary>
         [Member(2)]
-        CoreLib.CloudConnectMessageType Type { get; set; }
+        CoreLib.PackageTree Type { get; set; }
 
         [Member(3)]
         string[] Args { get; set; }

@@ -15,8 +15,8 @@ namespace Seldevel.Controller
         /// These events are not Member-numbered. Remote clients subscribe through the ContractID
         /// instead.
         /// </summary>
-        event TraceHopEventHandler TraceHop;
-        event HostNameChangedEventHandler HostNameChanged;
+        event TraceHopHandler TraceHop;
+        event HostNameResolvedHandler HostNameChanged;
 
         [Member(1)]
         string ContractID { get; set; }

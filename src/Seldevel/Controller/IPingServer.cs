@@ -24,37 +24,37 @@ namespace Seldevel.Controller
     public interface IPingServer : IDisposable
     {
         // Events
-        event CollectorStatusEventHandler CollectionStatusEvent;
-        event SettingsChangedEventHandler SettingsChangedEvent;
-        event PersistenceStateUpdated SessionPersistenceUpdated;
-        event SquadListUpdated SquadListUpdated;
-        event SquadStartedRunningEvent SquadStartedRunning;
-        event SummaryEvent SummaryListUpdated;
-        event AggregationProcessStateChanged AggregationProcessStateChanged;
+        event WindowConverter CollectionStatusEvent;
+        event QueueCollection SettingsChangedEvent;
+        event TextFileSite SessionPersistenceUpdated;
+        event ConnectionOptions SquadListUpdated;
+        event AddinToken SquadStartedRunning;
+        event ActivityStream SummaryListUpdated;
+        event MemoryDesigner AggregationProcessStateChanged;
 
         // MagHub UI events
-        event MagnetoClientStateChanged MagnetoClientChanged;
-        event MagnetoConnectionChanged MagnetoConnectionChanged;
-        event SentinelConnectionChanged SentinelConnectionChanged;
-        event MagnetoSentinelOnlineStatusChanged MagnetoSentinelOnlineStatusChanged;
-        event SentinelOfflineNotificationChanged SentinelOfflineNotification;
-        event PacketProtocolUpdate MagHubProtocolConfigured;
-        event MagnetoClientConnectionChanged MagnetoClientConnectionChanged;
-        event SentinelClientConnectionChanged SentinelClientConnectionChanged;
-        event SentinelLndDeviceDataReceived SentinelLndDeviceDataReceived;
-        event MessageNeedsDisplayed MagHubMessageNeedsDisplayed;
+        event DiskSet MagnetoClientChanged;
+        event ServerOptions MagnetoConnectionChanged;
+        event IconCollection SentinelConnectionChanged;
+        event PathManager MagnetoSentinelOnlineStatusChanged;
+        event ActivatorTable SentinelOfflineNotification;
+        event ConnectionCollection MagHubProtocolConfigured;
+        event IconContext MagnetoClientConnectionChanged;
+        event LineStack SentinelClientConnectionChanged;
+        event ProcessInvoker SentinelLndDeviceDataReceived;
+        event QueueService MagHubMessageNeedsDisplayed;
 
         // CloudConnect UI events
-        event CloudConnectEnabledChanged CloudConnectEnabled;
-        event AgentEnablementChanged AgentEnablementChanged;
-        event CloudConnectExceptionEventHandler CloudConnectExceptionEvent;
+        event ToolboxResolver CloudConnectEnabled;
+        event ConfigDesigner AgentEnablementChanged;
+        event NetworkFactory CloudConnectExceptionEvent;
 
-        event SessionRefusedEventHandler SessionRefusedEvent;
-        event VersionUpdateEvent VersionUpdateEvent;
-        event CloudConnectConfigChangedEvent CloudConnectConfigChangedEvent;
-        event CloudConnectMessageEvent CloudConnectMessageEvent;
-        event CloudConnectStatusBarEvent CloudConnectStatusBarEvent;
-        event CloudConnectDeactivated CloudConnectDeactivated;
+        event SymbolStream SessionRefusedEvent;
+        event PathAttribute VersionUpdateEvent;
+        event ToolbarToken CloudConnectConfigChangedEvent;
+        event ClientToken CloudConnectMessageEvent;
+        event MenuItemToken CloudConnectStatusBarEvent;
+        event DirectoryTree CloudConnectDeactivated;
 
         // Methods
         IProgressInfo GetAggregationProcessInfo();
@@ -129,7 +129,7 @@ namespace Seldevel.Controller
         /// The default date format "u" is the .NET universal sortable pattern, for example
         /// 2020-01-02 03:04:05Z. A null focusRange leaves the exported range unrestricted.
         /// </summary>
-        void SaveCsv(string collectorID, Stream csvDataStream, bool wideFormat = false, string dateFormat = "u", FocusRange focusRange = null);
+        void SaveCsv(string collectorID, Stream csvDataStream, bool wideFormat = false, string dateFormat = "u", DeviceDictionary focusRange = null);
 
         // AdHoc stuff
         void CloseAdHocsSessions();

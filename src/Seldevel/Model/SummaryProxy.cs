@@ -219,6 +219,15 @@ namespace Seldevel.Model
         }
 
         /// <summary>
+        /// Sets the configuration for collectors created by the summary on the server; the local
+        /// ConfigurationID is left as is.
+        /// </summary>
+        public System.Threading.Tasks.Task SetConfigIDAsync(string configID)
+        {
+            return base.DoRemoteFunctionAsync("RemoteSetConfigIDAsync", configID);
+        }
+
+        /// <summary>
         /// Converts from TraceSummary to TraceSummaryProxy.
         /// </summary>
         /// <param name="summary">Summary to convert</param>

@@ -1,0 +1,28 @@
+namespace Seldevel.Model
+{
+    using System;
+    using Remoting;
+
+    /// <summary>
+    /// One stat column. RelativePosition is the column's index in a host's value array; TypeCode
+    /// travels next to DefaultValue because a raw Type cannot be serialized.
+    /// </summary>
+    [Contract(SemanticVersion = "0.0.1")]
+    public interface IHostStatDef
+    {
+        [Member(1)]
+        int StatDefID { get; set; }
+
+        [Member(2)]
+        string Name { get; set; }
+
+        [Member(3)]
+        TypeCode TypeCode { get; set; }
+
+        [Member(4)]
+        object DefaultValue { get; set; }
+
+        [Member(5)]
+        int RelativePosition { get; set; }
+    }
+}

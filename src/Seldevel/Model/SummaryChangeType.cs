@@ -1,0 +1,12 @@
+namespace Seldevel.Model
+{
+    public enum SummaryChangeType
+    {
+        HostAdded,
+        HostRemoved,
+        HostUpdated,
+        HostIPChanged,
+        CollectorStarted,
+        CollectorPaused
+    }
+}

@@ -1,0 +1,9 @@
+namespace Seldevel.Persistence
+{
+    public enum SessionPersistenceMode
+    {
+        AdHoc,
+        PersistLocally,
+        PersistAndShare
+    }
+}
