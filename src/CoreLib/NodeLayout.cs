@@ -53,7 +53,7 @@ namespace CoreLib
         /// inner error is yielded itself, then each branch is walked in turn and the walk stops
         /// there. A grouped error with one inner error is followed like a normal wrapper.
         /// </summary>
-        public static IEnumerable<Exception> IncreaseConnection(this Exception exception)
+        public static IEnumerable<Exception> Chain(this Exception exception)
         {
             var current = exception;
             while (current != null)
@@ -63,7 +63,7 @@ namespace CoreLib
                 {
                     yield return current;
                     // Go down each branch of the inner aggregate exceptions until we reach one with a single inner exception.
-                    foreach (var innerException in aggregateException.InnerExceptions.SelectMany(ex => ex.IncreaseConnection()))
+                    foreach (var innerException in aggregateException.InnerExceptions.SelectMany(ex => ex.Chain()))
                     {
                         yield return innerException;
                     }
@@ -82,9 +82,9 @@ namespace CoreLib
         /// Returns the first error in the walk that is not one of the wrapper types. If every error
         /// is a wrapper, the outer error is returned.
         /// </summary>
-        public static Exception QuoteForm(this Exception exception)
+        public static Exception WrappedException(this Exception exception)
         {
-            return exception.IncreaseConnection().FirstOrDefault(ex => !wrapperExceptionTypes.Any(type => SymbolResolver.RegisterCommand(type, ex.GetType()))) ?? exception;
+            return exception.Chain().FirstOrDefault(ex => !wrapperExceptionTypes.Any(type => SymbolResolver.RegisterCommand(type, ex.GetType()))) ?? exception;
         }
 
         /// <summary>
@@ -92,11 +92,11 @@ namespace CoreLib
         /// properties that are not on the ignored base type. Properties that are null or throw are
         /// left out.
         /// </summary>
-        public static List<Dictionary<string, string>> ShowIcon(this Exception exception)
+        public static List<Dictionary<string, string>> ExceptionProperties(this Exception exception)
         {
             var ignoredProperties = Type.GetTypeFromHandle(SymbolSerializer.RegisterCommand()).GetTypeInfo().GetProperties(BindingFlags.Public | BindingFlags.Instance);
 
-            return exception.IncreaseConnection().Select(ex =>
+            return exception.Chain().Select(ex =>
             {
                 var properties = ex.GetType().GetTypeInfo().GetProperties(BindingFlags.Public | BindingFlags.Instance)
                     .Where(prop => prop.CanRead)
@@ -129,9 +129,9 @@ namespace CoreLib
         /// Gives one dictionary per error in the walk, in walk order. It skips the cached stack
         /// entry, keys of other types, and null values.
         /// </summary>
-        public static List<Dictionary<string, string>> InsertToolbar(this Exception exception)
+        public static List<Dictionary<string, string>> ExceptionData(this Exception exception)
         {
-            return exception.IncreaseConnection().Select(ex =>
+            return exception.Chain().Select(ex =>
             {
                 var dataEntries = new Dictionary<string, string>();
 
@@ -140,7 +140,7 @@ namespace CoreLib
                     try
                     {
                         string dataKey = dataObj.ToString();
-                        // This key holds the cached frame lines that ReplaceNode stores, so they
+                        // This key holds the cached frame lines that EnhancedStackTraceLines stores, so they
                         // are not reported again as data.
                         if (dataKey == EditorOptions.RegisterCommand(67210))
                         {
@@ -300,7 +300,7 @@ namespace CoreLib
         /// The lines are cached in the error's Data under a fixed key. Later calls return the
         /// cached value, even if the error has been thrown again since.
         /// </summary>
-        public static string[] ReplaceNode(this Exception exception)
+        public static string[] EnhancedStackTraceLines(this Exception exception)
         {
             if (exception.Data.Contains(EditorOptions.RegisterCommand(67210)))
             {

@@ -8,6 +8,6 @@ namespace CoreLib
         /// <summary>
         /// Static ConditionDictionary holder; one value is shared by all callers.
         /// </summary>
-        internal static ConditionDictionary reasonEnabled;
+        internal static HostEvents reasonEnabled;
     }
 }

@@ -81,7 +81,7 @@ namespace ScreenService
 
             if (!request.ForAlerts)
             {
-                var viewHelpers = new List<ViewHelper> { new Seldevel.PacketGenerator.DefaultNetworkInterfaceData() };
+                var viewHelpers = new List<ViewHelper> { Seldevel.PacketGenerator.NetworkInterfaceData.AutomaticNetworkInterface };
                 viewHelpers.AddRange(
                     IconList.SearchStore((ex) => { }));
                 args.Add(CoreLib.EditorOptions.RegisterCommand(1383),
@@ -98,7 +98,7 @@ namespace ScreenService
 
             var pageSource = _loader.SelectEmulator(request.Page);
             // Subscribers can prepare the script engine before the page runs.
-            this.OnScriptAboutToLoad?.Invoke(helper.template.reasonEnabled.JintEngine,
+            this.OnScriptAboutToLoad?.Invoke(helper.template.engine.JintEngine,
                 this._loader,
                 helper.template.RegisterCommand);
 
@@ -178,7 +178,7 @@ namespace ScreenService
                     Result.EditableSettings = new MetaUI.MetaSettings(data);
                 }
 
-                template.reasonEnabled.RegisterCommand(CoreLib.EditorOptions.RegisterCommand(1296),
+                template.engine.RegisterCommand(CoreLib.EditorOptions.RegisterCommand(1296),
                     Result.EditableSettings);
                 MetaDataSet = true;
             }
@@ -221,7 +221,7 @@ namespace ScreenService
 
                 // Rebinds the root in the engine after every merge so the script sees the current
                 // tree.
-                template.reasonEnabled.RegisterCommand(CoreLib.EditorOptions.RegisterCommand(1178),
+                template.engine.RegisterCommand(CoreLib.EditorOptions.RegisterCommand(1178),
                     Traits.Root);
             }
         }

@@ -64,7 +64,7 @@ namespace Seldevel.Alerts
 		[MetaSettingIgnore]
 		public DriveQueue Collector { get; private set; }
 
-		private ConditionDictionary hostEvents;
+		private HostEvents hostEvents;
 
 
 
@@ -193,7 +193,7 @@ namespace Seldevel.Alerts
 
 			// Assumes the collector returns a ConditionDictionary; the sample handler is attached
 			// last, after actions and condition are started.
-			hostEvents = (ConditionDictionary)Collector.GetHostEvents(Host.HostID);
+			hostEvents = (HostEvents)Collector.GetHostEvents(Host.HostID);
 			hostEvents.TraceHop += HostEvents_TraceHop;
 		}
 

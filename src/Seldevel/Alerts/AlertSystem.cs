@@ -15,12 +15,13 @@ using Seldevel.Controller;
 using Seldevel.Licensing;
 using Seldevel.Settings;
 using Seldevel.Settings.Server;
+using CoreLib;
 
 namespace Seldevel.Alerts
 {
     public class AlertSystem : RemotableService, IAlertSystem
     {
-        public AlertSystem(AlertStorage storage, PingServer pingServer, ILicenseService licenseService, IServerTransport transport) : base(transport, L.AlertSystemServiceName, true)
+        public AlertSystem(ImageDictionary storage, ToolboxInvoker pingServer, ILicenseService licenseService, IServerTransport transport) : base(transport, L.AlertSystemServiceName, true)
         {
             LicenseService = licenseService;
             this._storage = storage;
@@ -29,9 +30,9 @@ namespace Seldevel.Alerts
             pingServer.CollectorCreated += PingServer_CollectorCreated;
         }
 
-        public event ClientAlertActionFiredHandler ClientAlertActionFired;
+        public event DockingPane ClientAlertActionFired;
 
-        public event ClientAlertActionTestedHandler ClientAlertActionTested;
+        public event PartitionInfo ClientAlertActionTested;
 
         private readonly List<Alert> __runningAlerts = new List<Alert>();
 
@@ -100,22 +101,22 @@ namespace Seldevel.Alerts
 
         private Dictionary<string, AlertConditionType> _alertConditionFactories = new Dictionary<string, AlertConditionType>();
 
-        private PingServer _pingServer;
+        private ToolboxInvoker _pingServer;
 
-        private AlertStorage _storage;
+        private ImageDictionary _storage;
 
         private bool _addingNewAlertFlag;
 
         private AlertConfigCollections __configCollections;
 
-        public PingServer PingServer
+        public ToolboxInvoker PingServer
         {
             get { return _pingServer; }
         }
 
         public ILicenseService LicenseService { get; private set; }
 
-        public AlertStorage ConfigStorage
+        public ImageDictionary ConfigStorage
         {
             get { return _storage; }
         }
@@ -232,22 +233,22 @@ namespace Seldevel.Alerts
                     .Distinct();
             });
 
-            List<Host> hostsCopy = new List<Host>();
+            List<FileSite> hostsCopy = new List<FileSite>();
             lock (hosts)
             {
                 hostsCopy.AddRange(hosts.GetHostsCopy());
             }
             // A host needs alerts only if it has a direct binding in this session and a valid IP
             // address.
-            List<Host> needAlert = hostsCopy.Where(x => alertHostIdsWithAlerts.Contains(x.HostID) && IPAddressUtil.IsValidAddress(x.IPAddress)).ToList();
+            List<FileSite> needAlert = hostsCopy.Where(x => alertHostIdsWithAlerts.Contains(x.HostID) && IPAddressUtil.IsValidAddress(x.IPAddress)).ToList();
 
-            foreach (Host host in needAlert)
+            foreach (FileSite host in needAlert)
             {
                 EnsureRunningAlertsForHost(collector, host);
             }
         }
 
-        private void Collector_HostCreated(Collector collector, Host host)
+        private void Collector_HostCreated(Collector collector, FileSite host)
         {
             if (IPAddressUtil.IsValidAddress(host.IPAddress))
             {
@@ -258,7 +259,7 @@ namespace Seldevel.Alerts
             }
         }
 
-        private void EnsureRunningAlertsForHost(Collector collector, Host host)
+        private void EnsureRunningAlertsForHost(Collector collector, FileSite host)
         {
             // The ID list is built under the read lock and the alerts are created outside it,
             // because CreateAlertFromConfig takes the write lock to record the running alert.
@@ -370,7 +371,7 @@ namespace Seldevel.Alerts
             ContextException(ex);
         }
 
-        public AlertAction ConstructAlertAction(Alert alert, AlertActionConfig config, Collector collector, Host host)
+        public AlertAction ConstructAlertAction(Alert alert, AlertActionConfig config, Collector collector, FileSite host)
         {
             if (!_alertActionFactories.TryGetValue(config.ActionType, out AlertActionType factory))
             {
@@ -388,7 +389,7 @@ namespace Seldevel.Alerts
             return action;
         }
 
-        public AlertCondition ConstructAlertCondition(Alert alert, AlertConditionConfig config, Collector collector, Host host)
+        public AlertCondition ConstructAlertCondition(Alert alert, AlertConditionConfig config, Collector collector, FileSite host)
         {
             if (!_alertConditionFactories.TryGetValue(config.ConditionType, out AlertConditionType factory))
             {
@@ -402,7 +403,7 @@ namespace Seldevel.Alerts
             return condition;
         }
 
-        private Alert CreateAlertFromConfig(int alertID, Collector collector, Host host, bool start)
+        private Alert CreateAlertFromConfig(int alertID, Collector collector, FileSite host, bool start)
         {
             AlertConfig alertConfig = this.ReadConfigsLocked((config) => 
             {
@@ -449,7 +450,7 @@ namespace Seldevel.Alerts
             // once as if the condition had just changed.
             if (_addingNewAlertFlag)
             {
-                alertCondition.CurrentConditionState = ConditionState.Passed;
+                alertCondition.CurrentConditionState = XmlFileLoader.previousAddress;
             }
 
             List<AlertAction> alertActions = this.ReadConfigsLocked((config) => 
@@ -495,7 +496,7 @@ namespace Seldevel.Alerts
             // Log entries are marked as changed in both cases, based on the condition's current
             // state.
             ConditionTriggeredState conditionStateTrigger;
-            if (alert.Condition.CurrentConditionState == ConditionState.Failed)
+            if (alert.Condition.CurrentConditionState == XmlFileLoader.dataMap)
             {
                 conditionStateTrigger = ConditionTriggeredState.FailChanged;
             }
@@ -519,10 +520,10 @@ namespace Seldevel.Alerts
             _storage.AddLogEntry(entry, 1000);
         }
 
-        private void Alert_AlertActionFired(Alert alert, AlertAction action, AlertCondition condition, ConditionState state, bool conditionDidChange, ITraceEventArgs traceEventArgs)
+        private void Alert_AlertActionFired(Alert alert, AlertAction action, AlertCondition condition, XmlFileLoader state, bool conditionDidChange, ITraceEventArgs traceEventArgs)
         {
             ConditionTriggeredState conditionStateTrigger;
-            if (state == ConditionState.Failed)
+            if (state == XmlFileLoader.dataMap)
             {
                 conditionStateTrigger = conditionDidChange ? ConditionTriggeredState.FailChanged : ConditionTriggeredState.FailAlreadyFailed;
             }
@@ -545,7 +546,7 @@ namespace Seldevel.Alerts
             _storage.AddLogEntry(entry, 1000);
         }
 
-        private void Alert_ClientAlertActionFired(Alert alert, AlertAction action, AlertCondition condition, ConditionState state, bool conditionChanged, ITraceEventArgs traceEventArgs)
+        private void Alert_ClientAlertActionFired(Alert alert, AlertAction action, AlertCondition condition, XmlFileLoader state, bool conditionChanged, ITraceEventArgs traceEventArgs)
         {
             var args = new ClientAlertActionFiredArgs()
             {
@@ -556,7 +557,7 @@ namespace Seldevel.Alerts
                 AlertActionID = action.ConfigID,
                 AlertActionType = action.ActionType,
                 SerializedAlertAction = action.Serialize(),
-                ConditionStatePassed = state == ConditionState.Passed,
+                ConditionStatePassed = state == XmlFileLoader.previousAddress,
                 ConditionStateChanged = conditionChanged,
                 TraceEventArgs = traceEventArgs,
             };
@@ -668,7 +669,7 @@ namespace Seldevel.Alerts
                 // otherwise they start when the host is created or loaded.
                 if (host != null)
                 {
-                    this.EnsureRunningAlertsForHost(collector, (Host)host);
+                    this.EnsureRunningAlertsForHost(collector, (FileSite)host);
                 }
             }
         }
@@ -696,7 +697,7 @@ namespace Seldevel.Alerts
                     var host = collector.GetHost(hostID);
                     if (host != null)
                     {
-                        this.EnsureRunningAlertsForHost(collector, (Host)host);
+                        this.EnsureRunningAlertsForHost(collector, (FileSite)host);
                     }
                 }
             }
@@ -877,7 +878,7 @@ namespace Seldevel.Alerts
 
         public bool IsTargetHost(string sessionID, int hostID)
         {
-            Host foundHost = GetCollectorBySessionID(sessionID)?.TargetHost;
+            FileSite foundHost = GetCollectorBySessionID(sessionID)?.TargetHost;
             if (foundHost == null)
             {
                 return false;

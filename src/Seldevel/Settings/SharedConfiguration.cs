@@ -254,7 +254,7 @@ namespace Seldevel.Settings
                     // set implicit default (only if an explicit match is not found)
                     value = attr.DefaultValue;
                 }
-                else if (attr.Platform == Environment.ProductInfo.ProductOS)
+                else if (attr.Platform == CoreLib.PageInvoker.ProductInfo.ProductOS)
                 {
                     // set explicit default and stop looking
                     value = attr.DefaultValue;

@@ -5,6 +5,7 @@ using Seldevel.Common;
 using Seldevel.Controller;
 using Seldevel.Model;
 using Seldevel.Settings;
+using CoreLib;
 
 namespace Seldevel.Alerts.Actions
 {
@@ -36,7 +37,7 @@ namespace Seldevel.Alerts.Actions
 		{
 		}
 
-		public override void PerformAction(ConditionState state, bool didChange, ITraceEventArgs traceEventArgs)
+		public override void PerformAction(XmlFileLoader state, bool didChange, ITraceEventArgs traceEventArgs)
 		{
 			AddCommentToTimegraph();
 		}
@@ -46,7 +47,7 @@ namespace Seldevel.Alerts.Actions
 			try
 			{
 				// The test posts TestComment at the current UTC time, not the configured Comment.
-				Collector.UpdateComment(new CommentToken(DateTime.UtcNow, TestComment), CommentAction.Create);
+				Collector.UpdateComment(new CommandLoader(DateTime.UtcNow, TestComment), CommentAction.Create);
 			}
 			catch (Exception exc)
 			{
@@ -68,7 +69,7 @@ namespace Seldevel.Alerts.Actions
 		public void AddCommentToTimegraph()
 		{
 			// The returned comment is not used; the call only matters for its side effect.
-			var comment = Collector.UpdateComment(new CommentToken(DateTime.UtcNow, Comment),
+			var comment = Collector.UpdateComment(new CommandLoader(DateTime.UtcNow, Comment),
 				CommentAction.Create);
 		}
 	}

@@ -18,6 +18,7 @@ using Seldevel.Model;
 using Seldevel.Settings;
 using Seldevel.Update;
 using Seldevel.Validation.Alert;
+using CoreLib;
 
 namespace Seldevel.Alerts.Actions
 {
@@ -121,7 +122,7 @@ namespace Seldevel.Alerts.Actions
 			return entryLine.Split(new[] { '\n', '\r' });
 		}
 
-		private void AddTraceDataToTemplateSource(LogTemplateDataSource dataSource, ISampleSet sampleSet)
+		private void AddTraceDataToTemplateSource(LogTemplateDataSource dataSource, ComponentTree sampleSet)
 		{
 			dataSource.TraceStarted = sampleSet.TraceDatime;
 			foreach (var hop in sampleSet.Route.Hosts)
@@ -147,7 +148,7 @@ namespace Seldevel.Alerts.Actions
 				{
 					// Negative values are either lost packets, which get a marker string, or other
 					// states, which stay empty so the column count is kept.
-					if (LatencyStatCalculator.IsLostPacket(hopLatency.Value))
+					if (ConnectionScope.IncreaseConnection(hopLatency.Value))
 						dataSource.HopLatencies.Add(Strings.LoRwss);
 					else
 						dataSource.HopLatencies.Add("");
@@ -155,7 +156,7 @@ namespace Seldevel.Alerts.Actions
 			}
 		}
 
-		private LogTemplateDataSource CreateLogTemplateDataSource(ISampleSet sampleSet)
+		private LogTemplateDataSource CreateLogTemplateDataSource(ComponentTree sampleSet)
 		{
 			var template = CreateDefaultTemplateDataSource();
 			var retVal = new LogTemplateDataSource
@@ -204,7 +205,7 @@ namespace Seldevel.Alerts.Actions
 			return retVal.ToString();
 		}
 
-		public override void PerformAction(ConditionState state, bool didChange, ITraceEventArgs traceEventArgs)
+		public override void PerformAction(XmlFileLoader state, bool didChange, ITraceEventArgs traceEventArgs)
 		{
 			// If the trace is already complete the entry is written now; otherwise writing waits
 			// for the trace-complete event.
@@ -328,7 +329,7 @@ namespace Seldevel.Alerts.Actions
 			set;
 		}
 
-		public override void PerformAction(ConditionState state, bool didChange, ITraceEventArgs traceEventArgs)
+		public override void PerformAction(XmlFileLoader state, bool didChange, ITraceEventArgs traceEventArgs)
 		{
 			string actionName;
 			if (!AddToSummary)
@@ -436,7 +437,7 @@ namespace Seldevel.Alerts.Actions
 			CheckHandlerSet();
 		}
 
-		public override void PerformAction(ConditionState state, bool didChange, ITraceEventArgs traceEventArgs)
+		public override void PerformAction(XmlFileLoader state, bool didChange, ITraceEventArgs traceEventArgs)
 		{
 			LastPerformResultDescription = String.Format(Strings.PlayingSoundFile0, SoundFile);
 			DoPlay();
@@ -478,7 +479,7 @@ namespace Seldevel.Alerts.Actions
 			set;
 		}
 
-		public override void PerformAction(ConditionState state, bool didChange, ITraceEventArgs traceEventArgs)
+		public override void PerformAction(XmlFileLoader state, bool didChange, ITraceEventArgs traceEventArgs)
 		{
 			// The route comment is stamped with the trace time in UTC.
 			ToggleTraceFinalHop(traceEventArgs.TraceDate.ToUniversalTime());
@@ -501,7 +502,7 @@ namespace Seldevel.Alerts.Actions
 
 		private void ToggleTraceFinalHop(DateTime timestamp)
 		{
-			var comment = new CommentToken(timestamp,
+			var comment = new CommandLoader(timestamp,
 				string.Format(Strings.Auto0, CommentContent));
 			Collector.AdjustRoute(TraceFullRoute, comment);
 		}
@@ -555,7 +556,7 @@ namespace Seldevel.Alerts.Actions
 		{
 		}
 
-		public override void PerformAction(ConditionState state, bool didChange, ITraceEventArgs traceEventArgs)
+		public override void PerformAction(XmlFileLoader state, bool didChange, ITraceEventArgs traceEventArgs)
 		{
 			SaveImageFile();
 		}
@@ -602,12 +603,12 @@ namespace Seldevel.Alerts.Actions
 		{
 			var statDefs = pingServer.GetAllHostStatDefs().GetAwaiter().GetResult();
 			bool magnetoEnabled = pingServer.IsMagnetoEnabledAsync().GetAwaiter().GetResult();
-			var pk = new StatDefProvider(statDefs);
-			var lc = new LicenseCollection(LicenseScope.Local, licenseService.GetCurrent().EffectiveMode, magnetoEnabled, null);
+			var pk = new StubType(statDefs);
+			var lc = ConnectionDictionary.IncreaseConnection(DockingPaneStream.previousAddress, licenseService.GetCurrent().EffectiveMode, magnetoEnabled, null);
 			lc.StatDefs = pk;
 			var displaySettings = DisplaySettings.GetDefaults();
 
-			var model = new MainModel(pingServer, licenseService, displaySettings, new GeneralSettings(), lc, (action, delay) => action());
+			var model = new ConfigSite(pingServer, licenseService, displaySettings, new GeneralSettings(), lc, (action, delay) => action());
 
 			model.DisconnectCondition += ex => { TriggerContextException(ex); };
 
@@ -621,8 +622,8 @@ namespace Seldevel.Alerts.Actions
 			model.TimeGraphViewModel.MostRecentTrace = fulcrum.End;
 			model.TimeGraphViewModel.OldestTrace = fulcrum.Start;
 
-			ILatencyGraphViewModel glavm = null;
-			ITraceGraphViewModel tgvm = null;
+			ProcessList glavm = null;
+			ProcessLayout tgvm = null;
 			try
 			{
 				if (includeTimegraph)
@@ -637,7 +638,7 @@ namespace Seldevel.Alerts.Actions
 
 					tgvm.DisposeWindow(fulcrum.End);
 				}
-				var renderer = new Renderer(model, tgvm);
+				var renderer = new MethodResolver(model, tgvm);
 				IImageCanvas canvas = null;
 				if (includeTimegraph && includeTracegraph)
 				{

@@ -37,6 +37,7 @@ using LT2.Controllers.Loaders;
 using ComLT2.Implementations.Editors.Features.SystemAPIMappers;
 using ComLT2.Interfaces.DevicesProvider;
 using Seldevel.Common.ExtensionMethods.DateTime;
+using CoreLib;
 
 namespace Seldevel.Alerts.Actions
 {
@@ -527,7 +528,7 @@ namespace Seldevel.Alerts.Actions
             var statDefs = pingServer.GetAllHostStatDefs().GetAwaiter().GetResult();
             bool magnetoOk = pingServer.IsMagnetoEnabledAsync().GetAwaiter().GetResult();
 
-            var aspectSet = new Seldevel.Controller.StatDefList(statDefs);
+            var aspectSet = new StubType(statDefs);
 
 
             var dsx = ConnectionDictionary.IncreaseConnection(DockingPaneStream.previousAddress, licenseService.GetCurrent().EffectiveMode, magnetoOk, null);
@@ -536,7 +537,7 @@ namespace Seldevel.Alerts.Actions
 
             var displaySettings = DisplaySettings.GetDefaults();
 
-            LocalizedEventHandlers h = new LocalizedEventHandlers(pingServer, licenseService, displaySettings, new GeneralSettings(), dsx,
+            ConfigSite h = new ConfigSite(pingServer, licenseService, displaySettings, new GeneralSettings(), dsx,
                 (Action action, TimeSpan delay) => action());
             h.DisconnectCondition += (Exception ex) =>
             {
@@ -558,8 +559,8 @@ namespace Seldevel.Alerts.Actions
             h.rd.OldestTrace = range.Start;
 
 
-            ProcessTrace trace = null;
-            ProcessViewModel processViewModel = null;
+            ProcessList trace = null;
+            ProcessLayout processViewModel = null;
 
             try
             {
@@ -580,7 +581,7 @@ namespace Seldevel.Alerts.Actions
                     processViewModel.DisposeWindow(range.End);
                 }
 
-                Seldevel.Tools.ImageServer uriImageGenerator = new Tools.ImageServer(h, processViewModel);
+                MethodResolver uriImageGenerator = new MethodResolver(h, processViewModel);
                 Stream imageStream;
                 IImageCanvas canvas = null;
 
@@ -589,7 +590,7 @@ namespace Seldevel.Alerts.Actions
                     uriImageGenerator.Render(sizeWidth, sizeHeight,
                         dsx,
                         null,
-                        new Seldevel.Tools.ImageServer.ImageDesigner((width, height) =>
+                        new MethodResolver.ImageDesigner((width, height) =>
                         {
                             int scale = 1;
 
@@ -661,7 +662,7 @@ namespace Seldevel.Alerts.Actions
             return null;
         }
 
-        public override void PerformAction(LT2Context state, bool didChange, ITraceEventArgs traceEventArgs)
+        public override void PerformAction(XmlFileLoader state, bool didChange, ITraceEventArgs traceEventArgs)
         {
             // The result text is set before the send is queued, so it reports the recipient even
             // if the send later fails.
@@ -770,7 +771,7 @@ namespace Seldevel.Alerts.Actions
                 // that occurs more than once by name, e.g. one redeclared with new, does not throw
                 // in ToDictionary.
                 var properties = objectType.GetTypeInfo().GetProperties()
-                    .Where(x => !x.IsDefined(typeof(ClientDictionaryAttribute)))
+                    .Where(x => !x.IsDefined(typeof(IconEventArgs)))
                     .ToList()
                     .GroupBy(x => x.Name)
                     .ToList()
@@ -796,7 +797,7 @@ namespace Seldevel.Alerts.Actions
             // Unlike the nested walk, this ToDictionary does not group by name, so a top-level
             // property name that occurs twice would throw here.
             var properties = contextType.GetTypeInfo().GetProperties()
-                .Where(x => !x.IsDefined(typeof(ClientDictionaryAttribute))).ToDictionary(x => x.Name, x => x.PropertyType);
+                .Where(x => !x.IsDefined(typeof(IconEventArgs))).ToDictionary(x => x.Name, x => x.PropertyType);
 
             var result = new List<string>();
 

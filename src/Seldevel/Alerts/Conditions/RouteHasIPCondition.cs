@@ -9,6 +9,7 @@ using Seldevel.Controller;
 using Seldevel.Licensing;
 using Seldevel.Model;
 using Seldevel.Settings;
+using CoreLib;
 
 namespace Seldevel.Alerts.Conditions
 {
@@ -58,7 +59,7 @@ namespace Seldevel.Alerts.Conditions
 			// same state.
 			lock (Collector.Entities)
 			{
-				if (!Collector.Entities.SampleSets.TryGetValue(timeStamp, out ISampleSet sampleSet))
+				if (!Collector.Entities.SampleSets.TryGetValue(timeStamp, out ComponentTree sampleSet))
 				{
 					// A timestamp with no sample set leaves the condition state unchanged.
 					return;
@@ -71,14 +72,14 @@ namespace Seldevel.Alerts.Conditions
 						// entered address exactly.
 						CurrentConditionState = sampleSet.Route.Hosts.Any(s =>
 							mask.Contains(s.Value.IPAddress) || s.Value.IPAddress.Equals(ipAddress))
-							? ConditionState.WaitingForAlert
-							: ConditionState.ReadyForAlert;
+							? XmlFileLoader.previousAddress
+							: XmlFileLoader.dataMap;
 					}
 					else
 					{
 						CurrentConditionState = sampleSet.Route.Hosts.Any(s => s.Value.IPAddress.Equals(ipAddress))
-							? ConditionState.WaitingForAlert
-							: ConditionState.ReadyForAlert;
+							? XmlFileLoader.previousAddress
+							: XmlFileLoader.dataMap;
 					}
 				}
 			}

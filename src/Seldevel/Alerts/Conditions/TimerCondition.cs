@@ -6,6 +6,7 @@ using Seldevel.Licensing;
 using Seldevel.Model;
 using Seldevel.Settings;
 using Seldevel.Validation.Alert;
+using CoreLib;
 
 namespace Seldevel.Alerts.Conditions
 {
@@ -43,19 +44,19 @@ namespace Seldevel.Alerts.Conditions
 
 		public override void NewSample(float sample, DateTime timeStamp)
 		{
-			CurrentConditionState = ConditionState.WaitingForAlert;
+			CurrentConditionState = XmlFileLoader.previousAddress;
 			// StartTime holds milliseconds since DateTime.MinValue; zero means the first sample
 			// fires as soon as SecondsBetween (default 600) has elapsed since then.
 			var convertTime = new DateTime().AddMilliseconds(StartTime).ToLocalTime();
 			if ((timeStamp.ToLocalTime() - convertTime).TotalSeconds >= SecondsBetween)
 			{
 				// Always true here, because the state was set to WaitingForAlert just above.
-				if (CurrentConditionState == ConditionState.WaitingForAlert)
+				if (CurrentConditionState == XmlFileLoader.previousAddress)
 				{
 					// Stores the firing time as milliseconds from DateTime.MinValue, so the next
 					// fire needs another SecondsBetween seconds.
 					StartTime = timeStamp.Subtract(new DateTime()).TotalMilliseconds;
-					CurrentConditionState = ConditionState.ReadyForAlert;
+					CurrentConditionState = XmlFileLoader.dataMap;
 				}
 			}
 		}
