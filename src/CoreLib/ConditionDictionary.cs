@@ -42,7 +42,7 @@ namespace CoreLib
 				TraceHop(args);
 		}
 
-		public event HostNameResolvedHandler HostNameChanged;
+		public event ReferenceStack HostNameChanged;
 
         public void NameResolvedHandler(IHostNameResolutionArgs args)
 		{

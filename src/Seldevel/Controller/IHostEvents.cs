@@ -16,7 +16,7 @@ namespace Seldevel.Controller
         /// instead.
         /// </summary>
         event TraceHopHandler TraceHop;
-        event HostNameResolvedHandler HostNameChanged;
+        event ReferenceStack HostNameChanged;
 
         [Member(1)]
         string ContractID { get; set; }

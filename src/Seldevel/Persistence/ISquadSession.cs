@@ -3,7 +3,8 @@ namespace Seldevel.Persistence
     using Remoting;
 
     /// <summary>
-    /// A session that belongs to a squad. The store reads and writes it as its class, so no member is read through the contract.
+    /// A session that belongs to a squad. The store reads and writes it as its
+    /// class, so no member is read through the contract.
     /// </summary>
     [Contract(SemanticVersion = "0.0.1")]
     public interface ISquadSession

@@ -3,7 +3,8 @@ namespace Seldevel.Persistence
     using Remoting;
 
     /// <summary>
-    /// A summary stored with a squad. The store reads and writes it as its class, so no member is read through the contract.
+    /// A summary stored with a squad. The store reads and writes it as its
+    /// class, so no member is read through the contract.
     /// </summary>
     [Contract(SemanticVersion = "0.0.1")]
     public interface ISquadSummary

@@ -687,7 +687,7 @@ namespace Seldevel.Alerts.Actions
 			if (canvas != null)
 			{
 				using (var stream = new MemoryStream())
-				using (var fileStream = new FileStream(filepath, FileMode.Create))
+				using (var fileStream = new System.IO.FileStream(filepath, FileMode.Create))
 				{
 					canvas.GetImage().SaveAsPng(stream);
 					stream.Position = 0;
