@@ -140,8 +140,8 @@ namespace CoreLib
                     try
                     {
                         string dataKey = dataObj.ToString();
-                        // This key holds the cached frame lines that EnhancedStackTraceLines stores, so they
-                        // are not reported again as data.
+                        // This key holds the cached frame lines that EnhancedStackTraceLines
+                        // stores, so they are not reported again as data.
                         if (dataKey == EditorOptions.RegisterCommand(67210))
                         {
                             continue;
