@@ -19,18 +19,18 @@ namespace Seldevel.Controller
     public interface ICollector
     {
         // Events
-        event HostHasAlertChangedEventHandler HostHasAlertChanged;
-        event TraceHopEventHandler TraceHopEvent;
-        event CollectorStatusEventHandler StatusChanged;
-        event PersistenceModeChangedEventHandler PersistenceModeChanged;
-        event DynamicDnsModeChangedEventHandler DynamicDnsModeChanged;
-        event CommentsChangedEventHandler CommentsChanged;
-        event HostNameChangedEventHandler HostNameChanged;
-        event ConfigurationChangedEventHandler ConfigurationChanged;
-        event TraceIntervalChangedEventHandler TraceIntervalChanged;
-        event FinalHopOnlyChangedEventHandler FinalHopOnlyChanged;
-        event TargetHostChangedEventHandler TargetHostChanged;
-        event CustomColumnChangedEventHandler CustomColumnChanged;
+        event PartitionSettings HostHasAlertChanged;
+        event StubOptions TraceHopEvent;
+        event WindowConverter StatusChanged;
+        event BuilderFactory PersistenceModeChanged;
+        event TreeNodeLoader DynamicDnsModeChanged;
+        event StubResolver CommentsChanged;
+        event ReferenceStack HostNameChanged;
+        event DeploymentEventArgs ConfigurationChanged;
+        event TreeNodeAttribute TraceIntervalChanged;
+        event BookmarkScope FinalHopOnlyChanged;
+        event DomainList TargetHostChanged;
+        event XmlFileProvider CustomColumnChanged;
 
         // Properties
         IHost TargetHost { get; }  // The original target to trace
@@ -79,7 +79,7 @@ namespace Seldevel.Controller
         /// <summary>
         /// A null comment means the route change is not annotated.
         /// </summary>
-        void AdjustRoute(bool showFullRoute, RouteComment comment  = null);
+        void AdjustRoute(bool showFullRoute, CommandLoader comment  = null);
         string GetConfigurationID();
         Task<string> GetConfigurationIDAsync();
         void SetTraceInterval(TimeSpan interval);
