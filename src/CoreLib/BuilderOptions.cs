@@ -2,9 +2,9 @@ namespace CoreLib
 {
     internal sealed class BuilderOptions
     {
-        internal static System.Action<Seldevel.ScriptedDOMPage.ControlHtmlElement, AngleSharp.Dom.Html.IHtmlElement, string> RegisterCommand(object reasonEnabled)
+        internal static System.Action<Seldevel.ScriptedDOMPage.ControlHtmlElement, AngleSharp.Html.Dom.IHtmlElement, string> RegisterCommand(object reasonEnabled)
         {
-            return (System.Action<Seldevel.ScriptedDOMPage.ControlHtmlElement, AngleSharp.Dom.Html.IHtmlElement, string>)reasonEnabled;
+            return (System.Action<Seldevel.ScriptedDOMPage.ControlHtmlElement, AngleSharp.Html.Dom.IHtmlElement, string>)reasonEnabled;
         }
     }
 }

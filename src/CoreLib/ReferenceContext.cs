@@ -24,8 +24,8 @@ namespace CoreLib {
       set { jsEngine = value; }
     }
 
-    private AngleSharp.Parser.Html.HtmlParser htmlParser;
-    private AngleSharp.Dom.Html.IHtmlDocument document;
+    private AngleSharp.Html.Parser.HtmlParser htmlParser;
+    private AngleSharp.Html.Dom.IHtmlDocument document;
     public event Action<Seldevel.ScriptedDOMPage.ControlHtmlElement> QuoteForm;
 
     public event Action<Seldevel.ScriptedDOMPage.ControlHtmlElement> ShowIcon;
@@ -95,7 +95,7 @@ namespace CoreLib {
       // AngleSharp queues mutation-observer callbacks on its event loop; this loop runs each
       // queued action at once on the calling thread, so observer callbacks fire while the DOM
       // change is still being made.
-      htmlParser = new AngleSharp.Parser.Html.HtmlParser(AngleSharp.Configuration.Default.With<AngleSharp.IEventLoop>(context => new SynchronousEventLoop()));
+      htmlParser = new AngleSharp.Html.Parser.HtmlParser(new AngleSharp.Html.Parser.HtmlParserOptions(), AngleSharp.BrowsingContext.New(AngleSharp.Configuration.Default.With<AngleSharp.Browser.IEventLoop>(context => new SynchronousEventLoop())));
     }
     /// <summary>
     /// Copies the renderer's current layout box onto each control; controls whose element the
@@ -160,7 +160,7 @@ namespace CoreLib {
     /// first registered control found wins.
     /// </summary>
     private Seldevel.ScriptedDOMPage.ControlHtmlElement JoinCondition(AngleSharp.Dom.INode poNode) {
-      var htmlElement = poNode as AngleSharp.Dom.Html.IHtmlElement;
+      var htmlElement = poNode as AngleSharp.Html.Dom.IHtmlElement;
       if (htmlElement != null && htmlElement.HasAttribute(EditorOptions.RegisterCommand(9523))) {
         if (controls.TryGetValue(int.Parse(htmlElement.GetAttribute(EditorOptions.RegisterCommand(9523))), out var control)) {
           return control;
@@ -185,8 +185,8 @@ namespace CoreLib {
       }
     }
     private void ResolveSolution(AngleSharp.Dom.INode node) {
-      if (node as AngleSharp.Dom.Html.IHtmlElement != null) {
-        CloseNode(node as AngleSharp.Dom.Html.IHtmlElement);
+      if (node as AngleSharp.Html.Dom.IHtmlElement != null) {
+        CloseNode(node as AngleSharp.Html.Dom.IHtmlElement);
       }
       foreach (var child in node.ChildNodes) {
         ResolveSolution(child);
@@ -197,8 +197,8 @@ namespace CoreLib {
     /// subtree is walked, so nested controls are released too.
     /// </summary>
     private void DetachConfig(AngleSharp.Dom.INode node) {
-      if (node as AngleSharp.Dom.Html.IHtmlElement != null) {
-        var htmlElement = node as AngleSharp.Dom.Html.IHtmlElement;
+      if (node as AngleSharp.Html.Dom.IHtmlElement != null) {
+        var htmlElement = node as AngleSharp.Html.Dom.IHtmlElement;
         if (htmlElement.HasAttribute(EditorOptions.RegisterCommand(9523))) {
           if (controls.TryGetValue(int.Parse(htmlElement.GetAttribute(EditorOptions.RegisterCommand(9523))), out var control)) {
             control.TriggerRemovedFromDom();
@@ -230,7 +230,7 @@ namespace CoreLib {
             }
           }
         } else if (pj.Type == EditorOptions.RegisterCommand(8615)) {
-          var poHtmlElem = pj.Target as AngleSharp.Dom.Html.IHtmlElement;
+          var poHtmlElem = pj.Target as AngleSharp.Html.Dom.IHtmlElement;
           if (poHtmlElem!=null) {
             if (poHtmlElem.HasAttribute(EditorOptions.RegisterCommand(9523))) {
               // An identifier that is not a number makes int.Parse throw here; an unknown number
@@ -247,7 +247,7 @@ namespace CoreLib {
     /// Only elements that AllocateForm maps to a control are registered; the dictionary key is the
     /// control's LiteHtmlTagIdent, so a second control with the same identifier makes Add throw.
     /// </summary>
-    private void CloseNode(AngleSharp.Dom.Html.IHtmlElement element) {
+    private void CloseNode(AngleSharp.Html.Dom.IHtmlElement element) {
       var knownControl = AllocateForm(element);
       if (knownControl != null) {
         knownControl.LiteHtmlContainer = LiteHtmlContainer;
@@ -289,8 +289,8 @@ namespace CoreLib {
     /// Input types not listed here get no control; one listed type is refused with an exception
     /// rather than left as plain HTML.
     /// </summary>
-    private Seldevel.ScriptedDOMPage.ControlHtmlElement AllocateForm(AngleSharp.Dom.Html.IHtmlElement element) {
-      var inputElem = element as AngleSharp.Dom.Html.IHtmlInputElement;
+    private Seldevel.ScriptedDOMPage.ControlHtmlElement AllocateForm(AngleSharp.Html.Dom.IHtmlElement element) {
+      var inputElem = element as AngleSharp.Html.Dom.IHtmlInputElement;
       if (inputElem != null) {
         string inputType = inputElem.Type;
         if (inputType == EditorOptions.RegisterCommand(915)
@@ -316,15 +316,15 @@ namespace CoreLib {
         }
         return null;
       }
-      if (element as AngleSharp.Dom.Html.IHtmlTextAreaElement != null) {
+      if (element as AngleSharp.Html.Dom.IHtmlTextAreaElement != null) {
         //<textarea>
         return new Seldevel.ScriptedDOMPage.TextBoxControlHtmlElement(element, dispatcher);
       }
-      if (element as AngleSharp.Dom.Html.IHtmlSelectElement != null) {
+      if (element as AngleSharp.Html.Dom.IHtmlSelectElement != null) {
         //<select>
         return new Seldevel.ScriptedDOMPage.SelectControlHtmlElement(element, dispatcher);
       }
-      if (element as AngleSharp.Dom.Html.IHtmlButtonElement != null) {
+      if (element as AngleSharp.Html.Dom.IHtmlButtonElement != null) {
         return new Seldevel.ScriptedDOMPage.ButtonControlHtmlElement(element, dispatcher);
       }
       return null;
@@ -439,11 +439,11 @@ namespace CoreLib {
     /// Runs every queued action inline and at once, so there is nothing left to cancel, shut down
     /// or spin, and the returned handle always reports completion.
     /// </summary>
-    private class SynchronousEventLoop: AngleSharp.IEventLoop {
+    private class SynchronousEventLoop: AngleSharp.Browser.IEventLoop {
       public void CancelAll() {
       }
 
-      public AngleSharp.ICancellable Enqueue(Action<System.Threading.CancellationToken> action, AngleSharp.TaskPriority priority) {
+      public AngleSharp.Common.ICancellable Enqueue(Action<System.Threading.CancellationToken> action, AngleSharp.Browser.TaskPriority priority) {
         action(System.Threading.CancellationToken.None);
         return new FinishedCancellable();
       }
@@ -451,7 +451,7 @@ namespace CoreLib {
       }
       public void Spin() {
       }
-      private class FinishedCancellable : AngleSharp.ICancellable
+      private class FinishedCancellable : AngleSharp.Common.ICancellable
       {
         public bool IsCompleted
         {

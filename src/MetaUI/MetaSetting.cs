@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using CoreLib;
 using CoreLib.Net;
-using CoreLib.Net.Clients;
 using Newtonsoft.Json;
 using Seldevel.Utils;
 using MAS = CoreLib.Net.MagHubShared;

@@ -6,9 +6,7 @@ using Newtonsoft.Json;
 using Seldevel.Controller;
 using Seldevel.Licensing;
 using Seldevel.Settings.Server;
-using Support;
 using Seldevel.Common;
-using Product.Shared;
 using MagHubShared;
 using System.Net.Http;
 

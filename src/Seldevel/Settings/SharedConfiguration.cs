@@ -9,7 +9,6 @@ using Seldevel.Common;
 using Seldevel.Controller;
 using Seldevel.Settings.Server;
 using System.Globalization;
-using Seldevel.Logging;
 
 namespace Seldevel.Settings
 {
@@ -254,7 +253,7 @@ namespace Seldevel.Settings
                     // set implicit default (only if an explicit match is not found)
                     value = attr.DefaultValue;
                 }
-                else if (attr.Platform == Environment.ProductInfo.ProductOS)
+                else if (attr.Platform == CoreLib.PageInvoker.ProductInfo.ProductOS)
                 {
                     // set explicit default and stop looking
                     value = attr.DefaultValue;

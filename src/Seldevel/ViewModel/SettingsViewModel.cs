@@ -6,7 +6,6 @@ using Seldevel.Settings;
 using MetaUI;
 using Seldevel.Controller;
 using Seldevel.Licensing;
-using Seldevel.Utility;
 
 namespace Seldevel.ViewModel
 {
