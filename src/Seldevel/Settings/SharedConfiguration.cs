@@ -9,7 +9,6 @@ using Seldevel.Common;
 using Seldevel.Controller;
 using Seldevel.Settings.Server;
 using System.Globalization;
-using Seldevel.Logging;
 
 namespace Seldevel.Settings
 {
