@@ -22,7 +22,7 @@ using Microsoft.Data.Sqlite;
 using NGraphics;
 using SQLitePCL;
 using SsdpRadar;
-using WindowList;
+using static CoreLib.WindowList;
 using Seldevel.Alerts;
 using Seldevel.Alerts.Actions;
 using Seldevel.Common;
