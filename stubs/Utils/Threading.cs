@@ -47,9 +47,19 @@ namespace Utils
                 CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);
         }
 
-        public static void QuoteForm(Task task, Action<Exception> onError)
+        /// <summary>
+        /// The same observation, handing the task on so calls can be chained.
+        /// </summary>
+        public static Task QuoteForm(this Task task, Action<Exception> onError)
         {
             IncreaseConnection(task, onError);
+            return task;
+        }
+
+        public static Task<T> QuoteForm<T>(this Task<T> task, Action<Exception> onError)
+        {
+            IncreaseConnection(task, onError);
+            return task;
         }
     }
 
