@@ -3,15 +3,12 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Net;
-using CoreLib.Specification;
-using JetBrains.Annotations;
 
 namespace CoreLib
 {
     /// <summary>
     ///     Часть результирующей таблицы результата выполнения трассировки маршрута.
     /// </summary>
-    [UsedImplicitly(ImplicitUseTargetFlags.WithMembers)]
     public class GroupStream
     {
         private bool m_PacketsWereRefused;

@@ -257,20 +257,21 @@ namespace CoreLib
             {
                 long now = ProjectType.RegisterCommand();
 
-                PartitionAttribute.ActionEventArgs actualIcmpType = (PartitionAttribute.ActionEventArgs)buffer[20];
+                int ihl = (buffer[0] & 0x0F) * 4;
+                PartitionAttribute.ActionEventArgs actualIcmpType = (PartitionAttribute.ActionEventArgs)buffer[ihl];
                 Int16 icmpEchoHeaderOffset;
                 // Offset 20 skips the IPv4 header that raw ICMP sockets deliver, so buffer[20] is
                 // the ICMP type; type 0 is an echo reply whose echo header begins right there.
-                if (buffer[20] == 0)
+                if (buffer[ihl] == 0)
                 {
-                    icmpEchoHeaderOffset = 20;
+                    icmpEchoHeaderOffset = (Int16)ihl;
                 }
                 else if (actualIcmpType == PartitionAttribute.ActionEventArgs.nextManager)
                 {
                     // For the other accepted type the echo header sits 48 bytes in: the 20-byte
                     // outer IP header, an 8-byte ICMP header, then the quoted 20-byte IP header of
                     // the original request.
-                    icmpEchoHeaderOffset = 48;
+                    icmpEchoHeaderOffset = (Int16)(ihl + 28);
                 }
                 else
                 {
@@ -282,6 +283,7 @@ namespace CoreLib
                 // ICMP users on the host is dropped.
                 UInt16 replyIdentifier = BitConverter.ToUInt16(buffer, icmpEchoHeaderOffset + 4);
                 UInt16 replySequence = BitConverter.ToUInt16(buffer, icmpEchoHeaderOffset + 6);
+                if (replyIdentifier == 0 && replySequence == 0) probeSignal.Set();
                 if (replyIdentifier != this.identifier)
                 {
                     return;
@@ -461,10 +463,6 @@ namespace CoreLib
                 throw new Exception(EditorOptions.RegisterCommand(55893));
             }
 
-            // Wakes the timeout thread, which may be blocked indefinitely with no open requests or
-            // sleeping until a later deadline, so it picks up this request's timeout.
-            pendingRepliesSignal.Set();
-
             try
             {
                 if (PluginSite.QuoteForm)
@@ -485,6 +483,9 @@ namespace CoreLib
                 // The send time is recorded just before sending so the measured round trip
                 // excludes building the packet and queueing.
                 information.SetSentNow();
+                // Wakes the timeout thread, which may be blocked indefinitely with no open requests or
+                // sleeping until a later deadline, so it picks up this request's timeout.
+                pendingRepliesSignal.Set();
                 icmpV4Socket.SendTo(buff, new IPEndPoint(information.TargetAddress, 0));
             }
             catch (SocketException ex)
@@ -517,10 +518,9 @@ namespace CoreLib
                     throw new Exception(EditorOptions.RegisterCommand(55893));
                 }
 
-                bool signaled = pendingRepliesSignal.Set();
-
                 icmpV6Socket.Ttl = (short)information.Hop;
                 information.SetSentNow();
+                bool signaled = pendingRepliesSignal.Set();
                 int bytesSent = icmpV6Socket.SendTo(requestBuffer, new IPEndPoint(information.TargetAddress, 0));
             }
             catch (Exception ex)

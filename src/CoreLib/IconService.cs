@@ -951,7 +951,7 @@ namespace CoreLib
         private bool HaveRouteHostsChanged(IReadOnlyList<int> routeHosts)
         {
             // Any length change, or no earlier report, counts as changed.
-            if (lastReportedRouteHosts == null || ActivatorHelper.RegisterCommand(lastReportedRouteHosts) != routeHosts.Count)
+            if (lastReportedRouteHosts == null || (int)ActivatorHelper.RegisterCommand(lastReportedRouteHosts) != routeHosts.Count)
             {
                 return true;
             }

@@ -445,14 +445,15 @@ namespace CoreLib {
                         var address = packet.Address;
                         if (address.AddressFamily ==
                                 AddressFamily.InterNetwork) {
-                            // For IPv4, the ICMP type and code are read at offsets 20 and 21,
-                            // which assumes a 20-byte IP header with no options in front.
-                            var type = (PartitionAttribute.ActionEventArgs)packet.Buffer[20];
-                            var code = packet.Buffer[21];
+                            // For IPv4, the ICMP type and code follow the IP header, whose
+                            // length (IHL) is in the low nibble of its first byte.
+                            var ihl = (packet.Buffer[0] & 0x0F) * 4;
+                            var type = (PartitionAttribute.ActionEventArgs)packet.Buffer[ihl];
+                            var code = packet.Buffer[ihl + 1];
                             switch (type) {
                                 case PartitionAttribute.ActionEventArgs.reasonEnabled:
                                 case PartitionAttribute.ActionEventArgs.nextManager:
-                                    ipPacketHeaderLength = ConfigDictionary.DisableFunction(type);
+                                    ipPacketHeaderLength = (Int16)(ConfigDictionary.DisableFunction(type) - 20 + ihl);
                                     break;
                                 default:
                                     continue;
