@@ -249,7 +249,7 @@ namespace CoreLib
 
         public Hosts()
         {
-            EmptyHost = new FileSite(0, BasicHost.UnknownHostName, IPAddress.None);
+            EmptyHost = new FileSite(0, Seldevel.Model.BasicHost.UnknownHostName, IPAddress.None);
             byID[0] = EmptyHost;
         }
 
