@@ -17,7 +17,7 @@ namespace CoreLib
         /// Shows the entitled and running cloud session counts in the status bar; it does nothing
         /// when the cloud service is off.
         /// </summary>
-        async Task MenuItemLoader()
+        public async Task CheckStatusAndUpdateCloudConnectTraceBar()
         {
             if (!IsMagnetoEnabled())
             {
@@ -213,7 +213,7 @@ namespace CoreLib
         /// Enables the cloud service from the current licence and returns a message for the
         /// outcome.
         /// </summary>
-        async Task<string> VectorSettings(string account)
+        public async Task<string> EnableMagnetoFromLicense(string account)
         {
             try
             {
@@ -247,7 +247,7 @@ namespace CoreLib
         /// <summary>
         /// Links the configured agent and stores its name and link ID in the server settings.
         /// </summary>
-        async Task EditorLoader(Seldevel.Controller.CloudConnectAgentConfig agentConfig)
+        public async Task UpdateAgentFromConfig(Seldevel.Controller.CloudConnectAgentConfig agentConfig)
         {
             // The agent is already linked when its link ID matches the saved one, so nothing is
             // fetched or saved again.
@@ -298,8 +298,8 @@ namespace CoreLib
         /// Fetches the cluster's sentinels, sorts them and replaces the saved sentinel list with
         /// them.
         /// </summary>
-        async
-            Task<IEnumerable<ClientSentinelInfo>> ActionProvider()
+        public async
+            Task<IEnumerable<ClientSentinelInfo>> GetSentinels()
         {
             MagnetoClient client = bcb == null ? SolutionResolver.reasonEnabled : bcb.MagnetoClient;
             if (client == null)
@@ -310,10 +310,10 @@ namespace CoreLib
             var sentinels = await client.GetClusterSentinels();
             var infos = sentinels == null
                 ? ViewContext.reasonEnabled
-                : sentinels.Select(eb.reasonEnabled.ReduceControl).ToList();
+                : sentinels.Select(ClientSentinelInfo.FromSentinelInfo).ToList();
             if (infos != null)
             {
-                infos = infos.OrderBy(eb.reasonEnabled.SearchProcess).ToList();
+                infos = infos.OrderBy(info => info.Name).ToList();
                 var clientSettings = SettingStorage.GetMagHubClientSettings();
                 // The list is cleared and refilled under the settings object's lock so other
                 // threads see either the old list or the whole new one, in sorted order.

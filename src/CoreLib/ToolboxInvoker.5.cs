@@ -18,7 +18,7 @@ namespace CoreLib
         /// </summary>
         public async Task<int> GetSentinelCount() => (await GetSentinels())?.Count() ?? 0;
 
-        public async Task<bool> StartLnd(long sentinelId, string requestGuid, bool useProtocolArp, bool useProtocolSsdp, bool useProtocolSubnetPing, bool useProtocolZeroconf)
+        public async Task<bool> StartLndOnSentinel(long sentinelId, string requestGuid, bool useProtocolArp, bool useProtocolSsdp, bool useProtocolSubnetPing, bool useProtocolZeroconf)
         {
             LndRequestMessage request;
             MagnetoClient client = bcb == null ? SolutionResolver.reasonEnabled : bcb.MagnetoClient;
@@ -36,7 +36,7 @@ namespace CoreLib
             return true;
         }
 
-        public async Task<bool> StopLnd(long sentinelId, string requestGuid)
+        public async Task<bool> StopLndOnSentinel(long sentinelId, string requestGuid)
         {
             var client = bcb == null ? SolutionResolver.reasonEnabled : bcb.MagnetoClient;
             if (client == null)
@@ -106,7 +106,7 @@ namespace CoreLib
             return result;
         }
 
-        public async Task<string> SendMagicLink(string recipient, string target)
+        public async Task<string> SendSentinelMagicLink(string target, string recipient)
         {
             if (bcb == null)
             {
@@ -123,7 +123,7 @@ namespace CoreLib
             return message;
         }
 
-        public async Task<string> PingMagneto()
+        public async Task<string> TestMagnetoConfiguration(string configUrl)
         {
             var client = bcb == null ? SolutionResolver.reasonEnabled : bcb.MagnetoClient;
             if (client == null)
@@ -143,7 +143,7 @@ namespace CoreLib
             return EditorOptions.RegisterCommand(161162);
         }
 
-        public async Task<string> PingSentinel()
+        public async Task<string> TestSentinelConfiguration()
         {
             var client = bcb == null ? MenuProvider.reasonEnabled : bcb.SentinelClient;
             if (client == null)

@@ -66,7 +66,7 @@ namespace CoreLib
 
 		public event Action<Exception> ResolveSolution;
 		public event Action<Exception> DetachConfig;
-		public event Action<DriveQueue> DisposeWindow;
+		public event Action<DriveQueue> CollectorCreated;
 
 		public event TextFileSite SessionPersistenceUpdated;
 		public event ConnectionOptions SquadListUpdated;
@@ -212,7 +212,7 @@ namespace CoreLib
 			}
 		}
 
-		private Dictionary<string, Seldevel.Model.ProgressInfo> progressById = new Dictionary<string, Seldevel.Model.ProgressInfo>();
+		private Dictionary<string, Seldevel.Model.ProgressInfo> bee = new Dictionary<string, Seldevel.Model.ProgressInfo>();
 		private Dictionary<string, MenuHelper> menuHelpers = new Dictionary<string, MenuHelper>();
 		private List<DriveQueue> driveQueues = new List<DriveQueue>();
 		private AssistantOptions assistantOptions = new AssistantOptions();
@@ -223,24 +223,43 @@ namespace CoreLib
 		private AutoResetEvent driveQueueLock = new AutoResetEvent(true);
 		private readonly SettingStorage localSettingStorage;
 		private readonly OptionsSite optionsSite;
-		private readonly StubType stubType = new StubType(true);
-		private Func<MenuItemType> menuItemTypeProvider;
-		private ConnectionCollection connectionCollection;
-		private QueueService queueService;
-		private ToolboxResolver toolboxResolver;
-		private ConfigDesigner configDesigner;
-		private NetworkFactory networkFactory;
-		private static SettingStorage sharedSettingStorage;
+		private readonly StubType bea = new StubType(true);
+		private Func<MenuItemType> bed;
+		private ConnectionCollection bdm;
+		private QueueService bdn;
+		private ToolboxResolver bdo;
+		private ConfigDesigner bdp;
+		private NetworkFactory bdq;
+		private static SettingStorage bdv;
 		private MemoryDesigner memoryDesigner;
-		private SymbolStream symbolStream;
-		private ToolbarToken toolbarToken;
-		private readonly ConcurrentDictionary<string, DriveQueue> activeClientQueues = new ConcurrentDictionary<string, DriveQueue>();
-		private ComponentFactory componentFactory;
-		private ResourceFactory resourceFactory;
-		private ClientToken clientToken;
-		private MenuItemToken menuItemToken;
-		private ConcurrentDictionary<string, DriveQueue> clientQueues;
+		private SymbolStream bdr;
+		private ToolbarToken bds;
+		private readonly ConcurrentDictionary<string, DriveQueue> bdz = new ConcurrentDictionary<string, DriveQueue>();
+		private ComponentFactory bdw;
+		private ResourceFactory bdx;
+		private ClientToken bdt;
+		private MenuItemToken bdu;
+		private ConcurrentDictionary<string, DriveQueue> bdy;
 
 		public PageEventArgs bek;
+		private BuilderEventArgs bca => builderEvents;
+		private MagHubService bcb => magHubService;
+		private BookmarkDesigner bcc => bookmarkDesigner;
+		private RegistryEditor bce => registryEditor;
+		private ISquad bcf => primarySquad;
+		private ISquad bcg => secondarySquad;
+		private MemoryOptions bcl => memoryOptions;
+		private bool bcq => generatorEnabled;
+		private SettingStorage beb => localSettingStorage;
+		private OptionsSite bec => optionsSite;
+		private StubOptions bcr => SelectEmulator;
+		private QueueToken bcs => JoinCondition;
+		private EditorSet bct => DetachForm;
+		private WindowConverter bcu => CollectionStatusEvent;
+		private QueueCollection bcv => SettingsChangedEvent;
+		private TextFileSerializer bcw => CloseOutline;
+		private Action<Exception> bcy => DetachConfig;
+		private Action<DriveQueue> bcz => CollectorCreated;
+		private TextFileSite bda => SessionPersistenceUpdated;
 	}
 }
