@@ -117,6 +117,12 @@ namespace CoreLib
 				}
 			};
 
+			magHubService = new MagHubService(() => SettingStorage, EditorOptions.RegisterCommand(91065));
+			magHubService.MagnetoClientChanged += () => MagnetoClientChanged?.Invoke();
+			magHubService.MagnetoConnectionStateChanged += state => MagnetoClientConnectionChanged?.Invoke(new MagnetoClientConnectionChangedArgs { State = (int)state });
+			magHubService.SentinelConnectionStateChanged += state => SentinelClientConnectionChanged?.Invoke(new SentinelClientConnectionChangedArgs { State = (int)state });
+			magHubService.UpdateMagHubClients(false);
+
 			bookmarkDesigner = new BookmarkDesigner(lockCache, queryCollection);
 			bookmarkDesigner.RegisterCommand += new TextFileSerializer(CloseNode);
 

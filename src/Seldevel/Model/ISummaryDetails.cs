@@ -8,5 +8,10 @@ namespace Seldevel.Model
     [Contract(SemanticVersion = "0.0.1")]
     public interface ISummaryDetails
     {
+        [Member(1)]
+        string UniqueID { get; set; }
+
+        [Member(2)]
+        string Name { get; set; }
     }
 }
