@@ -267,7 +267,7 @@ namespace CoreLib
 					}
 
 					// Register in two separate events.
-					collectorEntry.SubscribeEventFirstCalled(nameof(CollectorProxy.CollectionStatusChanged), new Action<ICollectorStatusEventArgs>(args => collectorEntry.OnCollectionStatusChanged(args.NewStatus)));
+					collectorEntry.SubscribeEventFirstCalled(nameof(CollectorProxy.StatusChanged), new Action<ICollectorStatusEventArgs>(args => collectorEntry.PrintConnection(args.NewStatus)));
 					// The relays are attached before SetResult, so no caller can receive the proxy
 					// before its status and host-change handlers are in place.
 					collectorEntry.SubscribeEventFirstCalled(nameof(CollectorProxy.TargetHostChanged), new Action<ITargetHostChangedArgs>(args => collectorEntry.OnTargetHostChanged()));
@@ -807,7 +807,7 @@ namespace CoreLib
 			}
 
 			// The service call sends no collector ID.
-			DoRemoteFunction(GetMemberName(nameof(CloseCollector)), new object[]{});
+			DoRemoteFunction(GetMemberName(nameof(CloseCollector)), new object[]{ collectorID });
 		}
 		
 		public void CloseDownSquad()
@@ -918,7 +918,7 @@ namespace CoreLib
 		{
 			// The remote result is taken as a Task, and that Task is returned to the caller as
 			// received.
-			return DoRemoteFunction<Task>(GetMemberName(nameof(CheckStatusAndUpdateCloudConnectTraceBar)), new object[]{});
+			return DoRemoteFunctionAsync(GetMemberName(nameof(CheckStatusAndUpdateCloudConnectTraceBar)), new object[]{});
 		}
 
 		public ICloudConnectSessionInfo[] GetCloudConnectSessionInfos() {

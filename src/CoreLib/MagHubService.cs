@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -11,6 +12,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Seldevel.Controller;
 using Seldevel.Settings;
+using Seldevel.Settings.Server;
 
 namespace CoreLib
 {
@@ -224,7 +226,7 @@ namespace CoreLib
 					await socket.ConnectAsync(builder.Uri, timeout.Token);
 					await socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(request))), WebSocketMessageType.Text, true, timeout.Token);
 					byte[] buffer = new byte[16384];
-					StringBuilder text = new StringBuilder();
+					MemoryStream frame = new MemoryStream();
 					while (true)
 					{
 						WebSocketReceiveResult result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), timeout.Token);
@@ -232,13 +234,13 @@ namespace CoreLib
 						{
 							return null;
 						}
-						text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+						frame.Write(buffer, 0, result.Count);
 						if (!result.EndOfMessage)
 						{
 							continue;
 						}
-						MessageEnvelope reply = JsonConvert.DeserializeObject<MessageEnvelope>(text.ToString());
-						text.Clear();
+						MessageEnvelope reply = JsonConvert.DeserializeObject<MessageEnvelope>(Encoding.UTF8.GetString(frame.GetBuffer(), 0, (int)frame.Length));
+						frame.SetLength(0);
 						if (reply != null && reply.ReplyTo == request.ID)
 						{
 							return reply.Type == MessageEnvelope.ErrorType ? null : reply.Body;
