@@ -13,9 +13,6 @@ namespace CoreLib
 
         public DiskStream(string connectionString) : base(connectionString)
         {
-            // Commands are kept alive when the connection closes, so commands created by other
-            // threads are not disposed underneath them.
-            AutoDisposeCommandsOnClose = false;
         }
 
         public override SqliteCommand CreateCommand()

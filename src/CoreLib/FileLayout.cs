@@ -453,10 +453,10 @@ namespace CoreLib
         {
             return ShowIcon(sessionDbID, bucketSize, null);
         }
-        public int? CloseOutline(SqliteConnection connection, long sessionDbID, TimeSpan minimumDuration)
+        public int? CloseOutline(SqliteConnection connection, long sessionDbID, TimeSpan minimumDuration, long hostDbID = 0)
         {
             int? value = null;
-            int milliseconds = (int)minimumDuration.TotalMilliseconds;
+            long milliseconds = minimumDuration.Ticks / TimeSpan.TicksPerMillisecond * 1000;
 
             using (connection.BeginTransaction())
             {
@@ -464,6 +464,7 @@ namespace CoreLib
                 {
                     command.CommandText ="SELECT MAX(e.Timestamp) FROM Condition c INNER JOIN Collector e ON e.ConditionDbID=c.DbID WHERE c.SessionDbID=@pSessionDbID AND HostDbID=@pHostDbID AND e.Microseconds >= @pMicroseconds;";
                     command.Parameters.AddWithValue("@pSessionDbID", sessionDbID);
+                    command.Parameters.AddWithValue("@pHostDbID", hostDbID);
                     SqliteParameter pMicroseconds = command.Parameters.AddWithValue("@pMicroseconds", milliseconds);
                     object result = command.ExecuteScalar();
                     command.Parameters.Clear();
@@ -475,17 +476,18 @@ namespace CoreLib
             return value;
         }
         
-        public int ResolveSolution(SqliteCommand command, long conditionDbID, TimeSpan minimumDuration)
+        public int ResolveSolution(SqliteCommand command, long conditionDbID, TimeSpan minimumDuration, long hostDbID = 0)
         {
-            int milliseconds = (int)minimumDuration.TotalMilliseconds;
+            long milliseconds = minimumDuration.Ticks / TimeSpan.TicksPerMillisecond * 1000;
 
             command.CommandText = "SELECT MAX(e.Timestamp) FROM Condition c INNER JOIN Collector e ON e.ConditionDbID=c.DbID WHERE c.DbID=@pDbID AND HostDbID=@pHostDbID AND e.Microseconds >= @pMicroseconds;";
             SqliteParameter pDbID = command.Parameters.AddWithValue("@pDbID", conditionDbID);
             SqliteParameter pMicroseconds = command.Parameters.AddWithValue("@pMicroseconds", milliseconds);
+            command.Parameters.AddWithValue("@pHostDbID", hostDbID);
 
-            int result = command.ExecuteNonQuery();
+            object result = command.ExecuteScalar();
             command.Parameters.Clear();
-            return AspectTable.RegisterCommand(command.Connection);
+            return result == null || result == DBNull.Value ? 0 : Convert.ToInt32(result);
         }
 
         private void GetLastConditionTime(out DateTime lastTime, SqliteConnection connection)
@@ -581,8 +583,8 @@ namespace CoreLib
                         {
                             // Column 1 (HostDbID) is used as the dictionary key and column 0
                             // (ConditionDbID) as the value, so the map is grouped by host.
-                            int conditionDBAux = reader.GetInt32(1);
-                            int hostDB = reader.GetInt32(0);
+                            int conditionDBAux = reader.GetInt32(0);
+                            int hostDB = reader.GetInt32(1);
 
                             if (result.ContainsKey(conditionDBAux))
                             {
@@ -702,8 +704,8 @@ namespace CoreLib
                                 // Delete representative Outline
                                 cmd.CommandText =
                                                     @"DELETE FROM [Outline] WHERE [Outline].[DbID] IN (SELECT [OutlineDbID] FROM [Outline] INNER JOIN [HostOutline] ON [Outline].[DbID] = [HostOutline].[OutlineDbID] WHERE [SessionDbID]=@SessionDbID AND [StartTime]=@StartTime AND [EndTime]=@EndTime );";
-                                SqliteParameter paramStartProp = cmd.Parameters.Add("@StartTime", DbType.Int64);
-                                SqliteParameter paramEndProp = cmd.Parameters.Add("@EndTime", DbType.Int64);
+                                SqliteParameter paramStartProp = cmd.Parameters.Add("@StartTime", SqliteType.Integer);
+                                SqliteParameter paramEndProp = cmd.Parameters.Add("@EndTime", SqliteType.Integer);
                                 paramStartProp.Value = EmulatorProviderSelectionType.InsertToolbar(start);
                                 paramEndProp.Value = EmulatorProviderSelectionType.InsertToolbar(start + bucketSize);
 
@@ -722,14 +724,14 @@ namespace CoreLib
                                     cmd.CommandText =
                                         @"INSERT INTO [Outline] VALUES (@SessionDbID, @StartTime, @EndTime, @LatencyAverage, @LatencyMinimum, @LatencyMaximum, @SentCount, @LostCount, @Jitter, @HasStartStop, @HasNonParticipating );
 SELECT last_insert_rowid();";
-                                    SqliteParameter paramLatencyAverage = cmd.Parameters.Add("@LatencyAverage", DbType.Double);
-                                    SqliteParameter paramLatencyMinimum = cmd.Parameters.Add("@LatencyMinimum", DbType.Double);
-                                    SqliteParameter paramLatencyMaximum = cmd.Parameters.Add("@LatencyMaximum", DbType.Double);
-                                    SqliteParameter paramSentCount = cmd.Parameters.Add("@SentCount", DbType.Int32);
-                                    SqliteParameter paramLostCount = cmd.Parameters.Add("@LostCount", DbType.Int32);
-                                    SqliteParameter paramJitter = cmd.Parameters.Add("@Jitter", DbType.Double);
-                                    SqliteParameter paramHasStartStop = cmd.Parameters.Add("@HasStartStop", DbType.Int32);
-                                    SqliteParameter paramHasNonParticipating = cmd.Parameters.Add("@HasNonParticipating", DbType.Int32);
+                                    SqliteParameter paramLatencyAverage = cmd.Parameters.Add("@LatencyAverage", SqliteType.Real);
+                                    SqliteParameter paramLatencyMinimum = cmd.Parameters.Add("@LatencyMinimum", SqliteType.Real);
+                                    SqliteParameter paramLatencyMaximum = cmd.Parameters.Add("@LatencyMaximum", SqliteType.Real);
+                                    SqliteParameter paramSentCount = cmd.Parameters.Add("@SentCount", SqliteType.Integer);
+                                    SqliteParameter paramLostCount = cmd.Parameters.Add("@LostCount", SqliteType.Integer);
+                                    SqliteParameter paramJitter = cmd.Parameters.Add("@Jitter", SqliteType.Real);
+                                    SqliteParameter paramHasStartStop = cmd.Parameters.Add("@HasStartStop", SqliteType.Integer);
+                                    SqliteParameter paramHasNonParticipating = cmd.Parameters.Add("@HasNonParticipating", SqliteType.Integer);
 
                                     paramLatencyAverage.Value = emulator.LatencyAverage;
                                     paramLatencyMinimum.Value = emulator.LatencyMinimum;

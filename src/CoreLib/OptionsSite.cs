@@ -164,10 +164,10 @@ namespace CoreLib
             if (fromIndex < 0)
             {
               fromIndex = ~fromIndex;
-              fromIndex--;
 
               if (fromIndex == collector.Entities.SampleSets.Count)
                 return;
+              fromIndex--;
             }
 
             if (fromIndex > -1)

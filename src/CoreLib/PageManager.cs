@@ -685,7 +685,7 @@ namespace CoreLib
                     // retrying stops and all collected errors are thrown together.
                     if (this._errors.Contains(exception))
                     {
-                        throw new AggregateException(this._errors);
+                        throw new XmlFileFactory(this._errors);
                     }
                     this._errors.Add(exception);
                     // Each call makes at most one retry attempt; a failed retry records its error
@@ -697,7 +697,7 @@ namespace CoreLib
             {
                 // If _errors already held maxTotalGoes entries, no attempt is made and this throws
                 // at once.
-                throw new AggregateException(this._errors);
+                throw new XmlFileFactory(this._errors);
             }
         }
         private T RetryFunc<T>(Func<SqliteConnection, T> func, int maxTotalGoes = 3)
@@ -715,14 +715,14 @@ namespace CoreLib
                 {
                     this.ReportException(exception);
                     if (this._errors.Contains(exception))
-                        throw new AggregateException(this._errors);
+                        throw new XmlFileFactory(this._errors);
                     this._errors.Add(exception);
                     // One failed retry ends the loop and falls through to the throw below.
                     break;
                 }
                 return result;
             }
-            throw new AggregateException(this._errors);
+            throw new XmlFileFactory(this._errors);
         }
 
         internal delegate void WindowLayout(SqliteConnection connection);

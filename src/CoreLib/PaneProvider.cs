@@ -663,9 +663,11 @@ namespace CoreLib
                         // If a matching read-only copy already exists, it is reopened and no new
                         // page is created.
                         value = this._masterStorage.FreeFunction(value.SessionID, readOnlySession.SaveFunction, false, clone.QuoteForm, false);
+                        if (AllocateForm.TryGetValue(value.SessionID, out FunctionSettings replicaOwner)) replicaOwner.reasonEnabled = value;
                         return;
                     }
                     value = new PageManager(value.FileName, value.ShowIcon, true, DomainStream.reasonEnabled, value.SessionID);
+                    if (AllocateForm.TryGetValue(value.SessionID, out FunctionSettings pageOwner)) pageOwner.reasonEnabled = value;
                 }
             }
         }
@@ -721,7 +723,7 @@ namespace CoreLib
             try {
                 _masterStorage.Database.ResolveSolution(connection => {
                     using (var command = connection.CreateCommand()) {
-                        command.CommandText = GroupManager.RegisterCommand(EditorOptions.RegisterCommand(22722), filePath, EditorOptions.RegisterCommand(22757));
+                        command.CommandText = GroupManager.RegisterCommand(EditorOptions.RegisterCommand(22722), filePath.Replace("'", "''"), EditorOptions.RegisterCommand(22757));
                         command.ExecuteNonQuery();
 
                         command.CommandText = EditorOptions.RegisterCommand(122443);

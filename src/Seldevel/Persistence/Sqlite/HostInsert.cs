@@ -40,11 +40,12 @@ namespace Seldevel.Persistence.Sqlite
             {
                 var command = connection.CreateCommand();
                 command.CommandText = "insert into Targets(TargetID,IP,Host,Factors,Description,RepresentativeinfobyVoting) values(@HostIDParam,@IPParam,@DNSParam,'',@DescriptionParam,'')";
-                // Only @HostIDParam is bound on this new command; the other named parameters in
-                // its SQL get no value here.
                 var hostIDParam = command.Parameters.AddWithValue("@HostIDParam", HostIDParam.Value);
-                // ExecuteScalar on an insert returns no row, so this return value is not a new ID.
-                return Convert.ToInt32(command.ExecuteScalar());
+                command.Parameters.AddWithValue("@IPParam", IPParam.Value);
+                command.Parameters.AddWithValue("@DNSParam", DNSParam.Value);
+                command.Parameters.AddWithValue("@DescriptionParam", DescriptionParam.Value);
+                command.ExecuteNonQuery();
+                return AspectTable.RegisterCommand(connection);
             }
             return AspectTable.RegisterCommand(connection);
         }
