@@ -285,7 +285,7 @@ namespace CoreLib
 	/// when it is time for us to display the stats.
 	/// </summary>
 	[Remoting.HasSurrogateType(typeof(StreamStream))]
-	public class MenuItemTable : IHostStatDef
+	public class MenuItemTable : IHostStatDef, Seldevel.Common.Filter.IJSFuncStat
 	{
 		public MenuItemTable(JObject config)
 		{
@@ -320,6 +320,7 @@ namespace CoreLib
 		private readonly Jint.Engine _Engine;
 
 		private JObject Settings => _Settings;
+		public JObject SourceConfig => _Settings;
 		private readonly JObject _Settings;
 
 		private string[] StatsNeeded => _StatsNeeded;

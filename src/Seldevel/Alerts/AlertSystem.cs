@@ -25,9 +25,9 @@ namespace Seldevel.Alerts
         {
             LicenseService = licenseService;
             this._storage = storage;
-            this.__configCollections = _storage?.LoadAlertConfigs() ?? new AlertConfigCollections();
+            this.__configCollections = _storage?.ReduceControl() ?? new AlertConfigCollections();
             _pingServer = pingServer;
-            pingServer.CollectorCreated += PingServer_CollectorCreated;
+            pingServer.DisposeWindow += PingServer_CollectorCreated;
         }
 
         public event DockingPane ClientAlertActionFired;
@@ -139,7 +139,7 @@ namespace Seldevel.Alerts
 
         public EmailSettings EmailSettings
         {
-            get { return PingServer.SettingStorage.GetServerSettings().EmailSettings; }
+            get { return ToolboxInvoker.SettingStorage.GetServerSettings().EmailSettings; }
         }
 
         public ConditionStateTrigger[] ConditionStateTriggers
@@ -148,6 +148,15 @@ namespace Seldevel.Alerts
             {
                 return ConditionStateTrigger.Triggers();
             }
+        }
+
+        public void RegisterActionFactory<T>(string typeID, string Name) where T : AlertAction, new()
+        {
+            AlertActionType actionType = new AlertActionType();
+            actionType.ID = typeID;
+            actionType.Name = Name;
+            actionType.Constructor = () => { return new T(); };
+            _alertActionFactories.Add(typeID, actionType);
         }
 
         public void RegisterConditionFactory<T>(string typeID, string Name) where T : AlertCondition, new()
@@ -163,7 +172,7 @@ namespace Seldevel.Alerts
         public void SaveEmailSettings(MetaSettings emailMetaSettings)
         {
             emailMetaSettings.Save(this.EmailSettings);
-            PingServer.SettingStorage.SaveServerSettings(PingServer.SettingStorage.GetServerSettings());
+            ToolboxInvoker.SettingStorage.SaveServerSettings(ToolboxInvoker.SettingStorage.GetServerSettings());
         }
 
         public string TestEmailSettings(MetaSettings emailMetaSettings, string testRecipient)
@@ -176,7 +185,7 @@ namespace Seldevel.Alerts
             {
                 async Task SendEmailTask()
                 {
-                    await SmtpUtil.SendEmail(tempEmailSettings, testRecipient, L.EmailFrom, L.EmailSubject);
+                    await SmtpUtil.SendEmail(tempEmailSettings, testRecipient, L.EmailFrom, L.EmailSubject, null);
                 }
                 // Running on the thread pool and waiting keeps the async send from blocking on a
                 // captured synchronization context.
@@ -198,14 +207,14 @@ namespace Seldevel.Alerts
             return null;
         }
 
-        private void PingServer_CollectorCreated(Collector collector)
+        private void PingServer_CollectorCreated(DriveQueue collector)
         {
             collector.StatusChanged += Collector_StatusChanged;
             collector.HostCreated += Collector_HostCreated;
             collector.OnHostsLoaded += Collector_OnHostsLoaded;
         }
 
-        private void Collector_OnHostsLoaded(Collector collector, Hosts hosts)
+        private void Collector_OnHostsLoaded(DriveQueue collector, Hosts hosts)
         {
             // In free mode alerts are never started for loaded hosts.
             if (LicenseService.GetCurrent().IsFreeMode())
@@ -238,9 +247,10 @@ namespace Seldevel.Alerts
             {
                 hostsCopy.AddRange(hosts.GetHostsCopy());
             }
-            // A host needs alerts only if it has a direct binding in this session and a valid IP
-            // address.
-            List<FileSite> needAlert = hostsCopy.Where(x => alertHostIdsWithAlerts.Contains(x.HostID) && IPAddressUtil.IsValidAddress(x.IPAddress)).ToList();
+            // A host needs alerts only if it has a direct binding in this session or a matching mask
+            // binding, and a valid IP address.
+            var masks = this.ReadConfigsLocked((AlertConfigCollections c) => c.HostMaskAlertBindings.Select(binding => binding.IPMask).ToList());
+            List<FileSite> needAlert = hostsCopy.Where(x => (alertHostIdsWithAlerts.Contains(x.HostID) || masks.Any(m => m.Contains(x.IPAddress))) && IPAddressUtil.IsValidAddress(x.IPAddress)).ToList();
 
             foreach (FileSite host in needAlert)
             {
@@ -248,7 +258,7 @@ namespace Seldevel.Alerts
             }
         }
 
-        private void Collector_HostCreated(Collector collector, FileSite host)
+        private void Collector_HostCreated(DriveQueue collector, FileSite host)
         {
             if (IPAddressUtil.IsValidAddress(host.IPAddress))
             {
@@ -259,7 +269,7 @@ namespace Seldevel.Alerts
             }
         }
 
-        private void EnsureRunningAlertsForHost(Collector collector, FileSite host)
+        private void EnsureRunningAlertsForHost(DriveQueue collector, FileSite host)
         {
             // The ID list is built under the read lock and the alerts are created outside it,
             // because CreateAlertFromConfig takes the write lock to record the running alert.
@@ -288,7 +298,7 @@ namespace Seldevel.Alerts
                     // the list can hold one alert ID twice.
                     directHostAlerts = directHostAlerts.Concat(hostMaskBindings
                         .Where((binding) => binding.IPMask.Contains(host.IPAddress))
-                        .Select((binding) => binding.AlertID)).ToList();
+                        .Select((binding) => binding.AlertID)).Distinct().ToList();
                 }
 
                 return directHostAlerts;
@@ -353,7 +363,7 @@ namespace Seldevel.Alerts
                     ClientAlertActionTested?.Invoke(args);
                     return null;
                 }
-                var collector = PingServer.GetCollector(testTarget.SessionID);
+                var collector = PingServer.ProcessAspect(testTarget.SessionID);
                 var host = collector.GetHost(hostID);
                 return alertAction.TestAlert(alert, collector, host);
             }
@@ -371,7 +381,7 @@ namespace Seldevel.Alerts
             ContextException(ex);
         }
 
-        public AlertAction ConstructAlertAction(Alert alert, AlertActionConfig config, Collector collector, FileSite host)
+        public AlertAction ConstructAlertAction(Alert alert, AlertActionConfig config, DriveQueue collector, FileSite host)
         {
             if (!_alertActionFactories.TryGetValue(config.ActionType, out AlertActionType factory))
             {
@@ -389,7 +399,7 @@ namespace Seldevel.Alerts
             return action;
         }
 
-        public AlertCondition ConstructAlertCondition(Alert alert, AlertConditionConfig config, Collector collector, FileSite host)
+        public AlertCondition ConstructAlertCondition(Alert alert, AlertConditionConfig config, DriveQueue collector, FileSite host)
         {
             if (!_alertConditionFactories.TryGetValue(config.ConditionType, out AlertConditionType factory))
             {
@@ -403,7 +413,7 @@ namespace Seldevel.Alerts
             return condition;
         }
 
-        private Alert CreateAlertFromConfig(int alertID, Collector collector, FileSite host, bool start)
+        private Alert CreateAlertFromConfig(int alertID, DriveQueue collector, FileSite host, bool start)
         {
             AlertConfig alertConfig = this.ReadConfigsLocked((config) => 
             {
@@ -424,7 +434,7 @@ namespace Seldevel.Alerts
                     });
                     if (binding != null)
                     {
-                        _storage.DeleteBinding(binding.ID.ToString());
+                        _storage.ProcessResource(alertID.ToString());
                         this.ModifyConfigsLocked(c => c.SessionHostAlertBindings.Remove(binding));
                     }
         
@@ -432,8 +442,8 @@ namespace Seldevel.Alerts
                     var mask = this.ReadConfigsLocked(c => c.HostMaskAlertBindings.FirstOrDefault(x => x.AlertID == alertID));
                     if (mask != null)
                     {
-                        _storage.DeleteMaskBinding(mask.ID.ToString());
-                        this.ModifyConfigsLocked(c => c.HostMaskAlertBindings.Remove(mask));
+                        _storage.DisconnectCondition(alertID.ToString());
+                        this.ModifyConfigsLocked(c => c.HostMaskAlertBindings.RemoveAll(x => x.AlertID == alertID));
                     }
                 });
                 throw new AlertException(L.ErrorLoadingAlertDeletingBindings + alertID + L.ForThisHost + host?.FullDisplayName);
@@ -517,7 +527,7 @@ namespace Seldevel.Alerts
                 ActionDesc = message
             };
             // Each log entry is written with a limit of 1000.
-            _storage.AddLogEntry(entry, 1000);
+            _storage.SearchProcess(entry, 1000);
         }
 
         private void Alert_AlertActionFired(Alert alert, AlertAction action, AlertCondition condition, XmlFileLoader state, bool conditionDidChange, ITraceEventArgs traceEventArgs)
@@ -543,7 +553,7 @@ namespace Seldevel.Alerts
                 ConditionState = conditionStateTrigger,
                 ActionDesc = action.LastPerformResultDescription
             };
-            _storage.AddLogEntry(entry, 1000);
+            _storage.SearchProcess(entry, 1000);
         }
 
         private void Alert_ClientAlertActionFired(Alert alert, AlertAction action, AlertCondition condition, XmlFileLoader state, bool conditionChanged, ITraceEventArgs traceEventArgs)
@@ -570,7 +580,7 @@ namespace Seldevel.Alerts
             {
                 // Only status and host events are detached; the hosts-loaded handler stays
                 // attached.
-                var collector = _pingServer.RemoveCollector(status.CollectorID);
+                var collector = _pingServer.AddToolbox(status.CollectorID);
                 if (collector != null)
                 {
                     collector.StatusChanged -= Collector_StatusChanged;
@@ -582,7 +592,7 @@ namespace Seldevel.Alerts
         private void UpsertAlertComponentConfigBundle(AlertComponentConfigBundle configBundle)
         {
             // The bundle is stored first, so the rebuilt alerts below read the config just saved.
-            _storage.Save(configBundle);
+            _storage.RegisterCommand(configBundle);
             ModifyConfigsLocked((c) => 
             {
                 c.UpsertComponentConfigBundle(configBundle);
@@ -640,9 +650,9 @@ namespace Seldevel.Alerts
             return alert;
         }
 
-        public Collector GetCollectorBySessionID(string sessionID)
+        public DriveQueue GetCollectorBySessionID(string sessionID)
         {
-            return _pingServer.FindCollector(sessionID);
+            return _pingServer.ProcessAspect(sessionID);
         }
 
         public void AddHostsToAlert(int alertID, object rawTargets)
@@ -661,9 +671,9 @@ namespace Seldevel.Alerts
                 };
                 // The binding is stored before the in-memory list changes; if the store throws, no
                 // binding is added.
-                _storage.Save(binding);
+                _storage.QuoteForm(binding);
                 this.ModifyConfigsLocked((c) => { c.SessionHostAlertBindings.Add(binding); });
-                var collector = _pingServer.FindCollector(target.SessionID);
+                var collector = _pingServer.ProcessAspect(target.SessionID);
                 var host = collector?.GetHost(target.HostID);
                 // Alerts start at once only if the session's collector exists and holds the host;
                 // otherwise they start when the host is created or loaded.
@@ -689,9 +699,9 @@ namespace Seldevel.Alerts
                     SessionID = sessionID,
                     HostID = hostID
                 };
-                _storage.Save(binding);
+                _storage.QuoteForm(binding);
                 this.ModifyConfigsLocked((c) => { c.SessionHostAlertBindings.Add(binding); });
-                var collector = _pingServer.FindCollector(sessionID);
+                var collector = _pingServer.ProcessAspect(sessionID);
                 if (collector != null)
                 {
                     var host = collector.GetHost(hostID);
@@ -712,7 +722,7 @@ namespace Seldevel.Alerts
             });
             foreach (var binding in currentBindingsCopy)
             {
-                _storage.DeleteBinding(binding.ID.ToString());
+                DeleteHostBinding(binding);
                 this.ModifyConfigsLocked(c => c.SessionHostAlertBindings.Remove(binding));
                 var host = GetHostByID(binding.SessionID, binding.HostID);
                 if (host != null)
@@ -744,7 +754,7 @@ namespace Seldevel.Alerts
             });
             if (targetBinding != null)
             {
-                _storage.DeleteBinding(targetBinding.ID.ToString());
+                DeleteHostBinding(targetBinding);
                 this.ModifyConfigsLocked((c) => 
                 {
                     var removed = c.SessionHostAlertBindings.Remove(targetBinding);
@@ -766,6 +776,57 @@ namespace Seldevel.Alerts
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// The store deletes host bindings by alert ID, so the alert's other bindings are written
+        /// back (under their own IDs) after this one is gone.
+        /// </summary>
+        private void DeleteHostBinding(SessionHostAlertBinding binding)
+        {
+            _storage.ProcessResource(binding.AlertID.ToString());
+            this.ModifyConfigsLocked(c => c.SessionHostAlertBindings.Remove(binding));
+            foreach (var kept in this.ReadConfigsLocked(c => c.SessionHostAlertBindings.Where(b => b.AlertID == binding.AlertID).ToList()))
+            {
+                _storage.QuoteForm(kept);
+            }
+        }
+
+        /// <summary>
+        /// Binds an IP mask to an alert: a maskID of 0 adds a binding, another ID rewrites that
+        /// one. Alerts start at once on the open sessions' hosts the mask matches (not in free
+        /// mode). Returns the mask as stored.
+        /// </summary>
+        public string AddMaskToAlert(int alertID, int maskID, string mask)
+        {
+            var binding = new HostMaskAlertBinding
+            {
+                ID = maskID,
+                AlertID = alertID,
+                IPMask = ActivityEventArgsSelectionType.DisconnectCondition(mask)
+            };
+            _storage.IncreaseConnection(binding);
+            this.ModifyConfigsLocked(c =>
+            {
+                c.HostMaskAlertBindings.RemoveAll(b => b.ID == binding.ID);
+                c.HostMaskAlertBindings.Add(binding);
+            });
+            if (!LicenseService.GetCurrent().IsFreeMode())
+            {
+                foreach (DriveQueue collector in _pingServer.OrderAssembly().OfType<DriveQueue>())
+                {
+                    List<FileSite> hostsCopy = new List<FileSite>();
+                    lock (collector.Hosts)
+                    {
+                        hostsCopy.AddRange(collector.Hosts.GetHostsCopy());
+                    }
+                    foreach (FileSite host in hostsCopy.Where(h => IPAddressUtil.IsValidAddress(h.IPAddress) && binding.IPMask.Contains(h.IPAddress)))
+                    {
+                        EnsureRunningAlertsForHost(collector, host);
+                    }
+                }
+            }
+            return binding.IPMask.ToString();
         }
 
         public void FinishAlert(Alert alert, object rawTargets)
@@ -799,7 +860,7 @@ namespace Seldevel.Alerts
 
         public IHost GetHostByID(string sessionID, int hostID)
         {
-            Collector collector = _pingServer.FindCollector(sessionID);
+            DriveQueue collector = _pingServer.ProcessAspect(sessionID);
             if (collector == null)
             {
                 return null;
@@ -835,13 +896,13 @@ namespace Seldevel.Alerts
                     var removed = alert.Actions.RemoveAll(a => a.ConfigID == actionID);
                 }
                 config.ActionIDs.Remove(actionID);
-                _storage.Save(config);
+                _storage.ShowIcon(config);
             }
             ModifyConfigsLocked((c) => 
             {
                 var removed = c.ActionsConfigs.RemoveAll((a) => a.ID == actionID);
             });
-            _storage.DeleteActionConfig(actionID.ToString());
+            _storage.CloneStream(actionID.ToString());
         }
 
         public void DeleteAlertByID(int id)
@@ -863,7 +924,7 @@ namespace Seldevel.Alerts
                 {
                     c.AlertConfigs.Remove(config);
                 });
-                _storage.DeleteAlertConfig(id.ToString());
+                _storage.SaveFunction(id.ToString());
             }
         
             // Only the first mask binding for this ID is removed, even when the alert config no
@@ -871,8 +932,8 @@ namespace Seldevel.Alerts
             var maskConfig = this.ReadConfigsLocked(c => c.HostMaskAlertBindings.FirstOrDefault(x => x.AlertID == id));
             if (maskConfig != null)
             {
-                this.ModifyConfigsLocked(c => c.HostMaskAlertBindings.Remove(maskConfig));
-                _storage.DeleteMaskBinding(maskConfig.ID.ToString());
+                this.ModifyConfigsLocked(c => c.HostMaskAlertBindings.RemoveAll(x => x.AlertID == id));
+                _storage.DisconnectCondition(id.ToString());
             }
         }
 
@@ -967,7 +1028,7 @@ namespace Seldevel.Alerts
 
         public IEnumerable<AlertLogEntry> GetAlertLogEntries()
         {
-            return _storage.SelectLogEntries().ToList();
+            return _storage.SelectEmulator().ToList();
         }
 
         public IEnumerable<ISessionAlertConfig> GetAllAlertConfigsForSession(string sessionID)

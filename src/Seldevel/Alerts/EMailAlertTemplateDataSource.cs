@@ -6,8 +6,6 @@ using Seldevel.Controller;
 using System.Text;
 using Seldevel.Alerts.Conditions;
 using System;
-using Seldevel.Traces;
-using Seldevel.DataSource;
 using System.Globalization;
 using static Utils.ActivitySelectionType;
 

@@ -16,8 +16,6 @@ using Seldevel.Controller;
 using Seldevel.Licensing;
 using Seldevel.Model;
 using Seldevel.Settings;
-using Seldevel.Update;
-using Seldevel.Validation.Alert;
 using CoreLib;
 
 namespace Seldevel.Alerts.Actions
@@ -94,12 +92,12 @@ namespace Seldevel.Alerts.Actions
 
 		protected override void PerformStart()
 		{
-			(Collector as HardCollector).TraceCompleteEvent += HardCollector_TraceCompleteEvent;
+			(Collector as DriveQueue).TraceCompleteEvent += HardCollector_TraceCompleteEvent;
 		}
 
 		protected override void PerformStop()
 		{
-			(Collector as HardCollector).TraceCompleteEvent -= HardCollector_TraceCompleteEvent;
+			(Collector as DriveQueue).TraceCompleteEvent -= HardCollector_TraceCompleteEvent;
 		}
 
 		private string GetTemplatedFilePath(AlertTemplateDataSource dataSource)
@@ -125,7 +123,7 @@ namespace Seldevel.Alerts.Actions
 		private void AddTraceDataToTemplateSource(LogTemplateDataSource dataSource, ComponentTree sampleSet)
 		{
 			dataSource.TraceStarted = sampleSet.TraceDatime;
-			foreach (var hop in sampleSet.Route.Hosts)
+			foreach (var hop in sampleSet.RegisterCommand.Hosts)
 			{
 				dataSource.Route.Add(
 					new RouteHost
@@ -178,7 +176,7 @@ namespace Seldevel.Alerts.Actions
 		public override string PerformTestAlert()
 		{
 			var retVal = new JObject();
-			var ee = Collector as HardCollector;
+			var ee = Collector as DriveQueue;
 			if (ee == null)
 				throw new Exception(Strings.SoftTracesCurrentlyNotSupported);
 			var sampleSet
@@ -246,7 +244,7 @@ namespace Seldevel.Alerts.Actions
 
 		private void WriteLogEntry(ITraceEventArgs traceEventArgs)
 		{
-			var ee = Collector as HardCollector;
+			var ee = Collector as DriveQueue;
 			// Searches newest first for the sample set matching the trace date.
 			var sampleSet = ee.Entities.SampleSets.Values.Reverse().FirstOrDefault(t =>
 				t.TraceDatime.Equals(traceEventArgs.TraceDate));
@@ -511,7 +509,7 @@ namespace Seldevel.Alerts.Actions
 	public class SaveImage : AlertAction
 	{
 		public delegate IImageCanvas CreatePlatformCanvasDelegate(Size size);
-		public delegate void PP2ExportPlatformInfoDelegate(out string machineInfo, out ExportPlatform platform, out string os, out string build);
+		public delegate void PP2ExportPlatformInfoDelegate(out string machineInfo, out DiskOptions platform, out string os, out string build);
 
 		public SaveImage()
 		{

@@ -1,6 +1,4 @@
 using Jint;
-using Seldevel.Hosts;
-using Seldevel.Alerts.Scripting;
 using Seldevel.Model;
 using Seldevel.Settings;
 using System;

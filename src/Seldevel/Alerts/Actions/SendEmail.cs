@@ -204,7 +204,7 @@ namespace Seldevel.Alerts.Actions
         internal DateTime _nextRetry = DateTime.MinValue;
 
         public delegate IImageCanvas CreatePlatformCanvasDelegate(NGraphics.Size size);
-        public delegate void PP2ExportPlatformInfoDelegate(out string machineInfo, out Model.Network.SN.PP2Export.DiskOptions platform, out string os, out string build);
+        public delegate void PP2ExportPlatformInfoDelegate(out string machineInfo, out DiskOptions platform, out string os, out string build);
         [MetaSettingIgnore]
         public CreatePlatformCanvasDelegate CreatePlatformCanvas { get; set; }
 

@@ -64,20 +64,20 @@ namespace Seldevel.Alerts.Conditions
 					// A timestamp with no sample set leaves the condition state unchanged.
 					return;
 				}
-				if (Collector.Entities.Routes.Contains(sampleSet.Route))
+				if (Collector.Entities.Routes.Contains(sampleSet.RegisterCommand))
 				{
 					if (mask != null)
 					{
 						// With a mask set, a hop matches if it lies inside the mask or equals the
 						// entered address exactly.
-						CurrentConditionState = sampleSet.Route.Hosts.Any(s =>
+						CurrentConditionState = sampleSet.RegisterCommand.Hosts.Any(s =>
 							mask.Contains(s.Value.IPAddress) || s.Value.IPAddress.Equals(ipAddress))
 							? XmlFileLoader.previousAddress
 							: XmlFileLoader.dataMap;
 					}
 					else
 					{
-						CurrentConditionState = sampleSet.Route.Hosts.Any(s => s.Value.IPAddress.Equals(ipAddress))
+						CurrentConditionState = sampleSet.RegisterCommand.Hosts.Any(s => s.Value.IPAddress.Equals(ipAddress))
 							? XmlFileLoader.previousAddress
 							: XmlFileLoader.dataMap;
 					}

@@ -5,7 +5,6 @@ using Seldevel.Controller;
 using Seldevel.Licensing;
 using Seldevel.Model;
 using Seldevel.Settings;
-using Seldevel.Validation.Alert;
 using CoreLib;
 
 namespace Seldevel.Alerts.Conditions
