@@ -251,10 +251,10 @@ namespace Seldevel.Alerts.Actions
 			var dataSource = CreateLogTemplateDataSource(sampleSet);
 			if (sampleSet != null)
 			{
-				dataSource.RouteChanged = sampleSet.Route.RouteID != lastRouteID;
+				dataSource.RouteChanged = sampleSet.RegisterCommand.RouteID != lastRouteID;
 				// Updated only when a sample set is found, so a missing one does not reset the
 				// route comparison.
-				lastRouteID = sampleSet.Route.RouteID;
+				lastRouteID = sampleSet.RegisterCommand.RouteID;
 			}
 			string filePath = GetTemplatedFilePath(dataSource);
 			var entryLines = GetTemplatedEntryLines(dataSource);
