@@ -77,7 +77,7 @@ namespace Seldevel.Common
 			{ typeof(float), (i) => ((float)i).ToString(CultureInfo.InvariantCulture) },
 			{ typeof(double), (i) => ((double)i).ToString(CultureInfo.InvariantCulture) },
 			{ typeof(byte), (i) => ((byte)i).ToString(CultureInfo.InvariantCulture) },
-			{ typeof(TimeSpan), (i) => ((TimeSpan)i).ToString(dateTimeFormat, CultureInfo.InvariantCulture) },
+			{ typeof(TimeSpan), (i) => ((TimeSpan)i).ToString("c", CultureInfo.InvariantCulture) },
 			{ typeof(DateTime), (i) => ((DateTime)i).ToUniversalTime().ToString(dateTimeFormat, CultureInfo.InvariantCulture) },
 			{ typeof(List<string>), (i) => string.Join(",", (List<string>)i) }
 		};
@@ -95,7 +95,7 @@ namespace Seldevel.Common
 			{ typeof(double), (i) => double.Parse(i, CultureInfo.InvariantCulture) },
 			{ typeof(byte), (i) => byte.Parse(i, CultureInfo.InvariantCulture) },
 			{ typeof(bool), (i) => bool.Parse(i) },
-			{ typeof(TimeSpan), (i) => TimeSpan.ParseExact(i, dateTimeFormat, CultureInfo.InvariantCulture) },
+			{ typeof(TimeSpan), (i) => TimeSpan.ParseExact(i, "c", CultureInfo.InvariantCulture) },
 			{ typeof(DateTime), (i) => global::Utils.EmulatorProviderSelectionType.RegisterCommand(DateTime.ParseExact(i, dateTimeFormat, CultureInfo.InvariantCulture), DateTimeKind.Utc) },
 			{ typeof(List<string>), (i) => new List<string>(i.Split(',')) }
 		};

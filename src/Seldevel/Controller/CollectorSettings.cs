@@ -64,7 +64,7 @@ namespace Seldevel.Controller
 		[Setting(56, ProductOS.NotSpecified, true)]
 		public int PacketSize { get; set; }
 
-		private bool _firstCopy;
+		private bool _firstCopy = true;
 		private IPacketGeneratorSettings _packetGenSettings;
 
 		/// <summary>

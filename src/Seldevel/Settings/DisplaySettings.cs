@@ -228,7 +228,7 @@ namespace Seldevel.Settings
 				Changed(this);
 		}	
 
-        bool _firstCopy;
+        bool _firstCopy = true;
 
 		public override void CopyFrom(SettingsBase copyFrom)
 		{

@@ -174,9 +174,9 @@ namespace Seldevel.Settings
         {
             if (type == typeof(TimeSpan))
             {
-                // The "c" format is the constant TimeSpan form, for example "00:05:00" for five
-                // minutes.
-                DefaultValue = TimeSpan.ParseExact(defaultValue, "c", CultureInfo.InvariantCulture);
+                // The "g" format is the general TimeSpan form with days before a colon, as the
+                // defaults are written, for example "0:00:05:00.0" for five minutes.
+                DefaultValue = TimeSpan.ParseExact(defaultValue, "g", CultureInfo.InvariantCulture);
             }
             else if (type == typeof(DateTime))
             {
