@@ -47,10 +47,10 @@ namespace Seldevel.Alerts
 			{
 				StringBuilder buf = new StringBuilder();
 				buf.AppendLine("<tr>");
-				buf.AppendLine("<td>" + TimeStamp.ToLocalTime().ToString(CultureInfo.InvariantCulture) + "</ td>");
+				buf.AppendLine("<td>" + TimeStamp.ToLocalTime().ToString(CultureInfo.InvariantCulture) + "</td>");
 				foreach (var latency in LatencyValues)
 				{
-					buf.AppendLine("<td>" + latency + "</ td>");
+					buf.AppendLine("<td>" + latency + "</td>");
 				}
 				buf.AppendLine("</tr>");
 				return buf.ToString();
@@ -92,8 +92,8 @@ namespace Seldevel.Alerts
 			AlertConditionType = alertConditionConfig.ConditionType;
 
 			int quantity = 3600;
-			if (alertConditionConfig.ConfigData["seconds"] != null)
-				quantity = Convert.ToInt32(float.Parse(alertConditionConfig.ConfigData["seconds"].ToString()));
+			if (alertConditionConfig.ConfigData["SecondsToExamine"] != null)
+				quantity = Convert.ToInt32(float.Parse(alertConditionConfig.ConfigData["SecondsToExamine"].ToString()));
 
 			AlertConditionQuantity = quantity;
 		}
@@ -247,6 +247,7 @@ namespace Seldevel.Alerts
 				return;
 
 			buffer.AppendLine("<p style=\"font-size: 1.5em; font-weight: 900; color: #285F87;\">Previous Traces: </p>");
+			buffer.AppendLine("<table>");
 			buffer.AppendLine(dataSource.TracesForDisplay.First().TracesHtmlHeader());
 			foreach (var traceDisplay in dataSource.TracesForDisplay)
 			{
@@ -260,6 +261,7 @@ namespace Seldevel.Alerts
 			if (dataSource.RouteHosts != null)
 			{
 				buffer.AppendLine("<p style=\"font-size: 1.5em; font-weight: 900; color: #285F87;\">Last Sample: </p>");
+				buffer.AppendLine("<table>");
 				buffer.AppendLine("<tr>");
 				buffer.AppendLine("<th align=\"left\" width=\"20\" style=\"padding: 5px; border: 1px solid black;border-collapse: collapse;\">#</th>" +
 					"<th align=\"left\" width=\"512\" style=\"padding: 5px; border: 1px solid black;border-collapse: collapse;\">IP Address</th > " +
@@ -271,11 +273,12 @@ namespace Seldevel.Alerts
 					// Host names are HTML-encoded because they go straight into markup.
 					buffer.AppendLine(string.Format("<tr><td>{0}</td><td>{1}</td><td>{2}</td ></tr>", host.Key, host.Value.IPAddress.SearchStore(), System.Net.WebUtility.HtmlEncode(host.Value.PreferredName)));
 				}
+				buffer.AppendLine("</table>");
 			}
-			buffer.AppendLine("</table>");
 			if (dataSource.PreviousRoute != null)
 			{
-				buffer.AppendLine("<p style=\"font-size: 1.5em; font-weight: 900; color: #285F87;\">Last Sample: </p>");
+				buffer.AppendLine("<p style=\"font-size: 1.5em; font-weight: 900; color: #285F87;\">Previous Route: </p>");
+				buffer.AppendLine("<table>");
 				buffer.AppendLine("<tr>");
 				buffer.AppendLine("<th align=\"left\" width=\"20\" style=\"padding: 5px; border: 1px solid black;border-collapse: collapse;\">#</th>" +
 					"<th align=\"left\" width=\"512\" style=\"padding: 5px; border: 1px solid black;border-collapse: collapse;\">IP Address</th > " +
@@ -286,19 +289,19 @@ namespace Seldevel.Alerts
 				{
 					buffer.AppendLine(string.Format("<tr><td>{0}</td><td>{1}</td><td>{2}</td ></tr>", host.Key, host.Value.IPAddress.SearchStore(), System.Net.WebUtility.HtmlEncode(host.Value.PreferredName)));
 				}
+				buffer.AppendLine("</table>");
 			}
-			buffer.AppendLine("</table>");
 		}
 
 		private static void AddHtmlHeader(ref StringBuilder buffer)
 		{
-			buffer.AppendLine("<p><img src=\"cid:ReplacedByHubAppLogo\" width=\"96\" height=\"96\" /> </ p>");
+			buffer.AppendLine("<p><img src=\"cid:ReplacedByHubAppLogo\" width=\"96\" height=\"96\" /> </p>");
 		}
 
 		private static void AddHtmlTableStyles(ref StringBuilder buffer)
 		{
 			buffer.AppendLine("<style type = 'text/css' > ");
-			buffer.AppendLine("table { border - collapse: collapse; border: 1px solid #c1bbbb; background-color: #ffffff; width: 100 %; }");
+			buffer.AppendLine("table { border-collapse: collapse; border: 1px solid #c1bbbb; background-color: #ffffff; width: 100%; }");
 			buffer.AppendLine("th { background-color: #acafce; color: white; }");
 			buffer.AppendLine("th, td { padding: 5px; border: 1px #c1bbbb; border-collapse: collapse; }");
 			buffer.AppendLine("</style >");

@@ -614,12 +614,12 @@ namespace Seldevel.Alerts.Actions
                     ConditionFailedCount++;
                     return;
                 }
-                ConditionFailedCount = 0;
             }
 
             //the data template values must be rendered during this call, 
             //so that it uses the current context - not that of the background worker
             var restRequestItem = CreateRestRequestItem();
+            ConditionFailedCount = 0;
             _restRequestQueue.Enqueue(restRequestItem);
             // Wakes the worker; the event stays set until the worker finds the queue empty.
             _waitEvent.Set();

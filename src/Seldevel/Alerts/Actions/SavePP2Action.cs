@@ -204,9 +204,9 @@ namespace Seldevel.Alerts.Actions
             {
                 DateTime startTime = Collector.GetDataTemporals().Start;
                 DateTime endTime = Collector.GetDataTemporals().End;
-                // Start is the earlier of the data start and end minus SecondsToSave; with data
-                // from 10:00 to 10:20 and 300 seconds, the start stays 10:00.
-                DateTime start = startTime < endTime.AddSeconds(-SecondsToSave) ? startTime : endTime.AddSeconds(-SecondsToSave);
+                // Start is the later of the data start and end minus SecondsToSave; with data
+                // from 10:00 to 10:20 and 300 seconds, the start is 10:15.
+                DateTime start = startTime < endTime.AddSeconds(-SecondsToSave) ? endTime.AddSeconds(-SecondsToSave) : startTime;
                 var result = await system.PingServer.SavePP2(Collector.CollectorID, start, endTime, 10000, system.LicenseService.GetCurrent());
                 fs.Write(result, 0, result.Length);
                 fs.Flush();

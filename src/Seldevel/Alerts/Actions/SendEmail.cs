@@ -279,10 +279,6 @@ namespace Seldevel.Alerts.Actions
                     ConditionFailedCount++;
                     return;
                 }
-                // Reached only when a send goes ahead, so the count covers the alerts skipped
-                // since the last sent e-mail. It is cleared before the templates render, which
-                // leaves the data source's ConditionFailedCount unset.
-                ConditionFailedCount = 0;
             }
 
             var attachTokens = new List<AttachToken>();
@@ -295,6 +291,8 @@ namespace Seldevel.Alerts.Actions
             if (ConditionFailedCount > 0)
             {
                 templateDataSource.ConditionFailedCount = ConditionFailedCount;
+                // The count covers the alerts skipped since the last sent e-mail.
+                ConditionFailedCount = 0;
             }
 
             // The subject uses the default compiler, so attach tags in the subject produce no
@@ -438,7 +436,7 @@ namespace Seldevel.Alerts.Actions
                     licenseService,
                     templateDataSource,
                     attachToken.Token == ALERT_ATTACH_TIMEGRAPH_KEY || attachToken.Token == ALERT_ATTACH_TIMEGRAPH_AND_TRACEGRAPH_KEY,
-                    attachToken.Token == ALERT_ATTACH_TIMEGRAPH_KEY || attachToken.Token == ALERT_ATTACH_TRACEGRAPH_KEY,
+                    attachToken.Token == ALERT_ATTACH_TRACEGRAPH_KEY || attachToken.Token == ALERT_ATTACH_TIMEGRAPH_AND_TRACEGRAPH_KEY,
                     GetAttachmentFilename(templateDataSource.Collector, attachToken.Token)
                     );
             }
