@@ -27,7 +27,7 @@ namespace Seldevel.Alerts
             this._storage = storage;
             this.__configCollections = _storage?.ReduceControl() ?? new AlertConfigCollections();
             _pingServer = pingServer;
-            pingServer.DisposeWindow += PingServer_CollectorCreated;
+            pingServer.CollectorCreated += PingServer_CollectorCreated;
         }
 
         public event DockingPane ClientAlertActionFired;
