@@ -420,7 +420,7 @@ namespace CoreLib
             }
 
             // A session that already has a target may only receive recordings for that same IP.
-            if (session.ReduceControl?.IPAddress != null)
+            if (session?.ReduceControl?.IPAddress != null)
             {
                 if (!session.ReduceControl.IPAddress.Equals(targetIP))
                 {
@@ -428,7 +428,7 @@ namespace CoreLib
                 }
             }
 
-            var session_ProcCtx = session.ReduceControl;
+            var session_ProcCtx = session?.ReduceControl;
 
             var cancelToken = pInfo.CancelTokenSource.Token;
             cancelToken.ThrowIfCancellationRequested();

@@ -79,7 +79,7 @@ namespace CoreLib
 
             var traceData = new MemoryStream();
             await previousAddress.CopySolution(traceData, packetCount, left, right);
-            var buffer = traceData.GetBuffer();
+            var buffer = traceData.ToArray();
             var hash = SHA256.Create().ComputeHash(reasonEnabled);
 
             using (var aes = Aes.Create())
@@ -111,7 +111,7 @@ namespace CoreLib
                 content.Add(new StringContent(PageInvoker.RegisterCommand.Version.ToString()), EditorOptions.RegisterCommand(101012));
 
                 var targetName = previousAddress.TargetHost.PreferredName;
-                if (previousAddress.GeneralSettings.IncludeSettingsNameInTargetDesc && _license.IsProMode())
+                if (previousAddress.GeneralSettings.IncludeSettingsNameInTargetDesc && _license != null && _license.IsProMode())
                 {
                     var preferredName = previousAddress.TargetHost.PreferredName;
                     var settingsName = await previousAddress.ClearServer();

@@ -35,9 +35,9 @@ namespace CoreLib
 
             for (int i = 0; i < segments.Length; i++)
             {
-                var segment = segments[i].Split('=');
+                var segment = segments[i].Split(new[] { '=' }, 2);
 
-                // Segments without '=' are skipped, and any text after a second '=' is dropped.
+                // Segments without '=' are skipped; a value keeps any further '=' (base64 padding).
                 if (segment.Length > 1)
                 {
                     var key = WebUtility.UrlDecode(segment[0]);

@@ -474,7 +474,7 @@ namespace CoreLib
                 // Throwing and catching the exception here gives it a stack trace. An exception
                 // that was created but never thrown has none, so without this step the bundle
                 // would carry no trace.
-                throw ex;
+                if (ex.StackTrace == null) throw ex;
             }
             catch
             {

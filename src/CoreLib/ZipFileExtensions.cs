@@ -31,7 +31,7 @@ namespace CoreLib
 			// The checked cast throws for entries of 2 GB or more.
 			byte[] buffer = new byte[checked((int)zipEntry.Size)];
 			using (Stream frame = zipFile.GetInputStream(zipEntry))
-				frame.Read(buffer, 0, buffer.Length);
+				frame.ReadExactly(buffer, 0, buffer.Length);
 			return buffer;
 		}
 		public static byte[] ReadBytes(this ZipFile zipFile, string entryName)
