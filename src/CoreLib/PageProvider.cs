@@ -90,9 +90,8 @@ namespace CoreLib
 				var bytes = ShowIcon(name);
 				if (bytes == null)
 				{
-					// When ShowIcon returns null the name is not in the cache, so this indexer
-					// throws KeyNotFoundException.
-					return localResources[name];
+					// No bundle of that name: SearchProcess reports the path as not found.
+					return null;
 				}
 
                 res = new TemplateConverter(name, bytes, compressAssets);
@@ -105,7 +104,7 @@ namespace CoreLib
 
 		public byte[] SearchProcess(string path)
 		{
-			var ptr = ReduceControl(path).DisconnectCondition(path);
+			var ptr = ReduceControl(path)?.DisconnectCondition(path);
 
 			// Null and empty content are treated alike and reported with the requested path.
 			if (ptr == null || ptr.Length == 0)

@@ -180,7 +180,7 @@ public class ProcessFactory
         }
 
         // Handle straggling bit of plain text
-        if (mode  == CommandDictionary.Text && sliceStart < markerIndex) {
+        if (mode  == CommandDictionary.Text && sliceStart <= markerIndex) {
             string texto = ShowIcon(0);
             if (!string.IsNullOrEmpty(texto)) {
                 // When nothing was emitted yet, a marker at 0,0 keeps lone text mapped to the

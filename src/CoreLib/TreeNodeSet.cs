@@ -90,8 +90,8 @@ public class TreeNodeSet
 
     public void CloneStream(string msg) 
     {
-        // Whitespace-only text is dropped, so it gets no index and no script line.
-        if (!string.IsNullOrWhiteSpace(msg))
+        // Only empty text is dropped; whitespace between code blocks is output like any text.
+        if (!string.IsNullOrEmpty(msg))
         {
             strings.Add(msg);
             var index = strings.Count - 1;

@@ -128,10 +128,9 @@ namespace CoreLib
                     int pos = line.IndexOf('=');
                     if (pos > 0)
                     {
-                        // Key and value are kept untrimmed, so the spaces that " = " writes stay
-                        // on both sides.
-                        string key = line.Substring(0, pos);
-                        string value = line.Substring(pos + 1);
+                        // Trimmed, as the builder writes " = " between name and hash.
+                        string key = line.Substring(0, pos).Trim();
+                        string value = line.Substring(pos + 1).Trim();
                         signatures.Add(key, value);
                     }
                 }

@@ -109,8 +109,10 @@ namespace ScreenService
             helper.Result.WorkingStateData = request.WorkingStateData;
 
             // Output of one character or less counts as empty and the fallback page is rendered
-            // instead; if that page is also empty this recursion does not end.
-            if (String.IsNullOrEmpty(helper.Result.HTML) || helper.Result.HTML.Length <= 1)
+            // instead; an empty fallback page itself is returned as it is.
+            if ((String.IsNullOrEmpty(helper.Result.HTML) || helper.Result.HTML.Length <= 1)
+                && request.Page != CoreLib.EditorOptions.RegisterCommand(1441)
+                && request.Page != Path.Combine(CoreLib.EditorOptions.RegisterCommand(1441), CoreLib.EditorOptions.RegisterCommand(1418)))
             {
                 request.Page = CoreLib.EditorOptions.RegisterCommand(1441);
                 return GetPage(request);
