@@ -122,9 +122,8 @@ namespace CoreLib
         /// </summary>
         public bool HasData => LatencyCount > 0 && !HasNotParticipating;
         /// <summary>
-        /// This is a loss percentage relative to LatencyCount. Example: 2 lost out of 8 gives 25.
-        /// With no samples it is 100 if anything was lost, otherwise 0. It can exceed 100 if losses
-        /// outnumber samples.
+        /// This is a loss percentage of all probes, answered and lost. Example: 2 lost and 8
+        /// answered gives 20. With no samples it is 100 if anything was lost, otherwise 0.
         /// </summary>
         public float LostPacketPc
         {
@@ -139,7 +138,7 @@ namespace CoreLib
                         return 0;
                     }
                 }
-                return 100f * ((float)LostPacketCount / (float)LatencyCount);
+                return 100f * ((float)LostPacketCount / (float)(LatencyCount + LostPacketCount));
             }
         }
         /// <summary>

@@ -902,7 +902,7 @@ namespace CoreLib
                             {
                                 d.HasNotParticipating = true;
 
-                                data.AverageLatency = ConnectionScope.previousAddress;
+                                d.AverageLatency = ConnectionScope.previousAddress;
                                 d.BucketNumber = j;
                                 d.reasonEnabled = true;
                                 continue;
