@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using CoreLib;
+using Xunit;
+
+namespace Engine.Tests
+{
+	public class ScreenPageTests : IDisposable
+	{
+		private readonly string folder = Path.Combine(Path.GetTempPath(), "screen-" + Guid.NewGuid().ToString("N"));
+
+		public ScreenPageTests()
+		{
+			if (ActivatorProvider.reasonEnabled == null)
+				ActivatorProvider.reasonEnabled = "tests";
+			Directory.CreateDirectory(Path.Combine(folder, "sub"));
+		}
+
+		public void Dispose()
+		{
+			Directory.Delete(folder, true);
+		}
+
+		// Template code runs between two delimiters whose first two characters are those of the
+		// placeholder; the output function's name is written with an escaped first letter so the
+		// delimiter does not appear inside the code.
+		private static string Code(string code)
+		{
+			return "hs " + code + " hs";
+		}
+
+		private static string Escaped(string name)
+		{
+			return "\\u0068" + name.Substring(1);
+		}
+
+		[Fact]
+		public void PageScriptRendersItsHtmlThroughTheTemplateRenderer()
+		{
+			var output = Escaped(EditorOptions.RegisterCommand(7276));
+			var page = Code("var n = 2 + 3; this['" + output + "']('<b>' + n + '</b>' + greeting);");
+			var provider = new FolderPageProvider(folder);
+			provider.CloneStream += (sender, args) => { args.su = Encoding.UTF8.GetBytes(page); args.sv = true; };
+
+			var html = provider.JoinCondition("page.html", new Dictionary<string, object> { { "greeting", "hi" } });
+
+			Assert.Equal("<b>5</b>hi", html);
+		}
+
+		[Fact]
+		public void ScriptErrorIsReportedWithItsPosition()
+		{
+			var renderer = new BitmapList();
+			var error = Assert.ThrowsAny<Exception>(() =>
+				renderer.ReduceControl("page.html", Code("undefinedFunction();"), new Dictionary<string, object>(), new FolderPageProvider(folder)));
+			Assert.Contains("undefinedFunction", error.Data["_myTag"].ToString());
+		}
+
+		[Fact]
+		public void OneCharacterOfTrailingTextIsKept()
+		{
+			var set = new TreeNodeSet();
+			new ProcessFactory(new FolderPageProvider(folder), "page.html").SearchStore(Code("x") + "A", set);
+			Assert.EndsWith(EditorOptions.RegisterCommand(6196) + "0" + EditorOptions.RegisterCommand(3678), set.SaveFunction().TrimEnd());
+		}
+
+		[Fact]
+		public void BundleBuiltFromAFolderServesItsEntriesAndVerifiedReadsAreRefused()
+		{
+			File.WriteAllText(Path.Combine(folder, "sub", "page.html"), "<p>one</p>");
+			var bytes = MenuItemInfo.ShowIcon(folder, true);
+
+			var bundle = new TemplateConverter("pages", bytes, false);
+			Assert.Equal("<p>one</p>", Encoding.UTF8.GetString(bundle.DisconnectCondition("sub/page.html")));
+
+			Assert.ThrowsAny<Exception>(() => new TemplateConverter("pages", bytes, true));
+		}
+
+		[Fact]
+		public void MissingBundleIsReportedAsNotFound()
+		{
+			var provider = new FolderPageProvider(Path.Combine(folder, "missing"));
+			Assert.Throws<SymbolScope>(() => provider.SelectEmulator("page.html"));
+		}
+	}
+}
