@@ -627,7 +627,7 @@ namespace CoreLib
 				? Strings.HostColumn_Hop_DisplayName
 				: Strings.HostColumn_Trace_DisplayName;
 			// This check follows the same PinWindow rule as the caption.
-			Hint = (gridType == DockingPaneStream.PinWindow) ? Strings.HostColumn_Trace_Hint : Strings.HostColumn_Hop_Hint;
+			Hint = (gridType == DockingPaneStream.PinWindow) ? Strings.HostColumn_Hop_Hint : Strings.HostColumn_Trace_Hint;
 			CanChangeVisible = false;
 			SizeAbility = 0;
 			StatsNeeded = (gridType == DockingPaneStream.PinWindow)

@@ -259,10 +259,8 @@ namespace CoreLib
                     return string.Format(EditorOptions.ProgressTitle, st.ToString(ci.DateTimeFormat.ShortDatePattern),
                         st.ToString(ci.DateTimeFormat.ShortTimePattern));
                 }
-                // Same UTC calendar date: one date and two times. A span that crosses midnight in
-                // UTC but not in local time, or the reverse, still lands in this branch or the
-                // next by its UTC dates.
-                if (MenuItemLayout.CompareDateTimes(StartTime.Date, EndTime.Date))
+                // Same local calendar date, the date that is printed: one date and two times.
+                if (MenuItemLayout.CompareDateTimes(st.Date, et.Date))
                 {
                     return string.Format(EditorOptions.AllowDiagnosticOutput, st.ToString(ci.DateTimeFormat.ShortDatePattern), 
                         st.ToString(ci.DateTimeFormat.ShortTimePattern), et.ToString(ci.DateTimeFormat.ShortTimePattern));

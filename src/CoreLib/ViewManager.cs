@@ -850,6 +850,7 @@ namespace CoreLib
 			_collectorManager.TargetHostChanged -= CloseNode;
 			_collectorManager.SummaryRenamed -= DetachActivator;
 			_collectorManager.CollectorConfigurationChanged -= LoadEmulator;
+			_collectorManager.CollectorStatusChanged -= DetachTreeNode;
 
 			// The queue exists only once FreeFunction has run, and only then was
 			// OnSummaryItemChange subscribed.
@@ -1135,13 +1136,13 @@ namespace CoreLib
 				if (stats != null)
 				{
 					stats.SetStatDefs(ColDefs.StatDefs);
-				}
 
-				IRouteHostStat reader = stats.Stats[0];
+					IRouteHostStat reader = stats.Stats[0];
 
-				if (!float.IsNaN(reader.StatDefs.Maximum[reader, 0]))
-				{
-					writer = Math.Max(reader.StatDefs.Maximum[reader, 0], writer);
+					if (!float.IsNaN(reader.StatDefs.Maximum[reader, 0]))
+					{
+						writer = Math.Max(reader.StatDefs.Maximum[reader, 0], writer);
+					}
 				}
 			}
 
