@@ -20,6 +20,11 @@ namespace CoreLib
         public event TextFileSerializer RegisterCommand;
 
         /// <summary>
+        /// The packet generators on offer, as the pages list them.
+        /// </summary>
+        public static List<PacketGenInfo> aeu => PacketGeneratorFactory.RegisteredPacketGenerators;
+
+        /// <summary>
         /// The engine passes two callbacks here; the generator manager does not call them.
         /// </summary>
         public BookmarkDesigner(Action onActivity, Action onIdle)
