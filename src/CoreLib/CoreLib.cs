@@ -487,7 +487,6 @@ namespace CoreLib
         internal static IHost reasonEnabled;
     }
     public delegate void AddinToken(ISquad runningSquad);
-    public delegate void AspectLayout(Exception exception, String collectorID);
     public interface ISettingsService
     {
         ClientSettings RegisterCommand();
@@ -572,7 +571,6 @@ namespace CoreLib
     {
         internal static List<MetaSetting> reasonEnabled;
     }
-    public delegate IMetaStuff BookmarkTable(PacketGenInfo info, IPacketGeneratorSettings genSettings);
     internal sealed class BookmarkTree
     {
         internal static Brush reasonEnabled;
@@ -974,21 +972,6 @@ namespace CoreLib
     {
         reasonEnabled,
         previousAddress
-    }
-    /// <summary>
-    /// The number given to Remoting.Contract and Remoting.Member is part of the declared contract,
-    /// so changing it changes what the attribute carries for this member.
-    /// </summary>
-    [Remoting.Contract(1)]
-    public interface FileHelper
-    {
-        [Remoting.Member(1)]
-        Boolean ShouldUninstall
-        {
-            get;
-            set;
-        }
-
     }
     public struct FileSet
     {

@@ -157,7 +157,7 @@ namespace Seldevel.Controller
     /// </summary>
     public ClientSentinelInfo Clone()
     {
-      return ToolboxProvider.RegisterCommand(MemberwiseClone());
+      return (ClientSentinelInfo)MemberwiseClone();
     }
 
     public string GetDebugInfoString()
