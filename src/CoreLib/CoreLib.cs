@@ -815,7 +815,6 @@ namespace CoreLib
     {
         internal static ProcessList reasonEnabled;
     }
-    public delegate void DeploymentSite(PacketInformation packet);
     public delegate void DeviceDesigner(List<String> sessionIDs);
     internal sealed class DeviceManager
     {
@@ -845,20 +844,6 @@ namespace CoreLib
     public delegate String DirectorySite(RegistrySite sender, OptionsEditor row);
     public delegate void DirectoryTree(FileHelper args);
     public delegate void DiskDesigner(IRouteChangeEventArgs args);
-    /// <summary>
-    /// Members take the implicit values 0 through 6 in declared order; inserting a member shifts
-    /// every later value.
-    /// </summary>
-    public enum DiskOptions
-    {
-        reasonEnabled,
-        Magneto,
-        Alert,
-        Client,
-        Collector,
-        Ai,
-        DatabaseEmulator
-    }
     public delegate void DiskSet();
     public delegate void DockingPane(IClientAlertActionEventArgs args);
     internal sealed class DockingPaneResolver

@@ -295,7 +295,7 @@ namespace MetaUI
 			var targetType = target.GetType();
 			if (IsList(targetType, target))
 			{
-				var embeddedListType = targetType.GetProperty("Items")
+				var embeddedListType = targetType.GetProperty("Item")
 					.PropertyType;
 				var targetAsList = (IList)target;
 				if(Children == null)

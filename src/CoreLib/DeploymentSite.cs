@@ -1,0 +1,6 @@
+using Seldevel.PacketGenerator;
+
+namespace CoreLib
+{
+    public delegate void DeploymentSite(PacketInformation packet);
+}
