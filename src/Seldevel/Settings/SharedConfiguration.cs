@@ -351,6 +351,10 @@ namespace Seldevel.Settings
                         // JSON values.
                         parent.Add(prop.Name, new JValue(value2));
                     }
+                    else if (value2 is JToken)
+                    {
+                        parent.Add(prop.Name, ((JToken)value2).DeepClone());
+                    }
                     else if (IsList(prop.PropertyType, value2))
                     {
                         var list = new JArray();
