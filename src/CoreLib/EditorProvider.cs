@@ -22,7 +22,7 @@ namespace CoreLib
 		private DomainHelper m_LicenseLoader = new DomainHelper();
 		private BookmarkConverter m_RemoteLicenseApplied;
 		private Activity m_BundleReceived;
-		private PaneInvoker m_MessageDialog = new DialogSet();
+		private PaneInvoker m_MessageDialog = new LicenseServerClient();
 		private ConnectionSet m_UrlJumpList = new ConnectionSet();
 		private bool m_Notifications = true;
 
@@ -218,7 +218,7 @@ namespace CoreLib
 
 		public void CloseOutline(LicenseStatusMode state)
 		{
-			m_Properties.ale = state;
+			DisconnectCondition.ale = state;
 			m_Context.RegisterCommand(m_Properties);
 		}
 

@@ -126,6 +126,12 @@ namespace CoreLib
         }
 
         /// <summary>
+        /// The version as sent to the servers (DriveTree sends Version.ToString() under the same
+        /// field).
+        /// </summary>
+        public string QuoteForm => Version.ToString();
+
+        /// <summary>
         /// Returns a string representation of the version object.
         /// </summary>
         /// <returns>A user-friendly string representation of the version object.</returns>

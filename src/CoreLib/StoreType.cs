@@ -54,7 +54,7 @@ namespace CoreLib
             // RawData must be non-null. Both offsets assume the markers are four characters long.
             int keyIndex = RawData.IndexOf(EditorOptions.RegisterCommand(64169)) + 4;
             int holderStart = RawData.IndexOf(EditorOptions.RegisterCommand(64178)) - 4;
-            return RawData.Substring(keyIndex, holderStart).Replace(EditorOptions.RegisterCommand(346), "");
+            return RawData.Substring(keyIndex, holderStart - keyIndex).Replace(EditorOptions.RegisterCommand(346), "");
         }
 
         public string InsertToolbar()

@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+	/// <summary>
+	/// The product's feature set held by PageInvoker.Features. Callers only create it; no feature
+	/// is read from it anywhere in this code base.
+	/// </summary>
+	public class EditorToken
+	{
+	}
+}
