@@ -21,9 +21,13 @@ namespace CoreLib
         public PartitionCollection(string platform, string version, DateTime buildDate)
         {
             this.Platform = platform;
-            // System.Version throws on null, on text with fewer than two or more than four parts,
-            // on non-numeric parts and on negative parts.
-            Version v = new Version(version);
+            // Text that is no version (the product's own version text is hidden in this build)
+            // gives the version the engine's assembly carries.
+            Version v;
+            if (!Version.TryParse(version, out v))
+            {
+                v = typeof(PartitionCollection).Assembly.GetName().Version;
+            }
             this.Version = new Version(v.Major, v.Minor, v.Revision > 0 ? v.Revision : 0,
                 v.Build > 0 ? v.Build : 0);
             this.BuildDate = buildDate;
