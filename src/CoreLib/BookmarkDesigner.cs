@@ -14,6 +14,8 @@ namespace CoreLib
     public class BookmarkDesigner
     {
         private readonly ConcurrentDictionary<string, Action<PacketInformation>> collectors = new ConcurrentDictionary<string, Action<PacketInformation>>();
+        private readonly ConcurrentDictionary<string, Func<bool>> canTrace = new ConcurrentDictionary<string, Func<bool>>();
+        private readonly ConcurrentDictionary<string, Timer> schedules = new ConcurrentDictionary<string, Timer>();
         private readonly ConcurrentDictionary<(string, DateTime), ushort> truncatedTraces = new ConcurrentDictionary<(string, DateTime), ushort>();
         private readonly HashSet<IPacketGenerator> generators = new HashSet<IPacketGenerator>();
 
@@ -27,16 +29,30 @@ namespace CoreLib
         }
 
         /// <summary>
-        /// Answers for collectorID go to onResponse from now on.
+        /// Answers for collectorID go to onResponse from now on; its scheduled traces run only
+        /// while isTracing (when given) says so.
         /// </summary>
-        public void AddCollector(string collectorID, Action<PacketInformation> onResponse)
+        public void AddCollector(string collectorID, Action<PacketInformation> onResponse, Func<bool> isTracing = null)
         {
             collectors[collectorID] = onResponse;
+            canTrace[collectorID] = isTracing ?? (() => true);
         }
 
         public void RemoveCollector(string collectorID)
         {
             collectors.TryRemove(collectorID, out _);
+            canTrace.TryRemove(collectorID, out _);
+        }
+
+        /// <summary>
+        /// Drops the collector's scheduled trace (paused or closed).
+        /// </summary>
+        public void CancelSchedule(string collectorID)
+        {
+            if (schedules.TryRemove(collectorID, out Timer timer))
+            {
+                timer.Dispose();
+            }
         }
 
         /// <summary>
@@ -76,7 +92,8 @@ namespace CoreLib
         }
 
         /// <summary>
-        /// Runs the scheduled trace when due.
+        /// Runs the scheduled trace when due; it replaces the collector's earlier schedule, so one
+        /// chain of traces runs per collector.
         /// </summary>
         public void ShowIcon(NetworkTree schedule)
         {
@@ -85,7 +102,8 @@ namespace CoreLib
             timer = new Timer(_ =>
             {
                 timer.Dispose();
-                if (!collectors.ContainsKey(schedule.CollectorID))
+                schedules.TryRemove(new KeyValuePair<string, Timer>(schedule.CollectorID, timer));
+                if (!collectors.ContainsKey(schedule.CollectorID) || !canTrace.TryGetValue(schedule.CollectorID, out Func<bool> isTracing) || !isTracing())
                 {
                     return;
                 }
@@ -98,6 +116,13 @@ namespace CoreLib
                     RegisterCommand?.Invoke(e);
                 }
             });
+            Timer previous = null;
+            schedules.AddOrUpdate(schedule.CollectorID, timer, (id, old) =>
+            {
+                previous = old;
+                return timer;
+            });
+            previous?.Dispose();
             timer.Change(TimeSpan.FromTicks(delayTicks), Timeout.InfiniteTimeSpan);
         }
 

@@ -230,6 +230,23 @@ namespace CoreLib
         public int RegisterCommand { get; set; }
 
         /// <summary>
+        /// The hop of the host with the ID on this route.
+        /// </summary>
+        public bool QuoteForm(int hostID, out ushort hop)
+        {
+            foreach (KeyValuePair<ushort, FileSite> entry in Hosts)
+            {
+                if (entry.Value != null && entry.Value.HostID == hostID)
+                {
+                    hop = entry.Key;
+                    return true;
+                }
+            }
+            hop = 0;
+            return false;
+        }
+
+        /// <summary>
         /// A new, not yet complete route with a copy of the given route's hosts.
         /// </summary>
         public static RegistryTree IncreaseConnection(RegistryTree route)
@@ -255,9 +272,28 @@ namespace CoreLib
 
         public FileSite TargetHost { get; private set; }
 
+        /// <summary>
+        /// Hosts seen (the empty host not counted).
+        /// </summary>
+        public int Count
+        {
+            get
+            {
+                lock (byID)
+                {
+                    return byID.Count - 1;
+                }
+            }
+        }
+
         public FileSite EmptyHost { get; private set; }
 
         public event Action<FileSite> HostAdded;
+
+        /// <summary>
+        /// A host's name came back from the name lookup.
+        /// </summary>
+        public event Action<FileSite> HostNameResolved;
 
         public void SetTargetHost(FileSite host)
         {
@@ -280,6 +316,19 @@ namespace CoreLib
             }
         }
 
+        public List<FileSite> GetHostsCopy()
+        {
+            return GetHosts().ToList();
+        }
+
+        /// <summary>
+        /// The stored IDs of the hosts (0 for hosts not stored yet).
+        /// </summary>
+        public List<int> GetHostDbIDs()
+        {
+            return GetHosts().Select(h => h.DbID).ToList();
+        }
+
         public void AddHostWithKnownID(FileSite host)
         {
             lock (byID)
@@ -292,7 +341,7 @@ namespace CoreLib
 
         /// <summary>
         /// The known host for the address (one of candidates first), else a new one with the next
-        /// ID.
+        /// ID; a new host without a name gets it from the resolvers (when given) in the background.
         /// </summary>
         public FileSite GetOrAddHost(ComponentFactory resolvers, string hostName, IPAddress address, string alias, IEnumerable<FileSite> candidates)
         {
@@ -309,7 +358,26 @@ namespace CoreLib
                 byID[host.HostID] = host;
             }
             HostAdded?.Invoke(host);
+            if (resolvers != null && string.IsNullOrEmpty(hostName))
+            {
+                ResolveName(resolvers, host);
+            }
             return host;
+        }
+
+        /// <summary>
+        /// Looks the host's name up by its address; a name found replaces the host's.
+        /// </summary>
+        public void ResolveName(ComponentFactory resolvers, FileSite host)
+        {
+            TreeNodeManager.RegisterCommand(resolvers, host.IPAddress).ContinueWith(lookup =>
+            {
+                if (lookup.Status == System.Threading.Tasks.TaskStatus.RanToCompletion && !string.IsNullOrEmpty(lookup.Result))
+                {
+                    host.HostName = lookup.Result;
+                    HostNameResolved?.Invoke(host);
+                }
+            });
         }
     }
 }

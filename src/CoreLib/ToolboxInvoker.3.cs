@@ -657,7 +657,7 @@ namespace CoreLib
 
         public string[] GetRunningCollectorsIDs()
         {
-            return Collectors.Values.Where(collector => collector.DisconnectCondition()).Select(collector => collector.CloneStream()).ToArray<string>();
+            return Collectors.Values.Where(collector => collector.Status == CollectorStatus.Running).Select(collector => collector.CollectorID).ToArray<string>();
         }
 
         public async Task<string> DeleteSessionAsync(string sessionID)
@@ -741,7 +741,7 @@ namespace CoreLib
 
         public ICloudConnectSessionInfo[] GetCloudConnectSessionInfos()
         {
-            return Collectors.Values.Where(collector => collector.ProcessResource()).Select(ExitPartition).ToArray<ICloudConnectSessionInfo>();
+            return Collectors.Values.Where(collector => collector.GetPersistenceMode() == SessionPersistenceMode.PersistAndShare).Select(ExitPartition).ToArray<ICloudConnectSessionInfo>();
         }
 
         public Task<ISentinelConnectionInfo> GetSentinelConnectionInfo()

@@ -287,6 +287,14 @@ namespace Seldevel.Controller
         }
         
 
+        /// <summary>
+        /// The server's target changed: the cached target host is read again on next use.
+        /// </summary>
+        public void OnTargetHostChanged()
+        {
+            _host = null;
+        }
+
         private void OnHostNameChanged(IHostNameResolutionArgs args)
         {
             IHost host;
@@ -301,7 +309,7 @@ namespace Seldevel.Controller
 
         public void DisconnectTemplate(TimeSpan trace)
         {
-            this.DoRemoteFunction(MethodBase.GetCurrentMethod(), trace);
+            this.DoRemoteFunction(nameof(SetTraceInterval), trace);
         }
         
         public async Task<SessionPersistenceMode> GetPersistenceModeAsync()
@@ -312,6 +320,11 @@ namespace Seldevel.Controller
             // The cast has no effect, because the awaited result is already a
             // SessionPersistenceMode.
             return (SessionPersistenceMode)result;
+        }
+
+        public SessionPersistenceMode GetPersistenceMode()
+        {
+            return this.DoRemoteFunction<SessionPersistenceMode>(MethodBase.GetCurrentMethod(), null);
         }
 
         public Task SetPersistenceMode(SessionPersistenceMode newMode)
@@ -337,6 +350,19 @@ namespace Seldevel.Controller
             return this.DoRemoteFunction<bool>(MethodBase.GetCurrentMethod(), null);
         }
         
+        public CollectorStatus GetStatus()
+        {
+            var result = this.DoRemoteFunction<CollectorStatus>(MethodBase.GetCurrentMethod(), null);
+            _currentState = result;
+            return result;
+        }
+
+        public CollectorStatus Close(bool allCollectorsClosing)
+        {
+            _currentState = CollectorStatus.Closed;
+            return this.DoRemoteFunction<CollectorStatus>(MethodBase.GetCurrentMethod(), allCollectorsClosing);
+        }
+
         public CollectorStatus Pause()
         {
             // As in Start, the state is set to Paused before the server confirms it.
@@ -392,6 +418,21 @@ namespace Seldevel.Controller
             return this.DoRemoteFunction<string>(MethodBase.GetCurrentMethod(), null);
         }
 
+        public Task<string> GetConfigurationNameAsync()
+        {
+            return this.DoRemoteFunctionAsync<string>(MethodBase.GetCurrentMethod(), null);
+        }
+
+        public string GetConfigurationID()
+        {
+            return this.DoRemoteFunction<string>(MethodBase.GetCurrentMethod(), null);
+        }
+
+        public Task<string> GetConfigurationIDAsync()
+        {
+            return this.DoRemoteFunctionAsync<string>(MethodBase.GetCurrentMethod(), null);
+        }
+
         public void SetConfiguration(string configID)
         {
             this.DoRemoteFunction(MethodBase.GetCurrentMethod(), configID);
@@ -408,6 +449,11 @@ namespace Seldevel.Controller
         public Task<TimeSpan> GetTraceIntervalAsync()
         {
             return this.DoRemoteFunctionAsync<TimeSpan>(MethodBase.GetCurrentMethod(), null);
+        }
+
+        public TimeSpan GetTraceInterval()
+        {
+            return this.DoRemoteFunction<TimeSpan>(MethodBase.GetCurrentMethod(), null);
         }
 
         public void SetTraceInterval(TimeSpan interval)
@@ -492,7 +538,7 @@ namespace Seldevel.Controller
 
         public int DisconnectCondition()
         {
-            return this.DoRemoteFunction<int>(MethodBase.GetCurrentMethod(), null);
+            return this.GetTargetHost()?.HostID ?? 0;
         }
 
         public IList<IComment> GetComments()
@@ -588,6 +634,18 @@ namespace Seldevel.Controller
                                                  focusDateEnd);
         }
 
+        public bool HostHasAlert(int hostID)
+        {
+            // A value pushed by HostHasAlertChanged is used when there is one.
+            bool hasAlert;
+            if (this._hostAlertCache.TryGetValue(hostID, out hasAlert))
+            {
+                return hasAlert;
+            }
+
+            return this.DoRemoteFunction<bool>(MethodBase.GetCurrentMethod(), hostID);
+        }
+
         public void SetHostHasAlert(int hostID, bool hasAlert)
         {
             this.DoRemoteFunction(MethodBase.GetCurrentMethod(), hostID, hasAlert);
@@ -598,6 +656,21 @@ namespace Seldevel.Controller
             // An indexer write, so a repeated notification for the same host overwrites the
             // earlier value.
             this._hostAlertCache[args.HostID] = args.HasAlert;
+        }
+
+        public IRouteHostStats GetTraceStatsByHostIDs(int[] hostIDs, DateTime startDatime, DateTime endDatime, int[] StatDefIDs)
+        {
+            return this.DoRemoteFunction<IRouteHostStats>(MethodBase.GetCurrentMethod(), hostIDs, startDatime, endDatime, StatDefIDs);
+        }
+
+        public IRouteHostStats GetTraceStats(DateTime startDatime, DateTime endDatime, int[] StatDefIDs)
+        {
+            return this.DoRemoteFunction<IRouteHostStats>(MethodBase.GetCurrentMethod(), startDatime, endDatime, StatDefIDs);
+        }
+
+        public IDataPointBuckets GetDataPointBuckets(int hostID, DateTime startTime, DateTime endTime, long ticksPerPoint, bool includeJitter)
+        {
+            return this.DoRemoteFunction<IDataPointBuckets>(MethodBase.GetCurrentMethod(), hostID, startTime, endTime, ticksPerPoint, includeJitter);
         }
 
         public void PersistEntities(string progressLoaderID)
