@@ -257,16 +257,23 @@ namespace CoreLib
             {
                 long now = ProjectType.RegisterCommand();
 
-                int ihl = (buffer[0] & 0x0F) * 4;
+                // ICMPv6 sockets deliver no IP header: echo reply is type 129, time exceeded 3.
+                bool isV6 = remoteAddress.AddressFamily == AddressFamily.InterNetworkV6;
+                int ihl = isV6 ? 0 : (buffer[0] & 0x0F) * 4;
                 PartitionAttribute.ActionEventArgs actualIcmpType = (PartitionAttribute.ActionEventArgs)buffer[ihl];
                 Int16 icmpEchoHeaderOffset;
                 // Offset 20 skips the IPv4 header that raw ICMP sockets deliver, so buffer[20] is
                 // the ICMP type; type 0 is an echo reply whose echo header begins right there.
-                if (buffer[ihl] == 0)
+                if (buffer[ihl] == (isV6 ? 129 : 0))
                 {
                     icmpEchoHeaderOffset = (Int16)ihl;
                 }
-                else if (actualIcmpType == PartitionAttribute.ActionEventArgs.nextManager)
+                else if (isV6 && buffer[0] == 3)
+                {
+                    // ICMPv6 header (8) and the quoted IPv6 header (40).
+                    icmpEchoHeaderOffset = 48;
+                }
+                else if (!isV6 && actualIcmpType == PartitionAttribute.ActionEventArgs.nextManager)
                 {
                     // For the other accepted type the echo header sits 48 bytes in: the 20-byte
                     // outer IP header, an 8-byte ICMP header, then the quoted 20-byte IP header of
