@@ -487,7 +487,6 @@ namespace CoreLib
         internal static IHost reasonEnabled;
     }
     public delegate void AddinToken(ISquad runningSquad);
-    public delegate void AspectLayout(Exception exception, String collectorID);
     public interface ISettingsService
     {
         ClientSettings RegisterCommand();
@@ -572,7 +571,6 @@ namespace CoreLib
     {
         internal static List<MetaSetting> reasonEnabled;
     }
-    public delegate IMetaStuff BookmarkTable(PacketGenInfo info, IPacketGeneratorSettings genSettings);
     internal sealed class BookmarkTree
     {
         internal static Brush reasonEnabled;
@@ -817,7 +815,6 @@ namespace CoreLib
     {
         internal static ProcessList reasonEnabled;
     }
-    public delegate void DeploymentSite(PacketInformation packet);
     public delegate void DeviceDesigner(List<String> sessionIDs);
     internal sealed class DeviceManager
     {
@@ -847,20 +844,6 @@ namespace CoreLib
     public delegate String DirectorySite(RegistrySite sender, OptionsEditor row);
     public delegate void DirectoryTree(FileHelper args);
     public delegate void DiskDesigner(IRouteChangeEventArgs args);
-    /// <summary>
-    /// Members take the implicit values 0 through 6 in declared order; inserting a member shifts
-    /// every later value.
-    /// </summary>
-    public enum DiskOptions
-    {
-        reasonEnabled,
-        Magneto,
-        Alert,
-        Client,
-        Collector,
-        Ai,
-        DatabaseEmulator
-    }
     public delegate void DiskSet();
     public delegate void DockingPane(IClientAlertActionEventArgs args);
     internal sealed class DockingPaneResolver
@@ -974,21 +957,6 @@ namespace CoreLib
     {
         reasonEnabled,
         previousAddress
-    }
-    /// <summary>
-    /// The number given to Remoting.Contract and Remoting.Member is part of the declared contract,
-    /// so changing it changes what the attribute carries for this member.
-    /// </summary>
-    [Remoting.Contract(1)]
-    public interface FileHelper
-    {
-        [Remoting.Member(1)]
-        Boolean ShouldUninstall
-        {
-            get;
-            set;
-        }
-
     }
     public struct FileSet
     {
