@@ -1,3 +1,4 @@
+using System.Data;
 using Microsoft.Data.Sqlite;
 
 namespace CoreLib
@@ -22,6 +23,13 @@ namespace CoreLib
             {
                 return EditorOptions.RegisterCommand(36794);
             }
+        }
+
+        // Session and route ids under the keys the sibling queries bind them by.
+        protected override void QuoteForm()
+        {
+            this.SessionParam = ReplaceNode(EditorOptions.RegisterCommand(15417), DbType.Int64);
+            this.RouteIDParam = ReplaceNode(EditorOptions.RegisterCommand(37052), DbType.Int64);
         }
     }
 }

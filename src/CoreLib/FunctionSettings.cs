@@ -4,8 +4,9 @@ namespace CoreLib
 {
     /// <summary>
     /// One session file. This part holds the schema of the tables the plain inserts in
-    /// Seldevel.Persistence.Sqlite write (Targets, SampleSets, Comments); the other tables of a
-    /// session file are read and written only through hidden SQL, so no schema is given for them.
+    /// Seldevel.Persistence.Sqlite write and the plain selects read (Targets, SampleSets, Comments);
+    /// the other tables of a session file are read and written only through hidden SQL, so no
+    /// schema is given for them.
     /// </summary>
     public partial class FunctionSettings
     {
@@ -30,7 +31,7 @@ namespace CoreLib
 
         public static void OrderAssembly(SqliteConnection connection)
         {
-            RunSchema(connection, "create table if not exists Comments(DbID integer not null, SessionID integer not null, Value text, BeginDate integer, Type integer not null default 0, UpdateNumber integer not null default 0)");
+            RunSchema(connection, "create table if not exists Comments(DbID integer not null, SessionID integer not null, Value text, BeginDate integer, EndDate integer, Type integer not null default 0, UpdateNumber integer not null default 0)");
         }
 
         public static void SortProcess(SqliteConnection connection)
