@@ -185,6 +185,12 @@ namespace CoreLib
 
         public ProcessLayout TraceGraphViewModel { get; private set; }
 
+        public bool HasCollector => collector != null;
+
+        // The session's time settings, under the names the image actions use.
+        public StreamSettings TimeGraphViewModel => il;
+        public StreamSettings rd => il;
+
         public string SessionID => collector?.SessionID ?? null;
         
         public bool ClearPage() => collector.HasBeenPersisted();
@@ -379,7 +385,7 @@ namespace CoreLib
 
         public async Task PrintDirectory(string source, IPAddress sourceIP, string targetAddress, string targetDir, TimeSpan traceInterval, bool addSource)
         {
-            var newCollectorID = await iv.CreateNewTraceAsync(source, sourceIP, targetAddress, targetDir, traceInterval, ofs: null, addSource: addSource);
+            var newCollectorID = await iv.CreateNewTraceAsync(source, sourceIP, targetAddress, targetDir, traceInterval, newSessionID: null, autoStart: addSource);
             var newCollector = await iv.GetCollectorByIDAsync(newCollectorID);
             if (newCollector != null)
                 GeneratePackage(newCollector);
@@ -503,7 +509,7 @@ namespace CoreLib
                     toStop.CustomColumnChanged -= RemoveDomain;
                     if (stop)
                     {
-                        var status = toStop.Close(asyncClose: false);
+                        var status = toStop.Close(allCollectorsClosing: false);
                     }
                 }
             }

@@ -544,7 +544,10 @@ namespace CoreLib
             Default,
             CustomRange,
             Custom,
-            Live
+            Live,
+            // Names callers use for the same modes (MAP 3.4), matched by what each caller does in the mode.
+            previousAddress = CustomRange, dataMap = Custom, categoryEnabled = Live,
+            fixedWinSize = Default, debugPos = CustomRange, initialHosts = Custom, racePos = Live, livePos = Default
         }
     }
 }

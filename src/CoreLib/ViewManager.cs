@@ -1163,7 +1163,7 @@ namespace CoreLib
 
 		public IEnumerable<ICollector> PrintNetwork()
 		{
-			return _collectors.ReduceControl(x => x.Collector.GetStatus() != CollectorStatus.None).Select(a => a.Collector);
+			return _collectors.ReduceControl(x => x.Collector.GetStatus() != CollectorStatus.Uninitialized).Select(a => a.Collector);
 		}
 
 		public override bool RegisterCommand(string reasonEnabled, out ICollector previousAddress)

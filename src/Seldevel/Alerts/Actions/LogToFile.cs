@@ -626,7 +626,7 @@ namespace Seldevel.Alerts.Actions
 			{
 				if (includeTimegraph)
 				{
-					glavm = model.GetLatencyGraphViewModel(host);
+					glavm = model.SearchResource(host);
 					glavm.PlotPointCount = (int)sizeWidth;
 					glavm.DisableFunction(true);
 				}
@@ -640,7 +640,7 @@ namespace Seldevel.Alerts.Actions
 				IImageCanvas canvas = null;
 				if (includeTimegraph && includeTracegraph)
 				{
-					renderer.RenderView(sizeWidth, sizeHeight, lc, null,
+					renderer.RebuildBuilder(sizeWidth, sizeHeight, lc, null,
 										(w, h) =>
                                         {
                                             var scale = 1;
@@ -652,15 +652,15 @@ namespace Seldevel.Alerts.Actions
 				}
 				else if (includeTracegraph)
 				{
-					var sizeTrace = new Size(sizeWidth, renderer.GetHeight());
+					var sizeTrace = new Size(sizeWidth, renderer.CloseNode());
 					canvas = CreatePlatformCanvas(sizeTrace);
-					renderer.RenderView(canvas, sizeTrace, lc, null);
+					renderer.AttachView(canvas, sizeTrace, lc, null);
 				}
 				else if (includeTimegraph)
 				{
 					var sizeLatency = new Size(sizeWidth, sizeHeight);
 					canvas = CreatePlatformCanvas(sizeLatency);
-					renderer.RenderView(glavm, canvas, sizeLatency);
+					renderer.ClosePciture(glavm, canvas, sizeLatency);
 				}
 				return canvas;
 			}

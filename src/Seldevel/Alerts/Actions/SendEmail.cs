@@ -1,28 +1,11 @@
 using MetaUI;
 using NGraphics;
-using Seldevel.AppLibraries.WebUpdate;
 using Seldevel.Common;
-using Seldevel.Common.ExtensionMethods;
-using Seldevel.Common.Mail;
-using ComLT2.Interfaces;
 using Seldevel.Controller;
-using Seldevel.Controller.ExtensionMethods;
-using Seldevel.Diagnostics.HelpReportDistribution;
 using Seldevel.Licensing;
-using Seldevel.Licensing.ExtensionMethods;
-using Seldevel.Loaders.Reporting;
 using Seldevel.Model;
-using Seldevel.Model.Base;
-using Seldevel.Model.EventSinks;
-using Seldevel.Model.Network.SN;
-using Seldevel.Model.Network.SN.PP2Export;
-using Seldevel.Reports.AutomatedReportDistribution;
 using Seldevel.Settings;
-using Seldevel.Settings.ExtensionMethods;
-using Seldevel.Settings.Web.RestApi;
 using Seldevel.Utils;
-using LT2.Controllers.Widgets;
-using LT2.Widgets;
 using Mustache;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -33,10 +16,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
-using LT2.Controllers.Loaders;
-using ComLT2.Implementations.Editors.Features.SystemAPIMappers;
-using ComLT2.Interfaces.DevicesProvider;
-using Seldevel.Common.ExtensionMethods.DateTime;
 using CoreLib;
 
 namespace Seldevel.Alerts.Actions
@@ -51,6 +30,11 @@ namespace Seldevel.Alerts.Actions
         public const string DEFAULT_OF_LAST = "60 minutes";
         public const double DEFAULT_IMAGE_WIDTH = 1400;
         public const double DEFAULT_TIMEGRAPH_HEIGHT = 400;
+        // Attach tag names as the templates write them, e.g. {{#attach_timegraph '{...}'}}.
+        public const string ALERT_ATTACH_DATA_KEY = "attach_data";
+        public const string ALERT_ATTACH_TIMEGRAPH_KEY = "attach_timegraph";
+        public const string ALERT_ATTACH_TRACEGRAPH_KEY = "attach_tracegraph";
+        public const string ALERT_ATTACH_TIMEGRAPH_AND_TRACEGRAPH_KEY = "attach_timegraph_and_tracegraph";
 
         public SendEmail()
         {
@@ -216,7 +200,7 @@ namespace Seldevel.Alerts.Actions
 
             var attachTagDefinitions = new[]
             {
-                new AttachTagDefinition(Licensing.Model.LicenseServer.ATTACH_KEY,
+                new AttachTagDefinition(ALERT_ATTACH_DATA_KEY,
                     attachmentTokenFound),
                 new AttachTagDefinition(ALERT_ATTACH_TIMEGRAPH_KEY,
                     attachmentTokenFound),
@@ -232,7 +216,7 @@ namespace Seldevel.Alerts.Actions
             if (isHtml)
             {
                 foreach (
-                    var att in attachTagDefinitions.Where(a => a.TagName != Licensing.Model.LicenseServer.ATTACH_KEY))
+                    var att in attachTagDefinitions.Where(a => a.TagName != ALERT_ATTACH_DATA_KEY))
                 {
                     var filename = GetAttachmentFilename(Collector, att.TagName);
 
@@ -251,6 +235,18 @@ namespace Seldevel.Alerts.Actions
         }
 
         /// <summary>
+        /// File name of the attachment a tag gives for a session, e.g.
+        /// "example.com_attach_timegraph.png": the same session and tag always give the same name,
+        /// so the HTML body can point at an attachment that is made after it renders.
+        /// </summary>
+        private static string GetAttachmentFilename(ICollector collector, string tagName)
+        {
+            var target = collector?.TargetHost?.PreferredName ?? collector?.OriginalTarget ?? string.Empty;
+            var extension = tagName == ALERT_ATTACH_DATA_KEY ? ".pp2" : ".png";
+            return global::Utils.XmlFileSelectionType.GetSafeFilename(target + "_" + tagName) + extension;
+        }
+
+        /// <summary>
         /// Renders a template against the collector and host picked from the session and host ID,
         /// for example for previews. Attach tags are parsed but their tokens are discarded, so
         /// nothing is generated. This sets Collector and Host on the action as a side effect.
@@ -258,8 +254,8 @@ namespace Seldevel.Alerts.Actions
         public string RenderTemplate(string template, string sessionID, int hostID, bool isHtml, bool allowParsingFailure)
         {
             var collectorID = PingServer.GetCollectorIDBySessionID(sessionID);
-            Collector = PingServer.GetCollectorByID(collectorID);
-            Host = Collector.GetHost(hostID);
+            Collector = ControlAttribute.RegisterCommand(PingServer.GetCollectorByID(collectorID));
+            Host = Collector.GetHost(hostID) as FileSite;
 
             var compiler = CreateAttachmentFormatCompiler(isHtml,
                 f => { });
@@ -440,7 +436,7 @@ namespace Seldevel.Alerts.Actions
                     GetAttachmentFilename(templateDataSource.Collector, attachToken.Token)
                     );
             }
-            else if (attachToken.Token == Licensing.Model.LicenseServer.ATTACH_KEY)
+            else if (attachToken.Token == ALERT_ATTACH_DATA_KEY)
             {
                 string machineInfo;
                 DiskOptions platform;
@@ -487,7 +483,7 @@ namespace Seldevel.Alerts.Actions
                 var filename = $"{name}";
                 var stream = new MemoryStream();
 
-                PP2Exporter.Create().GenPP2(templateDataSource.Collector,
+                DialogTable.RegisterCommand(ControlAttribute.RegisterCommand(templateDataSource.Collector),
                     stream,
                     machineInfo,
                     platform,
@@ -585,7 +581,7 @@ namespace Seldevel.Alerts.Actions
 
                 if (includeTimegraph && includeTracegraph)
                 {
-                    uriImageGenerator.Render(sizeWidth, sizeHeight,
+                    uriImageGenerator.RebuildBuilder(sizeWidth, sizeHeight,
                         dsx,
                         null,
                         new MethodResolver.ImageDesigner((width, height) =>
@@ -603,16 +599,16 @@ namespace Seldevel.Alerts.Actions
                 {
                     // The trace-only image keeps the requested width, but its height is taken from
                     // the measured trace height, so the height parameter is not used here.
-                    var traceImageSize = new NGraphics.Size(sizeWidth, uriImageGenerator.GetMeasuredTraceHeight());
+                    var traceImageSize = new NGraphics.Size(sizeWidth, uriImageGenerator.CloseNode());
                     canvas = CreatePlatformCanvas(traceImageSize);
-                    uriImageGenerator.RenderTrace(canvas, traceImageSize, dsx, null);
+                    uriImageGenerator.AttachView(canvas, traceImageSize, dsx, null);
                 }
                 else if (includeTimegraph)
                 {
                     var size = new NGraphics.Size(sizeWidth, sizeHeight);
                     canvas = CreatePlatformCanvas(size);
 
-                    uriImageGenerator.RenderTimeGraph(trace, canvas, size);
+                    uriImageGenerator.ClosePciture(trace, canvas, size);
                 }
 
                 imageStream = new MemoryStream();
