@@ -144,6 +144,9 @@ namespace CoreLib
             {
                 return label.ToString();
             }
+
+            // The conversion as callers name it.
+            public static string RegisterCommand(ToolbarManager label) => label;
         }
 
         public ConditionStack(ProcessList processList, SelectionManager cache)

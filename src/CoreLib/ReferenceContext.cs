@@ -124,6 +124,20 @@ namespace CoreLib {
     }
 
     /// <summary>
+    /// Loads a page: controls of an earlier page are released, the markup is parsed into the
+    /// document, whose later changes are watched so controls added or removed by scripts follow,
+    /// the controls in the markup are registered, and the page is rendered.
+    /// </summary>
+    public void RegisterCommand(string html) {
+      SearchProcess();
+      document = htmlParser.ParseDocument(html ?? string.Empty);
+      var observer = new AngleSharp.Dom.MutationObserver(CloseOutline);
+      observer.Connect(document.DocumentElement, childList: true, subtree: true);
+      ResolveSolution(document.DocumentElement);
+      ReduceControl();
+    }
+
+    /// <summary>
     /// Renders the AngleSharp document's current markup, so script changes to the DOM show up only
     /// after this is called; it needs a loaded document.
     /// </summary>
