@@ -1,0 +1,148 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using CoreLib;
+using NGraphics;
+using Seldevel.Controller;
+using Seldevel.Licensing;
+using Seldevel.Model;
+using Seldevel.PacketGenerator;
+using Seldevel.Settings;
+using SkiaSharp;
+using Xunit;
+
+namespace Engine.Tests
+{
+	/// <summary>
+	/// The hop grid of a trace and its image, from samples a collector made through the scripted
+	/// test generator: hop 1 answers from a router in 5 ms, the target from hop 2 in 20 ms.
+	/// </summary>
+	[Collection("Scripted packet generator")]
+	public class ViewModelTests
+	{
+		private static readonly IPAddress Router = IPAddress.Parse("10.1.1.1");
+
+		/// <summary>
+		/// A session page with no server behind it: its time settings, columns and graph list.
+		/// </summary>
+		private sealed class SessionPage : PageInfo
+		{
+			public SessionPage(ConnectionEditor colDefs) : base(null, DisplaySettings.GetDefaults(), new GeneralSettings())
+			{
+				ColDefs = colDefs;
+				TgvmCollection = new ReferenceEventArgs(null, this, false, LicenseStatusMode.Standard);
+			}
+
+			public override ReferenceEventArgs TgvmCollection { get; protected set; }
+			public override bool RegisterCommand(string key, out ICollector collector) { collector = null; return false; }
+			public override string IncreaseConnection() => null;
+			public override void QuoteForm(string value) { }
+			public override TimeSpan ShowIcon() => TimeSpan.FromSeconds(1);
+			public override void InsertToolbar(TimeSpan value) { }
+		}
+
+		private static DriveQueue TraceThreeTimes()
+		{
+			var generator = (FileToken)PacketGeneratorFactory.GetGenerator(FileToken.reasonEnabled);
+			var collector = new DriveQueue(null, new BookmarkDesigner(null, null), null, CollectorMode.Local);
+			collector.TraceInterval = TimeSpan.FromMilliseconds(200);
+			collector.Settings.Timeout = TimeSpan.FromSeconds(1);
+			collector.Settings.PingTypeID = FileToken.reasonEnabled;
+			collector.SplitEditor("127.0.0.1", IPAddress.Loopback, "localhost");
+			var traces = 0;
+			var done = new ManualResetEventSlim();
+			collector.SearchProcess += args => { if (Interlocked.Increment(ref traces) == 3) done.Set(); };
+			generator.adu = packet => Task.Run(() =>
+			{
+				if (packet.CollectorID != collector.CollectorID)
+					return;
+				packet.SetReplyAddress(packet.Hop == 1 ? Router : packet.TargetAddress);
+				packet.SetLatency(packet.Hop == 1 ? 5f : 20f);
+				generator.DetachTreeNode(packet);
+			});
+			try
+			{
+				collector.Start();
+				Assert.True(done.Wait(TimeSpan.FromSeconds(10)), "three traces did not finish");
+			}
+			finally
+			{
+				collector.Close(false);
+				generator.adu = null;
+			}
+			return collector;
+		}
+
+		private static (SessionPage, ProcessLayout) GridOf(DriveQueue collector)
+		{
+			var colDefs = ConnectionDictionary.IncreaseConnection(DockingPaneStream.previousAddress, LicenseStatusMode.Standard, false, null);
+			colDefs.StatDefs = new StubType(new StubType(true).ShowIcon());
+			var page = new SessionPage(colDefs);
+			var range = collector.GetDataTemporals();
+			page.il.TimeGraphPeriod = TimeSpan.FromHours(1);
+			page.il.TimeGraphRightTime = range.End.AddSeconds(1);
+			var layout = new ProcessLayout(page, colDefs, null, 1f)
+			{
+				GetTargetHost = () => collector.TargetHost,
+				HostHasTimegraph = host => false
+			};
+			layout.SearchStore(collector);
+			layout.DisposeWindow(page.il.FocusRightTime);
+			return (page, layout);
+		}
+
+		[Fact]
+		public void GridRowsAreTheRouteWithItsLatencies()
+		{
+			var collector = TraceThreeTimes();
+			var (_, layout) = GridOf(collector);
+
+			var rows = layout.SaveFunction();
+			Assert.Equal(new[] { 1, 2 }, rows.Select(r => r.Hop));
+			Assert.Equal(Router, rows[0].Host.IPAddress);
+			Assert.Equal(collector.TargetHost, rows[1].Host);
+			Assert.True(layout.FinalDestinationReached);
+			Assert.Equal(5f, rows[0].Average, 3);
+			Assert.Equal(20f, rows[1].LastLatency, 3);
+			Assert.True(rows[1].TotalPacketCount >= 3);
+			Assert.Equal(0f, rows[1].PacketLoss);
+			Assert.Equal(20f, layout.MaxRouteLatency, 3);
+		}
+
+		[Fact]
+		public void TraceImageDrawsADotPerHop()
+		{
+			var collector = TraceThreeTimes();
+			var (page, layout) = GridOf(collector);
+			var renderer = new MethodResolver(page, layout);
+			var size = new Size(900, renderer.CloseNode());
+			var canvas = new ImageCanvas(size);
+			renderer.AttachView(canvas, size, page.ColDefs, null);
+
+			var png = new MemoryStream();
+			canvas.GetImage().SaveAsPng(png);
+			png.Position = 0;
+			using (var bitmap = SKBitmap.Decode(png))
+			{
+				Assert.Equal(900, bitmap.Width);
+				// The graph column marks each hop's average with a red circle (hop 1 at a quarter
+				// of the scale, hop 2 at its end), so each hop's row has red in that column.
+				for (var row = 1; row <= 2; row++)
+				{
+					var red = 0;
+					for (var x = 600; x < 900; x++)
+						for (var y = row * 22; y < row * 22 + 22; y++)
+						{
+							var pixel = bitmap.GetPixel(x, y);
+							if (pixel.Red > 150 && pixel.Green < 120 && pixel.Blue < 150)
+								red++;
+						}
+					Assert.True(red > 5, "no marker in row " + row);
+				}
+			}
+		}
+	}
+}
