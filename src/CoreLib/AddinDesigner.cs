@@ -1,0 +1,7 @@
+namespace CoreLib
+{
+    internal sealed class AddinDesigner
+    {
+        internal static TemplateInvoker reasonEnabled;
+    }
+}

@@ -1,0 +1,6 @@
+using Seldevel.Persistence;
+
+namespace CoreLib
+{
+    public delegate void AddinToken(ISquad runningSquad);
+}

@@ -1,0 +1,7 @@
+using Seldevel.Controller;
+using Seldevel.Model;
+
+namespace CoreLib
+{
+    public delegate void AssistantType(IProgressChangedEventArgs args);
+}

@@ -1,0 +1,7 @@
+namespace CoreLib
+{
+    internal sealed class ComponentDesigner
+    {
+        internal static RegistryTree reasonEnabled;
+    }
+}

@@ -1,0 +1,9 @@
+using Microsoft.Data.Sqlite;
+
+namespace CoreLib
+{
+    internal sealed class ConfigStream
+    {
+        internal static SqliteTransaction reasonEnabled;
+    }
+}

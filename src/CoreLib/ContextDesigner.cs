@@ -1,0 +1,7 @@
+namespace CoreLib
+{
+    internal sealed class ContextDesigner
+    {
+        internal static CommandLoader reasonEnabled;
+    }
+}

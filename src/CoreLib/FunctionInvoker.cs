@@ -1,0 +1,7 @@
+namespace CoreLib
+{
+    internal sealed class FunctionInvoker
+    {
+        internal static PackageService reasonEnabled;
+    }
+}

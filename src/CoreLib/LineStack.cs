@@ -1,0 +1,6 @@
+using Seldevel.Controller;
+
+namespace CoreLib
+{
+    public delegate void LineStack(ISentinelClientConnectionChangedArgs args);
+}

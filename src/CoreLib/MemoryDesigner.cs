@@ -1,0 +1,6 @@
+using Seldevel.Controller;
+
+namespace CoreLib
+{
+    public delegate void MemoryDesigner(IAggregationProcessState args);
+}
