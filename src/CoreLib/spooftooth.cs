@@ -353,6 +353,14 @@ namespace CoreLib
             get { return routes.AsReadOnly(); }
         }
 
+        public bool Contains(RegistryTree route)
+        {
+            lock (routes)
+            {
+                return routes.Contains(route);
+            }
+        }
+
         public void ShowIcon(long lastRouteId)
         {
             this.lastRouteId = lastRouteId;

@@ -21,6 +21,7 @@ namespace Seldevel.Model
         object this[IHostStatDef columnType] { get; }
 
         T GetValue<T>(FileQueue<T> columnType, T defaultValue = default(T));
+        T GetValue<T>(IHostStatDef columnType, T defaultValue = default(T));
         void SetValue<T>(FileQueue<T> columnType, T value);
     }
 }
