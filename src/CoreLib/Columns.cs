@@ -4,7 +4,6 @@ using System.Linq;
 using Newtonsoft.Json;
 using Seldevel.Controller;
 using Seldevel.Model;
-using Seldevel.Tools;
 
 namespace CoreLib
 {

@@ -4,7 +4,6 @@ using MetaUI;
 using Newtonsoft.Json.Linq;
 using Seldevel;
 using Seldevel.Licensing;
-using Seldevel.Maps;
 using Seldevel.Model;
 using Seldevel.Settings;
 

@@ -13,7 +13,6 @@ using Seldevel.Properties;
 using Utils;
 using Seldevel.Licensing;
 using MagHubClient;
-using Seldevel.AboutUs;
 using LocalizationResources;
 
 namespace CoreLib

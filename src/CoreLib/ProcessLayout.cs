@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Utils;
-using Seldevel.Client;
 using Seldevel.Controller;
 using Seldevel.Model;
 using Seldevel.Settings;
