@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Remoting;
 using Seldevel.Model;
-using Seldevel.Networking;
 
 namespace CoreLib
 {

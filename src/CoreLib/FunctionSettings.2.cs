@@ -103,14 +103,14 @@ namespace CoreLib
         public bool ConnectActivator(string sessionID, bool createNotFound)
         {
             SessionID = sessionID;
-            ContextScope stored = master.DisconnectCondition(sessionID);
+            ContextScope stored = master?.DisconnectCondition(sessionID);
             if (stored == null)
             {
                 if (!createNotFound)
                 {
                     return false;
                 }
-                master.TestXmlFile(this);
+                master?.TestXmlFile(this);
                 return true;
             }
             reopened = true;
@@ -175,7 +175,7 @@ namespace CoreLib
         /// </summary>
         public void SelectEmulator(long lastHubSampleSetID)
         {
-            master.SelectEmulator(DbID, lastHubSampleSetID);
+            master?.SelectEmulator(DbID, lastHubSampleSetID);
         }
 
         public void ProcessResource()
@@ -207,7 +207,7 @@ namespace CoreLib
         /// </summary>
         public void ClosePciture()
         {
-            SearchNetwork(master.DetachTreeNode(SessionID).ToList());
+            SearchNetwork(AllPages());
         }
 
         /// <summary>
@@ -453,7 +453,7 @@ namespace CoreLib
         /// </summary>
         public void RebuildBuilder(ConditionContext context, Hosts hosts, DateTime start, DateTime end)
         {
-            foreach (PageManager page in master.JoinOutline(SessionID, start, end, true) ?? new List<PageManager>())
+            foreach (PageManager page in Pages(start, end, true))
             {
                 page.ResolveSolution(connection =>
                 {
@@ -464,6 +464,23 @@ namespace CoreLib
                     delete.InsertToolbar();
                 });
             }
+        }
+
+        /// <summary>
+        /// The session's files over the range; a session without master storage is its one file.
+        /// </summary>
+        private List<PageManager> Pages(DateTime start, DateTime end, bool writableOnly = false)
+        {
+            if (master == null)
+            {
+                return new List<PageManager> { reasonEnabled };
+            }
+            return master.JoinOutline(SessionID, start, end, writableOnly) ?? new List<PageManager>();
+        }
+
+        private List<PageManager> AllPages()
+        {
+            return master == null ? new List<PageManager> { reasonEnabled } : master.DetachTreeNode(SessionID).ToList();
         }
 
         private static Dictionary<TKey, TValue> For<TKey, TValue>(Dictionary<string, Dictionary<TKey, TValue>> byPage, PageManager page)
@@ -738,7 +755,7 @@ namespace CoreLib
         /// </summary>
         public void DetachActivator(Hosts hosts)
         {
-            foreach (PageManager page in master.DetachTreeNode(SessionID).ToList())
+            foreach (PageManager page in AllPages())
             {
                 LoadHosts(page, hosts);
             }
@@ -759,7 +776,7 @@ namespace CoreLib
         public void DetachForm(ConditionContext context, Hosts hosts, out DateTime start, out DateTime end)
         {
             DateTime first = default(DateTime), last = default(DateTime);
-            foreach (PageManager page in master.DetachTreeNode(SessionID).ToList())
+            foreach (PageManager page in AllPages())
             {
                 page.ResolveSolution(connection =>
                 {
@@ -817,7 +834,7 @@ namespace CoreLib
             {
                 context.SampleSets.AttachView(loaded);
             }
-            foreach (PageManager page in master.JoinOutline(SessionID, start, end, false) ?? new List<PageManager>())
+            foreach (PageManager page in Pages(start, end))
             {
                 LoadComments(page, context, start, end);
             }
@@ -844,7 +861,7 @@ namespace CoreLib
         private List<ComponentTree> ReadSampleSets(ConditionContext context, Hosts hosts, DateTime start, DateTime end, List<int> missingRoutes, List<long> failed)
         {
             var result = new List<ComponentTree>();
-            foreach (PageManager page in master.JoinOutline(SessionID, start, end, false) ?? new List<PageManager>())
+            foreach (PageManager page in Pages(start, end))
             {
                 Dictionary<int, FileSite> hostRows = LoadHosts(page, hosts);
                 var rows = new List<(long, long, byte[])>();
