@@ -270,12 +270,18 @@ namespace CoreLib
         #region Writing
 
         /// <summary>
-        /// The page that takes data of the given time: the container's page for that period, or
-        /// the current one when the session has no container.
+        /// The page that takes data of the given time: the session's writable file covering it,
+        /// else the one the container starts for that period; the current one when the session
+        /// has no container.
         /// </summary>
         private PageManager PageFor(DateTime time)
         {
-            return container != null ? container.ResolveWindow(SessionID, EmulatorProviderSelectionType.InsertToolbar(time)) : reasonEnabled;
+            if (container == null)
+            {
+                return reasonEnabled;
+            }
+            PageManager covering = master?.JoinOutline(SessionID, time, time, true)?.LastOrDefault();
+            return covering ?? container.ResolveWindow(SessionID, EmulatorProviderSelectionType.InsertToolbar(time));
         }
 
         /// <summary>

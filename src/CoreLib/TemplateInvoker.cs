@@ -485,13 +485,14 @@ namespace CoreLib
         }
 
         /// <summary>
-        /// Deletes a session: forgets it and deletes its files (with their journal files), in the
-        /// background when a file is still held open.
+        /// Deletes a session: forgets it, takes it out of the squads and deletes its files (with
+        /// their journal files), in the background when a file is still held open.
         /// </summary>
         public void ReplaceNode(string sessionID)
         {
             List<string> files = DetachTreeNode(sessionID).Select(p => p.SaveFunction).ToList();
             SelectEmulator(sessionID);
+            SquadStorage.SearchProcess(sessionID);
             PaneProvider.AllocateForm.TryRemove(sessionID, out _);
             foreach (string file in files)
             {
