@@ -3,13 +3,13 @@ using Newtonsoft.Json.Linq;
 namespace CoreLib
 {
 	/// <summary>
-	/// Debug overrides (e.g. server URLs), consulted only while BackdoorEnabled is set; the host
-	/// fills them in.
+	/// Debug override values read by the server clients, e.g. the licence-server address that
+	/// replaces the built-in one. Null while no override is set.
 	/// </summary>
 	public static class ConditionService
 	{
-		public static bool BackdoorEnabled { get; set; }
+		public static JObject RegisterCommand { get; set; }
 
-		public static JObject RegisterCommand { get; set; } = new JObject();
+		public static bool BackdoorEnabled => RegisterCommand != null;
 	}
 }
