@@ -1,4 +1,4 @@
-using Seldevel.Alerts.Actions.SendEmail;
+using static Seldevel.Alerts.Actions.SendEmail;
 using System.Collections.Generic;
 
 namespace CoreLib

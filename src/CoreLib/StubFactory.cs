@@ -1,5 +1,4 @@
 using Seldevel.Alerts;
-using Seldevel.Alerts.Actions.SendEmail;
 using Seldevel.Model;
 using System.Threading.Tasks;
 
