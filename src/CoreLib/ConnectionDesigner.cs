@@ -22,7 +22,7 @@ namespace CoreLib
         /// <summary>
         /// Starts signalled so the worker does not wait on its first pass.
         /// </summary>
-        private static System.Threading.AutoResetEvent bfe = new System.Threading.AutoResetEvent(initialState: true);
+        internal static System.Threading.AutoResetEvent bfe = new System.Threading.AutoResetEvent(initialState: true);
 
         private void RegisterCommand()
         {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Seldevel;
 using Seldevel.Licensing;
-using Seldevel.Maps;
 
 namespace CoreLib
 {

@@ -806,7 +806,6 @@ namespace CoreLib
 				existing.Close(false);
 			}
 
-			// The service call sends no collector ID.
 			DoRemoteFunction(GetMemberName(nameof(CloseCollector)), new object[]{ collectorID });
 		}
 		

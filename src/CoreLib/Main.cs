@@ -314,7 +314,7 @@ namespace CoreLib
                     }
                     try
                     {
-                        var ip = _owner._repository.ShowIcon(dataStatus);
+                        var ip = ToolboxInfo.QuoteForm(_owner._repository, dataStatus);
                         dataStatus.IPAddress = ip;
                         return dataStatus;
                     }

@@ -5,7 +5,6 @@ using System.Linq;
 using Utils;
 using Seldevel;
 using Seldevel.ExceptionManagement;
-using Seldevel.Pyxis;
 
 namespace CoreLib
 {

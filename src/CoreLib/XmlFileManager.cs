@@ -1,4 +1,3 @@
-using Seldevel.Maps;
 using Seldevel.Model;
 
 

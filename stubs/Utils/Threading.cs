@@ -41,7 +41,7 @@ namespace Utils
         /// Calls onError with the exception when task faults (the single inner exception rather
         /// than the AggregateException); cancellation is not reported.
         /// </summary>
-        public static void IncreaseConnection(Task task, Action<Exception> onError)
+        public static void IncreaseConnection(this Task task, Action<Exception> onError)
         {
             task.ContinueWith(t => onError(t.Exception.InnerExceptions.Count == 1 ? t.Exception.InnerException : t.Exception),
                 CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);

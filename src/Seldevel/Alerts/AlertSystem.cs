@@ -939,7 +939,7 @@ namespace Seldevel.Alerts
 
         public bool IsTargetHost(string sessionID, int hostID)
         {
-            FileSite foundHost = GetCollectorBySessionID(sessionID)?.TargetHost;
+            FileSite foundHost = GetCollectorBySessionID(sessionID)?.TargetHost as FileSite;
             if (foundHost == null)
             {
                 return false;

@@ -30,7 +30,11 @@ namespace Seldevel.Controller
         /// AdminPaused is set by AdminAppropriation, as opposed to Paused, which is set by a user
         /// Pause.
         /// </summary>
-        AdminPaused
+        AdminPaused,
+        /// <summary>
+        /// A close has been asked for and has not finished yet.
+        /// </summary>
+        Closing
     }
 
     [Contract(SemanticVersion = "0.0.1")]

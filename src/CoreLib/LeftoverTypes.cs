@@ -1,0 +1,55 @@
+namespace CoreLib
+{
+    // Types that only the obfuscator's leftovers name (null-holders, proxies and fields that nothing
+    // reads); no member of them is used.
+    public class Icon
+    {
+    }
+
+    public class ServerToken
+    {
+    }
+
+    public class PluginSerializer
+    {
+    }
+
+    public class AspectSite
+    {
+    }
+
+    public class PageEventArgs
+    {
+    }
+
+    public class AddinService
+    {
+    }
+}
+
+namespace MetaUI
+{
+    public class ScriptException : System.Exception
+    {
+    }
+}
+
+namespace Seldevel.ViewModel
+{
+    /// <summary>
+    /// A window's position as the workspace keeps it; no member is read in this code base.
+    /// </summary>
+    public struct SeldevelRect
+    {
+    }
+}
+
+namespace Seldevel.Controller
+{
+    /// <summary>
+    /// What the client receives when an alert action runs on its side (DomainInvoker's event).
+    /// </summary>
+    public class ClientActionBundle
+    {
+    }
+}
