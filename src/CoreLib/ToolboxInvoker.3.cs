@@ -323,11 +323,11 @@ namespace CoreLib
             }
             finally
             {
-                // Progress completion runs in the background and its result is passed on to bcw.
-                // This also happens on early return or exception. This path does not check bcw for
-                // null, while LoadPP2 does.
-                Task.Run(progressInfo.RegisterCommand)
-                    .IncreaseConnection(bcw.Invoke);
+                // Progress completion runs in the background and a failure is passed on to bcw,
+                // also on early return or exception; as in LoadPP2, only when bcw is set.
+                if (bcw != null)
+                    Task.Run(progressInfo.RegisterCommand)
+                        .IncreaseConnection(bcw.Invoke);
             }
         }
 
