@@ -1,17 +1,16 @@
 using System;
 using System.IO;
 using CoreLib;
-#if CORELIB_BUILT
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Runtime.CompilerServices;
 using Seldevel.Common;
 using Seldevel.Controller;
 using Seldevel.ImportExport;
 using Seldevel.Model;
 using Seldevel.Persistence;
 using SQLitePCL;
-#endif
 using Microsoft.Data.Sqlite;
 using Seldevel.Persistence.Sqlite;
 using Xunit;
@@ -104,11 +103,8 @@ namespace Engine.Tests
 		}
 	}
 
-#if CORELIB_BUILT
-	// The session store (PaneProvider, TemplateInvoker, FunctionSettings, SquadStore, DialogTable)
-	// enters the build only with CoreLib.cs (its contracts live there). These ran green against
-	// those files in a build of them; drop the guard then. They share PaneProvider's static folder,
-	// so they stay in one class and run one after the other.
+	// They share PaneProvider's static folder and SQLite provider, so they stay in one class and
+	// run one after the other.
 	public class SessionStoreTests
 	{
 		static string TempFolder()
@@ -131,6 +127,18 @@ namespace Engine.Tests
 			string path = new PageManager(name, "period", false, DomainStream.reasonEnabled, "s1").SaveFunction;
 			Directory.CreateDirectory(Path.GetDirectoryName(path));
 			return new PageManager(name, "period", true, DomainStream.reasonEnabled, "s1");
+		}
+
+		sealed class ProductInfo : MemoryOptions
+		{
+			public ProductInfo(string folder) { AppDataFolder = folder; }
+			public ProductOS ProductOS => ProductOS.NotSpecified;
+			public PartitionCollection AboutInfo => new PartitionCollection("test", "1.0", DateTime.UtcNow);
+			public DiskOptions PP2Platform => DiskOptions.Client;
+			public string AppDataFolder { get; }
+			public string QuoteForm => string.Empty;
+			public string RegisterCommand => string.Empty;
+			public string IncreaseConnection => string.Empty;
 		}
 
 		[Fact]
@@ -171,6 +179,62 @@ namespace Engine.Tests
 			finally
 			{
 				Directory.Delete(folder, true);
+			}
+		}
+
+		[Fact]
+		public void CorruptFileIsMovedToTheRecoveryFolder()
+		{
+			string folder = TempFolder();
+			MemoryOptions before = PageInvoker.ProductInfo;
+			PageInvoker.IncreaseConnection(new ProductInfo(Path.Combine(folder, "app")));
+			try
+			{
+				string broken = Path.Combine(folder, "broken.ppsession");
+				File.WriteAllText(broken, "not a database");
+				var store = (PaneProvider)RuntimeHelpers.GetUninitializedObject(typeof(PaneProvider));
+				store.TestStub(broken);
+				Assert.False(File.Exists(broken));
+				string moved = Assert.Single(Directory.GetFiles(PaneProvider.FreeFunction));
+				Assert.StartsWith("broken.ppsession", Path.GetFileName(moved));
+				Assert.Equal("not a database", File.ReadAllText(moved));
+			}
+			finally
+			{
+				PageInvoker.IncreaseConnection(before);
+				Remove(folder);
+			}
+		}
+
+		[Fact]
+		public void MasterFileSqliteCannotReadIsQuarantinedOnOpen()
+		{
+			string folder = TempFolder();
+			MemoryOptions before = PageInvoker.ProductInfo;
+			PageInvoker.IncreaseConnection(new ProductInfo(Path.Combine(folder, "app")));
+			PaneProvider.categoryEnabled = folder;
+			try
+			{
+				string master = Path.Combine(folder, PaneProvider.DataFileName);
+				string garbage = string.Concat(Enumerable.Repeat("garbage, not SQLite. ", 200));
+				File.WriteAllText(master, garbage);
+				var store = (PaneProvider)RuntimeHelpers.GetUninitializedObject(typeof(PaneProvider));
+				try
+				{
+					TemplateInvoker.DisposeWindow(folder, null, null, false, store, null).Dispose();
+				}
+				catch (SqliteException ex) when (ex.SqliteErrorCode != raw.SQLITE_NOTADB)
+				{
+					// Reading the session list of the new file runs hidden SQL.
+				}
+				string moved = Assert.Single(Directory.GetFiles(PaneProvider.FreeFunction));
+				Assert.StartsWith(PaneProvider.DataFileName, Path.GetFileName(moved));
+				Assert.Equal(garbage, File.ReadAllText(moved));
+			}
+			finally
+			{
+				PageInvoker.IncreaseConnection(before);
+				Remove(folder);
 			}
 		}
 
@@ -378,5 +442,4 @@ namespace Engine.Tests
 			Assert.Equal(new[] { t0.AddSeconds(5), t0.AddSeconds(10) }, copy.Entities.SampleSets.PublishImage);
 		}
 	}
-#endif
 }

@@ -671,10 +671,6 @@ namespace CoreLib
     {
         internal static IDataPointBuckets reasonEnabled;
     }
-    public interface DatabaseEditor
-    {
-        List<OutlineConverter> RegisterCommand(Int64 parent, Int32 formCurrentClassKey, DateTime logCurrentMagnetoOption, DateTime layoutProgressCurrentOption);
-    }
     internal sealed class DatabaseProvider
     {
         internal static NetworkTree reasonEnabled;
@@ -695,10 +691,6 @@ namespace CoreLib
     internal sealed class DeviceManager
     {
         internal static BufferBlock<SsdpDevice> reasonEnabled;
-    }
-    internal sealed class DialogDesigner
-    {
-        internal static IEnumerable<FileSite> reasonEnabled;
     }
     internal sealed class DialogResolver
     {
@@ -762,10 +754,6 @@ namespace CoreLib
     internal sealed class EditorEditor
     {
         internal static DeviceDictionary reasonEnabled;
-    }
-    public interface EditorResolver
-    {
-        void RegisterCommand();
     }
     internal sealed class EmulatorDictionary
     {

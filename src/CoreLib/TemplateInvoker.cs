@@ -95,14 +95,26 @@ namespace CoreLib
             {
                 Directory.CreateDirectory(sessionsFolder);
             }
+            string path = Path.Combine(sessionsFolder, yj);
             try
             {
+                if (File.Exists(path))
+                {
+                    // Reading the schema version makes SQLite look at the file before any query.
+                    using (SqliteConnection probe = PaneProvider.AttachView(path, false))
+                    using (SqliteCommand command = probe.CreateCommand())
+                    {
+                        probe.Open();
+                        command.CommandText = "pragma schema_version";
+                        command.ExecuteScalar();
+                    }
+                }
                 return Open(raiseError, rolloverError, useOfflineLogging, container);
             }
             catch (SqliteException ex) when (ex.SqliteErrorCode == raw.SQLITE_CORRUPT || ex.SqliteErrorCode == raw.SQLITE_NOTADB)
             {
                 SqliteConnection.ClearAllPools();
-                container?.TestStub(Path.Combine(sessionsFolder, yj));
+                container?.TestStub(path);
                 return Open(raiseError, rolloverError, useOfflineLogging, container);
             }
         }

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace CoreLib
+{
+    internal sealed class DialogDesigner
+    {
+        internal static IEnumerable<FileSite> reasonEnabled;
+    }
+}

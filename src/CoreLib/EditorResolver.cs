@@ -1,0 +1,7 @@
+namespace CoreLib
+{
+    public interface EditorResolver
+    {
+        void RegisterCommand();
+    }
+}
