@@ -270,7 +270,7 @@ namespace CoreLib
                 EmulatorProviderSelectionType.SearchStore(Number(record, 2)),
                 EmulatorProviderSelectionType.SearchStore(Number(record, 3)),
                 Text(record, 4),
-                Text(record, 5),
+                Text(record, 5) ?? string.Empty,
                 address,
                 (SessionPersistenceMode)Number(record, 7),
                 (int)Number(record, 8),
