@@ -33,6 +33,7 @@ namespace CoreLib
         // Per session file: collector host id -> its Targets row, and the routes written there.
         private readonly Dictionary<string, Dictionary<int, int>> storedHosts = new Dictionary<string, Dictionary<int, int>>();
         private readonly Dictionary<string, Dictionary<RegistryTree, long>> storedRoutes = new Dictionary<string, Dictionary<RegistryTree, long>>();
+        private readonly Dictionary<string, Dictionary<(long, long), bool>> storedComments = new Dictionary<string, Dictionary<(long, long), bool>>();
         private readonly Dictionary<long, ExceptionBundle> exceptions = new Dictionary<long, ExceptionBundle>();
         private SessionPersistenceMode persistenceMode = SessionPersistenceMode.PersistLocally;
         private DynamicDnsMode dynamicDnsMode;
@@ -605,6 +606,16 @@ namespace CoreLib
 
         private void StoreComment(PageManager page, CommandLoader comment)
         {
+            lock (storeLock)
+            {
+                // A change already written to this file is not written again.
+                Dictionary<(long, long), bool> written = For(storedComments, page);
+                if (written.ContainsKey((comment.CommentID, comment.UpdateNumber)))
+                {
+                    return;
+                }
+                written[(comment.CommentID, comment.UpdateNumber)] = true;
+            }
             CommentInsert insert = page.JoinCondition<CommentInsert>(true);
             insert.SessionIDParam.Value = DbID;
             insert.ContentsParam.Value = comment.Deleted ? (object)DBNull.Value : comment.Contents ?? string.Empty;
