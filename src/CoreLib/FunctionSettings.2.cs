@@ -614,7 +614,6 @@ namespace CoreLib
                 {
                     return;
                 }
-                written[(comment.CommentID, comment.UpdateNumber)] = true;
             }
             CommentInsert insert = page.JoinCondition<CommentInsert>(true);
             insert.SessionIDParam.Value = DbID;
@@ -623,6 +622,10 @@ namespace CoreLib
             insert.CommentIDParam.Value = comment.CommentID;
             insert.UpdateNumberParam.Value = comment.UpdateNumber;
             insert.SaveFunction();
+            lock (storeLock)
+            {
+                For(storedComments, page)[(comment.CommentID, comment.UpdateNumber)] = true;
+            }
         }
 
         /// <summary>
