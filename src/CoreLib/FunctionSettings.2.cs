@@ -33,6 +33,7 @@ namespace CoreLib
         // Per session file: collector host id -> its Targets row, and the routes written there.
         private readonly Dictionary<string, Dictionary<int, int>> storedHosts = new Dictionary<string, Dictionary<int, int>>();
         private readonly Dictionary<string, Dictionary<RegistryTree, long>> storedRoutes = new Dictionary<string, Dictionary<RegistryTree, long>>();
+        private readonly Dictionary<string, Dictionary<(long, long), bool>> storedComments = new Dictionary<string, Dictionary<(long, long), bool>>();
         private readonly Dictionary<long, ExceptionBundle> exceptions = new Dictionary<long, ExceptionBundle>();
         private SessionPersistenceMode persistenceMode = SessionPersistenceMode.PersistLocally;
         private DynamicDnsMode dynamicDnsMode;
@@ -605,6 +606,15 @@ namespace CoreLib
 
         private void StoreComment(PageManager page, CommandLoader comment)
         {
+            lock (storeLock)
+            {
+                // A change already written to this file is not written again.
+                Dictionary<(long, long), bool> written = For(storedComments, page);
+                if (written.ContainsKey((comment.CommentID, comment.UpdateNumber)))
+                {
+                    return;
+                }
+            }
             CommentInsert insert = page.JoinCondition<CommentInsert>(true);
             insert.SessionIDParam.Value = DbID;
             insert.ContentsParam.Value = comment.Deleted ? (object)DBNull.Value : comment.Contents ?? string.Empty;
@@ -612,6 +622,10 @@ namespace CoreLib
             insert.CommentIDParam.Value = comment.CommentID;
             insert.UpdateNumberParam.Value = comment.UpdateNumber;
             insert.SaveFunction();
+            lock (storeLock)
+            {
+                For(storedComments, page)[(comment.CommentID, comment.UpdateNumber)] = true;
+            }
         }
 
         /// <summary>
