@@ -2,7 +2,8 @@
 // talk to: a plain WebSocket server on 127.0.0.1. It takes each client's Hello (a sentinel must be
 // one created here, with its key), answers the hub requests (HubRequests) from an in-memory store,
 // passes messages between a magneto and its sentinels (by SentinelID one way, by MagnetoUniqueID
-// the other) and answers anything else with an error. Wire format: MagHubShared.Messaging.MessageEnvelope.
+// the other), keeps the support bundles sentinels send and answers anything else with an error. It
+// holds no account: no session is entitled, so every session request is refused. Wire format: MagHubShared.Messaging.MessageEnvelope.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -15,6 +16,7 @@ using System.Threading.Tasks;
 using MagHubShared;
 using MagHubShared.Data_Transfer_Objects;
 using MagHubShared.Messaging;
+using MagHubShared.Messaging.Messages.SentinelMessages;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -28,6 +30,7 @@ namespace HubServer
 		private readonly List<Connection> connections = new List<Connection>();
 		private readonly Dictionary<string, string> autoSentinelConfigLinks = new Dictionary<string, string>();
 		private readonly List<(string Recipient, string Target)> magicLinks = new List<(string Recipient, string Target)>();
+		private readonly List<ExceptionBundleMessageData> supportBundles = new List<ExceptionBundleMessageData>();
 		private long lastSentinelID;
 
 		public HubStandIn(int port)
@@ -44,6 +47,20 @@ namespace HubServer
 		public string Url
 		{
 			get { return string.Format(CultureInfo.InvariantCulture, "ws://127.0.0.1:{0}/", Port); }
+		}
+
+		/// <summary>
+		/// The support bundles sentinels sent, oldest first.
+		/// </summary>
+		public ExceptionBundleMessageData[] SupportBundles
+		{
+			get
+			{
+				lock (sync)
+				{
+					return supportBundles.ToArray();
+				}
+			}
 		}
 
 		public void Start()
@@ -155,6 +172,14 @@ namespace HubServer
 				throw new InvalidOperationException("Hello must come first.");
 			}
 			bool magneto = from.Mode == MagHubConfigMode.Magneto;
+			if (!magneto && envelope.Type == nameof(ExceptionBundleMessageData))
+			{
+				lock (sync)
+				{
+					supportBundles.Add(body.ToObject<ExceptionBundleMessageData>());
+				}
+				return MessageEnvelope.Reply(envelope.ID, null);
+			}
 			if (magneto)
 			{
 				JToken reply = AnswerMagneto(from, envelope.Type, body);
@@ -290,6 +315,23 @@ namespace HubServer
 						}
 						autoSentinelConfigLinks[from.ID] = link;
 						return new JObject { ["Link"] = link };
+					}
+					case HubRequests.GetEntitledAndRunningSessions:
+						return JObject.FromObject(new EntitledAndRunningSessionsResult { EntitledCount = 0, RunningCount = 0 });
+					case HubRequests.CreateSession:
+					{
+						long id = (long?)body["SentinelID"] ?? 0;
+						if (!sentinels.Exists(s => s.ID == id))
+						{
+							throw new InvalidOperationException("Unknown sentinel " + id.ToString(CultureInfo.InvariantCulture) + ".");
+						}
+						return JObject.FromObject(new SessionRequestResult
+						{
+							Accepted = false,
+							Reason = SessionRefusedReason.SessionLimitReached,
+							SessionLimit = 0,
+							Message = "The account is entitled to no sessions."
+						});
 					}
 					default:
 						return null;

@@ -76,6 +76,32 @@ namespace MagHubClient
 			return Answer(HubRequests.SetAutoSentinelConfigLink, new { Link = link }, "Link");
 		}
 
+		/// <summary>
+		/// The account's session limit and the number of its sessions running.
+		/// </summary>
+		public async Task<EntitledAndRunningSessionsResult> GetEntitledAndRunningSessions()
+		{
+			return (await Request(HubRequests.GetEntitledAndRunningSessions, null)).ToObject<EntitledAndRunningSessionsResult>();
+		}
+
+		/// <summary>
+		/// Asks the hub for a session tracing target on the sentinel; the hub accepts it (with the
+		/// session's hub ID) or refuses it (with the reason).
+		/// </summary>
+		public async Task<SessionRequestResult> CreateSession(long sentinelID, string targetDescription, string configID, TimeSpan traceInterval)
+		{
+			return (await Request(HubRequests.CreateSession, new { SentinelID = sentinelID, TargetDescription = targetDescription, ConfigID = configID, TraceIntervalMs = (long)traceInterval.TotalMilliseconds })).ToObject<SessionRequestResult>();
+		}
+
+		/// <summary>
+		/// The config link the sentinel connects with: this client's hub and link prefix, the
+		/// sentinel's ID and key.
+		/// </summary>
+		public string GetSentinelConfigLink(SentinelInfo sentinel)
+		{
+			return ConfigUrl.ForClient(MagHubConfigMode.Sentinel, sentinel.UniqueID, sentinel.SecurityKey).ToString();
+		}
+
 		private async Task<(bool, string)> Answer(string type, object body, string field)
 		{
 			try

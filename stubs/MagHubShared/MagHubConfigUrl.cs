@@ -36,6 +36,11 @@ namespace MagHubShared
 
 		public string Key { get; private set; }
 
+		/// <summary>
+		/// The link's text before its query (scheme, host and path), as given.
+		/// </summary>
+		public string Prefix { get; private set; }
+
 		public static bool TryParse(string text, out MagHubConfigUrl url)
 		{
 			url = null;
@@ -81,8 +86,25 @@ namespace MagHubShared
 				return false;
 			}
 			query.TryGetValue("key", out string key);
-			url = new MagHubConfigUrl { Mode = mode, HubUri = builder.Uri, ID = id, Key = key ?? string.Empty };
+			url = new MagHubConfigUrl { Mode = mode, HubUri = builder.Uri, ID = id, Key = key ?? string.Empty, Prefix = text.Substring(0, start) };
 			return true;
+		}
+
+		/// <summary>
+		/// A link to the same hub, under the same prefix, for another client.
+		/// </summary>
+		public MagHubConfigUrl ForClient(MagHubConfigMode mode, string id, string key)
+		{
+			return new MagHubConfigUrl { Mode = mode, HubUri = HubUri, ID = id, Key = key ?? string.Empty, Prefix = Prefix };
+		}
+
+		/// <summary>
+		/// The link's text; TryParse reads it back.
+		/// </summary>
+		public override string ToString()
+		{
+			string query = "mode=" + Mode + "&hub=" + Uri.EscapeDataString(HubUri.ToString()) + "&id=" + Uri.EscapeDataString(ID);
+			return Prefix + "?" + (Key.Length == 0 ? query : query + "&key=" + Uri.EscapeDataString(Key));
 		}
 
 		public bool Equals(MagHubConfigUrl other)

@@ -35,4 +35,24 @@ namespace MagHubShared.Messaging.Messages.MagnetoMessages
 		public string MagnetoUniqueID { get; set; }
 		public string RequestGuid { get; set; }
 	}
+
+	/// <summary>
+	/// Magneto to sentinel: the magneto still shows the discovery runs it asked for, so they go on.
+	/// The hub routes it by SentinelID.
+	/// </summary>
+	public class LndKeepAliveMessage
+	{
+		public long SentinelID { get; set; }
+		public string MagnetoUniqueID { get; set; }
+	}
+
+	/// <summary>
+	/// Magneto to sentinel: send the hub a support bundle of this sentinel. The hub routes it by
+	/// SentinelID.
+	/// </summary>
+	public class SupportTicketRequestMessage
+	{
+		public long SentinelID { get; set; }
+		public string MagnetoUniqueID { get; set; }
+	}
 }

@@ -59,5 +59,10 @@ namespace MagHubShared.Messaging
 		public const string SendMagicLink = "SendMagicLink";
 		public const string GetAutoSentinelConfigLink = "GetAutoSentinelConfigLink";
 		public const string SetAutoSentinelConfigLink = "SetAutoSentinelConfigLink";
+		public const string GetEntitledAndRunningSessions = "GetEntitledAndRunningSessions";
+		/// <summary>
+		/// A magneto asks for a session on one of its sentinels; the reply is a SessionRequestResult.
+		/// </summary>
+		public const string CreateSession = "CreateSession";
 	}
 }

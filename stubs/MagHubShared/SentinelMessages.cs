@@ -4,10 +4,14 @@
 namespace MagHubShared.Messaging.Messages.SentinelMessages
 {
 	/// <summary>
-	/// Why the hub refused a sentinel session. No member is named by the engine.
+	/// Why the hub refused a sentinel session.
 	/// </summary>
 	public enum SessionRefusedReason
 	{
+		/// <summary>
+		/// The account runs as many sessions as it is entitled to.
+		/// </summary>
+		SessionLimitReached
 	}
 
 	/// <summary>
