@@ -331,6 +331,10 @@ namespace CoreLib
 			return DoRemoteFunctionAsync<bool>(GetMemberName(nameof(StopLndOnSentinel)), new object[]{ sentinelID, requestGuid });
 		}
 
+		public Task KeepSentinelLndAlive(long sentinelID) {
+			return DoRemoteFunctionAsync(GetMemberName(nameof(KeepSentinelLndAlive)), new object[]{ sentinelID });
+		}
+
 		public Task<ISentinelConnectionInfo> GetSentinelConnectionInfo() {
 			return DoRemoteFunctionAsync<ISentinelConnectionInfo>(GetMemberName(nameof(GetSentinelConnectionInfo)), new object[]{});
 		}

@@ -121,6 +121,7 @@ namespace CoreLib
 			magHubService.MagnetoClientChanged += () => MagnetoClientChanged?.Invoke();
 			magHubService.MagnetoConnectionStateChanged += state => MagnetoClientConnectionChanged?.Invoke(new MagnetoClientConnectionChangedArgs { State = (int)state });
 			magHubService.SentinelConnectionStateChanged += state => SentinelClientConnectionChanged?.Invoke(new SentinelClientConnectionChangedArgs { State = (int)state });
+			magHubService.MessageReceived += HandleHubMessage;
 			magHubService.UpdateMagHubClients(false);
 
 			bookmarkDesigner = new BookmarkDesigner(lockCache, queryCollection);

@@ -87,6 +87,11 @@ namespace Seldevel.Controller
         /// </summary>
         Task<bool> StartLndOnSentinel(long sentinelID, string requestGuid, bool useArp, bool useSsdp, bool useSubnetping, bool useZeroconf);
         Task<bool> StopLndOnSentinel(long sentinelID, string requestGuid);
+        /// <summary>
+        /// Keeps the sentinel's discovery runs for this engine going; a run not kept alive stops on
+        /// its own after a while.
+        /// </summary>
+        Task KeepSentinelLndAlive(long sentinelID);
         void UseMagHubConfigUrl(string url);
 
         string LoadSession(string sessionID);
