@@ -10,6 +10,7 @@ using Xunit;
 
 namespace Engine.Tests
 {
+	[Collection("Licence server override")]
 	public class LicensingServiceTests
 	{
 		/// <summary>

@@ -12,6 +12,7 @@ using Xunit;
 
 namespace Engine.Tests
 {
+	[Collection("Licence server override")]
 	public class LicensingTests
 	{
 		internal static int FreePort()

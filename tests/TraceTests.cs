@@ -15,6 +15,7 @@ namespace Engine.Tests
 	/// A collector tracing loopback through the raw-socket ICMP generator, and through the test
 	/// generator where replies are scripted.
 	/// </summary>
+	[Collection("Scripted packet generator")]
 	public class TraceTests
 	{
 		private static DriveQueue NewCollector(string generatorID = null, string target = "127.0.0.1")

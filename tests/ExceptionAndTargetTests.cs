@@ -1,6 +1,3 @@
-// These tests need ExceptionBundle, StoreSerializer and QueueStream, which enter the build only once
-// CoreLib.cs does (NodeLayout and ComponentLoader). They ran green against those files; drop the guard then.
-#if CORELIB_BUILT
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -108,4 +105,3 @@ namespace Engine.Tests
 		}
 	}
 }
-#endif
