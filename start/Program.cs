@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using CoreLib;
 using Newtonsoft.Json.Linq;
@@ -30,7 +31,7 @@ namespace Engine.Start
 			{
 				var stopped = new ManualResetEventSlim();
 				Console.CancelKeyPress += (s, e) => { e.Cancel = true; stopped.Set(); };
-				AppDomain.CurrentDomain.ProcessExit += (s, e) => stopped.Set();
+				using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => { context.Cancel = true; stopped.Set(); });
 				Console.WriteLine("engine listening on 127.0.0.1:" + port);
 				stopped.Wait();
 				engine.CloseCollectors();
@@ -50,11 +51,13 @@ namespace Engine.Start
 			}
 			MethodType.reasonEnabled = ReadResource;
 
+			Directory.CreateDirectory(Path.Combine(data, "settings"));
 			var settings = new SettingStorage(Path.Combine(data, "settings"), ReadResource);
 			PaneProvider sessions = OpenSessions(Path.Combine(data, "sessions"));
 
 			var license = new EditorProvider(new LicenseRecordFile(Path.Combine(data, "license.txt")), transport);
 			HttpClientFactory.LicenseService = license;
+			settings.EnsureDefaultSettingsCreated(HttpClientFactory.RevisionStatus());
 
 			var engine = new ToolboxInvoker(PageInvoker.ProductInfo, transport, settings, sessions, () => { });
 			engine.EffectiveMode = HttpClientFactory.RevisionStatus;
@@ -62,7 +65,7 @@ namespace Engine.Start
 			var alerts = new AlertSystem(sessions?.MasterStorage?.AlertConfigStorage as ImageDictionary, engine, license, transport);
 			RegisterAlertTypes(alerts);
 
-			new Seldevel.ScreenService.ScreenServer(new FolderPageProvider(Path.Combine(AppContext.BaseDirectory, "Pages")), transport);
+			new ScreenService.ScreenServer(new FolderPageProvider(Path.Combine(AppContext.BaseDirectory, "Pages")), transport);
 			new TextFileProvider(transport);
 
 			var running = sessions != null ? engine.GetRunningSquad() : null;

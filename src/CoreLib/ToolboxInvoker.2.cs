@@ -840,6 +840,11 @@ namespace CoreLib
                     }
                 }
             }
+            else
+            {
+                // Without persistence the collector still needs its target.
+                driveQueue.SplitEditor(reasonEnabled, previousAddress, dataMap);
+            }
             // The collector starts only when autoStart is true. Otherwise it is created and saved
             // as not running.
             if (colorCollection)

@@ -220,12 +220,29 @@ namespace Remoting.Internal
 		public override bool CanConvert(Type type)
 		{
 			return Serializer.Find(type) != null || typeof(IPAddress).IsAssignableFrom(type) || type.IsDefined(typeof(HasSurrogateTypeAttribute), false)
-				|| typeof(RemotableService).IsAssignableFrom(type)
+				|| typeof(RemotableService).IsAssignableFrom(type) || Typed(type) || type == typeof(object)
 				|| ((type.IsInterface || type.IsAbstract) && !typeof(IEnumerable).IsAssignableFrom(type) && !(type.Namespace ?? "").StartsWith("System"));
+		}
+
+		private static bool Typed(Type type)
+		{
+			return type.IsEnum || (type.IsPrimitive && type != typeof(bool)) || type == typeof(decimal);
 		}
 
 		public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
 		{
+			// An enum or number keeps its type, so a value held as object comes back as it was sent.
+			if (Typed(value.GetType()))
+			{
+				new JObject(new JProperty("$type", Wire.TypeName(value.GetType())),
+					new JProperty("$value", value.GetType().IsEnum ? Convert.ToInt64(value) : value)).WriteTo(writer);
+				return;
+			}
+			if (value.GetType() == typeof(object))
+			{
+				new JObject().WriteTo(writer);
+				return;
+			}
 			var custom = Serializer.Find(value.GetType());
 			var surrogate = value.GetType().GetCustomAttribute<HasSurrogateTypeAttribute>(false);
 			if (custom != null)
@@ -258,11 +275,24 @@ namespace Remoting.Internal
 			if (typeof(IPAddress).IsAssignableFrom(type))
 				return IPAddress.Parse((string)reader.Value);
 			var token = JToken.Load(reader);
+			if (token is JObject boxed && boxed["$value"] != null)
+			{
+				var sent = Wire.Resolve((string)boxed["$type"]) ?? type;
+				return sent.IsEnum ? Enum.ToObject(sent, (long)boxed["$value"]) : boxed["$value"].ToObject(sent);
+			}
+			if (Typed(type))
+				return token.ToObject(type);
 			if (!(token is JObject json))
 				return token is JValue plain ? plain.Value : token.ToObject<object>(serializer);
+			if (type == typeof(object) && json["$type"] == null)
+				return json;
 			var target = Wire.Resolve((string)json["$type"]);
 			json.Remove("$type");
-			if (target == null || !type.IsAssignableFrom(target) || CanConvert(target))
+			// The sender's class is built only when it is a proxy or a construct class; any other
+			// class gives way to the construct class of the declared type (a server object's
+			// client-side snapshot).
+			bool constructible = target != null && (typeof(RemotableBase).IsAssignableFrom(target) || target.IsDefined(typeof(ConstructClassAttribute), false));
+			if (target == null || !type.IsAssignableFrom(target) || CanConvert(target) || (!constructible && ContractHelper.FindConstructClass(type) != null))
 				target = ContractHelper.FindConstructClass(type);
 			if (target == null && (type.IsInterface || type.IsAbstract))
 				throw new JsonSerializationException("No class to construct for " + type.FullName + ".");

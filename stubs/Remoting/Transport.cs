@@ -325,10 +325,13 @@ namespace Remoting.Internal
 		/// <summary>
 		/// Attaches to the server object's event a handler that relays its arguments to the client;
 		/// an argument that is the object itself goes as a marker (the client puts its proxy there).
+		/// A name the object publishes no event under attaches nothing, so that handler never runs.
 		/// </summary>
 		internal void Subscribe(object target, string eventName, int id)
 		{
-			var info = target.GetType().GetEvent(eventName) ?? throw new MissingMemberException(target.GetType().FullName, eventName);
+			var info = target.GetType().GetEvent(eventName);
+			if (info == null)
+				return;
 			var ps = info.EventHandlerType.GetMethod("Invoke").GetParameters().Select(p => Expression.Parameter(p.ParameterType, p.Name)).ToArray();
 			Action<object[]> relay = args => TrySend(new JObject
 			{
