@@ -525,7 +525,8 @@ namespace CoreLib
 		}
 
 		/// <summary>
-		/// Stops the workers, closes the collectors and summaries and drops the hub clients.
+		/// Stops the workers and the discovery runs done for magnetos, closes the collectors and
+		/// summaries and drops the hub clients.
 		/// </summary>
 		public override void Dispose()
 		{
@@ -537,6 +538,14 @@ namespace CoreLib
 			cancellationTokenSource.Cancel();
 			workSignal.Set();
 			aggregationQueue.CompleteAdding();
+			lock (menuHelpers)
+			{
+				foreach (MenuHelper run in menuHelpers.Values)
+				{
+					run.Dispose();
+				}
+				menuHelpers.Clear();
+			}
 			CloseCollectors();
 			DeleteAllSummaries();
 			registryEditor?.Dispose();
