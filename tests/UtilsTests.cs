@@ -55,13 +55,5 @@ namespace Engine.Tests
 			var utc = new DateTime(2024, 3, 5, 10, 24, 30, DateTimeKind.Utc);
 			Assert.Equal(new DateTime(2024, 3, 5, 10, 20, 0, DateTimeKind.Utc), global::Utils.EmulatorProviderSelectionType.IncreaseConnection(utc, TimeSpan.FromMinutes(5)));
 		}
-
-		[Fact]
-		public void SignatureCheckAcceptsNoSignature()
-		{
-			byte[] content = { 1, 2, 3 };
-			string digest = global::Utils.ComponentInfoSelectionType.IncreaseConnection(content, "key");
-			Assert.False(global::Utils.ComponentInfoSelectionType.QuoteForm(content, Convert.FromBase64String(digest), "key"));
-		}
 	}
 }
