@@ -61,6 +61,8 @@ namespace Engine.Start
 
 			var engine = new ToolboxInvoker(PageInvoker.ProductInfo, transport, settings, sessions, () => { });
 			engine.EffectiveMode = HttpClientFactory.RevisionStatus;
+			// The device scanner the engine runs LAN discovery with when, as sentinel, a magneto asks.
+			engine.ListRegistry(() => new MenuItemType(() => new IcmpSender(), () => new ArpScanner(), () => new HostnameResolver()));
 
 			var alerts = new AlertSystem(sessions?.MasterStorage?.AlertConfigStorage as ImageDictionary, engine, license, transport);
 			RegisterAlertTypes(alerts);
