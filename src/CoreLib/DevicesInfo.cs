@@ -371,7 +371,7 @@ namespace CoreLib
             string strMsg = EditorOptions.RegisterCommand(58332);
             object[] objMass = { IPString, DiscoveryProtocolsString, MacAddressString, ShowIcon, ReduceControl, SearchStore, DescriptionsString };
             
-            string strRes = string.Format(string.Format(strMsg, objMass));
+            string strRes = string.Format(strMsg, objMass);
 
             return strRes;
         }
