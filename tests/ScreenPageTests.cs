@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using CoreLib;
+using Remoting.Internal;
+using ScreenService;
 using Xunit;
 
 namespace Engine.Tests
@@ -47,6 +49,33 @@ namespace Engine.Tests
 			var html = provider.JoinCondition("page.html", new Dictionary<string, object> { { "greeting", "hi" } });
 
 			Assert.Equal("<b>5</b>hi", html);
+		}
+
+		[Fact]
+		public void PageScriptRendersThroughTheScreenServerAndItsClientProxy()
+		{
+			var output = Escaped(EditorOptions.RegisterCommand(7276));
+			var setMetaData = Escaped(EditorOptions.RegisterCommand(1273));
+			var page = Code("settings.Title = 'set by script'; settings.Count = 3; this['" + setMetaData + "'](settings); this['" + output + "']('<b>' + (2 + 3) + '</b>');");
+			var provider = new FolderPageProvider(folder);
+			provider.CloneStream += (sender, args) => { args.su = Encoding.UTF8.GetBytes(page); args.sv = true; };
+			int port = LicensingTests.FreePort();
+			using (var server = new TcpServerTransport(port))
+			using (var client = new TcpClientTransport(port))
+			{
+				var screen = new ScreenServer(provider, server);
+				screen.ScriptAddinSetters.Add("settings", () => new ScreenTests.PageSettings());
+				var proxy = new OutlineManager(EditorOptions.RegisterCommand(1494), client);
+
+				Assert.Equal("<b>5</b>", screen.GetPage(new ImageCollection { Page = "page.html" }).HTML);
+				Assert.Equal("<b>5</b>", proxy.GetPage(new ImageCollection { Page = "page.html" }).HTML);
+				Assert.Equal(page, proxy.GetStringResource("page.html"));
+
+				var settings = new ScreenTests.PageSettings();
+				proxy.DoAction(new ImageCollection { Page = "page.html" }).EditableSettings.Save(settings);
+				Assert.Equal("set by script", settings.Title);
+				Assert.Equal(3, settings.Count);
+			}
 		}
 
 		[Fact]

@@ -24,6 +24,11 @@ namespace ScreenService
             : base(transport, CoreLib.EditorOptions.RegisterCommand(1494), true)
         {
             this._loader = loader;
+            // The client proxy (OutlineManager) sends these hidden member names.
+            AnswerAs(CoreLib.EditorOptions.RegisterCommand(1076), nameof(GetPage));
+            AnswerAs(CoreLib.EditorOptions.RegisterCommand(1091), nameof(DoAction));
+            AnswerAs(CoreLib.EditorOptions.RegisterCommand(1108), nameof(GetBinaryResource));
+            AnswerAs(CoreLib.EditorOptions.RegisterCommand(1143), nameof(GetStringResource));
         }
 
         public PageProvider ResourceLoader

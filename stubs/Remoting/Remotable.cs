@@ -53,6 +53,18 @@ namespace Remoting
 		[JsonIgnore]
 		public IServerTransport Transport { get; private set; }
 
+		// Remote names the service also answers under (a proxy sending hidden member names): remote
+		// name to member name.
+		internal readonly Dictionary<string, string> Aliases = new Dictionary<string, string>();
+
+		/// <summary>
+		/// Calls to the remote name go to the member of that name.
+		/// </summary>
+		protected void AnswerAs(string remoteName, string memberName)
+		{
+			Aliases[remoteName] = memberName;
+		}
+
 		internal void Register(TcpServerTransport transport)
 		{
 			Transport = transport;

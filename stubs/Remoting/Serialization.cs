@@ -310,6 +310,8 @@ namespace Remoting.Internal
 		internal static async Task<object> Invoke(Connection connection, object target, string name, JArray args, JArray types)
 		{
 			int n = args?.Count ?? 0;
+			if (target is RemotableService service && service.Aliases.TryGetValue(name, out var member))
+				name = member;
 			var type = target.GetType();
 			var methods = type.GetMethods(BindingFlags.Public | BindingFlags.Instance).Where(m => m.Name == name && Takes(m.GetParameters(), n))
 				.OrderBy(m => m.GetParameters().Length).ToList();
