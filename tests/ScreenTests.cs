@@ -1,5 +1,8 @@
+using System.Collections.Generic;
 using CoreLib;
+using LiteHtmlSharp;
 using MetaUI;
+using Seldevel.ScriptedDOMPage;
 using Xunit;
 
 namespace Engine.Tests
@@ -25,6 +28,31 @@ namespace Engine.Tests
 			Assert.Equal("trace", target.Title);
 			Assert.Equal(7, target.Count);
 			Assert.True(target.Enabled);
+		}
+
+		[Fact]
+		public void PageHostRegistersItsControlsWhichReadAndWriteTheirElementsAndRunTheirScripts()
+		{
+			if (ActivatorProvider.reasonEnabled == null)
+				ActivatorProvider.reasonEnabled = "tests";
+			var host = new ReferenceContext(new Container(), null, new System.Type[0]);
+			host.IncreaseConnection();
+			var controls = new Dictionary<string, ControlHtmlElement>();
+			host.QuoteForm += control => controls.Add(control.ID, control);
+
+			host.RegisterCommand("<html><body><textarea id='note'>old</textarea><textarea id='echo'></textarea><p>text</p></body></html>");
+
+			Assert.Equal(new[] { "note", "echo" }, controls.Keys);
+			var note = (TextBoxControlHtmlElement)controls["note"];
+			var echo = (TextBoxControlHtmlElement)controls["echo"];
+			Assert.Equal("old", note.Text);
+			host.JSEngine.RegisterCommand("note", note).RegisterCommand("echo", echo);
+			note.OnChangeExpression = "echo.Text = note.Text + '!'";
+
+			note.Text = "new";
+
+			Assert.Equal("new", note.HtmlElement.TextContent);
+			Assert.Equal("new!", echo.HtmlElement.TextContent);
 		}
 
 		[Fact]
