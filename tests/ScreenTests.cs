@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using CoreLib;
 using LiteHtmlSharp;
 using MetaUI;
@@ -14,6 +15,7 @@ namespace Engine.Tests
 			public string Title { get; set; }
 			public int Count { get; set; }
 			public bool Enabled { get; set; }
+			public double Scale { get; set; }
 		}
 
 		[Fact]
@@ -28,6 +30,25 @@ namespace Engine.Tests
 			Assert.Equal("trace", target.Title);
 			Assert.Equal(7, target.Count);
 			Assert.True(target.Enabled);
+		}
+
+		[Fact]
+		public void MetaSettingsReadOnAnotherCultureKeepTheirNumbers()
+		{
+			var culture = CultureInfo.CurrentCulture;
+			try
+			{
+				CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+				var json = new MetaSettings(new PageSettings { Scale = 1.5 }).Serialize(false);
+				CultureInfo.CurrentCulture = new CultureInfo("en-US");
+				var target = new PageSettings();
+				MetaSettings.Deserialize(json).Save(target);
+				Assert.Equal(1.5, target.Scale);
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
 		}
 
 		[Fact]

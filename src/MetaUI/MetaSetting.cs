@@ -491,7 +491,7 @@ namespace MetaUI
 			{
 				_value = value;
 			}
-			ValueStr = _value == null ? string.Empty : _value.ToString();
+			ValueStr = _value == null ? string.Empty : Convert.ToString(_value, System.Globalization.CultureInfo.InvariantCulture);
 			FireSettingChanged();
 		}
 
@@ -585,22 +585,22 @@ namespace MetaUI
 					break;
 				case MetaSettingType.DateTime:
 					DateTime d;
-					DateTime.TryParse(value, out d);
+					DateTime.TryParse(value, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out d);
 					newValue = d;
 					break;
 				case MetaSettingType.Double:
 					double dd;
-					double.TryParse(value, out dd);
+					double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out dd);
 					newValue = dd;
 					break;
 				case MetaSettingType.Decimal:
 					decimal dec;
-					decimal.TryParse(value, out dec);
+					decimal.TryParse(value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out dec);
 					newValue = dec;
 					break;
 				case MetaSettingType.Float:
 					float f;
-					float.TryParse(value, out f);
+					float.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out f);
 					newValue = f;
 					break;
 				case MetaSettingType.Int16:
