@@ -44,7 +44,7 @@ namespace Engine.Tests
 			public override void InsertToolbar(TimeSpan value) { }
 		}
 
-		private static DriveQueue TraceThreeTimes()
+		private static DriveQueue TraceThreeTimes(bool close = true)
 		{
 			var generator = (FileToken)PacketGeneratorFactory.GetGenerator(FileToken.reasonEnabled);
 			var collector = new DriveQueue(null, new BookmarkDesigner(null, null), null, CollectorMode.Local);
@@ -70,7 +70,10 @@ namespace Engine.Tests
 			}
 			finally
 			{
-				collector.Close(false);
+				if (close)
+					collector.Close(false);
+				else
+					collector.Pause();
 				generator.adu = null;
 			}
 			return collector;
@@ -110,6 +113,38 @@ namespace Engine.Tests
 			Assert.True(rows[1].TotalPacketCount >= 3);
 			Assert.Equal(0f, rows[1].PacketLoss);
 			Assert.Equal(20f, layout.MaxRouteLatency, 3);
+		}
+
+		[Fact]
+		public void TimeGraphPointsCarryTheTargetsLatency()
+		{
+			var collector = TraceThreeTimes(false);
+			try
+			{
+				var (page, _) = GridOf(collector);
+				var range = collector.GetDataTemporals();
+				page.il.OldestTrace = range.Start;
+				page.il.MostRecentTrace = range.End;
+				var graph = new ProcessList();
+				graph.AllocateForm(collector, collector.TargetHost, null, page.il, LicenseStatusMode.Standard);
+				graph.ViewPeriod = range.End - range.Start + TimeSpan.FromSeconds(2);
+				graph.PlotPointCount = 20;
+				graph.DisableFunction(true);
+
+				var points = graph.ProcessAspect();
+				var plotted = points.Where(p => p.HasData).ToArray();
+				Assert.True(plotted.Length >= 3);
+				Assert.All(plotted, p => Assert.Equal(20f, p.AverageLatency, 3));
+				Assert.All(plotted, p => Assert.Equal(0, p.LostPacketCount));
+				// The view starts a second before the first trace: a gap there, not a line.
+				Assert.True(points[0].HasNotParticipating && !points[0].HasData);
+				// The scale rounds the 20 ms peak up to the next step above it.
+				Assert.Equal(30f, graph.MaxLatency);
+			}
+			finally
+			{
+				collector.Close(false);
+			}
 		}
 
 		[Fact]
