@@ -44,14 +44,17 @@ namespace Engine.Tests
 			public override void InsertToolbar(TimeSpan value) { }
 		}
 
-		private static DriveQueue TraceThreeTimes(bool close = true)
+		internal static DriveQueue TraceThreeTimes(bool close = true, DriveQueue collector = null)
 		{
 			var generator = (FileToken)PacketGeneratorFactory.GetGenerator(FileToken.reasonEnabled);
-			var collector = new DriveQueue(null, new BookmarkDesigner(null, null), null, CollectorMode.Local);
+			if (collector == null)
+			{
+				collector = new DriveQueue(null, new BookmarkDesigner(null, null), null, CollectorMode.Local);
+				collector.SplitEditor("127.0.0.1", IPAddress.Loopback, "localhost");
+			}
 			collector.TraceInterval = TimeSpan.FromMilliseconds(200);
 			collector.Settings.Timeout = TimeSpan.FromSeconds(1);
 			collector.Settings.PingTypeID = FileToken.reasonEnabled;
-			collector.SplitEditor("127.0.0.1", IPAddress.Loopback, "localhost");
 			var traces = 0;
 			var done = new ManualResetEventSlim();
 			collector.SearchProcess += args => { if (Interlocked.Increment(ref traces) == 3) done.Set(); };
@@ -79,10 +82,16 @@ namespace Engine.Tests
 			return collector;
 		}
 
-		private static (SessionPage, ProcessLayout) GridOf(DriveQueue collector)
+		internal static ConnectionEditor ColumnDefinitions()
 		{
 			var colDefs = ConnectionDictionary.IncreaseConnection(DockingPaneStream.previousAddress, LicenseStatusMode.Standard, false, null);
 			colDefs.StatDefs = new StubType(new StubType(true).ShowIcon());
+			return colDefs;
+		}
+
+		private static (SessionPage, ProcessLayout) GridOf(DriveQueue collector)
+		{
+			var colDefs = ColumnDefinitions();
 			var page = new SessionPage(colDefs);
 			var range = collector.GetDataTemporals();
 			page.il.TimeGraphPeriod = TimeSpan.FromHours(1);
@@ -176,6 +185,71 @@ namespace Engine.Tests
 								red++;
 						}
 					Assert.True(red > 5, "no marker in row " + row);
+				}
+			}
+		}
+	}
+
+	[CollectionDefinition("Share upload", DisableParallelization = true)]
+	public class ShareUploadCollection
+	{
+	}
+
+	/// <summary>
+	/// Sharing a graph online: an engine's trace seen through a client session, uploaded with its
+	/// image to the share server stand-in on 127.0.0.1 that the address override names. It runs
+	/// alone, as the override, the product details and the scripted generator are process-wide.
+	/// </summary>
+	[Collection("Share upload")]
+	public class ShareUploadTests : IDisposable
+	{
+		private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "share-" + Guid.NewGuid().ToString("N"))).FullName;
+		private readonly MemoryOptions productInfo = PageInvoker.ProductInfo;
+
+		public void Dispose()
+		{
+			PageInvoker.IncreaseConnection(productInfo);
+			Directory.Delete(dir, true);
+		}
+
+		[Fact]
+		public async Task SharedGraphReachesTheShareServerAndItsLinkComesBack()
+		{
+			PageInvoker.IncreaseConnection(new CloudTests.TempProductInfo(dir));
+			var storage = new SettingStorage(dir, null);
+			storage.EnsureDefaultSettingsCreated(LicenseStatusMode.Free);
+			using (var share = new ShareServer.ShareStandIn(LicensingTests.FreePort(), EditorOptions.RegisterCommand(101183)))
+			using (var engine = new ToolboxInvoker(PageInvoker.ProductInfo, null, storage, null, () => { }, null, false))
+			using (var license = new EditorProvider(new LicenseRecordFile(Path.Combine(dir, "license.txt"))))
+			{
+				share.Start();
+				var id = engine.CreateNewTrace("127.0.0.1", IPAddress.Loopback, "localhost", null, TimeSpan.FromMilliseconds(200), null, false);
+				var collector = ViewModelTests.TraceThreeTimes(false, engine.AddToolbox(id));
+				var site = new ConfigSite(engine, license, DisplaySettings.GetDefaults(), new GeneralSettings(), ViewModelTests.ColumnDefinitions(), (action, delay) => action());
+				site.GeneratePackage(collector, false);
+
+				var image = new MemoryStream();
+				var renderer = new MethodResolver(site, site.TraceGraphViewModel);
+				site.TraceGraphViewModel.DisposeWindow(site.il.MostRecentTrace);
+				var size = new Size(600, renderer.CloseNode());
+				var canvas = new ImageCanvas(size);
+				renderer.AttachView(canvas, size, site.ColDefs, null);
+				canvas.GetImage().SaveAsPng(image);
+
+				ConditionService.RegisterCommand = new Newtonsoft.Json.Linq.JObject { [EditorOptions.RegisterCommand(100822)] = share.BaseUrl };
+				try
+				{
+					var link = await new DriveTree(license.GetCurrent(), "tests").RegisterCommand(image, site);
+
+					Assert.Equal(share.BaseUrl + "share/1", link);
+					var upload = Assert.Single(share.Shares).Body;
+					Assert.True(upload.AsSpan().IndexOf(image.ToArray()) >= 0, "the image is not in the upload");
+					Assert.Contains(site.SessionID, System.Text.Encoding.Latin1.GetString(upload));
+				}
+				finally
+				{
+					ConditionService.RegisterCommand = null;
+					collector.Close(false);
 				}
 			}
 		}
