@@ -18,6 +18,11 @@ namespace Engine.Tests
 			public double Scale { get; set; }
 		}
 
+		public class OuterSettings
+		{
+			public PageSettings Inner { get; set; } = new PageSettings();
+		}
+
 		[Fact]
 		public void MetaSettingsBuiltFromAnObjectRoundTripThroughJson()
 		{
@@ -52,6 +57,25 @@ namespace Engine.Tests
 		}
 
 		[Fact]
+		public void AliasIsReplacedOnlyAtTheStartOfAPath()
+		{
+			var settings = new MetaSettings(new OuterSettings { Inner = new PageSettings { Title = "inner" } });
+			settings.Aliases["t"] = "Inner";
+			Assert.Equal("inner", settings["t.Title"].ValueStr);
+		}
+
+		[Fact]
+		public void RangeControlWritesAttributesItDoesNotHaveYet()
+		{
+			var input = (AngleSharp.Html.Dom.IHtmlInputElement)new AngleSharp.Html.Parser.HtmlParser().ParseDocument("<input id='level'>").QuerySelector("input");
+			var range = new RangeControlHtmlElement(input, null);
+			range.Min = 0;
+			range.Value = 2.5f;
+			Assert.Equal(2.5f, range.Value);
+			Assert.Equal("0", input.GetAttribute(EditorOptions.RegisterCommand(9300)));
+		}
+
+		[Fact]
 		public void PageHostRegistersItsControlsWhichReadAndWriteTheirElementsAndRunTheirScripts()
 		{
 			if (ActivatorProvider.reasonEnabled == null)
@@ -81,6 +105,13 @@ namespace Engine.Tests
 		{
 			var point = new MenuType { LatencyCount = 8, LostPacketCount = 2 };
 			Assert.Equal(20f, point.LostPacketPc, 3);
+		}
+
+		[Fact]
+		public void NotParticipatingMarkerHasItsOwnText()
+		{
+			Assert.Equal(EditorOptions.RegisterCommand(77132), ConnectionScope.DisconnectCondition(ConnectionScope.previousAddress));
+			Assert.Equal(EditorOptions.RegisterCommand(77125), ConnectionScope.DisconnectCondition(ConnectionScope.dataMap));
 		}
 	}
 }

@@ -163,9 +163,8 @@ namespace CoreLib
         /// </summary>
         public string SearchStore(int lineNumber)
         {
-            // Splitting on both CR and LF after turning "\n" into "\r\n" leaves an empty entry
-            // between each pair, so index lineNumber-1 may not be the intended source line.
-            string[] managers = _commonCode.ToString().Replace("\n", "\r\n").Split(System.Environment.NewLine.ToCharArray());
+            // CR LF and LF both end a line, so index lineNumber-1 is the source line.
+            string[] managers = _commonCode.ToString().Replace("\r\n", "\n").Split('\n');
             if (lineNumber < managers.Count() && lineNumber > 0)
             {
 

@@ -63,9 +63,8 @@ namespace CoreLib {
 				return EditorOptions.RegisterCommand(5448);
 			}
 
-			// Every other marker, and any negative value, returns here, so the next check is only
-			// reached by NaN.
-			if (InsertToolbar(reasonEnabled)) {
+			// Every other marker but the not-participating one, and any negative value, returns here.
+			if (InsertToolbar(reasonEnabled) && !SaveFunction(reasonEnabled)) {
 				return EditorOptions.RegisterCommand(77125);
 			}
 
@@ -89,7 +88,7 @@ namespace CoreLib {
 				return string.Empty;
 			}
 
-			if (InsertToolbar(reasonEnabled)) {
+			if (InsertToolbar(reasonEnabled) && !SaveFunction(reasonEnabled)) {
 				return EditorOptions.RegisterCommand(77125);
 			}
 

@@ -148,9 +148,8 @@ namespace MetaUI
 					bool flag2 = path.StartsWith(keyValuePair.Key, StringComparison.InvariantCultureIgnoreCase);
 					if (flag2)
 					{
-						// Replace removes every occurrence of the alias key, not only the leading
-						// one.
-						path = (keyValuePair.Value + path.Replace(keyValuePair.Key, ""));
+						// Only the leading alias key is replaced.
+						path = (keyValuePair.Value + path.Substring(keyValuePair.Key.Length));
 						break;
 					}
 				}

@@ -439,7 +439,7 @@ namespace Seldevel.ScriptedDOMPage
             get => float.Parse(HtmlElement.GetAttribute(EditorOptions.RegisterCommand(9300)), NumberStyles.Float, CultureInfo.InvariantCulture);
             set
             {
-                if (Min != value)
+                if (!HtmlElement.HasAttribute(EditorOptions.RegisterCommand(9300)) || Min != value)
                 {
                     // Writes with the invariant culture so the getter can parse the value back.
                     // The setter raises nothing itself, and MinChanged fires from ProcessMutation.
@@ -453,7 +453,7 @@ namespace Seldevel.ScriptedDOMPage
             get => float.Parse(HtmlElement.GetAttribute(EditorOptions.RegisterCommand(9307)), NumberStyles.Float, CultureInfo.InvariantCulture);
             set
             {
-                if (Max != value)
+                if (!HtmlElement.HasAttribute(EditorOptions.RegisterCommand(9307)) || Max != value)
                 {
                     HtmlElement.SetAttribute(EditorOptions.RegisterCommand(9307), value.ToString(CultureInfo.InvariantCulture));
                 }
@@ -465,7 +465,7 @@ namespace Seldevel.ScriptedDOMPage
             get => float.Parse(HtmlElement.GetAttribute(EditorOptions.RegisterCommand(9314)), NumberStyles.Float, CultureInfo.InvariantCulture);
             set
             {
-                if (Step != value)
+                if (!HtmlElement.HasAttribute(EditorOptions.RegisterCommand(9314)) || Step != value)
                 {
                     HtmlElement.SetAttribute(EditorOptions.RegisterCommand(9314), value.ToString(CultureInfo.InvariantCulture));
                 }
@@ -477,7 +477,7 @@ namespace Seldevel.ScriptedDOMPage
             get => float.Parse(HtmlElement.GetAttribute(EditorOptions.RegisterCommand(8708)), NumberStyles.Float, CultureInfo.InvariantCulture);
             set
             {
-                if (Value != value)
+                if (!HtmlElement.HasAttribute(EditorOptions.RegisterCommand(8708)) || Value != value)
                 {
                     HtmlElement.SetAttribute(EditorOptions.RegisterCommand(8708), value.ToString(CultureInfo.InvariantCulture));
                 }
