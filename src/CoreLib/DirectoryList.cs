@@ -218,7 +218,7 @@ namespace CoreLib
             {
                 BuildVersion = value;
                 var v = new Version(value);
-                Version = new Version(v.Major, v.Minor, v.Build > 0 ? v.Build : 0, v.Revision > 0 ? v.Revision : 0);
+                Version = new Version(v.Major, v.Minor, v.Revision > 0 ? v.Revision : 0, v.Build > 0 ? v.Build : 0);
             }
 
             if (keyValues.TryGetValue(EditorOptions.RegisterCommand(63723), out value))
