@@ -282,6 +282,7 @@ namespace CoreLib
 		/// </summary>
 		public Task<ISquad> StartNewSquad(string description)
 		{
+			FunctionStack storage = SquadStorage;
 			CloseDownSquad();
 			Squad squad = new Squad
 			{
@@ -291,7 +292,7 @@ namespace CoreLib
 				IsNewlyCreated = true,
 				IsCurrentlyRunning = true
 			};
-			SquadStorage.QuoteForm(squad);
+			storage.QuoteForm(squad);
 			primarySquad = squad;
 			SquadListUpdated?.Invoke();
 			SquadStartedRunning?.Invoke(squad);

@@ -15,48 +15,48 @@ namespace Seldevel.Model
     public class SummaryProxy : Remotable, ISummary, IDisposable
     {
         /// <summary>
-        /// Each event is forwarded to the remote object under a "Remote"-prefixed name; add and
+        /// Each event is forwarded to the remote object under the name the server object gives it; add and
         /// remove must use the same name, or an unsubscribe leaves the remote handler attached.
         /// </summary>
         public event DomainList TargetHostChanged
         {
-            add { base.SubscribeEvent(value, "RemoteTargetHostChanged"); }
-            remove { base.UnsubscribeEvent(value, "RemoteTargetHostChanged"); }
+            add { base.SubscribeEvent(value, "TargetHostChanged"); }
+            remove { base.UnsubscribeEvent(value, "TargetHostChanged"); }
         }
         public event DeploymentEventArgs CollectorConfigurationChanged
         {
-            add { base.SubscribeEvent(value, "RemoteCollectorConfigurationChanged"); }
-            remove { base.UnsubscribeEvent(value, "RemoteCollectorConfigurationChanged"); }
+            add { base.SubscribeEvent(value, "CollectorConfigurationChanged"); }
+            remove { base.UnsubscribeEvent(value, "CollectorConfigurationChanged"); }
         }
         public event TreeNodeAttribute CollectorTraceIntervalChanged
         {
-            add { base.SubscribeEvent(value, "RemoteCollectorTraceIntervalChanged"); }
-            remove { base.UnsubscribeEvent(value, "RemoteCollectorTraceIntervalChanged"); }
+            add { base.SubscribeEvent(value, "CollectorTraceIntervalChanged"); }
+            remove { base.UnsubscribeEvent(value, "CollectorTraceIntervalChanged"); }
         }
         public event ContextManager CollectorStatusChanged
         {
-            add { base.SubscribeEvent(value, "RemoteCollectorStatusChanged"); }
-            remove { base.UnsubscribeEvent(value, "RemoteCollectorStatusChanged"); }
+            add { base.SubscribeEvent(value, "CollectorStatusChanged"); }
+            remove { base.UnsubscribeEvent(value, "CollectorStatusChanged"); }
         }
         public event StubOptions TraceHopEvent
         {
-            add { base.SubscribeEvent(value, "RemoteTraceHopEvent"); }
-            remove { base.UnsubscribeEvent(value, "RemoteTraceHopEvent"); }
+            add { base.SubscribeEvent(value, "TraceHopEvent"); }
+            remove { base.UnsubscribeEvent(value, "TraceHopEvent"); }
         }
         public event ReferenceStack HostNameResolved
         {
-            add { base.SubscribeEvent(value, "RemoteHostNameResolved"); }
-            remove { base.UnsubscribeEvent(value, "RemoteHostNameResolved"); }
+            add { base.SubscribeEvent(value, "HostNameResolved"); }
+            remove { base.UnsubscribeEvent(value, "HostNameResolved"); }
         }
         public event ServerTable SummaryChanged
         {
-            add { base.SubscribeEvent(value, "RemoteSummaryChanged"); }
-            remove { base.UnsubscribeEvent(value, "RemoteSummaryChanged"); }
+            add { base.SubscribeEvent(value, "SummaryChanged"); }
+            remove { base.UnsubscribeEvent(value, "SummaryChanged"); }
         }
         public event PluginList SummaryRenamed
         {
-            add { base.SubscribeEvent(value, "RemoteSummaryRenamed"); }
-            remove { base.UnsubscribeEvent(value, "RemoteSummaryRenamed"); }
+            add { base.SubscribeEvent(value, "SummaryRenamed"); }
+            remove { base.UnsubscribeEvent(value, "SummaryRenamed"); }
         }
 
         /// <summary>
@@ -116,7 +116,7 @@ namespace Seldevel.Model
         public void AddHost(string collectorID, int hostID)
         {
             // Only forwarded to the remote object; the local Hosts list is not updated here.
-            base.DoRemoteFunction("RemoteAddHost", 
+            base.DoRemoteFunction("AddHost", 
                 collectorID, hostID);
         }
 
@@ -128,7 +128,7 @@ namespace Seldevel.Model
         public void RemoveHost(string collectorID, int hostID)
         {
             // Like AddHost, this does not touch the local Hosts list.
-            base.DoRemoteFunction("RemoteRemoveHost",
+            base.DoRemoteFunction("RemoveHost",
                 collectorID, hostID);
         }
 
@@ -183,7 +183,7 @@ namespace Seldevel.Model
                 // avoid the overhead of calling the method.
                 if (Transport != null)
                 {
-                    base.DoRemoteFunction("RemoteSetName", newName);
+                    base.DoRemoteFunction("SetName", newName);
                 }
             }
         }
@@ -195,7 +195,7 @@ namespace Seldevel.Model
         public void RemoveAllHostsFromSession(string sessionID)
         {
             // Acts on the server instance only; the local Hosts list is left as is.
-            base.DoRemoteFunction("RemoteRemoveAllHostsFromSession",
+            base.DoRemoteFunction("RemoveAllHostsFromSession",
                 sessionID);
         }
 
@@ -215,7 +215,7 @@ namespace Seldevel.Model
         {
             // Every call is a remote round trip, so callers in tight loops should cache the
             // result.
-            return base.DoRemoteFunction<bool>("RemoteAnyRequireEntireDataAggregation");
+            return base.DoRemoteFunction<bool>("AnyRequireEntireDataAggregation");
         }
 
         /// <summary>
@@ -224,7 +224,7 @@ namespace Seldevel.Model
         /// </summary>
         public System.Threading.Tasks.Task SetConfigIDAsync(string configID)
         {
-            return base.DoRemoteFunctionAsync("RemoteSetConfigIDAsync", configID);
+            return base.DoRemoteFunctionAsync("SetConfigIDAsync", configID);
         }
 
         /// <summary>

@@ -1,0 +1,172 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using CoreLib;
+using Engine.Start;
+using Seldevel.Controller;
+using Seldevel.Model;
+using Xunit;
+
+namespace Engine.Tests
+{
+	/// <summary>
+	/// One engine process (start/Program.cs) for the class, reached through the client's
+	/// DomainInvoker.
+	/// </summary>
+	public sealed class EngineProcess : IDisposable
+	{
+		private readonly Process engine;
+		private readonly string data = Path.Combine(Path.GetTempPath(), "engine-service-" + Guid.NewGuid().ToString("N"));
+
+		public EngineProcess()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			string start = Path.Combine(AppContext.BaseDirectory, "Engine.Start.dll");
+			engine = Process.Start(new ProcessStartInfo("dotnet", $"\"{start}\" --port {port} --data \"{data}\"") { RedirectStandardOutput = true, RedirectStandardError = true });
+			engine.ErrorDataReceived += (s, e) => { };
+			engine.BeginErrorReadLine();
+			if (!(engine.StandardOutput.ReadLineAsync().Wait(TimeSpan.FromSeconds(30))))
+				throw new TimeoutException("engine did not start");
+			Server = Client.Connect(port).GetAwaiter().GetResult().PingServer;
+		}
+
+		public IPingServer Server { get; }
+
+		public void Dispose()
+		{
+			engine.Kill();
+			engine.WaitForExit(10000);
+			engine.Dispose();
+			Directory.Delete(data, true);
+		}
+	}
+
+	public class EngineServiceTests : IClassFixture<EngineProcess>
+	{
+		private readonly IPingServer server;
+
+		public EngineServiceTests(EngineProcess engine)
+		{
+			server = engine.Server;
+		}
+
+		private string NewTrace(string target = "127.0.0.1")
+		{
+			return server.CreateNewTrace(target, IPAddress.Loopback, null, null, TimeSpan.FromSeconds(1), null, false);
+		}
+
+		private static void WaitUntil(Func<bool> condition)
+		{
+			var deadline = DateTime.UtcNow.AddSeconds(10);
+			while (!condition())
+			{
+				Assert.True(DateTime.UtcNow < deadline, "timed out");
+				Thread.Sleep(50);
+			}
+		}
+
+		[Fact]
+		public void EveryPingServerMemberTheProxyCallsHasAServerBodyOfThatName()
+		{
+			var server = typeof(ToolboxInvoker);
+			var missing = typeof(IPingServer).GetMethods().Where(m => !m.IsSpecialName)
+				.Where(m => !server.GetMethods(BindingFlags.Public | BindingFlags.Instance).Any(s => s.Name == m.Name && Takes(s, m.GetParameters().Length)))
+				.Select(m => m.Name + "/" + m.GetParameters().Length)
+				.Concat(typeof(IPingServer).GetEvents().Select(e => e.Name).Where(name => server.GetEvent(name) == null))
+				.Distinct().OrderBy(n => n).ToList();
+			Assert.Empty(missing);
+		}
+
+		private static bool Takes(MethodInfo method, int count)
+		{
+			var ps = method.GetParameters();
+			return count <= ps.Length && ps.Skip(count).All(p => p.IsOptional);
+		}
+
+		[Fact]
+		public void CollectorsAreListedWithTheirSessionsAndClosedOneOrAll()
+		{
+			string first = NewTrace();
+			string second = NewTrace();
+			ICollectorSessionData[] data = server.GetCollectorSessionData();
+			Assert.Contains(data, d => d.CollectorID == first && !string.IsNullOrEmpty(d.SessionID));
+			Assert.Contains(data, d => d.CollectorID == second);
+
+			server.CloseCollector(first);
+			WaitUntil(() => server.GetCollectorSessionData().All(d => d.CollectorID != first));
+			Assert.Contains(server.GetCollectorSessionData(), d => d.CollectorID == second);
+
+			server.CloseCollectors();
+			WaitUntil(() => server.GetCollectorSessionData().Length == 0);
+		}
+
+		[Fact]
+		public async Task WithoutPersistenceNoSquadRunsAndSquadStorageIsRefused()
+		{
+			string collectorID = NewTrace();
+			Assert.Null(server.GetRunningSquad());
+			Assert.Null(await server.GetRunningSquadAsync());
+			Assert.Throws<InvalidOperationException>(() => server.GetAllStoredSquads());
+			await Assert.ThrowsAsync<InvalidOperationException>(() => server.StartNewSquad("lab"));
+			await Assert.ThrowsAsync<InvalidOperationException>(() => server.OpenSquad(Guid.NewGuid().ToString()));
+			Assert.Throws<InvalidOperationException>(() => server.DeleteSquad(Guid.NewGuid().ToString()));
+			// Renaming with no running squad changes nothing; the refused new squad closed no trace.
+			server.RenameSquad("lab 2");
+			Assert.Null(server.GetRunningSquad());
+			Assert.Contains(server.GetCollectorSessionData(), d => d.CollectorID == collectorID);
+			server.CloseCollector(collectorID);
+		}
+
+		[Fact]
+		public async Task SummariesAreCreatedFilledRenamedAndDeleted()
+		{
+			ISummary all = server.GetAllTargetsSummary();
+			Assert.True(all.IsAllTargets);
+
+			ISummary summary = server.CreateNewSummary("lab");
+			Assert.Equal("lab", summary.Name);
+			Assert.Contains(server.GetAllSummaryDetails(), d => d.UniqueID == summary.UniqueID && d.Name == "lab");
+
+			string collectorID = NewTrace();
+			int hostID = server.GetCollectorByID(collectorID).TargetHost.HostID;
+			var changed = new TaskCompletionSource<bool>();
+			summary.SummaryChanged += e => changed.TrySetResult(true);
+			server.AddHostToSummary(summary.UniqueID, collectorID, hostID);
+			await changed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+			var renamed = new TaskCompletionSource<string>();
+			summary.SummaryRenamed += (id, name) => renamed.TrySetResult(name);
+			server.RenameSummary("lab 2", summary.UniqueID);
+			Assert.Equal("lab 2", await renamed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+			Assert.Contains(server.GetAllSummaryDetails(), d => d.UniqueID == summary.UniqueID && d.Name == "lab 2");
+
+			server.DeleteSummary(summary.UniqueID);
+			Assert.DoesNotContain(server.GetAllSummaryDetails(), d => d.UniqueID == summary.UniqueID);
+			server.CloseCollector(collectorID);
+		}
+
+		[Fact]
+		public async Task HostStatDefsComeFromTheEngine()
+		{
+			IHostStatDef[] defs = await server.GetAllHostStatDefs();
+			Assert.NotEmpty(defs);
+		}
+
+		[Fact]
+		public void NewServerConfigAndVersionComeFromTheEngine()
+		{
+			MetaUI.MetaSettings config = server.GetNewServerConfig();
+			Assert.NotNull(config);
+			Assert.Equal(typeof(ToolboxInvoker).Assembly.GetName().Version.ToString(), server.GetServerVersion());
+		}
+	}
+}
