@@ -93,10 +93,13 @@ namespace Engine.Tests
 		}
 
 		[Fact]
-		public void CollectorsAreListedWithTheirSessionsAndClosedOneOrAll()
+		public async Task CollectorsAreListedWithTheirSessionsAndClosedOneOrAll()
 		{
 			string first = NewTrace();
 			string second = NewTrace();
+			// An async proxy method reaches the server under its own name.
+			ICollector collector = server.GetCollectorByID(first);
+			Assert.Equal(collector.GetStatus(), await collector.GetStatusAsync());
 			ICollectorSessionData[] data = server.GetCollectorSessionData();
 			Assert.Contains(data, d => d.CollectorID == first && !string.IsNullOrEmpty(d.SessionID));
 			Assert.Contains(data, d => d.CollectorID == second);
