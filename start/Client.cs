@@ -14,6 +14,7 @@ namespace Engine.Start
 	{
 		public static Task<ServerConnection> Connect(int port)
 		{
+			Seldevel.Common.RemoteHelper.Init(Remoting.ConstructType.Client);
 			var transport = new TcpClientTransport(port);
 			return ServerConnection.Create(transport,
 				new DomainInvoker(EditorOptions.RegisterCommand(93112), transport),

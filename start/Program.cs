@@ -45,6 +45,7 @@ namespace Engine.Start
 		public static ToolboxInvoker Compose(TcpServerTransport transport, string data, string licenseServer)
 		{
 			ActivatorProvider.reasonEnabled = "engine";
+			Seldevel.Common.RemoteHelper.Init(Remoting.ConstructType.Server);
 			if (licenseServer != null)
 			{
 				ConditionService.RegisterCommand = new JObject { [EditorOptions.RegisterCommand(60671)] = licenseServer };

@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using CoreLib;
 using Engine.Start;
 using Seldevel.Controller;
+using Seldevel.ExceptionManagement;
 using Seldevel.Model;
 using Xunit;
 
@@ -168,8 +169,28 @@ namespace Engine.Tests
 		public void NewServerConfigAndVersionComeFromTheEngine()
 		{
 			MetaUI.MetaSettings config = server.GetNewServerConfig();
-			Assert.NotNull(config);
+			// The engine's settings, its default trace configuration among them, read into the
+			// client's settings class.
+			var settings = new Seldevel.Settings.ServerSettings();
+			config.Save(settings);
+			Assert.Equal(server.GetDefaultConfigID(), settings.DefaultConfigID);
 			Assert.Equal(typeof(ToolboxInvoker).Assembly.GetName().Version.ToString(), server.GetServerVersion());
+		}
+
+		[Fact]
+		public void SupportTicketBundleIsMadeByTheEngineFromTheClientsException()
+		{
+			Exception thrown;
+			try { throw new IOException("capture failed"); } catch (Exception e) { thrown = e; }
+			var bundle = server.CreateSupportTicketExceptionBundle(thrown);
+			Assert.Equal(new[] { "System.IO.IOException: capture failed" }, bundle.ExceptionMessages);
+			Assert.Contains(bundle.OriginalExceptionStackTraces, line => line.Contains(nameof(SupportTicketBundleIsMadeByTheEngineFromTheClientsException)));
+			Assert.Equal(64, bundle.StackTraceHash.Length);
+
+			// Without an exception the engine still makes a bundle, with a stack of its own.
+			var empty = server.CreateSupportTicketExceptionBundle(null);
+			Assert.Equal(typeof(EmptySupportException).FullName, empty.ExceptionType);
+			Assert.NotEmpty(empty.OriginalExceptionStackTraces);
 		}
 	}
 }

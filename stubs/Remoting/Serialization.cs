@@ -195,6 +195,32 @@ namespace Remoting.Internal
 			return contract;
 		}
 
+		// A serializable object (an exception) reads its entries with typed getters, so numbers in
+		// it go plain rather than with their type.
+		protected override JsonISerializableContract CreateISerializableContract(Type type)
+		{
+			var contract = base.CreateISerializableContract(type);
+			contract.ItemConverter = new EntryConverter();
+			return contract;
+		}
+
+		private sealed class EntryConverter : JsonConverter
+		{
+			public override bool CanConvert(Type type) => true;
+
+			public override bool CanRead => false;
+
+			public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+			{
+				if (RemotingConverter.Typed(value.GetType()))
+					writer.WriteValue(value);
+				else
+					serializer.Serialize(writer, value, typeof(object));
+			}
+
+			public override object ReadJson(JsonReader reader, Type type, object existingValue, JsonSerializer serializer) => throw new NotSupportedException();
+		}
+
 		// Marked methods of the class and, mapped to the class's implementation, of its interfaces.
 		private static IEnumerable<MethodInfo> Marked(Type type, Type attribute)
 		{
@@ -224,7 +250,7 @@ namespace Remoting.Internal
 				|| ((type.IsInterface || type.IsAbstract) && !typeof(IEnumerable).IsAssignableFrom(type) && !(type.Namespace ?? "").StartsWith("System"));
 		}
 
-		private static bool Typed(Type type)
+		internal static bool Typed(Type type)
 		{
 			return type.IsEnum || (type.IsPrimitive && type != typeof(bool)) || type == typeof(decimal);
 		}
