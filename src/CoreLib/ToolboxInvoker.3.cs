@@ -373,7 +373,7 @@ namespace CoreLib
                     }
                 }
 
-                disp.ShowIcon.OriginalTarget = targetDescription;
+                disp.OriginalTarget = targetDescription;
                 // The alias is added only to the persisted session name; OriginalTarget keeps the
                 // plain description.
                 if (!string.IsNullOrEmpty(disp.ReduceControl.AliasName))
@@ -386,7 +386,7 @@ namespace CoreLib
                 if (IsPersistenceInitialized())
                 {
                     var session = bca.QuoteForm(disp.DisconnectCondition(), targetDescription, "", "", 0L, 0L, CollectorMode.Local, false);
-                    session.OriginalTarget = disp.ShowIcon.OriginalTarget;
+                    session.OriginalTarget = disp.OriginalTarget;
                     SessionPersistenceMode persistenceMode = SettingStorage.GetServerSettings().AdHocSettings.StartNewSessionsAdHocMode ? SessionPersistenceMode.AdHoc : SessionPersistenceMode.PersistLocally;
                     session.InsertToolbar(persistenceMode);
                     DynamicDnsMode dynamicDnsMode = (DynamicDnsMode)SettingStorage.GetServerSettings().DynamicDnsSettings.UpdateMode;
@@ -448,7 +448,7 @@ namespace CoreLib
                 }
                 else
                 {
-                    disp.ShowIcon.ProcessResource();
+                    disp.ShowIcon?.ProcessResource();
                     disp.RequiresImportToStart = true;
                 }
 
