@@ -14,6 +14,8 @@ namespace Engine.Tests
 		[Fact]
 		public async Task StrandedServerExceptionReachesTheClientProxyWithItsReport()
 		{
+			// Both ends register their serializers before they connect, as the engine and the client do.
+			Seldevel.Common.RemoteHelper.Init(Remoting.ConstructType.Client);
 			var probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
 			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
