@@ -62,8 +62,7 @@ namespace Engine.Start
 			var engine = new ToolboxInvoker(PageInvoker.ProductInfo, transport, settings, sessions, () => { });
 			engine.EffectiveMode = HttpClientFactory.RevisionStatus;
 
-			var alerts = new AlertSystem(sessions?.MasterStorage?.AlertConfigStorage as ImageDictionary, engine, license, transport);
-			RegisterAlertTypes(alerts);
+			CreateAlertSystem(sessions, engine, license, transport);
 
 			new ScreenService.ScreenServer(new FolderPageProvider(Path.Combine(AppContext.BaseDirectory, "Pages")), transport);
 			new TextFileProvider(transport);
@@ -91,6 +90,17 @@ namespace Engine.Start
 				Console.Error.WriteLine("sessions not persisted: " + ex.Message);
 				return null;
 			}
+		}
+
+		/// <summary>
+		/// The alert service on the engine, its configs kept in the session store's master file
+		/// (in memory when there is no session store), offering every condition and action type.
+		/// </summary>
+		public static AlertSystem CreateAlertSystem(PaneProvider sessions, ToolboxInvoker engine, Seldevel.Licensing.ILicenseService license, Remoting.IServerTransport transport)
+		{
+			var alerts = new AlertSystem(sessions?.MasterStorage?.AlertConfigStorage as ImageDictionary, engine, license, transport);
+			RegisterAlertTypes(alerts);
+			return alerts;
 		}
 
 		private static void RegisterAlertTypes(AlertSystem alerts)

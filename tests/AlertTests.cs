@@ -1,12 +1,75 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Threading;
+using CoreLib;
+using Engine.Start;
+using Newtonsoft.Json.Linq;
 using Seldevel.Alerts;
+using Seldevel.Alerts.Actions;
+using Seldevel.Alerts.Conditions;
+using Seldevel.Licensing;
+using Seldevel.Settings;
 using Seldevel.Utils;
 using Xunit;
 
 namespace Engine.Tests
 {
-	public class AlertTests
+	/// <summary>
+	/// The alert service as the start program makes it (no session store, so configs stay in
+	/// memory; every condition and action type registered) on an engine with an unlicensed, so
+	/// Free, licence service. Free mode keeps alerts from starting when a collector creates or
+	/// loads a host (and when a mask is added); the tests reach the alert paths past that check
+	/// through the conditions the service builds, fed made samples, and through binding a host
+	/// directly, which starts its alerts at once. The engine's settings storage is process-wide,
+	/// so these run with the other engine-service tests, one at a time.
+	/// </summary>
+	[Collection("engine service")]
+	public class AlertTests : IDisposable
 	{
+		/// <summary>
+		/// Where the SMTP server that .ci/smtp starts on 127.0.0.1:25 puts what it receives.
+		/// </summary>
+		const string Maildir = "/tmp/engine-smtp";
+
+		static readonly IPAddress RouterA = IPAddress.Parse("10.1.1.1");
+		static readonly IPAddress RouterB = IPAddress.Parse("10.2.2.2");
+		static readonly DateTime T0 = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+
+		readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "alerts-" + Guid.NewGuid().ToString("N"))).FullName;
+		readonly ToolboxInvoker engine;
+		readonly EditorProvider license;
+		readonly AlertSystem alerts;
+
+		public AlertTests()
+		{
+			// The script host's name, which the start program sets before it makes the services.
+			if (ActivatorProvider.reasonEnabled == null)
+				ActivatorProvider.reasonEnabled = "tests";
+			PageInvoker.IncreaseConnection(new CloudTests.TempProductInfo(dir));
+			var storage = new SettingStorage(dir, null);
+			storage.EnsureDefaultSettingsCreated(LicenseStatusMode.Free);
+			engine = new ToolboxInvoker(PageInvoker.ProductInfo, null, storage, null, () => { }, null, false);
+			license = new EditorProvider(new LicenseRecordFile(Path.Combine(dir, "license.txt")));
+			alerts = Program.CreateAlertSystem(null, engine, license, null);
+		}
+
+		public void Dispose()
+		{
+			engine.CloseCollectors();
+			engine.Dispose();
+			license.Dispose();
+			try
+			{
+				Directory.Delete(dir, true);
+			}
+			catch (IOException)
+			{
+			}
+		}
+
 		[Fact]
 		public void StoredTriggerReadsBackByValueAndUnknownGivesFirst()
 		{
@@ -18,6 +81,154 @@ namespace Engine.Tests
 			}
 			Assert.Equal(5, ConditionStateTrigger.Triggers().Select(t => t.Value).Distinct().Count());
 			Assert.Same(ConditionStateTrigger.WhenAlertConditionsStart, Enumeration.FromValueOrFirst<ConditionStateTrigger>(0));
+		}
+
+		// Conditions: built by the service from their stored config, fed samples made on a
+		// collector that is not started.
+
+		DriveQueue Collector(string target = "192.0.2.10")
+		{
+			return engine.AddToolbox(engine.CreateNewTrace(target, IPAddress.Parse(target), "target", null, TimeSpan.FromSeconds(1), null, false));
+		}
+
+		FileSite Host(DriveQueue collector, IPAddress address)
+		{
+			return collector.Hosts.GetOrAddHost(null, address.ToString(), address, string.Empty, null);
+		}
+
+		/// <summary>
+		/// One complete trace at T0 + seconds over the hosts (hop 1 on), with their latencies.
+		/// </summary>
+		static void Sample(DriveQueue collector, double seconds, FileSite[] hosts, params float[] latencies)
+		{
+			lock (collector.Entities)
+			{
+				RegistryTree route = collector.Entities.Routes.ReplaceNode(new RegistryTree(hosts), out _);
+				var sample = new ComponentTree(collector.Entities.SampleSets.Count == 0, T0.AddSeconds(seconds), TimeSpan.FromSeconds(1), route);
+				for (int i = 0; i < latencies.Length; i++)
+				{
+					sample.HostLatencies.IncreaseConnection((ushort)(i + 1), latencies[i]);
+				}
+				sample.IsComplete = true;
+				collector.Entities.SampleSets.FreeFunction(sample);
+			}
+		}
+
+		AlertCondition Condition(AlertCondition settings, DriveQueue collector)
+		{
+			return alerts.ConstructAlertCondition(null, settings.GetConfig(), collector, collector.ReduceControl);
+		}
+
+		/// <summary>
+		/// The condition's state after the sample at T0 + seconds: true when it fails.
+		/// </summary>
+		static bool Fails(AlertCondition condition, double seconds, float latency = 0)
+		{
+			condition.NewSample(latency, T0.AddSeconds(seconds));
+			Assert.NotEqual(default(XmlFileLoader), condition.CurrentConditionState);
+			return condition.CurrentConditionState == XmlFileLoader.dataMap;
+		}
+
+		[Fact]
+		public void LatencyOverTimeFailsWhenTheTimeOverTheLimitReachesItsShareOfTheWindow()
+		{
+			DriveQueue collector = Collector();
+			FileSite[] route = { collector.ReduceControl };
+			var condition = Condition(new LatencyOverTimeCondition { SecondsToExamine = 10, OverMS = 100, PercentOver = 30 }, collector);
+			for (int s = 0; s < 10; s++)
+			{
+				Sample(collector, s, route, 20f);
+			}
+			Sample(collector, 10, route, 300f);
+			Sample(collector, 11, route, 300f);
+			Assert.False(Fails(condition, 11));
+			Sample(collector, 12, route, 300f);
+			Assert.True(Fails(condition, 12));
+		}
+
+		[Fact]
+		public void LatencySampleCountFailsWhenEnoughOfTheLastSamplesAreOver()
+		{
+			DriveQueue collector = Collector();
+			FileSite[] route = { collector.ReduceControl };
+			var condition = Condition(new LatencySampleCountCondition { SamplesToExamine = 4, SamplesOver = 2, OverMS = 100 }, collector);
+			for (int s = 0; s < 4; s++)
+			{
+				Sample(collector, s, route, 20f);
+			}
+			Sample(collector, 4, route, 300f);
+			Assert.False(Fails(condition, 4));
+			Sample(collector, 5, route, 300f);
+			Assert.True(Fails(condition, 5));
+		}
+
+		[Fact]
+		public void RouteChangedFailsWhenANewRouteHasAHostTheLastOneLacked()
+		{
+			DriveQueue collector = Collector();
+			FileSite a = Host(collector, RouterA), b = Host(collector, RouterB);
+			var condition = Condition(new RouteChangedCondition(), collector);
+			Sample(collector, 0, new[] { a, collector.ReduceControl }, 5f, 20f);
+			Assert.False(Fails(condition, 0));
+			Sample(collector, 1, new[] { a, collector.ReduceControl }, 5f, 20f);
+			Assert.False(Fails(condition, 1));
+			Sample(collector, 2, new[] { b, collector.ReduceControl }, 5f, 20f);
+			Assert.True(Fails(condition, 2));
+		}
+
+		[Fact]
+		public void RouteHasIPPassesWhileTheRouteHoldsTheAddressOrTheMask()
+		{
+			DriveQueue collector = Collector();
+			FileSite a = Host(collector, RouterA), b = Host(collector, RouterB);
+			var exact = Condition(new RouteHasIPCondition { UserEnteredIP = RouterA.ToString() }, collector);
+			var masked = Condition(new RouteHasIPCondition { UserEnteredIP = RouterA.ToString(), AlertIPMask = "10.2.0.0/16" }, collector);
+			Sample(collector, 0, new[] { a, collector.ReduceControl }, 5f, 20f);
+			Assert.False(Fails(exact, 0));
+			Sample(collector, 1, new[] { b, collector.ReduceControl }, 5f, 20f);
+			Assert.True(Fails(exact, 1));
+			Assert.False(Fails(masked, 1));
+		}
+
+		[Fact]
+		public void MOSFailsWhileItsEquationGivesLessThanTheLimitForItsShareOfTheWindow()
+		{
+			// The equation is a scripted stat column's source whose config keys and function name
+			// are hidden strings; this column is made here under their placeholders.
+			string source = "function " + F.MOSEquationConfig + "() { return 4.5 - Average / 100; }";
+			engine.StatDefs.RegisterCommand(new MenuItemTable(new JObject
+			{
+				["RegisterCommand"] = "MOS",
+				["token"] = new JArray("Average"),
+				["send"] = source,
+				[F.Source] = source,
+				[F.MetaData] = new JObject { [F.StatDefDependencies] = new JArray("Average") }
+			}));
+			DriveQueue collector = Collector();
+			FileSite[] route = { collector.ReduceControl };
+			var condition = Condition(new MOSCondition { MOS = 3, SecondsToExamine = 10, PercentOver = 50 }, collector);
+			for (int s = 0; s < 10; s++)
+			{
+				Sample(collector, s, route, 50f);
+			}
+			Assert.False(Fails(condition, 9));
+			Assert.Equal(4.0, ((MOSCondition)condition).CalculateValue(((MOSCondition)condition).Stats), 3);
+			for (int s = 10; s < 20; s++)
+			{
+				Sample(collector, s, route, 300f);
+			}
+			Assert.True(Fails(condition, 19));
+		}
+
+		[Fact]
+		public void TimerFailsOnceEachPeriod()
+		{
+			DriveQueue collector = Collector();
+			var condition = Condition(new TimerCondition { SecondsBetween = 60, StartTime = (T0 - new DateTime()).TotalMilliseconds }, collector);
+			Assert.False(Fails(condition, 30));
+			Assert.True(Fails(condition, 61));
+			Assert.False(Fails(condition, 62));
+			Assert.True(Fails(condition, 122));
 		}
 	}
 }

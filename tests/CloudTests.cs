@@ -268,7 +268,7 @@ namespace Engine.Tests
 		/// <summary>
 		/// The default product details with the data folder in the test's folder.
 		/// </summary>
-		class TempProductInfo : MemoryOptions
+		internal class TempProductInfo : MemoryOptions
 		{
 			readonly AspectLoader defaults = new AspectLoader();
 			readonly string folder;

@@ -856,6 +856,14 @@ namespace CoreLib
             }
         }
 
+        /// <summary>
+        /// Statistics of one host over the range, every column (the MOS condition's call).
+        /// </summary>
+        public IRouteHostStats GetTraceStats(DateTime startDatime, DateTime endDatime, int hostID)
+        {
+            return GetTraceStatsByHostIDs(new[] { hostID }, startDatime, endDatime, null);
+        }
+
         public IRouteHostStats GetTraceStatsByHostIDs(int[] hostIDs, DateTime startDatime, DateTime endDatime, int[] StatDefIDs)
         {
             lock (Entities)

@@ -434,7 +434,7 @@ namespace Seldevel.Alerts
                     });
                     if (binding != null)
                     {
-                        _storage.ProcessResource(alertID.ToString());
+                        _storage?.ProcessResource(alertID.ToString());
                         this.ModifyConfigsLocked(c => c.SessionHostAlertBindings.Remove(binding));
                     }
         
@@ -442,7 +442,7 @@ namespace Seldevel.Alerts
                     var mask = this.ReadConfigsLocked(c => c.HostMaskAlertBindings.FirstOrDefault(x => x.AlertID == alertID));
                     if (mask != null)
                     {
-                        _storage.DisconnectCondition(alertID.ToString());
+                        _storage?.DisconnectCondition(alertID.ToString());
                         this.ModifyConfigsLocked(c => c.HostMaskAlertBindings.RemoveAll(x => x.AlertID == alertID));
                     }
                 });
@@ -527,7 +527,7 @@ namespace Seldevel.Alerts
                 ActionDesc = message
             };
             // Each log entry is written with a limit of 1000.
-            _storage.SearchProcess(entry, 1000);
+            _storage?.SearchProcess(entry, 1000);
         }
 
         private void Alert_AlertActionFired(Alert alert, AlertAction action, AlertCondition condition, XmlFileLoader state, bool conditionDidChange, ITraceEventArgs traceEventArgs)
@@ -553,7 +553,7 @@ namespace Seldevel.Alerts
                 ConditionState = conditionStateTrigger,
                 ActionDesc = action.LastPerformResultDescription
             };
-            _storage.SearchProcess(entry, 1000);
+            _storage?.SearchProcess(entry, 1000);
         }
 
         private void Alert_ClientAlertActionFired(Alert alert, AlertAction action, AlertCondition condition, XmlFileLoader state, bool conditionChanged, ITraceEventArgs traceEventArgs)
@@ -592,7 +592,10 @@ namespace Seldevel.Alerts
         private void UpsertAlertComponentConfigBundle(AlertComponentConfigBundle configBundle)
         {
             // The bundle is stored first, so the rebuilt alerts below read the config just saved.
-            _storage.RegisterCommand(configBundle);
+            if (_storage != null)
+                _storage.RegisterCommand(configBundle);
+            else
+                NumberInMemory(configBundle);
             ModifyConfigsLocked((c) => 
             {
                 c.UpsertComponentConfigBundle(configBundle);
@@ -612,6 +615,24 @@ namespace Seldevel.Alerts
                 });
                 var newAlert = this.CreateAlertFromConfig(a.AlertID, a.Collector, a.Host, true);
             });
+        }
+
+        private int _lastMemoryID;
+
+        /// <summary>
+        /// Without a config store (the engine runs without its session store) a new condition,
+        /// action or alert config gets its ID here, as the store's inserts give it.
+        /// </summary>
+        private void NumberInMemory(AlertComponentConfigBundle bundle)
+        {
+            if (bundle.ConditionConfig.ID == 0)
+                bundle.ConditionConfig.ID = Interlocked.Increment(ref _lastMemoryID);
+            foreach (AlertActionConfig actionConfig in bundle.ActionConfigs.Where(a => a.ID == 0))
+                actionConfig.ID = Interlocked.Increment(ref _lastMemoryID);
+            bundle.AlertConfig.ConditionID = bundle.ConditionConfig.ID;
+            bundle.AlertConfig.ActionIDs = bundle.ActionConfigs.Select(a => a.ID).ToList();
+            if (bundle.AlertConfig.ID == 0)
+                bundle.AlertConfig.ID = Interlocked.Increment(ref _lastMemoryID);
         }
 
         public void SetCondition(Alert alert, string conditionType)
@@ -671,7 +692,7 @@ namespace Seldevel.Alerts
                 };
                 // The binding is stored before the in-memory list changes; if the store throws, no
                 // binding is added.
-                _storage.QuoteForm(binding);
+                _storage?.QuoteForm(binding);
                 this.ModifyConfigsLocked((c) => { c.SessionHostAlertBindings.Add(binding); });
                 var collector = _pingServer.ProcessAspect(target.SessionID);
                 var host = collector?.GetHost(target.HostID);
@@ -699,7 +720,7 @@ namespace Seldevel.Alerts
                     SessionID = sessionID,
                     HostID = hostID
                 };
-                _storage.QuoteForm(binding);
+                _storage?.QuoteForm(binding);
                 this.ModifyConfigsLocked((c) => { c.SessionHostAlertBindings.Add(binding); });
                 var collector = _pingServer.ProcessAspect(sessionID);
                 if (collector != null)
@@ -784,11 +805,11 @@ namespace Seldevel.Alerts
         /// </summary>
         private void DeleteHostBinding(SessionHostAlertBinding binding)
         {
-            _storage.ProcessResource(binding.AlertID.ToString());
+            _storage?.ProcessResource(binding.AlertID.ToString());
             this.ModifyConfigsLocked(c => c.SessionHostAlertBindings.Remove(binding));
             foreach (var kept in this.ReadConfigsLocked(c => c.SessionHostAlertBindings.Where(b => b.AlertID == binding.AlertID).ToList()))
             {
-                _storage.QuoteForm(kept);
+                _storage?.QuoteForm(kept);
             }
         }
 
@@ -805,7 +826,10 @@ namespace Seldevel.Alerts
                 AlertID = alertID,
                 IPMask = ActivityEventArgsSelectionType.DisconnectCondition(mask)
             };
-            _storage.IncreaseConnection(binding);
+            if (_storage != null)
+                _storage.IncreaseConnection(binding);
+            else if (binding.ID == 0)
+                binding.ID = Interlocked.Increment(ref _lastMemoryID);
             this.ModifyConfigsLocked(c =>
             {
                 c.HostMaskAlertBindings.RemoveAll(b => b.ID == binding.ID);
@@ -896,13 +920,13 @@ namespace Seldevel.Alerts
                     var removed = alert.Actions.RemoveAll(a => a.ConfigID == actionID);
                 }
                 config.ActionIDs.Remove(actionID);
-                _storage.ShowIcon(config);
+                _storage?.ShowIcon(config);
             }
             ModifyConfigsLocked((c) => 
             {
                 var removed = c.ActionsConfigs.RemoveAll((a) => a.ID == actionID);
             });
-            _storage.CloneStream(actionID.ToString());
+            _storage?.CloneStream(actionID.ToString());
         }
 
         public void DeleteAlertByID(int id)
@@ -924,7 +948,7 @@ namespace Seldevel.Alerts
                 {
                     c.AlertConfigs.Remove(config);
                 });
-                _storage.SaveFunction(id.ToString());
+                _storage?.SaveFunction(id.ToString());
             }
         
             // Only the first mask binding for this ID is removed, even when the alert config no
@@ -933,7 +957,7 @@ namespace Seldevel.Alerts
             if (maskConfig != null)
             {
                 this.ModifyConfigsLocked(c => c.HostMaskAlertBindings.RemoveAll(x => x.AlertID == id));
-                _storage.DisconnectCondition(id.ToString());
+                _storage?.DisconnectCondition(id.ToString());
             }
         }
 
@@ -1028,7 +1052,7 @@ namespace Seldevel.Alerts
 
         public IEnumerable<AlertLogEntry> GetAlertLogEntries()
         {
-            return _storage.SelectEmulator().ToList();
+            return _storage?.SelectEmulator().ToList() ?? new List<AlertLogEntry>();
         }
 
         public IEnumerable<ISessionAlertConfig> GetAllAlertConfigsForSession(string sessionID)

@@ -131,7 +131,7 @@ namespace Seldevel.Alerts.Conditions
 		/// </summary>
 		public double CalculateValue(IRouteHostStat stats)
 		{
-			var jsFuncsCfgsToLoad = StatDefs.QuoteForm().Where(d => d is IJSFuncStat).ToList();
+			var jsFuncsCfgsToLoad = StatDefs.QuoteForm().Concat(StatDefs.ScriptedDefs).Where(d => d is IJSFuncStat).ToList();
 
 			foreach (var cfgToLoad in jsFuncsCfgsToLoad.ToList())
 			{
