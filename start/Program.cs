@@ -122,6 +122,22 @@ namespace Engine.Start
 			Action<AddComment>(alerts);
 			Action<SavePP2Action>(alerts);
 			Action<ScriptedAlertAction>(alerts);
+			// The platform's part of the actions that attach graphs and data: a raster canvas and
+			// the product details a data export carries.
+			alerts.AlertActions[new SendEmail().TypeID].Constructor = () => new SendEmail { CreatePlatformCanvas = size => new NGraphics.ImageCanvas(size), PP2ExportPlatformInfo = ExportPlatformInfo };
+			alerts.AlertActions[new SaveImage().TypeID].Constructor = () => new SaveImage { CreatePlatformCanvas = size => new NGraphics.ImageCanvas(size), PP2ExportPlatformInfo = ExportPlatformInfo };
+		}
+
+		/// <summary>
+		/// Machine, platform, system and build of a data export, as the engine's own export
+		/// gives them.
+		/// </summary>
+		private static void ExportPlatformInfo(out string machineInfo, out DiskOptions platform, out string os, out string build)
+		{
+			machineInfo = PageInvoker.ProductInfo.QuoteForm;
+			platform = PageInvoker.ProductInfo.PP2Platform;
+			os = PageInvoker.ProductInfo.AboutInfo.Platform;
+			build = PageInvoker.ProductInfo.AboutInfo.QuoteForm;
 		}
 
 		private static void Condition<T>(AlertSystem alerts) where T : AlertCondition, new()

@@ -12,6 +12,7 @@ using Seldevel.Alerts.Actions;
 using Seldevel.Alerts.Conditions;
 using Seldevel.Licensing;
 using Seldevel.Settings;
+using Seldevel.Settings.Server;
 using Seldevel.Utils;
 using Xunit;
 
@@ -88,7 +89,7 @@ namespace Engine.Tests
 
 		DriveQueue Collector(string target = "192.0.2.10")
 		{
-			return engine.AddToolbox(engine.CreateNewTrace(target, IPAddress.Parse(target), "target", null, TimeSpan.FromSeconds(1), null, false));
+			return engine.AddToolbox(engine.CreateNewTrace(target, IPAddress.Parse(target), "target", null, TimeSpan.FromMilliseconds(200), null, false));
 		}
 
 		FileSite Host(DriveQueue collector, IPAddress address)
@@ -229,6 +230,104 @@ namespace Engine.Tests
 			Assert.True(Fails(condition, 61));
 			Assert.False(Fails(condition, 62));
 			Assert.True(Fails(condition, 122));
+		}
+
+		// Actions: an alert bound to the target of a loopback trace, whose timer condition fails
+		// on every sample, so the action fires when the first sample turns it from passed (as a
+		// new alert starts) to failed.
+
+		DriveQueue FireOnLoopback(string actionType, Action<AlertAction> configure)
+		{
+			Alert alert = alerts.CreateNewAlert(actionType, "TimerCondition");
+			alert.Name = "loopback";
+			((TimerCondition)alert.Condition).SecondsBetween = 0;
+			configure(alert.Actions.Single());
+			DriveQueue collector = Collector("127.0.0.1");
+			alerts.FinishAlert(alert, new object[] { Target(collector) });
+			Assert.True(collector.HostHasAlert(collector.ReduceControl.HostID));
+			collector.Start();
+			return collector;
+		}
+
+		static AlertTarget Target(DriveQueue collector)
+		{
+			return new AlertTarget { SessionID = collector.SessionID, HostID = collector.ReduceControl.HostID };
+		}
+
+		static void WaitFor(Func<bool> done, string what)
+		{
+			var deadline = DateTime.UtcNow.AddSeconds(15);
+			while (!done())
+			{
+				Assert.True(DateTime.UtcNow < deadline, what);
+				Thread.Sleep(100);
+			}
+		}
+
+		[Fact]
+		public void BoundAlertPutsItsCommentOnTheSession()
+		{
+			DriveQueue collector = FireOnLoopback("AddComment", action => ((AddComment)action).Comment = "loopback alert");
+			WaitFor(() => collector.GetComments().Any(c => c.Contents == "loopback alert"), "no comment on the session");
+			Thread.Sleep(600);
+			Assert.Single(collector.GetComments());
+		}
+
+		[Fact]
+		public void BoundAlertWritesItsLogLine()
+		{
+			string log = Path.Combine(dir, "logs", "alerts.log");
+			DriveQueue collector = FireOnLoopback("LogToFile", action => ((LogToFile)action).LogFile = log);
+			WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("127.0.0.1"), "no log line with the route");
+		}
+
+		[Fact]
+		public void BoundAlertSendsItsEmailThroughTheSmtpServer()
+		{
+			EmailSettings email = alerts.EmailSettings;
+			email.ReturnAddress = "engine@localhost";
+			email.SmtpServer = "127.0.0.1";
+			string recipient = "alert-" + Guid.NewGuid().ToString("N") + "@localhost";
+			Func<string> delivered = () => Directory.Exists(Path.Combine(Maildir, "new"))
+				? Directory.GetFiles(Path.Combine(Maildir, "new")).Select(File.ReadAllText).FirstOrDefault(m => m.Contains(recipient))
+				: null;
+			var errors = new List<Exception>();
+			alerts.ContextException += errors.Add;
+			FireOnLoopback("SendEmailAction", action => ((SendEmail)action).SendEmailTo = recipient);
+			WaitFor(() => delivered() != null || errors.Count > 0, "no message for " + recipient + " in " + Maildir);
+			Assert.Empty(errors);
+			Assert.Contains("Subject: target Down!", delivered());
+			Assert.Contains("filename=target_attach_timegraph.png", delivered());
+		}
+
+		// Bindings.
+
+		int SavedAlert()
+		{
+			Alert alert = alerts.CreateNewAlert("AddComment", "TimerCondition");
+			alerts.FinishAlert(alert, null);
+			return alert.AlertID;
+		}
+
+		[Fact]
+		public void MaskBindsTheHostsItMatches()
+		{
+			Assert.True(license.GetCurrent().IsFreeMode());
+			int matching = SavedAlert(), other = SavedAlert(), direct = SavedAlert();
+			Assert.Equal("127.0.0.0/8", alerts.AddMaskToAlert(matching, 0, "127.0.0.0/8"));
+			alerts.AddMaskToAlert(other, 0, "10.0.0.0/8");
+			Assert.Equal(2, alerts.GetAlertConfigsWithTargetInfo(new object[0]).Sum(c => c.Masks.Count));
+
+			// Free mode: the collector creating its target starts none of the alerts (the target
+			// comes before the collector has one, when every mask applies).
+			DriveQueue collector = Collector("127.0.0.1");
+			Assert.False(collector.HostHasAlert(collector.ReduceControl.HostID));
+
+			// Binding the target to an alert starts its alerts: that one and the one whose mask
+			// matches it.
+			alerts.AddHostToAlert(direct, collector.SessionID, collector.ReduceControl.HostID);
+			Assert.True(collector.HostHasAlert(collector.ReduceControl.HostID));
+			Assert.Equal(new[] { matching, direct }.OrderBy(id => id), alerts.GetAlertsForTargets(new object[] { Target(collector) }).Select(c => c.Config.ID).OrderBy(id => id));
 		}
 	}
 }
