@@ -271,6 +271,7 @@ namespace Engine.Tests
 			WaitFor(() => collector.GetComments().Any(c => c.Contents == "loopback alert"), "no comment on the session");
 			Thread.Sleep(600);
 			Assert.Single(collector.GetComments());
+			Assert.Equal("AddComment", alerts.GetAlertLogEntries().Single().AlertActionType);
 		}
 
 		[Fact]

@@ -527,7 +527,7 @@ namespace Seldevel.Alerts
                 ActionDesc = message
             };
             // Each log entry is written with a limit of 1000.
-            _storage?.SearchProcess(entry, 1000);
+            AddLogEntry(entry, 1000);
         }
 
         private void Alert_AlertActionFired(Alert alert, AlertAction action, AlertCondition condition, XmlFileLoader state, bool conditionDidChange, ITraceEventArgs traceEventArgs)
@@ -553,7 +553,7 @@ namespace Seldevel.Alerts
                 ConditionState = conditionStateTrigger,
                 ActionDesc = action.LastPerformResultDescription
             };
-            _storage?.SearchProcess(entry, 1000);
+            AddLogEntry(entry, 1000);
         }
 
         private void Alert_ClientAlertActionFired(Alert alert, AlertAction action, AlertCondition condition, XmlFileLoader state, bool conditionChanged, ITraceEventArgs traceEventArgs)
@@ -618,6 +618,27 @@ namespace Seldevel.Alerts
         }
 
         private int _lastMemoryID;
+
+        private readonly List<AlertLogEntry> _memoryLog = new List<AlertLogEntry>();
+
+        /// <summary>
+        /// Writes the log entry to the config store, or without one to the in-memory log; both
+        /// keep the newest maxEntries.
+        /// </summary>
+        private void AddLogEntry(AlertLogEntry entry, int maxEntries)
+        {
+            if (_storage != null)
+            {
+                _storage.SearchProcess(entry, maxEntries);
+                return;
+            }
+            lock (_memoryLog)
+            {
+                entry.ID = Interlocked.Increment(ref _lastMemoryID);
+                _memoryLog.Add(entry);
+                _memoryLog.RemoveRange(0, Math.Max(0, _memoryLog.Count - maxEntries));
+            }
+        }
 
         /// <summary>
         /// Without a config store (the engine runs without its session store) a new condition,
@@ -1052,7 +1073,10 @@ namespace Seldevel.Alerts
 
         public IEnumerable<AlertLogEntry> GetAlertLogEntries()
         {
-            return _storage?.SelectEmulator().ToList() ?? new List<AlertLogEntry>();
+            if (_storage != null)
+                return _storage.SelectEmulator().ToList();
+            lock (_memoryLog)
+                return _memoryLog.ToList();
         }
 
         public IEnumerable<ISessionAlertConfig> GetAllAlertConfigsForSession(string sessionID)
