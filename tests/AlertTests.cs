@@ -7,6 +7,7 @@ using System.Threading;
 using CoreLib;
 using Engine.Start;
 using Newtonsoft.Json.Linq;
+using Remoting.Internal;
 using Seldevel.Alerts;
 using Seldevel.Alerts.Actions;
 using Seldevel.Alerts.Conditions;
@@ -329,6 +330,29 @@ namespace Engine.Tests
 			alerts.AddHostToAlert(direct, collector.SessionID, collector.ReduceControl.HostID);
 			Assert.True(collector.HostHasAlert(collector.ReduceControl.HostID));
 			Assert.Equal(new[] { matching, direct }.OrderBy(id => id), alerts.GetAlertsForTargets(new object[] { Target(collector) }).Select(c => c.Config.ID).OrderBy(id => id));
+		}
+
+		[Fact]
+		public void AlertSavedThroughTheClientKeepsItsSettings()
+		{
+			int port = LicensingTests.FreePort();
+			Alert saved;
+			using (var server = new TcpServerTransport(port))
+			using (var client = new TcpClientTransport(port))
+			{
+				AlertSystem served = Program.CreateAlertSystem(null, engine, license, server);
+				var proxy = new PaneTable(L.AlertSystemServiceName, client);
+				Alert alert = served.CreateNewAlert("AddComment", "TimerCondition");
+				((TimerCondition)alert.Condition).SecondsBetween = 42;
+				((AddComment)alert.Actions.Single()).Comment = "from the client";
+
+				proxy.SaveAlertConfigs(new[] { alert.GetComponentConfigBundle() });
+
+				Assert.Equal(1, proxy.GetAlertConfigCount());
+				saved = served.GetAlertByID(served.GetAlertConfigsWithTargetInfo(new object[0]).Single().Config.ID);
+			}
+			Assert.Equal(42, ((TimerCondition)saved.Condition).SecondsBetween);
+			Assert.Equal("from the client", ((AddComment)saved.Actions.Single()).Comment);
 		}
 	}
 }

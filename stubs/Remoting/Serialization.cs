@@ -213,13 +213,13 @@ namespace Remoting.Internal
 	/// Custom-serialized types as their bytes; IPAddress as text; a [HasSurrogateType] object as its
 	/// surrogate (a service is registered on the server first and its proxy sent); a service without
 	/// surrogate as null. Reads values declared as interfaces or abstract classes into the type named
-	/// by "$type" or else into their [ConstructClass] class.
+	/// by "$type" or else into their [ConstructClass] class. JSON values (JToken) go as they are.
 	/// </summary>
 	internal sealed class RemotingConverter : JsonConverter
 	{
 		public override bool CanConvert(Type type)
 		{
-			return Serializer.Find(type) != null || typeof(IPAddress).IsAssignableFrom(type) || type.IsDefined(typeof(HasSurrogateTypeAttribute), false)
+			return typeof(JToken).IsAssignableFrom(type) || Serializer.Find(type) != null || typeof(IPAddress).IsAssignableFrom(type) || type.IsDefined(typeof(HasSurrogateTypeAttribute), false)
 				|| typeof(RemotableService).IsAssignableFrom(type) || Typed(type) || type == typeof(object)
 				|| ((type.IsInterface || type.IsAbstract) && !typeof(IEnumerable).IsAssignableFrom(type) && !(type.Namespace ?? "").StartsWith("System"));
 		}
@@ -231,6 +231,11 @@ namespace Remoting.Internal
 
 		public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
 		{
+			if (value is JToken token)
+			{
+				token.WriteTo(writer);
+				return;
+			}
 			// An enum or number keeps its type, so a value held as object comes back as it was sent.
 			if (Typed(value.GetType()))
 			{
@@ -269,6 +274,8 @@ namespace Remoting.Internal
 		{
 			if (reader.TokenType == JsonToken.Null)
 				return null;
+			if (typeof(JToken).IsAssignableFrom(type))
+				return JToken.Load(reader);
 			var custom = Serializer.Find(type);
 			if (custom != null)
 				return custom.Item2(type, Convert.FromBase64String((string)reader.Value));
