@@ -12,6 +12,7 @@ using Seldevel.Alerts;
 using Seldevel.Alerts.Actions;
 using Seldevel.Alerts.Conditions;
 using Seldevel.Licensing;
+using Seldevel.Model;
 using Seldevel.Settings;
 using Seldevel.Settings.Server;
 using Seldevel.Utils;
@@ -300,6 +301,53 @@ namespace Engine.Tests
 			Assert.Empty(errors);
 			Assert.Contains("Subject: target Down!", delivered());
 			Assert.Contains("filename=target_attach_timegraph.png", delivered());
+		}
+
+		[Fact]
+		public void BoundAlertsOfTheOtherServerActionsDoTheirWork()
+		{
+			string images = Path.Combine(dir, "images"), exports = Path.Combine(dir, "exports");
+			ISummary summary = engine.CreateNewSummaryAutoNamed();
+			var requests = new HttpListener();
+			int port = LicensingTests.FreePort();
+			requests.Prefixes.Add("http://127.0.0.1:" + port + "/");
+			requests.Start();
+			try
+			{
+				var request = requests.GetContextAsync();
+				DriveQueue route = FireOnLoopback("RouteAdjustment", action => ((RouteAdjustment)action).TraceFullRoute = false);
+				FireOnLoopback("SaveImage", action => ((SaveImage)action).SaveFolder = images);
+				FireOnLoopback(EditorOptions.RegisterCommand(87613), action => ((SavePP2Action)action).PP2Path = exports);
+				DriveQueue grouped = FireOnLoopback("ModifySummary", action => ((ModifySummary)action).SummaryID = summary.UniqueID);
+				FireOnLoopback("WebRestCall", action => ((WebRestCall)action).RestAddress = "http://127.0.0.1:" + port + "/?host={{Host.PreferredName}}");
+
+				WaitFor(() => route.FinalHopOnly && route.GetComments().Count == 1, "the route was not cut to the final hop");
+				WaitFor(() => Directory.Exists(images) && Directory.GetFiles(images).Any(f => new FileInfo(f).Length > 0), "no image saved");
+				WaitFor(() => Directory.Exists(exports) && Directory.GetFiles(exports).Any(f => new FileInfo(f).Length > 0), "no data saved");
+				WaitFor(() => summary.Hosts.Any(h => h.CollectorID == grouped.CollectorID && h.HostID == grouped.ReduceControl.HostID), "the host is not in the summary");
+				Assert.True(request.Wait(TimeSpan.FromSeconds(15)), "no REST request");
+				Assert.Equal("/?host=target", request.Result.Request.RawUrl);
+				request.Result.Response.Close();
+			}
+			finally
+			{
+				requests.Stop();
+			}
+		}
+
+		[Fact]
+		public void BoundClientSideAlertIsPassedToTheClient()
+		{
+			var fired = new List<IClientAlertActionEventArgs>();
+			alerts.ClientAlertActionFired += args => { lock (fired) fired.Add(args); };
+			DriveQueue collector = FireOnLoopback("TrayNotification", action => { });
+			WaitFor(() => { lock (fired) return fired.Count > 0; }, "the client was not told");
+			lock (fired)
+			{
+				Assert.Equal("TrayNotification", fired[0].AlertActionType);
+				Assert.Equal(collector.SessionID, fired[0].SessionID);
+				Assert.False(fired[0].ConditionStatePassed);
+			}
 		}
 
 		// Bindings.
