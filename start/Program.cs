@@ -65,8 +65,7 @@ namespace Engine.Start
 			// The device scanner the engine runs LAN discovery with when, as sentinel, a magneto asks.
 			engine.ListRegistry(() => new MenuItemType(() => new IcmpSender(), () => new ArpScanner(), () => new HostnameResolver()));
 
-			var alerts = new AlertSystem(sessions?.MasterStorage?.AlertConfigStorage as ImageDictionary, engine, license, transport);
-			RegisterAlertTypes(alerts);
+			CreateAlertSystem(sessions, engine, license, transport);
 
 			new ScreenService.ScreenServer(new FolderPageProvider(Path.Combine(AppContext.BaseDirectory, "Pages")), transport);
 			new TextFileProvider(transport);
@@ -96,6 +95,17 @@ namespace Engine.Start
 			}
 		}
 
+		/// <summary>
+		/// The alert service on the engine, its configs kept in the session store's master file
+		/// (in memory when there is no session store), offering every condition and action type.
+		/// </summary>
+		public static AlertSystem CreateAlertSystem(PaneProvider sessions, ToolboxInvoker engine, Seldevel.Licensing.ILicenseService license, Remoting.IServerTransport transport)
+		{
+			var alerts = new AlertSystem(sessions?.MasterStorage?.AlertConfigStorage as ImageDictionary, engine, license, transport);
+			RegisterAlertTypes(alerts);
+			return alerts;
+		}
+
 		private static void RegisterAlertTypes(AlertSystem alerts)
 		{
 			Condition<LatencyOverTimeCondition>(alerts);
@@ -115,6 +125,22 @@ namespace Engine.Start
 			Action<AddComment>(alerts);
 			Action<SavePP2Action>(alerts);
 			Action<ScriptedAlertAction>(alerts);
+			// The platform's part of the actions that attach graphs and data: a raster canvas and
+			// the product details a data export carries.
+			alerts.AlertActions[new SendEmail().TypeID].Constructor = () => new SendEmail { CreatePlatformCanvas = size => new NGraphics.ImageCanvas(size), PP2ExportPlatformInfo = ExportPlatformInfo };
+			alerts.AlertActions[new SaveImage().TypeID].Constructor = () => new SaveImage { CreatePlatformCanvas = size => new NGraphics.ImageCanvas(size), PP2ExportPlatformInfo = ExportPlatformInfo };
+		}
+
+		/// <summary>
+		/// Machine, platform, system and build of a data export, as the engine's own export
+		/// gives them.
+		/// </summary>
+		private static void ExportPlatformInfo(out string machineInfo, out DiskOptions platform, out string os, out string build)
+		{
+			machineInfo = PageInvoker.ProductInfo.QuoteForm;
+			platform = PageInvoker.ProductInfo.PP2Platform;
+			os = PageInvoker.ProductInfo.AboutInfo.Platform;
+			build = PageInvoker.ProductInfo.AboutInfo.QuoteForm;
 		}
 
 		private static void Condition<T>(AlertSystem alerts) where T : AlertCondition, new()
