@@ -7,6 +7,7 @@ using System.Threading.Tasks.Dataflow;
 using MagHubClient;
 using MagHubShared;
 using MagHubShared.Data_Transfer_Objects;
+using MagHubShared.Messaging.Messages.HubMessages;
 using MagHubShared.Messaging.Messages.MagnetoMessages;
 using MagHubShared.Messaging.Messages.SentinelMessages;
 using Seldevel.Controller;
@@ -325,6 +326,20 @@ namespace CoreLib
 					else if (message is SupportTicketRequestMessage)
 					{
 						sentinelClient.PostOutboundMessage(PaneLoader.RegisterCommand(CreateSupportTicketExceptionBundle(null)));
+					}
+					else if (message is SentinelDeletedMessage)
+					{
+						// Deleted on the hub: its link is void, so this engine stops being a sentinel.
+						ClearCloudConnectConfig();
+						CloudConnectDeactivated?.Invoke(new CloudConnectDeactivatedArgs());
+					}
+				}
+				else if (message is SentinelOnlineStatusMessage status)
+				{
+					MagnetoSentinelOnlineStatusChanged?.Invoke(new MagnetoSentinelOnlineStatusChangedArgs { SentinelUniqueID = status.SentinelUniqueID, IsOnline = status.IsOnline });
+					foreach (DriveQueue session in status.IsOnline ? Enumerable.Empty<DriveQueue>() : Collectors.Values.Where(c => c.ReplaceNode && c.HubSentinelID == status.SentinelID))
+					{
+						SentinelOfflineNotification?.Invoke(new SentinelOfflineNotificationArgs { SentinelID = status.SentinelID, SessionID = session.CloneStream, IsConfigured = true });
 					}
 				}
 				else if (message is LndDataMessage data && data.LndDevices != null)

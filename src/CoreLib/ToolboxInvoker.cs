@@ -121,6 +121,9 @@ namespace CoreLib
 			magHubService.MagnetoClientChanged += () => MagnetoClientChanged?.Invoke();
 			magHubService.MagnetoConnectionStateChanged += state => MagnetoClientConnectionChanged?.Invoke(new MagnetoClientConnectionChangedArgs { State = (int)state });
 			magHubService.SentinelConnectionStateChanged += state => SentinelClientConnectionChanged?.Invoke(new SentinelClientConnectionChangedArgs { State = (int)state });
+			// Connected on connect, not connected when the link drops or the client goes (not while connecting).
+			magHubService.MagnetoConnectionStateChanged += state => { if (state != MagHubClient.MagHubClientConnectionState.Connecting) MagnetoConnectionChanged?.Invoke(new MagnetoConnectionChangedArgs { Connected = state == MagHubClient.MagHubClientConnectionState.Connected }); };
+			magHubService.SentinelConnectionStateChanged += state => { if (state != MagHubClient.MagHubClientConnectionState.Connecting) SentinelConnectionChanged?.Invoke(new SentinelConnectionChangedArgs { Connected = state == MagHubClient.MagHubClientConnectionState.Connected }); };
 			magHubService.MessageReceived += HandleHubMessage;
 			magHubService.UpdateMagHubClients(false);
 

@@ -2,7 +2,8 @@
 // talk to: a plain WebSocket server on 127.0.0.1. It takes each client's Hello (a sentinel must be
 // one created here, with its key), answers the hub requests (HubRequests) from an in-memory store,
 // passes messages between a magneto and its sentinels (by SentinelID one way, by MagnetoUniqueID
-// the other), keeps the support bundles sentinels send and answers anything else with an error. It
+// the other), tells magnetos when a sentinel comes online or goes offline and a sentinel when it is
+// deleted, keeps the support bundles sentinels send and answers anything else with an error. It
 // holds no account: no session is entitled, so every session request is refused. Wire format: MagHubShared.Messaging.MessageEnvelope.
 using System;
 using System.Collections.Generic;
@@ -16,6 +17,7 @@ using System.Threading.Tasks;
 using MagHubShared;
 using MagHubShared.Data_Transfer_Objects;
 using MagHubShared.Messaging;
+using MagHubShared.Messaging.Messages.HubMessages;
 using MagHubShared.Messaging.Messages.SentinelMessages;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -236,6 +238,7 @@ namespace HubServer
 					sentinel.IsOnline = true;
 					from.SentinelID = sentinel.ID;
 					reply["SentinelID"] = sentinel.ID;
+					Notify(c => c.Mode == MagHubConfigMode.Magneto, new SentinelOnlineStatusMessage { SentinelID = sentinel.ID, SentinelUniqueID = id, IsOnline = true });
 				}
 				from.Mode = mode;
 				from.ID = id;
@@ -270,10 +273,13 @@ namespace HubServer
 					case HubRequests.DeleteSentinel:
 					{
 						string uniqueID = (string)body["SentinelUniqueID"];
-						if (sentinels.RemoveAll(s => s.UniqueID == uniqueID) == 0)
+						SentinelInfo deleted = sentinels.Find(s => s.UniqueID == uniqueID);
+						if (deleted == null)
 						{
 							throw new InvalidOperationException("Unknown sentinel " + uniqueID + ".");
 						}
+						sentinels.Remove(deleted);
+						Notify(c => c.Mode != null && c.Mode != MagHubConfigMode.Magneto && c.SentinelID == deleted.ID, new SentinelDeletedMessage { SentinelID = deleted.ID });
 						return new JObject();
 					}
 					case HubRequests.GetSentinelInfo:
@@ -350,7 +356,23 @@ namespace HubServer
 					if (sentinel != null)
 					{
 						sentinel.IsOnline = false;
+						Notify(c => c.Mode == MagHubConfigMode.Magneto, new SentinelOnlineStatusMessage { SentinelID = sentinel.ID, SentinelUniqueID = sentinel.UniqueID, IsOnline = false });
 					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// Sends a hub notice to every connection that which accepts, without waiting.
+		/// </summary>
+		private void Notify(Predicate<Connection> which, object message)
+		{
+			MessageEnvelope envelope = new MessageEnvelope { ID = Guid.NewGuid().ToString("N"), Type = message.GetType().Name, Body = JToken.FromObject(message) };
+			lock (sync)
+			{
+				foreach (Connection connection in connections.FindAll(which))
+				{
+					Task sending = Task.Run(() => connection.Send(envelope));
 				}
 			}
 		}
