@@ -83,6 +83,8 @@ namespace Engine.Tests
 			Assert.False(engine.IsMagnetoEnabled());
 			var changes = new List<ICloudConnectConfigChangedArgs>();
 			engine.CloudConnectConfigChangedEvent += args => changes.Add(args);
+			var connected = new BlockingCollection<bool>();
+			engine.MagnetoConnectionChanged += args => connected.Add(args.Connected);
 
 			engine.UseMagHubConfigUrl(MagnetoLink(hub.Url));
 
@@ -94,6 +96,7 @@ namespace Engine.Tests
 			var info = await engine.GetMagnetoConnectionInfo();
 			Assert.Equal(MagHubClientConnectionState.Connected, info.ConnectionState);
 			Assert.Null(info.LastConnectionErrorMessage);
+			Assert.True(connected.TryTake(out bool first, TimeSpan.FromSeconds(10)) && first);
 		}
 
 		[Fact]
@@ -220,6 +223,8 @@ namespace Engine.Tests
 		[Fact]
 		public async Task UnreachableHubLeavesTheMagnetoDisconnectedWithTheReason()
 		{
+			var connected = new BlockingCollection<bool>();
+			engine.MagnetoConnectionChanged += args => connected.Add(args.Connected);
 			engine.UseMagHubConfigUrl(MagnetoLink("ws://127.0.0.1:" + LicensingTests.FreePort() + "/"));
 
 			WaitFor(MagHubClientConnectionState.Connecting);
@@ -228,6 +233,8 @@ namespace Engine.Tests
 			var info = await engine.GetMagnetoConnectionInfo();
 			Assert.Equal(MagHubClientConnectionState.Disconnected, info.ConnectionState);
 			Assert.False(string.IsNullOrEmpty(info.LastConnectionErrorMessage));
+			Assert.True(connected.TryTake(out bool first, TimeSpan.FromSeconds(10)));
+			Assert.False(first);
 			await Assert.ThrowsAsync<InvalidOperationException>(() => engine.CreateSentinel("office"));
 			await Assert.ThrowsAsync<InvalidOperationException>(() => engine.CheckStatusAndUpdateCloudConnectTraceBar());
 		}
@@ -251,6 +258,78 @@ namespace Engine.Tests
 				Assert.False(engine.IsMagnetoEnabled());
 			}
 			hubAddress.Stop();
+		}
+
+		[Fact]
+		public async Task MagnetoHearsItsSentinelComeOnlineAndGoOffline()
+		{
+			ClientSentinelInfo created = await ConnectedMagnetoWithSentinel();
+			var statuses = new BlockingCollection<IMagnetoSentinelOnlineStatusChangedArgs>();
+			engine.MagnetoSentinelOnlineStatusChanged += args => statuses.Add(args);
+			Assert.True(MagHubConfigUrl.TryParse(await engine.GetSentinelConfigLink(created.UniqueID), out MagHubConfigUrl link));
+
+			using (var sentinel = new SentinelClient(link))
+			{
+				sentinel.StartConnectionMaintainer();
+				Assert.True(statuses.TryTake(out var online, TimeSpan.FromSeconds(10)));
+				Assert.Equal(created.UniqueID, online.SentinelUniqueID);
+				Assert.True(online.IsOnline);
+			}
+
+			Assert.True(statuses.TryTake(out var offline, TimeSpan.FromSeconds(10)));
+			Assert.Equal(created.UniqueID, offline.SentinelUniqueID);
+			Assert.False(offline.IsOnline);
+		}
+
+		[Fact]
+		public async Task SentinelDeletedOnTheHubIsDeactivated()
+		{
+			using (var magneto = new MagnetoClient(MagHubConfigUrl.TryParse(MagnetoLink(hub.Url), out MagHubConfigUrl magnetoLink) ? magnetoLink : null))
+			{
+				var up = new TaskCompletionSource<bool>();
+				magneto.ConnectionStateChanged += state => { if (state.IsConnected()) up.TrySetResult(true); };
+				magneto.StartConnectionMaintainer();
+				await up.Task.WaitAsync(TimeSpan.FromSeconds(10));
+				var sentinel = await magneto.CreateSentinel("branch");
+				var connected = new BlockingCollection<bool>();
+				engine.SentinelConnectionChanged += args => connected.Add(args.Connected);
+				var deactivated = new TaskCompletionSource<FileHelper>();
+				engine.CloudConnectDeactivated += args => deactivated.TrySetResult(args);
+
+				engine.UseMagHubConfigUrl(magneto.GetSentinelConfigLink(sentinel));
+				Assert.True(connected.TryTake(out bool first, TimeSpan.FromSeconds(10)) && first);
+				await magneto.DeleteSentinel(sentinel.UniqueID);
+
+				Assert.False((await deactivated.Task.WaitAsync(TimeSpan.FromSeconds(10))).ShouldUninstall);
+				Assert.False(engine.IsSentinelEnabled());
+				Assert.True(connected.TryTake(out bool last, TimeSpan.FromSeconds(10)));
+				Assert.False(last);
+			}
+		}
+
+		[Fact]
+		public void LocalHostAndSampleSetBecomeHubMessages()
+		{
+			var hosts = new Hosts();
+			FileSite gateway = hosts.GetOrAddHost(null, "gw", IPAddress.Parse("10.0.0.1"), string.Empty, null);
+			gateway.AliasName = "Gateway";
+			gateway.UpdateNumber = 42;
+			FileSite target = hosts.GetOrAddHost(null, "target.example", IPAddress.Parse("192.0.2.10"), string.Empty, null);
+			var context = new ConditionContext();
+			var route = new RegistryTree(new[] { gateway, target });
+			context.Routes.SaveFunction(route);
+			var sample = new ComponentTree(true, new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc), TimeSpan.FromMilliseconds(2500.5), route) { DbID = 9 };
+			sample.HostLatencies.IncreaseConnection(2, 20.5f);
+			sample.HostLatencies.IncreaseConnection(1, 1.25f);
+
+			var host = gateway.RegisterCommand();
+			var set = sample.RegisterCommand();
+
+			Assert.Equal((42L, gateway.HostID, "10.0.0.1", "gw", "Gateway"), (host.ObjectID, host.HostID, host.IPAddress, host.Hostname, host.Alias));
+			Assert.Equal((9L, true, route.RouteID, 2501u), (set.ObjectID, set.IsStartTrace, set.RouteID, set.TraceInterval));
+			var latencies = new float[set.Latencies.Length / 4];
+			Buffer.BlockCopy(set.Latencies, 0, latencies, 0, set.Latencies.Length);
+			Assert.Equal(new[] { 1.25f, 20.5f }, latencies);
 		}
 
 		/// <summary>
