@@ -37,8 +37,11 @@ namespace Engine.Tests
 			engine.BeginErrorReadLine();
 			if (!(engine.StandardOutput.ReadLineAsync().Wait(TimeSpan.FromSeconds(30))))
 				throw new TimeoutException("engine did not start");
-			Server = Client.Connect(port).GetAwaiter().GetResult().PingServer;
+			Connection = Client.Connect(port).GetAwaiter().GetResult();
+			Server = Connection.PingServer;
 		}
+
+		public ServerConnection Connection { get; }
 
 		public IPingServer Server { get; }
 
