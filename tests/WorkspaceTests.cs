@@ -73,7 +73,7 @@ namespace Engine.Tests
 			int failures = 0;
 			import.QuoteForm += (message, e) => failures++;
 			await import.BatchTask.WaitAsync(TimeSpan.FromSeconds(30));
-			DatabaseHelper results = import.ImportTask.Value.Result;
+			DatabaseHelper results = await import.ImportTask.Value;
 
 			Assert.Equal(1, failures);
 			Assert.NotNull(results.ImportTargetResults[0].Collector);

@@ -165,7 +165,7 @@ namespace CoreLib
             {
                 // ToList starts every resolve at once. Throttling happens inside HostResolver's
                 // limiter, not here.
-                var tasks = hosts.Select(hostResolver.ResolveAsync).ToList();
+                var tasks = hosts.Select(h => Task.Run(() => hostResolver.ResolveAsync(h))).ToList();
                 var progress = 0;
                 while (tasks.Count > 0)
                 {

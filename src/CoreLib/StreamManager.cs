@@ -14,7 +14,7 @@ namespace CoreLib
         public IPAddress[] IncreaseConnection(string hostName, AddressFamily addressFamily)
         {
             return Dns.GetHostAddresses(hostName)
-                .Where(x => x.AddressFamily == addressFamily)
+                .Where(x => addressFamily == AddressFamily.Unspecified || x.AddressFamily == addressFamily)
                 .ToArray();
         }
 
