@@ -309,7 +309,7 @@ namespace Engine.Tests
 			string images = Path.Combine(dir, "images"), exports = Path.Combine(dir, "exports");
 			ISummary summary = engine.CreateNewSummaryAutoNamed();
 			var requests = new HttpListener();
-			int port = LicensingTests.FreePort();
+			int port = TestPorts.FreePort();
 			requests.Prefixes.Add("http://127.0.0.1:" + port + "/");
 			requests.Start();
 			try
@@ -383,7 +383,7 @@ namespace Engine.Tests
 		[Fact]
 		public void AlertSavedThroughTheClientKeepsItsSettings()
 		{
-			int port = LicensingTests.FreePort();
+			int port = TestPorts.FreePort();
 			Alert saved;
 			using (var server = new TcpServerTransport(port))
 			using (var client = new TcpClientTransport(port))

@@ -28,7 +28,7 @@ namespace Engine.Tests
 	public class CloudTests : IDisposable
 	{
 		readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cloud-" + Guid.NewGuid().ToString("N"))).FullName;
-		readonly HubStandIn hub = new HubStandIn(LicensingTests.FreePort());
+		readonly HubStandIn hub = new HubStandIn(TestPorts.FreePort());
 		readonly ToolboxInvoker engine;
 		readonly BlockingCollection<MagHubClientConnectionState> magnetoStates = new BlockingCollection<MagHubClientConnectionState>();
 
@@ -225,7 +225,7 @@ namespace Engine.Tests
 		{
 			var connected = new BlockingCollection<bool>();
 			engine.MagnetoConnectionChanged += args => connected.Add(args.Connected);
-			engine.UseMagHubConfigUrl(MagnetoLink("ws://127.0.0.1:" + LicensingTests.FreePort() + "/"));
+			engine.UseMagHubConfigUrl(MagnetoLink("ws://127.0.0.1:" + TestPorts.FreePort() + "/"));
 
 			WaitFor(MagHubClientConnectionState.Connecting);
 			WaitFor(MagHubClientConnectionState.Disconnected);

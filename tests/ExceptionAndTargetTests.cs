@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Engine.Tests
 {
-	public class SupportPendingTests
+	public class ExceptionAndTargetTests
 	{
 		static Exception Thrown()
 		{

@@ -28,7 +28,7 @@ namespace Engine.Tests
 		[Fact]
 		public async Task KeyCodeIsRefusedAndEditionStaysFree()
 		{
-			using (var server = new RefusingLicenseServer(LicensingTests.FreePort()))
+			using (var server = new RefusingLicenseServer(TestPorts.FreePort()))
 			using (var service = new EditorProvider(new MemoryContext()))
 			{
 				ConditionService.RegisterCommand = new JObject { [EditorOptions.RegisterCommand(60671)] = server.Address.ToString() };

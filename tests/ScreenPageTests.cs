@@ -59,7 +59,7 @@ namespace Engine.Tests
 			var page = Code("settings.Title = 'set by script'; settings.Count = 3; this['" + setMetaData + "'](settings); this['" + output + "']('<b>' + (2 + 3) + '</b>');");
 			var provider = new FolderPageProvider(folder);
 			provider.CloneStream += (sender, args) => { args.su = Encoding.UTF8.GetBytes(page); args.sv = true; };
-			int port = LicensingTests.FreePort();
+			int port = TestPorts.FreePort();
 			using (var server = new TcpServerTransport(port))
 			using (var client = new TcpClientTransport(port))
 			{

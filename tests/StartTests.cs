@@ -16,7 +16,7 @@ namespace Engine.Tests
 		[Fact]
 		public async Task ClientConnectsToTheStartedEngineListsConfigurationsAndCreatesATrace()
 		{
-			int port = FreePort();
+			int port = TestPorts.FreePort();
 			string data = Path.Combine(Path.GetTempPath(), "engine-start-" + Guid.NewGuid().ToString("N"));
 			string start = Path.Combine(AppContext.BaseDirectory, "Engine.Start.dll");
 			using (var engine = Process.Start(new ProcessStartInfo("dotnet", $"\"{start}\" --port {port} --data \"{data}\"") { RedirectStandardOutput = true, RedirectStandardError = true }))
@@ -40,15 +40,6 @@ namespace Engine.Tests
 					Directory.Delete(data, true);
 				}
 			}
-		}
-
-		private static int FreePort()
-		{
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
-			return port;
 		}
 	}
 }

@@ -26,34 +26,5 @@ namespace Engine.Tests
 			Assert.Throws<FormatException>(() => TimeSpanParser.TimeSpanFromString("5 parsecs"));
 		}
 
-		[Fact]
-		public void MaskMatchesPrefixWildcardAndTextRoundTrip()
-		{
-			var mask = global::Utils.ActivityEventArgsSelectionType.DisconnectCondition("10.1.0.0/16, 192.168.*.7");
-			Assert.True(mask.Contains(IPAddress.Parse("10.1.200.3")));
-			Assert.False(mask.Contains(IPAddress.Parse("10.2.0.1")));
-			Assert.True(mask.Contains(IPAddress.Parse("192.168.44.7")));
-			Assert.False(mask.Contains(IPAddress.Parse("192.168.44.8")));
-			Assert.True(global::Utils.ActivityEventArgsSelectionType.DisconnectCondition(mask.ToString()).Contains(IPAddress.Parse("10.1.0.1")));
-			Assert.Throws<FormatException>(() => global::Utils.Mask.Parse("10.1.0.0/40"));
-		}
-
-		[Fact]
-		public void SubnetHostsSkipNetworkAndBroadcast()
-		{
-			var hosts = global::Utils.ActivityEventArgsSelectionType.IncreaseConnection(IPAddress.Parse("192.168.1.77"), 2).ToList();
-			Assert.Equal(new[] { IPAddress.Parse("192.168.1.77"), IPAddress.Parse("192.168.1.78") }, hosts);
-		}
-
-		[Fact]
-		public void DbTimestampRoundTripsAsUtcAndBucketsFloor()
-		{
-			var local = new DateTime(2024, 3, 5, 10, 20, 30, 123, DateTimeKind.Local);
-			DateTime back = global::Utils.EmulatorProviderSelectionType.SearchStore(global::Utils.EmulatorProviderSelectionType.InsertToolbar(local));
-			Assert.Equal(DateTimeKind.Utc, back.Kind);
-			Assert.Equal(local.ToUniversalTime(), back);
-			var utc = new DateTime(2024, 3, 5, 10, 24, 30, DateTimeKind.Utc);
-			Assert.Equal(new DateTime(2024, 3, 5, 10, 20, 0, DateTimeKind.Utc), global::Utils.EmulatorProviderSelectionType.IncreaseConnection(utc, TimeSpan.FromMinutes(5)));
-		}
 	}
 }

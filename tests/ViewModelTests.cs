@@ -218,7 +218,7 @@ namespace Engine.Tests
 			PageInvoker.IncreaseConnection(new CloudTests.TempProductInfo(dir));
 			var storage = new SettingStorage(dir, null);
 			storage.EnsureDefaultSettingsCreated(LicenseStatusMode.Free);
-			using (var share = new ShareServer.ShareStandIn(LicensingTests.FreePort(), EditorOptions.RegisterCommand(101183)))
+			using (var share = new ShareServer.ShareStandIn(TestPorts.FreePort(), EditorOptions.RegisterCommand(101183)))
 			using (var engine = new ToolboxInvoker(PageInvoker.ProductInfo, null, storage, null, () => { }, null, false))
 			using (var license = new EditorProvider(new LicenseRecordFile(Path.Combine(dir, "license.txt"))))
 			{
