@@ -245,7 +245,7 @@ namespace Engine.Tests
 			// The hub address leads to a bare listener: any request to the hub would show there.
 			var hubAddress = new TcpListener(IPAddress.Loopback, 0);
 			hubAddress.Start();
-			using (var service = new EditorProvider(new MemoryContext()))
+			using (var service = new EditorProvider(new LicenseRecordFile(Path.Combine(dir, "license.txt"))))
 			{
 				engine.GetCurrentLicense = () => (EditorScope)service.GetCurrent();
 				engine.ReplaceNode.HubUrl = "ws://127.0.0.1:" + ((IPEndPoint)hubAddress.LocalEndpoint).Port + "/";
@@ -330,18 +330,6 @@ namespace Engine.Tests
 			var latencies = new float[set.Latencies.Length / 4];
 			Buffer.BlockCopy(set.Latencies, 0, latencies, 0, set.Latencies.Length);
 			Assert.Equal(new[] { 1.25f, 20.5f }, latencies);
-		}
-
-		/// <summary>
-		/// The stored registration of a fresh install, kept in memory.
-		/// </summary>
-		class MemoryContext : ContextSite
-		{
-			public StoreType Stored;
-			public void RegisterCommand(StoreType parent) { Stored = parent; }
-			public StoreType IncreaseConnection() { return Stored; }
-			public void QuoteForm() { }
-			public IEnumerable<ReferenceStream> ShowIcon => new ReferenceStream[0];
 		}
 
 		/// <summary>

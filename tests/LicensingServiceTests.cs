@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Collections.Generic;
 using System.Text;
 using System.Threading.Tasks;
@@ -13,23 +14,14 @@ namespace Engine.Tests
 	[Collection("Licence server override")]
 	public class LicensingServiceTests
 	{
-		/// <summary>
-		/// The stored registration of a fresh install, kept in memory.
-		/// </summary>
-		private class MemoryContext : ContextSite
-		{
-			public StoreType Stored;
-			public void RegisterCommand(StoreType parent) { Stored = parent; }
-			public StoreType IncreaseConnection() { return Stored; }
-			public void QuoteForm() { }
-			public IEnumerable<ReferenceStream> ShowIcon => new ReferenceStream[0];
-		}
+		// The licence service's registration record, kept as the start keeps it.
+		readonly string record = Path.Combine(Path.GetTempPath(), "license-" + Guid.NewGuid().ToString("N") + ".txt");
 
 		[Fact]
 		public async Task KeyCodeIsRefusedAndEditionStaysFree()
 		{
 			using (var server = new RefusingLicenseServer(TestPorts.FreePort()))
-			using (var service = new EditorProvider(new MemoryContext()))
+			using (var service = new EditorProvider(new LicenseRecordFile(record)))
 			{
 				ConditionService.RegisterCommand = new JObject { [EditorOptions.RegisterCommand(60671)] = server.Address.ToString() };
 				try
@@ -57,7 +49,7 @@ namespace Engine.Tests
 		[Fact]
 		public void MalformedKeyIsRejectedWithoutAServerCall()
 		{
-			using (var service = new EditorProvider(new MemoryContext()))
+			using (var service = new EditorProvider(new LicenseRecordFile(record)))
 			{
 				var license = service.ValidateLicenseKey("no key!", null, null, null).Result;
 				Assert.Equal(InvalidReason.InvalidKeyString, ((EditorScope)license).InvalidReason);
@@ -89,7 +81,7 @@ namespace Engine.Tests
 		[Fact]
 		public void BundleWithBadSignatureIsNotTaken()
 		{
-			using (var service = new EditorProvider(new MemoryContext()))
+			using (var service = new EditorProvider(new LicenseRecordFile(record)))
 			{
 				var payload = EditorOptions.RegisterCommand(63782) + "=3\n"
 					+ EditorOptions.RegisterCommand(63818) + "=ABCD-1234-EFGH\n"
