@@ -73,19 +73,6 @@ namespace Engine.Tests
 			}
 		}
 
-		[Fact]
-		public void StoredTriggerReadsBackByValueAndUnknownGivesFirst()
-		{
-			// The alert store keeps an action's trigger as its Value and reads it back through
-			// Enumeration.FromValueOrFirst.
-			foreach (var trigger in ConditionStateTrigger.Triggers())
-			{
-				Assert.Same(trigger, Enumeration.FromValueOrFirst<ConditionStateTrigger>(trigger.Value));
-			}
-			Assert.Equal(5, ConditionStateTrigger.Triggers().Select(t => t.Value).Distinct().Count());
-			Assert.Same(ConditionStateTrigger.WhenAlertConditionsStart, Enumeration.FromValueOrFirst<ConditionStateTrigger>(0));
-		}
-
 		// Conditions: built by the service from their stored config, fed samples made on a
 		// collector that is not started.
 

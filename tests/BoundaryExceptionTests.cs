@@ -1,6 +1,4 @@
 using System;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using CoreLib;
 using Remoting.Internal;
@@ -16,10 +14,7 @@ namespace Engine.Tests
 		{
 			// Both ends register their serializers before they connect, as the engine and the client do.
 			Seldevel.Common.RemoteHelper.Init(Remoting.ConstructType.Client);
-			var probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
+			int port = TestPorts.FreePort();
 
 			Exception thrown;
 			try { throw new InvalidOperationException("collector lost"); } catch (Exception e) { thrown = e; }

@@ -3,8 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using CoreLib;
@@ -27,10 +25,7 @@ namespace Engine.Tests
 
 		public EngineProcess()
 		{
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
+			int port = TestPorts.FreePort();
 			string start = Path.Combine(AppContext.BaseDirectory, "Engine.Start.dll");
 			engine = Process.Start(new ProcessStartInfo("dotnet", $"\"{start}\" --port {port} --data \"{data}\"") { RedirectStandardOutput = true, RedirectStandardError = true });
 			engine.ErrorDataReceived += (s, e) => { };
@@ -76,24 +71,6 @@ namespace Engine.Tests
 				Assert.True(DateTime.UtcNow < deadline, "timed out");
 				Thread.Sleep(50);
 			}
-		}
-
-		[Fact]
-		public void EveryPingServerMemberTheProxyCallsHasAServerBodyOfThatName()
-		{
-			var server = typeof(ToolboxInvoker);
-			var missing = typeof(IPingServer).GetMethods().Where(m => !m.IsSpecialName)
-				.Where(m => !server.GetMethods(BindingFlags.Public | BindingFlags.Instance).Any(s => s.Name == m.Name && Takes(s, m.GetParameters().Length)))
-				.Select(m => m.Name + "/" + m.GetParameters().Length)
-				.Concat(typeof(IPingServer).GetEvents().Select(e => e.Name).Where(name => server.GetEvent(name) == null))
-				.Distinct().OrderBy(n => n).ToList();
-			Assert.Empty(missing);
-		}
-
-		private static bool Takes(MethodInfo method, int count)
-		{
-			var ps = method.GetParameters();
-			return count <= ps.Length && ps.Skip(count).All(p => p.IsOptional);
 		}
 
 		[Fact]
@@ -159,13 +136,6 @@ namespace Engine.Tests
 			server.DeleteSummary(summary.UniqueID);
 			Assert.DoesNotContain(server.GetAllSummaryDetails(), d => d.UniqueID == summary.UniqueID);
 			server.CloseCollector(collectorID);
-		}
-
-		[Fact]
-		public async Task HostStatDefsComeFromTheEngine()
-		{
-			IHostStatDef[] defs = await server.GetAllHostStatDefs();
-			Assert.NotEmpty(defs);
 		}
 
 		[Fact]

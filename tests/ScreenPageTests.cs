@@ -108,6 +108,15 @@ namespace Engine.Tests
 		}
 
 		[Fact]
+		public void ServedFolderKeepsItsSignatureListAndItsReadIsRefused()
+		{
+			File.WriteAllText(Path.Combine(folder, "page.html"), "<p>one</p>");
+			File.WriteAllText(Path.Combine(folder, "Signature.txt"), "page.html = x");
+			Assert.ThrowsAny<Exception>(() => new FolderPageProvider(folder).SelectEmulator("page.html"));
+			Assert.Equal("page.html = x", File.ReadAllText(Path.Combine(folder, "Signature.txt")));
+		}
+
+		[Fact]
 		public void MissingBundleIsReportedAsNotFound()
 		{
 			var provider = new FolderPageProvider(Path.Combine(folder, "missing"));

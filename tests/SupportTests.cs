@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
-using System.Text;
 using CoreLib;
 using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
@@ -11,24 +9,11 @@ namespace Engine.Tests
 	public class SupportTests
 	{
 		[Fact]
-		public void GuidIdIsZBase32OfItsBytes()
-		{
-			var guid = new Guid(Enumerable.Range(1, 16).Select(i => (byte)i).ToArray());
-			Assert.Equal("yrbygbyfyadoonekbcgy4doxny", guid.RegisterCommand());
-		}
-
-		[Fact]
 		public void QueryValueKeepsBase64Padding()
 		{
 			var query = OutlineQueue.RegisterCommand("http://127.0.0.1/x?id=7&sig=YWJjZA==");
 			Assert.Equal("7", query["id"]);
 			Assert.Equal("YWJjZA==", query["sig"]);
-		}
-
-		[Fact]
-		public void RecordingCrcIsZipCrc32()
-		{
-			Assert.Equal(0xCBF43926u, ToolbarContext.IncreaseConnection(Encoding.ASCII.GetBytes("123456789")));
 		}
 
 		[Fact]

@@ -1,4 +1,5 @@
 using System.IO;
+using ICSharpCode.SharpZipLib.Zip;
 
 namespace CoreLib
 {
@@ -25,7 +26,10 @@ namespace CoreLib
 			var directory = string.IsNullOrEmpty(name) ? folder : Path.Combine(folder, name);
 			if (Directory.Exists(directory))
 			{
-				return MenuItemInfo.ShowIcon(directory, true);
+				// Packed as the folder stands: no signature list is written into it or taken from it.
+				var zip = new MemoryStream();
+				new FastZip().CreateZip(zip, directory, true, null, null);
+				return Utils.FormFactorySelectionType.InsertToolbar(zip.ToArray(), "");
 			}
 
 			var packed = Path.Combine(folder, name + ".zip");

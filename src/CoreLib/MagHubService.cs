@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Net.WebSockets;
 using System.Text;
@@ -27,8 +26,6 @@ namespace CoreLib
 	{
 		private readonly object sync = new object();
 		private readonly Func<SettingStorage> settingStorage;
-		private readonly ConcurrentDictionary<string, DriveQueue> magnetoCollectors = new ConcurrentDictionary<string, DriveQueue>();
-		private readonly ConcurrentDictionary<string, DriveQueue> sentinelCollectors = new ConcurrentDictionary<string, DriveQueue>();
 		private MagHubConfigUrl magnetoUrl;
 		private MagHubConfigUrl sentinelUrl;
 
@@ -142,8 +139,8 @@ namespace CoreLib
 		}
 
 		/// <summary>
-		/// A magneto collector shows a session that runs on a sentinel: it is kept here under its
-		/// collector ID while it is open, and the magneto client is started for it.
+		/// A magneto collector shows a session that runs on a sentinel: the magneto client is started
+		/// for it.
 		/// </summary>
 		public void SetupCollectorAsMagneto(DriveQueue collector)
 		{
@@ -151,14 +148,11 @@ namespace CoreLib
 			{
 				throw new InvalidOperationException("No magneto config link is in use.");
 			}
-			magnetoCollectors[collector.CollectorID] = collector;
-			collector.SelectEmulator += (args, queue) => Forget(magnetoCollectors, args);
 			MagnetoClient.StartConnectionMaintainer();
 		}
 
 		/// <summary>
-		/// A sentinel collector runs a session for a magneto: it is kept here under its collector ID
-		/// while it is open, and the sentinel client is started for it.
+		/// A sentinel collector runs a session for a magneto: the sentinel client is started for it.
 		/// </summary>
 		public void SetupCollectorAsSentinel(DriveQueue collector)
 		{
@@ -166,8 +160,6 @@ namespace CoreLib
 			{
 				throw new InvalidOperationException("No sentinel config link is in use.");
 			}
-			sentinelCollectors[collector.CollectorID] = collector;
-			collector.SelectEmulator += (args, queue) => Forget(sentinelCollectors, args);
 			SentinelClient.StartConnectionMaintainer();
 		}
 
@@ -181,14 +173,6 @@ namespace CoreLib
 				SentinelClient = null;
 				magnetoUrl = null;
 				sentinelUrl = null;
-			}
-		}
-
-		private static void Forget(ConcurrentDictionary<string, DriveQueue> collectors, ICollectorStatusEventArgs args)
-		{
-			if (args.NewStatus == CollectorStatus.Closed)
-			{
-				collectors.TryRemove(args.CollectorID, out _);
 			}
 		}
 

@@ -31,7 +31,6 @@ namespace HubServer
 		private readonly List<SentinelInfo> sentinels = new List<SentinelInfo>();
 		private readonly List<Connection> connections = new List<Connection>();
 		private readonly Dictionary<string, string> autoSentinelConfigLinks = new Dictionary<string, string>();
-		private readonly List<(string Recipient, string Target)> magicLinks = new List<(string Recipient, string Target)>();
 		private readonly List<ExceptionBundleMessageData> supportBundles = new List<ExceptionBundleMessageData>();
 		private long lastSentinelID;
 
@@ -300,9 +299,8 @@ namespace HubServer
 						{
 							throw new InvalidOperationException("No recipient.");
 						}
-						// Nothing is mailed: the link is only recorded.
-						magicLinks.Add((recipient, (string)body["Target"]));
-						return new JObject { ["Message"] = "Magic link recorded for " + recipient + "." };
+						// Nothing is mailed.
+						return new JObject { ["Message"] = "Magic link for " + recipient + " accepted." };
 					}
 					case HubRequests.GetAutoSentinelConfigLink:
 					{

@@ -1,7 +1,6 @@
 // Stands in for the graph share server (not available): a plain HTTP server on 127.0.0.1. A POST
-// is stored (in memory and, when given a folder, as a file) under the next number and answered
-// with a JSON object whose link field holds the share's path relative to the server's base URL;
-// a GET of that path returns the stored upload.
+// is kept in memory under the next number and answered with a JSON object whose link field holds
+// the share's path relative to the server's base URL.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -19,16 +18,14 @@ namespace ShareServer
 		private readonly object sync = new object();
 		private readonly List<Share> shares = new List<Share>();
 		private readonly string linkField;
-		private readonly string folder;
 
 		/// <summary>
 		/// linkField is the name of the answer's field the client reads the link from.
 		/// </summary>
-		public ShareStandIn(int port, string linkField, string folder = null)
+		public ShareStandIn(int port, string linkField)
 		{
 			Port = port;
 			this.linkField = linkField;
-			this.folder = folder;
 			listener.Prefixes.Add(BaseUrl);
 		}
 
@@ -73,13 +70,7 @@ namespace ShareServer
 						Answer(context.Response, 200, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(answer.ToString()));
 					}
 					else
-					{
-						var share = Find(context.Request.Url.AbsolutePath.TrimStart('/'));
-						if (share == null)
-							Answer(context.Response, 404, "text/plain", new byte[0]);
-						else
-							Answer(context.Response, 200, share.ContentType ?? "application/octet-stream", share.Body);
-					}
+						Answer(context.Response, 405, "text/plain", new byte[0]);
 				}
 				catch (Exception ex)
 				{
@@ -101,16 +92,8 @@ namespace ShareServer
 				var number = shares.Count + 1;
 				var share = new Share(number, request.Url.AbsolutePath, request.ContentType, body);
 				shares.Add(share);
-				if (folder != null)
-					File.WriteAllBytes(Path.Combine(folder, string.Format(CultureInfo.InvariantCulture, "share{0}.bin", number)), body);
 				return share;
 			}
-		}
-
-		private Share Find(string linkPath)
-		{
-			lock (sync)
-				return shares.Find(s => s.LinkPath == linkPath);
 		}
 
 		private static void Answer(HttpListenerResponse response, int status, string contentType, byte[] bytes)
