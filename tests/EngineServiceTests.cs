@@ -162,6 +162,21 @@ namespace Engine.Tests
 		}
 
 		[Fact]
+		public async Task ClientSeesACollectorsTraceHopAndItsPause()
+		{
+			string collectorID = server.CreateNewTrace("127.0.0.1", IPAddress.Loopback, null, null, TimeSpan.FromSeconds(1), null, true);
+			ICollector collector = server.GetCollectorByID(collectorID);
+			var hop = new TaskCompletionSource<ITraceEventArgs>();
+			var paused = new TaskCompletionSource<bool>();
+			collector.TraceHopEvent += args => hop.TrySetResult(args);
+			collector.StatusChanged += args => { if (args.NewStatus == CollectorStatus.Paused) paused.TrySetResult(true); };
+			Assert.Equal(collector.TargetHost.HostID, (await hop.Task.WaitAsync(TimeSpan.FromSeconds(10))).HostID);
+			collector.Pause();
+			await paused.Task.WaitAsync(TimeSpan.FromSeconds(10));
+			server.CloseCollector(collectorID);
+		}
+
+		[Fact]
 		public async Task HostStatDefsComeFromTheEngine()
 		{
 			IHostStatDef[] defs = await server.GetAllHostStatDefs();

@@ -31,6 +31,8 @@ namespace CoreLib
 		public HostEvents(int hostID, IServerTransport clientAddress) : base(clientAddress, "Host", false)
 		{
 			this.HostID = hostID;
+			// The client proxy (HostEventProxy) subscribes HostNameChanged as "HostNameResolved".
+			AnswerAs("HostNameResolved", nameof(HostNameChanged));
 		}
 
 		public event TraceHopHandler TraceHop;

@@ -104,6 +104,20 @@ namespace CoreLib
                 HostCreated?.Invoke(this, host);
             };
             Hosts.HostNameResolved += OnHostNameResolved;
+            // The client proxy (CollectorProxy) subscribes these events by numeric ID.
+            AnswerAs(74241, nameof(TargetHostChanged));
+            AnswerAs(82049, nameof(HostHasAlertChanged));
+            AnswerAs(82088, nameof(PersistenceModeChanged));
+            AnswerAs(82133, nameof(DynamicDnsModeChanged));
+            AnswerAs(82176, nameof(HostNameChanged));
+            AnswerAs(74462, nameof(TraceHopEvent));
+            AnswerAs(82207, nameof(StatusChanged));
+            AnswerAs(82234, nameof(CommentsChanged));
+            AnswerAs(82265, nameof(ConfigurationChanged));
+            AnswerAs(82306, nameof(TraceIntervalChanged));
+            AnswerAs(82347, nameof(FinalHopOnlyChanged));
+            AnswerAs(82386, nameof(UINotice));
+            AnswerAs(82403, nameof(CustomColumnChanged));
         }
 
         public string CollectorID => ContractID;

@@ -53,16 +53,24 @@ namespace Remoting
 		[JsonIgnore]
 		public IServerTransport Transport { get; private set; }
 
-		// Remote names the service also answers under (a proxy sending hidden member names): remote
-		// name to member name.
+		// Remote names the service also answers under (a proxy sending hidden member names or
+		// numeric event IDs): remote name to member name.
 		internal readonly Dictionary<string, string> Aliases = new Dictionary<string, string>();
 
 		/// <summary>
-		/// Calls to the remote name go to the member of that name.
+		/// Calls and event subscriptions under the remote name go to the member of that name.
 		/// </summary>
 		protected void AnswerAs(string remoteName, string memberName)
 		{
 			Aliases[remoteName] = memberName;
+		}
+
+		/// <summary>
+		/// Subscriptions under the numeric event ID go to the event of that name.
+		/// </summary>
+		protected void AnswerAs(int remoteID, string memberName)
+		{
+			AnswerAs(remoteID.ToString(), memberName);
 		}
 
 		internal void Register(TcpServerTransport transport)
@@ -188,6 +196,14 @@ namespace Remoting
 		}
 
 		/// <summary>
+		/// A numeric event ID goes to the server as its decimal text.
+		/// </summary>
+		public void SubscribeEvent(Delegate handler, int eventID)
+		{
+			SubscribeEvent(handler, eventID.ToString());
+		}
+
+		/// <summary>
 		/// The handler runs before the handlers added by SubscribeEvent.
 		/// </summary>
 		public void SubscribeEventFirstCalled(string eventName, Delegate handler)
@@ -207,6 +223,11 @@ namespace Remoting
 			}
 			if (id != 0)
 				Client?.Unsubscribe(id);
+		}
+
+		public void UnsubscribeEvent(Delegate handler, int eventID)
+		{
+			UnsubscribeEvent(handler, eventID.ToString());
 		}
 
 		private void AddHandler(string eventName, Delegate handler, bool first)

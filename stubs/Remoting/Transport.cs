@@ -325,10 +325,13 @@ namespace Remoting.Internal
 		/// <summary>
 		/// Attaches to the server object's event a handler that relays its arguments to the client;
 		/// an argument that is the object itself goes as a marker (the client puts its proxy there).
-		/// A name the object publishes no event under attaches nothing, so that handler never runs.
+		/// A remote name the service answers as an event goes to that event; a name the object
+		/// publishes no event under attaches nothing, so that handler never runs.
 		/// </summary>
 		internal void Subscribe(object target, string eventName, int id)
 		{
+			if (target is RemotableService service && service.Aliases.TryGetValue(eventName, out var member))
+				eventName = member;
 			var info = target.GetType().GetEvent(eventName);
 			if (info == null)
 				return;

@@ -199,38 +199,38 @@ namespace Seldevel.Controller
         {
             // Each event is bound to a fixed numeric ID that the base class uses to route server
             // notifications. These IDs must stay matched with the server's.
-            add { base.SubscribeEvent(value, EditorOptions.RegisterCommand(74241)); }
-            remove { base.UnsubscribeEvent(value, EditorOptions.RegisterCommand(74241)); }
+            add { base.SubscribeEvent(value, 74241); }
+            remove { base.UnsubscribeEvent(value, 74241); }
         }
 
         public event PartitionSettings HostHasAlertChanged
         {
-            add { base.SubscribeEvent(value, EditorOptions.RegisterCommand(82049)); }
-            remove { base.UnsubscribeEvent(value, EditorOptions.RegisterCommand(82049)); }
+            add { base.SubscribeEvent(value, 82049); }
+            remove { base.UnsubscribeEvent(value, 82049); }
         }
 
         public event BuilderFactory PersistenceModeChanged
         {
-            add { base.SubscribeEvent(value, EditorOptions.RegisterCommand(82088)); }
-            remove { base.UnsubscribeEvent(value, EditorOptions.RegisterCommand(82088)); }
+            add { base.SubscribeEvent(value, 82088); }
+            remove { base.UnsubscribeEvent(value, 82088); }
         }
 
         public event TreeNodeLoader DynamicDnsModeChanged
         {
-            add { base.SubscribeEvent(value, EditorOptions.RegisterCommand(82133)); }
-            remove { base.UnsubscribeEvent(value, EditorOptions.RegisterCommand(82133)); }
+            add { base.SubscribeEvent(value, 82133); }
+            remove { base.UnsubscribeEvent(value, 82133); }
         }
 
         public event ReferenceStack HostNameChanged
         {
-            add { base.SubscribeEvent(value, EditorOptions.RegisterCommand(82176)); }
-            remove { base.UnsubscribeEvent(value, EditorOptions.RegisterCommand(82176)); }
+            add { base.SubscribeEvent(value, 82176); }
+            remove { base.UnsubscribeEvent(value, 82176); }
         }
 
         public event StubOptions TraceHopEvent
         {
-            add { base.SubscribeEvent(value, EditorOptions.RegisterCommand(74462)); }
-            remove { base.UnsubscribeEvent(value, EditorOptions.RegisterCommand(74462)); }
+            add { base.SubscribeEvent(value, 74462); }
+            remove { base.UnsubscribeEvent(value, 74462); }
         }
 
         public event WindowConverter StatusChanged
@@ -240,50 +240,50 @@ namespace Seldevel.Controller
                 // Status listeners are also recorded in IsListeningToStatusChange. TryAdd ignores
                 // a handler that is already present, but the base subscription still runs again.
                 IsListeningToStatusChange.TryAdd(value, this);
-                base.SubscribeEvent(value, EditorOptions.RegisterCommand(82207));
+                base.SubscribeEvent(value, 82207);
             }
             remove
             {
                 object tmp;
                 bool result = IsListeningToStatusChange.TryRemove(value, out tmp);
-                base.UnsubscribeEvent(value, EditorOptions.RegisterCommand(82207));
+                base.UnsubscribeEvent(value, 82207);
             }
         }
 
         public event StubResolver CommentsChanged
         {
-            add { base.SubscribeEvent(value, EditorOptions.RegisterCommand(82234)); }
-            remove { base.UnsubscribeEvent(value, EditorOptions.RegisterCommand(82234)); }
+            add { base.SubscribeEvent(value, 82234); }
+            remove { base.UnsubscribeEvent(value, 82234); }
         }
 
         public event DeploymentEventArgs ConfigurationChanged
         {
-            add { base.SubscribeEvent(value, EditorOptions.RegisterCommand(82265)); }
-            remove { base.UnsubscribeEvent(value, EditorOptions.RegisterCommand(82265)); }
+            add { base.SubscribeEvent(value, 82265); }
+            remove { base.UnsubscribeEvent(value, 82265); }
         }
 
         public event TreeNodeAttribute TraceIntervalChanged
         {
-            add { base.SubscribeEvent(value, EditorOptions.RegisterCommand(82306)); }
-            remove { base.UnsubscribeEvent(value, EditorOptions.RegisterCommand(82306)); }
+            add { base.SubscribeEvent(value, 82306); }
+            remove { base.UnsubscribeEvent(value, 82306); }
         }
 
         public event BookmarkScope FinalHopOnlyChanged
         {
-            add { base.SubscribeEvent(value, EditorOptions.RegisterCommand(82347)); }
-            remove { base.UnsubscribeEvent(value, EditorOptions.RegisterCommand(82347)); }
+            add { base.SubscribeEvent(value, 82347); }
+            remove { base.UnsubscribeEvent(value, 82347); }
         }
 
         public event Action<string> UINotice
         {
-            add { base.SubscribeEvent(value, EditorOptions.RegisterCommand(82386)); }
-            remove { base.UnsubscribeEvent(value, EditorOptions.RegisterCommand(82386)); }
+            add { base.SubscribeEvent(value, 82386); }
+            remove { base.UnsubscribeEvent(value, 82386); }
         }
 
         public event XmlFileProvider CustomColumnChanged
         {
-            add { base.SubscribeEvent(value, EditorOptions.RegisterCommand(82403)); }
-            remove { base.UnsubscribeEvent(value, EditorOptions.RegisterCommand(82403)); }
+            add { base.SubscribeEvent(value, 82403); }
+            remove { base.UnsubscribeEvent(value, 82403); }
         }
         
 
