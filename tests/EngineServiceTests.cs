@@ -153,6 +153,7 @@ namespace Engine.Tests
 			server.CloseCollector(collectorID);
 		}
 
+		[Fact]
 		public void NewServerConfigAndVersionComeFromTheEngine()
 		{
 			MetaUI.MetaSettings config = server.GetNewServerConfig();
