@@ -155,7 +155,7 @@ namespace Engine.Start
 			alerts.RegisterActionFactory<T>(action.TypeID, action.TypeName);
 		}
 
-		private static string ReadResource(string name, bool required)
+		public static string ReadResource(string name, bool required)
 		{
 			return ScreenResources.Resources.GetString(name, false) ?? (required ? throw new FileNotFoundException(name) : null);
 		}

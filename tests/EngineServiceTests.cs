@@ -23,10 +23,20 @@ namespace Engine.Tests
 	public sealed class EngineProcess : IDisposable
 	{
 		private readonly Process engine;
-		private readonly string data = Path.Combine(Path.GetTempPath(), "engine-service-" + Guid.NewGuid().ToString("N"));
+		private readonly string data;
+		private readonly bool own;
 
-		public EngineProcess()
+		public EngineProcess() : this(Path.Combine(Path.GetTempPath(), "engine-service-" + Guid.NewGuid().ToString("N")), true)
 		{
+		}
+
+		/// <summary>
+		/// An engine over the data folder, deleted at the end only when own is set.
+		/// </summary>
+		internal EngineProcess(string data, bool own = false)
+		{
+			this.data = data;
+			this.own = own;
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
 			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -50,7 +60,8 @@ namespace Engine.Tests
 			engine.Kill();
 			engine.WaitForExit(10000);
 			engine.Dispose();
-			Directory.Delete(data, true);
+			if (own)
+				Directory.Delete(data, true);
 		}
 	}
 

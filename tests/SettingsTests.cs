@@ -2,12 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Engine.Start;
 using MetaUI;
 using Seldevel.Common;
 using Seldevel.Controller;
 using Seldevel.Licensing;
 using Seldevel.Settings;
 using Seldevel.Settings.Server;
+using Seldevel.ViewModel;
 using Xunit;
 
 namespace Engine.Tests
@@ -164,6 +166,26 @@ namespace Engine.Tests
 			Assert.Contains("enc::::", text);
 			Assert.Equal("p@ss wörd", server.EmailSettings.SmtpServerPassword);
 			Assert.Equal("p@ss wörd", Storage().GetServerSettings().EmailSettings.SmtpServerPassword);
+		}
+
+		[Fact]
+		public void ServerSettingChangedThroughTheSettingsModelIsTheEnginesAfterItsRestart()
+		{
+			string data = Path.Combine(dir, "engine");
+			using (var engine = new EngineProcess(data))
+			{
+				var model = new SettingsViewModel(() => engine.Connection.License, engine.Server, new SettingStorage(dir, Program.ReadResource));
+				model.Load();
+				model.Settings[Setting.ServerConfigurations].Children[0][Setting.SharedSettings]["LatencyLevelWarn"].SetValue(123);
+				model.Save();
+			}
+			// A Free engine writes the change to its settings file and serves it from its next start.
+			using (var engine = new EngineProcess(data))
+			{
+				var settings = new ServerSettings();
+				engine.Server.GetNewServerConfig().Save(settings);
+				Assert.Equal(123, settings.Configurations[0].Shared.LatencyLevelWarn);
+			}
 		}
 
 		public class TimingSettings : SerializableSettings

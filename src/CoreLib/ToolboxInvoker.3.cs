@@ -185,7 +185,7 @@ namespace CoreLib
 
         public void StartFlexMigration(bool bEnabled)
         {
-            this.bca.CloseOutline(bEnabled);
+            this.bca?.CloseOutline(bEnabled);
         }
 
         public async Task<byte[]> SavePP2(string collectorID, DateTime startTime, DateTime endTime, int maxSampleCount, ILicense license)
