@@ -176,7 +176,12 @@ namespace Engine.Tests
 			{
 				var model = new SettingsViewModel(() => engine.Connection.License, engine.Server, new SettingStorage(dir, Program.ReadResource));
 				model.Load();
-				model.Settings[Setting.ServerConfigurations].Children[0][Setting.SharedSettings]["LatencyLevelWarn"].SetValue(123);
+				model.CurrentConfigMeta = model.Settings[Setting.ServerConfigurations].Children[0];
+				string packetType = Seldevel.PacketGenerator.PacketGeneratorFactory.RegisteredPacketGenerators[0].ID, changed = null;
+				model.PingTypeChanged += name => changed = name;
+				model.SetPingType(packetType);
+				Assert.Equal(packetType, changed);
+				model.CurrentConfigMeta[Setting.SharedSettings]["LatencyLevelWarn"].SetValue(123);
 				model.Save();
 			}
 			// A Free engine writes the change to its settings file and serves it from its next start.

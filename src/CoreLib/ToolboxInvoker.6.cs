@@ -515,9 +515,17 @@ namespace CoreLib
 			return new MetaUI.MetaSettings(SettingStorage.GetServerSettings());
 		}
 
+		/// <summary>
+		/// The layout of the packet generator with its default settings; null for an unknown one.
+		/// </summary>
 		public IMetaStuff GetPacketTypeMeta(string genName)
 		{
-			return SettingStorage.GetMetaStuff(genName);
+			Seldevel.PacketGenerator.PacketGenInfo info = Seldevel.PacketGenerator.PacketGeneratorFactory.RegisteredPacketGenerators.FirstOrDefault(i => i.ID == genName);
+			if (info == null)
+				return null;
+			IMetaStuff meta = SettingStorage.GetMetaStuff(genName);
+			meta.Settings = MetaUI.MetaSettings.Serialize(info.CreateSettings(info));
+			return meta;
 		}
 
 		public string GetServerVersion()
