@@ -68,7 +68,12 @@ namespace Engine.Start
 			CreateAlertSystem(sessions, engine, license, transport);
 
 			new ScreenService.ScreenServer(new FolderPageProvider(Path.Combine(AppContext.BaseDirectory, "Pages")), transport);
-			new TextFileProvider(transport);
+			// The engine's exceptions go, as support bundles, to the clients subscribed to the
+			// boundary-exception service, and to standard error, so that raising a report with
+			// no client subscribed does not throw into the collector that failed.
+			var stranded = new TextFileProvider(transport);
+			stranded.StrandedServerException += bundle => Console.Error.WriteLine(string.Join(Environment.NewLine, bundle.ExceptionMessages));
+			engine.CloseOutline += ex => stranded.RegisterCommand(engine.CreateSupportTicketExceptionBundle(ex));
 
 			var running = sessions != null ? engine.GetRunningSquad() : null;
 			if (running != null)
@@ -103,6 +108,9 @@ namespace Engine.Start
 		{
 			var alerts = new AlertSystem(sessions?.MasterStorage?.AlertConfigStorage as ImageDictionary, engine, license, transport);
 			RegisterAlertTypes(alerts);
+			// Action errors, such as a failed e-mail, are raised here; with no handler the raise
+			// throws and ends the e-mail worker.
+			alerts.ContextException += ex => Console.Error.WriteLine(ex.Message);
 			return alerts;
 		}
 

@@ -285,20 +285,31 @@ namespace Engine.Tests
 		}
 
 		[Fact]
-		public void BoundAlertSendsItsEmailThroughTheSmtpServer()
+		public void BoundAlertSendsItsEmailThroughTheSmtpServerAfterAFailedOne()
 		{
-			EmailSettings email = alerts.EmailSettings;
-			email.ReturnAddress = "engine@localhost";
-			email.SmtpServer = "127.0.0.1";
 			string recipient = "alert-" + Guid.NewGuid().ToString("N") + "@localhost";
 			Func<string> delivered = () => Directory.Exists(Path.Combine(Maildir, "new"))
 				? Directory.GetFiles(Path.Combine(Maildir, "new")).Select(File.ReadAllText).FirstOrDefault(m => m.Contains(recipient))
 				: null;
-			var errors = new List<Exception>();
-			alerts.ContextException += errors.Add;
-			FireOnLoopback("SendEmailAction", action => ((SendEmail)action).SendEmailTo = recipient);
-			WaitFor(() => delivered() != null || errors.Count > 0, "no message for " + recipient + " in " + Maildir);
-			Assert.Empty(errors);
+			// The free defaults have no return address, so the first e-mail fails; the start
+			// writes its error to standard error and the e-mail worker goes on to the next one.
+			var stderr = new StringWriter();
+			TextWriter console = Console.Error;
+			Console.SetError(stderr);
+			try
+			{
+				FireOnLoopback("SendEmailAction", action => ((SendEmail)action).SendEmailTo = recipient);
+				WaitFor(() => stderr.ToString().Contains("Return email address is required"), "the first e-mail did not fail");
+				EmailSettings email = alerts.EmailSettings;
+				email.ReturnAddress = "engine@localhost";
+				email.SmtpServer = "127.0.0.1";
+				FireOnLoopback("SendEmailAction", action => ((SendEmail)action).SendEmailTo = recipient);
+				WaitFor(() => delivered() != null, "no message for " + recipient + " in " + Maildir);
+			}
+			finally
+			{
+				Console.SetError(console);
+			}
 			Assert.Contains("Subject: target Down!", delivered());
 			Assert.Contains("filename=target_attach_timegraph.png", delivered());
 		}

@@ -43,5 +43,20 @@ namespace Engine.Tests
 				Assert.Contains(relayed.OriginalExceptionStackTraces, line => line.Contains(nameof(StrandedServerExceptionReachesTheClientProxyWithItsReport)));
 			}
 		}
+
+		[Fact]
+		public async Task ExceptionInTheStartedEngineReachesTheSubscribedClient()
+		{
+			using var engine = new EngineProcess();
+			var proxy = new QueueEventArgs("StrandedServerException", engine.Connection.Transport);
+			var received = new TaskCompletionSource<ExceptionBundle>();
+			proxy.StrandedServerException += b => received.TrySetResult(b);
+
+			engine.Server.ThrowTextException();
+
+			var report = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
+			Assert.True(report.WasServiceBoundaryException);
+			Assert.Equal(new[] { "System.Exception: " + EditorOptions.RegisterCommand(91551) }, report.ExceptionMessages);
+		}
 	}
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using CoreLib;
 using ICSharpCode.SharpZipLib.Zip;
+using Seldevel.ExceptionManagement;
 using Xunit;
 
 namespace Engine.Tests
@@ -29,6 +30,14 @@ namespace Engine.Tests
 		public void RecordingCrcIsZipCrc32()
 		{
 			Assert.Equal(0xCBF43926u, ToolbarContext.IncreaseConnection(Encoding.ASCII.GetBytes("123456789")));
+		}
+
+		[Fact]
+		public void BundleKeepsTheExceptionsDataEntries()
+		{
+			var ex = new InvalidOperationException("collector lost");
+			ex.Data["host"] = "127.0.0.1";
+			Assert.Equal("127.0.0.1", new ExceptionBundle(ex).ExceptionData.Single()["host"]);
 		}
 
 		[Fact]

@@ -146,7 +146,7 @@ namespace CoreLib
                         {
                             continue;
                         }
-                        if (!PartitionScope.RegisterCommand(dataObj.GetType(), Type.GetTypeFromHandle(QueueTable.RegisterCommand())))
+                        if (PartitionScope.RegisterCommand(dataObj.GetType(), Type.GetTypeFromHandle(QueueTable.RegisterCommand())))
                         {
                             continue;
                         }
