@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using CoreLib;
 using ICSharpCode.SharpZipLib.Zip;
+using Seldevel.ExceptionManagement;
 using Xunit;
 
 namespace Engine.Tests
@@ -14,6 +16,14 @@ namespace Engine.Tests
 			var query = OutlineQueue.RegisterCommand("http://127.0.0.1/x?id=7&sig=YWJjZA==");
 			Assert.Equal("7", query["id"]);
 			Assert.Equal("YWJjZA==", query["sig"]);
+		}
+
+		[Fact]
+		public void BundleKeepsTheExceptionsDataEntries()
+		{
+			var ex = new InvalidOperationException("collector lost");
+			ex.Data["host"] = "127.0.0.1";
+			Assert.Equal("127.0.0.1", new ExceptionBundle(ex).ExceptionData.Single()["host"]);
 		}
 
 		[Fact]
