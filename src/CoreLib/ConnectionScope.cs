@@ -101,7 +101,7 @@ namespace CoreLib {
 
 		public static string DisconnectCondition(TimeSpan reasonEnabled) {
 			// Ticks / 10000 turns the span into milliseconds, e.g. 25,000,000 ticks gives 2500.
-			return DisconnectCondition(reasonEnabled.Ticks / 10000, 2,  EditorOptions.RegisterCommand(1919), (IFormatProvider)null);
+			return DisconnectCondition(reasonEnabled.Ticks / 10000, 2,  EditorOptions.RegisterCommand(1919), EmulatorList.reasonEnabled);
 		}
 	}
 }

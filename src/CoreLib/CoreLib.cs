@@ -211,6 +211,17 @@ namespace CoreLib
             return (Action<IConfigurationChangedArgs>)parent;
         }
     }
+    internal sealed class VectorEventArgs
+    {
+        /// <summary>
+        /// C# string != compares values ordinally, not references, so two separately built equal
+        /// strings return false. Null against null is false, and null against "" is true.
+        /// </summary>
+        internal static Boolean RegisterCommand(String parent, String userCell)
+        {
+            return parent != userCell;
+        }
+    }
     internal sealed class VectorInfo
     {
         /// <summary>
@@ -299,6 +310,14 @@ namespace CoreLib
             return parent as SettingsBase;
         }
     }
+    internal sealed class ViewSerializer
+    {
+        internal static RuntimeTypeHandle RegisterCommand()
+        {
+            // typeof(void) still has a valid handle, but no instance of it can exist.
+            return typeof(void).TypeHandle;
+        }
+    }
     internal sealed class ViewService
     {
         /// <summary>
@@ -376,6 +395,17 @@ namespace CoreLib
             parent = new DateTime?();
         }
     }
+    internal sealed class XmlFileEventArgs
+    {
+        /// <summary>
+        /// Array covariance means an object[] that holds only strings still fails this cast; only
+        /// real string arrays pass.
+        /// </summary>
+        internal static String[] RegisterCommand(Object parent)
+        {
+            return (String[])parent;
+        }
+    }
     internal sealed class XmlFileList
     {
         /// <summary>
@@ -431,11 +461,23 @@ namespace CoreLib
     {
         internal static PacketInformation reasonEnabled;
     }
+    public delegate void ActivatorTable(ISentinelOfflineNotificationArgs args);
     public delegate void Activity(ILicense license);
+    internal sealed class ActivityCollection
+    {
+        internal static IDisposable reasonEnabled;
+    }
     internal sealed class ActivityManager
     {
         internal static NetworkInterfaceData reasonEnabled;
     }
+    public delegate void ActivityStream();
+    internal sealed class AddinDesigner
+    {
+        internal static TemplateInvoker reasonEnabled;
+    }
+    public delegate void AddinDictionary(Int32[] missingRouteDbIDs, Int64[] failedSampleSetIDLoads, Int32 deletedSampleSetCount, Exception[] deletionExceptions);
+    public delegate void AddinInvoker(Exception e);
     internal sealed class AddinLayout
     {
         internal static DialogInfo reasonEnabled;
@@ -444,6 +486,8 @@ namespace CoreLib
     {
         internal static IHost reasonEnabled;
     }
+    public delegate void AddinToken(ISquad runningSquad);
+    public delegate void AspectLayout(Exception exception, String collectorID);
     public interface ISettingsService
     {
         ClientSettings RegisterCommand();
@@ -492,6 +536,7 @@ namespace CoreLib
     {
         internal static IPacketGeneratorSettings reasonEnabled;
     }
+    public delegate void AssistantType(IProgressChangedEventArgs args);
     public interface BitmapProvider
     {
         IList<DeviceSettings> RegisterCommand();
@@ -517,6 +562,7 @@ namespace CoreLib
     {
         internal static FileSite reasonEnabled;
     }
+    public delegate void BookmarkScope(IFinalHopOnlyChangedArgs finalHopOnly);
     public delegate void BookmarkSerializer(DriveCollection args);
     internal sealed class BookmarkSet
     {
@@ -526,6 +572,7 @@ namespace CoreLib
     {
         internal static List<MetaSetting> reasonEnabled;
     }
+    public delegate IMetaStuff BookmarkTable(PacketGenInfo info, IPacketGeneratorSettings genSettings);
     internal sealed class BookmarkTree
     {
         internal static Brush reasonEnabled;
@@ -534,6 +581,47 @@ namespace CoreLib
     {
         internal static KeyValuePair<String, Object>[] reasonEnabled;
     }
+    public interface BuilderEventArgs : IDisposable
+    {
+        event Action<Exception> RegisterCommand;
+        PackageService IncreaseConnection(String parent, Boolean leavedColumns);
+        /// <summary>
+        /// Optional values are compiled into each call site, so changing a default here affects
+        /// callers only after they are rebuilt. When left out, these parameters default to empty
+        /// strings, zero counts, CollectorMode.Local and false.
+        /// </summary>
+        PackageService QuoteForm(String parent, String leavedColumns, String layoutProgressCurrentOption = "", String leavedRows = "", Int64 power = 0L, Int64 leavedSheets = 0L, CollectorMode currentGenerator = CollectorMode.Local, Boolean lastUserData = false);
+        ISessionSnapshot[] ShowIcon();
+        Int64 InsertToolbar(String parent);
+        ISessionSyncState[] SearchStore(String parent);
+        ISessionSnapshot[] SaveFunction(String parent);
+        Boolean DisconnectCondition();
+        ContextScope CloneStream(String parent);
+        void ProcessResource(Int32 parent);
+        String ReplaceNode(String parent);
+        event MemoryManager ReduceControl;
+        event MemoryManager SearchProcess;
+        event DeviceDesigner SelectEmulator;
+        String[] JoinCondition();
+        void DetachForm(OutlineProvider parent, String leavedColumns, Int64 logCurrentMagnetoOption);
+        void CloseOutline(Boolean parent);
+        String ResolveSolution(String parent);
+        /// <summary>
+        /// Both out DateTime values must be assigned by every implementation before it returns.
+        /// </summary>
+        void DetachConfig(out DateTime parent, out DateTime formCurrentClassKey, String logCurrentMagnetoOption);
+        NetworkType MasterStorage
+        {
+            get;
+        }
+        /// <summary>
+        /// Three results come back through out parameters, and an implementation must assign all of
+        /// them before it returns, even on failure paths.
+        /// </summary>
+        PageManager DisposeWindow(String parent, out String formCurrentClassKey, out String logCurrentMagnetoOption, out DateTimeRange layoutProgressCurrentOption);
+        ISessionSnapshot CloseNode(String parent);
+    }
+    public delegate void BuilderFactory(ISessionPersistenceModeChangedEventArgs args);
     internal sealed class BuilderProvider
     {
         internal static ISquad reasonEnabled;
@@ -571,6 +659,7 @@ namespace CoreLib
     {
         internal static DockingPaneAttribute reasonEnabled;
     }
+    public delegate void ClientToken(ICloudConnectMessageArgs args);
     internal sealed class ClientTree
     {
         internal static Object reasonEnabled;
@@ -594,6 +683,16 @@ namespace CoreLib
         /// from any non-negative value.
         /// </summary>
         Task<Byte[]> RegisterCommand(String parent, ILicense formCurrentClassKey, Int32 executionResult = -1);
+    }
+    public delegate void ComponentCollection(ComponentTree sampleSet, Boolean createdNewRoute);
+    internal sealed class ComponentDesigner
+    {
+        internal static RegistryTree reasonEnabled;
+    }
+    public interface ComponentFactory
+    {
+        String[] RegisterCommand(IPAddress parent, Boolean leavedColumns);
+        IPAddress[] IncreaseConnection(String parent, AddressFamily currentCounter);
     }
     public interface ComponentInfo : IImage
     {
@@ -619,7 +718,7 @@ namespace CoreLib
         internal static ISummary reasonEnabled;
     }
     /// <summary>
-    /// Implicit values are 0 and 1; Low is the default.
+    /// Implicit values are 0 and 1; CheckExisting is the default.
     /// </summary>
     public enum ConditionToken
     {
@@ -627,6 +726,7 @@ namespace CoreLib
         MakeNew,
         previousAddress = MakeNew
     }
+    public delegate void ConfigDesigner(IAgentEnablementChangedArgs args);
     internal sealed class ConfigOptions
     {
         internal static BookmarkToken reasonEnabled;
@@ -635,14 +735,25 @@ namespace CoreLib
     {
         internal static SendEmail reasonEnabled;
     }
+    internal sealed class ConfigStream
+    {
+        internal static SqliteTransaction reasonEnabled;
+    }
+    public delegate void ConnectionCollection(ICloudConnectConfigChangedArgs args);
     internal sealed class ConnectionContext
     {
         internal static MagHubService reasonEnabled;
     }
+    public delegate void ConnectionOptions();
     internal sealed class ConnectionSettings
     {
         internal static Dictionary<Int32, FileSite> reasonEnabled;
     }
+    internal sealed class ContextDesigner
+    {
+        internal static CommandLoader reasonEnabled;
+    }
+    public delegate void ContextManager(ICollectorStatusEventArgs args);
     public delegate void ContextOptions(FileSite host, Single latency);
     internal sealed class ContextQueue
     {
@@ -671,6 +782,23 @@ namespace CoreLib
     {
         internal static IDataPointBuckets reasonEnabled;
     }
+    public interface DatabaseEditor
+    {
+        List<OutlineConverter> RegisterCommand(Int64 parent, Int32 formCurrentClassKey, DateTime logCurrentMagnetoOption, DateTime layoutProgressCurrentOption);
+    }
+    /// <summary>
+    /// reasonEnabled is 0 and therefore the default of an uninitialized field.
+    /// </summary>
+    public enum DatabaseFactory
+    {
+        reasonEnabled,
+        previousAddress,
+        dataMap
+    }
+    internal sealed class DatabaseInvoker
+    {
+        internal static Task reasonEnabled;
+    }
     internal sealed class DatabaseProvider
     {
         internal static NetworkTree reasonEnabled;
@@ -679,6 +807,7 @@ namespace CoreLib
     {
         Single RegisterCommand(DiskLoader parent, String executionResult);
     }
+    public delegate void DeploymentEventArgs(IConfigurationChangedArgs args);
     internal sealed class DeploymentLayout
     {
         internal static ComponentTree reasonEnabled;
@@ -688,9 +817,15 @@ namespace CoreLib
     {
         internal static ProcessList reasonEnabled;
     }
+    public delegate void DeploymentSite(PacketInformation packet);
+    public delegate void DeviceDesigner(List<String> sessionIDs);
     internal sealed class DeviceManager
     {
         internal static BufferBlock<SsdpDevice> reasonEnabled;
+    }
+    internal sealed class DialogDesigner
+    {
+        internal static IEnumerable<FileSite> reasonEnabled;
     }
     internal sealed class DialogResolver
     {
@@ -710,7 +845,23 @@ namespace CoreLib
         internal static ICollectorSessionData[] reasonEnabled;
     }
     public delegate String DirectorySite(RegistrySite sender, OptionsEditor row);
+    public delegate void DirectoryTree(FileHelper args);
     public delegate void DiskDesigner(IRouteChangeEventArgs args);
+    /// <summary>
+    /// Members take the implicit values 0 through 6 in declared order; inserting a member shifts
+    /// every later value.
+    /// </summary>
+    public enum DiskOptions
+    {
+        reasonEnabled,
+        Magneto,
+        Alert,
+        Client,
+        Collector,
+        Ai,
+        DatabaseEmulator
+    }
+    public delegate void DiskSet();
     public delegate void DockingPane(IClientAlertActionEventArgs args);
     internal sealed class DockingPaneResolver
     {
@@ -718,7 +869,7 @@ namespace CoreLib
     }
     /// <summary>
     /// The members take the implicit values 0, 1 and 2, not distinct bits. Minute is 0, so
-    /// HasFlag(Minute) is true for every value, and Month | Sentinel gives 3, which matches no
+    /// HasFlag(Minute) is true for every value, and PinWindow | CIDR gives 3, which matches no
     /// named member.
     /// </summary>
     [Flags]
@@ -733,6 +884,45 @@ namespace CoreLib
     internal sealed class DomainAttribute
     {
         internal static EditorScope reasonEnabled;
+    }
+    public delegate void DomainList(ITargetHostChangedArgs args);
+    /// <summary>
+    /// Empty is 0 and is the default value.
+    /// </summary>
+    public enum DomainOptions
+    {
+        Empty,
+        Unassigned
+    }
+    public interface DomainResolver
+    {
+        MenuResolver IncreaseConnection(Int64 parent);
+        void QuoteForm(Int64 parent, DateTime currentCounter, TimeSpan leavedColumns, IEnumerable<OutlineConverter> leavedRows, IEnumerable<Int32> leavedSheets, IEnumerable<RegistryTree> logCurrentHostOption);
+        ActivityScope ShowIcon(Int64 parent, TimeSpan currentCounter);
+        ActivityScope InsertToolbar(Int64 parent, TimeSpan currentCounter);
+        void SearchStore(Int64 parent);
+        Boolean SaveFunction(String parent, Int32 currentCounter);
+        /// <summary>
+        /// leavedRows and leavedSheets must be assigned by every implementation before it returns.
+        /// </summary>
+        List<Int32> DisconnectCondition(PackageService parent, DateTime currentCounter, DateTime leavedColumns, out Int32 leavedRows, out Int64 leavedSheets);
+        EmulatorSite CloneStream(IEnumerable<ComponentTree> parent, FileSite currentCounter, DateTime leavedColumns);
+        void ProcessResource(String parent, DateTime currentCounter, TimeSpan leavedColumns, ConditionContext leavedRows, Hosts leavedSheets, Func<CollectorStatus> logCurrentHostOption);
+        ActivityScope ReplaceNode
+        {
+            get;
+            set;
+        }
+
+    }
+    /// <summary>
+    /// Implicit values are 0, 1 and 2.
+    /// </summary>
+    public enum DomainStream
+    {
+        reasonEnabled,
+        previousAddress,
+        dataMap
     }
     internal sealed class DomainType
     {
@@ -755,6 +945,11 @@ namespace CoreLib
     {
         internal static DeviceDictionary reasonEnabled;
     }
+    public interface EditorResolver
+    {
+        void RegisterCommand();
+    }
+    public delegate void EditorSet(INextTraceStartedEventArgs args);
     internal sealed class EmulatorDictionary
     {
         internal static SqliteDataReader reasonEnabled;
@@ -762,6 +957,10 @@ namespace CoreLib
     internal sealed class EmulatorInfo
     {
         internal static PacketInformation[] reasonEnabled;
+    }
+    internal sealed class EmulatorList
+    {
+        internal static IFormatProvider reasonEnabled;
     }
     internal sealed class EmulatorSet
     {
@@ -775,6 +974,21 @@ namespace CoreLib
     {
         reasonEnabled,
         previousAddress
+    }
+    /// <summary>
+    /// The number given to Remoting.Contract and Remoting.Member is part of the declared contract,
+    /// so changing it changes what the attribute carries for this member.
+    /// </summary>
+    [Remoting.Contract(1)]
+    public interface FileHelper
+    {
+        [Remoting.Member(1)]
+        Boolean ShouldUninstall
+        {
+            get;
+            set;
+        }
+
     }
     public struct FileSet
     {
@@ -809,6 +1023,36 @@ namespace CoreLib
         internal static ProcessLayout reasonEnabled;
     }
     public delegate void FunctionHelper(Alert alert, AlertAction action);
+    internal sealed class FunctionInvoker
+    {
+        internal static PackageService reasonEnabled;
+    }
+    public interface FunctionStack
+    {
+        ISquad[] RegisterCommand();
+        void IncreaseConnection(Int32 parent);
+        void QuoteForm(ISquad parent);
+        ISquad ShowIcon(String parent);
+        ISquadSession[] InsertToolbar(Int32 parent);
+        void SearchStore(ISquadSession parent);
+        void SaveFunction(Int32 parent);
+        /// <summary>
+        /// SaveFunction and ReplaceNode are overloaded; passing a single Int32 always selects the
+        /// one-argument form.
+        /// </summary>
+        void SaveFunction(String parent, Int32 currentCounter);
+        void DisconnectCondition(ISquadSummary parent);
+        void CloneStream(ISquadSummaryEntry parent);
+        void ProcessResource(Int32 parent);
+        void ReplaceNode(Int32 parent);
+        void ReplaceNode(Int32 parent, String currentCounter, Int32 leavedColumns);
+        ISquadSummary[] ReduceControl(Int32 parent);
+        void SearchProcess(String parent);
+    }
+    internal sealed class FunctionTable
+    {
+        internal static ISQLite3Provider reasonEnabled;
+    }
     internal sealed class FunctionType
     {
         internal static ViewManager reasonEnabled;
@@ -821,10 +1065,36 @@ namespace CoreLib
     {
         internal static List<Int64> reasonEnabled;
     }
+    public interface GroupSettings : IDisposable
+    {
+        void RegisterCommand(String parent, DateTimeRange currentCounter);
+        String IncreaseConnection(String parent);
+        void QuoteForm(Int64 parent);
+        void ShowIcon(Boolean parent);
+        void InsertToolbar(out DateTime parent, Int64 currentCounter, String leavedColumns);
+        /// <summary>
+        /// Both out DateTime values must be assigned even when the method returns false.
+        /// </summary>
+        Boolean SearchStore(out DateTime parent, out DateTime currentCounter, String leavedColumns, Int64 leavedRows);
+        RegistryTree SaveFunction(ConditionContext parent, Int64 currentCounter, DateTime leavedColumns, out Int32 leavedRows);
+        Int64 DisconnectCondition(String parent, Int64 currentCounter);
+        /// <summary>
+        /// Both flags default to false when left out, and those defaults are fixed into each caller
+        /// at compile time.
+        /// </summary>
+        void CloneStream(String parent, Boolean currentCounter = false, Boolean leavedColumns = false);
+        void ProcessResource(CancellationToken parent);
+    }
     public delegate DriveQueue GroupToken(String targetDescription, IPAddress targetIP, String targetHostname, String configID, TimeSpan traceInterval, String newSessionID, Int64 hubSessionID, CollectorMode mode, String magnetoID, String sentinelID, Int64 hubSentinelID, Boolean autoStart);
     internal sealed class IconAttribute
     {
         internal static NetworkInterface[] reasonEnabled;
+    }
+    public delegate void IconCollection(ISentinelConnectionChangedArgs args);
+    public delegate void IconContext(IMagnetoClientConnectionChangedArgs args);
+    internal sealed class IconTable
+    {
+        internal static Single[] reasonEnabled;
     }
     internal sealed class Image
     {
@@ -838,6 +1108,7 @@ namespace CoreLib
     {
         internal static DialogStack reasonEnabled;
     }
+    public delegate void LineStack(ISentinelClientConnectionChangedArgs args);
     internal sealed class LineTree
     {
         internal static IHostStatDef[] reasonEnabled;
@@ -846,4 +1117,6 @@ namespace CoreLib
     {
         internal static List<Task<QueueStream>> reasonEnabled;
     }
+    public delegate void MemoryDesigner(IAggregationProcessState args);
+    public delegate void MemoryManager(String sessionID);
 }

@@ -1,4 +1,0 @@
-namespace CoreLib
-{
-    public delegate void ActivityStream();
-}

@@ -1,7 +1,0 @@
-namespace CoreLib
-{
-    internal sealed class AddinDesigner
-    {
-        internal static TemplateInvoker reasonEnabled;
-    }
-}

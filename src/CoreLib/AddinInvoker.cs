@@ -1,6 +1,0 @@
-using System;
-
-namespace CoreLib
-{
-    public delegate void AddinInvoker(Exception e);
-}

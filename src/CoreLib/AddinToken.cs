@@ -1,6 +1,0 @@
-using Seldevel.Persistence;
-
-namespace CoreLib
-{
-    public delegate void AddinToken(ISquad runningSquad);
-}

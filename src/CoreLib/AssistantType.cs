@@ -1,7 +1,0 @@
-using Seldevel.Controller;
-using Seldevel.Model;
-
-namespace CoreLib
-{
-    public delegate void AssistantType(IProgressChangedEventArgs args);
-}

@@ -1,7 +1,0 @@
-using Seldevel.PacketGenerator;
-using Seldevel.Settings;
-
-namespace CoreLib
-{
-    public delegate IMetaStuff BookmarkTable(PacketGenInfo info, IPacketGeneratorSettings genSettings);
-}

@@ -1,6 +1,0 @@
-using System;
-
-namespace CoreLib
-{
-    public delegate void ComponentCollection(ComponentTree sampleSet, Boolean createdNewRoute);
-}

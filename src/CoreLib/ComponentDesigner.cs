@@ -1,7 +1,0 @@
-namespace CoreLib
-{
-    internal sealed class ComponentDesigner
-    {
-        internal static RegistryTree reasonEnabled;
-    }
-}

@@ -1,9 +1,0 @@
-using Microsoft.Data.Sqlite;
-
-namespace CoreLib
-{
-    internal sealed class ConfigStream
-    {
-        internal static SqliteTransaction reasonEnabled;
-    }
-}

@@ -1,7 +1,0 @@
-namespace CoreLib
-{
-    internal sealed class ContextDesigner
-    {
-        internal static CommandLoader reasonEnabled;
-    }
-}

@@ -1,9 +1,0 @@
-using System.Threading.Tasks;
-
-namespace CoreLib
-{
-    internal sealed class DatabaseInvoker
-    {
-        internal static Task reasonEnabled;
-    }
-}

@@ -1,6 +1,0 @@
-using Seldevel.PacketGenerator;
-
-namespace CoreLib
-{
-    public delegate void DeploymentSite(PacketInformation packet);
-}

@@ -1,7 +1,0 @@
-using System;
-using System.Collections.Generic;
-
-namespace CoreLib
-{
-    public delegate void DeviceDesigner(List<String> sessionIDs);
-}

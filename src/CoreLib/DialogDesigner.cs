@@ -1,9 +1,0 @@
-using System.Collections.Generic;
-
-namespace CoreLib
-{
-    internal sealed class DialogDesigner
-    {
-        internal static IEnumerable<FileSite> reasonEnabled;
-    }
-}

@@ -1,6 +1,0 @@
-using Seldevel.Controller;
-
-namespace CoreLib
-{
-    public delegate void DomainList(ITargetHostChangedArgs args);
-}

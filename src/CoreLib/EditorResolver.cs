@@ -1,7 +1,0 @@
-namespace CoreLib
-{
-    public interface EditorResolver
-    {
-        void RegisterCommand();
-    }
-}

@@ -1,7 +1,0 @@
-namespace CoreLib
-{
-    internal sealed class FunctionInvoker
-    {
-        internal static PackageService reasonEnabled;
-    }
-}

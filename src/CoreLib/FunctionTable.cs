@@ -1,9 +1,0 @@
-using SQLitePCL;
-
-namespace CoreLib
-{
-    internal sealed class FunctionTable
-    {
-        internal static ISQLite3Provider reasonEnabled;
-    }
-}

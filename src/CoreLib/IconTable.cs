@@ -1,9 +1,0 @@
-using System;
-
-namespace CoreLib
-{
-    internal sealed class IconTable
-    {
-        internal static Single[] reasonEnabled;
-    }
-}
