@@ -453,7 +453,7 @@ namespace CoreLib
         {
             return ShowIcon(sessionDbID, bucketSize, null);
         }
-        public int? CloseOutline(SqliteConnection connection, long sessionDbID, TimeSpan minimumDuration, long hostDbID = 0)
+        public int? CloseOutline(SqliteConnection connection, long sessionDbID, TimeSpan minimumDuration)
         {
             int? value = null;
             long milliseconds = minimumDuration.Ticks / TimeSpan.TicksPerMillisecond * 1000;
@@ -464,7 +464,6 @@ namespace CoreLib
                 {
                     command.CommandText ="SELECT MAX(e.Timestamp) FROM Condition c INNER JOIN Collector e ON e.ConditionDbID=c.DbID WHERE c.SessionDbID=@pSessionDbID AND HostDbID=@pHostDbID AND e.Microseconds >= @pMicroseconds;";
                     command.Parameters.AddWithValue("@pSessionDbID", sessionDbID);
-                    command.Parameters.AddWithValue("@pHostDbID", hostDbID);
                     SqliteParameter pMicroseconds = command.Parameters.AddWithValue("@pMicroseconds", milliseconds);
                     object result = command.ExecuteScalar();
                     command.Parameters.Clear();
@@ -476,14 +475,13 @@ namespace CoreLib
             return value;
         }
         
-        public int ResolveSolution(SqliteCommand command, long conditionDbID, TimeSpan minimumDuration, long hostDbID = 0)
+        public int ResolveSolution(SqliteCommand command, long conditionDbID, TimeSpan minimumDuration)
         {
             long milliseconds = minimumDuration.Ticks / TimeSpan.TicksPerMillisecond * 1000;
 
             command.CommandText = "SELECT MAX(e.Timestamp) FROM Condition c INNER JOIN Collector e ON e.ConditionDbID=c.DbID WHERE c.DbID=@pDbID AND HostDbID=@pHostDbID AND e.Microseconds >= @pMicroseconds;";
             SqliteParameter pDbID = command.Parameters.AddWithValue("@pDbID", conditionDbID);
             SqliteParameter pMicroseconds = command.Parameters.AddWithValue("@pMicroseconds", milliseconds);
-            command.Parameters.AddWithValue("@pHostDbID", hostDbID);
 
             object result = command.ExecuteScalar();
             command.Parameters.Clear();
@@ -581,8 +579,8 @@ namespace CoreLib
                     {
                         while (reader.Read())
                         {
-                            // Column 1 (HostDbID) is used as the dictionary key and column 0
-                            // (ConditionDbID) as the value, so the map is grouped by host.
+                            // Column 0 (ConditionDbID) is used as the dictionary key and column 1
+                            // (HostDbID) as the value, so the map is grouped by condition.
                             int conditionDBAux = reader.GetInt32(0);
                             int hostDB = reader.GetInt32(1);
 

@@ -262,7 +262,7 @@ namespace CoreLib
                 int ihl = isV6 ? 0 : (buffer[0] & 0x0F) * 4;
                 PartitionAttribute.ActionEventArgs actualIcmpType = (PartitionAttribute.ActionEventArgs)buffer[ihl];
                 Int16 icmpEchoHeaderOffset;
-                // Offset 20 skips the IPv4 header that raw ICMP sockets deliver, so buffer[20] is
+                // Offset ihl skips the IPv4 header that raw ICMP sockets deliver, so buffer[ihl] is
                 // the ICMP type; type 0 is an echo reply whose echo header begins right there.
                 if (buffer[ihl] == (isV6 ? 129 : 0))
                 {
@@ -275,8 +275,8 @@ namespace CoreLib
                 }
                 else if (!isV6 && actualIcmpType == PartitionAttribute.ActionEventArgs.nextManager)
                 {
-                    // For the other accepted type the echo header sits 48 bytes in: the 20-byte
-                    // outer IP header, an 8-byte ICMP header, then the quoted 20-byte IP header of
+                    // For the other accepted type the echo header sits 28 bytes after the outer
+                    // IP header: an 8-byte ICMP header, then the quoted 20-byte IP header of
                     // the original request.
                     icmpEchoHeaderOffset = (Int16)(ihl + 28);
                 }
@@ -290,7 +290,6 @@ namespace CoreLib
                 // ICMP users on the host is dropped.
                 UInt16 replyIdentifier = BitConverter.ToUInt16(buffer, icmpEchoHeaderOffset + 4);
                 UInt16 replySequence = BitConverter.ToUInt16(buffer, icmpEchoHeaderOffset + 6);
-                if (replyIdentifier == 0 && replySequence == 0) probeSignal.Set();
                 if (replyIdentifier != this.identifier)
                 {
                     return;

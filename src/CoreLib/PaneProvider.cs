@@ -723,7 +723,7 @@ namespace CoreLib
             try {
                 _masterStorage.Database.ResolveSolution(connection => {
                     using (var command = connection.CreateCommand()) {
-                        command.CommandText = GroupManager.RegisterCommand(EditorOptions.RegisterCommand(22722), filePath.Replace("'", "''"), EditorOptions.RegisterCommand(22757));
+                        command.CommandText = GroupManager.RegisterCommand(EditorOptions.RegisterCommand(22722), filePath, EditorOptions.RegisterCommand(22757));
                         command.ExecuteNonQuery();
 
                         command.CommandText = EditorOptions.RegisterCommand(122443);

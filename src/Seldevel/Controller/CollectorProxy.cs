@@ -309,7 +309,7 @@ namespace Seldevel.Controller
 
         public void DisconnectTemplate(TimeSpan trace)
         {
-            this.DoRemoteFunction(nameof(SetTraceInterval), trace);
+            this.DoRemoteFunction(MethodBase.GetCurrentMethod(), trace);
         }
         
         public async Task<SessionPersistenceMode> GetPersistenceModeAsync()
@@ -538,7 +538,7 @@ namespace Seldevel.Controller
 
         public int DisconnectCondition()
         {
-            return this.GetTargetHost()?.HostID ?? 0;
+            return this.DoRemoteFunction<int>(MethodBase.GetCurrentMethod(), null);
         }
 
         public IList<IComment> GetComments()
