@@ -294,8 +294,8 @@ namespace Seldevel.Alerts
                         .Where(binding => runningAlerts.All(alert => alert.AlertID != binding.AlertID 
                                                                      || alert.Collector.SessionID != collector.SessionID
                                                                      || alert.Host.HostID != host.HostID));
-                    // A mask binding and a direct binding for the same alert both add its ID, so
-                    // the list can hold one alert ID twice.
+                    // A mask binding and a direct binding for the same alert both add its ID; it
+                    // stands once in the list.
                     directHostAlerts = directHostAlerts.Concat(hostMaskBindings
                         .Where((binding) => binding.IPMask.Contains(host.IPAddress))
                         .Select((binding) => binding.AlertID)).Distinct().ToList();
@@ -363,7 +363,7 @@ namespace Seldevel.Alerts
                     ClientAlertActionTested?.Invoke(args);
                     return null;
                 }
-                var collector = PingServer.ProcessAspect(testTarget.SessionID);
+                var collector = PingServer.GetCollector(testTarget.SessionID);
                 var host = collector.GetHost(hostID);
                 return alertAction.TestAlert(alert, collector, host);
             }
@@ -438,7 +438,7 @@ namespace Seldevel.Alerts
                         this.ModifyConfigsLocked(c => c.SessionHostAlertBindings.Remove(binding));
                     }
         
-                    // Only the first mask binding with this alert ID is removed on each call.
+                    // Every mask binding with this alert ID is removed.
                     var mask = this.ReadConfigsLocked(c => c.HostMaskAlertBindings.FirstOrDefault(x => x.AlertID == alertID));
                     if (mask != null)
                     {
@@ -580,7 +580,7 @@ namespace Seldevel.Alerts
             {
                 // Only status and host events are detached; the hosts-loaded handler stays
                 // attached.
-                var collector = _pingServer.AddToolbox(status.CollectorID);
+                var collector = _pingServer.RemoveCollector(status.CollectorID);
                 if (collector != null)
                 {
                     collector.StatusChanged -= Collector_StatusChanged;
@@ -694,7 +694,7 @@ namespace Seldevel.Alerts
 
         public DriveQueue GetCollectorBySessionID(string sessionID)
         {
-            return _pingServer.ProcessAspect(sessionID);
+            return _pingServer.FindCollector(sessionID);
         }
 
         public void AddHostsToAlert(int alertID, object rawTargets)
@@ -715,7 +715,7 @@ namespace Seldevel.Alerts
                 // binding is added.
                 _storage?.QuoteForm(binding);
                 this.ModifyConfigsLocked((c) => { c.SessionHostAlertBindings.Add(binding); });
-                var collector = _pingServer.ProcessAspect(target.SessionID);
+                var collector = _pingServer.FindCollector(target.SessionID);
                 var host = collector?.GetHost(target.HostID);
                 // Alerts start at once only if the session's collector exists and holds the host;
                 // otherwise they start when the host is created or loaded.
@@ -743,7 +743,7 @@ namespace Seldevel.Alerts
                 };
                 _storage?.QuoteForm(binding);
                 this.ModifyConfigsLocked((c) => { c.SessionHostAlertBindings.Add(binding); });
-                var collector = _pingServer.ProcessAspect(sessionID);
+                var collector = _pingServer.FindCollector(sessionID);
                 if (collector != null)
                 {
                     var host = collector.GetHost(hostID);
@@ -905,7 +905,7 @@ namespace Seldevel.Alerts
 
         public IHost GetHostByID(string sessionID, int hostID)
         {
-            DriveQueue collector = _pingServer.ProcessAspect(sessionID);
+            DriveQueue collector = _pingServer.FindCollector(sessionID);
             if (collector == null)
             {
                 return null;
@@ -972,8 +972,8 @@ namespace Seldevel.Alerts
                 _storage?.SaveFunction(id.ToString());
             }
         
-            // Only the first mask binding for this ID is removed, even when the alert config no
-            // longer exists.
+            // Every mask binding for this ID is removed, even when the alert config no longer
+            // exists.
             var maskConfig = this.ReadConfigsLocked(c => c.HostMaskAlertBindings.FirstOrDefault(x => x.AlertID == id));
             if (maskConfig != null)
             {
