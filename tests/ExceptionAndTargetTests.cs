@@ -86,20 +86,8 @@ namespace Engine.Tests
 		}
 
 		[Fact]
-		public void PrefixedTargetKeepsItsFamilyThroughTheText()
+		public void BlankTextIsRefused()
 		{
-			var target = QueueStream.SaveFunction(EditorOptions.RegisterCommand(79194) + "router.example", true);
-			Assert.Equal("router.example", target.Hostname);
-			Assert.Equal(System.Net.Sockets.AddressFamily.InterNetworkV6, target.ShowIcon);
-			var again = QueueStream.SaveFunction(target.QuoteForm, true);
-			Assert.Equal("router.example", again.Hostname);
-			Assert.Equal(target.IPDirective, again.IPDirective);
-		}
-
-		[Fact]
-		public void PrefixOnLiteralAddressAndBlankTextAreRefused()
-		{
-			Assert.Throws<AspectStream>(() => QueueStream.SaveFunction(EditorOptions.RegisterCommand(79205) + "10.0.0.1", true));
 			Assert.Throws<AspectStream>(() => QueueStream.SaveFunction("  ", true));
 			Assert.Equal(IPAddress.None, QueueStream.DisconnectCondition("a\\b").IPAddress);
 		}

@@ -181,15 +181,15 @@ namespace CoreLib
 
             if (parsable.ToLowerInvariant().StartsWith(EditorOptions.RegisterCommand(79205)))
             {
-                // Removes the length of the prefix just matched, e.g.
+                // Removes exactly five characters, the length of the prefix just matched, e.g.
                 // "ipv4: host" becomes "host" after the trim.
-                parsable = parsable.Remove(0, EditorOptions.RegisterCommand(79205).Length).Trim();
+                parsable = parsable.Remove(0, 5).Trim();
 
                 cs.IPDirective = ComponentLoader.previousAddress;
             }
             else if (parsable.ToLowerInvariant().StartsWith(EditorOptions.RegisterCommand(79194)))
             {
-                parsable = parsable.Remove(0, EditorOptions.RegisterCommand(79194).Length).Trim();
+                parsable = parsable.Remove(0, 5).Trim();
 
                 cs.IPDirective = ComponentLoader.dataMap;
             }
