@@ -4,8 +4,7 @@ namespace Seldevel
 {
 	// Texts of the tray notification and web request alert actions (Alerts/Actions/Actions.cs). Members
 	// whose names carry no meaning are hidden strings: opaque placeholders from the member name (see
-	// EditorOptions). Where a value is compared or parsed by another part (a media type, an XPath, the
-	// template marker the renderer looks for), it is the value that makes that work.
+	// EditorOptions).
 	internal static class SeldevelLocalization
 	{
 		internal static string AlertActionFrom_ => "Alert action from ";
@@ -16,7 +15,7 @@ namespace Seldevel
 
 		internal static string EBPVSI => EditorOptions.Named(nameof(EBPVSI));
 		internal static string d1i04 => EditorOptions.Named(nameof(d1i04));
-		internal static string lnV => "{{";
+		internal static string lnV => EditorOptions.Named(nameof(lnV));
 		internal static string d1hAe => EditorOptions.Named(nameof(d1hAe));
 		internal static string fpL0 => EditorOptions.Named(nameof(fpL0));
 		internal static string d1hAz => EditorOptions.Named(nameof(d1hAz));
@@ -24,10 +23,10 @@ namespace Seldevel
 		internal static string aanm => EditorOptions.Named(nameof(aanm));
 		internal static string cfxs => EditorOptions.Named(nameof(cfxs));
 		internal static string des => EditorOptions.Named(nameof(des));
-		internal static string t9gKn => "application/json";
-		internal static string PfjE1 => "//*";
-		internal static string PfjiI => "//*[@*]";
-		internal static string zEph => "application/xml";
+		internal static string t9gKn => EditorOptions.Named(nameof(t9gKn));
+		internal static string PfjE1 => EditorOptions.Named(nameof(PfjE1));
+		internal static string PfjiI => EditorOptions.Named(nameof(PfjiI));
+		internal static string zEph => EditorOptions.Named(nameof(zEph));
 		internal static string asSBO => EditorOptions.Named(nameof(asSBO));
 	}
 }
