@@ -79,7 +79,7 @@ namespace CoreLib
 		public bool SimulatorEnabled { get; private set; }
 		public DateTime InstallDate { get; private set; }
 
-		// No trial exists in this code base: these keep their defaults.
+		// Nothing sets a trial: these keep their defaults.
 		public bool ActiveTrial { get; private set; }
 		public int DaysRunInTrial { get; private set; }
 		public int TrialDaysRemaining { get; private set; }

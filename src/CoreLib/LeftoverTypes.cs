@@ -1,7 +1,7 @@
 namespace CoreLib
 {
-    // Types that only the obfuscator's leftovers name (null-holders, proxies and fields that nothing
-    // reads); no member of them is used.
+    // Types that only null-holders, proxies and fields that nothing reads name; no member of them
+    // is used.
     public class Icon
     {
     }
@@ -37,7 +37,7 @@ namespace MetaUI
 namespace Seldevel.ViewModel
 {
     /// <summary>
-    /// A window's position as the workspace keeps it; no member is read in this code base.
+    /// A window's position as the workspace keeps it; no member is read.
     /// </summary>
     public struct SeldevelRect
     {

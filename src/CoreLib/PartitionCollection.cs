@@ -21,7 +21,7 @@ namespace CoreLib
         public PartitionCollection(string platform, string version, DateTime buildDate)
         {
             this.Platform = platform;
-            // Text that is no version (the product's own version text is hidden in this build)
+            // Text that is no version (the product's own version text is a hidden string)
             // gives the version the engine's assembly carries.
             Version v;
             if (!Version.TryParse(version, out v))

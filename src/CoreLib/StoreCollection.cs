@@ -10,7 +10,7 @@ namespace CoreLib
     }
 
     /// <summary>
-    /// A value type that only the obfuscator's leftovers name (WindowFactory, BitmapLayout).
+    /// A value type that only WindowFactory and BitmapLayout name.
     /// </summary>
     internal struct PathInfo
     {

@@ -545,7 +545,7 @@ namespace CoreLib
             CustomRange,
             Custom,
             Live,
-            // Names callers use for the same modes (MAP 3.4), matched by what each caller does in the mode.
+            // Names callers use for the same modes, matched by what each caller does in the mode.
             previousAddress = CustomRange, dataMap = Custom, categoryEnabled = Live,
             fixedWinSize = Default, debugPos = CustomRange, initialHosts = Custom, racePos = Live, livePos = Default
         }

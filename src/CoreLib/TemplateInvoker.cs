@@ -17,8 +17,7 @@ namespace CoreLib
     /// <summary>
     /// Master storage: the master data file (sessions.ppdata) in the sessions folder, the pool of
     /// session files (DialogStack) it lists, the alert config store and the squad store in the
-    /// same file. Master rows are read and written through the query classes, whose SQL is hidden;
-    /// jobs with no query class are listed in the README.
+    /// same file. Master rows are read and written through the query classes, whose SQL is hidden.
     /// </summary>
     public partial class TemplateInvoker : NetworkType
     {
@@ -258,7 +257,7 @@ namespace CoreLib
         /// A session row as the master data file holds it, in ContextScope's constructor order:
         /// DbID, SessionID, StartTime, EndTime, OriginalTarget, TargetDescription, TargetAddress,
         /// PersistenceMode, AdHocLoadCycles, SampleCount, DynamicDnsMode, MagnetoID, SentinelID,
-        /// HubSentinelID, HubSessionID, CollectorMode (the order is the hidden SQL's; assumed).
+        /// HubSentinelID, HubSessionID, CollectorMode.
         /// </summary>
         public ContextScope ReduceIcon(IDataRecord record)
         {

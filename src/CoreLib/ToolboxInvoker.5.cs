@@ -148,8 +148,8 @@ namespace CoreLib
             var client = bcb == null ? MenuProvider.reasonEnabled : bcb.SentinelClient;
             if (client == null)
             {
-                // The Sentinel client is refreshed the same way as in PingMagneto before the
-                // connection check.
+                // The Sentinel client is refreshed the same way as in TestMagnetoConfiguration
+                // before the connection check.
                 bcb.UpdateMagHubClients(true);
                 client = bcb == null ? MenuProvider.reasonEnabled : bcb.SentinelClient;
             }

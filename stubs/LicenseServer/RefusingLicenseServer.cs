@@ -1,4 +1,4 @@
-// Stand-in for the licence server, which is not part of this code base and cannot be had. It is
+// Stand-in for the licence server, which cannot be had. It is
 // a plain HTTP listener on 127.0.0.1 at a given port that refuses every request with
 // 403 Forbidden and an empty body. It issues no licence bundle, knows no key and signs nothing.
 using System;

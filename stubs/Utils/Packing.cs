@@ -12,8 +12,8 @@ namespace Utils
     public static class ComponentInfoSelectionType
     {
         /// <summary>
-        /// Signature check of content against signature. The maker's verification key is not part
-        /// of this code base, so no signature is accepted: the result is always false.
+        /// Signature check of content against signature. The maker's verification key cannot be
+        /// had, so no signature is accepted: the result is always false.
         /// </summary>
         public static bool QuoteForm(byte[] content, byte[] signature, string key)
         {
