@@ -650,7 +650,7 @@ namespace CoreLib
 
                     if (!updatesMade)
                     {
-                        routesByHash.Add(hopInfoOld.GetHashCode(), hopInfoOld);
+                        routesByHash[hopInfoOld.GetHashCode()] = hopInfoOld;
                     }
 
                     hopInfo = hopInfoOld;
