@@ -117,14 +117,14 @@ namespace CoreLib
         }
 
         /// <summary>
-        /// Index comes from the start-ordered copy but is applied to the list in its stored order,
-        /// so the result is the next bucket only if the list is already sorted by start; a bucket
-        /// not found gives index -1 and returns this[0].
+        /// Returns the bucket that follows current in start order; null when current is the last
+        /// bucket or is not in the list.
         /// </summary>
         public GroupTree InsertToolbar(GroupTree current)
         {
-            var index = this.OrderBy(group => group.AggregationStart).ToList().IndexOf(current);
-            return index == this.Count - 1 ? null : this[index + 1];
+            var ordered = this.OrderBy(group => group.AggregationStart).ToList();
+            var index = ordered.IndexOf(current);
+            return index < 0 || index == ordered.Count - 1 ? null : ordered[index + 1];
         }
 
         /// <summary>
