@@ -12,7 +12,7 @@ namespace CoreLib
         public SqliteParameter StartDate { get; set; }
         public SqliteParameter EndDate { get; set; }
 
-        protected override string RegisterCommand => "select DbID,StartDate,EndDate,Type,Value from Sessions where SessionDbID=@IDParam and ((StartDate>=@StartDate and StartDate< @EndDate) or (EndDate>@StartDate and EndDate<@EndDate))";
+        protected override string RegisterCommand => "select DbID,StartDate,EndDate,Type,Value from Sessions where SessionDbID=@IDParam and ((StartDate>=@StartDate and StartDate< @EndDate) or (EndDate>@StartDate and EndDate<@EndDate) or (StartDate<@StartDate and EndDate>=@EndDate))";
 
         protected override void QuoteForm()
         {
