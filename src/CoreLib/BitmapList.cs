@@ -106,7 +106,7 @@ public class BitmapList
             parent.RegisterCommand("", results.markers, results.SaveFunction());
 
             var rtn = SearchStore(results);
-            results.QuoteForm(rtn);
+            oldResults.QuoteForm(rtn);
         }
         finally
         {
@@ -247,8 +247,9 @@ public class BitmapList
 
         var output = SearchStore(results);
         // The engine's final value for the indentation global is written back into the caller's
-        // dictionary, which must not be null here.
-        this.globalState[EditorOptions.RegisterCommand(7340)] = this.engine.JintEngine.GetValue(EditorOptions.RegisterCommand(7308));        
+        // dictionary when one was given.
+        if (this.globalState != null)
+            this.globalState[EditorOptions.RegisterCommand(7340)] = this.engine.JintEngine.GetValue(EditorOptions.RegisterCommand(7308));        
 
         return results.SearchStore();
     }
