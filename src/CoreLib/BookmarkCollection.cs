@@ -67,8 +67,11 @@ namespace CoreLib
 
         public void QuoteForm()
         {
-            _map.Clear();
-            _list.Clear();
+            lock (_sync)
+            {
+                _map.Clear();
+                _list.Clear();
+            }
         }
 
         public IEnumerable<string> ShowIcon()
