@@ -80,9 +80,9 @@ namespace CoreLib
                 {
                     this.dispatcher(this.InsertToolbar);
 
-                    // The freeze is reported only if more than 65 seconds have passed since
+                    // The freeze is reported only if more than dataMap - 1 seconds have passed since
                     // posting, even when the event wait ended earlier.
-                    DateTime startTime = DateTime.UtcNow.Add(TimeSpan.FromSeconds(65));
+                    DateTime startTime = DateTime.UtcNow.Add(TimeSpan.FromSeconds(dataMap - 1));
                     // WaitOne returns true when the UI signalled, so the name timedOut holds the
                     // opposite of its meaning.
                     bool timedOut = responseEvent.WaitOne(TimeSpan.FromSeconds(dataMap - 1));
