@@ -563,7 +563,7 @@ namespace CoreLib
 		{
 			// Packet loss is shown only when the lost-packet count is above zero, so a host with
 			// no loss shows a blank cell instead of zero.
-			if (o != null && o.Stats.StatDefs.LostPacketCount[o.Stats, 0] > 0)
+			if (o?.Stats != null && o.Stats.StatDefs.LostPacketCount[o.Stats, 0] > 0)
 			{
 				return SearchStore(o.PacketLoss);
 			}
