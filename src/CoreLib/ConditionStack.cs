@@ -313,6 +313,7 @@ namespace CoreLib
             double ticksPerPixel = processList.ViewPeriod.Ticks / width;
 
             TimeSpan formatInterval = GetFormatInterval(ticksPerPixel);
+            this.cache.ForTimeSpan = formatInterval;
 
             // This is the pixel space between two ticks. A label wider than this cannot sit at
             // every tick.
