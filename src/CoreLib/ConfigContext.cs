@@ -79,6 +79,7 @@ namespace CoreLib
             httpClient = new System.Net.Http.HttpClient();
 
             isStarted = true;
+            cancellationSource = new CancellationTokenSource();
             this.cancellationToken = cancellationSource.Token;
 
             // The emulator loop runs for the generator's whole life, so it gets its own
@@ -95,7 +96,7 @@ namespace CoreLib
         }
 
         private bool isStarted;
-        private readonly CancellationTokenSource cancellationSource = new CancellationTokenSource();
+        private CancellationTokenSource cancellationSource = new CancellationTokenSource();
 
         public void Stop()
         {
@@ -118,7 +119,8 @@ namespace CoreLib
         /// </summary>
         private void LoadEmulator()
         {
-            while (!cancellationToken.IsCancellationRequested)
+            CancellationToken token = cancellationToken;
+            while (!token.IsCancellationRequested)
             {
                 TimeSpan delay;
                 long tickTime = DateTime.UtcNow.Ticks;
@@ -228,7 +230,7 @@ namespace CoreLib
 
                     // Timed-out probes are delivered after the probe's own timeout; answered ones
                     // after the simulated latency, e.g. 12.5 ms becomes 125000 ticks.
-                    delay = pr.IsTimeout ? pr.Timeout : TimeSpan.FromMilliseconds(pr.Latency);
+                    delay = pr.IsTimeout || Double.IsNaN(pr.Latency) ? pr.Timeout : TimeSpan.FromMilliseconds(pr.Latency);
                     long tickTime = DateTime.UtcNow.Ticks + delay.Ticks;
                     lock (pendingResponses)
                     {
