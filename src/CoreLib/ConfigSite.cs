@@ -106,7 +106,7 @@ namespace CoreLib
 
         public string RegisterDevice() => collector?.GetConfigurationName() ?? null;
 
-        public Task<string> ClearServer() => collector?.GetConfigurationNameAsync();
+        public Task<string> ClearServer() => collector?.GetConfigurationNameAsync() ?? Task.FromResult<string>(null);
 
         public bool IsRunning => collector?.GetStatus() == CollectorStatus.Running;
 
@@ -598,14 +598,14 @@ namespace CoreLib
         public override bool RegisterCommand(string text, out ICollector collector)
         {
             collector = null;
-            if (this.collector == null)
+            if (this.collector == null || this.collector.TargetHost == null)
                 return false;
             if (this.collector.TargetHost.HostName.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 collector = this.collector;
                 return true;
             }
-            if (this.collector.TargetHost.IPAddress.ToString().IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
+            if (this.collector.TargetHost.IPAddress?.ToString().IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 collector = this.collector;
                 return true;
