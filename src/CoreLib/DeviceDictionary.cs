@@ -87,7 +87,7 @@ namespace CoreLib
 
         public override string ToString()
         {
-            return string.Format(EditorOptions.RegisterCommand(76734), new DateTime(Start), new DateTime(End));
+            return string.Format(EditorOptions.RegisterCommand(76734), Start == -1 ? (object)Start : new DateTime(Start), End == -1 ? (object)End : new DateTime(End));
         }
 
         public string SearchStore()
