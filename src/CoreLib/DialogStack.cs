@@ -180,6 +180,7 @@ namespace CoreLib
 
             // The earliest session is computed once and cached in previousAddress. Later calls
             // return the cached value until something clears it.
+            lock (this)
             lock (dataConnection)
             {
                 if (dataConnection.previousAddress == null)
@@ -202,6 +203,7 @@ namespace CoreLib
         
             if (dataConnection != null)
             {
+                lock (this)
                 lock (dataConnection)
                 {
                     // Same caching as SearchStore, but for the latest session, held in
@@ -493,11 +495,14 @@ namespace CoreLib
 
         public void SearchProcess()
         {
-            lock (eventMap)
+            lock (this)
             {
                 foreach (var allSessions in eventMap.Values)
                 {
-                    int prunedItems = allSessions.RemoveAll((x) => x.InsertToolbar);
+                    lock (allSessions)
+                    {
+                        int prunedItems = allSessions.RemoveAll((x) => x.InsertToolbar);
+                    }
                 }
             }
         }
@@ -702,6 +707,7 @@ namespace CoreLib
                 {
                     foreach (SolutionDictionary allSessions in eventMap.Values)
                     {
+                        lock (allSessions)
                         using (IEnumerator<PageManager> enumerator = allSessions.Where(x => x.ReplaceNode()).GetEnumerator())
                         {
                             while (enumerator.MoveNext())
