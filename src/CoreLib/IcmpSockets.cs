@@ -466,7 +466,8 @@ namespace CoreLib
             // the new request is refused rather than overwriting it.
             if (!openRequests.TryAdd(currentSequence, information))
             {
-                throw new Exception(EditorOptions.RegisterCommand(55893));
+                ContextException?.Invoke(new Exception(EditorOptions.RegisterCommand(55893)), information.CollectorID);
+                return;
             }
 
             try
