@@ -201,6 +201,7 @@ namespace CoreLib
                         }
                     }
 
+                    _lastTraceWasFinalHopOnly = sourceTraceNotFillToTargetPositioner;
                     if (sourceTraceNotFillToTargetPositioner)
                     {
                         FileSite[] routeHosts = ComponentService.RegisterCommand(1);
