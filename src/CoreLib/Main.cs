@@ -170,17 +170,17 @@ namespace CoreLib
                 while (tasks.Count > 0)
                 {
                     // Cancellation is only checked between completions. A host already waiting in
-                    // WaitAny is not interrupted, and hosts left over are neither reported nor
+                    // WhenAny is not interrupted, and hosts left over are neither reported nor
                     // turned into collectors.
                     if (_cancelToken.IsCancellationRequested) {
                         _stageChanged?.Invoke(EditorOptions.RegisterCommand(100365));
                         break;
                     }
                     var tasksArray = tasks.ToArray();
-                    // WaitAny blocks the calling thread until some task finishes. Because of that,
+                    // WhenAny is awaited until some task finishes. Because of that,
                     // the await below always finds a completed task and only unwraps its result or
                     // exception.
-                    var taskIndex = Task.WaitAny(tasksArray);
+                    var taskIndex = Array.IndexOf(tasksArray, await Task.WhenAny(tasksArray));
                     var task = tasks[taskIndex];
                     // Removal keeps the array and the list aligned. Without it the same finished
                     // task would be picked again on every pass.
