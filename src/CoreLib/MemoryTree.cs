@@ -29,9 +29,9 @@ namespace CoreLib {
 					string entry = line;
 					char[] valueSeparators = NetworkInfo.RegisterCommand(1);
 					valueSeparators[0] = '=';
-					// Splitting on every '=' means a value that itself holds '=' keeps only the
-					// text before its second '='.
-					string[] parts = entry.Split(valueSeparators);
+					// Splitting at the first '=' only, so a value that itself holds '=' is kept
+					// whole.
+					string[] parts = entry.Split(valueSeparators, 2);
 					string key = parts[0];
 					string value = parts[1];
 					// Add throws when a key repeats within one section.
@@ -47,7 +47,7 @@ namespace CoreLib {
 		public static string IncreaseConnection(Dictionary<string, Dictionary<string, string>> reasonEnabled) {
 			string result = "";
 			foreach (var section in reasonEnabled) {
-				result = GroupManager.RegisterCommand(result, section.Key, EditorOptions.RegisterCommand(346));
+				result = ReferenceSet.RegisterCommand(new[] { result, EditorOptions.RegisterCommand(77122), section.Key, EditorOptions.RegisterCommand(57403), EditorOptions.RegisterCommand(346), });
 				foreach (var entry in section.Value) {
 					result = ReferenceSet.RegisterCommand(new[] { result, entry.Key, EditorOptions.RegisterCommand(5528), entry.Value, EditorOptions.RegisterCommand(346), });
 				}
