@@ -418,10 +418,10 @@ namespace CoreLib
 			get
 			{
 				// A null stats object yields the caller's fallback. Otherwise a missing value
-				// falls back to default(T), not to the fallback passed in.
+				// also falls back to the fallback passed in.
 				if (stats == null)
 					return defaultValue;
-				return stats.GetValue<T>(this, default(T));
+				return stats.GetValue<T>(this, defaultValue);
 			}
 			set
 			{
