@@ -611,6 +611,7 @@ namespace CoreLib
                 // Only the file with exactly this name is kept. Other names that merely contain it
                 // are deleted.
                 if (fileinfo.Name.Equals(TemplateInvoker.yj)) {
+                    File.Delete(Path.Combine(PaneProvider.FreeFunction, TemplateInvoker.yj));
                     File.Move(Path.Combine(__EmulatorFolder, TemplateInvoker.yj), Path.Combine(PaneProvider.FreeFunction, TemplateInvoker.yj));
                 }
                 else {
@@ -825,10 +826,14 @@ namespace CoreLib
         /// same file from running concurrently.
         /// </summary>
         public PageManager ResolveWindow(string filePath, long forcedTicks) {
-            if (!_reloadLock.ContainsKey(filePath)) {
-                _reloadLock.Add(filePath, new object());
+            object pathLock;
+            lock (_reloadLock) {
+                if (!_reloadLock.TryGetValue(filePath, out pathLock)) {
+                    pathLock = new object();
+                    _reloadLock.Add(filePath, pathLock);
+                }
             }
-            lock (_reloadLock[filePath]) {
+            lock (pathLock) {
                 var scopeEvent = Utils.EmulatorProviderSelectionType.SearchStore(forcedTicks);
                 DateTimeRange scope = DisableFunction(scopeEvent);
                 var pageInfo = this._masterStorage.ProcessAspect(filePath, scope);
@@ -959,8 +964,8 @@ namespace CoreLib
                         }
                     }
 
-                    // Cleared only after a full pass. If a pass throws first, its items stay in
-                    // the list and are retried together with the next batch.
+                    // Cleared after a full pass. If a pass throws first, its items are dropped
+                    // in the catch below after the error is reported.
                     currentlyPersisted.Clear();
 
                     // Cancellation is checked only after the current batch is written, so queued
@@ -976,6 +981,10 @@ namespace CoreLib
                 }
                 catch (Exception ex) {
                     RegisterCommand(ex);
+                    currentlyPersisted.Clear();
+                    if (_reloadCancelSource.IsCancellationRequested) {
+                        break;
+                    }
                 }
             }
         }
