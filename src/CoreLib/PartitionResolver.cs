@@ -15,7 +15,8 @@ namespace CoreLib
         {
             try
             {
-                Bundle = JsonConvert.DeserializeObject<ExceptionBundle>(serialization);
+                Bundle = JsonConvert.DeserializeObject<ExceptionBundle>(serialization)
+                    ?? throw new JsonSerializationException("Empty exception report from server");
             }
             catch (Exception e)
             {
