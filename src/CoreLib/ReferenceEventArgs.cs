@@ -93,13 +93,14 @@ namespace CoreLib
 
         public void CloneStream()
         {
-            // Every graph is disposed before the map is cleared. The collector lookup map is not
-            // cleared here.
+            // Every graph is disposed before the map is cleared. The collector lookup map is
+            // cleared as well.
             foreach (var emulator in _timeGraphVmMappedByHost)
             {
                 emulator.Value.Dispose();
             }
             _timeGraphVmMappedByHost.Clear();
+            _hostMappedByCollectorID.Clear();
         }
 
         /// <summary>
