@@ -502,15 +502,15 @@ namespace CoreLib
         /// </summary>
         /// <param name="collectorID">Unique identifier of the collector to be added.</param>
         /// <param name="hostID">Unique identifier of the host to be added.</param>
-        public async void AddHost(string collectorID, int hostID)
+        public void AddHost(string collectorID, int hostID)
         {
-            // AddHost is async void, so the caller cannot await it or catch from it. Any failure
-            // surfaces only through the exception rethrown below.
+            // AddHost runs synchronously, so any failure reaches the caller through the
+            // exception rethrown below.
             try
             {
                 // A collector that is not found gives null, and then no host is looked up or
                 // added.
-                var collector = await hostManager.GetCollectorByIDAsync(collectorID);
+                var collector = hostManager.GetCollectorByID(collectorID);
                 var host = collector != null ?
                         collector.GetHost(hostID) : null;
 
@@ -536,7 +536,16 @@ namespace CoreLib
             // Null input is ignored without raising SummaryChanged.
             if (collector == null || host == null) return;
 
-            ActivatorType overview;
+            // Create the new HostOverview object to contain the host info.
+            ActivatorType overview = new ActivatorType();
+
+            // The fields and the subscriptions are set up outside the lock. Calls into the
+            // collector therefore never run while the lock on hosts is held.
+            overview.HostEvents = collector.GetHostEvents(host.HostID);
+            overview.Collector = collector;
+            overview.CollectorID = collector.CollectorID;
+            overview.HostID = host.HostID;
+            overview.DbID = dbID;
 
             // The duplicate check and the insertion happen under one lock, so the test and the add
             // are not separated by another thread's removal.
@@ -547,18 +556,8 @@ namespace CoreLib
                       && x.HostID == host.HostID) != null)
                     return;
 
-                // Create the new HostOverview object to contain the host info.
-                overview = new ActivatorType();
                 hosts.Add(overview);
             }
-
-            // The fields and the subscriptions are set up outside the lock. Calls into the
-            // collector therefore never run while the lock on hosts is held.
-            overview.HostEvents = collector.GetHostEvents(host.HostID);
-            overview.Collector = collector;
-            overview.CollectorID = collector.CollectorID;
-            overview.HostID = host.HostID;
-            overview.DbID = dbID;
 
             // Add the summary as a listener to the collector so that it
             // can update itself when there is data or a change in the collector.
@@ -845,9 +844,24 @@ namespace CoreLib
         {
             // RemoveAll drops every overview with this collector and host pair, so a repeated call
             // finds nothing more to remove.
+            List<ActivatorType> removed;
             lock (hosts)
-                hosts.RemoveAll(x => DomainLayout.RegisterCommand(x.CollectorID, item.CollectorID)
+            {
+                removed = hosts.FindAll(x => DomainLayout.RegisterCommand(x.CollectorID, item.CollectorID)
                   && x.HostID == item.HostID);
+                hosts.RemoveAll(removed.Contains);
+            }
+
+            foreach (var removedItem in removed)
+            {
+                if (removedItem.Collector != null)
+                {
+                    removedItem.Collector.StatusChanged -= OnCollectorStatusChanged;
+                    removedItem.Collector.TargetHostChanged -= OnTargetHostChanged;
+                    removedItem.Collector.ConfigurationChanged -= OnCollectorConfigurationChanged;
+                    removedItem.Collector.TraceIntervalChanged -= OnCollectorTraceIntervalChanged;
+                }
+            }
 
             // Remove handlers to the host's events.
             var collector = hostManager.AddToolbox(item.CollectorID);
