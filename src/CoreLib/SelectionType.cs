@@ -74,7 +74,24 @@ namespace CoreLib
         {
             // Copying into the null-conditional avoids a race with a handler being removed between
             // the check and the call.
-            RaiseIniSettingsChangedEvent?.Invoke(IncreaseConnection());
+            var handler = RaiseIniSettingsChangedEvent;
+            if (handler == null)
+                return;
+            TemplateConverter converter;
+            try
+            {
+                converter = IncreaseConnection();
+            }
+            catch (IOException)
+            {
+                // File still locked or unreadable; a later change event will reload it.
+                return;
+            }
+            catch (UnauthorizedAccessException)
+            {
+                return;
+            }
+            handler(converter);
         }
     }
 }
