@@ -110,7 +110,21 @@ namespace CoreLib
                     {
                         if (receiverRef.TryGetTarget(out var receiver))
                         {
-                            receiver.RegisterCommand();
+                            try
+                            {
+                                receiver.RegisterCommand();
+                            }
+                            catch (Exception receiverEx)
+                            {
+                                try
+                                {
+                                    error?.Invoke(receiverEx);
+                                }
+                                catch
+                                {
+                                    // Intentionally ignored failing errors
+                                }
+                            }
                         }
                         else
                         {
