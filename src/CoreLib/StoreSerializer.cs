@@ -99,7 +99,7 @@ namespace CoreLib
 
                                 // Clearing is deferred to the returned actions so the store is
                                 // only emptied once the caller decides the zip was sent.
-                                if (filePath == storePath)
+                                if (IsStoreFile(file))
                                     clearActions.Add(() =>
                                     {
                                         using (var clearStream = OpenWithRetry(filePath, writable: true))
