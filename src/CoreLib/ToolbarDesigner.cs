@@ -212,9 +212,10 @@ namespace CoreLib {
                     if (sequenceNumber == UInt16.MaxValue) {sequenceNumber = 0;}
                     // The request is stored as pending before it is sent, so a reply that arrives
                     // quickly can still be matched. A number wrapping onto a request that is still
-                    // pending makes TryAdd fail, and the resulting exception ends the loop.
+                    // pending makes TryAdd fail; that request is reported and not sent.
                     if (!pendingPackets.TryAdd(sequence, request)) {
-                        throw new Exception(Resources.unable_store_pending);
+                        ContextException?.Invoke(new Exception(Resources.unable_store_pending), request.CollectorID);
+                        continue;
                     }
                     if (request.TargetAddress.AddressFamily == AddressFamily.InterNetwork) {
                         if (hopSet = SetIPv4Ttl(request.Hop, ref error)) {
@@ -258,9 +259,8 @@ namespace CoreLib {
                 if (PluginSite.QuoteForm) {
                     if (request.IsTargetProbe) {
                         Int32 probeError = 0;
-                        // A hop limit of 1 is set for the probe and is not restored here. The send
-                        // that follows relies on SendLoop having already set the real TTL before
-                        // this call.
+                        // A hop limit of 1 is set for the probe, and the request's hop is set
+                        // again after the probe.
                         SetIPv4Ttl(1, ref probeError);
                         var probeResult = ConfigDictionary.DetachActivator(
                             ipv4Socket, ipv4ProbePacket, request.TargetAddress,
@@ -268,6 +268,7 @@ namespace CoreLib {
                         // The wait is at most 30 ms. The result is ignored, so sending goes ahead
                         // even if no probe reply was seen.
                         bool probeSent = probeSentEvent.Wait(30);
+                        SetIPv4Ttl(request.Hop, ref probeError);
                     }
                 }
                 Int32 typeOfService = request.ToS;
@@ -320,6 +321,7 @@ namespace CoreLib {
                             ipv6Socket, ipv6ProbePacket, request.TargetAddress,
                             AddressFamily.InterNetworkV6);
                         bool probeSent = probeSentEvent.Wait(30);
+                        SetIPv6HopLimit(request.Hop, ref probeError);
                     }
                 }
                 request.SetSentNow();
@@ -355,11 +357,13 @@ namespace CoreLib {
                 if (PluginSite.QuoteForm) {
                     if (error == (int)Errno.BadFileDescriptor ||
                             error == (int)Errno.InvalidArgument) {
+                        ConfigDictionary.FreeFunction(ipv4Socket);
                         ipv4Socket = ConfigDictionary.PublishImage(SocketType.Raw);
-                        Int32 retryError = 0;
-                        // If the recreated socket fails again, the method recurses with no limit
-                        // on depth.
-                        return SetIPv4Ttl(hop, ref retryError);
+                        // The recreated socket is tried once.
+                        value = hop;
+                        return ConfigDictionary.RebuildBuilder(ipv4Socket,
+                            SocketOptionLevel.IP, SocketOptionName.ReuseAddress,
+                            ref value, sizeof(Int32)) != -1;
                     } else if (ReopenIPv4Socket(ref ipv4Socket)) {
                         Int32 retryError = 0;
                         return SetIPv4Ttl(hop, ref retryError);
@@ -380,10 +384,13 @@ namespace CoreLib {
                 if (PluginSite.QuoteForm) {
                     if (error == (int)Errno.BadFileDescriptor ||
                             error == (int)Errno.InvalidArgument) {
+                        ConfigDictionary.FreeFunction(ipv6Socket);
                         ipv6Socket = ConfigDictionary.QuoteVector(
                             SocketType.Raw);
-                        Int32 retryError = 0;
-                        return SetIPv6HopLimit(hop, ref retryError);
+                        value = hop;
+                        return ConfigDictionary.RebuildBuilder(ipv6Socket,
+                            SocketOptionLevel.IPv6, SocketOptionName.ReuseAddress,
+                            ref value, sizeof(Int32)) != -1;
                     } else if (ReopenIPv6Socket(ref ipv6Socket)) {
                         Int32 retryError = 0;
                         return SetIPv6HopLimit(hop, ref retryError);
