@@ -13,10 +13,9 @@ namespace CoreLib
         public SqliteConnection SelectEmulator { get => connection; set => connection = value; }
 
         /// <summary>
-        /// Also requires the batch DbID to be no greater than the sample's latency, compared as raw
-        /// numbers.
+        /// Picks the minimum-latency sample of every batch belonging to the target.
         /// </summary>
-        protected override string IncreaseConnection => "select DbID,SampleSetID, Latency from (select DbID,SampleSetID, Latency,row_number() over(partition by sales.SampleSetID order by sales.Latency) as RANK from Samples as sales inner join SampleSets on SampleSets.DbID=sales.SampleSetID and SampleSets.TargetID=@SessionIDParam and SampleSets.DbID<=sales.Latency ) a where RANK=1;";
+        protected override string IncreaseConnection => "select DbID,SampleSetID, Latency from (select DbID,SampleSetID, Latency,row_number() over(partition by sales.SampleSetID order by sales.Latency) as RANK from Samples as sales inner join SampleSets on SampleSets.DbID=sales.SampleSetID and SampleSets.TargetID=@SessionIDParam ) a where RANK=1;";
         /// <summary>
         /// Picks the minimum-latency sample of every batch belonging to the target.
         /// </summary>
