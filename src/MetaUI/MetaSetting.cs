@@ -65,7 +65,7 @@ namespace MetaUI
 						{
 							inParentList = true;
 							var start = name.LastIndexOf('[');
-							var end = name.IndexOf(']');
+							var end = name.IndexOf(']', start + 1);
 							if (start >= 0 && end >= 0)
 							{
 								var idx = name.Substring(start + 1, end - start - 1);
@@ -88,19 +88,20 @@ namespace MetaUI
 				{
 					if (ValueType == MetaSettingType.List)
 					{
-						var start = name.LastIndexOf('[');
-						var end = name.IndexOf(']');
-						if (start >= 0 && end >= 0)
+						// Each index after the name steps one list deeper, so "X[0][1]" is item 1 of X[0].
+						var start = Name.Length;
+						var end = name.IndexOf(']', start);
+						var item = this;
+						var i = 0;
+						while (start < name.Length && name[start] == '[' && end > start && int.TryParse(name.Substring(start + 1, end - start - 1), out i) && item.Children?.Count > i)
 						{
-							var idx = name.Substring(start + 1, end - start - 1);
-							var i = 0;
-							if (int.TryParse(idx, out i))
-							{
-								if (Children.Count > i)
-								{
-									return Children[i];
-								}
-							}
+							item = item.Children[i];
+							start = end + 1;
+							end = name.IndexOf(']', start);
+						}
+						if (item != this && start == name.Length)
+						{
+							return item;
 						}
 					}
 				}
@@ -372,7 +373,7 @@ namespace MetaUI
 			{
 				var properties = targetType.GetProperties();
 				bool isDictionary = targetType == typeof(MAS.VasDictionary);
-				foreach (var child in Children)
+				foreach (var child in Children ?? Enumerable.Empty<MetaSetting>())
 				{
 					if (isDictionary)
 					{
