@@ -42,7 +42,7 @@ namespace MetaUI
         [XmlAttribute("Validation")]
         public string Validation;
         [DefaultValue(null)]
-        [XmlAttribute("Attributes")]
+        [XmlIgnore]
         public ExpandoObject Attributes;
         [XmlIgnore]
         [JsonIgnore]
@@ -137,9 +137,9 @@ namespace MetaUI
 
         public Trait GetBySetting(string path)
         {
-            // EndsWith is case-sensitive and ordinal-culture, unlike the other two checks, so
-            // "Window.Width" matches "Width" as well as "dth".
-            if (SettingPath != null && (SettingPath.Equals(path, StringComparison.OrdinalIgnoreCase) || SettingName.Equals(path, StringComparison.OrdinalIgnoreCase) || SettingPath.EndsWith(path)))
+            // EndsWith is case-sensitive and ordinal-culture, unlike the other two checks, and only
+            // matches whole segments, so "Window.Width" matches "Width" but not "dth".
+            if (SettingPath != null && (SettingPath.Equals(path, StringComparison.OrdinalIgnoreCase) || SettingName.Equals(path, StringComparison.OrdinalIgnoreCase) || SettingPath.EndsWith("." + path)))
             {
                 return this;
             }
@@ -240,18 +240,17 @@ namespace MetaUI
         /// </summary>
         public T GetAttribute<T>(string name)
         {
-            // Keys are upper-cased on lookup only; SetAttribute stores names as given, so values
-            // set directly with lowercase names are not found here.
-            name = name.ToUpper();
+            // Keys are looked up as given, then upper-cased; SetAttribute stores names as given.
             object value = null;
 
-            if (!_attrMap.TryGetValue(name, out value))
+            if (!_attrMap.TryGetValue(name, out value) && !_attrMap.TryGetValue(name.ToUpper(), out value))
             {
                 if (JAttributes != null)
                 {
-                    // The JSON value is converted straight to T; a failed conversion throws from
-                    // JAttributes.
-                    value = JAttributes.Value<T>(name);
+                    // The JSON value is found ignoring case and converted straight to T; a failed
+                    // conversion throws from JAttributes.
+                    JToken token = JAttributes.GetValue(name, StringComparison.OrdinalIgnoreCase);
+                    value = token == null ? default(T) : token.Value<T>();
                 }
             }
 
