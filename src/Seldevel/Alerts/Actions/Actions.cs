@@ -226,7 +226,7 @@ namespace Seldevel.Alerts.Actions
         /// wait out RetrySeconds.
         /// </summary>
         private readonly AutoResetEvent _retryEvent = new AutoResetEvent(false);
-        private readonly CancellationTokenSource _cancelToken = new CancellationTokenSource();
+        private CancellationTokenSource _cancelToken = new CancellationTokenSource();
 
         public WebRestCall()
         {
@@ -558,12 +558,13 @@ namespace Seldevel.Alerts.Actions
         /// </summary>
         private void RestCallServicer()
         {
+            var token = _cancelToken.Token;
             while (true)
             {
                 var r = _waitEvent.WaitOne();
                 // Cancellation is checked after each wake, so PerformStop ends the loop by setting
                 // the wait event.
-                if (_cancelToken.IsCancellationRequested)
+                if (token.IsCancellationRequested)
                     return; //fall out of function, killing the thread
 
                 RestRequestIem restRequestItem;
@@ -629,6 +630,7 @@ namespace Seldevel.Alerts.Actions
         {
             // The rest service is thread-safe, so we do not have to take a lock at this level
             _restRequestQueue = new ConcurrentQueue<RestRequestIem>();
+            _cancelToken = new CancellationTokenSource();
             // LongRunning gives the worker its own thread, because it blocks on wait events for
             // its whole life.
             Task.Factory.StartNew(this.RestCallServicer, TaskCreationOptions.LongRunning);
