@@ -170,21 +170,22 @@ namespace Seldevel.Alerts.Actions
         }
 
         /// <summary>
-        /// Async void: an exception rethrown here cannot be caught by the caller.
+        /// Async void: the caller cannot catch an exception from here, so failures go to
+        /// TriggerContextException.
         /// </summary>
         private async void SavePP2Entry(ITraceEventArgs traceEventArgs)
         {
-            var dataSource = CreateDefaultTemplateDataSource();
-
-            string path = GetTemplatedFilePath(dataSource);
-
             try
             {
+                var dataSource = CreateDefaultTemplateDataSource();
+
+                string path = GetTemplatedFilePath(dataSource);
+
                 await createAndWriteToFile(path);
             }
             catch (Exception ex)
             {
-                throw new Exception(ex.Message ?? "", ex);
+                TriggerContextException(new Exception(ex.Message ?? "", ex));
             }
         }
 
