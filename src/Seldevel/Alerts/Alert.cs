@@ -140,13 +140,13 @@ namespace Seldevel.Alerts
 							if (action.ClientSide)
 							{
 								action.StubPerformAction(newState, stateChanged, traceEventArgs);
-								ClientAlertActionFired(this, action, Condition, newState, stateChanged, traceEventArgs);
+								ClientAlertActionFired?.Invoke(this, action, Condition, newState, stateChanged, traceEventArgs);
 							}
 							else
 							{
 								action.PerformAction(newState, stateChanged, traceEventArgs);
 							}
-							AlertActionFired(this, action, Condition, newState, stateChanged, traceEventArgs);
+							AlertActionFired?.Invoke(this, action, Condition, newState, stateChanged, traceEventArgs);
 						}
 					}
 				}
