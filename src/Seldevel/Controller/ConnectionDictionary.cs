@@ -151,6 +151,7 @@ namespace Seldevel.Controller
 
         private void Transport_ConnectionChangedEvent(IClientTransport transport, ConnectionState state)
         {
+            ConnectionDictionary.RegisterCommand -= ResetColumnDefs;
             if (state == ConnectionState.ForcefullyDisconnected)
             {
                 // The field is read twice, so a handler removed on another thread in between can
