@@ -59,22 +59,21 @@ namespace Seldevel.Model
             }
         }
         /// <summary>
-        /// Calls IPAddress.ToString() without a null check, so a host with no address throws here
-        /// unless it has neither alias nor a matching host name path that avoids it.
+        /// Uses an empty string in place of the address when IPAddress is not set.
         /// </summary>
         public string FullDisplayName
         {
             get
             {
                 if (!string.IsNullOrEmpty(this.AliasName))
-                    return CoreLib.FileLoader.RegisterCommand(this.AliasName, CoreLib.EditorOptions.RegisterCommand(3673), this.IPAddress.ToString(), CoreLib.EditorOptions.RegisterCommand(3678));
+                    return CoreLib.FileLoader.RegisterCommand(this.AliasName, CoreLib.EditorOptions.RegisterCommand(3673), this.IPAddress?.ToString() ?? string.Empty, CoreLib.EditorOptions.RegisterCommand(3678));
                 else if (!string.IsNullOrEmpty(this.HostName))
                 {
                     if (CoreLib.VectorEventArgs.RegisterCommand(this.HostName, CoreLib.EditorOptions.RegisterCommand(3637)))
-                        return CoreLib.FileLoader.RegisterCommand(this.HostName, CoreLib.EditorOptions.RegisterCommand(3673), this.IPAddress.ToString(), CoreLib.EditorOptions.RegisterCommand(3678));
+                        return CoreLib.FileLoader.RegisterCommand(this.HostName, CoreLib.EditorOptions.RegisterCommand(3673), this.IPAddress?.ToString() ?? string.Empty, CoreLib.EditorOptions.RegisterCommand(3678));
                 }
 
-                return this.IPAddress.ToString();
+                return this.IPAddress?.ToString() ?? string.Empty;
             }
         }
 
