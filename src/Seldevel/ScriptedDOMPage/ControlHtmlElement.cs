@@ -33,6 +33,11 @@ namespace Seldevel.ScriptedDOMPage
         /// found.
         /// </summary>
         private List<SelectOption> _lastOptions = new List<SelectOption>();
+        /// <summary>
+        /// Set while the SelectedOptionIndex setter marks the options, so its own mutations are
+        /// not reported a second time.
+        /// </summary>
+        private bool _settingIndex;
 
         public event Action<SelectControlHtmlElement> OptionsChanged;
 
@@ -176,6 +181,7 @@ namespace Seldevel.ScriptedDOMPage
                 {
                     // Every option other than the target loses the attribute, so at most one
                     // option is marked after a set.
+                    _settingIndex = true;
                     for (int i = 0; i < HtmlElement.Options.Count(); i++)
                     {
                         if (i == value)
@@ -187,6 +193,8 @@ namespace Seldevel.ScriptedDOMPage
                             HtmlElement.Options.ElementAt(i).RemoveAttribute(EditorOptions.RegisterCommand(8691));
                         }
                     }
+                    _settingIndex = false;
+                    _lastSelectedIndexChange = SelectedOptionIndex;
                     SelectedIndexChanged?.Invoke(this);
                     RaiseChanged();
                 }
@@ -200,9 +208,11 @@ namespace Seldevel.ScriptedDOMPage
             base.ProcessMutation(record);
 
             // Mutations of the RegisterCommand(8691) attribute, matched without regard to case,
-            // return before the options check below runs.
+            // run the options check and return before the checks below.
             if (DomainLayout.RegisterCommand(record.AttributeName?.ToLower(), EditorOptions.RegisterCommand(8691)))
             {
+                if (!_settingIndex)
+                    this.CheckOptionsChanged();
                 return;
             }
 
