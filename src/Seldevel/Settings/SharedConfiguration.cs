@@ -180,7 +180,7 @@ namespace Seldevel.Settings
             }
             else if (type == typeof(DateTime))
             {
-                DefaultValue = DateTime.ParseExact(defaultValue, "c", CultureInfo.InvariantCulture);
+                DefaultValue = DateTime.Parse(defaultValue, CultureInfo.InvariantCulture);
             }
             else if (type == typeof(List<string>))
             {
@@ -209,6 +209,8 @@ namespace Seldevel.Settings
 
     public abstract partial class SettingsBase
     {
+        private readonly Dictionary<PropertyInfo, object> _defaultOverrides = new Dictionary<PropertyInfo, object>();
+
         /// <summary>
         /// Fills every [Setting] property from its attribute default before any derived constructor
         /// body runs. JSON loading builds the object through this constructor and then overwrites
@@ -237,12 +239,17 @@ namespace Seldevel.Settings
 
         /// <summary>
         /// Returns the last NotSpecified default, unless a default for the current ProductOS is
-        /// found first. If no attribute matches, it returns null.
+        /// found first. If no attribute matches, it returns null. A default set through
+        /// UpdatePropDefault takes precedence.
         /// </summary>
         private object GetPropertyDefault(PropertyInfo property)
         {
             object value=null;
             SettingAttribute attr;
+
+            object overridden;
+            if (_defaultOverrides.TryGetValue(property, out overridden))
+                return overridden;
 
             foreach (var attrObj in property.GetCustomAttributes(typeof(SettingAttribute), false))
             {
@@ -267,8 +274,8 @@ namespace Seldevel.Settings
         }
 
         /// <summary>
-        /// Changes the DefaultValue field on the attribute object that GetCustomAttribute returns
-        /// for the named property. The named property must exist and carry a SettingAttribute, or
+        /// Overrides the default of the named property for this instance. The named property must
+        /// exist and carry a SettingAttribute, or
         /// pi or isa is null.
         /// </summary>
         protected void UpdatePropDefault(string propName, object defaultValue)
@@ -276,6 +283,7 @@ namespace Seldevel.Settings
             PropertyInfo pi = GetType().GetProperty(propName);
             SettingAttribute isa = pi.GetCustomAttribute<SettingAttribute>();
             isa.DefaultValue = defaultValue;
+            _defaultOverrides[pi] = defaultValue;
         }
 
         public virtual void Initialize()
@@ -337,7 +345,7 @@ namespace Seldevel.Settings
             foreach (var prop in
                 type.GetProperties().Where(prop => prop.IsDefined(typeof(SettingAttribute))))
             {
-                var setting = GetPropertyDefault(prop);
+                var setting = (value as SettingsBase ?? this).GetPropertyDefault(prop);
                 var value2 = prop.GetValue(value);
 
                 // Object.Equals compares nested objects by reference. A plain [Setting] has a null
@@ -362,8 +370,13 @@ namespace Seldevel.Settings
                         {
                             Object val = item;
 
+                            if (IsPrimitive(item.GetType()))
+                            {
+                                list.Add(new JValue(val));
+                                continue;
+                            }
                             JObject node = new JObject();
-                            // Each list item becomes its own JSON object, built from the item's
+                            // Each non-primitive list item becomes its own JSON object, built from the item's
                             // [Setting] properties only.
                             LoadJObject(item.GetType(), val, node);
 
