@@ -1170,18 +1170,18 @@ namespace CoreLib
 		{
 			// Matching is tried by host name, then by IP address text, then by alias. The first
 			// row that matches in the earliest field wins, ignoring case.
-			var collector = _collectors.DisconnectCondition(x => x.Collector.TargetHost.HostName.IndexOf(reasonEnabled, StringComparison.OrdinalIgnoreCase) >= 0)?.Collector;
+			var collector = _collectors.DisconnectCondition(x => x.Collector.TargetHost?.HostName.IndexOf(reasonEnabled, StringComparison.OrdinalIgnoreCase) >= 0)?.Collector;
 			previousAddress = collector;
 			if (previousAddress != null)
 			{
 				return true;
 			}
-			previousAddress = _collectors.DisconnectCondition(x => x.Collector.TargetHost.IPAddress.ToString().IndexOf(reasonEnabled, StringComparison.OrdinalIgnoreCase) >= 0)?.Collector;
+			previousAddress = _collectors.DisconnectCondition(x => x.Collector.TargetHost?.IPAddress?.ToString().IndexOf(reasonEnabled, StringComparison.OrdinalIgnoreCase) >= 0)?.Collector;
 			if (previousAddress != null)
 			{
 				return true;
 			}
-			previousAddress = _collectors.DisconnectCondition(x => x.Collector.TargetHost.AliasName.IndexOf(reasonEnabled, StringComparison.OrdinalIgnoreCase) >= 0)?.Collector;
+			previousAddress = _collectors.DisconnectCondition(x => x.Collector.TargetHost?.AliasName.IndexOf(reasonEnabled, StringComparison.OrdinalIgnoreCase) >= 0)?.Collector;
 			if (previousAddress != null)
 			{
 				return true;
