@@ -334,6 +334,17 @@ namespace Engine.Tests
 		}
 
 		[Fact]
+		public void BoundSaveOfDataThatFailsIsReportedThroughTheAlertSystem()
+		{
+			var errors = new List<Exception>();
+			alerts.ContextException += ex => { lock (errors) errors.Add(ex); };
+			string blocker = Path.Combine(dir, "blocker");
+			File.WriteAllText(blocker, "");
+			FireOnLoopback(EditorOptions.RegisterCommand(87613), action => ((SavePP2Action)action).PP2Path = Path.Combine(blocker, "sub"));
+			WaitFor(() => { lock (errors) return errors.Count > 0; }, "the failed save was not reported");
+		}
+
+		[Fact]
 		public void BoundClientSideAlertIsPassedToTheClient()
 		{
 			var fired = new List<IClientAlertActionEventArgs>();
