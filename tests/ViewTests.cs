@@ -24,9 +24,19 @@ namespace Engine.Tests
 			Assert.False(control.GetOptions()[0].AreSame(control.GetOptions()[1]));
 			Assert.Equal(-1, control.SelectedOptionIndex);
 
+			var indexChanges = 0;
+			control.SelectedIndexChanged += c => indexChanges++;
 			control.SelectedOptionIndex = 1;
 			Assert.Equal(1, control.SelectedOptionIndex);
 			Assert.Equal(1, changes);
+			Assert.Equal(1, indexChanges);
+
+			// The page marks the first option and unmarks the second.
+			select.Options.ElementAt(0).SetAttribute(EditorOptions.RegisterCommand(8691), EditorOptions.RegisterCommand(8691));
+			select.Options.ElementAt(1).RemoveAttribute(EditorOptions.RegisterCommand(8691));
+			Assert.Equal(0, control.SelectedOptionIndex);
+			Assert.Equal(2, changes);
+			Assert.Equal(2, indexChanges);
 		}
 	}
 }
