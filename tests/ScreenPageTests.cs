@@ -79,6 +79,27 @@ namespace Engine.Tests
 		}
 
 		[Fact]
+		public void OutputOfATemplateParsedByThePageStaysInThePage()
+		{
+			var output = Escaped(EditorOptions.RegisterCommand(7276));
+			var loadFile = Escaped(EditorOptions.RegisterCommand(7247));
+			// The parsed text sits in a string of the code, so its delimiters and output name are
+			// escaped for the string as well.
+			var parsed = Escaped("hs") + " this[\"\\" + output + "\"](\"XY\"); " + Escaped("hs");
+			var page = Code("this['" + loadFile + "']('" + parsed + "'); this['" + output + "']('Q');");
+
+			Assert.Equal("XYQ", new BitmapList().ReduceControl("page.html", page, new Dictionary<string, object>(), new FolderPageProvider(folder)));
+		}
+
+		[Fact]
+		public void PageRendersWithoutGlobalState()
+		{
+			var page = Code("this['" + Escaped(EditorOptions.RegisterCommand(7276)) + "']('Z');");
+
+			Assert.Equal("Z", new BitmapList().ReduceControl("page.html", page, null, new FolderPageProvider(folder)));
+		}
+
+		[Fact]
 		public void ScriptErrorIsReportedWithItsPosition()
 		{
 			var renderer = new BitmapList();
