@@ -188,6 +188,12 @@ namespace Engine.Tests
 				}
 			}
 		}
+
+		[Fact]
+		public void LossCellOfARowWithoutStatsIsEmpty()
+		{
+			Assert.Equal("", new RegistryStream().IncreaseConnection(new OptionsEditor(1)));
+		}
 	}
 
 	[CollectionDefinition("Share upload", DisableParallelization = true)]
