@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using CoreLib;
@@ -30,10 +31,10 @@ namespace Engine.Tests
 		/// </summary>
 		private sealed class SessionPage : PageInfo
 		{
-			public SessionPage(ConnectionEditor colDefs) : base(null, DisplaySettings.GetDefaults(), new GeneralSettings())
+			public SessionPage(ConnectionEditor colDefs, IPingServer server = null) : base(null, DisplaySettings.GetDefaults(), new GeneralSettings())
 			{
 				ColDefs = colDefs;
-				TgvmCollection = new ReferenceEventArgs(null, this, false, LicenseStatusMode.Standard);
+				TgvmCollection = new ReferenceEventArgs(server, this, false, LicenseStatusMode.Standard);
 			}
 
 			public override ReferenceEventArgs TgvmCollection { get; protected set; }
@@ -42,6 +43,19 @@ namespace Engine.Tests
 			public override void QuoteForm(string value) { }
 			public override TimeSpan ShowIcon() => TimeSpan.FromSeconds(1);
 			public override void InsertToolbar(TimeSpan value) { }
+		}
+
+		/// <summary>
+		/// A server that knows one collector and answers nothing else.
+		/// </summary>
+		private class OneCollectorServer : DispatchProxy
+		{
+			public ICollector Collector;
+
+			protected override object Invoke(MethodInfo method, object[] args)
+			{
+				return method.Name == nameof(IPingServer.GetCollectorByID) ? Collector : null;
+			}
 		}
 
 		internal static DriveQueue TraceThreeTimes(bool close = true, DriveQueue collector = null)
@@ -187,6 +201,26 @@ namespace Engine.Tests
 					Assert.True(red > 5, "no marker in row " + row);
 				}
 			}
+		}
+
+		[Fact]
+		public void GraphShownAgainAfterAllAreClearedTakesTheCollectorsTraces()
+		{
+			var collector = new DriveQueue(null, new BookmarkDesigner(null, null), null, CollectorMode.Local);
+			collector.SplitEditor("127.0.0.1", IPAddress.Loopback, "localhost");
+			var server = DispatchProxy.Create<IPingServer, OneCollectorServer>();
+			((OneCollectorServer)(object)server).Collector = collector;
+			var graphs = new SessionPage(ColumnDefinitions(), server).TgvmCollection;
+			IHost first = collector.TargetHost;
+			graphs.CloseNode(first, collector.CollectorID);
+			graphs.CloneStream();
+
+			// The same host, as another object.
+			IHost again = new ToolboxDictionary { HostID = first.HostID, IPAddress = first.IPAddress, HostName = first.HostName };
+			var graph = graphs.CloseNode(again, collector.CollectorID);
+			var when = DateTime.UtcNow.AddMinutes(1);
+			graphs.AttachView(new PluginLoader(collector.CollectorID, again.HostID, when), false);
+			Assert.Equal(when, graph.MostRecentTime);
 		}
 
 		[Fact]
