@@ -138,6 +138,19 @@ namespace Engine.Tests
 			server.AddHostToSummary(summary.UniqueID, collectorID, hostID);
 			await changed.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
+			// A removed host's collector no longer reaches the summary.
+			summary.RemoveHost(collectorID, hostID);
+			bool statusRaised = false;
+			summary.CollectorStatusChanged += args => statusRaised = true;
+			ICollector collector = server.GetCollectorByID(collectorID);
+			var paused = new TaskCompletionSource<bool>();
+			collector.StatusChanged += args => { if (args.NewStatus == CollectorStatus.Paused) paused.TrySetResult(true); };
+			collector.Start();
+			collector.Pause();
+			await paused.Task.WaitAsync(TimeSpan.FromSeconds(10));
+			await Task.Delay(1000);
+			Assert.False(statusRaised);
+
 			var renamed = new TaskCompletionSource<string>();
 			summary.SummaryRenamed += (id, name) => renamed.TrySetResult(name);
 			server.RenameSummary("lab 2", summary.UniqueID);
