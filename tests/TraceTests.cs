@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Threading;
@@ -182,6 +183,46 @@ namespace Engine.Tests
 			Assert.True(total >= 1);
 			Assert.Equal(total, target.GetValue(target.StatDefs.LostPacketCount));
 			Assert.True(float.IsNaN(target.GetValue(target.StatDefs.Average)));
+		}
+
+		[Fact]
+		public void LeavingFinalHopOnlyTracesAlongThePastRouteAgain()
+		{
+			var generator = (FileToken)PacketGeneratorFactory.GetGenerator(FileToken.reasonEnabled);
+			DriveQueue collector = NewCollector(FileToken.reasonEnabled);
+			var sent = new List<DateTime>();
+			// The target answers every probe, so a full trace ends at hop 1.
+			generator.adu = packet => Task.Run(() =>
+			{
+				if (packet.CollectorID != collector.CollectorID)
+				{
+					return;
+				}
+				lock (sent)
+				{
+					sent.Add(packet.TraceDateTime);
+				}
+				packet.SetReplyAddress(packet.TargetAddress);
+				packet.SetLatency(2f);
+				generator.DetachTreeNode(packet);
+			});
+			try
+			{
+				collector.AdjustRoute(false);
+				collector.Start();
+				Thread.Sleep(700);
+				collector.AdjustRoute(true);
+				Thread.Sleep(2000);
+			}
+			finally
+			{
+				collector.Close(false);
+				generator.adu = null;
+			}
+			lock (sent)
+			{
+				Assert.InRange(sent.Count(date => date == sent.Max()), 1, GroupStream.reasonEnabled);
+			}
 		}
 	}
 }
