@@ -51,7 +51,7 @@ namespace CoreLib
             if (hasEngine)
             {
                 engine = new ActivatorProvider(null, null, false);
-                ActivatorProvider loaded = Engine.CloneStream(Settings.Value<string>(EditorOptions.RegisterCommand(70613)));
+                Engine.CloneStream(Settings.Value<string>(EditorOptions.RegisterCommand(70613)));
             }
         }
 

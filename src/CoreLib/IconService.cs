@@ -696,10 +696,10 @@ namespace CoreLib
                                 source.ReplaceNode();
                             }
 
-                            RegistryTree route = this.controller.Routes.ReplaceNode(source.DisconnectCondition, out bool added);
-                            // CreatedNewRoute is set from the inverse of the added flag returned
-                            // by ReplaceNode, and is passed on with the finished trace.
-                            source.CreatedNewRoute = !added;
+                            RegistryTree route = this.controller.Routes.ReplaceNode(source.DisconnectCondition, out bool alreadyExists);
+                            // CreatedNewRoute is set from the inverse of the alreadyExists flag
+                            // returned by ReplaceNode, and is passed on with the finished trace.
+                            source.CreatedNewRoute = !alreadyExists;
 
                             source.Trace.RegisterCommand = route;
                             source.Trace.IsComplete = true;
