@@ -1,6 +1,6 @@
 namespace CoreLib
 {
-	// Stat registry names (StubType in OutlineManager.2.cs; the same names as its *Key constants) and
+	// Stat registry names (StubType in StubType.cs; the same names as its *Key constants) and
 	// texts of the stat registry and the trace graph.
 	internal static class LocalizationResources
 	{
