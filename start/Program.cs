@@ -42,7 +42,7 @@ namespace Engine.Start
 		/// <summary>
 		/// Creates the engine's services on the transport, the way the engine joins them.
 		/// </summary>
-		public static ToolboxInvoker Compose(TcpServerTransport transport, string data, string licenseServer)
+		public static PingServer Compose(TcpServerTransport transport, string data, string licenseServer)
 		{
 			ActivatorProvider.reasonEnabled = "engine";
 			Seldevel.Common.RemoteHelper.Init(Remoting.ConstructType.Server);
@@ -60,7 +60,7 @@ namespace Engine.Start
 			HttpClientFactory.LicenseService = license;
 			settings.EnsureDefaultSettingsCreated(HttpClientFactory.RevisionStatus());
 
-			var engine = new ToolboxInvoker(PageInvoker.ProductInfo, transport, settings, sessions, () => { });
+			var engine = new PingServer(PageInvoker.ProductInfo, transport, settings, sessions, () => { });
 			engine.EffectiveMode = HttpClientFactory.RevisionStatus;
 			// The device scanner the engine runs LAN discovery with when, as sentinel, a magneto asks.
 			engine.ListRegistry(() => new MenuItemType(() => new IcmpSender(), () => new ArpScanner(), () => new HostnameResolver()));
@@ -104,9 +104,9 @@ namespace Engine.Start
 		/// The alert service on the engine, its configs kept in the session store's master file
 		/// (in memory when there is no session store), offering every condition and action type.
 		/// </summary>
-		public static AlertSystem CreateAlertSystem(PaneProvider sessions, ToolboxInvoker engine, Seldevel.Licensing.ILicenseService license, Remoting.IServerTransport transport)
+		public static AlertSystem CreateAlertSystem(PaneProvider sessions, PingServer engine, Seldevel.Licensing.ILicenseService license, Remoting.IServerTransport transport)
 		{
-			var alerts = new AlertSystem(sessions?.MasterStorage?.AlertConfigStorage as ImageDictionary, engine, license, transport);
+			var alerts = new AlertSystem(sessions?.MasterStorage?.AlertConfigStorage as AlertStorage, engine, license, transport);
 			RegisterAlertTypes(alerts);
 			// Action errors, such as a failed e-mail, are raised here; with no handler the raise
 			// throws and ends the e-mail worker.
@@ -143,7 +143,7 @@ namespace Engine.Start
 		/// Machine, platform, system and build of a data export, as the engine's own export
 		/// gives them.
 		/// </summary>
-		private static void ExportPlatformInfo(out string machineInfo, out DiskOptions platform, out string os, out string build)
+		private static void ExportPlatformInfo(out string machineInfo, out ExportPlatform platform, out string os, out string build)
 		{
 			machineInfo = PageInvoker.ProductInfo.QuoteForm;
 			platform = PageInvoker.ProductInfo.PP2Platform;

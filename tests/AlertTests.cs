@@ -42,7 +42,7 @@ namespace Engine.Tests
 		static readonly DateTime T0 = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
 
 		readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "alerts-" + Guid.NewGuid().ToString("N"))).FullName;
-		readonly ToolboxInvoker engine;
+		readonly PingServer engine;
 		readonly EditorProvider license;
 		readonly AlertSystem alerts;
 
@@ -54,7 +54,7 @@ namespace Engine.Tests
 			PageInvoker.IncreaseConnection(new CloudTests.TempProductInfo(dir));
 			var storage = new SettingStorage(dir, null);
 			storage.EnsureDefaultSettingsCreated(LicenseStatusMode.Free);
-			engine = new ToolboxInvoker(PageInvoker.ProductInfo, null, storage, null, () => { }, null, false);
+			engine = new PingServer(PageInvoker.ProductInfo, null, storage, null, () => { }, null, false);
 			license = new EditorProvider(new LicenseRecordFile(Path.Combine(dir, "license.txt")));
 			alerts = Program.CreateAlertSystem(null, engine, license, null);
 		}
@@ -76,12 +76,12 @@ namespace Engine.Tests
 		// Conditions: built by the service from their stored config, fed samples made on a
 		// collector that is not started.
 
-		DriveQueue Collector(string target = "192.0.2.10")
+		Collector Collector(string target = "192.0.2.10")
 		{
 			return engine.AddToolbox(engine.CreateNewTrace(target, IPAddress.Parse(target), "target", null, TimeSpan.FromMilliseconds(200), null, false));
 		}
 
-		FileSite Host(DriveQueue collector, IPAddress address)
+		Host Host(Collector collector, IPAddress address)
 		{
 			return collector.Hosts.GetOrAddHost(null, address.ToString(), address, string.Empty, null);
 		}
@@ -89,7 +89,7 @@ namespace Engine.Tests
 		/// <summary>
 		/// One complete trace at T0 + seconds over the hosts (hop 1 on), with their latencies.
 		/// </summary>
-		static void Sample(DriveQueue collector, double seconds, FileSite[] hosts, params float[] latencies)
+		static void Sample(Collector collector, double seconds, Host[] hosts, params float[] latencies)
 		{
 			lock (collector.Entities)
 			{
@@ -104,7 +104,7 @@ namespace Engine.Tests
 			}
 		}
 
-		AlertCondition Condition(AlertCondition settings, DriveQueue collector)
+		AlertCondition Condition(AlertCondition settings, Collector collector)
 		{
 			return alerts.ConstructAlertCondition(null, settings.GetConfig(), collector, collector.ReduceControl);
 		}
@@ -122,8 +122,8 @@ namespace Engine.Tests
 		[Fact]
 		public void LatencyOverTimeFailsWhenTheTimeOverTheLimitReachesItsShareOfTheWindow()
 		{
-			DriveQueue collector = Collector();
-			FileSite[] route = { collector.ReduceControl };
+			Collector collector = Collector();
+			Host[] route = { collector.ReduceControl };
 			var condition = Condition(new LatencyOverTimeCondition { SecondsToExamine = 10, OverMS = 100, PercentOver = 30 }, collector);
 			for (int s = 0; s < 10; s++)
 			{
@@ -139,8 +139,8 @@ namespace Engine.Tests
 		[Fact]
 		public void LatencySampleCountFailsWhenEnoughOfTheLastSamplesAreOver()
 		{
-			DriveQueue collector = Collector();
-			FileSite[] route = { collector.ReduceControl };
+			Collector collector = Collector();
+			Host[] route = { collector.ReduceControl };
 			var condition = Condition(new LatencySampleCountCondition { SamplesToExamine = 4, SamplesOver = 2, OverMS = 100 }, collector);
 			for (int s = 0; s < 4; s++)
 			{
@@ -155,8 +155,8 @@ namespace Engine.Tests
 		[Fact]
 		public void RouteChangedFailsWhenANewRouteHasAHostTheLastOneLacked()
 		{
-			DriveQueue collector = Collector();
-			FileSite a = Host(collector, RouterA), b = Host(collector, RouterB);
+			Collector collector = Collector();
+			Host a = Host(collector, RouterA), b = Host(collector, RouterB);
 			var condition = Condition(new RouteChangedCondition(), collector);
 			Sample(collector, 0, new[] { a, collector.ReduceControl }, 5f, 20f);
 			Assert.False(Fails(condition, 0));
@@ -169,8 +169,8 @@ namespace Engine.Tests
 		[Fact]
 		public void RouteHasIPPassesWhileTheRouteHoldsTheAddressOrTheMask()
 		{
-			DriveQueue collector = Collector();
-			FileSite a = Host(collector, RouterA), b = Host(collector, RouterB);
+			Collector collector = Collector();
+			Host a = Host(collector, RouterA), b = Host(collector, RouterB);
 			var exact = Condition(new RouteHasIPCondition { UserEnteredIP = RouterA.ToString() }, collector);
 			var masked = Condition(new RouteHasIPCondition { UserEnteredIP = RouterA.ToString(), AlertIPMask = "10.2.0.0/16" }, collector);
 			Sample(collector, 0, new[] { a, collector.ReduceControl }, 5f, 20f);
@@ -194,8 +194,8 @@ namespace Engine.Tests
 				[F.Source] = source,
 				[F.MetaData] = new JObject { [F.StatDefDependencies] = new JArray("Average") }
 			}));
-			DriveQueue collector = Collector();
-			FileSite[] route = { collector.ReduceControl };
+			Collector collector = Collector();
+			Host[] route = { collector.ReduceControl };
 			var condition = Condition(new MOSCondition { MOS = 3, SecondsToExamine = 10, PercentOver = 50 }, collector);
 			for (int s = 0; s < 10; s++)
 			{
@@ -213,7 +213,7 @@ namespace Engine.Tests
 		[Fact]
 		public void TimerFailsOnceEachPeriod()
 		{
-			DriveQueue collector = Collector();
+			Collector collector = Collector();
 			var condition = Condition(new TimerCondition { SecondsBetween = 60, StartTime = (T0 - new DateTime()).TotalMilliseconds }, collector);
 			Assert.False(Fails(condition, 30));
 			Assert.True(Fails(condition, 61));
@@ -225,20 +225,20 @@ namespace Engine.Tests
 		// on every sample, so the action fires when the first sample turns it from passed (as a
 		// new alert starts) to failed.
 
-		DriveQueue FireOnLoopback(string actionType, Action<AlertAction> configure)
+		Collector FireOnLoopback(string actionType, Action<AlertAction> configure)
 		{
 			Alert alert = alerts.CreateNewAlert(actionType, "TimerCondition");
 			alert.Name = "loopback";
 			((TimerCondition)alert.Condition).SecondsBetween = 0;
 			configure(alert.Actions.Single());
-			DriveQueue collector = Collector("127.0.0.1");
+			Collector collector = Collector("127.0.0.1");
 			alerts.FinishAlert(alert, new object[] { Target(collector) });
 			Assert.True(collector.HostHasAlert(collector.ReduceControl.HostID));
 			collector.Start();
 			return collector;
 		}
 
-		static AlertTarget Target(DriveQueue collector)
+		static AlertTarget Target(Collector collector)
 		{
 			return new AlertTarget { SessionID = collector.SessionID, HostID = collector.ReduceControl.HostID };
 		}
@@ -256,7 +256,7 @@ namespace Engine.Tests
 		[Fact]
 		public void BoundAlertPutsItsCommentOnTheSession()
 		{
-			DriveQueue collector = FireOnLoopback("AddComment", action => ((AddComment)action).Comment = "loopback alert");
+			Collector collector = FireOnLoopback("AddComment", action => ((AddComment)action).Comment = "loopback alert");
 			WaitFor(() => collector.GetComments().Any(c => c.Contents == "loopback alert"), "no comment on the session");
 			Thread.Sleep(600);
 			Assert.Single(collector.GetComments());
@@ -267,7 +267,7 @@ namespace Engine.Tests
 		public void BoundAlertWritesItsLogLine()
 		{
 			string log = Path.Combine(dir, "logs", "alerts.log");
-			DriveQueue collector = FireOnLoopback("LogToFile", action => ((LogToFile)action).LogFile = log);
+			Collector collector = FireOnLoopback("LogToFile", action => ((LogToFile)action).LogFile = log);
 			WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("127.0.0.1"), "no log line with the route");
 		}
 
@@ -313,10 +313,10 @@ namespace Engine.Tests
 			try
 			{
 				var request = requests.GetContextAsync();
-				DriveQueue route = FireOnLoopback("RouteAdjustment", action => ((RouteAdjustment)action).TraceFullRoute = false);
+				Collector route = FireOnLoopback("RouteAdjustment", action => ((RouteAdjustment)action).TraceFullRoute = false);
 				FireOnLoopback("SaveImage", action => ((SaveImage)action).SaveFolder = images);
 				FireOnLoopback(EditorOptions.RegisterCommand(87613), action => ((SavePP2Action)action).PP2Path = exports);
-				DriveQueue grouped = FireOnLoopback("ModifySummary", action => ((ModifySummary)action).SummaryID = summary.UniqueID);
+				Collector grouped = FireOnLoopback("ModifySummary", action => ((ModifySummary)action).SummaryID = summary.UniqueID);
 				FireOnLoopback("WebRestCall", action => ((WebRestCall)action).RestAddress = "http://127.0.0.1:" + port + "/?host={{Host.PreferredName}}");
 
 				WaitFor(() => route.FinalHopOnly && route.GetComments().Count == 1, "the route was not cut to the final hop");
@@ -349,7 +349,7 @@ namespace Engine.Tests
 		{
 			var fired = new List<IClientAlertActionEventArgs>();
 			alerts.ClientAlertActionFired += args => { lock (fired) fired.Add(args); };
-			DriveQueue collector = FireOnLoopback("TrayNotification", action => { });
+			Collector collector = FireOnLoopback("TrayNotification", action => { });
 			WaitFor(() => { lock (fired) return fired.Count > 0; }, "the client was not told");
 			lock (fired)
 			{
@@ -379,7 +379,7 @@ namespace Engine.Tests
 
 			// Free mode: the collector creating its target starts none of the alerts (the target
 			// comes before the collector has one, when every mask applies).
-			DriveQueue collector = Collector("127.0.0.1");
+			Collector collector = Collector("127.0.0.1");
 			Assert.False(collector.HostHasAlert(collector.ReduceControl.HostID));
 
 			// Binding the target to an alert starts its alerts: that one and the one whose mask

@@ -29,7 +29,7 @@ namespace Engine.Tests
 	{
 		readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cloud-" + Guid.NewGuid().ToString("N"))).FullName;
 		readonly HubStandIn hub = new HubStandIn(TestPorts.FreePort());
-		readonly ToolboxInvoker engine;
+		readonly PingServer engine;
 		readonly BlockingCollection<MagHubClientConnectionState> magnetoStates = new BlockingCollection<MagHubClientConnectionState>();
 
 		public CloudTests()
@@ -38,7 +38,7 @@ namespace Engine.Tests
 			var storage = new SettingStorage(dir, null);
 			storage.EnsureDefaultSettingsCreated(LicenseStatusMode.Free);
 			hub.Start();
-			engine = new ToolboxInvoker(PageInvoker.ProductInfo, null, storage, null, () => { }, null, false);
+			engine = new PingServer(PageInvoker.ProductInfo, null, storage, null, () => { }, null, false);
 			engine.MagnetoClientConnectionChanged += args => magnetoStates.Add((MagHubClientConnectionState)args.State);
 		}
 
@@ -311,10 +311,10 @@ namespace Engine.Tests
 		public void LocalHostAndSampleSetBecomeHubMessages()
 		{
 			var hosts = new Hosts();
-			FileSite gateway = hosts.GetOrAddHost(null, "gw", IPAddress.Parse("10.0.0.1"), string.Empty, null);
+			Host gateway = hosts.GetOrAddHost(null, "gw", IPAddress.Parse("10.0.0.1"), string.Empty, null);
 			gateway.AliasName = "Gateway";
 			gateway.UpdateNumber = 42;
-			FileSite target = hosts.GetOrAddHost(null, "target.example", IPAddress.Parse("192.0.2.10"), string.Empty, null);
+			Host target = hosts.GetOrAddHost(null, "target.example", IPAddress.Parse("192.0.2.10"), string.Empty, null);
 			var context = new ConditionContext();
 			var route = new RegistryTree(new[] { gateway, target });
 			context.Routes.SaveFunction(route);
@@ -347,7 +347,7 @@ namespace Engine.Tests
 
 			public ProductOS ProductOS => defaults.ProductOS;
 			public PartitionCollection AboutInfo => defaults.AboutInfo;
-			public DiskOptions PP2Platform => defaults.PP2Platform;
+			public ExportPlatform PP2Platform => defaults.PP2Platform;
 			public string AppDataFolder => folder;
 			public string QuoteForm => defaults.QuoteForm;
 			public string RegisterCommand => defaults.RegisterCommand;

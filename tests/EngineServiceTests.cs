@@ -186,7 +186,7 @@ namespace Engine.Tests
 			var settings = new Seldevel.Settings.ServerSettings();
 			config.Save(settings);
 			Assert.Equal(server.GetDefaultConfigID(), settings.DefaultConfigID);
-			Assert.Equal(typeof(ToolboxInvoker).Assembly.GetName().Version.ToString(), server.GetServerVersion());
+			Assert.Equal(typeof(PingServer).Assembly.GetName().Version.ToString(), server.GetServerVersion());
 		}
 
 		[Fact]

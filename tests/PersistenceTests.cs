@@ -134,7 +134,7 @@ namespace Engine.Tests
 			public ProductInfo(string folder) { AppDataFolder = folder; }
 			public ProductOS ProductOS => ProductOS.NotSpecified;
 			public PartitionCollection AboutInfo => new PartitionCollection("test", "1.0", DateTime.UtcNow);
-			public DiskOptions PP2Platform => DiskOptions.Client;
+			public ExportPlatform PP2Platform => ExportPlatform.Client;
 			public string AppDataFolder { get; }
 			public string QuoteForm => string.Empty;
 			public string RegisterCommand => string.Empty;
@@ -312,9 +312,9 @@ namespace Engine.Tests
 				var errors = new List<Exception>();
 				var session = new FunctionSettings(null, errors.Add, SessionFile("s1.ppsession"), null) { SessionID = "s1", DbID = 7 };
 				var hosts = new Hosts();
-				FileSite target = hosts.GetOrAddHost(null, "target.example", IPAddress.Parse("192.0.2.10"), string.Empty, null);
+				Host target = hosts.GetOrAddHost(null, "target.example", IPAddress.Parse("192.0.2.10"), string.Empty, null);
 				hosts.SetTargetHost(target);
-				FileSite gateway = hosts.GetOrAddHost(null, "gw", IPAddress.Parse("10.0.0.1"), string.Empty, null);
+				Host gateway = hosts.GetOrAddHost(null, "gw", IPAddress.Parse("10.0.0.1"), string.Empty, null);
 				gateway.AliasName = "Gateway";
 				var context = new ConditionContext();
 				var route = new RegistryTree(new[] { gateway, hosts.EmptyHost, target });
@@ -327,8 +327,8 @@ namespace Engine.Tests
 					sample.HostLatencies.IncreaseConnection(3, 20.5f + i);
 					context.SampleSets.FreeFunction(sample);
 				}
-				CommandLoader kept = context.Comments.ProcessResource(t0.AddSeconds(6), "link flap");
-				CommandLoader dropped = context.Comments.ProcessResource(t0.AddSeconds(7), "typo");
+				CommentToken kept = context.Comments.ProcessResource(t0.AddSeconds(6), "link flap");
+				CommentToken dropped = context.Comments.ProcessResource(t0.AddSeconds(7), "typo");
 				session.FreeFunction(kept);
 				session.FreeFunction(dropped);
 				session.FreeFunction(context.Comments.ReduceControl(dropped.CommentID));
@@ -345,7 +345,7 @@ namespace Engine.Tests
 				var hosts2 = new Hosts();
 				var context2 = new ConditionContext();
 				reader.DetachActivator(hosts2);
-				FileSite gateway2 = hosts2.GetHosts().Single(h => IPAddress.Parse("10.0.0.1").Equals(h.IPAddress));
+				Host gateway2 = hosts2.GetHosts().Single(h => IPAddress.Parse("10.0.0.1").Equals(h.IPAddress));
 				Assert.Equal("gw", gateway2.HostName);
 				Assert.Equal("Gateway", gateway2.AliasName);
 
@@ -379,16 +379,16 @@ namespace Engine.Tests
 			}
 		}
 
-		static DriveQueue Recorded(DateTime t0)
+		static Collector Recorded(DateTime t0)
 		{
-			var queue = new DriveQueue(null, null, null, CollectorMode.Local);
+			var queue = new Collector(null, null, null, CollectorMode.Local);
 			queue.OriginalTarget = "target.example";
-			FileSite target = queue.Hosts.GetOrAddHost(null, "target.example", IPAddress.Parse("192.0.2.10"), string.Empty, null);
+			Host target = queue.Hosts.GetOrAddHost(null, "target.example", IPAddress.Parse("192.0.2.10"), string.Empty, null);
 			queue.Hosts.SetTargetHost(target);
-			FileSite gateway = queue.Hosts.GetOrAddHost(null, "gw", IPAddress.Parse("10.0.0.1"), string.Empty, null);
+			Host gateway = queue.Hosts.GetOrAddHost(null, "gw", IPAddress.Parse("10.0.0.1"), string.Empty, null);
 			var route = new RegistryTree(new[] { gateway, target });
 			queue.Entities.Routes.SaveFunction(route);
-			float[] gw = { 1.5f, 2.25f, ConnectionScope.avv };
+			float[] gw = { 1.5f, 2.25f, LatencyStatCalculator.avv };
 			for (int i = 0; i < 3; i++)
 			{
 				var sample = new ComponentTree(i == 1, t0.AddSeconds(5 * i), TimeSpan.FromSeconds(5), route) { IsComplete = true };
@@ -405,13 +405,13 @@ namespace Engine.Tests
 		{
 			var t0 = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
 			var output = new MemoryStream();
-			DialogTable.RegisterCommand(Recorded(t0), output, string.Empty, DiskOptions.Client, "linux", "1.2.3", -1, null);
+			PP2Exporter.RegisterCommand(Recorded(t0), output, string.Empty, ExportPlatform.Client, "linux", "1.2.3", -1, null);
 
-			var copy = new DriveQueue(null, null, null, CollectorMode.Local);
+			var copy = new Collector(null, null, null, CollectorMode.Local);
 			ActionToken.ReplaceNode(copy, new MemoryStream(output.ToArray()), new ProgressInfo(null), string.Empty, -1);
 			Assert.Equal(IPAddress.Parse("192.0.2.10"), copy.Hosts.TargetHost.IPAddress);
 			Assert.Equal(new[] { t0, t0.AddSeconds(5), t0.AddSeconds(10) }, copy.Entities.SampleSets.PublishImage);
-			FileSite gateway = copy.Hosts.GetHosts().Single(h => IPAddress.Parse("10.0.0.1").Equals(h.IPAddress));
+			Host gateway = copy.Hosts.GetHosts().Single(h => IPAddress.Parse("10.0.0.1").Equals(h.IPAddress));
 			ComponentTree[] samples = copy.Entities.SampleSets.QuoteVector.ToArray();
 			Assert.True(samples[0].IncreaseConnection(gateway, out float first));
 			Assert.Equal(1.5f, first);
@@ -420,10 +420,10 @@ namespace Engine.Tests
 			Assert.False(samples[1].IncreaseConnection(gateway, out _));
 			Assert.False(samples[2].IsStartTrace);
 			Assert.True(samples[2].IncreaseConnection(gateway, out float lost));
-			Assert.True(ConnectionScope.IncreaseConnection(lost));
+			Assert.True(LatencyStatCalculator.IncreaseConnection(lost));
 			Assert.True(samples[2].IncreaseConnection(copy.Hosts.TargetHost, out float last));
 			Assert.Equal(22.125f, last, 3);
-			CommandLoader comment = Assert.Single(copy.Entities.Comments.InsertToolbar());
+			CommentToken comment = Assert.Single(copy.Entities.Comments.InsertToolbar());
 			Assert.Equal("flap", comment.Contents);
 			Assert.Equal(t0.AddSeconds(5), comment.Date);
 		}
@@ -433,11 +433,11 @@ namespace Engine.Tests
 		{
 			var t0 = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
 			var output = new MemoryStream();
-			DialogTable.RegisterCommand(Recorded(t0), output, "machine-a", DiskOptions.Client, "linux", "1.2.3", 2, null);
+			PP2Exporter.RegisterCommand(Recorded(t0), output, "machine-a", ExportPlatform.Client, "linux", "1.2.3", 2, null);
 			byte[] bytes = output.ToArray();
 
-			Assert.Throws<CrcValidationFailedException>(() => ActionToken.ReplaceNode(new DriveQueue(null, null, null, CollectorMode.Local), new MemoryStream(bytes), new ProgressInfo(null), "machine-b", -1));
-			var copy = new DriveQueue(null, null, null, CollectorMode.Local);
+			Assert.Throws<CrcValidationFailedException>(() => ActionToken.ReplaceNode(new Collector(null, null, null, CollectorMode.Local), new MemoryStream(bytes), new ProgressInfo(null), "machine-b", -1));
+			var copy = new Collector(null, null, null, CollectorMode.Local);
 			ActionToken.ReplaceNode(copy, new MemoryStream(bytes), new ProgressInfo(null), "machine-a", -1);
 			Assert.Equal(new[] { t0.AddSeconds(5), t0.AddSeconds(10) }, copy.Entities.SampleSets.PublishImage);
 		}

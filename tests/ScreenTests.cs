@@ -110,8 +110,8 @@ namespace Engine.Tests
 		[Fact]
 		public void NotParticipatingMarkerHasItsOwnText()
 		{
-			Assert.Equal(EditorOptions.RegisterCommand(77132), ConnectionScope.DisconnectCondition(ConnectionScope.previousAddress));
-			Assert.Equal(EditorOptions.RegisterCommand(77125), ConnectionScope.DisconnectCondition(ConnectionScope.dataMap));
+			Assert.Equal(EditorOptions.RegisterCommand(77132), LatencyStatCalculator.DisconnectCondition(LatencyStatCalculator.previousAddress));
+			Assert.Equal(EditorOptions.RegisterCommand(77125), LatencyStatCalculator.DisconnectCondition(LatencyStatCalculator.dataMap));
 		}
 	}
 }

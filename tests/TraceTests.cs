@@ -19,9 +19,9 @@ namespace Engine.Tests
 	[Collection("Scripted packet generator")]
 	public class TraceTests
 	{
-		private static DriveQueue NewCollector(string generatorID = null, string target = "127.0.0.1")
+		private static Collector NewCollector(string generatorID = null, string target = "127.0.0.1")
 		{
-			var collector = new DriveQueue(null, new BookmarkDesigner(null, null), null, CollectorMode.Local);
+			var collector = new Collector(null, new BookmarkDesigner(null, null), null, CollectorMode.Local);
 			collector.TraceInterval = TimeSpan.FromMilliseconds(200);
 			collector.Settings.Timeout = TimeSpan.FromSeconds(1);
 			if (generatorID != null)
@@ -32,7 +32,7 @@ namespace Engine.Tests
 			return collector;
 		}
 
-		private static Task<ITraceEventArgs> NextTrace(DriveQueue collector)
+		private static Task<ITraceEventArgs> NextTrace(Collector collector)
 		{
 			var done = new TaskCompletionSource<ITraceEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
 			QueueToken handler = null;
@@ -45,7 +45,7 @@ namespace Engine.Tests
 			return done.Task;
 		}
 
-		private static int SampleSetCount(DriveQueue collector)
+		private static int SampleSetCount(Collector collector)
 		{
 			lock (collector.Entities)
 			{
@@ -63,7 +63,7 @@ namespace Engine.Tests
 		[InlineData("::1", "IcmpSocketsManaged")]
 		public void LoopbackTraceGivesTheTargetAHopWithALatency(string target, string generatorID)
 		{
-			DriveQueue collector = NewCollector(generatorID, target);
+			Collector collector = NewCollector(generatorID, target);
 			Task<ITraceEventArgs> trace = NextTrace(collector);
 			try
 			{
@@ -94,7 +94,7 @@ namespace Engine.Tests
 		[Fact]
 		public void PauseStopsNewSamplesAndResumeRestartsThem()
 		{
-			DriveQueue collector = NewCollector();
+			Collector collector = NewCollector();
 			try
 			{
 				Task<ITraceEventArgs> first = NextTrace(collector);
@@ -121,7 +121,7 @@ namespace Engine.Tests
 		[Fact]
 		public void CloseEndsTheCollector()
 		{
-			DriveQueue collector = NewCollector();
+			Collector collector = NewCollector();
 			Task<ITraceEventArgs> first = NextTrace(collector);
 			collector.Start();
 			Assert.True(first.Wait(TimeSpan.FromSeconds(5)), "no trace before closing");
@@ -139,7 +139,7 @@ namespace Engine.Tests
 		public void UnansweredTargetProbeIsCountedAsLost()
 		{
 			var generator = (FileToken)PacketGeneratorFactory.GetGenerator(FileToken.reasonEnabled);
-			DriveQueue collector = NewCollector(FileToken.reasonEnabled);
+			Collector collector = NewCollector(FileToken.reasonEnabled);
 			// Hop 1 is answered by the target, which places it there; the target probe gets no
 			// answer.
 			generator.adu = packet => Task.Run(() =>
@@ -176,7 +176,7 @@ namespace Engine.Tests
 			}
 			lock (collector.Entities)
 			{
-				Assert.True(ConnectionScope.IncreaseConnection(collector.Entities.SampleSets[trace.Result.TraceDate].QuoteForm(collector.ReduceControl)));
+				Assert.True(LatencyStatCalculator.IncreaseConnection(collector.Entities.SampleSets[trace.Result.TraceDate].QuoteForm(collector.ReduceControl)));
 			}
 			IRouteHostStat target = collector.GetTraceStats(DateTime.MinValue, DateTime.MaxValue, null).Stats.Single();
 			int total = target.GetValue(target.StatDefs.TotalPacketCount);
@@ -189,7 +189,7 @@ namespace Engine.Tests
 		public void LeavingFinalHopOnlyTracesAlongThePastRouteAgain()
 		{
 			var generator = (FileToken)PacketGeneratorFactory.GetGenerator(FileToken.reasonEnabled);
-			DriveQueue collector = NewCollector(FileToken.reasonEnabled);
+			Collector collector = NewCollector(FileToken.reasonEnabled);
 			var sent = new List<DateTime>();
 			// The target answers every probe, so a full trace ends at hop 1.
 			generator.adu = packet => Task.Run(() =>

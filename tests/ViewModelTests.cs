@@ -58,12 +58,12 @@ namespace Engine.Tests
 			}
 		}
 
-		internal static DriveQueue TraceThreeTimes(bool close = true, DriveQueue collector = null)
+		internal static Collector TraceThreeTimes(bool close = true, Collector collector = null)
 		{
 			var generator = (FileToken)PacketGeneratorFactory.GetGenerator(FileToken.reasonEnabled);
 			if (collector == null)
 			{
-				collector = new DriveQueue(null, new BookmarkDesigner(null, null), null, CollectorMode.Local);
+				collector = new Collector(null, new BookmarkDesigner(null, null), null, CollectorMode.Local);
 				collector.SplitEditor("127.0.0.1", IPAddress.Loopback, "localhost");
 			}
 			collector.TraceInterval = TimeSpan.FromMilliseconds(200);
@@ -98,19 +98,19 @@ namespace Engine.Tests
 
 		internal static ConnectionEditor ColumnDefinitions()
 		{
-			var colDefs = ConnectionDictionary.IncreaseConnection(DockingPaneStream.previousAddress, LicenseStatusMode.Standard, false, null);
-			colDefs.StatDefs = new StubType(new StubType(true).ShowIcon());
+			var colDefs = ConnectionDictionary.IncreaseConnection(LicenseScope.previousAddress, LicenseStatusMode.Standard, false, null);
+			colDefs.StatDefs = new StatDefList(new StatDefList(true).ShowIcon());
 			return colDefs;
 		}
 
-		private static (SessionPage, ProcessLayout) GridOf(DriveQueue collector)
+		private static (SessionPage, ProcessViewModel) GridOf(Collector collector)
 		{
 			var colDefs = ColumnDefinitions();
 			var page = new SessionPage(colDefs);
 			var range = collector.GetDataTemporals();
 			page.il.TimeGraphPeriod = TimeSpan.FromHours(1);
 			page.il.TimeGraphRightTime = range.End.AddSeconds(1);
-			var layout = new ProcessLayout(page, colDefs, null, 1f)
+			var layout = new ProcessViewModel(page, colDefs, null, 1f)
 			{
 				GetTargetHost = () => collector.TargetHost,
 				HostHasTimegraph = host => false
@@ -148,7 +148,7 @@ namespace Engine.Tests
 				var range = collector.GetDataTemporals();
 				page.il.OldestTrace = range.Start;
 				page.il.MostRecentTrace = range.End;
-				var graph = new ProcessList();
+				var graph = new ProcessTrace();
 				graph.AllocateForm(collector, collector.TargetHost, null, page.il, LicenseStatusMode.Standard);
 				graph.ViewPeriod = range.End - range.Start + TimeSpan.FromSeconds(2);
 				graph.PlotPointCount = 20;
@@ -175,7 +175,7 @@ namespace Engine.Tests
 		{
 			var collector = TraceThreeTimes();
 			var (page, layout) = GridOf(collector);
-			var renderer = new MethodResolver(page, layout);
+			var renderer = new ImageServer(page, layout);
 			var size = new Size(900, renderer.CloseNode());
 			var canvas = new ImageCanvas(size);
 			renderer.AttachView(canvas, size, page.ColDefs, null);
@@ -206,7 +206,7 @@ namespace Engine.Tests
 		[Fact]
 		public void GraphShownAgainAfterAllAreClearedTakesTheCollectorsTraces()
 		{
-			var collector = new DriveQueue(null, new BookmarkDesigner(null, null), null, CollectorMode.Local);
+			var collector = new Collector(null, new BookmarkDesigner(null, null), null, CollectorMode.Local);
 			collector.SplitEditor("127.0.0.1", IPAddress.Loopback, "localhost");
 			var server = DispatchProxy.Create<IPingServer, OneCollectorServer>();
 			((OneCollectorServer)(object)server).Collector = collector;
@@ -259,17 +259,17 @@ namespace Engine.Tests
 			var storage = new SettingStorage(dir, null);
 			storage.EnsureDefaultSettingsCreated(LicenseStatusMode.Free);
 			using (var share = new ShareServer.ShareStandIn(TestPorts.FreePort(), EditorOptions.RegisterCommand(101183)))
-			using (var engine = new ToolboxInvoker(PageInvoker.ProductInfo, null, storage, null, () => { }, null, false))
+			using (var engine = new PingServer(PageInvoker.ProductInfo, null, storage, null, () => { }, null, false))
 			using (var license = new EditorProvider(new LicenseRecordFile(Path.Combine(dir, "license.txt"))))
 			{
 				share.Start();
 				var id = engine.CreateNewTrace("127.0.0.1", IPAddress.Loopback, "localhost", null, TimeSpan.FromMilliseconds(200), null, false);
 				var collector = ViewModelTests.TraceThreeTimes(false, engine.AddToolbox(id));
-				var site = new ConfigSite(engine, license, DisplaySettings.GetDefaults(), new GeneralSettings(), ViewModelTests.ColumnDefinitions(), (action, delay) => action());
+				var site = new MainModel(engine, license, DisplaySettings.GetDefaults(), new GeneralSettings(), ViewModelTests.ColumnDefinitions(), (action, delay) => action());
 				site.GeneratePackage(collector, false);
 
 				var image = new MemoryStream();
-				var renderer = new MethodResolver(site, site.TraceGraphViewModel);
+				var renderer = new ImageServer(site, site.TraceGraphViewModel);
 				site.TraceGraphViewModel.DisposeWindow(site.il.MostRecentTrace);
 				var size = new Size(600, renderer.CloseNode());
 				var canvas = new ImageCanvas(size);

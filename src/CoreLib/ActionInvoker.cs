@@ -9,11 +9,11 @@ namespace CoreLib
     internal sealed class ActionInvoker
     {
         /// <summary>
-        /// Casts to Action&lt;FileSite&gt;; any other type throws InvalidCastException.
+        /// Casts to Action&lt;Host&gt;; any other type throws InvalidCastException.
         /// </summary>
-        internal static Action<FileSite> RegisterCommand(object reasonEnabled)
+        internal static Action<Host> RegisterCommand(object reasonEnabled)
         {
-            return (Action<FileSite>)reasonEnabled;
+            return (Action<Host>)reasonEnabled;
         }
     }
 }

@@ -389,7 +389,7 @@ namespace CoreLib
             return timestamp;
         }
 
-        public static Task ProcessResource(DriveQueue session, Stream stream, ProgressInfo pInfo, string origFileName,
+        public static Task ProcessResource(Collector session, Stream stream, ProgressInfo pInfo, string origFileName,
                                            int lockCache = -1)
         {
             return Task.Run(() =>
@@ -398,14 +398,14 @@ namespace CoreLib
             });
         }
 
-        public static void ReplaceNode(DriveQueue session, Stream stream, ProgressInfo pInfo, string origFileName,
+        public static void ReplaceNode(Collector session, Stream stream, ProgressInfo pInfo, string origFileName,
                                        int lockCache = -1)
         {
             var pptObj = new ActionToken();
             pptObj.ReduceControl(session, stream, pInfo, origFileName, lockCache);
         }
 
-        private void ReduceControl(DriveQueue session, Stream stream, ProgressInfo pInfo, string origFileName,
+        private void ReduceControl(Collector session, Stream stream, ProgressInfo pInfo, string origFileName,
                                    int lockCache = -1)
         {
             // The file name acts as the CRC candidate, so parsing fails before any change is made
@@ -476,7 +476,7 @@ namespace CoreLib
                 var curHostStr = hostName ?? hostIP.ToString();
                 var curHostName = hostNameUsable ? null : pptHost.HostName;
 
-                FileSite curHost = null;
+                Host curHost = null;
 
                 var cvString = (PptMetadata?.HostsCustomValues?.ElementAtOrDefault(pptHost.HostID));
 
@@ -487,16 +487,16 @@ namespace CoreLib
                         // Malformed custom-value JSON falls back to a host without custom values
                         // instead of aborting the load.
                         var customValues = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(cvString);
-                        curHost = new FileSite(pptHost.HostID + 2, curHostStr, hostIP, customValues);
+                        curHost = new Host(pptHost.HostID + 2, curHostStr, hostIP, customValues);
                     }
                     catch
                     {
-                        curHost = new FileSite(pptHost.HostID + 2, curHostStr, hostIP, curHostName);
+                        curHost = new Host(pptHost.HostID + 2, curHostStr, hostIP, curHostName);
                     }
                 }
                 else
                 {
-                    curHost = new FileSite(pptHost.HostID + 2, curHostStr, hostIP, curHostName);
+                    curHost = new Host(pptHost.HostID + 2, curHostStr, hostIP, curHostName);
                 }
 
                 // The ID offset of +2 must match the GetHostByHostID lookup in the route loop.
@@ -540,7 +540,7 @@ namespace CoreLib
 
                 var sampleSet = new PluginStream<int, ComponentTree>();
 
-                var routeHosts = new FileSite[inRoute.HostIndexes.Length];
+                var routeHosts = new Host[inRoute.HostIndexes.Length];
                 for (int ihi = 0; ihi < inRoute.HostIndexes.Length; ihi++)
                 {
                     var curHostIndex = inRoute.HostIndexes[ihi];
@@ -601,7 +601,7 @@ namespace CoreLib
                         // range keep the default latency.
                         int sIndex = (curSampleIndex - curInHost.StartOffset);
 
-                        float hostLatency = ConnectionScope.avv;
+                        float hostLatency = LatencyStatCalculator.avv;
 
                         if (sIndex >= 0 && curInHost.Latencies.Count > sIndex)
                         {
@@ -619,17 +619,17 @@ namespace CoreLib
 
                         // This marker latency flags the sample as a trace start and does not
                         // record a hop latency.
-                        if (hostLatency == ConnectionScope.categoryEnabled)
+                        if (hostLatency == LatencyStatCalculator.categoryEnabled)
                         {
                             traceSample.IsStartTrace = true;
                         }
                         else
                         {
-                            if (hostLatency == ConnectionScope.previousAddress ||
-                                hostLatency == ConnectionScope.lockCache ||
-                                hostLatency == ConnectionScope.dataMap)
+                            if (hostLatency == LatencyStatCalculator.previousAddress ||
+                                hostLatency == LatencyStatCalculator.lockCache ||
+                                hostLatency == LatencyStatCalculator.dataMap)
                             {
-                                hostLatency = ConnectionScope.avv;
+                                hostLatency = LatencyStatCalculator.avv;
                             }
 
                             // Hop numbers in HostLatencies are 1-based.

@@ -2,9 +2,9 @@ namespace CoreLib
 {
     internal sealed class AddinContext
     {
-        internal static DriveQueue RegisterCommand(object reasonEnabled)
+        internal static Collector RegisterCommand(object reasonEnabled)
         {
-            return (DriveQueue)reasonEnabled;
+            return (Collector)reasonEnabled;
         }
     }
 }

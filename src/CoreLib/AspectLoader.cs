@@ -37,6 +37,6 @@ namespace CoreLib
 
         public string QuoteForm => EditorOptions.RegisterCommand(76696);
 
-        public DiskOptions PP2Platform => DiskOptions.reasonEnabled;
+        public ExportPlatform PP2Platform => ExportPlatform.reasonEnabled;
     }
 }

@@ -34,10 +34,10 @@ namespace CoreLib
         /// when the layout changed or nothing is cached, else the uncached part of it plus the
         /// newest cached bucket, which may still be filling. Unset when nothing is due.
         /// </summary>
-        public DeviceDictionary IncreaseConnection(TimeSpan viewPeriod, int plotPointCount, bool jitterEnabled, bool routeGraphEnabled,
+        public FocusRange IncreaseConnection(TimeSpan viewPeriod, int plotPointCount, bool jitterEnabled, bool routeGraphEnabled,
             DateTime viewLeftTime, DateTime viewRightTime, DateTime oldestPossibleTime, DateTime mostRecentTime, long ticksPerPoint)
         {
-            var range = new DeviceDictionary();
+            var range = new FocusRange();
             if (ticksPerPoint <= 0 || plotPointCount <= 0)
             {
                 return range;

@@ -2,9 +2,9 @@ namespace CoreLib
 {
     internal sealed class BuilderCollection
     {
-        internal static bool RegisterCommand(DeviceDictionary reasonEnabled, DeviceDictionary previousAddress)
+        internal static bool RegisterCommand(FocusRange reasonEnabled, FocusRange previousAddress)
         {
-            return DeviceDictionary.ShowIcon(reasonEnabled, previousAddress);
+            return FocusRange.ShowIcon(reasonEnabled, previousAddress);
         }
     }
 }

@@ -38,7 +38,7 @@ namespace CoreLib
 
 		/// <summary>
 		/// A stored latency is whole milliseconds; negative values are markers: -1 lost, -2, -3, -4
-		/// trace start, -5, in the order of ConnectionScope's marker values.
+		/// trace start, -5, in the order of LatencyStatCalculator's marker values.
 		/// </summary>
 		internal static float SearchStore(short latency)
 		{
@@ -48,9 +48,9 @@ namespace CoreLib
 			}
 			if (latency >= -5)
 			{
-				return ConnectionScope.reasonEnabled - latency - 1;
+				return LatencyStatCalculator.reasonEnabled - latency - 1;
 			}
-			return ConnectionScope.avv;
+			return LatencyStatCalculator.avv;
 		}
 	}
 }

@@ -4,7 +4,7 @@ namespace CoreLib
     {
         internal static System.RuntimeTypeHandle RegisterCommand()
         {
-            return typeof(IconEventArgs).TypeHandle;
+            return typeof(ClientDictionaryAttribute).TypeHandle;
         }
     }
 }

@@ -21,7 +21,7 @@ namespace CoreLib
 		public string Caption { get; set; }
 		public string MenuCaption { get; set; }
 		public Deployment TextMeasurer { get; set; }
-		public DockingPaneStream GridType { get; set; } = DockingPaneStream.CIDR | DockingPaneStream.PinWindow;
+		public LicenseScope GridType { get; set; } = LicenseScope.CIDR | LicenseScope.PinWindow;
 		public AssemblyDictionary Align { get; set; }
 		public bool CanChangeVisible { get; set; }
 		public float SizeAbility { get; set; }
@@ -374,7 +374,7 @@ namespace CoreLib
 			};
 			Visible = true;
 			QuoteForm = 120;
-			GridType = DockingPaneStream.CIDR;
+			GridType = LicenseScope.CIDR;
 		}
 
 		public override string IncreaseConnection(OptionsEditor o)
@@ -405,7 +405,7 @@ namespace CoreLib
 			};
 			Visible = true;
 			QuoteForm = 50;
-			GridType = DockingPaneStream.CIDR;
+			GridType = LicenseScope.CIDR;
 		}
 		public override string IncreaseConnection(OptionsEditor o)
 		{
@@ -501,7 +501,7 @@ namespace CoreLib
 			// The error check runs before the negative check, so a latency flagged as an error
 			// shows the error text even when it is negative. Any other negative value shows as
 			// blank.
-			if (ConnectionScope.IncreaseConnection(o.LastLatency))
+			if (LatencyStatCalculator.IncreaseConnection(o.LastLatency))
 			{
 				return Strings.Coms_Error;
 			}
@@ -591,7 +591,7 @@ namespace CoreLib
 			Name = Strings.HostStat_HopCount_DispName;
 			Caption = Strings.HostColumn_HopCount_HeadingCaption;
 			MenuCaption = Strings.HostColumn_HopCount_HeadingCaption;
-			GridType = DockingPaneStream.CIDR;
+			GridType = LicenseScope.CIDR;
 			Hint = Strings.HostColumn_HopCount_Hint;
 			CanChangeVisible = true;
 			SizeAbility = 0;
@@ -612,24 +612,24 @@ namespace CoreLib
 	{
 		public const string ConfigName = "Hop";
 
-		public PaneStack(DockingPaneStream gridType)
+		public PaneStack(LicenseScope gridType)
 		{
 
 			Name = Strings.HostColumn_Hop_DisplayName;
 			// The caption, menu caption, needed statistics and width all depend on whether the
 			// grid type is exactly PinWindow. Any other value, including a combination of flags,
 			// takes the second choice.
-			Caption = (gridType == DockingPaneStream.PinWindow)
+			Caption = (gridType == LicenseScope.PinWindow)
 				? Strings.HostColumn_Hop_DisplayName
 				: Strings.HostColumn_Trace_DisplayName;
-			MenuCaption = (gridType == DockingPaneStream.PinWindow)
+			MenuCaption = (gridType == LicenseScope.PinWindow)
 				? Strings.HostColumn_Hop_DisplayName
 				: Strings.HostColumn_Trace_DisplayName;
 			// This check follows the same PinWindow rule as the caption.
-			Hint = (gridType == DockingPaneStream.PinWindow) ? Strings.HostColumn_Hop_Hint : Strings.HostColumn_Trace_Hint;
+			Hint = (gridType == LicenseScope.PinWindow) ? Strings.HostColumn_Hop_Hint : Strings.HostColumn_Trace_Hint;
 			CanChangeVisible = false;
 			SizeAbility = 0;
-			StatsNeeded = (gridType == DockingPaneStream.PinWindow)
+			StatsNeeded = (gridType == LicenseScope.PinWindow)
 				? new[]
 				{
 					Strings.HostStat_AvgLatency_DispName,
@@ -641,7 +641,7 @@ namespace CoreLib
 					Strings.HostStat_Host_DispName
 				};
 			Visible = true;
-			QuoteForm = (gridType == DockingPaneStream.PinWindow) ? 55 : 60;
+			QuoteForm = (gridType == LicenseScope.PinWindow) ? 55 : 60;
 		}
 		public override string IncreaseConnection(OptionsEditor o)
 		{

@@ -2,9 +2,9 @@ namespace CoreLib
 {
     internal sealed class ComponentService
     {
-        internal static FileSite[] RegisterCommand(int reasonEnabled)
+        internal static Host[] RegisterCommand(int reasonEnabled)
         {
-            return new FileSite[reasonEnabled];
+            return new Host[reasonEnabled];
         }
     }
 }

@@ -107,7 +107,7 @@ namespace CoreLib
     {
         SelectionManager cache;
 
-        ProcessList processList;
+        ProcessTrace processList;
 
         public class ToolbarManager
         {
@@ -149,7 +149,7 @@ namespace CoreLib
             public static string RegisterCommand(ToolbarManager label) => label;
         }
 
-        public ConditionStack(ProcessList processList, SelectionManager cache)
+        public ConditionStack(ProcessTrace processList, SelectionManager cache)
         {
             this.processList = processList;
             this.cache = cache;

@@ -19,8 +19,8 @@ namespace CoreLib
         /// </summary>
         public static readonly List<DiskLoader> reasonEnabled = new List<DiskLoader>();
 
-        public static ConnectionEditor IncreaseConnection(DockingPaneStream type, LicenseStatusMode previousAddress,
-            bool dataMap = false, StubType categoryEnabled = null)
+        public static ConnectionEditor IncreaseConnection(LicenseScope type, LicenseStatusMode previousAddress,
+            bool dataMap = false, StatDefList categoryEnabled = null)
         {
             // Order here is display order: built-in columns first, then plugin columns, with
             // BuilderLayout always last.

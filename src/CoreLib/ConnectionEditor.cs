@@ -13,12 +13,12 @@ namespace CoreLib
     [JsonObject(MemberSerialization.OptIn)]
     public class ConnectionEditor : List<DiskLoader>
     {
-        private StubType statDefs;
+        private StatDefList statDefs;
 
         public ConnectionEditor() { }
 
         [JsonProperty]
-        public StubType StatDefs
+        public StatDefList StatDefs
         {
             get { return statDefs; }
             set { statDefs = value; }

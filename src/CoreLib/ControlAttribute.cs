@@ -2,9 +2,9 @@ namespace CoreLib
 {
     internal sealed class ControlAttribute
     {
-        internal static DriveQueue RegisterCommand(object reasonEnabled)
+        internal static Collector RegisterCommand(object reasonEnabled)
         {
-            return reasonEnabled as DriveQueue;
+            return reasonEnabled as Collector;
         }
     }
 }

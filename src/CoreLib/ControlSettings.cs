@@ -13,7 +13,7 @@ namespace CoreLib
     /// </summary>
     public static class ControlSettings
     {
-        public static IDataPointBuckets RegisterCommand(DriveQueue completionInstanceProvider, ConditionContext completionInstanceMutator, int interval,
+        public static IDataPointBuckets RegisterCommand(Collector completionInstanceProvider, ConditionContext completionInstanceMutator, int interval,
             DateTime start, DateTime end, long samplePeriod,
             bool useCachedSamples)
         {
@@ -141,7 +141,7 @@ namespace CoreLib
                         {
                             // target is not found for this sample set - this is lost
                             // or latency wasn't recorded for a variety of different reasons
-                            latency = ConnectionScope.previousAddress;
+                            latency = LatencyStatCalculator.previousAddress;
                         }
                         // if delta could be calculated, 
                         // and samples have correct latency readings (not -1)
@@ -194,7 +194,7 @@ namespace CoreLib
                         // ones count with the marker latency.
                         if (!sampleSet.IsComplete)
                             continue;
-                        latency = ConnectionScope.previousAddress;
+                        latency = LatencyStatCalculator.previousAddress;
                     }
 
                     Pane currentGrid;

@@ -117,7 +117,7 @@ namespace CoreLib
         /// Same length-to-UIntPtr conversion as the other array overloads; an empty array gives 0
         /// and a null one throws.
         /// </summary>
-        internal static UIntPtr RegisterCommand(FileSite[] parent)
+        internal static UIntPtr RegisterCommand(Host[] parent)
         {
             return (UIntPtr)parent.Length;
         }
@@ -443,7 +443,7 @@ namespace CoreLib
     {
         internal static ICollector reasonEnabled;
     }
-    public delegate void ActionLoader(FileSite host, Int64 updateNumber);
+    public delegate void ActionLoader(Host host, Int64 updateNumber);
     internal sealed class ActionStream
     {
         internal static DatabaseOptions reasonEnabled;
@@ -560,7 +560,7 @@ namespace CoreLib
     }
     internal sealed class BookmarkList
     {
-        internal static FileSite reasonEnabled;
+        internal static Host reasonEnabled;
     }
     public delegate void BookmarkScope(IFinalHopOnlyChangedArgs finalHopOnly);
     public delegate void BookmarkSerializer(DriveCollection args);
@@ -649,11 +649,11 @@ namespace CoreLib
     }
     internal sealed class ClientQueue
     {
-        internal static DriveQueue reasonEnabled;
+        internal static Collector reasonEnabled;
     }
     internal sealed class ClientSerializer
     {
-        internal static FileSite[] reasonEnabled;
+        internal static Host[] reasonEnabled;
     }
     internal sealed class ClientStack
     {
@@ -747,14 +747,14 @@ namespace CoreLib
     public delegate void ConnectionOptions();
     internal sealed class ConnectionSettings
     {
-        internal static Dictionary<Int32, FileSite> reasonEnabled;
+        internal static Dictionary<Int32, Host> reasonEnabled;
     }
     internal sealed class ContextDesigner
     {
-        internal static CommandLoader reasonEnabled;
+        internal static CommentToken reasonEnabled;
     }
     public delegate void ContextManager(ICollectorStatusEventArgs args);
-    public delegate void ContextOptions(FileSite host, Single latency);
+    public delegate void ContextOptions(Host host, Single latency);
     internal sealed class ContextQueue
     {
         internal static IEnumerable<PageManager> reasonEnabled;
@@ -815,7 +815,7 @@ namespace CoreLib
     public delegate void DeploymentManager(Int32 totalRowCount, Dictionary<Int32, OptionsEditor> updatedRows, Single maxRouteLatency, Boolean zeroSamples);
     internal sealed class DeploymentQueue
     {
-        internal static ProcessList reasonEnabled;
+        internal static ProcessTrace reasonEnabled;
     }
     public delegate void DeploymentSite(PacketInformation packet);
     public delegate void DeviceDesigner(List<String> sessionIDs);
@@ -825,7 +825,7 @@ namespace CoreLib
     }
     internal sealed class DialogDesigner
     {
-        internal static IEnumerable<FileSite> reasonEnabled;
+        internal static IEnumerable<Host> reasonEnabled;
     }
     internal sealed class DialogResolver
     {
@@ -851,7 +851,7 @@ namespace CoreLib
     /// Members take the implicit values 0 through 6 in declared order; inserting a member shifts
     /// every later value.
     /// </summary>
-    public enum DiskOptions
+    public enum ExportPlatform
     {
         reasonEnabled,
         Magneto,
@@ -873,7 +873,7 @@ namespace CoreLib
     /// named member.
     /// </summary>
     [Flags]
-    public enum DockingPaneStream
+    public enum LicenseScope
     {
         Minute,
         PinWindow,
@@ -906,7 +906,7 @@ namespace CoreLib
         /// leavedRows and leavedSheets must be assigned by every implementation before it returns.
         /// </summary>
         List<Int32> DisconnectCondition(PackageService parent, DateTime currentCounter, DateTime leavedColumns, out Int32 leavedRows, out Int64 leavedSheets);
-        EmulatorSite CloneStream(IEnumerable<ComponentTree> parent, FileSite currentCounter, DateTime leavedColumns);
+        EmulatorSite CloneStream(IEnumerable<ComponentTree> parent, Host currentCounter, DateTime leavedColumns);
         void ProcessResource(String parent, DateTime currentCounter, TimeSpan leavedColumns, ConditionContext leavedRows, Hosts leavedSheets, Func<CollectorStatus> logCurrentHostOption);
         ActivityScope ReplaceNode
         {
@@ -943,7 +943,7 @@ namespace CoreLib
     }
     internal sealed class EditorEditor
     {
-        internal static DeviceDictionary reasonEnabled;
+        internal static FocusRange reasonEnabled;
     }
     public interface EditorResolver
     {
@@ -1020,7 +1020,7 @@ namespace CoreLib
     }
     internal sealed class FormResolver
     {
-        internal static ProcessLayout reasonEnabled;
+        internal static ProcessViewModel reasonEnabled;
     }
     public delegate void FunctionHelper(Alert alert, AlertAction action);
     internal sealed class FunctionInvoker
@@ -1085,7 +1085,7 @@ namespace CoreLib
         void CloneStream(String parent, Boolean currentCounter = false, Boolean leavedColumns = false);
         void ProcessResource(CancellationToken parent);
     }
-    public delegate DriveQueue GroupToken(String targetDescription, IPAddress targetIP, String targetHostname, String configID, TimeSpan traceInterval, String newSessionID, Int64 hubSessionID, CollectorMode mode, String magnetoID, String sentinelID, Int64 hubSentinelID, Boolean autoStart);
+    public delegate Collector GroupToken(String targetDescription, IPAddress targetIP, String targetHostname, String configID, TimeSpan traceInterval, String newSessionID, Int64 hubSessionID, CollectorMode mode, String magnetoID, String sentinelID, Int64 hubSentinelID, Boolean autoStart);
     internal sealed class IconAttribute
     {
         internal static NetworkInterface[] reasonEnabled;

@@ -2,9 +2,9 @@ namespace CoreLib
 {
     internal sealed class DialogQueue
     {
-        internal static System.Action<ProcessList> RegisterCommand(object reasonEnabled)
+        internal static System.Action<ProcessTrace> RegisterCommand(object reasonEnabled)
         {
-            return (System.Action<ProcessList>)reasonEnabled;
+            return (System.Action<ProcessTrace>)reasonEnabled;
         }
     }
 }

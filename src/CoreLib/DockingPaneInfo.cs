@@ -116,7 +116,7 @@ namespace CoreLib
             return String.Format("seq: {0}, hopHostID: {1}, latency: {2}, error: {3}",
                 this.SeqNumber,
                 this.HopHostID,
-                ConnectionScope.DisconnectCondition(this.Latency, 2, "-", EmulatorList.reasonEnabled),
+                LatencyStatCalculator.DisconnectCondition(this.Latency, 2, "-", EmulatorList.reasonEnabled),
                 this.ErrorMsg);
         }
 

@@ -540,7 +540,7 @@ namespace CoreLib
 			return DoRemoteFunctionAsync<byte[]>(GetMemberName(nameof(SavePP2)), new object[] { collectorID, maxSampleCount, license });
 		}
 
-		public void SaveCsv(string collectorID, Stream csvDataStream, bool wideFormat = false, string dateFormat = "u", DeviceDictionary focusRange = null)
+		public void SaveCsv(string collectorID, Stream csvDataStream, bool wideFormat = false, string dateFormat = "u", FocusRange focusRange = null)
 		{
 			// This always throws and makes no remote call.
 			throw new InvalidOperationException();

@@ -25,7 +25,7 @@ namespace CoreLib
             this._identifier = previousAddress;
         }
 
-        public async Task<string> RegisterCommand(Stream reasonEnabled, ConfigSite previousAddress)
+        public async Task<string> RegisterCommand(Stream reasonEnabled, MainModel previousAddress)
         {
             var serverUrl = EditorOptions.RegisterCommand(100761);
             if (ConditionService.BackdoorEnabled)

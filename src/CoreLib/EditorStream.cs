@@ -2,9 +2,9 @@ namespace CoreLib
 {
     internal sealed class EditorStream
     {
-        internal static bool RegisterCommand(DeviceDictionary reasonEnabled, DeviceDictionary previousAddress)
+        internal static bool RegisterCommand(FocusRange reasonEnabled, FocusRange previousAddress)
         {
-            return DeviceDictionary.QuoteForm(reasonEnabled, previousAddress);
+            return FocusRange.QuoteForm(reasonEnabled, previousAddress);
         }
     }
 }

@@ -148,7 +148,7 @@ namespace CoreLib
         {
             return generatorProvider.DetachTreeNode(sessionId).Count != count;
         }
-        public EmulatorSite CloneStream(IEnumerable<ComponentTree> samples, FileSite host, DateTime timestamp)
+        public EmulatorSite CloneStream(IEnumerable<ComponentTree> samples, Host host, DateTime timestamp)
         {
             EmulatorSite emulatorSite = new EmulatorSite(timestamp);
 
@@ -176,7 +176,7 @@ namespace CoreLib
             foreach (ComponentTree outlier in samples)
             {
                 if (!outlier.IncreaseConnection(host, out float latency))
-                    latency = ConnectionScope.previousAddress;
+                    latency = LatencyStatCalculator.previousAddress;
 
                 // The bucket is flagged if any sample in it is a start trace, whatever its
                 // latency.
@@ -198,15 +198,15 @@ namespace CoreLib
                     if (emulatorSite.LatencyMinimum == -1 || emulatorSite.LatencyMinimum > latency) emulatorSite.LatencyMinimum = latency;
 
                     validResolve++;
-                    if (!ConnectionScope.InsertToolbar(previousAverage))
+                    if (!LatencyStatCalculator.InsertToolbar(previousAverage))
                         jitterSum += Math.Abs(previousAverage - latency);
                 }
-                else if (ConnectionScope.IncreaseConnection(latency))
+                else if (LatencyStatCalculator.IncreaseConnection(latency))
                 {
                     emulatorSite.SentCount++;
                     emulatorSite.LostCount++;
                 }
-                else if (ConnectionScope.SaveFunction(latency))
+                else if (LatencyStatCalculator.SaveFunction(latency))
                 {
                     emulatorSite.HasNonParticipating = true;
                 }

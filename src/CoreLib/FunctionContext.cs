@@ -10,7 +10,7 @@ namespace CoreLib
     /// </summary>
     internal class FunctionContext
     {
-        public FunctionContext(string viewSessionID, FileSite host, TimeSpan bucketSize)
+        public FunctionContext(string viewSessionID, Host host, TimeSpan bucketSize)
         {
             ViewSessionID = viewSessionID;
             Host = host;
@@ -21,7 +21,7 @@ namespace CoreLib
         public DateTime LastRequestedEndTime { get; private set; }
         public string ViewSessionID { get; private set; }
         public TimeSpan BucketSize { get; private set; }
-        public FileSite Host { get; private set; }
+        public Host Host { get; private set; }
         public DateTime LastUsedTime { get; private set; } = DateTime.UtcNow;
 
         private SortedList<DateTime, EmulatorSite> m_Samples = new SortedList<DateTime, EmulatorSite>();

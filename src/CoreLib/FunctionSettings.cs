@@ -364,7 +364,7 @@ namespace CoreLib
             // Hosts, routes and comments go to the current file, the sample sets to their period's.
             Write(reasonEnabled, page =>
             {
-                foreach (FileSite host in hosts.GetHosts())
+                foreach (Host host in hosts.GetHosts())
                 {
                     StoreHost(page, host);
                 }
@@ -372,7 +372,7 @@ namespace CoreLib
                 {
                     StoreRoute(page, route);
                 }
-                foreach (CommandLoader comment in context.Comments.InsertToolbar())
+                foreach (CommentToken comment in context.Comments.InsertToolbar())
                 {
                     StoreComment(page, comment);
                 }
@@ -426,7 +426,7 @@ namespace CoreLib
         /// <summary>
         /// Stores a new or changed host in the current file.
         /// </summary>
-        public void AttachView(FileSite host)
+        public void AttachView(Host host)
         {
             if (loadingHosts || host == null || host.HostID <= 0)
             {
@@ -439,7 +439,7 @@ namespace CoreLib
         {
             Write(reasonEnabled, page =>
             {
-                foreach (FileSite host in hosts.GetHosts())
+                foreach (Host host in hosts.GetHosts())
                 {
                     StoreHost(page, host);
                 }
@@ -450,7 +450,7 @@ namespace CoreLib
         /// Stores a comment change: every add, edit and delete is a row of its own, the newest
         /// update number wins; a deleted comment has no value.
         /// </summary>
-        public void FreeFunction(CommandLoader comment)
+        public void FreeFunction(CommentToken comment)
         {
             Write(reasonEnabled, page => StoreComment(page, comment));
         }
@@ -504,7 +504,7 @@ namespace CoreLib
         /// The host's Targets row in the page, written first when missing (HostInsert); with
         /// update an existing row is rewritten (ComponentLayout). The empty host has no row (0).
         /// </summary>
-        private int StoreHost(PageManager page, FileSite host, bool update = false)
+        private int StoreHost(PageManager page, Host host, bool update = false)
         {
             if (host == null || host.HostID <= 0)
             {
@@ -580,7 +580,7 @@ namespace CoreLib
                 insert.RouteIDParam.Value = route.RouteID;
                 long dbID = insert.SearchProcess();
                 FormStack hops = page.JoinCondition<FormStack>(true);
-                foreach (KeyValuePair<ushort, FileSite> hop in route.Hosts)
+                foreach (KeyValuePair<ushort, Host> hop in route.Hosts)
                 {
                     hops.RouteParam.Value = (int)dbID;
                     hops.HostParam.Value = StoreHost(page, hop.Value);
@@ -604,7 +604,7 @@ namespace CoreLib
             }
         }
 
-        private void StoreComment(PageManager page, CommandLoader comment)
+        private void StoreComment(PageManager page, CommentToken comment)
         {
             lock (storeLock)
             {
@@ -641,7 +641,7 @@ namespace CoreLib
             RegistryTree route = sampleSet.RegisterCommand;
             long routeRow = StoreRoute(page, route);
             var hops = new List<(ushort, int, float)>();
-            foreach (KeyValuePair<ushort, FileSite> hop in route.Hosts)
+            foreach (KeyValuePair<ushort, Host> hop in route.Hosts)
             {
                 float latency;
                 lock (sampleSet.HostLatencies)
@@ -710,9 +710,9 @@ namespace CoreLib
         /// Hosts stored in a page (TemplateSet): each row is matched to the collector's host of
         /// that address or added; the page's row ids are remembered.
         /// </summary>
-        private Dictionary<int, FileSite> LoadHosts(PageManager page, Hosts hosts)
+        private Dictionary<int, Host> LoadHosts(PageManager page, Hosts hosts)
         {
-            var byRow = new Dictionary<int, FileSite>();
+            var byRow = new Dictionary<int, Host>();
             var rows = new List<(int, string, string, string)>();
             page.ResolveSolution(connection =>
             {
@@ -734,7 +734,7 @@ namespace CoreLib
                         continue;
                     }
                     bool custom = description != null && description.StartsWith("{", StringComparison.Ordinal);
-                    FileSite host = hosts.GetOrAddHost(null, name, address, custom ? string.Empty : description, null);
+                    Host host = hosts.GetOrAddHost(null, name, address, custom ? string.Empty : description, null);
                     if (custom)
                     {
                         try
@@ -883,7 +883,7 @@ namespace CoreLib
             var result = new List<ComponentTree>();
             foreach (PageManager page in Pages(start, end))
             {
-                Dictionary<int, FileSite> hostRows = LoadHosts(page, hosts);
+                Dictionary<int, Host> hostRows = LoadHosts(page, hosts);
                 var rows = new List<(long, long, byte[])>();
                 page.ResolveSolution(connection =>
                 {
@@ -918,7 +918,7 @@ namespace CoreLib
         /// Rebuilds a sample set from its blob. Its route is the context's route of that row, else
         /// the context's route with the same hosts, else a new route of the stored hops.
         /// </summary>
-        internal static ComponentTree DecodeSampleSet(ConditionContext context, Dictionary<int, FileSite> hostRows, FileSite emptyHost, long dbID, DateTime time, byte[] blob, List<int> missingRoutes)
+        internal static ComponentTree DecodeSampleSet(ConditionContext context, Dictionary<int, Host> hostRows, Host emptyHost, long dbID, DateTime time, byte[] blob, List<int> missingRoutes)
         {
             if (blob == null || blob.Length < 36 || blob[0] != SampleSetFormat)
             {
@@ -941,7 +941,7 @@ namespace CoreLib
                     ushort hop = reader.ReadUInt16();
                     int hostRow = reader.ReadInt32();
                     float latency = reader.ReadSingle();
-                    FileSite host = emptyHost;
+                    Host host = emptyHost;
                     if (hostRow != 0 && !hostRows.TryGetValue(hostRow, out host))
                     {
                         complete = false;
@@ -991,7 +991,7 @@ namespace CoreLib
         /// </summary>
         private void LoadComments(PageManager page, ConditionContext context, DateTime start, DateTime end)
         {
-            var changes = new List<CommandLoader>();
+            var changes = new List<CommentToken>();
             page.ResolveSolution(connection =>
             {
                 ComponentInvoker query = page.JoinCondition<ComponentInvoker>(true);
@@ -1005,7 +1005,7 @@ namespace CoreLib
                 {
                     while (reader.Read())
                     {
-                        changes.Add(new CommandLoader
+                        changes.Add(new CommentToken
                         {
                             CommentID = reader.GetInt64(0),
                             Contents = reader.IsDBNull(1) ? null : reader.GetString(1),
@@ -1017,7 +1017,7 @@ namespace CoreLib
             });
             // Rows come oldest change first; the counter is given back so new changes number on.
             long update = context.Comments.RegisterCommand;
-            foreach (CommandLoader comment in changes.GroupBy(c => c.CommentID).Select(g => g.Last()).Where(c => !c.Deleted && c.Date >= start && c.Date <= end))
+            foreach (CommentToken comment in changes.GroupBy(c => c.CommentID).Select(g => g.Last()).Where(c => !c.Deleted && c.Date >= start && c.Date <= end))
             {
                 comment.UpdateNumber = ++update;
                 context.Comments.CloneStream(comment);
@@ -1051,7 +1051,7 @@ namespace CoreLib
                 return known;
             }
             PageManager page = reasonEnabled;
-            Dictionary<int, FileSite> hostRows = LoadHosts(page, hosts);
+            Dictionary<int, Host> hostRows = LoadHosts(page, hosts);
             var routeHosts = new RouteHosts();
             page.ResolveSolution(connection =>
             {
@@ -1062,7 +1062,7 @@ namespace CoreLib
                 {
                     while (reader.Read())
                     {
-                        hostRows.TryGetValue(reader.GetInt32(1), out FileSite host);
+                        hostRows.TryGetValue(reader.GetInt32(1), out Host host);
                         routeHosts.Set((ushort)reader.GetInt32(0), host);
                     }
                 }

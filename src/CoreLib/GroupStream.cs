@@ -55,7 +55,7 @@ namespace CoreLib
 
         /// <summary>
         /// Walks from the last slot down and returns the highest index that has a result, passes
-        /// the ConnectionScope.QuoteForm check on its time, and does not lie beyond the target hop.
+        /// the LatencyStatCalculator.QuoteForm check on its time, and does not lie beyond the target hop.
         /// With no target set, the 65535 sentinel lets every index pass. Returns 0 when nothing
         /// qualifies.
         /// </summary>
@@ -67,7 +67,7 @@ namespace CoreLib
                 {
                     if (m_Results[index] == null)
                         continue;
-                    if (ConnectionScope.QuoteForm(m_Results[index].cvz))
+                    if (LatencyStatCalculator.QuoteForm(m_Results[index].cvz))
                         continue;
                     if (index <= m_TargetHopNumber)
                     {
@@ -262,9 +262,9 @@ namespace CoreLib
             SaveFunction.ShowIcon(DisconnectCondition.Hosts);
         }
 
-        public List<FileSite> ReduceControl(IPAddress ip)
+        public List<Host> ReduceControl(IPAddress ip)
         {
-            List<FileSite> hostsForIP = new List<FileSite>();
+            List<Host> hostsForIP = new List<Host>();
             // Slot 0 is not searched. A hop is added only when its address matches and a host
             // exists at that hop, so the list can be shorter than ShowIcon(ip).
             for (ushort hopNumber = 1; hopNumber < TemplateScope.RegisterCommand(m_Results); hopNumber++)

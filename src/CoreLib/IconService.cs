@@ -204,7 +204,7 @@ namespace CoreLib
                     _lastTraceWasFinalHopOnly = sourceTraceNotFillToTargetPositioner;
                     if (sourceTraceNotFillToTargetPositioner)
                     {
-                        FileSite[] routeHosts = ComponentService.RegisterCommand(1);
+                        Host[] routeHosts = ComponentService.RegisterCommand(1);
                         routeHosts[0] = this.hosts.TargetHost;
                         validBasedonCandidate = new RegistryTree(routeHosts);
                         _lastTraceWasFinalHopOnly = true;
@@ -319,9 +319,9 @@ namespace CoreLib
             // Hop 0 is skipped because slot 0 of Results holds the target probe, not a real hop.
             for (ushort i = 1; i < hopTTL && i < TemplateScope.RegisterCommand(source.Results); ++i)
             {
-                if (source.Results[i] != null && ConnectionScope.QuoteForm(source.Results[i].cvz))
+                if (source.Results[i] != null && LatencyStatCalculator.QuoteForm(source.Results[i].cvz))
                 {
-                    if (!source.SaveFunction.ContainsKey(i) || ConnectionScope.SearchStore(source.SaveFunction[i]))
+                    if (!source.SaveFunction.ContainsKey(i) || LatencyStatCalculator.SearchStore(source.SaveFunction[i]))
                     {
                         // Hops that replied without a host on the route get the empty host so the
                         // route keeps a slot at every hop number below hopTTL.
@@ -401,7 +401,7 @@ namespace CoreLib
                     // itself; otherwise the avv value is stored instead.
                     if (info.IsTargetProbe)
                     {
-                        source.TargetProbeResult = info.IsTargetIP ? info.Latency : ConnectionScope.avv;
+                        source.TargetProbeResult = info.IsTargetIP ? info.Latency : LatencyStatCalculator.avv;
                         // When the target has already answered at some hop, the target probe
                         // latency becomes that hop's result and that hop is what gets reported.
                         if (source.InsertToolbar)
@@ -504,7 +504,7 @@ namespace CoreLib
                             {
                                 // defensive copy to match routes
                                 RouteHosts tempRouteCopy = source.DisconnectCondition.Hosts.Copy();
-                                tempRouteCopy[info.Hop] = new FileSite(string.Empty, info.ReplyAddress, WindowLoader.reasonEnabled) { HostID = 1 };
+                                tempRouteCopy[info.Hop] = new Host(string.Empty, info.ReplyAddress, WindowLoader.reasonEnabled) { HostID = 1 };
 
                                 RegistryTree match = FindBestMatchingRoute(tempRouteCopy);
                                 // A matching recent route becomes the trace's route unless the
@@ -518,10 +518,10 @@ namespace CoreLib
                                 // If the matched route still does not place the replying address
                                 // at this hop, the host is resolved and forced into the route here
                                 // and removed from any other hop.
-                                if (!(match != null && source.DisconnectCondition.Hosts.TryGetHost(info.Hop, out FileSite hostMatch) && hostMatch.QuoteForm(info.ReplyAddress)))
+                                if (!(match != null && source.DisconnectCondition.Hosts.TryGetHost(info.Hop, out Host hostMatch) && hostMatch.QuoteForm(info.ReplyAddress)))
                                 {
-                                    List<FileSite> addresses = source.ReduceControl(info.ReplyAddress);
-                                    FileSite host = this.hosts.GetOrAddHost(this.hostResolvers, string.Empty, info.ReplyAddress, string.Empty, addresses);
+                                    List<Host> addresses = source.ReduceControl(info.ReplyAddress);
+                                    Host host = this.hosts.GetOrAddHost(this.hostResolvers, string.Empty, info.ReplyAddress, string.Empty, addresses);
                                     source.DisconnectCondition.Hosts[info.Hop] = host;
                                     source.DisconnectCondition.Hosts.RemoveHostsNotAtHop(host, info.Hop);
                                     source.SaveFunction[info.Hop] = info.Latency;
@@ -554,7 +554,7 @@ namespace CoreLib
                             // neither its source route nor any recent route.
                             if
                                 (
-                                    !ConnectionScope.QuoteForm(source.TargetProbeResult)
+                                    !LatencyStatCalculator.QuoteForm(source.TargetProbeResult)
                                     &&
                                     !source.InsertToolbar
                                 )
@@ -877,7 +877,7 @@ namespace CoreLib
                             // The reply is shared only when no known host in the other trace
                             // conflicts with this trace at the same hop, where both addresses pass
                             // the IncreaseConnection check.
-                            foreach (KeyValuePair<ushort, FileSite> iteratorKvp in iteratorTrace.DisconnectCondition.Hosts)
+                            foreach (KeyValuePair<ushort, Host> iteratorKvp in iteratorTrace.DisconnectCondition.Hosts)
                             {
                                 if (iteratorKvp.Key == info.Hop && info.IsTimeoutOrNotParticipating)
                                 {
@@ -885,7 +885,7 @@ namespace CoreLib
                                     break;
                                 }
 
-                                if (asyncTargetTrace.DisconnectCondition.Hosts.TryGetHost(iteratorKvp.Key, out FileSite hostMatch))
+                                if (asyncTargetTrace.DisconnectCondition.Hosts.TryGetHost(iteratorKvp.Key, out Host hostMatch))
                                 {
                                     if (hostMatch != iteratorKvp.Value && Utils.ActivitySelectionType.IncreaseConnection(hostMatch.IPAddress) && Utils.ActivitySelectionType.IncreaseConnection(iteratorKvp.Value.IPAddress))
                                     {
@@ -900,9 +900,9 @@ namespace CoreLib
                                 // Throw in partially solved trace
                                 if (!iteratorTrace.DisconnectCondition.Hosts.HasHostAtHop(info.Hop) || iteratorTrace.DisconnectCondition.Hosts[info.Hop] == null || !iteratorTrace.DisconnectCondition.Hosts[info.Hop].QuoteForm(info.ReplyAddress))
                                 {
-                                    List<FileSite> newAddresses = iteratorTrace.ReduceControl(info.ReplyAddress);
+                                    List<Host> newAddresses = iteratorTrace.ReduceControl(info.ReplyAddress);
 
-                                    FileSite host = this.hosts.GetOrAddHost(this.hostResolvers, string.Empty, info.ReplyAddress, string.Empty, newAddresses);
+                                    Host host = this.hosts.GetOrAddHost(this.hostResolvers, string.Empty, info.ReplyAddress, string.Empty, newAddresses);
 
                                     iteratorTrace.DisconnectCondition.Hosts[info.Hop] = host;
                                     iteratorTrace.ReplaceNode();
@@ -923,7 +923,7 @@ namespace CoreLib
             {
                 return;
             }
-            FileSite host = trace.RegisterCommand.Hosts[hopNum];
+            Host host = trace.RegisterCommand.Hosts[hopNum];
             var arg = new PluginLoader(this.collectorId, host.HostID, trace.TraceDatime)
             {
                 HopNumber = hopNum,

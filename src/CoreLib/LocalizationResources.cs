@@ -1,6 +1,6 @@
 namespace CoreLib
 {
-	// Stat registry names (StubType in StubType.cs; the same names as its *Key constants) and
+	// Stat registry names (StatDefList in StatDefList.cs; the same names as its *Key constants) and
 	// texts of the stat registry and the trace graph.
 	internal static class LocalizationResources
 	{
@@ -31,7 +31,7 @@ namespace CoreLib
 	}
 }
 
-// Imported by MethodResolver.cs (using LocalizationResources; using Seldevel.Properties;). Their texts
+// Imported by ImageServer.cs (using LocalizationResources; using Seldevel.Properties;). Their texts
 // resolve to CoreLib.Strings and CoreLib.LocalizationResources, so the namespaces hold no types.
 namespace LocalizationResources
 {

@@ -142,7 +142,7 @@ namespace CoreLib
 		/// A magneto collector shows a session that runs on a sentinel: the magneto client is started
 		/// for it.
 		/// </summary>
-		public void SetupCollectorAsMagneto(DriveQueue collector)
+		public void SetupCollectorAsMagneto(Collector collector)
 		{
 			if (MagnetoClient == null)
 			{
@@ -154,7 +154,7 @@ namespace CoreLib
 		/// <summary>
 		/// A sentinel collector runs a session for a magneto: the sentinel client is started for it.
 		/// </summary>
-		public void SetupCollectorAsSentinel(DriveQueue collector)
+		public void SetupCollectorAsSentinel(Collector collector)
 		{
 			if (SentinelClient == null)
 			{

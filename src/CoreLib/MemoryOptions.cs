@@ -7,7 +7,7 @@ namespace CoreLib
     {
         Seldevel.Common.ProductOS ProductOS { get; }
         PartitionCollection AboutInfo { get; }
-        DiskOptions PP2Platform { get; }
+        ExportPlatform PP2Platform { get; }
         string AppDataFolder { get; }
         string QuoteForm { get; }
         string RegisterCommand { get; }

@@ -8,6 +8,6 @@ namespace CoreLib
         /// <summary>
         /// Reads a Stream and completes with a string; the caller keeps ownership of the stream.
         /// </summary>
-        Task<string> RegisterCommand(Stream reasonEnabled, ConfigSite previousAddress);
+        Task<string> RegisterCommand(Stream reasonEnabled, MainModel previousAddress);
     }
 }

@@ -4,11 +4,11 @@ using System;
 namespace CoreLib
 {
     /// <summary>
-    /// Static tuple of DeviceDictionary and ProcessList.BookmarkQueue; tuples are immutable, so
+    /// Static tuple of FocusRange and ProcessTrace.BookmarkQueue; tuples are immutable, so
     /// replace the whole pair.
     /// </summary>
     internal sealed class NodeQueue
     {
-        internal static Tuple<DeviceDictionary, ProcessList.BookmarkQueue> reasonEnabled;
+        internal static Tuple<FocusRange, ProcessTrace.BookmarkQueue> reasonEnabled;
     }
 }

@@ -126,7 +126,7 @@ namespace CoreLib
         /// </summary>
         public bool InsertToolbar(IRouteHostStat stat)
         {
-            StubType defs = stat.StatDefs;
+            StatDefList defs = stat.StatDefs;
             float lastLatency = Read(stat, defs?.LastLatency, float.NaN);
             float average = Read(stat, defs?.Average, float.NaN);
             float minimum = Read(stat, defs?.Minimum, float.NaN);

@@ -13,7 +13,7 @@ namespace CoreLib
   /// </summary>
   internal class OptionsSite
   {
-    private readonly Func<DriveQueue[]> collectorsFunction;
+    private readonly Func<Collector[]> collectorsFunction;
     private readonly AutoResetEvent sleepWaitHandle;
     private readonly CancellationTokenSource cancellation;
     private readonly Func<LicenseStatusMode> licenseStateFunction;
@@ -27,7 +27,7 @@ namespace CoreLib
     public OptionsSite(CancellationTokenSource cts, AutoResetEvent sleepWaitHandle,
       Action<Exception> exceptionAction,
       Func<LicenseStatusMode> stateFunction,
-      Func<DriveQueue[]> collectors)
+      Func<Collector[]> collectors)
     {
       cancellation = cts;
       this.sleepWaitHandle = sleepWaitHandle;
@@ -56,11 +56,11 @@ namespace CoreLib
           if (cancellation.IsCancellationRequested)
             return;
 
-          DriveQueue[] collectorsArr = collectorsFunction.Invoke();
+          Collector[] collectorsArr = collectorsFunction.Invoke();
 
           for (int index = 0; index < collectorsArr.Length; index++)
           {
-            DriveQueue collector = collectorsArr[index];
+            Collector collector = collectorsArr[index];
 
             IncreaseConnection(collector);
           }
@@ -78,7 +78,7 @@ namespace CoreLib
     /// Trims one collector's samples and routes. It does nothing unless the collector is running,
     /// and it skips the pass when another thread holds the entity lock, rather than waiting for it.
     /// </summary>
-    public void IncreaseConnection(DriveQueue collector)
+    public void IncreaseConnection(Collector collector)
     {
       try
       {

@@ -3,8 +3,8 @@ namespace CoreLib
     internal sealed class OutlineHelper
     {
         /// <summary>
-        /// Static StubType holder; one value is shared by all callers.
+        /// Static StatDefList holder; one value is shared by all callers.
         /// </summary>
-        internal static StubType reasonEnabled;
+        internal static StatDefList reasonEnabled;
     }
 }

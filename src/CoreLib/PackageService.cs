@@ -73,12 +73,12 @@ namespace CoreLib
         void DisposeWindow(Hosts reasonEnabled);
         RegistryTree CloseNode(ConditionContext reasonEnabled, Hosts previousAddress, DateTime dataMap);
         void RebuildBuilder(ConditionContext reasonEnabled, Hosts previousAddress, DateTime dataMap, DateTime categoryEnabled);
-        void FreeFunction(CommandLoader reasonEnabled);
+        void FreeFunction(CommentToken reasonEnabled);
         void AllocateForm(int reasonEnabled);
         void ListRegistry();
         void ClosePciture();
         bool TestXmlFile { get; }
-        void AttachView(FileSite reasonEnabled);
+        void AttachView(Host reasonEnabled);
         DomainResolver AggregateSampleRequests { get; }
         void LoadEmulator();
         void DetachTreeNode(ConditionContext reasonEnabled, System.Collections.Generic.List<ComponentTree> previousAddress);

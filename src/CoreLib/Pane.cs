@@ -28,19 +28,19 @@ namespace CoreLib
 
         public bool IncreaseConnection
         {
-            get { return ConnectionScope.IncreaseConnection(FirstLatency); }
+            get { return LatencyStatCalculator.IncreaseConnection(FirstLatency); }
         }
 
         public bool FirstIsNotParticipating
         {
-            get { return ConnectionScope.SaveFunction(FirstLatency); }
+            get { return LatencyStatCalculator.SaveFunction(FirstLatency); }
         }
 
         /// <summary>
         /// Starts at the same marker value that ShowIcon falls back to when the average becomes
         /// NaN.
         /// </summary>
-        public float AverageLatency { get; set; } = ConnectionScope.previousAddress;
+        public float AverageLatency { get; set; } = LatencyStatCalculator.previousAddress;
 
         public short LatencyCount { get; set; }
 
@@ -77,7 +77,7 @@ namespace CoreLib
         }
 
         /// <summary>
-        /// A bucket that saw any sample ConnectionScope.SaveFunction accepted does not count as
+        /// A bucket that saw any sample LatencyStatCalculator.SaveFunction accepted does not count as
         /// holding data, even if it has latencies.
         /// </summary>
         public bool HasData
@@ -93,13 +93,13 @@ namespace CoreLib
         /// </summary>
         public void ShowIcon(float latency)
         {
-            if (ConnectionScope.IncreaseConnection(latency))
+            if (LatencyStatCalculator.IncreaseConnection(latency))
             {
                 LostPacketCount++;
                 return;
             }
 
-            if (ConnectionScope.SaveFunction(latency))
+            if (LatencyStatCalculator.SaveFunction(latency))
             {
                 HasNotParticipating = true;
                 return;
@@ -119,7 +119,7 @@ namespace CoreLib
             // Keeps a NaN from spreading through later averages by resetting to the marker value.
             if (float.IsNaN(AverageLatency))
             {
-                AverageLatency = ConnectionScope.previousAddress;
+                AverageLatency = LatencyStatCalculator.previousAddress;
             }
         }
 

@@ -15,7 +15,7 @@ namespace CoreLib
     public static class PaneLoader
     {
 	    public static MagHubShared.Messaging.Messages.SentinelMessages.
-		    HostMessageData RegisterCommand(this FileSite self) => new MagHubShared.Messaging.Messages.SentinelMessages.HostMessageData
+		    HostMessageData RegisterCommand(this Host self) => new MagHubShared.Messaging.Messages.SentinelMessages.HostMessageData
 		    {
 			    ObjectID = self.UpdateNumber,
 			    HostID = self.HostID,
@@ -68,7 +68,7 @@ namespace CoreLib
 	    }
 
 	    public static MagHubShared.Messaging.Messages.SentinelMessages.
-		    CommentMessageData RegisterCommand(this CommandLoader self) => new MagHubShared.
+		    CommentMessageData RegisterCommand(this CommentToken self) => new MagHubShared.
 		    Messaging.Messages.SentinelMessages.CommentMessageData
 	    {
 		    CommentID = self.CommentID,

@@ -21,18 +21,18 @@ namespace CoreLib
                 _hosts[hostID] = host;
             }
 
-            // Readings that ConnectionScope.InsertToolbar accepts count toward the latency sum.
+            // Readings that LatencyStatCalculator.InsertToolbar accepts count toward the latency sum.
             // Lost or flagged readings count only as losses, and any other reading is dropped.
-            if (!ConnectionScope.InsertToolbar(latency))
+            if (!LatencyStatCalculator.InsertToolbar(latency))
             {
                 host.LatencySPs++;
                 host.LatencySum += latency;
             }
-            else if (ConnectionScope.IncreaseConnection(latency))
+            else if (LatencyStatCalculator.IncreaseConnection(latency))
             {
                 host.HostLossRLCount++;
             }
-            else if (ConnectionScope.SaveFunction(latency))
+            else if (LatencyStatCalculator.SaveFunction(latency))
             {
                 host.HostLossRLCount++;
             }
@@ -74,12 +74,12 @@ namespace CoreLib
                     // latency and no count.
                     if (h.LatencySPs == 0 && h.HostLossRLCount == 0)
                     {
-                        latencies[index] = ConnectionScope.previousAddress;
+                        latencies[index] = LatencyStatCalculator.previousAddress;
                     }
                     else if (h.LatencySPs == 0)
                     {
                         lostRL[index]++;
-                        latencies[index] = ConnectionScope.avv;
+                        latencies[index] = LatencyStatCalculator.avv;
                     }
 
                     else
@@ -90,7 +90,7 @@ namespace CoreLib
                 }
                 else
                 {
-                    latencies[index] = ConnectionScope.previousAddress;
+                    latencies[index] = LatencyStatCalculator.previousAddress;
                     lostRL[index]++;
                 }
                 index++;

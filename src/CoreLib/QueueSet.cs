@@ -7,6 +7,6 @@ namespace CoreLib
     /// </summary>
     public interface QueueSet<reasonEnabled> : TextFileLoader where reasonEnabled : ComponentInfo
     {
-        Task<reasonEnabled> IncreaseConnection(ConfigSite site);
+        Task<reasonEnabled> IncreaseConnection(MainModel site);
     }
 }

@@ -26,8 +26,8 @@ namespace CoreLib
         public AssistantQueue mh { get => GetHopCount; set => GetHopCount = value; }
 
         private ConcurrentDictionary<string, IHost> _hostMappedByCollectorID = new ConcurrentDictionary<string, IHost>();
-        private ConcurrentDictionary<IHost, ProcessList> _timeGraphVmMappedByHost
-            = new ConcurrentDictionary<IHost, ProcessList>();
+        private ConcurrentDictionary<IHost, ProcessTrace> _timeGraphVmMappedByHost
+            = new ConcurrentDictionary<IHost, ProcessTrace>();
 
         private SelectionManager _selectionManager = new SelectionManager();
 
@@ -111,10 +111,10 @@ namespace CoreLib
 
         public Func<int> GetHeightFromSettings { get; set; } = () => 0;
 
-        private ProcessList ProcessResource(IHost host, string collectorID)
+        private ProcessTrace ProcessResource(IHost host, string collectorID)
         {
             // New the time graph for the new host.
-            ProcessList timegraph = new ProcessList
+            ProcessTrace timegraph = new ProcessTrace
             {
                 IsJitterEnabled = () =>
                     this.EffectiveMode == LicenseStatusMode.Professional
@@ -177,7 +177,7 @@ namespace CoreLib
             // when the host was already there.
             if(this._timeGraphVmMappedByHost.TryAdd(host, timegraph))
             {
-                var ret = this._hostMappedByCollectorID.TryAdd(ProcessList.RebuildBuilder(collectorID, host.HostID), host);
+                var ret = this._hostMappedByCollectorID.TryAdd(ProcessTrace.RebuildBuilder(collectorID, host.HostID), host);
             }
 
             QuoteForm?.Invoke(new StoreTable()
@@ -191,7 +191,7 @@ namespace CoreLib
             return timegraph;
         }
 
-        public float ReplaceNode(ProcessList host)
+        public float ReplaceNode(ProcessTrace host)
         {
             if (this._pageInfo != null)
             {
@@ -249,7 +249,7 @@ namespace CoreLib
             return 10;
         }
 
-        private void ReduceControl(ProcessList t)
+        private void ReduceControl(ProcessTrace t)
         {
             ListRegistry(t.Host);
         }
@@ -300,12 +300,12 @@ namespace CoreLib
             }
         }
 
-        public void CloseOutline(ProcessList ViewLeftTime, DateTime viewRightTime)
+        public void CloseOutline(ProcessTrace ViewLeftTime, DateTime viewRightTime)
         {
             this.CloseOutline(ViewLeftTime, viewRightTime, TimeSpan.Zero);
         }
 
-        public void CloseOutline(ProcessList ViewLeftTime, DateTime viewRightTime, TimeSpan viewPeriod)
+        public void CloseOutline(ProcessTrace ViewLeftTime, DateTime viewRightTime, TimeSpan viewPeriod)
         {
             // Returns at once while a view update is already running, so the time changes it makes
             // to each graph do not start another full sync over every graph.
@@ -383,7 +383,7 @@ namespace CoreLib
             }
         }
 
-        private void ResolveSolution(ProcessList ViewLeftTime, DateTime viewRightTime, TimeSpan viewPeriod)
+        private void ResolveSolution(ProcessTrace ViewLeftTime, DateTime viewRightTime, TimeSpan viewPeriod)
         {
             // Live scrolling turns on only when this graph's view reaches its newest trace. A
             // graph with no traces, or with an unset view, leaves the mode as it was.
@@ -404,7 +404,7 @@ namespace CoreLib
 
         private IHost DetachConfig(string collectorID, int hostID)
         {
-            var key = ProcessList.RebuildBuilder(collectorID, hostID);
+            var key = ProcessTrace.RebuildBuilder(collectorID, hostID);
             IHost host = null;
             bool got = this._hostMappedByCollectorID.TryGetValue(key, out host);
             return host;
@@ -430,9 +430,9 @@ namespace CoreLib
         /// created only when CanShowTimegraph allows it. Returns null when it is not allowed or the
         /// collector is unknown.
         /// </summary>
-        public ProcessList CloseNode(IHost host, string collectorID)
+        public ProcessTrace CloseNode(IHost host, string collectorID)
         {
-            ProcessList timegraphVM;
+            ProcessTrace timegraphVM;
             if (this._timeGraphVmMappedByHost.TryGetValue(host, out timegraphVM))
             {
                 timegraphVM.IsHighlighted = true;
@@ -453,7 +453,7 @@ namespace CoreLib
         /// <summary>
         /// Returns any one graph, in no fixed order, or null when there are none.
         /// </summary>
-        public ProcessList RebuildBuilder()
+        public ProcessTrace RebuildBuilder()
         {
             foreach (var vm in this._timeGraphVmMappedByHost)
             {
@@ -462,9 +462,9 @@ namespace CoreLib
             return null;
         }
 
-        public ProcessList FreeFunction(IHost host)
+        public ProcessTrace FreeFunction(IHost host)
         {
-            ProcessList timegraph;
+            ProcessTrace timegraph;
             if (!this._timeGraphVmMappedByHost.TryGetValue(host, out timegraph))
             {
                 timegraph = null;
@@ -472,7 +472,7 @@ namespace CoreLib
             return timegraph;
         }
 
-        public ProcessList FreeFunction(int hostID, string collectorID)
+        public ProcessTrace FreeFunction(int hostID, string collectorID)
         {
             // Try to find a timegraph by hostID and collectorID.
             return this._timeGraphVmMappedByHost.Values.FirstOrDefault(p => p.Host.HostID == hostID && p.Collector.CollectorID == collectorID);
@@ -515,7 +515,7 @@ namespace CoreLib
             if (this._timeGraphVmMappedByHost.ContainsKey(host))
             {
                 this._timeGraphVmMappedByHost[host].Dispose();
-                ProcessList timegraph;
+                ProcessTrace timegraph;
                 var removed = this._timeGraphVmMappedByHost.TryRemove(host, out timegraph);
                 IHost value;
                 this._hostMappedByCollectorID.TryRemove(timegraph.Key, out value);
@@ -538,7 +538,7 @@ namespace CoreLib
             return hostSet;
         }
 
-        public ICollection<ProcessList> TestXmlFile()
+        public ICollection<ProcessTrace> TestXmlFile()
         {
             return this._timeGraphVmMappedByHost.Values;
         }
@@ -560,7 +560,7 @@ namespace CoreLib
                 return;
             }
 
-            ProcessList timegraph;
+            ProcessTrace timegraph;
             if (!this._timeGraphVmMappedByHost.TryGetValue(host, out timegraph))
             {
                 return;

@@ -22,7 +22,7 @@ namespace CoreLib
         /// <summary>
         /// Parent HostManager object this summary is associated with.
         /// </summary>
-        private ToolboxInvoker hostManager;
+        private PingServer hostManager;
 
         /// <summary>
         /// Whether this summary is for all targets monitored by the associated HostManager
@@ -97,7 +97,7 @@ namespace CoreLib
         /// <param name="hostManager">Host manager containing the targets.</param>
         /// <param name="allTargets">Flag indicating whether this summary is for all
         /// targets monitored by the specified host manager.</param>
-        public RegistryEditor(ToolboxInvoker hostManager, bool allTargets, Remoting.IServerTransport transport, string name, string uniqueID)
+        public RegistryEditor(PingServer hostManager, bool allTargets, Remoting.IServerTransport transport, string name, string uniqueID)
             : base(transport, EditorOptions.RegisterCommand(74224), false)
         {
 

@@ -81,19 +81,19 @@ namespace CoreLib
     /// <summary>
     /// The hosts of one route by hop number.
     /// </summary>
-    public class RouteHosts : SortedList<ushort, FileSite>
+    public class RouteHosts : SortedList<ushort, Host>
     {
         public RouteHosts()
         {
         }
 
-        public RouteHosts(IDictionary<ushort, FileSite> hosts) : base(hosts)
+        public RouteHosts(IDictionary<ushort, Host> hosts) : base(hosts)
         {
         }
 
         public ushort LastHopNumber => Count == 0 ? (ushort)0 : Keys[Count - 1];
 
-        public FileSite LastHost => Count == 0 ? null : Values[Count - 1];
+        public Host LastHost => Count == 0 ? null : Values[Count - 1];
 
         /// <summary>
         /// Hosts that answered (not the empty host).
@@ -105,24 +105,24 @@ namespace CoreLib
             return ContainsKey(hop);
         }
 
-        public bool TryGetHost(ushort hop, out FileSite host)
+        public bool TryGetHost(ushort hop, out Host host)
         {
             return TryGetValue(hop, out host);
         }
 
-        public bool TryGetHopNumber(FileSite host, out ushort hop)
+        public bool TryGetHopNumber(Host host, out ushort hop)
         {
             int index = IndexOfValue(host);
             hop = index < 0 ? (ushort)0 : Keys[index];
             return index >= 0;
         }
 
-        public void Set(ushort hop, FileSite host)
+        public void Set(ushort hop, Host host)
         {
             this[hop] = host;
         }
 
-        public void RemoveHostsNotAtHop(FileSite host, ushort hop)
+        public void RemoveHostsNotAtHop(Host host, ushort hop)
         {
             foreach (ushort other in Keys.Where(k => k != hop && this[k] == host).ToList())
             {
@@ -148,7 +148,7 @@ namespace CoreLib
             return Values.Select(h => h.HostID).ToArray();
         }
 
-        public FileSite[] GetHosts()
+        public Host[] GetHosts()
         {
             return Values.ToArray();
         }
@@ -163,13 +163,13 @@ namespace CoreLib
         /// </summary>
         public bool Matches(RouteHosts other)
         {
-            foreach (KeyValuePair<ushort, FileSite> kvp in other)
+            foreach (KeyValuePair<ushort, Host> kvp in other)
             {
                 if (kvp.Value == null || kvp.Value.IsSpecialEmptyHost)
                 {
                     continue;
                 }
-                if (TryGetValue(kvp.Key, out FileSite mine) && mine != null && !mine.IsSpecialEmptyHost && !mine.QuoteForm(kvp.Value))
+                if (TryGetValue(kvp.Key, out Host mine) && mine != null && !mine.IsSpecialEmptyHost && !mine.QuoteForm(kvp.Value))
                 {
                     return false;
                 }
@@ -182,7 +182,7 @@ namespace CoreLib
         /// </summary>
         public void FixDuplicateOrdering()
         {
-            foreach (IGrouping<FileSite, ushort> hops in Keys.GroupBy(k => this[k]).Where(g => g.Key != null && !g.Key.IsSpecialEmptyHost && g.Count() > 1).ToList())
+            foreach (IGrouping<Host, ushort> hops in Keys.GroupBy(k => this[k]).Where(g => g.Key != null && !g.Key.IsSpecialEmptyHost && g.Count() > 1).ToList())
             {
                 foreach (ushort hop in hops.Take(hops.Count() - 1))
                 {
@@ -202,7 +202,7 @@ namespace CoreLib
             Hosts = new RouteHosts();
         }
 
-        public RegistryTree(FileSite[] hosts) : this()
+        public RegistryTree(Host[] hosts) : this()
         {
             // Slot i is hop i + 1 (hop 0 is never a host).
             for (int i = 0; i < hosts.Length; i++)
@@ -234,7 +234,7 @@ namespace CoreLib
         /// </summary>
         public bool QuoteForm(int hostID, out ushort hop)
         {
-            foreach (KeyValuePair<ushort, FileSite> entry in Hosts)
+            foreach (KeyValuePair<ushort, Host> entry in Hosts)
             {
                 if (entry.Value != null && entry.Value.HostID == hostID)
                 {
@@ -261,16 +261,16 @@ namespace CoreLib
     /// </summary>
     public class Hosts
     {
-        private readonly Dictionary<int, FileSite> byID = new Dictionary<int, FileSite>();
+        private readonly Dictionary<int, Host> byID = new Dictionary<int, Host>();
         private int lastHostID = 1;
 
         public Hosts()
         {
-            EmptyHost = new FileSite(0, Seldevel.Model.BasicHost.UnknownHostName, IPAddress.None);
+            EmptyHost = new Host(0, Seldevel.Model.BasicHost.UnknownHostName, IPAddress.None);
             byID[0] = EmptyHost;
         }
 
-        public FileSite TargetHost { get; private set; }
+        public Host TargetHost { get; private set; }
 
         /// <summary>
         /// Hosts seen (the empty host not counted).
@@ -286,29 +286,29 @@ namespace CoreLib
             }
         }
 
-        public FileSite EmptyHost { get; private set; }
+        public Host EmptyHost { get; private set; }
 
-        public event Action<FileSite> HostAdded;
+        public event Action<Host> HostAdded;
 
         /// <summary>
         /// A host's name came back from the name lookup.
         /// </summary>
-        public event Action<FileSite> HostNameResolved;
+        public event Action<Host> HostNameResolved;
 
-        public void SetTargetHost(FileSite host)
+        public void SetTargetHost(Host host)
         {
             TargetHost = host;
         }
 
-        public FileSite GetHostByHostID(int hostID)
+        public Host GetHostByHostID(int hostID)
         {
             lock (byID)
             {
-                return byID.TryGetValue(hostID, out FileSite host) ? host : null;
+                return byID.TryGetValue(hostID, out Host host) ? host : null;
             }
         }
 
-        public FileSite[] GetHosts()
+        public Host[] GetHosts()
         {
             lock (byID)
             {
@@ -316,7 +316,7 @@ namespace CoreLib
             }
         }
 
-        public List<FileSite> GetHostsCopy()
+        public List<Host> GetHostsCopy()
         {
             return GetHosts().ToList();
         }
@@ -329,7 +329,7 @@ namespace CoreLib
             return GetHosts().Select(h => h.DbID).ToList();
         }
 
-        public void AddHostWithKnownID(FileSite host)
+        public void AddHostWithKnownID(Host host)
         {
             lock (byID)
             {
@@ -343,9 +343,9 @@ namespace CoreLib
         /// The known host for the address (one of candidates first), else a new one with the next
         /// ID; a new host without a name gets it from the resolvers (when given) in the background.
         /// </summary>
-        public FileSite GetOrAddHost(ComponentFactory resolvers, string hostName, IPAddress address, string alias, IEnumerable<FileSite> candidates)
+        public Host GetOrAddHost(ComponentFactory resolvers, string hostName, IPAddress address, string alias, IEnumerable<Host> candidates)
         {
-            FileSite host;
+            Host host;
             lock (byID)
             {
                 host = candidates?.FirstOrDefault(h => h != null && h.QuoteForm(address))
@@ -354,7 +354,7 @@ namespace CoreLib
                 {
                     return host;
                 }
-                host = new FileSite(++lastHostID, hostName, address, alias);
+                host = new Host(++lastHostID, hostName, address, alias);
                 byID[host.HostID] = host;
             }
             HostAdded?.Invoke(host);
@@ -368,7 +368,7 @@ namespace CoreLib
         /// <summary>
         /// Looks the host's name up by its address; a name found replaces the host's.
         /// </summary>
-        public void ResolveName(ComponentFactory resolvers, FileSite host)
+        public void ResolveName(ComponentFactory resolvers, Host host)
         {
             TreeNodeManager.RegisterCommand(resolvers, host.IPAddress).ContinueWith(lookup =>
             {

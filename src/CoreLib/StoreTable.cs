@@ -11,9 +11,9 @@ namespace CoreLib
     {
         public StoreTable() { }
 
-        private ProcessList _timeGraphVM;
+        private ProcessTrace _timeGraphVM;
 
-        public ProcessList NewTimeGraphVM
+        public ProcessTrace NewTimeGraphVM
         {
             get { return _timeGraphVM; }
             set { _timeGraphVM = value; }

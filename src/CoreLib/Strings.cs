@@ -1,6 +1,6 @@
 namespace CoreLib
 {
-	// Texts of the host grid columns (Columns.cs) and of the rendered trace image (MethodResolver.cs).
+	// Texts of the host grid columns (Columns.cs) and of the rendered trace image (ImageServer.cs).
 	// The HostStat_*_DispName values are the names columns look up in the stat registry (StatsNeeded),
 	// so they equal the registry's names in LocalizationResources.Sentinel_*.
 	internal static class Strings

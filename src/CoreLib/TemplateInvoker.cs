@@ -52,7 +52,7 @@ namespace CoreLib
             _offlineLogging = offlineLogging;
             _container = container;
             _pool = new DialogStack(database, null, _poolCancel.Token, rolloverError);
-            AlertConfigStorage = new ImageDictionary(database, RaiseError);
+            AlertConfigStorage = new AlertStorage(database, RaiseError);
             SquadStorage = new SquadStore(database);
         }
 

@@ -5,8 +5,8 @@ namespace CoreLib
     public interface TextFileLoader
     {
         /// <summary>
-        /// Loads a ComponentInfo asynchronously for a ConfigSite.
+        /// Loads a ComponentInfo asynchronously for a MainModel.
         /// </summary>
-        Task<ComponentInfo> RegisterCommand(ConfigSite reasonEnabled);
+        Task<ComponentInfo> RegisterCommand(MainModel reasonEnabled);
     }
 }

@@ -14,7 +14,7 @@ namespace CoreLib
         /// <summary>
         /// Copies alias, ID, address and host name into a new instance.
         /// </summary>
-        public static implicit operator ToolboxDictionary(FileSite host)
+        public static implicit operator ToolboxDictionary(Host host)
         {
             return new ToolboxDictionary { AliasName = host.AliasName, HostID = host.HostID, IPAddress = host.IPAddress, HostName = host.HostName };
         }
@@ -22,7 +22,7 @@ namespace CoreLib
         /// <summary>
         /// This conversion always yields null, whatever the source.
         /// </summary>
-        public static implicit operator FileSite(ToolboxDictionary license)
+        public static implicit operator Host(ToolboxDictionary license)
         {
             return null;
         }

@@ -6,8 +6,8 @@ namespace CoreLib
     internal sealed class TreeNodeScope
     {
         /// <summary>
-        /// Static CommandLoader enumerator; its position is shared process-wide.
+        /// Static CommentToken enumerator; its position is shared process-wide.
         /// </summary>
-        internal static IEnumerator<CommandLoader> reasonEnabled;
+        internal static IEnumerator<CommentToken> reasonEnabled;
     }
 }

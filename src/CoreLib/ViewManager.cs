@@ -769,7 +769,7 @@ namespace CoreLib
 			return _collectors.ProcessResource(x => x.CollectorID == reasonEnabled);
 		}
 
-		public ProcessList OrderView(int reasonEnabled, string previousAddress)
+		public ProcessTrace OrderView(int reasonEnabled, string previousAddress)
 		{
 			var collector = ConnectActivator(previousAddress, reasonEnabled);
 			if (collector != null)
@@ -791,14 +791,14 @@ namespace CoreLib
 			collector?.Collector.RenameHost(previousAddress.HostID, dataMap);
 		}
 
-		public ProcessList OrderView(StoreToken reasonEnabled)
+		public ProcessTrace OrderView(StoreToken reasonEnabled)
 		{
 			return OrderView(reasonEnabled.Collector, reasonEnabled.lz);
 		}
 
-		public ProcessList OrderView(ICollector reasonEnabled, IHost previousAddress)
+		public ProcessTrace OrderView(ICollector reasonEnabled, IHost previousAddress)
 		{
-			ProcessList newView = TgvmCollection.CloseNode(previousAddress, reasonEnabled.CollectorID);
+			ProcessTrace newView = TgvmCollection.CloseNode(previousAddress, reasonEnabled.CollectorID);
 			var times = newView.Collector.GetDataTemporals();
 			newView.MostRecentTime = times.End;
 			newView.OldestPossibleTime = times.Start;

@@ -16,7 +16,7 @@ namespace CoreLib
     public class OutlineService : IRouteHostStat
     {
         private int hostId;
-        private StubType statDefs;
+        private StatDefList statDefs;
         private DomainOptions hostStatusMode;
         private DateTime rangeStart;
         private DateTime rangeEnd;
@@ -31,7 +31,7 @@ namespace CoreLib
             this.RangeEnd = DateTime.MinValue;
         }
 
-        public OutlineService(int hostId, DomainOptions hostStatusMode, StubType statDefs)
+        public OutlineService(int hostId, DomainOptions hostStatusMode, StatDefList statDefs)
             : this()
         {
             HostID = hostId;
@@ -47,7 +47,7 @@ namespace CoreLib
             set { this.hostId = value; }
         }
 
-        public StubType StatDefs
+        public StatDefList StatDefs
         {
             get { return this.statDefs; }
             set { this.statDefs = value; }
@@ -311,7 +311,7 @@ namespace CoreLib
         /// <summary>
         /// Applies one definition set to every stat held here. It does nothing when Stats is null.
         /// </summary>
-        public void SetStatDefs(StubType statDefs)
+        public void SetStatDefs(StatDefList statDefs)
         {
             if (Stats != null)
             {
@@ -643,7 +643,7 @@ namespace CoreLib
         /// The host is first mapped to its hop number on the route. If the host is not on the route
         /// or has no latency, this returns false and sets latency to 0.
         /// </summary>
-        public bool IncreaseConnection(FileSite host, out float latency)
+        public bool IncreaseConnection(Host host, out float latency)
         {
             if (RegisterCommand.Hosts.TryGetHopNumber(host, out ushort hopNumber))
             {
@@ -661,10 +661,10 @@ namespace CoreLib
         }
 
         /// <summary>
-        /// Unlike the method above, this returns ConnectionScope.dataMap instead of failing when
+        /// Unlike the method above, this returns LatencyStatCalculator.dataMap instead of failing when
         /// the host or its latency is missing.
         /// </summary>
-        public float QuoteForm(FileSite host)
+        public float QuoteForm(Host host)
         {
             lock (HostLatencies)
             {
@@ -676,19 +676,19 @@ namespace CoreLib
                     }
                     else
                     {
-                        return ConnectionScope.dataMap;
+                        return LatencyStatCalculator.dataMap;
                     }
                 }
                 else
                 {
-                    return ConnectionScope.dataMap;
+                    return LatencyStatCalculator.dataMap;
                 }
             }
         }
 
         public string ShowIcon(ushort hopNumber)
         {
-            return ConnectionScope.DisconnectCondition(HostLatencies[hopNumber], 2, EditorOptions.RegisterCommand(1919), EmulatorList.reasonEnabled);
+            return LatencyStatCalculator.DisconnectCondition(HostLatencies[hopNumber], 2, EditorOptions.RegisterCommand(1919), EmulatorList.reasonEnabled);
         }
 
         private void AddLatency(ushort hopNumber, float latency)

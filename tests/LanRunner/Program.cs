@@ -117,7 +117,7 @@ namespace LanRunner
 			listener.Stop();
 			var devices = new ConcurrentDictionary<string, LndDeviceData>();
 			using (var hub = new HubStandIn(port))
-			using (var engine = new ToolboxInvoker(PageInvoker.ProductInfo, null, storage, null, () => { }, null, false))
+			using (var engine = new PingServer(PageInvoker.ProductInfo, null, storage, null, () => { }, null, false))
 			{
 				hub.Start();
 				engine.ListRegistry(NewScanner);
@@ -223,7 +223,7 @@ namespace LanRunner
 
 			public Seldevel.Common.ProductOS ProductOS => defaults.ProductOS;
 			public PartitionCollection AboutInfo => defaults.AboutInfo;
-			public DiskOptions PP2Platform => defaults.PP2Platform;
+			public ExportPlatform PP2Platform => defaults.PP2Platform;
 			public string AppDataFolder => folder;
 			public string QuoteForm => defaults.QuoteForm;
 			public string RegisterCommand => defaults.RegisterCommand;

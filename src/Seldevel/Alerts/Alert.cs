@@ -26,7 +26,7 @@ namespace Seldevel.Alerts
 			alertSystem = _alertSystem;
 		}
 
-		public Alert(AlertSystem _alertSystem, AlertConfig alertConfig, DriveQueue collector, FileSite host, AlertCondition condition, List<AlertAction> actions)
+		public Alert(AlertSystem _alertSystem, AlertConfig alertConfig, Collector collector, Host host, AlertCondition condition, List<AlertAction> actions)
 		{
 			alertSystem = _alertSystem;
 			AlertID = alertConfig.ID;
@@ -59,10 +59,10 @@ namespace Seldevel.Alerts
 		public List<AlertAction> Actions { get; set; }
 
 		[MetaSettingIgnore]
-		public FileSite Host { get; private set; }
+		public Host Host { get; private set; }
 
 		[MetaSettingIgnore]
-		public DriveQueue Collector { get; private set; }
+		public Collector Collector { get; private set; }
 
 		private HostEvents hostEvents;
 

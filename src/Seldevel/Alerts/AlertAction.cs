@@ -49,23 +49,23 @@ namespace Seldevel.Alerts
 		public AlertSystem AlertSystem { get; private set; }
 
 		[MetaSettingIgnore]
-		public ToolboxInvoker PingServer { get; private set; }
+		public PingServer PingServer { get; private set; }
 
 		[MetaSettingIgnore]
 		public ILicenseService LicenseService { get; private set; }
 
 		[MetaSettingIgnore]
-		public DriveQueue Collector { get; protected set; }
+		public Collector Collector { get; protected set; }
 
 		[MetaSettingIgnore]
-		public FileSite Host { get; protected set; }
+		public Host Host { get; protected set; }
 
 		[MetaSettingIgnore]
 		public bool Started { get; private set; }
 
 		public event Action<Exception> ContextException;
 
-		public void Init(ToolboxInvoker pingServer, ILicenseService licenseService, AlertSystem alertSystem, Alert alert, AlertActionConfig config, DriveQueue collector, FileSite host)
+		public void Init(PingServer pingServer, ILicenseService licenseService, AlertSystem alertSystem, Alert alert, AlertActionConfig config, Collector collector, Host host)
 		{
 			PingServer = pingServer;
 			LicenseService = licenseService;
@@ -114,11 +114,11 @@ namespace Seldevel.Alerts
 		/// </summary>
 		public abstract string PerformTestAlert();
 
-		public string TestAlert(Alert alert, DriveQueue collector, IHost host)
+		public string TestAlert(Alert alert, Collector collector, IHost host)
 		{
 			Alert = alert;
 			Collector = collector;
-			Host = host as FileSite;
+			Host = host as Host;
 			return PerformTestAlert();
 		}
 

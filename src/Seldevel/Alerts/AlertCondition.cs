@@ -27,13 +27,13 @@ namespace Seldevel.Alerts
 		public Alert Alert { get; set; }
 
 		[MetaSettingIgnore]
-		public DriveQueue Collector { get; protected set; }
+		public Collector Collector { get; protected set; }
 
 		[MetaSettingIgnore]
-		public FileSite Host { get; protected set; }
+		public Host Host { get; protected set; }
 
 		[MetaSettingIgnore]
-		public ToolboxInvoker PingServer { get; private set; }
+		public PingServer PingServer { get; private set; }
 
 		/// <summary>
 		/// Script engine of this condition (the MOS equation runs in it).
@@ -50,9 +50,9 @@ namespace Seldevel.Alerts
 		/// <summary>
 		/// The engine's stat columns.
 		/// </summary>
-		protected StubType StatDefs => PingServer?.StatDefs;
+		protected StatDefList StatDefs => PingServer?.StatDefs;
 
-		public void Init(Alert alert, AlertConditionConfig config, DriveQueue collector, FileSite host, ToolboxInvoker pingServer, Engine engine)
+		public void Init(Alert alert, AlertConditionConfig config, Collector collector, Host host, PingServer pingServer, Engine engine)
 		{
 			Alert = alert;
 			ConfigID = config.ID;

@@ -21,7 +21,7 @@ namespace Seldevel.Alerts
 {
     public class AlertSystem : RemotableService, IAlertSystem
     {
-        public AlertSystem(ImageDictionary storage, ToolboxInvoker pingServer, ILicenseService licenseService, IServerTransport transport) : base(transport, L.AlertSystemServiceName, true)
+        public AlertSystem(AlertStorage storage, PingServer pingServer, ILicenseService licenseService, IServerTransport transport) : base(transport, L.AlertSystemServiceName, true)
         {
             LicenseService = licenseService;
             this._storage = storage;
@@ -101,22 +101,22 @@ namespace Seldevel.Alerts
 
         private Dictionary<string, AlertConditionType> _alertConditionFactories = new Dictionary<string, AlertConditionType>();
 
-        private ToolboxInvoker _pingServer;
+        private PingServer _pingServer;
 
-        private ImageDictionary _storage;
+        private AlertStorage _storage;
 
         private bool _addingNewAlertFlag;
 
         private AlertConfigCollections __configCollections;
 
-        public ToolboxInvoker PingServer
+        public PingServer PingServer
         {
             get { return _pingServer; }
         }
 
         public ILicenseService LicenseService { get; private set; }
 
-        public ImageDictionary ConfigStorage
+        public AlertStorage ConfigStorage
         {
             get { return _storage; }
         }
@@ -139,7 +139,7 @@ namespace Seldevel.Alerts
 
         public EmailSettings EmailSettings
         {
-            get { return ToolboxInvoker.SettingStorage.GetServerSettings().EmailSettings; }
+            get { return PingServer.SettingStorage.GetServerSettings().EmailSettings; }
         }
 
         public ConditionStateTrigger[] ConditionStateTriggers
@@ -172,7 +172,7 @@ namespace Seldevel.Alerts
         public void SaveEmailSettings(MetaSettings emailMetaSettings)
         {
             emailMetaSettings.Save(this.EmailSettings);
-            ToolboxInvoker.SettingStorage.SaveServerSettings(ToolboxInvoker.SettingStorage.GetServerSettings());
+            PingServer.SettingStorage.SaveServerSettings(PingServer.SettingStorage.GetServerSettings());
         }
 
         public string TestEmailSettings(MetaSettings emailMetaSettings, string testRecipient)
@@ -207,14 +207,14 @@ namespace Seldevel.Alerts
             return null;
         }
 
-        private void PingServer_CollectorCreated(DriveQueue collector)
+        private void PingServer_CollectorCreated(Collector collector)
         {
             collector.StatusChanged += Collector_StatusChanged;
             collector.HostCreated += Collector_HostCreated;
             collector.OnHostsLoaded += Collector_OnHostsLoaded;
         }
 
-        private void Collector_OnHostsLoaded(DriveQueue collector, Hosts hosts)
+        private void Collector_OnHostsLoaded(Collector collector, Hosts hosts)
         {
             // In free mode alerts are never started for loaded hosts.
             if (LicenseService.GetCurrent().IsFreeMode())
@@ -242,7 +242,7 @@ namespace Seldevel.Alerts
                     .Distinct();
             });
 
-            List<FileSite> hostsCopy = new List<FileSite>();
+            List<Host> hostsCopy = new List<Host>();
             lock (hosts)
             {
                 hostsCopy.AddRange(hosts.GetHostsCopy());
@@ -250,15 +250,15 @@ namespace Seldevel.Alerts
             // A host needs alerts only if it has a direct binding in this session or a matching mask
             // binding, and a valid IP address.
             var masks = this.ReadConfigsLocked((AlertConfigCollections c) => c.HostMaskAlertBindings.Select(binding => binding.IPMask).ToList());
-            List<FileSite> needAlert = hostsCopy.Where(x => (alertHostIdsWithAlerts.Contains(x.HostID) || masks.Any(m => m.Contains(x.IPAddress))) && IPAddressUtil.IsValidAddress(x.IPAddress)).ToList();
+            List<Host> needAlert = hostsCopy.Where(x => (alertHostIdsWithAlerts.Contains(x.HostID) || masks.Any(m => m.Contains(x.IPAddress))) && IPAddressUtil.IsValidAddress(x.IPAddress)).ToList();
 
-            foreach (FileSite host in needAlert)
+            foreach (Host host in needAlert)
             {
                 EnsureRunningAlertsForHost(collector, host);
             }
         }
 
-        private void Collector_HostCreated(DriveQueue collector, FileSite host)
+        private void Collector_HostCreated(Collector collector, Host host)
         {
             if (IPAddressUtil.IsValidAddress(host.IPAddress))
             {
@@ -269,7 +269,7 @@ namespace Seldevel.Alerts
             }
         }
 
-        private void EnsureRunningAlertsForHost(DriveQueue collector, FileSite host)
+        private void EnsureRunningAlertsForHost(Collector collector, Host host)
         {
             // The ID list is built under the read lock and the alerts are created outside it,
             // because CreateAlertFromConfig takes the write lock to record the running alert.
@@ -381,7 +381,7 @@ namespace Seldevel.Alerts
             ContextException(ex);
         }
 
-        public AlertAction ConstructAlertAction(Alert alert, AlertActionConfig config, DriveQueue collector, FileSite host)
+        public AlertAction ConstructAlertAction(Alert alert, AlertActionConfig config, Collector collector, Host host)
         {
             if (!_alertActionFactories.TryGetValue(config.ActionType, out AlertActionType factory))
             {
@@ -399,7 +399,7 @@ namespace Seldevel.Alerts
             return action;
         }
 
-        public AlertCondition ConstructAlertCondition(Alert alert, AlertConditionConfig config, DriveQueue collector, FileSite host)
+        public AlertCondition ConstructAlertCondition(Alert alert, AlertConditionConfig config, Collector collector, Host host)
         {
             if (!_alertConditionFactories.TryGetValue(config.ConditionType, out AlertConditionType factory))
             {
@@ -413,7 +413,7 @@ namespace Seldevel.Alerts
             return condition;
         }
 
-        private Alert CreateAlertFromConfig(int alertID, DriveQueue collector, FileSite host, bool start)
+        private Alert CreateAlertFromConfig(int alertID, Collector collector, Host host, bool start)
         {
             AlertConfig alertConfig = this.ReadConfigsLocked((config) => 
             {
@@ -692,7 +692,7 @@ namespace Seldevel.Alerts
             return alert;
         }
 
-        public DriveQueue GetCollectorBySessionID(string sessionID)
+        public Collector GetCollectorBySessionID(string sessionID)
         {
             return _pingServer.FindCollector(sessionID);
         }
@@ -721,7 +721,7 @@ namespace Seldevel.Alerts
                 // otherwise they start when the host is created or loaded.
                 if (host != null)
                 {
-                    this.EnsureRunningAlertsForHost(collector, (FileSite)host);
+                    this.EnsureRunningAlertsForHost(collector, (Host)host);
                 }
             }
         }
@@ -749,7 +749,7 @@ namespace Seldevel.Alerts
                     var host = collector.GetHost(hostID);
                     if (host != null)
                     {
-                        this.EnsureRunningAlertsForHost(collector, (FileSite)host);
+                        this.EnsureRunningAlertsForHost(collector, (Host)host);
                     }
                 }
             }
@@ -858,14 +858,14 @@ namespace Seldevel.Alerts
             });
             if (!LicenseService.GetCurrent().IsFreeMode())
             {
-                foreach (DriveQueue collector in _pingServer.OrderAssembly().OfType<DriveQueue>())
+                foreach (Collector collector in _pingServer.OrderAssembly().OfType<Collector>())
                 {
-                    List<FileSite> hostsCopy = new List<FileSite>();
+                    List<Host> hostsCopy = new List<Host>();
                     lock (collector.Hosts)
                     {
                         hostsCopy.AddRange(collector.Hosts.GetHostsCopy());
                     }
-                    foreach (FileSite host in hostsCopy.Where(h => IPAddressUtil.IsValidAddress(h.IPAddress) && binding.IPMask.Contains(h.IPAddress)))
+                    foreach (Host host in hostsCopy.Where(h => IPAddressUtil.IsValidAddress(h.IPAddress) && binding.IPMask.Contains(h.IPAddress)))
                     {
                         EnsureRunningAlertsForHost(collector, host);
                     }
@@ -905,7 +905,7 @@ namespace Seldevel.Alerts
 
         public IHost GetHostByID(string sessionID, int hostID)
         {
-            DriveQueue collector = _pingServer.FindCollector(sessionID);
+            Collector collector = _pingServer.FindCollector(sessionID);
             if (collector == null)
             {
                 return null;
@@ -984,7 +984,7 @@ namespace Seldevel.Alerts
 
         public bool IsTargetHost(string sessionID, int hostID)
         {
-            FileSite foundHost = GetCollectorBySessionID(sessionID)?.TargetHost as FileSite;
+            Host foundHost = GetCollectorBySessionID(sessionID)?.TargetHost as Host;
             if (foundHost == null)
             {
                 return false;

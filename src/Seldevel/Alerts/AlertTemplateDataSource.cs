@@ -12,10 +12,10 @@ namespace Seldevel.Alerts
         /// rather than throwing when no collector is set.
         /// </summary>
         public IHost Host { get; set; }
-        [IconEventArgs]
+        [ClientDictionaryAttribute]
         public ICollector Collector { get; set; }
         public string AlertName { get; set; }
-        [IconEventArgs]
+        [ClientDictionaryAttribute]
         public AlertAction AlertAction { get; set; }
         public int ConditionFailedCount { get; set; }
         public IHost DestinationHost

@@ -217,7 +217,7 @@ namespace Seldevel.Alerts
 		/// Returns null when the collector is null. Holds the lock on the collector's entities
 		/// while it reads them.
 		/// </summary>
-		private IEnumerable<ComponentTree> GetTraceDataFromCollector(DriveQueue collector)
+		private IEnumerable<ComponentTree> GetTraceDataFromCollector(Collector collector)
 		{
 			if (collector == null)
 				return null;
@@ -228,7 +228,7 @@ namespace Seldevel.Alerts
 				if (this.AlertConditionType.Equals(ConditionTriggerTypeNames.LostConnections))
 				{
 					var now = DateTime.UtcNow;
-					var criteria = new DeviceDictionary()
+					var criteria = new FocusRange()
 					{
 						Start = now.AddSeconds(AlertConditionQuantity * -1).Ticks,
 						End = now.Ticks
@@ -324,7 +324,7 @@ namespace Seldevel.Alerts
 					var hop = trace.RegisterCommand.Hosts.FirstOrDefault(s => host.Value.QuoteForm(s.Value));
 					var latencyVal = "--";
 					// A default key/value pair means FirstOrDefault found no matching hop.
-					if (!hop.Equals(new KeyValuePair<ushort, FileSite>()))
+					if (!hop.Equals(new KeyValuePair<ushort, Host>()))
 					{
 						latencyVal = trace.HostLatencies[hop.Key] < 0 ? "N/A" : Math.Round(trace.HostLatencies[hop.Key], 0).ToString(CultureInfo.InvariantCulture);
 					}
@@ -338,7 +338,7 @@ namespace Seldevel.Alerts
 		private struct HistoryDataSet
 		{
 			public RegistryTree PreviousRoute;
-			public DriveQueue Collector;
+			public Collector Collector;
 			public ComponentTree LastSample;
 			public RouteHosts RouteHosts;
 			public List<TraceForDisplay> TracesForDisplay;
@@ -349,7 +349,7 @@ namespace Seldevel.Alerts
 		/// </summary>
 		private HistoryDataSet BuildDataSource()
 		{
-			var collector = Collector as DriveQueue;
+			var collector = Collector as Collector;
 			var lastSample = collector?.Entities.SampleSets.QuoteVector.AsEnumerable().Reverse().FirstOrDefault();
 			var routeHosts = lastSample?.RegisterCommand.Hosts;
 			var rawTraces = GetTraceDataFromCollector(collector);

@@ -252,7 +252,7 @@ namespace Seldevel.Controller
     public CloudConnectMessageArgs() { }
 
     public string Message { get; set; }
-    public PackageTree Type { get; set; }
+    public CloudConnectMessageType Type { get; set; }
     public string[] Args { get; set; }
   }
 

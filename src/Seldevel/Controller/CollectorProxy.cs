@@ -45,7 +45,7 @@ namespace Seldevel.Controller
 
         
         // implicit
-        public static implicit operator CollectorProxy(DriveQueue collector)
+        public static implicit operator CollectorProxy(Collector collector)
         {
             // Only identity and session fields are copied. The trace interval, configuration,
             // cached host and state keep their defaults. A null ReduceControl gives TargetHostID
@@ -65,9 +65,9 @@ namespace Seldevel.Controller
             return proxy;
         }
 
-        public static implicit operator DriveQueue(CollectorProxy license)
+        public static implicit operator Collector(CollectorProxy license)
         {
-            // Converting back always yields null, so a proxy can never stand in for a DriveQueue.
+            // Converting back always yields null, so a proxy can never stand in for a Collector.
             return null; // real implementation not needed on the client side
         }
         
@@ -438,7 +438,7 @@ namespace Seldevel.Controller
             this.DoRemoteFunction(MethodBase.GetCurrentMethod(), configID);
         }
 
-        public void AdjustRoute(bool showFullRoute, CommandLoader comment = null)
+        public void AdjustRoute(bool showFullRoute, CommentToken comment = null)
         {
             // The local flag changes before the server call and stays changed even if that call
             // fails.

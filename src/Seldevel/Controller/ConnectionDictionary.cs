@@ -53,7 +53,7 @@ namespace Seldevel.Controller
             }
         }
 
-        public StubType AllStatDefs { get; private set; }
+        public StatDefList AllStatDefs { get; private set; }
 
         public ConnectionEditor TargetColumnDefs;
         public ConnectionEditor SummaryColumnDefs;
@@ -75,14 +75,14 @@ namespace Seldevel.Controller
             // resumes on the captured context if there is one.
             bool magnetoEnabled = await PingServer.IsMagnetoEnabledAsync();
 
-            AllStatDefs = new StubType(statDefs);
+            AllStatDefs = new StatDefList(statDefs);
 
             // Both column layouts depend on the licence mode and the feature flag, and both share
             // the same stat definitions, so they are rebuilt together.
-            TargetColumnDefs = ConnectionDictionary.IncreaseConnection(DockingPaneStream.previousAddress, License.EffectiveMode, magnetoEnabled, null);
+            TargetColumnDefs = ConnectionDictionary.IncreaseConnection(LicenseScope.previousAddress, License.EffectiveMode, magnetoEnabled, null);
             TargetColumnDefs.StatDefs = AllStatDefs;
 
-            SummaryColumnDefs = ConnectionDictionary.IncreaseConnection(DockingPaneStream.dataMap, License.EffectiveMode, magnetoEnabled, null);
+            SummaryColumnDefs = ConnectionDictionary.IncreaseConnection(LicenseScope.dataMap, License.EffectiveMode, magnetoEnabled, null);
             SummaryColumnDefs.StatDefs = AllStatDefs;
 
             // Each call adds another handler; calling this twice on one connection would make
@@ -98,10 +98,10 @@ namespace Seldevel.Controller
         {
             Boolean magnetoEnabled = (Boolean)PingServer.IsMagnetoEnabled();
 
-            TargetColumnDefs = ConnectionDictionary.IncreaseConnection(DockingPaneStream.previousAddress, License.EffectiveMode, magnetoEnabled, null);
+            TargetColumnDefs = ConnectionDictionary.IncreaseConnection(LicenseScope.previousAddress, License.EffectiveMode, magnetoEnabled, null);
             TargetColumnDefs.StatDefs = AllStatDefs;
 
-            SummaryColumnDefs = ConnectionDictionary.IncreaseConnection(DockingPaneStream.dataMap, License.EffectiveMode, magnetoEnabled, null);
+            SummaryColumnDefs = ConnectionDictionary.IncreaseConnection(LicenseScope.dataMap, License.EffectiveMode, magnetoEnabled, null);
             SummaryColumnDefs.StatDefs = AllStatDefs;
         }
 

@@ -14,7 +14,7 @@ namespace Seldevel.Controller
         /// Type.
         /// </summary>
         [Member(2)]
-        CoreLib.PackageTree Type { get; set; }
+        CoreLib.CloudConnectMessageType Type { get; set; }
 
         [Member(3)]
         string[] Args { get; set; }

@@ -79,7 +79,7 @@ namespace Seldevel.Controller
         /// <summary>
         /// A null comment means the route change is not annotated.
         /// </summary>
-        void AdjustRoute(bool showFullRoute, CommandLoader comment  = null);
+        void AdjustRoute(bool showFullRoute, CommentToken comment  = null);
         string GetConfigurationID();
         Task<string> GetConfigurationIDAsync();
         void SetTraceInterval(TimeSpan interval);

@@ -134,7 +134,7 @@ namespace Seldevel.Controller
         /// The default date format "u" is the .NET universal sortable pattern, for example
         /// 2020-01-02 03:04:05Z. A null focusRange leaves the exported range unrestricted.
         /// </summary>
-        void SaveCsv(string collectorID, Stream csvDataStream, bool wideFormat = false, string dateFormat = "u", DeviceDictionary focusRange = null);
+        void SaveCsv(string collectorID, Stream csvDataStream, bool wideFormat = false, string dateFormat = "u", FocusRange focusRange = null);
 
         // AdHoc stuff
         void CloseAdHocsSessions();

@@ -16,7 +16,7 @@ namespace Seldevel.Model
         [Member(2)]
         byte[] StatValues { get; set; }
 
-        StubType StatDefs { get; set; }
+        StatDefList StatDefs { get; set; }
 
         object this[IHostStatDef columnType] { get; }
 

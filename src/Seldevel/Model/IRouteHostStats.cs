@@ -18,6 +18,6 @@ namespace Seldevel.Model
         /// <summary>
         /// Gives every stat the same column registry; does nothing when Stats is null.
         /// </summary>
-        void SetStatDefs(StubType statDefs);
+        void SetStatDefs(StatDefList statDefs);
     }
 }

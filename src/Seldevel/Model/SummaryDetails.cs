@@ -1,7 +1,7 @@
 namespace Seldevel.Model
 {
     /// <summary>
-    /// Listing entry of a summary: its unique ID and name (ToolboxInvoker.GetAllSummaryDetails).
+    /// Listing entry of a summary: its unique ID and name (PingServer.GetAllSummaryDetails).
     /// </summary>
     [Remoting.ConstructClass(Remoting.ConstructType.DataContract)]
     public class SummaryDetails : ISummaryDetails

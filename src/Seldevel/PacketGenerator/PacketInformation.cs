@@ -50,10 +50,10 @@ namespace Seldevel.PacketGenerator
         /// Timeout, not-participating and ignored states are stored as special Latency values, so
         /// setting a real latency clears them.
         /// </summary>
-        public bool IsTimeout => ConnectionScope.IncreaseConnection(Latency);
-        public bool IsNotParticipating => ConnectionScope.SaveFunction(Latency);
-        public bool IsTimeoutOrNotParticipating => ConnectionScope.QuoteForm(Latency);
-        public bool IsIgnore => ConnectionScope.ShowIcon(Latency);
+        public bool IsTimeout => LatencyStatCalculator.IncreaseConnection(Latency);
+        public bool IsNotParticipating => LatencyStatCalculator.SaveFunction(Latency);
+        public bool IsTimeoutOrNotParticipating => LatencyStatCalculator.QuoteForm(Latency);
+        public bool IsIgnore => LatencyStatCalculator.ShowIcon(Latency);
         public string RefusedMessage { get; private set; }
         public string NetworkInterface { get; private set; }
         public long TimeSent { get; private set; }
@@ -69,13 +69,13 @@ namespace Seldevel.PacketGenerator
         public void SetDidTimeout()
         {
             ReplyAddress = IPAddress.None;
-            Latency = ConnectionScope.avv;
+            Latency = LatencyStatCalculator.avv;
         }
 
         public void SetDidTimeout(string msg)
         {
             ReplyAddress = IPAddress.None;
-            Latency = ConnectionScope.avv;
+            Latency = LatencyStatCalculator.avv;
             RefusedMessage = msg;
         }
 
@@ -151,14 +151,14 @@ namespace Seldevel.PacketGenerator
         public void SetNotParticipating(string message = null)
         {
             ReplyAddress = IPAddress.None;
-            Latency = ConnectionScope.previousAddress;
+            Latency = LatencyStatCalculator.previousAddress;
             RefusedMessage = message;
         }
 
         public void SetIgnored()
         {
             ReplyAddress = IPAddress.None;
-            Latency = ConnectionScope.lockCache;
+            Latency = LatencyStatCalculator.lockCache;
         }
     }
 }

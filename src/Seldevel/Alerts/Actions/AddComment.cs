@@ -47,7 +47,7 @@ namespace Seldevel.Alerts.Actions
 			try
 			{
 				// The test posts TestComment at the current UTC time, not the configured Comment.
-				Collector.UpdateComment(new CommandLoader(DateTime.UtcNow, TestComment), CommentAction.Create);
+				Collector.UpdateComment(new CommentToken(DateTime.UtcNow, TestComment), CommentAction.Create);
 			}
 			catch (Exception exc)
 			{
@@ -69,7 +69,7 @@ namespace Seldevel.Alerts.Actions
 		public void AddCommentToTimegraph()
 		{
 			// The returned comment is not used; the call only matters for its side effect.
-			var comment = Collector.UpdateComment(new CommandLoader(DateTime.UtcNow, Comment),
+			var comment = Collector.UpdateComment(new CommentToken(DateTime.UtcNow, Comment),
 				CommentAction.Create);
 		}
 	}

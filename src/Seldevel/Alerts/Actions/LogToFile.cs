@@ -92,12 +92,12 @@ namespace Seldevel.Alerts.Actions
 
 		protected override void PerformStart()
 		{
-			(Collector as DriveQueue).TraceCompleteEvent += HardCollector_TraceCompleteEvent;
+			(Collector as Collector).TraceCompleteEvent += HardCollector_TraceCompleteEvent;
 		}
 
 		protected override void PerformStop()
 		{
-			(Collector as DriveQueue).TraceCompleteEvent -= HardCollector_TraceCompleteEvent;
+			(Collector as Collector).TraceCompleteEvent -= HardCollector_TraceCompleteEvent;
 		}
 
 		private string GetTemplatedFilePath(AlertTemplateDataSource dataSource)
@@ -146,7 +146,7 @@ namespace Seldevel.Alerts.Actions
 				{
 					// Negative values are either lost packets, which get a marker string, or other
 					// states, which stay empty so the column count is kept.
-					if (ConnectionScope.IncreaseConnection(hopLatency.Value))
+					if (LatencyStatCalculator.IncreaseConnection(hopLatency.Value))
 						dataSource.HopLatencies.Add(Strings.LoRwss);
 					else
 						dataSource.HopLatencies.Add("");
@@ -176,7 +176,7 @@ namespace Seldevel.Alerts.Actions
 		public override string PerformTestAlert()
 		{
 			var retVal = new JObject();
-			var ee = Collector as DriveQueue;
+			var ee = Collector as Collector;
 			if (ee == null)
 				throw new Exception(Strings.SoftTracesCurrentlyNotSupported);
 			var sampleSet
@@ -244,7 +244,7 @@ namespace Seldevel.Alerts.Actions
 
 		private void WriteLogEntry(ITraceEventArgs traceEventArgs)
 		{
-			var ee = Collector as DriveQueue;
+			var ee = Collector as Collector;
 			// Searches newest first for the sample set matching the trace date.
 			var sampleSet = ee.Entities.SampleSets.Values.Reverse().FirstOrDefault(t =>
 				t.TraceDatime.Equals(traceEventArgs.TraceDate));
@@ -500,7 +500,7 @@ namespace Seldevel.Alerts.Actions
 
 		private void ToggleTraceFinalHop(DateTime timestamp)
 		{
-			var comment = new CommandLoader(timestamp,
+			var comment = new CommentToken(timestamp,
 				string.Format(Strings.Auto0, CommentContent));
 			Collector.AdjustRoute(TraceFullRoute, comment);
 		}
@@ -509,7 +509,7 @@ namespace Seldevel.Alerts.Actions
 	public class SaveImage : AlertAction
 	{
 		public delegate IImageCanvas CreatePlatformCanvasDelegate(Size size);
-		public delegate void PP2ExportPlatformInfoDelegate(out string machineInfo, out DiskOptions platform, out string os, out string build);
+		public delegate void PP2ExportPlatformInfoDelegate(out string machineInfo, out ExportPlatform platform, out string os, out string build);
 
 		public SaveImage()
 		{
@@ -601,12 +601,12 @@ namespace Seldevel.Alerts.Actions
 		{
 			var statDefs = pingServer.GetAllHostStatDefs().GetAwaiter().GetResult();
 			bool magnetoEnabled = pingServer.IsMagnetoEnabledAsync().GetAwaiter().GetResult();
-			var pk = new StubType(statDefs);
-			var lc = ConnectionDictionary.IncreaseConnection(DockingPaneStream.previousAddress, licenseService.GetCurrent().EffectiveMode, magnetoEnabled, null);
+			var pk = new StatDefList(statDefs);
+			var lc = ConnectionDictionary.IncreaseConnection(LicenseScope.previousAddress, licenseService.GetCurrent().EffectiveMode, magnetoEnabled, null);
 			lc.StatDefs = pk;
 			var displaySettings = DisplaySettings.GetDefaults();
 
-			var model = new ConfigSite(pingServer, licenseService, displaySettings, new GeneralSettings(), lc, (action, delay) => action());
+			var model = new MainModel(pingServer, licenseService, displaySettings, new GeneralSettings(), lc, (action, delay) => action());
 
 			model.DisconnectCondition += ex => { TriggerContextException(ex); };
 
@@ -620,8 +620,8 @@ namespace Seldevel.Alerts.Actions
 			model.TimeGraphViewModel.MostRecentTrace = fulcrum.End;
 			model.TimeGraphViewModel.OldestTrace = fulcrum.Start;
 
-			ProcessList glavm = null;
-			ProcessLayout tgvm = null;
+			ProcessTrace glavm = null;
+			ProcessViewModel tgvm = null;
 			try
 			{
 				if (includeTimegraph)
@@ -636,7 +636,7 @@ namespace Seldevel.Alerts.Actions
 
 					tgvm.DisposeWindow(fulcrum.End);
 				}
-				var renderer = new MethodResolver(model, tgvm);
+				var renderer = new ImageServer(model, tgvm);
 				IImageCanvas canvas = null;
 				if (includeTimegraph && includeTracegraph)
 				{

@@ -188,7 +188,7 @@ namespace Seldevel.Alerts.Actions
         internal DateTime _nextRetry = DateTime.MinValue;
 
         public delegate IImageCanvas CreatePlatformCanvasDelegate(NGraphics.Size size);
-        public delegate void PP2ExportPlatformInfoDelegate(out string machineInfo, out DiskOptions platform, out string os, out string build);
+        public delegate void PP2ExportPlatformInfoDelegate(out string machineInfo, out ExportPlatform platform, out string os, out string build);
         [MetaSettingIgnore]
         public CreatePlatformCanvasDelegate CreatePlatformCanvas { get; set; }
 
@@ -255,7 +255,7 @@ namespace Seldevel.Alerts.Actions
         {
             var collectorID = PingServer.GetCollectorIDBySessionID(sessionID);
             Collector = ControlAttribute.RegisterCommand(PingServer.GetCollectorByID(collectorID));
-            Host = Collector.GetHost(hostID) as FileSite;
+            Host = Collector.GetHost(hostID) as Host;
 
             var compiler = CreateAttachmentFormatCompiler(isHtml,
                 f => { });
@@ -439,7 +439,7 @@ namespace Seldevel.Alerts.Actions
             else if (attachToken.Token == ALERT_ATTACH_DATA_KEY)
             {
                 string machineInfo;
-                DiskOptions platform;
+                ExportPlatform platform;
                 string os;
                 string build;
 
@@ -473,7 +473,7 @@ namespace Seldevel.Alerts.Actions
                 var defaultTemporals = templateDataSource.Collector.GetDataTemporals();
 
                 TimeSpan history = Utils.TimeSpanParser.TimeSpanFromString(histLast.ToString());
-                DeviceDictionary range = new DeviceDictionary
+                FocusRange range = new FocusRange
                 {
                     End = defaultTemporals.End.Ticks,
                     Start = defaultTemporals.End.Add(history).Ticks
@@ -483,7 +483,7 @@ namespace Seldevel.Alerts.Actions
                 var filename = $"{name}";
                 var stream = new MemoryStream();
 
-                DialogTable.RegisterCommand(ControlAttribute.RegisterCommand(templateDataSource.Collector),
+                PP2Exporter.RegisterCommand(ControlAttribute.RegisterCommand(templateDataSource.Collector),
                     stream,
                     machineInfo,
                     platform,
@@ -522,16 +522,16 @@ namespace Seldevel.Alerts.Actions
             var statDefs = pingServer.GetAllHostStatDefs().GetAwaiter().GetResult();
             bool magnetoOk = pingServer.IsMagnetoEnabledAsync().GetAwaiter().GetResult();
 
-            var aspectSet = new StubType(statDefs);
+            var aspectSet = new StatDefList(statDefs);
 
 
-            var dsx = ConnectionDictionary.IncreaseConnection(DockingPaneStream.previousAddress, licenseService.GetCurrent().EffectiveMode, magnetoOk, null);
+            var dsx = ConnectionDictionary.IncreaseConnection(LicenseScope.previousAddress, licenseService.GetCurrent().EffectiveMode, magnetoOk, null);
 
             dsx.StatDefs = aspectSet;
 
             var displaySettings = DisplaySettings.GetDefaults();
 
-            ConfigSite h = new ConfigSite(pingServer, licenseService, displaySettings, new GeneralSettings(), dsx,
+            MainModel h = new MainModel(pingServer, licenseService, displaySettings, new GeneralSettings(), dsx,
                 (Action action, TimeSpan delay) => action());
             h.DisconnectCondition += (Exception ex) =>
             {
@@ -553,8 +553,8 @@ namespace Seldevel.Alerts.Actions
             h.rd.OldestTrace = range.Start;
 
 
-            ProcessList trace = null;
-            ProcessLayout processViewModel = null;
+            ProcessTrace trace = null;
+            ProcessViewModel processViewModel = null;
 
             try
             {
@@ -575,7 +575,7 @@ namespace Seldevel.Alerts.Actions
                     processViewModel.DisposeWindow(range.End);
                 }
 
-                MethodResolver uriImageGenerator = new MethodResolver(h, processViewModel);
+                ImageServer uriImageGenerator = new ImageServer(h, processViewModel);
                 Stream imageStream;
                 IImageCanvas canvas = null;
 
@@ -584,7 +584,7 @@ namespace Seldevel.Alerts.Actions
                     uriImageGenerator.RebuildBuilder(sizeWidth, sizeHeight,
                         dsx,
                         null,
-                        new MethodResolver.ImageDesigner((width, height) =>
+                        new ImageServer.ImageDesigner((width, height) =>
                         {
                             int scale = 1;
 
@@ -765,7 +765,7 @@ namespace Seldevel.Alerts.Actions
                 // that occurs more than once by name, e.g. one redeclared with new, does not throw
                 // in ToDictionary.
                 var properties = objectType.GetTypeInfo().GetProperties()
-                    .Where(x => !x.IsDefined(typeof(IconEventArgs)))
+                    .Where(x => !x.IsDefined(typeof(ClientDictionaryAttribute)))
                     .ToList()
                     .GroupBy(x => x.Name)
                     .ToList()
@@ -791,7 +791,7 @@ namespace Seldevel.Alerts.Actions
             // Unlike the nested walk, this ToDictionary does not group by name, so a top-level
             // property name that occurs twice would throw here.
             var properties = contextType.GetTypeInfo().GetProperties()
-                .Where(x => !x.IsDefined(typeof(IconEventArgs))).ToDictionary(x => x.Name, x => x.PropertyType);
+                .Where(x => !x.IsDefined(typeof(ClientDictionaryAttribute))).ToDictionary(x => x.Name, x => x.PropertyType);
 
             var result = new List<string>();
 

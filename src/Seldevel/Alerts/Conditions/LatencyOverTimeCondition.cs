@@ -68,7 +68,7 @@ namespace Seldevel.Alerts.Conditions
 
 					// Samples at or below the threshold are skipped, unless IncreaseConnection
 					// accepts the value.
-					if(sampleVal <= OverMS && !ConnectionScope.IncreaseConnection(sampleVal))
+					if(sampleVal <= OverMS && !LatencyStatCalculator.IncreaseConnection(sampleVal))
 					{
 						continue;       // not interested
 					}

@@ -69,10 +69,10 @@ namespace Seldevel.Alerts.Conditions
 					{
 						float val = s.Value.QuoteForm(Host);
 
-						if(val > -1 || ConnectionScope.IncreaseConnection(val))
+						if(val > -1 || LatencyStatCalculator.IncreaseConnection(val))
 							samplesChecked++;
 
-						if (val > OverMS || ConnectionScope.IncreaseConnection(val))
+						if (val > OverMS || LatencyStatCalculator.IncreaseConnection(val))
 							samplesOver++;
 
 						return samplesChecked < SamplesToExamine;

@@ -20,7 +20,7 @@ namespace CoreLib
 	/// <summary>
 	/// IPingServer persistence member no other part declares.
 	/// </summary>
-	public partial class ToolboxInvoker
+	public partial class PingServer
 	{
 		/// <summary>
 		/// Size of the legacy single-file session store, or null when there is none.
@@ -39,7 +39,7 @@ namespace CoreLib
 	/// a sentinel, the links handed to sentinels and agents, sessions on sentinels, the agent
 	/// settings, and the messages that reach this engine through the hub (HandleHubMessage).
 	/// </summary>
-	public partial class ToolboxInvoker
+	public partial class PingServer
 	{
 		/// <summary>
 		/// True while a magneto config link is in use (its client exists, connected or not).
@@ -114,13 +114,13 @@ namespace CoreLib
 
 			// The sentinel traces; the magneto's collector is not started, it is fed by the hub.
 			QueueStream target = QueueStream.SaveFunction(targetDescription);
-			DriveQueue collector = JoinOutline(targetDescription, target.IPAddress ?? IPAddress.None, target.Hostname, string.IsNullOrEmpty(configID) ? null : configID,
+			Collector collector = JoinOutline(targetDescription, target.IPAddress ?? IPAddress.None, target.Hostname, string.IsNullOrEmpty(configID) ? null : configID,
 				traceInterval, null, result.HubSessionID, CollectorMode.Magneto, client.MagnetoUniqueID, sentinel.UniqueID, sentinelID, false);
 			if (waitForFirstTrace)
 			{
 				TaskCompletionSource<bool> firstTrace = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 				QueueToken traced = args => firstTrace.TrySetResult(true);
-				Action<ICollectorStatusEventArgs, DriveQueue> closed = (args, queue) =>
+				Action<ICollectorStatusEventArgs, Collector> closed = (args, queue) =>
 				{
 					if (args.NewStatus == CollectorStatus.Closed)
 					{
@@ -337,7 +337,7 @@ namespace CoreLib
 				else if (message is SentinelOnlineStatusMessage status)
 				{
 					MagnetoSentinelOnlineStatusChanged?.Invoke(new MagnetoSentinelOnlineStatusChangedArgs { SentinelUniqueID = status.SentinelUniqueID, IsOnline = status.IsOnline });
-					foreach (DriveQueue session in status.IsOnline ? Enumerable.Empty<DriveQueue>() : Collectors.Values.Where(c => c.ReplaceNode && c.HubSentinelID == status.SentinelID))
+					foreach (Collector session in status.IsOnline ? Enumerable.Empty<Collector>() : Collectors.Values.Where(c => c.ReplaceNode && c.HubSentinelID == status.SentinelID))
 					{
 						SentinelOfflineNotification?.Invoke(new SentinelOfflineNotificationArgs { SentinelID = status.SentinelID, SessionID = session.CloneStream, IsConfigured = true });
 					}

@@ -12,7 +12,7 @@ using Remoting;
 
 namespace CoreLib
 {
-	public partial class ToolboxInvoker:
+	public partial class PingServer:
 		RemotableService,
 		IPingServer,
 		IDisposable
@@ -66,7 +66,7 @@ namespace CoreLib
 
 		public event Action<Exception> ResolveSolution;
 		public event Action<Exception> DetachConfig;
-		public event Action<DriveQueue> CollectorCreated;
+		public event Action<Collector> CollectorCreated;
 
 		public event TextFileSite SessionPersistenceUpdated;
 		public event ConnectionOptions SquadListUpdated;
@@ -86,7 +86,7 @@ namespace CoreLib
 		/// so reasonEnabled, previousAddress, dataMap and categoryEnabled mean the arguments here,
 		/// not the numbers.
 		/// </summary>
-		public ToolboxInvoker(MemoryOptions reasonEnabled, Remoting.IServerTransport previousAddress, SettingStorage dataMap, BuilderEventArgs categoryEnabled, Action lockCache, Action queryCollection = null, bool currentGenerator = true) : base(previousAddress, EditorOptions.RegisterCommand(93112), true)
+		public PingServer(MemoryOptions reasonEnabled, Remoting.IServerTransport previousAddress, SettingStorage dataMap, BuilderEventArgs categoryEnabled, Action lockCache, Action queryCollection = null, bool currentGenerator = true) : base(previousAddress, EditorOptions.RegisterCommand(93112), true)
 		{
 			memoryOptions = reasonEnabled;
 			generatorEnabled = currentGenerator;
@@ -130,7 +130,7 @@ namespace CoreLib
 			bookmarkDesigner = new BookmarkDesigner(lockCache, queryCollection);
 			bookmarkDesigner.RegisterCommand += new TextFileSerializer(CloseNode);
 
-			Collectors = new ConcurrentDictionary<string, DriveQueue>();
+			Collectors = new ConcurrentDictionary<string, Collector>();
 			registryEditors = new List<RegistryEditor>();
 
 			// The options site gets the same cancellation source and work signal as this class, so
@@ -224,7 +224,7 @@ namespace CoreLib
 
 		private Dictionary<string, Seldevel.Model.ProgressInfo> bee = new Dictionary<string, Seldevel.Model.ProgressInfo>();
 		private Dictionary<string, MenuHelper> menuHelpers = new Dictionary<string, MenuHelper>();
-		private List<DriveQueue> driveQueues = new List<DriveQueue>();
+		private List<Collector> driveQueues = new List<Collector>();
 		private AssistantOptions assistantOptions = new AssistantOptions();
 		/// <summary>
 		/// Created in the signalled state, so the first WaitOne passes at once. After that, each
@@ -233,7 +233,7 @@ namespace CoreLib
 		private AutoResetEvent driveQueueLock = new AutoResetEvent(true);
 		private readonly SettingStorage localSettingStorage;
 		private readonly OptionsSite optionsSite;
-		private readonly StubType bea = new StubType(true);
+		private readonly StatDefList bea = new StatDefList(true);
 		private Func<MenuItemType> bed;
 		private ConnectionCollection bdm;
 		private QueueService bdn;
@@ -244,12 +244,12 @@ namespace CoreLib
 		private MemoryDesigner memoryDesigner;
 		private SymbolStream bdr;
 		private ToolbarToken bds;
-		private readonly ConcurrentDictionary<string, DriveQueue> bdz = new ConcurrentDictionary<string, DriveQueue>();
+		private readonly ConcurrentDictionary<string, Collector> bdz = new ConcurrentDictionary<string, Collector>();
 		private ComponentFactory bdw;
 		private ResourceFactory bdx;
 		private ClientToken bdt;
 		private MenuItemToken bdu;
-		private ConcurrentDictionary<string, DriveQueue> bdy;
+		private ConcurrentDictionary<string, Collector> bdy;
 
 		public PageEventArgs bek;
 		private BuilderEventArgs bca => builderEvents;
@@ -269,7 +269,7 @@ namespace CoreLib
 		private QueueCollection bcv => SettingsChangedEvent;
 		private TextFileSerializer bcw => CloseOutline;
 		private Action<Exception> bcy => DetachConfig;
-		private Action<DriveQueue> bcz => CollectorCreated;
+		private Action<Collector> bcz => CollectorCreated;
 		private TextFileSite bda => SessionPersistenceUpdated;
 	}
 }

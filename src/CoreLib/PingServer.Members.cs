@@ -16,14 +16,14 @@ namespace CoreLib
 	/// The IPingServer members and helpers the other parts call but do not declare: collectors,
 	/// squads, summaries, settings, the aggregation process and shutdown.
 	/// </summary>
-	public partial class ToolboxInvoker
+	public partial class PingServer
 	{
 		public event MemoryDesigner AggregationProcessStateChanged;
 
 		/// <summary>
 		/// Collectors waiting for sample-set aggregation; one runs at a time.
 		/// </summary>
-		private readonly BlockingCollection<DriveQueue> aggregationQueue = new BlockingCollection<DriveQueue>();
+		private readonly BlockingCollection<Collector> aggregationQueue = new BlockingCollection<Collector>();
 		private Seldevel.Model.ProgressInfo aggregationProgress;
 		private bool disposed;
 
@@ -48,7 +48,7 @@ namespace CoreLib
 			return EffectiveMode();
 		}
 
-		private DriveQueue[] RemoveDeployment()
+		private Collector[] RemoveDeployment()
 		{
 			return Collectors.Values.Concat(bdz.Values).ToArray();
 		}
@@ -56,7 +56,7 @@ namespace CoreLib
 		/// <summary>
 		/// The collector's persistence state changed: its squad row is written again.
 		/// </summary>
-		private void FreeTreeNode(DriveQueue collector)
+		private void FreeTreeNode(Collector collector)
 		{
 			ShowToolbox(collector);
 		}
@@ -64,7 +64,7 @@ namespace CoreLib
 		/// <summary>
 		/// Queues a restored collector for sample-set aggregation.
 		/// </summary>
-		private void ClearPage(DriveQueue collector)
+		private void ClearPage(Collector collector)
 		{
 			if (!aggregationQueue.IsAddingCompleted)
 			{
@@ -82,7 +82,7 @@ namespace CoreLib
 			{
 				try
 				{
-					foreach (DriveQueue collector in aggregationQueue.GetConsumingEnumerable(cancellationTokenSource.Token))
+					foreach (Collector collector in aggregationQueue.GetConsumingEnumerable(cancellationTokenSource.Token))
 					{
 						if (collector.Status == CollectorStatus.Closed)
 						{
@@ -116,7 +116,7 @@ namespace CoreLib
 			return aggregationProgress;
 		}
 
-		private ICloudConnectSessionInfo ExitPartition(DriveQueue collector)
+		private ICloudConnectSessionInfo ExitPartition(Collector collector)
 		{
 			CloudConnectSessionInfo info = new CloudConnectSessionInfo
 			{
@@ -148,7 +148,7 @@ namespace CoreLib
 
 		private void RaiseCloudConnectMessage(string message)
 		{
-			bdt?.Invoke(new CloudConnectMessageArgs { Type = PackageTree.categoryEnabled, Message = message });
+			bdt?.Invoke(new CloudConnectMessageArgs { Type = CloudConnectMessageType.categoryEnabled, Message = message });
 		}
 
 		/// <summary>
@@ -171,19 +171,19 @@ namespace CoreLib
 		}
 
 		// Used by AlertSystem.
-		public DriveQueue FindCollector(string sessionID)
+		public Collector FindCollector(string sessionID)
 		{
 			return Collectors.Values.Concat(bdz.Values).FirstOrDefault(collector => collector.SessionID == sessionID);
 		}
 
-		public DriveQueue GetCollector(string sessionID)
+		public Collector GetCollector(string sessionID)
 		{
 			return FindCollector(sessionID) ?? ResolveWindow(sessionID, true);
 		}
 
-		public DriveQueue RemoveCollector(string collectorID)
+		public Collector RemoveCollector(string collectorID)
 		{
-			DriveQueue collector;
+			Collector collector;
 			if (Collectors.TryRemove(collectorID, out collector) || bdz.TryRemove(collectorID, out collector))
 			{
 				return collector;
@@ -201,7 +201,7 @@ namespace CoreLib
 		/// </summary>
 		public void CloseCollectors()
 		{
-			foreach (DriveQueue collector in Collectors.Values.Concat(bdz.Values).ToList())
+			foreach (Collector collector in Collectors.Values.Concat(bdz.Values).ToList())
 			{
 				if (collector.Status != CollectorStatus.Closed)
 				{
@@ -212,7 +212,7 @@ namespace CoreLib
 
 		public void CloseAdHocsSessions()
 		{
-			foreach (DriveQueue collector in Collectors.Values.ToList())
+			foreach (Collector collector in Collectors.Values.ToList())
 			{
 				if (collector.GetPersistenceMode() == SessionPersistenceMode.AdHoc && collector.Status != CollectorStatus.Closed)
 				{
@@ -322,7 +322,7 @@ namespace CoreLib
 			}
 			foreach (SquadSession session in SquadStorage.InsertToolbar(squad.DbID).OfType<SquadSession>())
 			{
-				DriveQueue collector = ResolveWindow(session.SessionID, true);
+				Collector collector = ResolveWindow(session.SessionID, true);
 				if (collector == null)
 				{
 					continue;
@@ -530,7 +530,7 @@ namespace CoreLib
 
 		public string GetServerVersion()
 		{
-			return typeof(ToolboxInvoker).Assembly.GetName().Version.ToString();
+			return typeof(PingServer).Assembly.GetName().Version.ToString();
 		}
 
 		/// <summary>

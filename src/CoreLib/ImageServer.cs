@@ -17,7 +17,7 @@ using LocalizationResources;
 
 namespace CoreLib
 {
-    public partial class MethodResolver
+    public partial class ImageServer
     {
         private const double ThinLineWidth = 1.0;
         private const double BarWidth = 1.0;
@@ -29,12 +29,12 @@ namespace CoreLib
         
         public FileSet jo;
         private ReferenceEventArgs traceView;
-        private ProcessLayout traceLayout;
+        private ProcessViewModel traceLayout;
         private Seldevel.Settings.DisplaySettings displaySettings;
         private PageInfo page;
         private const int FontSize = 12;
 
-        public MethodResolver(PageInfo page, ProcessLayout layout)
+        public ImageServer(PageInfo page, ProcessViewModel layout)
         {
             jo = new FileSet
             {
@@ -382,7 +382,7 @@ namespace CoreLib
         }
         #endregion
 
-        protected virtual void SaveFunction(ProcessList graph, ICanvas canvas, Size size, Size graphSize, float maxLatency)
+        protected virtual void SaveFunction(ProcessTrace graph, ICanvas canvas, Size size, Size graphSize, float maxLatency)
         {
             canvas.SaveState();
             // Paint the background white
@@ -407,7 +407,7 @@ namespace CoreLib
         }
 
         protected virtual void DisconnectCondition(
-            ProcessList graph,
+            ProcessTrace graph,
             ICanvas canvas,
             Size size,
             Size graphSize,
@@ -459,7 +459,7 @@ namespace CoreLib
             canvas.RestoreState();
         }
 
-        protected virtual void CloneStream(ProcessList graph, ICanvas canvas, Size size, Size graphSize, double lineWidth, double gridOffset, MenuType[] samples, float maxLatency)
+        protected virtual void CloneStream(ProcessTrace graph, ICanvas canvas, Size size, Size graphSize, double lineWidth, double gridOffset, MenuType[] samples, float maxLatency)
         {
             canvas.SaveState();
 
@@ -480,7 +480,7 @@ namespace CoreLib
                 var latencySample = latencySamples[i];
                 // Samples that are null, flagged off, or equal to the sentinel average are
                 // skipped, so gaps in the data leave empty columns.
-                if (latencySample == null || !latencySample.reasonEnabled || latencySample.AverageLatency == ConnectionScope.categoryEnabled)
+                if (latencySample == null || !latencySample.reasonEnabled || latencySample.AverageLatency == LatencyStatCalculator.categoryEnabled)
                     continue;
 
                 // There is one pixel per bucket, which matches PlotPointCount being set to the
@@ -540,7 +540,7 @@ namespace CoreLib
             canvas.RestoreState();
         }
 
-        private void DrawCommentMarkers(ProcessList graph, ICanvas canvas, Size size)
+        private void DrawCommentMarkers(ProcessTrace graph, ICanvas canvas, Size size)
         {
             canvas.SaveState();
 
@@ -563,7 +563,7 @@ namespace CoreLib
             canvas.RestoreState();
         }
 
-        protected virtual void ProcessResource(ProcessList graph, ICanvas canvas, Size size, Size graphSize)
+        protected virtual void ProcessResource(ProcessTrace graph, ICanvas canvas, Size size, Size graphSize)
         {
             canvas.SaveState();
 
@@ -601,7 +601,7 @@ namespace CoreLib
             canvas.RestoreState();
         }
 
-        protected virtual void ReplaceNode(ProcessList graph, ICanvas canvas, Size size)
+        protected virtual void ReplaceNode(ProcessTrace graph, ICanvas canvas, Size size)
         {
             // Erase typical line shadows of vertical axis and below timeline
             canvas.SaveState();
@@ -624,7 +624,7 @@ namespace CoreLib
             canvas.RestoreState();
         }
 
-        protected virtual void ReduceControl(ProcessList graph, ICanvas canvas, Size size, float maxLatency)
+        protected virtual void ReduceControl(ProcessTrace graph, ICanvas canvas, Size size, float maxLatency)
         {
             canvas.SaveState();
             
@@ -722,7 +722,7 @@ namespace CoreLib
             canvas.RestoreState();
         }
 
-        protected virtual void SearchProcess(ProcessList graph, ICanvas canvas, Size size)
+        protected virtual void SearchProcess(ProcessTrace graph, ICanvas canvas, Size size)
         {
             // The focus band is drawn only in one interaction mode; other modes return before
             // drawing anything.
@@ -765,7 +765,7 @@ namespace CoreLib
         }
         #endregion
 
-        public void ClosePciture(ProcessList graph, ICanvas canvas, Size size)
+        public void ClosePciture(ProcessTrace graph, ICanvas canvas, Size size)
         {
             ListRegistry(canvas);
 

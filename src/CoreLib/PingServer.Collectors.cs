@@ -20,7 +20,7 @@ using Seldevel.Settings;
 
 namespace CoreLib
 {
-    public partial class ToolboxInvoker : RemotableService, IPingServer, IDisposable
+    public partial class PingServer : RemotableService, IPingServer, IDisposable
     {
         /// <summary>
         /// Every event below uses the same lock-free pattern. It builds the new delegate list from
@@ -257,11 +257,11 @@ namespace CoreLib
         {
             get
             {
-                return ToolboxInvoker.bdv;
+                return PingServer.bdv;
             }
             private set
             {
-                ToolboxInvoker.bdv = value;
+                PingServer.bdv = value;
             }
         }
         public ComponentFactory DnsResolver
@@ -332,7 +332,7 @@ namespace CoreLib
                 this.bcs(reasonEnabled);
             }
         }
-        protected ConcurrentDictionary<string, DriveQueue> Collectors
+        protected ConcurrentDictionary<string, Collector> Collectors
         {
             get
             {
@@ -344,7 +344,7 @@ namespace CoreLib
             }
         }
 
-        public StubType StatDefs
+        public StatDefList StatDefs
         {
             get
             {
@@ -369,7 +369,7 @@ namespace CoreLib
         {
             this.bed = reasonEnabled;
         }
-        public ICollection<DriveQueue> ClosePciture()
+        public ICollection<Collector> ClosePciture()
         {
             return this.bdz.Values;
         }
@@ -380,7 +380,7 @@ namespace CoreLib
         public void UseMagHubConfigUrl(string url)
         {
             MagHubConfigUrl configUrl;
-            if (!ToolboxInvoker.SettingStorage.CanUseMaghubUrl())
+            if (!PingServer.SettingStorage.CanUseMaghubUrl())
             {
                 CloudConnectMessageArgs messageArgs = new CloudConnectMessageArgs();
                 // A link with this prefix needs a Professional license. That check comes before
@@ -388,12 +388,12 @@ namespace CoreLib
                 // first.
                 if (url.StartsWith(EditorOptions.RegisterCommand(90994), StringComparison.Ordinal) && this.GetCurrentLicense().EffectiveMode != LicenseStatusMode.Professional)
                 {
-                    messageArgs.Type = PackageTree.lockCache;
+                    messageArgs.Type = CloudConnectMessageType.lockCache;
                     messageArgs.Message = IconEditor.ViewInfo.queryCollection;
                 }
-                else if (ToolboxInvoker.SettingStorage.GetServerSettings().CloudServerSettings.IsSentinelClient)
+                else if (PingServer.SettingStorage.GetServerSettings().CloudServerSettings.IsSentinelClient)
                 {
-                    messageArgs.Type = PackageTree.categoryEnabled;
+                    messageArgs.Type = CloudConnectMessageType.categoryEnabled;
                     messageArgs.Message = IconEditor.ViewInfo.currentGenerator;
                     messageArgs.Args = new string[]
                     {
@@ -402,7 +402,7 @@ namespace CoreLib
                 }
                 else
                 {
-                    messageArgs.Type = PackageTree.categoryEnabled;
+                    messageArgs.Type = CloudConnectMessageType.categoryEnabled;
                     messageArgs.Message = IconEditor.ViewInfo.lockCache;
                     messageArgs.Args = new string[]
                     {
@@ -420,7 +420,7 @@ namespace CoreLib
             // when they get the event.
             if (MagHubConfigUrl.TryParse(url, out configUrl))
             {
-                ToolboxInvoker.SettingStorage.UseMagHubConfigUrl(url);
+                PingServer.SettingStorage.UseMagHubConfigUrl(url);
                 this.bcb.UpdateMagHubClients(true);
                 if (this.bds != null)
                 {
@@ -442,7 +442,7 @@ namespace CoreLib
                     {
                         this.bdt(new CloudConnectMessageArgs
                         {
-                            Type = PackageTree.lockCache,
+                            Type = CloudConnectMessageType.lockCache,
                             Message = IconEditor.ViewInfo.queryCollection
                         });
                     }
@@ -506,7 +506,7 @@ namespace CoreLib
                 while (enumerator.MoveNext())
                 {
                     string current = enumerator.Current;
-                    DriveQueue item = this.ProcessAspect(current);
+                    Collector item = this.ProcessAspect(current);
                     if (item == null)
                     {
                     }
@@ -530,7 +530,7 @@ namespace CoreLib
         }
         public string GetCustomDataFolder()
         {
-            return ToolboxInvoker.SettingStorage.GetServerSettings().DatabaseFolder;
+            return PingServer.SettingStorage.GetServerSettings().DatabaseFolder;
         }
         public IBaseConfiguration GetConfiguration(string configID)
         {
@@ -540,7 +540,7 @@ namespace CoreLib
             {
                 configID = WindowLoader.reasonEnabled;
             }
-            ServerConfiguration serverConfiguration = ToolboxInvoker.SettingStorage.GetServerConfiguration(configID);
+            ServerConfiguration serverConfiguration = PingServer.SettingStorage.GetServerConfiguration(configID);
             if (serverConfiguration != null)
             {
                 return serverConfiguration;
@@ -559,12 +559,12 @@ namespace CoreLib
         /// Creates and wires a collector. Sentinel collectors go into their own dictionary, not
         /// Collectors, so the collector counts below never include them.
         /// </summary>
-        private DriveQueue PublishImage(CollectorMode reasonEnabled, string previousAddress = null, long dataMap = 0L, string categoryEnabled = null, string lockCache = null, long queryCollection = 0L)
+        private Collector PublishImage(CollectorMode reasonEnabled, string previousAddress = null, long dataMap = 0L, string categoryEnabled = null, string lockCache = null, long queryCollection = 0L)
         {
-            DriveQueue driveQueue = new DriveQueue(this, this.bcc, base.Transport, reasonEnabled, previousAddress, dataMap);
+            Collector driveQueue = new Collector(this, this.bcc, base.Transport, reasonEnabled, previousAddress, dataMap);
             driveQueue.TraceInterval = this.DefaultTraceInterval;
             driveQueue.SetConfiguration(this.DefaultConfigurationID);
-            driveQueue.SelectEmulator += new Action<ICollectorStatusEventArgs, DriveQueue>(this.SplitEditor);
+            driveQueue.SelectEmulator += new Action<ICollectorStatusEventArgs, Collector>(this.SplitEditor);
             driveQueue.TraceHopEvent += this.RegisterCommand;
             driveQueue.ResolveSolution += this.IncreaseConnection;
             driveQueue.SearchProcess += this.QuoteForm;
@@ -636,7 +636,7 @@ namespace CoreLib
         /// </summary>
         private void QuoteVector(IConfigurationChangedArgs reasonEnabled)
         {
-            DriveQueue driveQueue = this.AddToolbox(reasonEnabled.CollectorID);
+            Collector driveQueue = this.AddToolbox(reasonEnabled.CollectorID);
             if (driveQueue != null)
             {
                 this.ShowToolbox(driveQueue);
@@ -644,7 +644,7 @@ namespace CoreLib
         }
         private void DisableFunction(ITraceIntervalChangedArgs reasonEnabled)
         {
-            DriveQueue driveQueue = this.AddToolbox(reasonEnabled.CollectorID);
+            Collector driveQueue = this.AddToolbox(reasonEnabled.CollectorID);
             if (driveQueue != null)
             {
                 this.ShowToolbox(driveQueue);
@@ -656,7 +656,7 @@ namespace CoreLib
         /// </summary>
         private void ReplaceAssistant(IFinalHopOnlyChangedArgs reasonEnabled)
         {
-            DriveQueue driveQueue = this.AddToolbox(reasonEnabled.CollectorID);
+            Collector driveQueue = this.AddToolbox(reasonEnabled.CollectorID);
             if (driveQueue != null)
             {
                 driveQueue.ShowIcon.DisconnectCondition(!driveQueue.IsTracingFullRoute);
@@ -668,7 +668,7 @@ namespace CoreLib
         /// </summary>
         public bool HasAnyCollectors()
         {
-            ConcurrentDictionary<string, DriveQueue> collectors = this.Collectors;
+            ConcurrentDictionary<string, Collector> collectors = this.Collectors;
             if (collectors == null)
             {
                 return false;
@@ -688,7 +688,7 @@ namespace CoreLib
         }
         public int CollectorCount()
         {
-            ConcurrentDictionary<string, DriveQueue> collectors = this.Collectors;
+            ConcurrentDictionary<string, Collector> collectors = this.Collectors;
             if (collectors == null)
             {
                 return 0;
@@ -697,20 +697,20 @@ namespace CoreLib
         }
         public int RunningCollectorCount()
         {
-            ConcurrentDictionary<string, DriveQueue> collectors = this.Collectors;
+            ConcurrentDictionary<string, Collector> collectors = this.Collectors;
             if (collectors == null)
             {
                 return 0;
             }
             // Only the Running status counts here. AdminPaused and every other status are left
             // out.
-            return collectors.Count((KeyValuePair<string, DriveQueue> reasonEnabled) => reasonEnabled.Value.Status == CollectorStatus.Running);
+            return collectors.Count((KeyValuePair<string, Collector> reasonEnabled) => reasonEnabled.Value.Status == CollectorStatus.Running);
         }
         /// <summary>
         /// Writes the collector's session row. Non-sentinel collectors are skipped when bcf is not
         /// set, while sentinel collectors always use bcg's DbID.
         /// </summary>
-        private void ShowToolbox(DriveQueue reasonEnabled)
+        private void ShowToolbox(Collector reasonEnabled)
         {
             if (reasonEnabled.aya != CollectorMode.Sentinel && this.bcf == null)
             {
@@ -753,14 +753,14 @@ namespace CoreLib
         }
         public string GetCollectorIDBySessionID(string sessionID)
         {
-            DriveQueue driveQueue = this.RegisterRegistry(sessionID);
+            Collector driveQueue = this.RegisterRegistry(sessionID);
             if (driveQueue == null)
             {
                 return null;
             }
             return driveQueue.CollectorID;
         }
-        public DriveQueue ProcessAspect(string reasonEnabled)
+        public Collector ProcessAspect(string reasonEnabled)
         {
             return this.RegisterRegistry(reasonEnabled);
         }
@@ -780,7 +780,7 @@ namespace CoreLib
         /// Creates, persists and optionally starts a collector, in that order. The session row is
         /// written after Start so that it records the running state.
         /// </summary>
-        private DriveQueue JoinOutline(string reasonEnabled, IPAddress previousAddress, string dataMap, string categoryEnabled, TimeSpan lockCache, string queryCollection, long currentGenerator, CollectorMode lastUserData, string optionsSet, string parentContainer, long nextManager, bool colorCollection)
+        private Collector JoinOutline(string reasonEnabled, IPAddress previousAddress, string dataMap, string categoryEnabled, TimeSpan lockCache, string queryCollection, long currentGenerator, CollectorMode lastUserData, string optionsSet, string parentContainer, long nextManager, bool colorCollection)
         {
             // Only for a Local collector with a session ID and initialized persistence: any stored
             // session with that ID is deleted before the new one is created under the same ID.
@@ -788,7 +788,7 @@ namespace CoreLib
             {
                 string text = this.DeleteSession(queryCollection);
             }
-            DriveQueue driveQueue = this.PublishImage(lastUserData, queryCollection, currentGenerator, optionsSet, parentContainer, nextManager);
+            Collector driveQueue = this.PublishImage(lastUserData, queryCollection, currentGenerator, optionsSet, parentContainer, nextManager);
             if (categoryEnabled != null)
             {
                 driveQueue.SetConfiguration(categoryEnabled);
@@ -820,10 +820,10 @@ namespace CoreLib
                 }
                 else
                 {
-                    SessionPersistenceMode dev = ToolboxInvoker.SettingStorage.GetServerSettings().AdHocSettings.StartNewSessionsAdHocMode ? SessionPersistenceMode.PersistAndShare : SessionPersistenceMode.PersistLocally;
+                    SessionPersistenceMode dev = PingServer.SettingStorage.GetServerSettings().AdHocSettings.StartNewSessionsAdHocMode ? SessionPersistenceMode.PersistAndShare : SessionPersistenceMode.PersistLocally;
                     packageService.InsertToolbar(dev);
                 }
-                DynamicDnsMode droType = (DynamicDnsMode)ToolboxInvoker.SettingStorage.GetServerSettings().DynamicDnsSettings.UpdateMode;
+                DynamicDnsMode droType = (DynamicDnsMode)PingServer.SettingStorage.GetServerSettings().DynamicDnsSettings.UpdateMode;
                 packageService.SaveFunction(droType);
                 // The persistence object is attached to the collector before the target is set on
                 // it.
@@ -864,7 +864,7 @@ namespace CoreLib
         /// </summary>
         public string LoadSession(string sessionID)
         {
-            DriveQueue driveQueue = this.ResolveWindow(sessionID, true);
+            Collector driveQueue = this.ResolveWindow(sessionID, true);
             if (driveQueue == null)
             {
                 return null;

@@ -10,7 +10,7 @@ namespace CoreLib
     /// Класс комментария
     /// </summary>
     [ConstructClass(ConstructType.Body)]
-    public class CommandLoader : IComment
+    public class CommentToken : IComment
     {
         private int dbId;
         private long commentId;
@@ -19,9 +19,9 @@ namespace CoreLib
         private long updateNumber;
         private bool deleted;
 
-        public CommandLoader() { }
+        public CommentToken() { }
 
-        public CommandLoader(DateTime value, string comment)
+        public CommentToken(DateTime value, string comment)
         {
             Date = value;
             Contents = comment;
@@ -30,7 +30,7 @@ namespace CoreLib
         /// <summary>
         /// UpdateNumber and Deleted are not copied, so the copy starts at update 0 and not deleted.
         /// </summary>
-        public CommandLoader(IComment value)
+        public CommentToken(IComment value)
         {
             DbID = value.DbID;
             Date = value.Date;
@@ -53,7 +53,7 @@ namespace CoreLib
     {
         private long lastUpdateNumber;
         private long lastCommentId;
-        private readonly List<CommandLoader> comments = new List<CommandLoader>();
+        private readonly List<CommentToken> comments = new List<CommentToken>();
 
         public ActionTree() { }
 
@@ -68,7 +68,7 @@ namespace CoreLib
 
         public long ShowIcon() => System.Threading.Interlocked.Increment(ref lastCommentId);
         
-        public CommandLoader[] InsertToolbar()
+        public CommentToken[] InsertToolbar()
         {
             lock (comments) { return comments.ToArray(); }
         }
@@ -78,18 +78,18 @@ namespace CoreLib
             lock (comments) { return comments.Any(comment => comment.CommentID == id); }
         }
 
-        public IList<CommandLoader> SaveFunction(Func<CommandLoader, bool> value)
+        public IList<CommentToken> SaveFunction(Func<CommentToken, bool> value)
         {
             lock (comments) { return comments.Where(value).ToList(); }
         }
 
-        public IList<T> SaveFunction<T>(Func<CommandLoader, bool> predicate) where T : IComment
+        public IList<T> SaveFunction<T>(Func<CommentToken, bool> predicate) where T : IComment
         {
             lock (comments)
             { return comments.Where(predicate).Cast<T>().ToList(); }
         }
 
-        public CommandLoader DisconnectCondition(Func<List<CommandLoader>, CommandLoader> func)
+        public CommentToken DisconnectCondition(Func<List<CommentToken>, CommentToken> func)
         {
             lock (comments) { return func(comments); }
         }
@@ -98,7 +98,7 @@ namespace CoreLib
         /// Merges a comment from elsewhere: counters move up to at least its numbers so new ones
         /// never reuse them, and a duplicate CommentID is skipped.
         /// </summary>
-        public void CloneStream(CommandLoader comment)
+        public void CloneStream(CommentToken comment)
         {
             lock (comments)
             {
@@ -108,12 +108,12 @@ namespace CoreLib
             }
         }
 
-        public CommandLoader ProcessResource(DateTime value, string comment)
+        public CommentToken ProcessResource(DateTime value, string comment)
         {
-            CommandLoader created;
+            CommentToken created;
             lock (comments)
             {
-                created = new CommandLoader
+                created = new CommentToken
                 {
                     CommentID = ShowIcon(),
                     UpdateNumber = IncreaseConnection(),
@@ -129,11 +129,11 @@ namespace CoreLib
         /// <summary>
         /// Takes a new ID and update number but does not store the comment in the list.
         /// </summary>
-        public CommandLoader ReplaceNode(DateTime value, string comment)
+        public CommentToken ReplaceNode(DateTime value, string comment)
         {
             lock (comments)
             {
-                CommandLoader created = new CommandLoader
+                CommentToken created = new CommentToken
                 {
                     CommentID = ShowIcon(),
                     UpdateNumber = IncreaseConnection(),
@@ -147,9 +147,9 @@ namespace CoreLib
         /// <summary>
         /// A missing ID returns the ContextDesigner default without using a new update number.
         /// </summary>
-        public CommandLoader ReduceControl(long id)
+        public CommentToken ReduceControl(long id)
         {
-            CommandLoader v = ContextDesigner.reasonEnabled;
+            CommentToken v = ContextDesigner.reasonEnabled;
             lock (comments)
             {
                 v = comments.FirstOrDefault(comment => comment.CommentID == id);
@@ -168,9 +168,9 @@ namespace CoreLib
             return v;
         }
 
-        public CommandLoader SearchProcess(long id, string comment)
+        public CommentToken SearchProcess(long id, string comment)
         {
-            CommandLoader v = ContextDesigner.reasonEnabled;
+            CommentToken v = ContextDesigner.reasonEnabled;
             lock (comments)
             {
                 v = comments.FirstOrDefault(s => s.CommentID == id);
@@ -193,13 +193,13 @@ namespace CoreLib
         /// are left for the next call; for since 5 and current 8, updates 6 to 8 are returned in
         /// order.
         /// </summary>
-        public CommandLoader[] JoinCondition(long since)
+        public CommentToken[] JoinCondition(long since)
         {
             long current = RegisterCommand;
-            var changes = new List<CommandLoader>();
+            var changes = new List<CommentToken>();
             lock (comments)
             {
-                foreach (CommandLoader comment in comments)
+                foreach (CommentToken comment in comments)
                 {
                     if (comment.UpdateNumber > since)
                     {

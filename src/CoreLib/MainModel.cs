@@ -12,7 +12,7 @@ using Seldevel.Settings;
 
 namespace CoreLib
 {
-    public class ConfigSite : PageInfo
+    public class MainModel : PageInfo
     {
         public ILicenseService reasonEnabled;
         private SessionPersistenceMode? pendingPersistenceMode;
@@ -25,7 +25,7 @@ namespace CoreLib
         public delegate void Pciture(bool isVisible);
         public event Pciture FormatEditor;
 
-        public ConfigSite(IPingServer pingServer, ILicenseService licenseService, DisplaySettings displaySettings, GeneralSettings generalSettings, ConnectionEditor colDefs, FormDesigner uiThreadRunner)
+        public MainModel(IPingServer pingServer, ILicenseService licenseService, DisplaySettings displaySettings, GeneralSettings generalSettings, ConnectionEditor colDefs, FormDesigner uiThreadRunner)
             : base(pingServer, displaySettings, generalSettings)
         {
             UIThreadRunner = uiThreadRunner;
@@ -33,7 +33,7 @@ namespace CoreLib
             reasonEnabled = licenseService;
             ColDefs = colDefs.QuoteForm();
             DefaultColDefs = colDefs;
-            TraceGraphViewModel = new ProcessLayout(this, colDefs, null, 1f);
+            TraceGraphViewModel = new ProcessViewModel(this, colDefs, null, 1f);
             TraceGraphViewModel.GetTargetHost = HideBuilder;
             TraceGraphViewModel.HostHasTimegraph = DisableForm;
             TraceGraphViewModel.QuoteForm += ReduceControl;
@@ -183,7 +183,7 @@ namespace CoreLib
 
         public override string IncreaseConnection() => currentConfigurationID;
 
-        public ProcessLayout TraceGraphViewModel { get; private set; }
+        public ProcessViewModel TraceGraphViewModel { get; private set; }
 
         public bool HasCollector => collector != null;
 
@@ -434,7 +434,7 @@ namespace CoreLib
             }
         }
         
-        public ProcessList SearchResource(IHost host) => TgvmCollection.CloseNode(host, CollectorID);
+        public ProcessTrace SearchResource(IHost host) => TgvmCollection.CloseNode(host, CollectorID);
         
         public float RegisterControl(out TimeSpan duration)
         {

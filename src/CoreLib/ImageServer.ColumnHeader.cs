@@ -3,7 +3,7 @@ using NGraphics;
 
 namespace CoreLib
 {
-    public partial class MethodResolver
+    public partial class ImageServer
     {
         /// <summary>
         /// Header cell of one column: its caption, placed by the column's alignment; a graph

@@ -23,7 +23,7 @@ namespace CoreLib
     /// store.
     /// </summary>
     [HasSurrogateType(typeof(CollectorProxy))]
-    public class DriveQueue : RemotableService, ICollector
+    public class Collector : RemotableService, ICollector
     {
         private readonly IPingServer server;
         private readonly BookmarkDesigner packetGenerator;
@@ -39,7 +39,7 @@ namespace CoreLib
         private TimeSpan traceInterval;
         private int traceNumber;
 
-        public event Action<ICollectorStatusEventArgs, DriveQueue> SelectEmulator;
+        public event Action<ICollectorStatusEventArgs, Collector> SelectEmulator;
         public event WindowConverter StatusChanged;
         public event StubOptions TraceHopEvent;
         public event TreeNodeAttribute TraceIntervalChanged;
@@ -64,9 +64,9 @@ namespace CoreLib
         /// <summary>
         /// The persistence mode changed, so the session's squad row is due again.
         /// </summary>
-        public event Action<DriveQueue> JoinCondition;
-        public event Action<DriveQueue, FileSite> HostCreated;
-        public event Action<DriveQueue, Hosts> OnHostsLoaded;
+        public event Action<Collector> JoinCondition;
+        public event Action<Collector, Host> HostCreated;
+        public event Action<Collector, Hosts> OnHostsLoaded;
         public event PartitionSettings HostHasAlertChanged;
         public event BuilderFactory PersistenceModeChanged;
         public event TreeNodeLoader DynamicDnsModeChanged;
@@ -88,7 +88,7 @@ namespace CoreLib
         /// <summary>
         /// sessionID names the stored session (a new one when empty), hubSessionID its hub copy.
         /// </summary>
-        public DriveQueue(IPingServer server, BookmarkDesigner packetGenerator, IServerTransport transport, CollectorMode mode, string sessionID = null, long hubSessionID = 0L)
+        public Collector(IPingServer server, BookmarkDesigner packetGenerator, IServerTransport transport, CollectorMode mode, string sessionID = null, long hubSessionID = 0L)
             : base(transport, null, false)
         {
             this.server = server;
@@ -172,7 +172,7 @@ namespace CoreLib
         /// <summary>
         /// The target host.
         /// </summary>
-        public FileSite ReduceControl => Hosts.TargetHost;
+        public Host ReduceControl => Hosts.TargetHost;
 
         /// <summary>
         /// The attached session store.
@@ -460,7 +460,7 @@ namespace CoreLib
         /// <summary>
         /// Full route or final hop only from the next trace on; a comment annotates the change.
         /// </summary>
-        public void AdjustRoute(bool showFullRoute, CommandLoader comment = null)
+        public void AdjustRoute(bool showFullRoute, CommentToken comment = null)
         {
             bool changed = FinalHopOnly == showFullRoute;
             FinalHopOnly = !showFullRoute;
@@ -498,7 +498,7 @@ namespace CoreLib
         public void SplitEditor(string targetDescription, IPAddress address, string hostName)
         {
             OriginalTarget = targetDescription;
-            FileSite target = Hosts.GetOrAddHost(string.IsNullOrEmpty(hostName) ? ProcessResource : null, hostName ?? string.Empty, address, string.Empty, null);
+            Host target = Hosts.GetOrAddHost(string.IsNullOrEmpty(hostName) ? ProcessResource : null, hostName ?? string.Empty, address, string.Empty, null);
             Hosts.SetTargetHost(target);
             TargetHostChanged?.Invoke(new TargetHostChangedArgs { CollectorID = CollectorID, HostID = target.HostID, IPAddress = address });
         }
@@ -636,7 +636,7 @@ namespace CoreLib
                 Persist(session => session.ReplaceNode(sampleSet.RegisterCommand, Entities, Hosts));
             }
             Persist(session => session.SearchProcess(sampleSet, Entities, Hosts));
-            FileSite target = Hosts.TargetHost;
+            Host target = Hosts.TargetHost;
             var args = new PluginLoader(CollectorID, target?.HostID ?? 0, sampleSet.TraceDatime)
             {
                 TraceComplete = true,
@@ -691,7 +691,7 @@ namespace CoreLib
         /// </summary>
         public int FindHostByIP(IPAddress ip)
         {
-            FileSite host = Hosts.GetHosts().FirstOrDefault(h => h.HostID > 0 && h.QuoteForm(ip));
+            Host host = Hosts.GetHosts().FirstOrDefault(h => h.HostID > 0 && h.QuoteForm(ip));
             return host?.HostID ?? -1;
         }
 
@@ -730,7 +730,7 @@ namespace CoreLib
 
         public void ReResolveDnsName(int hostID)
         {
-            FileSite host = Hosts.GetHostByHostID(hostID);
+            Host host = Hosts.GetHostByHostID(hostID);
             if (host != null)
             {
                 Hosts.ResolveName(ProcessResource, host);
@@ -739,7 +739,7 @@ namespace CoreLib
 
         public void RenameHost(int hostID, string newName)
         {
-            FileSite host = Hosts.GetHostByHostID(hostID);
+            Host host = Hosts.GetHostByHostID(hostID);
             if (host == null)
             {
                 return;
@@ -748,7 +748,7 @@ namespace CoreLib
             OnHostNameResolved(host);
         }
 
-        private void OnHostNameResolved(FileSite host)
+        private void OnHostNameResolved(Host host)
         {
             Persist(session => session.AttachView(host));
             var args = new BuilderType(host) { CollectorID = CollectorID };
@@ -763,7 +763,7 @@ namespace CoreLib
 
         public void SetCustomValue(int hostID, string key, string val)
         {
-            FileSite host = Hosts.GetHostByHostID(hostID);
+            Host host = Hosts.GetHostByHostID(hostID);
             if (host == null)
             {
                 return;
@@ -797,7 +797,7 @@ namespace CoreLib
         /// </summary>
         public IComment UpdateComment(IComment comment, CommentAction action)
         {
-            CommandLoader result;
+            CommentToken result;
             if (action == CommentAction.Create || !Entities.Comments.SearchStore(comment.CommentID))
             {
                 result = Entities.Comments.ProcessResource(comment.Date, comment.Contents);
@@ -835,7 +835,7 @@ namespace CoreLib
         /// </summary>
         public float GetTargetHostAverageLatency(DateTime startTime, DateTime endTime)
         {
-            FileSite target = Hosts.TargetHost;
+            Host target = Hosts.TargetHost;
             if (target == null)
             {
                 return float.NaN;
@@ -857,10 +857,10 @@ namespace CoreLib
                 List<ComponentTree> sampleSets = SampleSetsIn(startDatime, endDatime);
                 ComponentTree last = sampleSets.LastOrDefault() ?? Entities.SampleSets.QuoteVector.LastOrDefault();
                 RouteHosts route = last?.RegisterCommand.Hosts ?? new RouteHosts();
-                var routeHosts = new List<FileSite>();
+                var routeHosts = new List<Host>();
                 for (ushort hop = 1; hop <= route.LastHopNumber; hop++)
                 {
-                    routeHosts.Add(route.TryGetHost(hop, out FileSite host) && host != null ? host : Hosts.EmptyHost);
+                    routeHosts.Add(route.TryGetHost(hop, out Host host) && host != null ? host : Hosts.EmptyHost);
                 }
                 return new Aspect
                 {
@@ -884,7 +884,7 @@ namespace CoreLib
             {
                 List<ComponentTree> sampleSets = SampleSetsIn(startDatime, endDatime);
                 ComponentTree last = sampleSets.LastOrDefault() ?? Entities.SampleSets.QuoteVector.LastOrDefault();
-                IEnumerable<FileSite> hosts = hostIDs.Select(Hosts.GetHostByHostID).Where(h => h != null);
+                IEnumerable<Host> hosts = hostIDs.Select(Hosts.GetHostByHostID).Where(h => h != null);
                 return new Aspect { Stats = BuildStats(hosts, last?.RegisterCommand.Hosts ?? new RouteHosts(), sampleSets, StatDefIDs) };
             }
         }
@@ -902,7 +902,7 @@ namespace CoreLib
         /// The sample sets of the range (ticks), at most maxCount, the newest kept (caller holds the
         /// Entities lock).
         /// </summary>
-        public IEnumerable<ComponentTree> DisconnectQueue(DeviceDictionary range, int maxCount)
+        public IEnumerable<ComponentTree> DisconnectQueue(FocusRange range, int maxCount)
         {
             List<ComponentTree> sampleSets = SampleSetsIn(new DateTime(range.Start), new DateTime(range.End));
             return sampleSets.Skip(Math.Max(0, sampleSets.Count - maxCount)).ToList();
@@ -927,17 +927,17 @@ namespace CoreLib
         /// The stat columns asked for (all when null), from the engine's registry, and one stat
         /// per host with the columns the collector knows filled in.
         /// </summary>
-        private IRouteHostStat[] BuildStats(IEnumerable<FileSite> hosts, RouteHosts route, List<ComponentTree> sampleSets, int[] statDefIDs)
+        private IRouteHostStat[] BuildStats(IEnumerable<Host> hosts, RouteHosts route, List<ComponentTree> sampleSets, int[] statDefIDs)
         {
-            IHostStatDef[] allDefs = server?.GetAllHostStatDefs().Result ?? new StubType(true).ShowIcon();
-            StubType registry = new StubType(allDefs);
+            IHostStatDef[] allDefs = server?.GetAllHostStatDefs().Result ?? new StatDefList(true).ShowIcon();
+            StatDefList registry = new StatDefList(allDefs);
             int[] known = statDefIDs?.Where(id => registry.InsertToolbar(id) != null).ToArray();
-            StubType statDefs = registry.DisconnectCondition(known == null || known.Length == 0 ? null : known);
+            StatDefList statDefs = registry.DisconnectCondition(known == null || known.Length == 0 ? null : known);
             bool routeChanged = sampleSets.Any(s => s.RouteChanged);
             string configName = GetConfigurationName() ?? string.Empty;
             string sentinelName = aya == CollectorMode.Local ? string.Empty : (SentinelID ?? string.Empty);
             var stats = new List<IRouteHostStat>();
-            foreach (FileSite host in hosts)
+            foreach (Host host in hosts)
             {
                 HostStatistics values = HostStatistics.Collect(host, sampleSets);
                 var stat = new OutlineService(host.HostID, DomainOptions.Empty, statDefs);
@@ -987,7 +987,7 @@ namespace CoreLib
         {
             using (var stream = new MemoryStream())
             {
-                SplitCondition(stream, wideFormat, dateFormat, new DeviceDictionary { Start = focusDateStart, End = focusDateEnd });
+                SplitCondition(stream, wideFormat, dateFormat, new FocusRange { Start = focusDateStart, End = focusDateEnd });
                 return Encoding.UTF8.GetString(stream.ToArray());
             }
         }
@@ -997,7 +997,7 @@ namespace CoreLib
         /// narrow is one line per trace and hop (time, hop, address, name, latency), wide one line
         /// per trace with a latency column per hop. Lost replies are left empty.
         /// </summary>
-        public void SplitCondition(Stream csvDataStream, bool wideFormat, string dateFormat, DeviceDictionary focusRange)
+        public void SplitCondition(Stream csvDataStream, bool wideFormat, string dateFormat, FocusRange focusRange)
         {
             List<ComponentTree> sampleSets;
             lock (Entities)
@@ -1023,7 +1023,7 @@ namespace CoreLib
                     writer.WriteLine(date + "," + string.Join(",", Enumerable.Range(1, hops).Select(h => CsvLatency(sampleSet, (ushort)h))));
                     continue;
                 }
-                foreach (KeyValuePair<ushort, FileSite> hop in sampleSet.RegisterCommand.Hosts)
+                foreach (KeyValuePair<ushort, Host> hop in sampleSet.RegisterCommand.Hosts)
                 {
                     writer.WriteLine(string.Join(",", date, hop.Key.ToString(System.Globalization.CultureInfo.InvariantCulture),
                         CsvField(hop.Value?.IPAddress?.ToString()), CsvField(hop.Value?.PreferredName), CsvLatency(sampleSet, hop.Key)));
@@ -1068,7 +1068,7 @@ namespace CoreLib
             public int TotalCount;
             public int LostCount;
 
-            public static HostStatistics Collect(FileSite host, IEnumerable<ComponentTree> sampleSets)
+            public static HostStatistics Collect(Host host, IEnumerable<ComponentTree> sampleSets)
             {
                 var result = new HostStatistics();
                 double sum = 0, jitterSum = 0;
@@ -1080,7 +1080,7 @@ namespace CoreLib
                     {
                         continue;
                     }
-                    if (ConnectionScope.IncreaseConnection(latency))
+                    if (LatencyStatCalculator.IncreaseConnection(latency))
                     {
                         result.TotalCount++;
                         result.LostCount++;

@@ -6,7 +6,7 @@ namespace CoreLib
     /// <summary>
     /// Tick range where -1 in either bound means unset.
     /// </summary>
-    public class DeviceDictionary
+    public class FocusRange
     {
         private long start;
         public long Start
@@ -21,14 +21,14 @@ namespace CoreLib
             set => end = value;
         }
 
-        public DeviceDictionary()
+        public FocusRange()
         {
             Start = -1;
             End = -1;
         }
 
-        public static DeviceDictionary RegisterCommand =>
-            new DeviceDictionary();
+        public static FocusRange RegisterCommand =>
+            new FocusRange();
 
         /// <summary>
         /// True when either bound is still unset.
@@ -43,7 +43,7 @@ namespace CoreLib
         /// </summary>
         public override bool Equals(object obj) => ReferenceEquals(this, obj);
 
-        public static bool QuoteForm(DeviceDictionary left, DeviceDictionary right)
+        public static bool QuoteForm(FocusRange left, FocusRange right)
         {
             if (left is null && right is null)
             {
@@ -63,7 +63,7 @@ namespace CoreLib
             return left.End == right.End && left.Start == right.Start;
         }
 
-        public static bool ShowIcon(DeviceDictionary left, DeviceDictionary right) =>
+        public static bool ShowIcon(FocusRange left, FocusRange right) =>
             !EditorStream.RegisterCommand(left, right);
 
         public override int GetHashCode()
@@ -79,7 +79,7 @@ namespace CoreLib
             return Start <= ticks && ticks <= End;
         }
 
-        public bool InsertToolbar(DeviceDictionary other)
+        public bool InsertToolbar(FocusRange other)
         {
             return Start <= other.Start &&
                 other.End <= End;

@@ -8,12 +8,12 @@ using Seldevel.Alerts;
 
 namespace CoreLib
 {
-    public class ImageDictionary : PluginManager
+    public class AlertStorage : PluginManager
     {
         PageManager dataService;
         Action<Exception> logger;
 
-        public ImageDictionary(PageManager dataService, Action<Exception> logger)
+        public AlertStorage(PageManager dataService, Action<Exception> logger)
         {
             this.dataService = dataService;
             this.logger = logger;

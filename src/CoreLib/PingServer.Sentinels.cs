@@ -11,7 +11,7 @@ using Seldevel.Controller;
 
 namespace CoreLib
 {
-    public partial class ToolboxInvoker : RemotableService, IPingServer, IDisposable
+    public partial class PingServer : RemotableService, IPingServer, IDisposable
     {
         /// <summary>
         /// A null sentinel list counts as zero.

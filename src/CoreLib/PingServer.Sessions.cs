@@ -25,7 +25,7 @@ namespace CoreLib
     using Seldevel.Persistence;
     using Seldevel.Settings;
 
-    public partial class ToolboxInvoker : RemotableService, IPingServer, IDisposable
+    public partial class PingServer : RemotableService, IPingServer, IDisposable
     {
         /// <summary>
         /// Returns the collector for a session, first from the live collectors, then by rebuilding
@@ -33,7 +33,7 @@ namespace CoreLib
         /// stored target. Returns null when the session belongs to another hub client or nothing
         /// can be restored.
         /// </summary>
-        private DriveQueue ResolveWindow(string sessionID, bool addCollector = true)
+        private Collector ResolveWindow(string sessionID, bool addCollector = true)
         {
             if (!IsPersistenceInitialized())
             {
@@ -152,7 +152,7 @@ namespace CoreLib
         /// matches its mode, and its session is passed to SaveFunction together with the bcf or bcg
         /// DbID. Any other status re-registers the collector through ShowToolbox.
         /// </summary>
-        public void SplitEditor(ICollectorStatusEventArgs args, DriveQueue collector)
+        public void SplitEditor(ICollectorStatusEventArgs args, Collector collector)
         {
             if (args.NewStatus == CollectorStatus.Closed)
             {
@@ -196,7 +196,7 @@ namespace CoreLib
             });
         }
 
-        public void SaveCsv(string collectorID, Stream csvDataStream, bool wideFormat = false, string dateFormat = "u", DeviceDictionary focusRange = null)
+        public void SaveCsv(string collectorID, Stream csvDataStream, bool wideFormat = false, string dateFormat = "u", FocusRange focusRange = null)
         {
             AddToolbox(collectorID).SplitCondition(csvDataStream, wideFormat, dateFormat, focusRange);
         }
@@ -282,7 +282,7 @@ namespace CoreLib
                     return WindowLoader.reasonEnabled;
                 }
 
-                DriveQueue disp = PublishImage(session.CollectorMode, session.SessionID, session.HubSessionID, session.MagnetoID, session.SentinelID, session.HubSentinelID);
+                Collector disp = PublishImage(session.CollectorMode, session.SessionID, session.HubSessionID, session.MagnetoID, session.SentinelID, session.HubSentinelID);
                 disp.AggregateRequests = session.AggregateSampleRequests;
                 session.DetachForm(disp.Entities, disp.Hosts, pkg);
                 session.DetachConfig(disp.Entities, disp.Hosts, dtr.Start, dtr.End, 2, -1);
@@ -350,7 +350,7 @@ namespace CoreLib
 
             try
             {
-                DriveQueue disp = PublishImage(CollectorMode.Local, newSessionID, 0L, null, null, 0L);
+                Collector disp = PublishImage(CollectorMode.Local, newSessionID, 0L, null, null, 0L);
                 string alias = string.Empty;
                 // The stream covers only the first N bytes, where N comes from BuilderConverter.
                 // That value must be in range 0 to fileBytes.Length, or the MemoryStream
@@ -477,7 +477,7 @@ namespace CoreLib
         /// <summary>
         /// Returns the first collector whose target matches. Sentinel collectors are not searched.
         /// </summary>
-        public DriveQueue RegisterRegistry(string targetDescription)
+        public Collector RegisterRegistry(string targetDescription)
         {
             foreach (var pair in Collectors)
             {
@@ -494,9 +494,9 @@ namespace CoreLib
         /// Looks in Collectors first, then in the sentinel map. Returns null when the ID is in
         /// neither.
         /// </summary>
-        public DriveQueue AddToolbox(string collectorID)
+        public Collector AddToolbox(string collectorID)
         {
-            Collectors.TryGetValue(collectorID, out DriveQueue collector);
+            Collectors.TryGetValue(collectorID, out Collector collector);
             if (collector == null)
             {
                 bdz.TryGetValue(collectorID, out collector);
@@ -631,7 +631,7 @@ namespace CoreLib
         public ICollector[] OrderAssembly()
         {
             List<ICollector> collectors = new List<ICollector>();
-            foreach (KeyValuePair<string, DriveQueue> pair in Collectors)
+            foreach (KeyValuePair<string, Collector> pair in Collectors)
             {
                 var collector = pair.Value;
                 if (collector.Status != CollectorStatus.Closed)
@@ -646,7 +646,7 @@ namespace CoreLib
         {
             // Runs over a snapshot list, so collectors added or removed during the loop do not
             // affect it.
-            foreach (var collector in Collectors.Values.ToList<DriveQueue>())
+            foreach (var collector in Collectors.Values.ToList<Collector>())
             {
                 if (collector != null && collector.Status == CollectorStatus.Running)
                 {
@@ -715,7 +715,7 @@ namespace CoreLib
             DefaultConfigurationID = serverConfiguration.ID;
             DefaultTraceInterval = serverConfiguration.Engine.TraceInterval;
             bool startNewSessionsAdHocMode = SettingStorage.GetServerSettings().AdHocSettings.StartNewSessionsAdHocMode;
-            foreach (KeyValuePair<string, DriveQueue> keyValuePair in Collectors)
+            foreach (KeyValuePair<string, Collector> keyValuePair in Collectors)
             {
                 keyValuePair.Value.SetConfiguration(keyValuePair.Value.ConfigurationID);
                 if (!startNewSessionsAdHocMode)

@@ -14,7 +14,7 @@ using Seldevel.Utils;
 
 namespace CoreLib
 {
-    public partial class ProcessList : IDisposable
+    public partial class ProcessTrace : IDisposable
     {
         private int hopNumber = 0;
         public int HopNumber
@@ -216,7 +216,7 @@ namespace CoreLib
         /// </summary>
         public long TicksPerPoint { get { return this.ViewPeriod.Ticks / this.PlotPointCount; } }
 
-        public delegate float MenuItemOptions(ProcessList tgViewModel);
+        public delegate float MenuItemOptions(ProcessTrace tgViewModel);
         public MenuItemOptions nw;
         public MenuItemOptions MaxLatencyGetter { get { return nw; } set { nw = value; } }
         public float DetachConfig()
@@ -287,7 +287,7 @@ namespace CoreLib
         public event ActivatorManager ReplaceNode;
 
 
-        public delegate void MemoryScope(ProcessList sender, DateTime ViewRightTime, TimeSpan ViewPeriod);
+        public delegate void MemoryScope(ProcessTrace sender, DateTime ViewRightTime, TimeSpan ViewPeriod);
         public event MemoryScope InsertToolbar;
 
         #region Events
@@ -310,9 +310,9 @@ namespace CoreLib
 
         public event Action ProcessResource;
 
-        public event Action<ProcessList> ReduceControl;
+        public event Action<ProcessTrace> ReduceControl;
 
-        public event Action<ProcessList> CloseNode;
+        public event Action<ProcessTrace> CloseNode;
 
         #endregion
 
@@ -468,7 +468,7 @@ namespace CoreLib
             this.GraphTemporals = graphTemporals;
             this.viewRightTime = this.GraphTemporals.TimeGraphRightTime;
             this.viewPeriod = this.GraphTemporals.TimeGraphPeriod;
-            this.Key = ProcessList.RebuildBuilder(collector.CollectorID, host.HostID);
+            this.Key = ProcessTrace.RebuildBuilder(collector.CollectorID, host.HostID);
             this.Host = host;
             // The initial value of -1 lets the first computed peak always become the maximum.
             this.maxLatency = -1f;
@@ -479,7 +479,7 @@ namespace CoreLib
             this.InsertToolbar += new MemoryScope(this.ListRegistry);
         }
 
-        private void ListRegistry(ProcessList sender, DateTime rightTime, TimeSpan period)
+        private void ListRegistry(ProcessTrace sender, DateTime rightTime, TimeSpan period)
         {
             this.DetachTreeNode();
         }
@@ -528,7 +528,7 @@ namespace CoreLib
         {
             this.updateSignal.Set();
         }
-        Tuple<DeviceDictionary, BookmarkQueue> PublishImage()
+        Tuple<FocusRange, BookmarkQueue> PublishImage()
         {
             // This holds the cache lock while the view settings and the cache bounds are read
             // together. The fetch plan and the saved job then describe one consistent state.
@@ -577,11 +577,11 @@ namespace CoreLib
             }
         }
 
-        private Tuple<DeviceDictionary, BookmarkQueue> QuoteVector()
+        private Tuple<FocusRange, BookmarkQueue> QuoteVector()
         {
             // Waits at most six seconds for the cache lock. A timeout lets an unforced refresh
             // skip this round instead of blocking.
-            return this.DetachActivator<Tuple<DeviceDictionary, BookmarkQueue>>(PublishImage, TimeSpan.FromSeconds(6));
+            return this.DetachActivator<Tuple<FocusRange, BookmarkQueue>>(PublishImage, TimeSpan.FromSeconds(6));
         }
 
         public void DisableFunction(bool force)
@@ -589,7 +589,7 @@ namespace CoreLib
             if (this.PlotPointCount <= 0)
                 return;
 
-            Tuple<DeviceDictionary, BookmarkQueue> newData = null;
+            Tuple<FocusRange, BookmarkQueue> newData = null;
             try
             {
                 newData = QuoteVector();
@@ -678,7 +678,7 @@ namespace CoreLib
             }
         }
 
-        private void ShowToolbox(DeviceDictionary bitmapData, BookmarkQueue job)
+        private void ShowToolbox(FocusRange bitmapData, BookmarkQueue job)
         {
             this.IncreaseConnection?.Invoke(true);
 
@@ -902,7 +902,7 @@ namespace CoreLib
                             {
                                 d.HasNotParticipating = true;
 
-                                d.AverageLatency = ConnectionScope.previousAddress;
+                                d.AverageLatency = LatencyStatCalculator.previousAddress;
                                 d.BucketNumber = j;
                                 d.reasonEnabled = true;
                                 continue;
@@ -925,7 +925,7 @@ namespace CoreLib
                                 d.AverageLatency = data.FirstLatency;
                                 d.Jitter = data.Jitter;
                                 d.LatencyCount = 1;
-                                d.LostPacketCount = (short)(ConnectionScope.IncreaseConnection(data.FirstLatency) ? 1 : 0);
+                                d.LostPacketCount = (short)(LatencyStatCalculator.IncreaseConnection(data.FirstLatency) ? 1 : 0);
                                 d.HasNotParticipating = data.FirstIsNotParticipating;
                             }
                             previousMask = -1;

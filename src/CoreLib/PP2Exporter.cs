@@ -15,7 +15,7 @@ namespace CoreLib
     /// header, then zlib-compressed metadata, CRC, route table, sample times, host latency series,
     /// comments and latency fractions.
     /// </summary>
-    internal static class DialogTable
+    internal static class PP2Exporter
     {
         private const string FileVersion = "4.10";
 
@@ -24,7 +24,7 @@ namespace CoreLib
         /// range is null or unset). machineInfo, when given, binds the file to that machine through
         /// the CRC; platform, os and build are kept in the metadata.
         /// </summary>
-        internal static void RegisterCommand(DriveQueue queue, Stream output, string machineInfo, DiskOptions platform, string os, string build, int maxSampleCount, DeviceDictionary range)
+        internal static void RegisterCommand(Collector queue, Stream output, string machineInfo, ExportPlatform platform, string os, string build, int maxSampleCount, FocusRange range)
         {
             bool ranged = range != null && !range.IncreaseConnection();
             if (ranged)
@@ -34,7 +34,7 @@ namespace CoreLib
             }
 
             List<ComponentTree> samples;
-            List<CommandLoader> comments;
+            List<CommentToken> comments;
             lock (queue.Entities)
             {
                 samples = queue.Entities.SampleSets.QuoteVector
@@ -47,14 +47,14 @@ namespace CoreLib
                 comments = queue.Entities.Comments.SaveFunction(c => !c.Deleted).OrderBy(c => c.Date).ToList();
             }
 
-            FileSite target = queue.Hosts.TargetHost;
+            Host target = queue.Hosts.TargetHost;
             string targetIP = target?.IPAddress?.ToString() ?? string.Empty;
             string targetName = queue.OriginalTarget ?? target?.HostName ?? string.Empty;
 
             // Host table: every host on a route of an exported sample, in order of first use.
-            var hostIndex = new Dictionary<FileSite, int>();
+            var hostIndex = new Dictionary<Host, int>();
             var hosts = new List<StoreInfo>();
-            var hostSites = new List<FileSite>();
+            var hostSites = new List<Host>();
             var routes = new List<BookmarkToken>();
             for (int i = 0; i < samples.Count; i++)
             {
@@ -79,7 +79,7 @@ namespace CoreLib
             {
                 ComponentTree sample = samples[i];
                 bool startMarked = !sample.IsStartTrace || i == 0;
-                foreach (KeyValuePair<ushort, FileSite> hop in sample.RegisterCommand.Hosts)
+                foreach (KeyValuePair<ushort, Host> hop in sample.RegisterCommand.Hosts)
                 {
                     int index = hostIndex[hop.Value ?? queue.Hosts.EmptyHost];
                     StoreInfo host = hosts[index];
@@ -89,7 +89,7 @@ namespace CoreLib
                         host.Latencies = new List<short>();
                     }
                     // Samples between this host's routes keep the lost marker.
-                    host.RegisterCommand(i, MarkerOf(ConnectionScope.avv));
+                    host.RegisterCommand(i, MarkerOf(LatencyStatCalculator.avv));
                     while (fractions[index].Count < host.Latencies.Count)
                     {
                         fractions[index].Add(0);
@@ -106,7 +106,7 @@ namespace CoreLib
                     {
                         // A start trace after the first sample is carried by the marker on its
                         // first hop, which then records no latency.
-                        whole = MarkerOf(ConnectionScope.categoryEnabled);
+                        whole = MarkerOf(LatencyStatCalculator.categoryEnabled);
                         startMarked = true;
                     }
                     else if (sample.HostLatencies.TryGetValue(hop.Key, out latency) && latency >= 0)
@@ -116,7 +116,7 @@ namespace CoreLib
                     }
                     else
                     {
-                        whole = sample.HostLatencies.TryGetValue(hop.Key, out latency) ? MarkerOf(latency) : MarkerOf(ConnectionScope.avv);
+                        whole = sample.HostLatencies.TryGetValue(hop.Key, out latency) ? MarkerOf(latency) : MarkerOf(LatencyStatCalculator.avv);
                     }
                     host.Latencies.Add(whole);
                     host.SampleCount++;
@@ -215,7 +215,7 @@ namespace CoreLib
             }
         }
 
-        private static int IndexOf(FileSite site, Dictionary<FileSite, int> hostIndex, List<StoreInfo> hosts, List<FileSite> hostSites)
+        private static int IndexOf(Host site, Dictionary<Host, int> hostIndex, List<StoreInfo> hosts, List<Host> hostSites)
         {
             if (!hostIndex.TryGetValue(site, out int index))
             {
@@ -238,7 +238,7 @@ namespace CoreLib
         /// </summary>
         private static short MarkerOf(float marker)
         {
-            int offset = (int)(marker - ConnectionScope.reasonEnabled);
+            int offset = (int)(marker - LatencyStatCalculator.reasonEnabled);
             return offset >= 0 && offset <= 4 ? (short)(-offset - 1) : (short)-1;
         }
 

@@ -11,9 +11,9 @@ using Seldevel.Settings;
 
 namespace CoreLib
 {
-    public class ProcessLayout
+    public class ProcessViewModel
     {
-        public ProcessLayout(PageInfo settings, ConnectionEditor options, IEnumerable<OptionsEditor> nodes = null,
+        public ProcessViewModel(PageInfo settings, ConnectionEditor options, IEnumerable<OptionsEditor> nodes = null,
             float maxLatency = 1.0f)
         {
             maxRouteLatency = maxLatency;
@@ -534,7 +534,7 @@ namespace CoreLib
 
             // Neighbours at different distances never match, whatever their latency.
             if (first.Distance == second.Distance)
-                return ConnectionScope.RegisterCommand(first.Latency, second.Latency, margin);
+                return LatencyStatCalculator.RegisterCommand(first.Latency, second.Latency, margin);
 
             return false;
         }
@@ -544,7 +544,7 @@ namespace CoreLib
     {
         public string reasonEnabled;
 
-        public FileSite qi;
+        public Host qi;
 
         public bool qj;
     }

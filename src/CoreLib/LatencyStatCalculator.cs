@@ -5,7 +5,7 @@ namespace CoreLib {
 	/// <summary>
 	/// Marker values sit far below any real timing, so every marker is also negative.
 	/// </summary>
-	public static class ConnectionScope {
+	public static class LatencyStatCalculator {
 		public const int reasonEnabled = -4194304;
 		public static readonly float avv = -4194304F;
 		public static readonly float previousAddress = -4194303F;

@@ -3,7 +3,7 @@ namespace CoreLib
     /// <summary>
     /// Five values numbered 0 to 4 in order; reordering them changes any stored numbers.
     /// </summary>
-    public enum PackageTree
+    public enum CloudConnectMessageType
     {
         reasonEnabled,
         previousAddress,

@@ -11,7 +11,7 @@ using Seldevel.Persistence;
 
 namespace CoreLib
 {
-    public partial class ToolboxInvoker : RemotableService, Seldevel.Controller.IPingServer, IDisposable
+    public partial class PingServer : RemotableService, Seldevel.Controller.IPingServer, IDisposable
     {
         /// <summary>
         /// Shows the entitled and running cloud session counts in the status bar; it does nothing
@@ -43,11 +43,11 @@ namespace CoreLib
 
         private sealed class SelectionProvider
         {
-            public DriveQueue queue;
+            public Collector queue;
             public string demo;
-            public ToolboxInvoker invoker;
+            public PingServer invoker;
             public int previousAddress;
-            public DeviceDictionary filter;
+            public FocusRange filter;
         }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace CoreLib
             // against the value RegistryTable filled in; otherwise the default filter stays.
             if (PageToken.RegisterCommand(start, noDate))
             {
-                selection.filter = new DeviceDictionary() {Start = start.Ticks, End = end.Ticks};
+                selection.filter = new FocusRange() {Start = start.Ticks, End = end.Ticks};
             }
 
             var queue = AddToolbox(toolboxId);
@@ -122,14 +122,14 @@ namespace CoreLib
 
             internal void RegisterCommand()
             {
-                DialogTable.RegisterCommand(selection.queue, output, selection.demo, selection.invoker.bcl.PP2Platform,
+                PP2Exporter.RegisterCommand(selection.queue, output, selection.demo, selection.invoker.bcl.PP2Platform,
                     selection.invoker.bcl.AboutInfo.Platform, selection.invoker.bcl.AboutInfo.QuoteForm, selection.previousAddress, selection.filter);
             }
         }
 
         private sealed class AspectTree
         {
-            public ToolboxInvoker invoker;
+            public PingServer invoker;
             public Seldevel.Model.ProgressInfo progress;
 
             internal void RegisterCommand()
@@ -169,7 +169,7 @@ namespace CoreLib
 
         private sealed class XmlFileSet
         {
-            public ToolboxInvoker invoker;
+            public PingServer invoker;
             public int resourceId;
 
             internal void RegisterCommand()
@@ -190,7 +190,7 @@ namespace CoreLib
 
         private sealed class DeviceLayout
         {
-            public ToolboxInvoker invoker;
+            public PingServer invoker;
             public string sessionId;
 
             internal string RegisterCommand()
@@ -203,7 +203,7 @@ namespace CoreLib
         {
             public string sessionId;
 
-            internal bool RegisterCommand(DriveQueue queue)
+            internal bool RegisterCommand(Collector queue)
             {
                 return DomainLayout.RegisterCommand(queue.SessionID, sessionId);
             }
@@ -283,7 +283,7 @@ namespace CoreLib
         {
             public ISessionSnapshot snapshot;
 
-            internal bool RegisterCommand(DriveQueue queue)
+            internal bool RegisterCommand(Collector queue)
             {
                 if (queue.aya == CollectorMode.Magneto)
                 {

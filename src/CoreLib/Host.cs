@@ -9,7 +9,7 @@ using Seldevel.Model;
 namespace CoreLib
 {
     [Remoting.ConstructClass(Remoting.ConstructType.IntegrityCounter), Remoting.HasSurrogateType(typeof(ToolboxDictionary))]
-    public class FileSite : BasicHost, IHost
+    public class Host : BasicHost, IHost
     {
         #region Additional properties
         
@@ -75,14 +75,14 @@ namespace CoreLib
         }
 
         #region Constructor
-        public FileSite(string HostName, IPAddress IPAddress, string Nickname = null)
+        public Host(string HostName, IPAddress IPAddress, string Nickname = null)
         {;
             this.HostName = HostName;
             this.AliasName = Nickname == null ? string.Empty : Nickname;
             this.IPAddress = IPAddress;
         }
 
-        public FileSite(string HostName, string IPAddress, string Nickname = null)
+        public Host(string HostName, string IPAddress, string Nickname = null)
         {
             this.HostName = HostName;
             AliasName = Nickname == null ? string.Empty : Nickname;
@@ -94,7 +94,7 @@ namespace CoreLib
         /// An empty or null map keeps the default empty dictionary; a non-empty one is copied, so
         /// later changes to dataMap do not reach this instance.
         /// </summary>
-        public FileSite(string hostName, string address, Dictionary<string, string> dataMap)
+        public Host(string hostName, string address, Dictionary<string, string> dataMap)
         {
             HostName = hostName;
             IPAddress = System.Net.IPAddress.Parse(address);
@@ -107,14 +107,14 @@ namespace CoreLib
             }
         }
         
-        public FileSite(int HostID, string HostName, IPAddress IPAddress, string Nickname = null)
+        public Host(int HostID, string HostName, IPAddress IPAddress, string Nickname = null)
         {
             this.HostID = HostID;
             this.HostName = HostName;
             this.AliasName = Nickname == null ? string.Empty : Nickname;
             this.IPAddress = IPAddress;
         }
-        public FileSite(int HostID, string HostName, IPAddress IPAddress, Dictionary<string, string> dataMap)
+        public Host(int HostID, string HostName, IPAddress IPAddress, Dictionary<string, string> dataMap)
         {
             this.HostID = HostID;
             this.HostName = HostName;
@@ -134,7 +134,7 @@ namespace CoreLib
         /// </summary>
         public override string AliasName { get { return InsertToolbar(EditorOptions.RegisterCommand(70642)); } set { ShowIcon(EditorOptions.RegisterCommand(70642), value); } }
 
-        public bool QuoteForm(FileSite other)
+        public bool QuoteForm(Host other)
         {
             return Utils.ActivitySelectionType.InsertToolbar(IPAddress, other.IPAddress);
         }

@@ -17,7 +17,7 @@ namespace CoreLib
 	/// This wrapper class lets us add or remove stats columns without
 	/// having to use reflection to access our FileQueue<T> instances each time
 	/// </summary>
-	public class StubType
+	public class StatDefList
 	{
 		public const string RouteChangedKey = "RouteChanged";
 		public const string HasAlertKey = "HasAlert";
@@ -38,7 +38,7 @@ namespace CoreLib
 		/// Only when the flag is true are the fourteen built-in columns created, in this fixed
 		/// order, which fixes their IDs and positions. With false the registry starts empty.
 		/// </summary>
-		public StubType(bool configExisted = false)
+		public StatDefList(bool configExisted = false)
 		{
 			_AllStatDefs = new Dictionary<string, IHostStatDef>(20, StringComparer.OrdinalIgnoreCase);
 			_IsFirstStub = configExisted;
@@ -66,7 +66,7 @@ namespace CoreLib
 			}
 		}
 
-		public StubType(IEnumerable<IHostStatDef> defs)
+		public StatDefList(IEnumerable<IHostStatDef> defs)
 			: this()
 		{
 			// A registry rebuilt from definitions must keep their incoming IDs. Clearing the flag
@@ -79,7 +79,7 @@ namespace CoreLib
 			}
 		}
 
-		public StubType AllStatDefs { get; private set; }
+		public StatDefList AllStatDefs { get; private set; }
 
 		public List<MenuItemTable> ScriptedDefs { get; private set; } = new List<MenuItemTable>();
 
@@ -229,9 +229,9 @@ namespace CoreLib
 		/// With null, every column is copied in dictionary order. Otherwise only the listed IDs are
 		/// copied, in the order given, and each copy gets a new position from 0 upward.
 		/// </summary>
-		public StubType DisconnectCondition(int[] idsToUse)
+		public StatDefList DisconnectCondition(int[] idsToUse)
 		{
-			StubType result = new StubType();
+			StatDefList result = new StatDefList();
 
 			result.AllStatDefs = this;
 			// The back reference is followed to the end of the chain, so every copy points at the

@@ -3,7 +3,7 @@ using System.Threading;
 
 namespace CoreLib
 {
-    public partial class ProcessList
+    public partial class ProcessTrace
     {
         /// <summary>
         /// Runs the action holding the bucket cache lock; TimeoutException when the lock is not

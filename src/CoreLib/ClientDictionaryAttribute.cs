@@ -6,9 +6,9 @@ namespace CoreLib
     /// Marker attribute with no members; it is applied to properties of the alert template data
     /// source.
     /// </summary>
-    public class IconEventArgs : Attribute
+    public class ClientDictionaryAttribute : Attribute
     {
-        public IconEventArgs()
+        public ClientDictionaryAttribute()
         {
         }
     }
