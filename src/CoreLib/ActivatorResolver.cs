@@ -8,11 +8,11 @@ namespace CoreLib
     internal sealed class ActivatorResolver
     {
         /// <summary>
-        /// Casts to DirectoryTree; a mismatched type throws InvalidCastException.
+        /// Casts to CloudConnectDeactivated; a mismatched type throws InvalidCastException.
         /// </summary>
-        internal static DirectoryTree RegisterCommand(object reasonEnabled)
+        internal static CloudConnectDeactivated RegisterCommand(object reasonEnabled)
         {
-            return (DirectoryTree)reasonEnabled;
+            return (CloudConnectDeactivated)reasonEnabled;
         }
     }
 }

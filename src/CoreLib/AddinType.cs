@@ -2,9 +2,9 @@ namespace CoreLib
 {
     internal sealed class AddinType
     {
-        internal static NetworkFactory RegisterCommand(object reasonEnabled)
+        internal static CloudConnectExceptionEventHandler RegisterCommand(object reasonEnabled)
         {
-            return (NetworkFactory)reasonEnabled;
+            return (CloudConnectExceptionEventHandler)reasonEnabled;
         }
     }
 }

@@ -2,9 +2,9 @@ namespace CoreLib
 {
     internal sealed class AssemblyService
     {
-        internal static IconContext RegisterCommand(object reasonEnabled)
+        internal static MagnetoClientConnectionChanged RegisterCommand(object reasonEnabled)
         {
-            return (IconContext)reasonEnabled;
+            return (MagnetoClientConnectionChanged)reasonEnabled;
         }
     }
 }

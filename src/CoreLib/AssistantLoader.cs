@@ -2,9 +2,9 @@ namespace CoreLib
 {
     internal sealed class AssistantLoader
     {
-        internal static ActivityStream RegisterCommand(object reasonEnabled)
+        internal static SummaryEvent RegisterCommand(object reasonEnabled)
         {
-            return (ActivityStream)reasonEnabled;
+            return (SummaryEvent)reasonEnabled;
         }
     }
 }

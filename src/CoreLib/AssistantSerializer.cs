@@ -2,9 +2,9 @@ namespace CoreLib
 {
     internal sealed class AssistantSerializer
     {
-        internal static MenuItemToken RegisterCommand(object reasonEnabled)
+        internal static CloudConnectStatusBarEvent RegisterCommand(object reasonEnabled)
         {
-            return (MenuItemToken)reasonEnabled;
+            return (CloudConnectStatusBarEvent)reasonEnabled;
         }
     }
 }

@@ -2,9 +2,9 @@ namespace CoreLib
 {
     internal sealed class BookmarkSite
     {
-        internal static TreeNodeAttribute RegisterCommand(object reasonEnabled)
+        internal static TraceIntervalChangedEventHandler RegisterCommand(object reasonEnabled)
         {
-            return (TreeNodeAttribute)reasonEnabled;
+            return (TraceIntervalChangedEventHandler)reasonEnabled;
         }
     }
 }

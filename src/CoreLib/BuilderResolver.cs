@@ -2,9 +2,9 @@ namespace CoreLib
 {
     internal sealed class BuilderResolver
     {
-        internal static ClientToken RegisterCommand(object reasonEnabled)
+        internal static CloudConnectMessageEvent RegisterCommand(object reasonEnabled)
         {
-            return (ClientToken)reasonEnabled;
+            return (CloudConnectMessageEvent)reasonEnabled;
         }
     }
 }

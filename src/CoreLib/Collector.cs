@@ -40,9 +40,9 @@ namespace CoreLib
         private int traceNumber;
 
         public event Action<ICollectorStatusEventArgs, Collector> SelectEmulator;
-        public event WindowConverter StatusChanged;
-        public event StubOptions TraceHopEvent;
-        public event TreeNodeAttribute TraceIntervalChanged;
+        public event CollectorStatusEventHandler StatusChanged;
+        public event TraceHopEventHandler TraceHopEvent;
+        public event TraceIntervalChangedEventHandler TraceIntervalChanged;
         /// <summary>
         /// A new trace went out.
         /// </summary>
@@ -59,21 +59,21 @@ namespace CoreLib
         /// Session-store errors.
         /// </summary>
         public event Action<Exception> DisposeWindow;
-        public event DeploymentEventArgs ConfigurationChanged;
-        public event BookmarkScope FinalHopOnlyChanged;
+        public event ConfigurationChangedEventHandler ConfigurationChanged;
+        public event FinalHopOnlyChangedEventHandler FinalHopOnlyChanged;
         /// <summary>
         /// The persistence mode changed, so the session's squad row is due again.
         /// </summary>
         public event Action<Collector> JoinCondition;
         public event Action<Collector, Host> HostCreated;
         public event Action<Collector, Hosts> OnHostsLoaded;
-        public event PartitionSettings HostHasAlertChanged;
-        public event BuilderFactory PersistenceModeChanged;
-        public event TreeNodeLoader DynamicDnsModeChanged;
-        public event StubResolver CommentsChanged;
-        public event ReferenceStack HostNameChanged;
-        public event DomainList TargetHostChanged;
-        public event XmlFileProvider CustomColumnChanged;
+        public event HostHasAlertChangedEventHandler HostHasAlertChanged;
+        public event PersistenceModeChangedEventHandler PersistenceModeChanged;
+        public event DynamicDnsModeChangedEventHandler DynamicDnsModeChanged;
+        public event CommentsChangedEventHandler CommentsChanged;
+        public event HostNameChangedEventHandler HostNameChanged;
+        public event TargetHostChangedEventHandler TargetHostChanged;
+        public event CustomColumnChangedEventHandler CustomColumnChanged;
         public event Action<string> UINotice;
 
         /// <summary>

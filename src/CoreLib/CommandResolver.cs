@@ -2,9 +2,9 @@ namespace CoreLib
 {
     internal sealed class CommandResolver
     {
-        internal static ToolbarToken RegisterCommand(object reasonEnabled)
+        internal static CloudConnectConfigChangedEvent RegisterCommand(object reasonEnabled)
         {
-            return (ToolbarToken)reasonEnabled;
+            return (CloudConnectConfigChangedEvent)reasonEnabled;
         }
     }
 }

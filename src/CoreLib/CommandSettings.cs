@@ -2,9 +2,9 @@ namespace CoreLib
 {
     internal sealed class CommandSettings
     {
-        internal static ProcessInvoker RegisterCommand(object reasonEnabled)
+        internal static SentinelLndDeviceDataReceived RegisterCommand(object reasonEnabled)
         {
-            return (ProcessInvoker)reasonEnabled;
+            return (SentinelLndDeviceDataReceived)reasonEnabled;
         }
     }
 }

@@ -2,9 +2,9 @@ namespace CoreLib
 {
     internal sealed class CommandToken
     {
-        internal static ReferenceStack RegisterCommand(object reasonEnabled)
+        internal static HostNameChangedEventHandler RegisterCommand(object reasonEnabled)
         {
-            return (ReferenceStack)reasonEnabled;
+            return (HostNameChangedEventHandler)reasonEnabled;
         }
     }
 }

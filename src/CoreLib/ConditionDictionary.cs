@@ -44,7 +44,7 @@ namespace CoreLib
 				TraceHop(args);
 		}
 
-		public event ReferenceStack HostNameChanged;
+		public event HostNameChangedEventHandler HostNameChanged;
 
         public void NameResolvedHandler(IHostNameResolutionArgs args)
 		{

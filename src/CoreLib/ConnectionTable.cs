@@ -2,9 +2,9 @@ namespace CoreLib
 {
     internal sealed class ConnectionTable
     {
-        internal static DiskSet RegisterCommand(object reasonEnabled)
+        internal static MagnetoClientStateChanged RegisterCommand(object reasonEnabled)
         {
-            return (DiskSet)reasonEnabled;
+            return (MagnetoClientStateChanged)reasonEnabled;
         }
     }
 }

@@ -175,9 +175,9 @@ namespace CoreLib
     }
     internal sealed class TreeNodeSerializer
     {
-        internal static QueueService RegisterCommand(Object parent)
+        internal static MessageNeedsDisplayed RegisterCommand(Object parent)
         {
-            return (QueueService)parent;
+            return (MessageNeedsDisplayed)parent;
         }
     }
     internal sealed class VectorCollection
@@ -261,16 +261,16 @@ namespace CoreLib
     }
     internal sealed class VectorSerializer
     {
-        internal static DeploymentEventArgs RegisterCommand(Object parent)
+        internal static ConfigurationChangedEventHandler RegisterCommand(Object parent)
         {
-            return (DeploymentEventArgs)parent;
+            return (ConfigurationChangedEventHandler)parent;
         }
     }
     internal sealed class VectorService
     {
-        internal static AddinToken RegisterCommand(Object parent)
+        internal static SquadStartedRunningEvent RegisterCommand(Object parent)
         {
-            return (AddinToken)parent;
+            return (SquadStartedRunningEvent)parent;
         }
     }
     internal sealed class VectorStack
@@ -285,9 +285,9 @@ namespace CoreLib
     }
     internal sealed class ViewCollection
     {
-        internal static DockingPane RegisterCommand(Object parent)
+        internal static ClientAlertActionFiredHandler RegisterCommand(Object parent)
         {
-            return (DockingPane)parent;
+            return (ClientAlertActionFiredHandler)parent;
         }
     }
     internal sealed class ViewDesigner
@@ -330,9 +330,9 @@ namespace CoreLib
     }
     internal sealed class ViewTable
     {
-        internal static ConnectionCollection RegisterCommand(Object parent)
+        internal static PacketProtocolUpdate RegisterCommand(Object parent)
         {
-            return (ConnectionCollection)parent;
+            return (PacketProtocolUpdate)parent;
         }
     }
     internal sealed class WindowFactory
@@ -344,9 +344,9 @@ namespace CoreLib
     }
     internal sealed class WindowQueue
     {
-        internal static ServerOptions RegisterCommand(Object parent)
+        internal static MagnetoConnectionChanged RegisterCommand(Object parent)
         {
-            return (ServerOptions)parent;
+            return (MagnetoConnectionChanged)parent;
         }
     }
     internal sealed class WindowService
@@ -362,9 +362,9 @@ namespace CoreLib
     }
     internal sealed class WindowSettings
     {
-        internal static DomainList RegisterCommand(Object parent)
+        internal static TargetHostChangedEventHandler RegisterCommand(Object parent)
         {
-            return (DomainList)parent;
+            return (TargetHostChangedEventHandler)parent;
         }
     }
     internal sealed class WindowType
@@ -461,7 +461,7 @@ namespace CoreLib
     {
         internal static PacketInformation reasonEnabled;
     }
-    public delegate void ActivatorTable(ISentinelOfflineNotificationArgs args);
+    public delegate void SentinelOfflineNotificationChanged(ISentinelOfflineNotificationArgs args);
     public delegate void Activity(ILicense license);
     internal sealed class ActivityCollection
     {
@@ -471,7 +471,7 @@ namespace CoreLib
     {
         internal static NetworkInterfaceData reasonEnabled;
     }
-    public delegate void ActivityStream();
+    public delegate void SummaryEvent();
     internal sealed class AddinDesigner
     {
         internal static TemplateInvoker reasonEnabled;
@@ -486,7 +486,7 @@ namespace CoreLib
     {
         internal static IHost reasonEnabled;
     }
-    public delegate void AddinToken(ISquad runningSquad);
+    public delegate void SquadStartedRunningEvent(ISquad runningSquad);
     public delegate void AspectLayout(Exception exception, String collectorID);
     public interface ISettingsService
     {
@@ -562,7 +562,7 @@ namespace CoreLib
     {
         internal static Host reasonEnabled;
     }
-    public delegate void BookmarkScope(IFinalHopOnlyChangedArgs finalHopOnly);
+    public delegate void FinalHopOnlyChangedEventHandler(IFinalHopOnlyChangedArgs finalHopOnly);
     public delegate void BookmarkSerializer(DriveCollection args);
     internal sealed class BookmarkSet
     {
@@ -621,7 +621,7 @@ namespace CoreLib
         PageManager DisposeWindow(String parent, out String formCurrentClassKey, out String logCurrentMagnetoOption, out DateTimeRange layoutProgressCurrentOption);
         ISessionSnapshot CloseNode(String parent);
     }
-    public delegate void BuilderFactory(ISessionPersistenceModeChangedEventArgs args);
+    public delegate void PersistenceModeChangedEventHandler(ISessionPersistenceModeChangedEventArgs args);
     internal sealed class BuilderProvider
     {
         internal static ISquad reasonEnabled;
@@ -659,7 +659,7 @@ namespace CoreLib
     {
         internal static DockingPaneAttribute reasonEnabled;
     }
-    public delegate void ClientToken(ICloudConnectMessageArgs args);
+    public delegate void CloudConnectMessageEvent(ICloudConnectMessageArgs args);
     internal sealed class ClientTree
     {
         internal static Object reasonEnabled;
@@ -726,7 +726,7 @@ namespace CoreLib
         MakeNew,
         previousAddress = MakeNew
     }
-    public delegate void ConfigDesigner(IAgentEnablementChangedArgs args);
+    public delegate void AgentEnablementChanged(IAgentEnablementChangedArgs args);
     internal sealed class ConfigOptions
     {
         internal static BookmarkToken reasonEnabled;
@@ -739,12 +739,12 @@ namespace CoreLib
     {
         internal static SqliteTransaction reasonEnabled;
     }
-    public delegate void ConnectionCollection(ICloudConnectConfigChangedArgs args);
+    public delegate void PacketProtocolUpdate(ICloudConnectConfigChangedArgs args);
     internal sealed class ConnectionContext
     {
         internal static MagHubService reasonEnabled;
     }
-    public delegate void ConnectionOptions();
+    public delegate void SquadListUpdated();
     internal sealed class ConnectionSettings
     {
         internal static Dictionary<Int32, Host> reasonEnabled;
@@ -807,7 +807,7 @@ namespace CoreLib
     {
         Single RegisterCommand(DiskLoader parent, String executionResult);
     }
-    public delegate void DeploymentEventArgs(IConfigurationChangedArgs args);
+    public delegate void ConfigurationChangedEventHandler(IConfigurationChangedArgs args);
     internal sealed class DeploymentLayout
     {
         internal static ComponentTree reasonEnabled;
@@ -845,7 +845,7 @@ namespace CoreLib
         internal static ICollectorSessionData[] reasonEnabled;
     }
     public delegate String DirectorySite(RegistrySite sender, OptionsEditor row);
-    public delegate void DirectoryTree(FileHelper args);
+    public delegate void CloudConnectDeactivated(FileHelper args);
     public delegate void DiskDesigner(IRouteChangeEventArgs args);
     /// <summary>
     /// Members take the implicit values 0 through 6 in declared order; inserting a member shifts
@@ -861,8 +861,8 @@ namespace CoreLib
         Ai,
         DatabaseEmulator
     }
-    public delegate void DiskSet();
-    public delegate void DockingPane(IClientAlertActionEventArgs args);
+    public delegate void MagnetoClientStateChanged();
+    public delegate void ClientAlertActionFiredHandler(IClientAlertActionEventArgs args);
     internal sealed class DockingPaneResolver
     {
         internal static MemoryStream reasonEnabled;
@@ -885,7 +885,7 @@ namespace CoreLib
     {
         internal static EditorScope reasonEnabled;
     }
-    public delegate void DomainList(ITargetHostChangedArgs args);
+    public delegate void TargetHostChangedEventHandler(ITargetHostChangedArgs args);
     /// <summary>
     /// Empty is 0 and is the default value.
     /// </summary>
@@ -1090,8 +1090,8 @@ namespace CoreLib
     {
         internal static NetworkInterface[] reasonEnabled;
     }
-    public delegate void IconCollection(ISentinelConnectionChangedArgs args);
-    public delegate void IconContext(IMagnetoClientConnectionChangedArgs args);
+    public delegate void SentinelConnectionChanged(ISentinelConnectionChangedArgs args);
+    public delegate void MagnetoClientConnectionChanged(IMagnetoClientConnectionChangedArgs args);
     internal sealed class IconTable
     {
         internal static Single[] reasonEnabled;
@@ -1108,7 +1108,7 @@ namespace CoreLib
     {
         internal static DialogStack reasonEnabled;
     }
-    public delegate void LineStack(ISentinelClientConnectionChangedArgs args);
+    public delegate void SentinelClientConnectionChanged(ISentinelClientConnectionChangedArgs args);
     internal sealed class LineTree
     {
         internal static IHostStatDef[] reasonEnabled;
@@ -1117,6 +1117,6 @@ namespace CoreLib
     {
         internal static List<Task<QueueStream>> reasonEnabled;
     }
-    public delegate void MemoryDesigner(IAggregationProcessState args);
+    public delegate void AggregationProcessStateChanged(IAggregationProcessState args);
     public delegate void MemoryManager(String sessionID);
 }

@@ -2,9 +2,9 @@ namespace CoreLib
 {
     internal sealed class DatabaseSite
     {
-        internal static StubOptions RegisterCommand(object reasonEnabled)
+        internal static TraceHopEventHandler RegisterCommand(object reasonEnabled)
         {
-            return (StubOptions)reasonEnabled;
+            return (TraceHopEventHandler)reasonEnabled;
         }
     }
 }

@@ -2,9 +2,9 @@ namespace CoreLib
 {
     internal sealed class DatabaseStack
     {
-        internal static PartitionInfo RegisterCommand(object reasonEnabled)
+        internal static ClientAlertActionTestedHandler RegisterCommand(object reasonEnabled)
         {
-            return (PartitionInfo)reasonEnabled;
+            return (ClientAlertActionTestedHandler)reasonEnabled;
         }
     }
 }

@@ -16,7 +16,7 @@ namespace CoreLib
         {
         }
 
-        public event ProjectDictionary StrandedServerException;
+        public event StrandedServerExceptionEventHandler StrandedServerException;
 
         public void RegisterCommand(ExceptionBundle request)
         {
@@ -41,7 +41,7 @@ namespace CoreLib
         /// Subscriptions are forwarded to the remote object under the same event name the server
         /// uses.
         /// </summary>
-        public event ProjectDictionary StrandedServerException
+        public event StrandedServerExceptionEventHandler StrandedServerException
         {
             add
             {

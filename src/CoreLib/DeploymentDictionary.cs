@@ -2,9 +2,9 @@ namespace CoreLib
 {
     internal sealed class DeploymentDictionary
     {
-        internal static TreeNodeLoader RegisterCommand(object reasonEnabled)
+        internal static DynamicDnsModeChangedEventHandler RegisterCommand(object reasonEnabled)
         {
-            return (TreeNodeLoader)reasonEnabled;
+            return (DynamicDnsModeChangedEventHandler)reasonEnabled;
         }
     }
 }

@@ -2,9 +2,9 @@ namespace CoreLib
 {
     internal sealed class DeploymentScope
     {
-        internal static XmlFileProvider RegisterCommand(object reasonEnabled)
+        internal static CustomColumnChangedEventHandler RegisterCommand(object reasonEnabled)
         {
-            return (XmlFileProvider)reasonEnabled;
+            return (CustomColumnChangedEventHandler)reasonEnabled;
         }
     }
 }

@@ -2,9 +2,9 @@ namespace CoreLib
 {
     internal sealed class DeviceHelper
     {
-        internal static PathManager RegisterCommand(object reasonEnabled)
+        internal static MagnetoSentinelOnlineStatusChanged RegisterCommand(object reasonEnabled)
         {
-            return (PathManager)reasonEnabled;
+            return (MagnetoSentinelOnlineStatusChanged)reasonEnabled;
         }
     }
 }

@@ -49,7 +49,7 @@ namespace CoreLib
 
         public DomainInvoker(string name, IClientTransport transport) : base(name, transport) {}
 
-		public event MemoryDesigner AggregationProcessStateChanged
+		public event AggregationProcessStateChanged AggregationProcessStateChanged
 		{
 			// Each event is routed by its own name through nameof, so renaming an event also
 			// changes the name it subscribes with on the service. The same pattern applies to
@@ -58,25 +58,25 @@ namespace CoreLib
 			remove { UnsubscribeEvent(value, nameof(AggregationProcessStateChanged));}
 		}
 		
-		public event TextFileSite SessionPersistenceUpdated
+		public event PersistenceStateUpdated SessionPersistenceUpdated
 		{
 			add {SubscribeEvent(value, nameof(SessionPersistenceUpdated));}
 			remove { UnsubscribeEvent(value, nameof(SessionPersistenceUpdated));}
 		}
 
-		public event ConnectionOptions SquadListUpdated
+		public event SquadListUpdated SquadListUpdated
 		{
 			add {SubscribeEvent(value, nameof(SquadListUpdated));}
 			remove { UnsubscribeEvent(value, nameof(SquadListUpdated));}
 		}
 
-		public event AddinToken SquadStartedRunning
+		public event SquadStartedRunningEvent SquadStartedRunning
 		{
 			add {SubscribeEvent(value, nameof(SquadStartedRunning));}
 			remove { UnsubscribeEvent(value, nameof(SquadStartedRunning));}
 		}
 
-		public event WindowConverter CollectionStatusEvent
+		public event CollectorStatusEventHandler CollectionStatusEvent
 		{
 			add {SubscribeEvent(value, nameof(CollectionStatusEvent));}
 			remove { UnsubscribeEvent(value, nameof(CollectionStatusEvent));}
@@ -88,127 +88,127 @@ namespace CoreLib
 			remove { UnsubscribeEvent(value, nameof(InsertToolbar));}
 		}
 
-		public event QueueCollection SettingsChangedEvent
+		public event SettingsChangedEventHandler SettingsChangedEvent
 		{
 			add {SubscribeEvent(value, nameof(SettingsChangedEvent));}
 			remove { UnsubscribeEvent(value, nameof(SettingsChangedEvent));}
 		}
 
-		public event ActivityStream SummaryListUpdated
+		public event SummaryEvent SummaryListUpdated
 		{
 			add {SubscribeEvent(value, nameof(SummaryListUpdated));}
 			remove { UnsubscribeEvent(value, nameof(SummaryListUpdated));}
 		}
 		
-		public event DiskSet MagnetoClientChanged
+		public event MagnetoClientStateChanged MagnetoClientChanged
 		{
 			add { SubscribeEvent(value, nameof(MagnetoClientChanged)); }
 			remove { UnsubscribeEvent(value, nameof(MagnetoClientChanged)); }
 		}
 
-		public event ServerOptions MagnetoConnectionChanged
+		public event MagnetoConnectionChanged MagnetoConnectionChanged
 		{
 			add { SubscribeEvent(value, nameof(MagnetoConnectionChanged)); }
 			remove { UnsubscribeEvent(value, nameof(MagnetoConnectionChanged)); }
 		}
 
-		public event IconCollection SentinelConnectionChanged
+		public event SentinelConnectionChanged SentinelConnectionChanged
 		{
 			add { SubscribeEvent(value, nameof(SentinelConnectionChanged)); }
 			remove { UnsubscribeEvent(value, nameof(SentinelConnectionChanged)); }
 		}
 
-		public event PathManager MagnetoSentinelOnlineStatusChanged
+		public event MagnetoSentinelOnlineStatusChanged MagnetoSentinelOnlineStatusChanged
 		{
 			add { SubscribeEvent(value, nameof(MagnetoSentinelOnlineStatusChanged)); }
 			remove { UnsubscribeEvent(value, nameof(MagnetoSentinelOnlineStatusChanged)); }
 		}
 
-		public event ActivatorTable SentinelOfflineNotification
+		public event SentinelOfflineNotificationChanged SentinelOfflineNotification
 		{
 			add { SubscribeEvent(value, nameof(SentinelOfflineNotification)); }
 			remove { UnsubscribeEvent(value, nameof(SentinelOfflineNotification)); }
 		}
 
-		public event ConnectionCollection MagHubProtocolConfigured
+		public event PacketProtocolUpdate MagHubProtocolConfigured
 		{
 			add { SubscribeEvent(value, nameof(MagHubProtocolConfigured)); }
 			remove { UnsubscribeEvent(value, nameof(MagHubProtocolConfigured)); }
 		}
 
-		public event IconContext MagnetoClientConnectionChanged
+		public event MagnetoClientConnectionChanged MagnetoClientConnectionChanged
 		{
 			add { SubscribeEvent(value, nameof(MagnetoClientConnectionChanged)); }
 			remove { UnsubscribeEvent(value, nameof(MagnetoClientConnectionChanged)); }
 		}
 
-		public event LineStack SentinelClientConnectionChanged
+		public event SentinelClientConnectionChanged SentinelClientConnectionChanged
 		{
 			add { SubscribeEvent(value, nameof(SentinelClientConnectionChanged)); }
 			remove { UnsubscribeEvent(value, nameof(SentinelClientConnectionChanged)); }
 		}
 
-		public event ProcessInvoker SentinelLndDeviceDataReceived
+		public event SentinelLndDeviceDataReceived SentinelLndDeviceDataReceived
 		{
 			add { SubscribeEvent(value, nameof(SentinelLndDeviceDataReceived)); }
 			remove { UnsubscribeEvent(value, nameof(SentinelLndDeviceDataReceived)); }
 		}
 
-		public event QueueService MagHubMessageNeedsDisplayed
+		public event MessageNeedsDisplayed MagHubMessageNeedsDisplayed
 		{
 			add { SubscribeEvent(value, nameof(MagHubMessageNeedsDisplayed)); }
 			remove { UnsubscribeEvent(value, nameof(MagHubMessageNeedsDisplayed)); }
 		}
 
-		public event ToolboxResolver CloudConnectEnabled
+		public event CloudConnectEnabledChanged CloudConnectEnabled
 		{
 			add { SubscribeEvent(value, nameof(CloudConnectEnabled)); }
 			remove { UnsubscribeEvent(value, nameof(CloudConnectEnabled)); }
 		}
 
-		public event ConfigDesigner AgentEnablementChanged
+		public event AgentEnablementChanged AgentEnablementChanged
 		{
 			add { SubscribeEvent(value, nameof(AgentEnablementChanged)); }
 			remove { UnsubscribeEvent(value, nameof(AgentEnablementChanged)); }
 		}
 
-		public event NetworkFactory CloudConnectExceptionEvent
+		public event CloudConnectExceptionEventHandler CloudConnectExceptionEvent
 		{
 			add { SubscribeEvent(value, nameof(CloudConnectExceptionEvent)); }
 			remove { UnsubscribeEvent(value, nameof(CloudConnectExceptionEvent)); }
 		}
 
-		public event PathAttribute VersionUpdateEvent
+		public event VersionUpdateEvent VersionUpdateEvent
 		{
 			add { SubscribeEvent(value, nameof(VersionUpdateEvent)); }
 			remove { UnsubscribeEvent(value, nameof(VersionUpdateEvent)); }
 		}
 
-		public event DirectoryTree CloudConnectDeactivated
+		public event CloudConnectDeactivated CloudConnectDeactivated
 		{
 			add { SubscribeEvent(value, nameof(CloudConnectDeactivated)); }
 			remove { UnsubscribeEvent(value, nameof(CloudConnectDeactivated)); }
 		}
 
-		public event SymbolStream SessionRefusedEvent
+		public event SessionRefusedEventHandler SessionRefusedEvent
 		{
 			add { SubscribeEvent(value, nameof(SessionRefusedEvent)); }
 			remove { UnsubscribeEvent(value, nameof(SessionRefusedEvent)); }
 		}
 
-		public event ToolbarToken CloudConnectConfigChangedEvent
+		public event CloudConnectConfigChangedEvent CloudConnectConfigChangedEvent
 		{
 			add { SubscribeEvent(value, nameof(CloudConnectConfigChangedEvent)); }
 			remove { UnsubscribeEvent(value, nameof(CloudConnectConfigChangedEvent)); }
 		}
 
-		public event ClientToken CloudConnectMessageEvent
+		public event CloudConnectMessageEvent CloudConnectMessageEvent
 		{
 			add { SubscribeEvent(value, nameof(CloudConnectMessageEvent)); }
 			remove { UnsubscribeEvent(value, nameof(CloudConnectMessageEvent)); }
 		}
 
-		public event MenuItemToken CloudConnectStatusBarEvent
+		public event CloudConnectStatusBarEvent CloudConnectStatusBarEvent
 		{
 			add { SubscribeEvent(value, nameof(CloudConnectStatusBarEvent)); }
 			remove { UnsubscribeEvent(value, nameof(CloudConnectStatusBarEvent)); }

@@ -21,18 +21,18 @@ namespace CoreLib
 
         public bool RegisterCommand { get { return HostID > -1; } }
 
-        public event ReferenceStack IncreaseConnection
+        public event HostNameChangedEventHandler IncreaseConnection
         {
             // Lock-free add: retry until no other thread replaced the delegate between the read
             // and the CompareExchange, so concurrent subscriptions are never lost.
             add
             {
-                ReferenceStack initialValue = increaseConnection;
-                ReferenceStack assumedValue;
+                HostNameChangedEventHandler initialValue = increaseConnection;
+                HostNameChangedEventHandler assumedValue;
                 do
                 {
                     assumedValue = initialValue;
-                    ReferenceStack newValue = CommandToken.RegisterCommand(Delegate.Combine(assumedValue, value));
+                    HostNameChangedEventHandler newValue = CommandToken.RegisterCommand(Delegate.Combine(assumedValue, value));
                     // Succeeds only if the field still holds assumedValue; otherwise the returned
                     // current value becomes the next attempt's starting point.
                     initialValue = System.Threading.Interlocked.CompareExchange(ref increaseConnection, newValue, assumedValue);
@@ -42,18 +42,18 @@ namespace CoreLib
             remove
             {
                 // Same retry loop as add, so a removal racing with an add keeps both changes.
-                ReferenceStack initialValue = increaseConnection;
-                ReferenceStack assumedValue;
+                HostNameChangedEventHandler initialValue = increaseConnection;
+                HostNameChangedEventHandler assumedValue;
                 do
                 {
                     assumedValue = initialValue;
-                    ReferenceStack newValue = CommandToken.RegisterCommand(Delegate.Remove(assumedValue, value));
+                    HostNameChangedEventHandler newValue = CommandToken.RegisterCommand(Delegate.Remove(assumedValue, value));
                     initialValue = System.Threading.Interlocked.CompareExchange(ref increaseConnection, newValue, assumedValue);
                 }
                 while (initialValue != assumedValue);
             }
         }
-        ReferenceStack increaseConnection = null;
+        HostNameChangedEventHandler increaseConnection = null;
         #endregion
 
 

@@ -24,7 +24,7 @@ namespace CoreLib
 
         public EditorSet ayz;
 
-        public StubOptions aza;
+        public TraceHopEventHandler aza;
 
         private readonly Func<CollectorSettings> optionsGenerator;
         private readonly ConditionContext controller;

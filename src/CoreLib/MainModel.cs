@@ -45,19 +45,19 @@ namespace CoreLib
             traceInterval = iv.GetDefaultTraceInterval();
         }
 
-        public event ReferenceStack PrintConnection;
+        public event HostNameChangedEventHandler PrintConnection;
 
-        public event WindowConverter ExtractPartition;
+        public event CollectorStatusEventHandler ExtractPartition;
 
         public event Action<string> DisconnectTemplate;
 
-        public event DomainList DetachConfig;
+        public event TargetHostChangedEventHandler DetachConfig;
 
-        public event StubOptions PublishXmlFile;
+        public event TraceHopEventHandler PublishXmlFile;
 
         public event Action<IConfigurationChangedArgs> DisposeWindow;
 
-        public event TreeNodeAttribute CloneTreeNode;
+        public event TraceIntervalChangedEventHandler CloneTreeNode;
 
         public event Action ChangeOutline;
 

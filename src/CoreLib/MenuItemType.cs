@@ -103,7 +103,7 @@ namespace CoreLib
 
 			// Only device reports for this sentinel are kept; the subscription is live before the
 			// remote start, so early reports are not lost.
-			var deviceSub = Observable.FromEvent<ProcessInvoker, ISentinelLndDeviceDataArgs>(
+			var deviceSub = Observable.FromEvent<SentinelLndDeviceDataReceived, ISentinelLndDeviceDataArgs>(
 					handler => pingServer.SentinelLndDeviceDataReceived += handler,
 					handler => pingServer.SentinelLndDeviceDataReceived -= handler)
 				.Where(wl => wl.SentinelID == sentinelId)

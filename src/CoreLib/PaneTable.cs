@@ -20,13 +20,13 @@ namespace CoreLib
         /// Events are subscribed on the remote side under these names; a name must match the
         /// server's event name.
         /// </summary>
-        public event DockingPane ClientAlertActionFired
+        public event ClientAlertActionFiredHandler ClientAlertActionFired
         {
             add { SubscribeEvent(value, "ClientAlertActionFired"); }
             remove { UnsubscribeEvent(value, "ClientAlertActionFired"); }
         }
 
-        public event PartitionInfo ClientAlertActionTested
+        public event ClientAlertActionTestedHandler ClientAlertActionTested
         {
             add { SubscribeEvent(value, "ClientAlertActionTested"); }
             remove { UnsubscribeEvent(value, "ClientAlertActionTested"); }

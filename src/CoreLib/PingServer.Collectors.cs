@@ -28,227 +28,227 @@ namespace CoreLib
         /// in the meantime, the loop retries with the newer value, so concurrent subscribers are
         /// never lost.
         /// </summary>
-        public event ConnectionCollection MagHubProtocolConfigured
+        public event PacketProtocolUpdate MagHubProtocolConfigured
         {
             add
             {
-                ConnectionCollection connectionCollection = this.bdm;
-                ConnectionCollection connectionCollection2;
+                PacketProtocolUpdate connectionCollection = this.bdm;
+                PacketProtocolUpdate connectionCollection2;
                 do
                 {
                     connectionCollection2 = connectionCollection;
-                    connectionCollection = Interlocked.CompareExchange<ConnectionCollection>(ref this.bdm, (ConnectionCollection)Delegate.Combine(connectionCollection2, value), connectionCollection);
+                    connectionCollection = Interlocked.CompareExchange<PacketProtocolUpdate>(ref this.bdm, (PacketProtocolUpdate)Delegate.Combine(connectionCollection2, value), connectionCollection);
                 }
                 while ((object)connectionCollection != (object)connectionCollection2);
             }
             remove
             {
-                ConnectionCollection connectionCollection = this.bdm;
-                ConnectionCollection connectionCollection2;
+                PacketProtocolUpdate connectionCollection = this.bdm;
+                PacketProtocolUpdate connectionCollection2;
                 do
                 {
                     connectionCollection2 = connectionCollection;
-                    connectionCollection = Interlocked.CompareExchange<ConnectionCollection>(ref this.bdm, (ConnectionCollection)Delegate.Remove(connectionCollection2, value), connectionCollection);
+                    connectionCollection = Interlocked.CompareExchange<PacketProtocolUpdate>(ref this.bdm, (PacketProtocolUpdate)Delegate.Remove(connectionCollection2, value), connectionCollection);
                 }
                 while ((object)connectionCollection != (object)connectionCollection2);
             }
         }
-        public event QueueService MagHubMessageNeedsDisplayed
+        public event MessageNeedsDisplayed MagHubMessageNeedsDisplayed
         {
             add
             {
-                QueueService queueService = this.bdn;
-                QueueService queueService2;
+                MessageNeedsDisplayed queueService = this.bdn;
+                MessageNeedsDisplayed queueService2;
                 do
                 {
                     queueService2 = queueService;
-                    queueService = Interlocked.CompareExchange<QueueService>(ref this.bdn, (QueueService)Delegate.Combine(queueService2, value), queueService);
+                    queueService = Interlocked.CompareExchange<MessageNeedsDisplayed>(ref this.bdn, (MessageNeedsDisplayed)Delegate.Combine(queueService2, value), queueService);
                 }
                 while ((object)queueService != (object)queueService2);
             }
             remove
             {
-                QueueService queueService = this.bdn;
-                QueueService queueService2;
+                MessageNeedsDisplayed queueService = this.bdn;
+                MessageNeedsDisplayed queueService2;
                 do
                 {
                     queueService2 = queueService;
-                    queueService = Interlocked.CompareExchange<QueueService>(ref this.bdn, (QueueService)Delegate.Remove(queueService2, value), queueService);
+                    queueService = Interlocked.CompareExchange<MessageNeedsDisplayed>(ref this.bdn, (MessageNeedsDisplayed)Delegate.Remove(queueService2, value), queueService);
                 }
                 while ((object)queueService != (object)queueService2);
             }
         }
-        public event ToolboxResolver CloudConnectEnabled
+        public event CloudConnectEnabledChanged CloudConnectEnabled
         {
             add
             {
-                ToolboxResolver toolboxResolver = this.bdo;
-                ToolboxResolver toolboxResolver2;
+                CloudConnectEnabledChanged toolboxResolver = this.bdo;
+                CloudConnectEnabledChanged toolboxResolver2;
                 do
                 {
                     toolboxResolver2 = toolboxResolver;
-                    toolboxResolver = Interlocked.CompareExchange<ToolboxResolver>(ref this.bdo, (ToolboxResolver)Delegate.Combine(toolboxResolver2, value), toolboxResolver);
+                    toolboxResolver = Interlocked.CompareExchange<CloudConnectEnabledChanged>(ref this.bdo, (CloudConnectEnabledChanged)Delegate.Combine(toolboxResolver2, value), toolboxResolver);
                 }
                 while ((object)toolboxResolver != (object)toolboxResolver2);
             }
             remove
             {
-                ToolboxResolver toolboxResolver = this.bdo;
-                ToolboxResolver toolboxResolver2;
+                CloudConnectEnabledChanged toolboxResolver = this.bdo;
+                CloudConnectEnabledChanged toolboxResolver2;
                 do
                 {
                     toolboxResolver2 = toolboxResolver;
-                    toolboxResolver = Interlocked.CompareExchange<ToolboxResolver>(ref this.bdo, (ToolboxResolver)Delegate.Remove(toolboxResolver2, value), toolboxResolver);
+                    toolboxResolver = Interlocked.CompareExchange<CloudConnectEnabledChanged>(ref this.bdo, (CloudConnectEnabledChanged)Delegate.Remove(toolboxResolver2, value), toolboxResolver);
                 }
                 while ((object)toolboxResolver != (object)toolboxResolver2);
             }
         }
-        public event ConfigDesigner AgentEnablementChanged
+        public event AgentEnablementChanged AgentEnablementChanged
         {
             add
             {
-                ConfigDesigner configDesigner = this.bdp;
-                ConfigDesigner configDesigner2;
+                AgentEnablementChanged configDesigner = this.bdp;
+                AgentEnablementChanged configDesigner2;
                 do
                 {
                     configDesigner2 = configDesigner;
-                    configDesigner = Interlocked.CompareExchange<ConfigDesigner>(ref this.bdp, (ConfigDesigner)Delegate.Combine(configDesigner2, value), configDesigner);
+                    configDesigner = Interlocked.CompareExchange<AgentEnablementChanged>(ref this.bdp, (AgentEnablementChanged)Delegate.Combine(configDesigner2, value), configDesigner);
                 }
                 while ((object)configDesigner != (object)configDesigner2);
             }
             remove
             {
-                ConfigDesigner configDesigner = this.bdp;
-                ConfigDesigner configDesigner2;
+                AgentEnablementChanged configDesigner = this.bdp;
+                AgentEnablementChanged configDesigner2;
                 do
                 {
                     configDesigner2 = configDesigner;
-                    configDesigner = Interlocked.CompareExchange<ConfigDesigner>(ref this.bdp, (ConfigDesigner)Delegate.Remove(configDesigner2, value), configDesigner);
+                    configDesigner = Interlocked.CompareExchange<AgentEnablementChanged>(ref this.bdp, (AgentEnablementChanged)Delegate.Remove(configDesigner2, value), configDesigner);
                 }
                 while ((object)configDesigner != (object)configDesigner2);
             }
         }
-        public event NetworkFactory CloudConnectExceptionEvent
+        public event CloudConnectExceptionEventHandler CloudConnectExceptionEvent
         {
             add
             {
-                NetworkFactory networkFactory = this.bdq;
-                NetworkFactory networkFactory2;
+                CloudConnectExceptionEventHandler networkFactory = this.bdq;
+                CloudConnectExceptionEventHandler networkFactory2;
                 do
                 {
                     networkFactory2 = networkFactory;
-                    networkFactory = Interlocked.CompareExchange<NetworkFactory>(ref this.bdq, (NetworkFactory)Delegate.Combine(networkFactory2, value), networkFactory);
+                    networkFactory = Interlocked.CompareExchange<CloudConnectExceptionEventHandler>(ref this.bdq, (CloudConnectExceptionEventHandler)Delegate.Combine(networkFactory2, value), networkFactory);
                 }
                 while ((object)networkFactory != (object)networkFactory2);
             }
             remove
             {
-                NetworkFactory networkFactory = this.bdq;
-                NetworkFactory networkFactory2;
+                CloudConnectExceptionEventHandler networkFactory = this.bdq;
+                CloudConnectExceptionEventHandler networkFactory2;
                 do
                 {
                     networkFactory2 = networkFactory;
-                    networkFactory = Interlocked.CompareExchange<NetworkFactory>(ref this.bdq, (NetworkFactory)Delegate.Remove(networkFactory2, value), networkFactory);
+                    networkFactory = Interlocked.CompareExchange<CloudConnectExceptionEventHandler>(ref this.bdq, (CloudConnectExceptionEventHandler)Delegate.Remove(networkFactory2, value), networkFactory);
                 }
                 while ((object)networkFactory != (object)networkFactory2);
             }
         }
-        public event SymbolStream SessionRefusedEvent
+        public event SessionRefusedEventHandler SessionRefusedEvent
         {
             add
             {
-                SymbolStream symbolStream = this.bdr;
-                SymbolStream symbolStream2;
+                SessionRefusedEventHandler symbolStream = this.bdr;
+                SessionRefusedEventHandler symbolStream2;
                 do
                 {
                     symbolStream2 = symbolStream;
-                    symbolStream = Interlocked.CompareExchange<SymbolStream>(ref this.bdr, (SymbolStream)Delegate.Combine(symbolStream2, value), symbolStream);
+                    symbolStream = Interlocked.CompareExchange<SessionRefusedEventHandler>(ref this.bdr, (SessionRefusedEventHandler)Delegate.Combine(symbolStream2, value), symbolStream);
                 }
                 while ((object)symbolStream != (object)symbolStream2);
             }
             remove
             {
-                SymbolStream symbolStream = this.bdr;
-                SymbolStream symbolStream2;
+                SessionRefusedEventHandler symbolStream = this.bdr;
+                SessionRefusedEventHandler symbolStream2;
                 do
                 {
                     symbolStream2 = symbolStream;
-                    symbolStream = Interlocked.CompareExchange<SymbolStream>(ref this.bdr, (SymbolStream)Delegate.Remove(symbolStream2, value), symbolStream);
+                    symbolStream = Interlocked.CompareExchange<SessionRefusedEventHandler>(ref this.bdr, (SessionRefusedEventHandler)Delegate.Remove(symbolStream2, value), symbolStream);
                 }
                 while ((object)symbolStream != (object)symbolStream2);
             }
         }
-        public event ToolbarToken CloudConnectConfigChangedEvent
+        public event CloudConnectConfigChangedEvent CloudConnectConfigChangedEvent
         {
             add
             {
-                ToolbarToken toolbarToken = this.bds;
-                ToolbarToken toolbarToken2;
+                CloudConnectConfigChangedEvent toolbarToken = this.bds;
+                CloudConnectConfigChangedEvent toolbarToken2;
                 do
                 {
                     toolbarToken2 = toolbarToken;
-                    toolbarToken = Interlocked.CompareExchange<ToolbarToken>(ref this.bds, (ToolbarToken)Delegate.Combine(toolbarToken2, value), toolbarToken);
+                    toolbarToken = Interlocked.CompareExchange<CloudConnectConfigChangedEvent>(ref this.bds, (CloudConnectConfigChangedEvent)Delegate.Combine(toolbarToken2, value), toolbarToken);
                 }
                 while ((object)toolbarToken != (object)toolbarToken2);
             }
             remove
             {
-                ToolbarToken toolbarToken = this.bds;
-                ToolbarToken toolbarToken2;
+                CloudConnectConfigChangedEvent toolbarToken = this.bds;
+                CloudConnectConfigChangedEvent toolbarToken2;
                 do
                 {
                     toolbarToken2 = toolbarToken;
-                    toolbarToken = Interlocked.CompareExchange<ToolbarToken>(ref this.bds, (ToolbarToken)Delegate.Remove(toolbarToken2, value), toolbarToken);
+                    toolbarToken = Interlocked.CompareExchange<CloudConnectConfigChangedEvent>(ref this.bds, (CloudConnectConfigChangedEvent)Delegate.Remove(toolbarToken2, value), toolbarToken);
                 }
                 while ((object)toolbarToken != (object)toolbarToken2);
             }
         }
-        public event ClientToken CloudConnectMessageEvent
+        public event CloudConnectMessageEvent CloudConnectMessageEvent
         {
             add
             {
-                ClientToken clientToken = this.bdt;
-                ClientToken clientToken2;
+                CloudConnectMessageEvent clientToken = this.bdt;
+                CloudConnectMessageEvent clientToken2;
                 do
                 {
                     clientToken2 = clientToken;
-                    clientToken = Interlocked.CompareExchange<ClientToken>(ref this.bdt, (ClientToken)Delegate.Combine(clientToken2, value), clientToken);
+                    clientToken = Interlocked.CompareExchange<CloudConnectMessageEvent>(ref this.bdt, (CloudConnectMessageEvent)Delegate.Combine(clientToken2, value), clientToken);
                 }
                 while ((object)clientToken != (object)clientToken2);
             }
             remove
             {
-                ClientToken clientToken = this.bdt;
-                ClientToken clientToken2;
+                CloudConnectMessageEvent clientToken = this.bdt;
+                CloudConnectMessageEvent clientToken2;
                 do
                 {
                     clientToken2 = clientToken;
-                    clientToken = Interlocked.CompareExchange<ClientToken>(ref this.bdt, (ClientToken)Delegate.Remove(clientToken2, value), clientToken);
+                    clientToken = Interlocked.CompareExchange<CloudConnectMessageEvent>(ref this.bdt, (CloudConnectMessageEvent)Delegate.Remove(clientToken2, value), clientToken);
                 }
                 while ((object)clientToken != (object)clientToken2);
             }
         }
-        public event MenuItemToken CloudConnectStatusBarEvent
+        public event CloudConnectStatusBarEvent CloudConnectStatusBarEvent
         {
             add
             {
-                MenuItemToken menuItemToken = this.bdu;
-                MenuItemToken menuItemToken2;
+                CloudConnectStatusBarEvent menuItemToken = this.bdu;
+                CloudConnectStatusBarEvent menuItemToken2;
                 do
                 {
                     menuItemToken2 = menuItemToken;
-                    menuItemToken = Interlocked.CompareExchange<MenuItemToken>(ref this.bdu, (MenuItemToken)Delegate.Combine(menuItemToken2, value), menuItemToken);
+                    menuItemToken = Interlocked.CompareExchange<CloudConnectStatusBarEvent>(ref this.bdu, (CloudConnectStatusBarEvent)Delegate.Combine(menuItemToken2, value), menuItemToken);
                 }
                 while ((object)menuItemToken != (object)menuItemToken2);
             }
             remove
             {
-                MenuItemToken menuItemToken = this.bdu;
-                MenuItemToken menuItemToken2;
+                CloudConnectStatusBarEvent menuItemToken = this.bdu;
+                CloudConnectStatusBarEvent menuItemToken2;
                 do
                 {
                     menuItemToken2 = menuItemToken;
-                    menuItemToken = Interlocked.CompareExchange<MenuItemToken>(ref this.bdu, (MenuItemToken)Delegate.Remove(menuItemToken2, value), menuItemToken);
+                    menuItemToken = Interlocked.CompareExchange<CloudConnectStatusBarEvent>(ref this.bdu, (CloudConnectStatusBarEvent)Delegate.Remove(menuItemToken2, value), menuItemToken);
                 }
                 while ((object)menuItemToken != (object)menuItemToken2);
             }

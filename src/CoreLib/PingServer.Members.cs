@@ -18,7 +18,7 @@ namespace CoreLib
 	/// </summary>
 	public partial class PingServer
 	{
-		public event MemoryDesigner AggregationProcessStateChanged;
+		public event AggregationProcessStateChanged AggregationProcessStateChanged;
 
 		/// <summary>
 		/// Collectors waiting for sample-set aggregation; one runs at a time.

@@ -55,31 +55,31 @@ namespace CoreLib
 
 		private Func<EditorScope> currentLicenseProvider;
 
-		public event PathAttribute VersionUpdateEvent;
-		public event DirectoryTree CloudConnectDeactivated;
-		public event StubOptions SelectEmulator;
+		public event VersionUpdateEvent VersionUpdateEvent;
+		public event CloudConnectDeactivated CloudConnectDeactivated;
+		public event TraceHopEventHandler SelectEmulator;
 		public event QueueToken JoinCondition;
 		public event EditorSet DetachForm;
-		public event WindowConverter CollectionStatusEvent;
-		public event QueueCollection SettingsChangedEvent;
+		public event CollectorStatusEventHandler CollectionStatusEvent;
+		public event SettingsChangedEventHandler SettingsChangedEvent;
 		public event TextFileSerializer CloseOutline;
 
 		public event Action<Exception> ResolveSolution;
 		public event Action<Exception> DetachConfig;
 		public event Action<Collector> CollectorCreated;
 
-		public event TextFileSite SessionPersistenceUpdated;
-		public event ConnectionOptions SquadListUpdated;
-		public event AddinToken SquadStartedRunning;
-		public event ActivityStream SummaryListUpdated;
-		public event DiskSet MagnetoClientChanged;
-		public event ServerOptions MagnetoConnectionChanged;
-		public event IconCollection SentinelConnectionChanged;
-		public event PathManager MagnetoSentinelOnlineStatusChanged;
-		public event IconContext MagnetoClientConnectionChanged;
-		public event LineStack SentinelClientConnectionChanged;
-		public event ActivatorTable SentinelOfflineNotification;
-		public event ProcessInvoker SentinelLndDeviceDataReceived;
+		public event PersistenceStateUpdated SessionPersistenceUpdated;
+		public event SquadListUpdated SquadListUpdated;
+		public event SquadStartedRunningEvent SquadStartedRunning;
+		public event SummaryEvent SummaryListUpdated;
+		public event MagnetoClientStateChanged MagnetoClientChanged;
+		public event MagnetoConnectionChanged MagnetoConnectionChanged;
+		public event SentinelConnectionChanged SentinelConnectionChanged;
+		public event MagnetoSentinelOnlineStatusChanged MagnetoSentinelOnlineStatusChanged;
+		public event MagnetoClientConnectionChanged MagnetoClientConnectionChanged;
+		public event SentinelClientConnectionChanged SentinelClientConnectionChanged;
+		public event SentinelOfflineNotificationChanged SentinelOfflineNotification;
+		public event SentinelLndDeviceDataReceived SentinelLndDeviceDataReceived;
 
 		/// <summary>
 		/// Within this constructor the parameter names hide the class constants of the same names,
@@ -235,20 +235,20 @@ namespace CoreLib
 		private readonly OptionsSite optionsSite;
 		private readonly StatDefList bea = new StatDefList(true);
 		private Func<MenuItemType> bed;
-		private ConnectionCollection bdm;
-		private QueueService bdn;
-		private ToolboxResolver bdo;
-		private ConfigDesigner bdp;
-		private NetworkFactory bdq;
+		private PacketProtocolUpdate bdm;
+		private MessageNeedsDisplayed bdn;
+		private CloudConnectEnabledChanged bdo;
+		private AgentEnablementChanged bdp;
+		private CloudConnectExceptionEventHandler bdq;
 		private static SettingStorage bdv;
-		private MemoryDesigner memoryDesigner;
-		private SymbolStream bdr;
-		private ToolbarToken bds;
+		private AggregationProcessStateChanged memoryDesigner;
+		private SessionRefusedEventHandler bdr;
+		private CloudConnectConfigChangedEvent bds;
 		private readonly ConcurrentDictionary<string, Collector> bdz = new ConcurrentDictionary<string, Collector>();
 		private ComponentFactory bdw;
 		private ResourceFactory bdx;
-		private ClientToken bdt;
-		private MenuItemToken bdu;
+		private CloudConnectMessageEvent bdt;
+		private CloudConnectStatusBarEvent bdu;
 		private ConcurrentDictionary<string, Collector> bdy;
 
 		public PageEventArgs bek;
@@ -262,14 +262,14 @@ namespace CoreLib
 		private bool bcq => generatorEnabled;
 		private SettingStorage beb => localSettingStorage;
 		private OptionsSite bec => optionsSite;
-		private StubOptions bcr => SelectEmulator;
+		private TraceHopEventHandler bcr => SelectEmulator;
 		private QueueToken bcs => JoinCondition;
 		private EditorSet bct => DetachForm;
-		private WindowConverter bcu => CollectionStatusEvent;
-		private QueueCollection bcv => SettingsChangedEvent;
+		private CollectorStatusEventHandler bcu => CollectionStatusEvent;
+		private SettingsChangedEventHandler bcv => SettingsChangedEvent;
 		private TextFileSerializer bcw => CloseOutline;
 		private Action<Exception> bcy => DetachConfig;
 		private Action<Collector> bcz => CollectorCreated;
-		private TextFileSite bda => SessionPersistenceUpdated;
+		private PersistenceStateUpdated bda => SessionPersistenceUpdated;
 	}
 }

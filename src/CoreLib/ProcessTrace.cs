@@ -461,8 +461,8 @@ namespace CoreLib
         {
             this.Collector = collector;
             this.hostEvents = this.Collector.GetHostEvents(host.HostID);
-            this.hostEvents.HostNameChanged += new ReferenceStack(this.FreeFunction);
-            this.Collector.CommentsChanged += new StubResolver(this.TestXmlFile);
+            this.hostEvents.HostNameChanged += new HostNameChangedEventHandler(this.FreeFunction);
+            this.Collector.CommentsChanged += new CommentsChangedEventHandler(this.TestXmlFile);
             this.EffectiveMode = effectiveMode;
             this.TickMarks = new ConditionStack(this, selectionManager);
             this.GraphTemporals = graphTemporals;
@@ -1347,8 +1347,8 @@ namespace CoreLib
         {
             // The handler is removed with a new delegate of the same target and method. Delegates
             // compare equal in that case, so the removal works.
-            this.hostEvents.HostNameChanged -= new ReferenceStack(this.FreeFunction);
-            this.Collector.CommentsChanged -= new StubResolver(this.TestXmlFile);
+            this.hostEvents.HostNameChanged -= new HostNameChangedEventHandler(this.FreeFunction);
+            this.Collector.CommentsChanged -= new CommentsChangedEventHandler(this.TestXmlFile);
             this.InsertToolbar -= new MemoryScope(this.ListRegistry);
             // Cancellation comes before the signal, so the woken worker sees it and exits.
             this.cancellation.Cancel();

@@ -53,17 +53,17 @@ namespace CoreLib
         /// <summary>
         /// Raised when data is available from one of the collectors used by HostManager.
         /// </summary>
-        private StubOptions traceHopEvent;
+        private TraceHopEventHandler traceHopEvent;
 
         /// <summary>
         /// Raised when the name of a device is resolved.
         /// </summary>
-        private ReferenceStack hostNameResolved;
+        private HostNameChangedEventHandler hostNameResolved;
 
         /// <summary>
         /// Raised when the target/IP address of a collector changes.
         /// </summary>
-        private DomainList targetHostChanged;
+        private TargetHostChangedEventHandler targetHostChanged;
 
         /// <summary>
         /// Raised when the status of the summary object changes.
@@ -78,7 +78,7 @@ namespace CoreLib
         /// <summary>
         /// Raised when the configuration of a collector changes.
         /// </summary>
-        private DeploymentEventArgs collectorConfigurationChanged;
+        private ConfigurationChangedEventHandler collectorConfigurationChanged;
 
         /// <summary>
         /// Raised when the status of a collector changes.
@@ -88,7 +88,7 @@ namespace CoreLib
         /// <summary>
         /// Raised when the trace interval/timeout of a collector changes.
         /// </summary>
-        private TreeNodeAttribute collectorTraceIntervalChanged;
+        private TraceIntervalChangedEventHandler collectorTraceIntervalChanged;
         /// <summary>
         /// Initializes a new instance of the this class.  The newly created
         /// instance will contain information about all targets managed by the
@@ -230,7 +230,7 @@ namespace CoreLib
         /// Occurs when a trace listener writes text for any collector monitored by the associated
         /// host manager.
         /// </summary>
-        public event StubOptions TraceHopEvent
+        public event TraceHopEventHandler TraceHopEvent
         {
             add
             {
@@ -238,12 +238,12 @@ namespace CoreLib
                 // delegate, build a combined or reduced copy, and publish it with CompareExchange.
                 // If another thread swapped the field in between, the loop retries, so no
                 // subscription is lost without a lock.
-                StubOptions currentEvent;
-                StubOptions modifiedEvent;
+                TraceHopEventHandler currentEvent;
+                TraceHopEventHandler modifiedEvent;
                 do
                 {
                     currentEvent = traceHopEvent;
-                    modifiedEvent = (StubOptions)Delegate.Combine(currentEvent, value);
+                    modifiedEvent = (TraceHopEventHandler)Delegate.Combine(currentEvent, value);
                 } while ((object)System.Threading.Interlocked.CompareExchange(ref traceHopEvent,
                         modifiedEvent, currentEvent) != currentEvent);
             }
@@ -251,12 +251,12 @@ namespace CoreLib
             {
                 // Delegate.Remove returns the list unchanged when the handler was never added. It
                 // returns null when the last handler goes, and raisers check for that null.
-                StubOptions currentEvent;
-                StubOptions modifiedEvent;
+                TraceHopEventHandler currentEvent;
+                TraceHopEventHandler modifiedEvent;
                 do
                 {
                     currentEvent = traceHopEvent;
-                    modifiedEvent = (StubOptions)Delegate.Remove(currentEvent, value);
+                    modifiedEvent = (TraceHopEventHandler)Delegate.Remove(currentEvent, value);
                 } while ((object)System.Threading.Interlocked.CompareExchange(ref traceHopEvent,
                         modifiedEvent, currentEvent) != currentEvent);
             }
@@ -271,27 +271,27 @@ namespace CoreLib
         /// provided when the monitoring was started and the name has since
         /// been resolved.
         /// </remarks>
-        public event ReferenceStack HostNameResolved
+        public event HostNameChangedEventHandler HostNameResolved
         {
             add
             {
-                ReferenceStack currentEvent;
-                ReferenceStack modifiedEvent;
+                HostNameChangedEventHandler currentEvent;
+                HostNameChangedEventHandler modifiedEvent;
                 do
                 {
                     currentEvent = hostNameResolved;
-                    modifiedEvent = (ReferenceStack)Delegate.Combine(currentEvent, value);
+                    modifiedEvent = (HostNameChangedEventHandler)Delegate.Combine(currentEvent, value);
                 } while ((object)System.Threading.Interlocked.CompareExchange(ref hostNameResolved,
                         modifiedEvent, currentEvent) != currentEvent);
             }
             remove
             {
-                ReferenceStack currentEvent;
-                ReferenceStack modifiedEvent;
+                HostNameChangedEventHandler currentEvent;
+                HostNameChangedEventHandler modifiedEvent;
                 do
                 {
                     currentEvent = hostNameResolved;
-                    modifiedEvent = (ReferenceStack)Delegate.Remove(currentEvent, value);
+                    modifiedEvent = (HostNameChangedEventHandler)Delegate.Remove(currentEvent, value);
                 } while ((object)System.Threading.Interlocked.CompareExchange(ref hostNameResolved,
                         modifiedEvent, currentEvent) != currentEvent);
             }
@@ -300,27 +300,27 @@ namespace CoreLib
         /// <summary>
         /// Occurs when the target/host address for any collector changes.
         /// </summary>
-        public event DomainList TargetHostChanged
+        public event TargetHostChangedEventHandler TargetHostChanged
         {
             add
             {
-                DomainList currentEvent;
-                DomainList modifiedEvent;
+                TargetHostChangedEventHandler currentEvent;
+                TargetHostChangedEventHandler modifiedEvent;
                 do
                 {
                     currentEvent = targetHostChanged;
-                    modifiedEvent = (DomainList)Delegate.Combine(currentEvent, value);
+                    modifiedEvent = (TargetHostChangedEventHandler)Delegate.Combine(currentEvent, value);
                 } while ((object)System.Threading.Interlocked.CompareExchange(ref targetHostChanged,
                         modifiedEvent, currentEvent) != currentEvent);
             }
             remove
             {
-                DomainList currentEvent;
-                DomainList modifiedEvent;
+                TargetHostChangedEventHandler currentEvent;
+                TargetHostChangedEventHandler modifiedEvent;
                 do
                 {
                     currentEvent = targetHostChanged;
-                    modifiedEvent = (DomainList)Delegate.Remove(currentEvent, value);
+                    modifiedEvent = (TargetHostChangedEventHandler)Delegate.Remove(currentEvent, value);
                 } while ((object)System.Threading.Interlocked.CompareExchange(ref targetHostChanged,
                         modifiedEvent, currentEvent) != currentEvent);
             }
@@ -386,27 +386,27 @@ namespace CoreLib
         /// <summary>
         /// Occurs when the configuration of a collector changes.
         /// </summary>
-        public event DeploymentEventArgs CollectorConfigurationChanged
+        public event ConfigurationChangedEventHandler CollectorConfigurationChanged
         {
             add
             {
-                DeploymentEventArgs currentEvent;
-                DeploymentEventArgs modifiedEvent;
+                ConfigurationChangedEventHandler currentEvent;
+                ConfigurationChangedEventHandler modifiedEvent;
                 do
                 {
                     currentEvent = collectorConfigurationChanged;
-                    modifiedEvent = (DeploymentEventArgs)Delegate.Combine(currentEvent, value);
+                    modifiedEvent = (ConfigurationChangedEventHandler)Delegate.Combine(currentEvent, value);
                 } while ((object)System.Threading.Interlocked.CompareExchange(ref collectorConfigurationChanged,
                         modifiedEvent, currentEvent) != currentEvent);
             }
             remove
             {
-                DeploymentEventArgs currentEvent;
-                DeploymentEventArgs modifiedEvent;
+                ConfigurationChangedEventHandler currentEvent;
+                ConfigurationChangedEventHandler modifiedEvent;
                 do
                 {
                     currentEvent = collectorConfigurationChanged;
-                    modifiedEvent = (DeploymentEventArgs)Delegate.Remove(currentEvent, value);
+                    modifiedEvent = (ConfigurationChangedEventHandler)Delegate.Remove(currentEvent, value);
                 } while ((object)System.Threading.Interlocked.CompareExchange(ref collectorConfigurationChanged,
                         modifiedEvent, currentEvent) != currentEvent);
             }
@@ -444,27 +444,27 @@ namespace CoreLib
         /// <summary>
         /// Occurs when the trace timeout value for a collector changes.
         /// </summary>
-        public event TreeNodeAttribute CollectorTraceIntervalChanged
+        public event TraceIntervalChangedEventHandler CollectorTraceIntervalChanged
         {
             add
             {
-                TreeNodeAttribute currentEvent;
-                TreeNodeAttribute modifiedEvent;
+                TraceIntervalChangedEventHandler currentEvent;
+                TraceIntervalChangedEventHandler modifiedEvent;
                 do
                 {
                     currentEvent = collectorTraceIntervalChanged;
-                    modifiedEvent = (TreeNodeAttribute)Delegate.Combine(currentEvent, value);
+                    modifiedEvent = (TraceIntervalChangedEventHandler)Delegate.Combine(currentEvent, value);
                 } while ((object)System.Threading.Interlocked.CompareExchange(ref collectorTraceIntervalChanged,
                         modifiedEvent, currentEvent) != currentEvent);
             }
             remove
             {
-                TreeNodeAttribute currentEvent;
-                TreeNodeAttribute modifiedEvent;
+                TraceIntervalChangedEventHandler currentEvent;
+                TraceIntervalChangedEventHandler modifiedEvent;
                 do
                 {
                     currentEvent = collectorTraceIntervalChanged;
-                    modifiedEvent = (TreeNodeAttribute)Delegate.Remove(currentEvent, value);
+                    modifiedEvent = (TraceIntervalChangedEventHandler)Delegate.Remove(currentEvent, value);
                 } while ((object)System.Threading.Interlocked.CompareExchange(ref collectorTraceIntervalChanged,
                         modifiedEvent, currentEvent) != currentEvent);
             }

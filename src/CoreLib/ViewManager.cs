@@ -37,7 +37,7 @@ namespace CoreLib
 		public float CollectorsMaximum;
 		ClientManager onSummaryItemChange;
 		PluginList hostNameOverride;
-		DomainList hostIPOverride;
+		TargetHostChangedEventHandler hostIPOverride;
 		Action<IConfigurationChangedArgs> onCollectorConfigurationChange;
 		ISummary _collectorManager;
 		PackageSerializer assistantQueue;
@@ -254,28 +254,28 @@ namespace CoreLib
 			}
 		}
 
-		public event DomainList DetachConfig
+		public event TargetHostChangedEventHandler DetachConfig
 		{
 			add
 			{
-				DomainList prevHandler;
-				DomainList newHander;
+				TargetHostChangedEventHandler prevHandler;
+				TargetHostChangedEventHandler newHander;
 				do
 				{
 					prevHandler = hostIPOverride;
-					newHander = (DomainList) Delegate.Combine(prevHandler, value);
+					newHander = (TargetHostChangedEventHandler) Delegate.Combine(prevHandler, value);
 				}
 				while (Interlocked.CompareExchange(ref hostIPOverride, newHander, prevHandler) != prevHandler);
 			}
 
 			remove
 			{
-				DomainList prevHandler;
-				DomainList newHander;
+				TargetHostChangedEventHandler prevHandler;
+				TargetHostChangedEventHandler newHander;
 				do
 				{
 					prevHandler = hostIPOverride;
-					newHander = (DomainList) Delegate.Remove(prevHandler, value);
+					newHander = (TargetHostChangedEventHandler) Delegate.Remove(prevHandler, value);
 				}
 				while (Interlocked.CompareExchange(ref hostIPOverride, newHander, prevHandler) != prevHandler);
 			}

@@ -30,9 +30,9 @@ namespace Seldevel.Alerts
             pingServer.CollectorCreated += PingServer_CollectorCreated;
         }
 
-        public event DockingPane ClientAlertActionFired;
+        public event ClientAlertActionFiredHandler ClientAlertActionFired;
 
-        public event PartitionInfo ClientAlertActionTested;
+        public event ClientAlertActionTestedHandler ClientAlertActionTested;
 
         private readonly List<Alert> __runningAlerts = new List<Alert>();
 

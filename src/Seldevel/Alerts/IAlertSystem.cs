@@ -12,8 +12,8 @@ namespace Seldevel.Alerts
     /// </summary>
     public interface IAlertSystem
     {
-        event DockingPane ClientAlertActionFired;
-        event PartitionInfo ClientAlertActionTested;
+        event ClientAlertActionFiredHandler ClientAlertActionFired;
+        event ClientAlertActionTestedHandler ClientAlertActionTested;
 
         /// <summary>
         /// Defines the SMTP settings keys that the alert system uses to send alert 

@@ -37,7 +37,7 @@ namespace Seldevel.Controller
         // no need to be concurrent since locked with this._hostDictionary
         private Dictionary<int, Seldevel.Model.IHost> _hostDictionary = new Dictionary<int, IHost>();
 
-        private ConcurrentDictionary<WindowConverter, object> IsListeningToStatusChange = new ConcurrentDictionary<WindowConverter, object>();
+        private ConcurrentDictionary<CollectorStatusEventHandler, object> IsListeningToStatusChange = new ConcurrentDictionary<CollectorStatusEventHandler, object>();
 
         private Dictionary<int, bool> _hostAlertCache = new Dictionary<int, bool>();
         
@@ -195,7 +195,7 @@ namespace Seldevel.Controller
         }
         #endregion TargetHost
 
-        public event DomainList TargetHostChanged
+        public event TargetHostChangedEventHandler TargetHostChanged
         {
             // Each event is bound to a fixed numeric ID that the base class uses to route server
             // notifications. These IDs must stay matched with the server's.
@@ -203,37 +203,37 @@ namespace Seldevel.Controller
             remove { base.UnsubscribeEvent(value, 74241); }
         }
 
-        public event PartitionSettings HostHasAlertChanged
+        public event HostHasAlertChangedEventHandler HostHasAlertChanged
         {
             add { base.SubscribeEvent(value, 82049); }
             remove { base.UnsubscribeEvent(value, 82049); }
         }
 
-        public event BuilderFactory PersistenceModeChanged
+        public event PersistenceModeChangedEventHandler PersistenceModeChanged
         {
             add { base.SubscribeEvent(value, 82088); }
             remove { base.UnsubscribeEvent(value, 82088); }
         }
 
-        public event TreeNodeLoader DynamicDnsModeChanged
+        public event DynamicDnsModeChangedEventHandler DynamicDnsModeChanged
         {
             add { base.SubscribeEvent(value, 82133); }
             remove { base.UnsubscribeEvent(value, 82133); }
         }
 
-        public event ReferenceStack HostNameChanged
+        public event HostNameChangedEventHandler HostNameChanged
         {
             add { base.SubscribeEvent(value, 82176); }
             remove { base.UnsubscribeEvent(value, 82176); }
         }
 
-        public event StubOptions TraceHopEvent
+        public event TraceHopEventHandler TraceHopEvent
         {
             add { base.SubscribeEvent(value, 74462); }
             remove { base.UnsubscribeEvent(value, 74462); }
         }
 
-        public event WindowConverter StatusChanged
+        public event CollectorStatusEventHandler StatusChanged
         {
             add
             {
@@ -250,25 +250,25 @@ namespace Seldevel.Controller
             }
         }
 
-        public event StubResolver CommentsChanged
+        public event CommentsChangedEventHandler CommentsChanged
         {
             add { base.SubscribeEvent(value, 82234); }
             remove { base.UnsubscribeEvent(value, 82234); }
         }
 
-        public event DeploymentEventArgs ConfigurationChanged
+        public event ConfigurationChangedEventHandler ConfigurationChanged
         {
             add { base.SubscribeEvent(value, 82265); }
             remove { base.UnsubscribeEvent(value, 82265); }
         }
 
-        public event TreeNodeAttribute TraceIntervalChanged
+        public event TraceIntervalChangedEventHandler TraceIntervalChanged
         {
             add { base.SubscribeEvent(value, 82306); }
             remove { base.UnsubscribeEvent(value, 82306); }
         }
 
-        public event BookmarkScope FinalHopOnlyChanged
+        public event FinalHopOnlyChangedEventHandler FinalHopOnlyChanged
         {
             add { base.SubscribeEvent(value, 82347); }
             remove { base.UnsubscribeEvent(value, 82347); }
@@ -280,7 +280,7 @@ namespace Seldevel.Controller
             remove { base.UnsubscribeEvent(value, 82386); }
         }
 
-        public event XmlFileProvider CustomColumnChanged
+        public event CustomColumnChangedEventHandler CustomColumnChanged
         {
             add { base.SubscribeEvent(value, 82403); }
             remove { base.UnsubscribeEvent(value, 82403); }

@@ -35,7 +35,7 @@ namespace Seldevel.Controller
 			remove { base.UnsubscribeEvent(value, "TraceHop"); }
 		}
 
-		public event ReferenceStack HostNameChanged
+		public event HostNameChangedEventHandler HostNameChanged
 		{
 			// The remote event name is "HostNameResolved", not the property name, and must match
 			// the server side.

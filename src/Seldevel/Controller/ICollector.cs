@@ -19,18 +19,18 @@ namespace Seldevel.Controller
     public interface ICollector
     {
         // Events
-        event PartitionSettings HostHasAlertChanged;
-        event StubOptions TraceHopEvent;
-        event WindowConverter StatusChanged;
-        event BuilderFactory PersistenceModeChanged;
-        event TreeNodeLoader DynamicDnsModeChanged;
-        event StubResolver CommentsChanged;
-        event ReferenceStack HostNameChanged;
-        event DeploymentEventArgs ConfigurationChanged;
-        event TreeNodeAttribute TraceIntervalChanged;
-        event BookmarkScope FinalHopOnlyChanged;
-        event DomainList TargetHostChanged;
-        event XmlFileProvider CustomColumnChanged;
+        event HostHasAlertChangedEventHandler HostHasAlertChanged;
+        event TraceHopEventHandler TraceHopEvent;
+        event CollectorStatusEventHandler StatusChanged;
+        event PersistenceModeChangedEventHandler PersistenceModeChanged;
+        event DynamicDnsModeChangedEventHandler DynamicDnsModeChanged;
+        event CommentsChangedEventHandler CommentsChanged;
+        event HostNameChangedEventHandler HostNameChanged;
+        event ConfigurationChangedEventHandler ConfigurationChanged;
+        event TraceIntervalChangedEventHandler TraceIntervalChanged;
+        event FinalHopOnlyChangedEventHandler FinalHopOnlyChanged;
+        event TargetHostChangedEventHandler TargetHostChanged;
+        event CustomColumnChangedEventHandler CustomColumnChanged;
 
         // Properties
         IHost TargetHost { get; }  // The original target to trace

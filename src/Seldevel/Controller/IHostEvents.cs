@@ -16,7 +16,7 @@ namespace Seldevel.Controller
         /// instead.
         /// </summary>
         event TraceHopHandler TraceHop;
-        event ReferenceStack HostNameChanged;
+        event HostNameChangedEventHandler HostNameChanged;
 
         [Member(1)]
         string ContractID { get; set; }

@@ -24,37 +24,37 @@ namespace Seldevel.Controller
     public interface IPingServer : IDisposable
     {
         // Events
-        event WindowConverter CollectionStatusEvent;
-        event QueueCollection SettingsChangedEvent;
-        event TextFileSite SessionPersistenceUpdated;
-        event ConnectionOptions SquadListUpdated;
-        event AddinToken SquadStartedRunning;
-        event ActivityStream SummaryListUpdated;
-        event MemoryDesigner AggregationProcessStateChanged;
+        event CollectorStatusEventHandler CollectionStatusEvent;
+        event SettingsChangedEventHandler SettingsChangedEvent;
+        event PersistenceStateUpdated SessionPersistenceUpdated;
+        event SquadListUpdated SquadListUpdated;
+        event SquadStartedRunningEvent SquadStartedRunning;
+        event SummaryEvent SummaryListUpdated;
+        event AggregationProcessStateChanged AggregationProcessStateChanged;
 
         // MagHub UI events
-        event DiskSet MagnetoClientChanged;
-        event ServerOptions MagnetoConnectionChanged;
-        event IconCollection SentinelConnectionChanged;
-        event PathManager MagnetoSentinelOnlineStatusChanged;
-        event ActivatorTable SentinelOfflineNotification;
-        event ConnectionCollection MagHubProtocolConfigured;
-        event IconContext MagnetoClientConnectionChanged;
-        event LineStack SentinelClientConnectionChanged;
-        event ProcessInvoker SentinelLndDeviceDataReceived;
-        event QueueService MagHubMessageNeedsDisplayed;
+        event MagnetoClientStateChanged MagnetoClientChanged;
+        event MagnetoConnectionChanged MagnetoConnectionChanged;
+        event SentinelConnectionChanged SentinelConnectionChanged;
+        event MagnetoSentinelOnlineStatusChanged MagnetoSentinelOnlineStatusChanged;
+        event SentinelOfflineNotificationChanged SentinelOfflineNotification;
+        event PacketProtocolUpdate MagHubProtocolConfigured;
+        event MagnetoClientConnectionChanged MagnetoClientConnectionChanged;
+        event SentinelClientConnectionChanged SentinelClientConnectionChanged;
+        event SentinelLndDeviceDataReceived SentinelLndDeviceDataReceived;
+        event MessageNeedsDisplayed MagHubMessageNeedsDisplayed;
 
         // CloudConnect UI events
-        event ToolboxResolver CloudConnectEnabled;
-        event ConfigDesigner AgentEnablementChanged;
-        event NetworkFactory CloudConnectExceptionEvent;
+        event CloudConnectEnabledChanged CloudConnectEnabled;
+        event AgentEnablementChanged AgentEnablementChanged;
+        event CloudConnectExceptionEventHandler CloudConnectExceptionEvent;
 
-        event SymbolStream SessionRefusedEvent;
-        event PathAttribute VersionUpdateEvent;
-        event ToolbarToken CloudConnectConfigChangedEvent;
-        event ClientToken CloudConnectMessageEvent;
-        event MenuItemToken CloudConnectStatusBarEvent;
-        event DirectoryTree CloudConnectDeactivated;
+        event SessionRefusedEventHandler SessionRefusedEvent;
+        event VersionUpdateEvent VersionUpdateEvent;
+        event CloudConnectConfigChangedEvent CloudConnectConfigChangedEvent;
+        event CloudConnectMessageEvent CloudConnectMessageEvent;
+        event CloudConnectStatusBarEvent CloudConnectStatusBarEvent;
+        event CloudConnectDeactivated CloudConnectDeactivated;
 
         // Methods
         IProgressInfo GetAggregationProcessInfo();

@@ -7,6 +7,6 @@ namespace Seldevel.ExceptionManagement
         /// <summary>
         /// Raised for server exceptions that have no caller left to receive them.
         /// </summary>
-        event ProjectDictionary StrandedServerException;
+        event StrandedServerExceptionEventHandler StrandedServerException;
     }
 }

@@ -13,12 +13,12 @@ namespace Seldevel.Model
     [Contract(SemanticVersion = "0.0.1")]
     public interface ISummary : IDisposable
     {
-        event StubOptions TraceHopEvent;
-        event ReferenceStack HostNameResolved;
-        event DomainList TargetHostChanged;
+        event TraceHopEventHandler TraceHopEvent;
+        event HostNameChangedEventHandler HostNameResolved;
+        event TargetHostChangedEventHandler TargetHostChanged;
         event ServerTable SummaryChanged;
         event PluginList SummaryRenamed;
-        event DeploymentEventArgs CollectorConfigurationChanged;
+        event ConfigurationChangedEventHandler CollectorConfigurationChanged;
         event ContextManager CollectorStatusChanged;
 
         [Member(1)]

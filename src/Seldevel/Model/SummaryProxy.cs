@@ -18,17 +18,17 @@ namespace Seldevel.Model
         /// Each event is forwarded to the remote object under the name the server object gives it; add and
         /// remove must use the same name, or an unsubscribe leaves the remote handler attached.
         /// </summary>
-        public event DomainList TargetHostChanged
+        public event TargetHostChangedEventHandler TargetHostChanged
         {
             add { base.SubscribeEvent(value, "TargetHostChanged"); }
             remove { base.UnsubscribeEvent(value, "TargetHostChanged"); }
         }
-        public event DeploymentEventArgs CollectorConfigurationChanged
+        public event ConfigurationChangedEventHandler CollectorConfigurationChanged
         {
             add { base.SubscribeEvent(value, "CollectorConfigurationChanged"); }
             remove { base.UnsubscribeEvent(value, "CollectorConfigurationChanged"); }
         }
-        public event TreeNodeAttribute CollectorTraceIntervalChanged
+        public event TraceIntervalChangedEventHandler CollectorTraceIntervalChanged
         {
             add { base.SubscribeEvent(value, "CollectorTraceIntervalChanged"); }
             remove { base.UnsubscribeEvent(value, "CollectorTraceIntervalChanged"); }
@@ -38,12 +38,12 @@ namespace Seldevel.Model
             add { base.SubscribeEvent(value, "CollectorStatusChanged"); }
             remove { base.UnsubscribeEvent(value, "CollectorStatusChanged"); }
         }
-        public event StubOptions TraceHopEvent
+        public event TraceHopEventHandler TraceHopEvent
         {
             add { base.SubscribeEvent(value, "TraceHopEvent"); }
             remove { base.UnsubscribeEvent(value, "TraceHopEvent"); }
         }
-        public event ReferenceStack HostNameResolved
+        public event HostNameChangedEventHandler HostNameResolved
         {
             add { base.SubscribeEvent(value, "HostNameResolved"); }
             remove { base.UnsubscribeEvent(value, "HostNameResolved"); }

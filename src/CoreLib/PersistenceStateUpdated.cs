@@ -5,5 +5,5 @@ namespace CoreLib
     /// <summary>
     /// Handler for session persistence update events.
     /// </summary>
-    public delegate void TextFileSite(ISessionPersistenceUpdateArgs args);
+    public delegate void PersistenceStateUpdated(ISessionPersistenceUpdateArgs args);
 }

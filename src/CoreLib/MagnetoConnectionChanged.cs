@@ -5,5 +5,5 @@ namespace CoreLib
     /// <summary>
     /// Handler for magneto connection change events.
     /// </summary>
-    public delegate void ServerOptions(IMagnetoConnectionChangedArgs args);
+    public delegate void MagnetoConnectionChanged(IMagnetoConnectionChangedArgs args);
 }

@@ -5,5 +5,5 @@ namespace CoreLib
     /// <summary>
     /// Handler for hub beta message received events.
     /// </summary>
-    public delegate void QueueService(IMaghubBetaMessageReceivedArgs args);
+    public delegate void MessageNeedsDisplayed(IMaghubBetaMessageReceivedArgs args);
 }

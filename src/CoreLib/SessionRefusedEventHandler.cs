@@ -5,5 +5,5 @@ namespace CoreLib
     /// <summary>
     /// Handler for session refused events.
     /// </summary>
-    public delegate void SymbolStream(ISessionRefusedArgs args);
+    public delegate void SessionRefusedEventHandler(ISessionRefusedArgs args);
 }

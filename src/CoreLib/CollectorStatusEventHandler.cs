@@ -5,5 +5,5 @@ namespace CoreLib
     /// <summary>
     /// Handler for collector status events.
     /// </summary>
-    public delegate void WindowConverter(ICollectorStatusEventArgs status);
+    public delegate void CollectorStatusEventHandler(ICollectorStatusEventArgs status);
 }

@@ -5,5 +5,5 @@ namespace CoreLib
     /// <summary>
     /// Handler for sentinel device data events.
     /// </summary>
-    public delegate void ProcessInvoker(ISentinelLndDeviceDataArgs args);
+    public delegate void SentinelLndDeviceDataReceived(ISentinelLndDeviceDataArgs args);
 }

@@ -18,5 +18,5 @@ namespace CoreLib
     /// <summary>
     /// Handler for settings change events; each handler receives the change arguments.
     /// </summary>
-    public delegate void QueueCollection(ISettingsChangedEventArgs args);
+    public delegate void SettingsChangedEventHandler(ISettingsChangedEventArgs args);
 }

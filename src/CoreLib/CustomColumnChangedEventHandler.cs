@@ -3,5 +3,5 @@ namespace CoreLib
     /// <summary>
     /// Handler with no arguments.
     /// </summary>
-    public delegate void XmlFileProvider();
+    public delegate void CustomColumnChangedEventHandler();
 }

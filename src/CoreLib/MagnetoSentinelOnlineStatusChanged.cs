@@ -5,5 +5,5 @@ namespace CoreLib
     /// <summary>
     /// Handler for sentinel online status changes.
     /// </summary>
-    public delegate void PathManager(IMagnetoSentinelOnlineStatusChangedArgs args);
+    public delegate void MagnetoSentinelOnlineStatusChanged(IMagnetoSentinelOnlineStatusChangedArgs args);
 }

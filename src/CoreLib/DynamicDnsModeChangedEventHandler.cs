@@ -5,5 +5,5 @@ namespace CoreLib
     /// <summary>
     /// Handler for session dynamic DNS mode change events.
     /// </summary>
-    public delegate void TreeNodeLoader(ISessionDynamicDnsModeChangedEventArgs args);
+    public delegate void DynamicDnsModeChangedEventHandler(ISessionDynamicDnsModeChangedEventArgs args);
 }

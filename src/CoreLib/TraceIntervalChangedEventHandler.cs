@@ -5,5 +5,5 @@ namespace CoreLib
     /// <summary>
     /// Handler for trace interval change events.
     /// </summary>
-    public delegate void TreeNodeAttribute(ITraceIntervalChangedArgs interval);
+    public delegate void TraceIntervalChangedEventHandler(ITraceIntervalChangedArgs interval);
 }

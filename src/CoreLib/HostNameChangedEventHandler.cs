@@ -7,5 +7,5 @@ namespace CoreLib
     /// <summary>
     /// Handler for host name resolution events.
     /// </summary>
-    public delegate void ReferenceStack(IHostNameResolutionArgs args);
+    public delegate void HostNameChangedEventHandler(IHostNameResolutionArgs args);
 }

@@ -5,5 +5,5 @@ namespace CoreLib
     /// <summary>
     /// Handler that receives a single Exception.
     /// </summary>
-    public delegate void NetworkFactory(Exception ex);
+    public delegate void CloudConnectExceptionEventHandler(Exception ex);
 }

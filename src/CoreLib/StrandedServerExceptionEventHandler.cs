@@ -5,5 +5,5 @@ namespace CoreLib
     /// <summary>
     /// Handler that receives an ExceptionBundle.
     /// </summary>
-    public delegate void ProjectDictionary(ExceptionBundle exBundle);
+    public delegate void StrandedServerExceptionEventHandler(ExceptionBundle exBundle);
 }

@@ -5,5 +5,5 @@ namespace CoreLib
     /// <summary>
     /// Handler for host alert change events.
     /// </summary>
-    public delegate void PartitionSettings(IHostHasAlertChangedArgs args);
+    public delegate void HostHasAlertChangedEventHandler(IHostHasAlertChangedArgs args);
 }

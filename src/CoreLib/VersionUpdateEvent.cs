@@ -3,5 +3,5 @@ namespace CoreLib
     /// <summary>
     /// Handler that receives a ToolboxQueue of version and file bytes.
     /// </summary>
-    public delegate void PathAttribute(ToolboxQueue args);
+    public delegate void VersionUpdateEvent(ToolboxQueue args);
 }

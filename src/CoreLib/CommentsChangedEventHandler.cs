@@ -5,5 +5,5 @@ namespace CoreLib
     /// <summary>
     /// Handler for comment change events.
     /// </summary>
-    public delegate void StubResolver(ICommentChangeArgs args);
+    public delegate void CommentsChangedEventHandler(ICommentChangeArgs args);
 }

@@ -5,5 +5,5 @@ namespace CoreLib
     /// <summary>
     /// Handler for cloud connect status change events.
     /// </summary>
-    public delegate void ToolboxResolver(ICloudConnectStatusChangedArgs args);
+    public delegate void CloudConnectEnabledChanged(ICloudConnectStatusChangedArgs args);
 }

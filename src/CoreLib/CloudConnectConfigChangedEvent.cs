@@ -5,5 +5,5 @@ namespace CoreLib
     /// <summary>
     /// Handler for cloud connect config change events.
     /// </summary>
-    public delegate void ToolbarToken(ICloudConnectConfigChangedArgs args);
+    public delegate void CloudConnectConfigChangedEvent(ICloudConnectConfigChangedArgs args);
 }

@@ -5,5 +5,5 @@ namespace CoreLib
     /// <summary>
     /// Handler for client alert action events.
     /// </summary>
-    public delegate void PartitionInfo(IClientAlertActionEventArgs args);
+    public delegate void ClientAlertActionTestedHandler(IClientAlertActionEventArgs args);
 }

@@ -5,5 +5,5 @@ namespace CoreLib
     /// <summary>
     /// Handler for trace events, with the same shape as QueueToken.
     /// </summary>
-    public delegate void StubOptions(ITraceEventArgs args);
+    public delegate void TraceHopEventHandler(ITraceEventArgs args);
 }

@@ -5,5 +5,5 @@ namespace CoreLib
     /// <summary>
     /// Handler for events that carry ICloudConnectStatusBarArgs.
     /// </summary>
-    public delegate void MenuItemToken(ICloudConnectStatusBarArgs args);
+    public delegate void CloudConnectStatusBarEvent(ICloudConnectStatusBarArgs args);
 }
