@@ -30,7 +30,7 @@ namespace NGraphics
 
     /// <summary>
     /// A class, not a struct: callers round a rectangle passed to a helper in place
-    /// (MethodResolver.RoundPosition) and expect the change to be seen.
+    /// (ImageServer.RoundPosition) and expect the change to be seen.
     /// </summary>
     public class Rect
     {

@@ -92,12 +92,12 @@ namespace Seldevel.Alerts.Actions
 
 		protected override void PerformStart()
 		{
-			(Collector as Collector).TraceCompleteEvent += HardCollector_TraceCompleteEvent;
+			Collector.TraceCompleteEvent += HardCollector_TraceCompleteEvent;
 		}
 
 		protected override void PerformStop()
 		{
-			(Collector as Collector).TraceCompleteEvent -= HardCollector_TraceCompleteEvent;
+			Collector.TraceCompleteEvent -= HardCollector_TraceCompleteEvent;
 		}
 
 		private string GetTemplatedFilePath(AlertTemplateDataSource dataSource)
@@ -176,7 +176,7 @@ namespace Seldevel.Alerts.Actions
 		public override string PerformTestAlert()
 		{
 			var retVal = new JObject();
-			var ee = Collector as Collector;
+			var ee = Collector;
 			if (ee == null)
 				throw new Exception(Strings.SoftTracesCurrentlyNotSupported);
 			var sampleSet
@@ -244,7 +244,7 @@ namespace Seldevel.Alerts.Actions
 
 		private void WriteLogEntry(ITraceEventArgs traceEventArgs)
 		{
-			var ee = Collector as Collector;
+			var ee = Collector;
 			// Searches newest first for the sample set matching the trace date.
 			var sampleSet = ee.Entities.SampleSets.Values.Reverse().FirstOrDefault(t =>
 				t.TraceDatime.Equals(traceEventArgs.TraceDate));
