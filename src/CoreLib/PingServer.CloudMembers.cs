@@ -46,7 +46,7 @@ namespace CoreLib
 		/// </summary>
 		public bool IsMagnetoEnabled()
 		{
-			return SettingStorage.GetServerSettings().CloudServerSettings.IsMagnetoClient && bcb?.MagnetoClient != null;
+			return SettingStorage.GetServerSettings().CloudServerSettings.IsMagnetoClient && magHubService?.MagnetoClient != null;
 		}
 
 		public Task<bool> IsMagnetoEnabledAsync()
@@ -59,7 +59,7 @@ namespace CoreLib
 		/// </summary>
 		public bool IsSentinelEnabled()
 		{
-			return SettingStorage.GetServerSettings().CloudServerSettings.IsSentinelClient && bcb?.SentinelClient != null;
+			return SettingStorage.GetServerSettings().CloudServerSettings.IsSentinelClient && magHubService?.SentinelClient != null;
 		}
 
 		public Task<bool> IsSentinelEnabledAsync()
@@ -73,7 +73,7 @@ namespace CoreLib
 		/// </summary>
 		public async Task<EntitledAndRunningSessionsResult> GetEntitledAndRunningSessionCountForMagnetosAccount()
 		{
-			MagnetoClient client = bcb?.MagnetoClient;
+			MagnetoClient client = magHubService?.MagnetoClient;
 			if (client == null)
 			{
 				return null;
@@ -88,12 +88,12 @@ namespace CoreLib
 		/// </summary>
 		public async Task<string> CreateNewTraceOnSentinel(string targetDescription, string configID, TimeSpan traceInterval, long sentinelID, bool waitForFirstTrace)
 		{
-			if (bcb == null)
+			if (magHubService == null)
 			{
 				throw new Exception(EditorOptions.RegisterCommand(161005));
 			}
 
-			MagnetoClient client = bcb.MagnetoClient;
+			MagnetoClient client = magHubService.MagnetoClient;
 			if (client == null)
 			{
 				throw new Exception(EditorOptions.RegisterCommand(161064));
@@ -147,7 +147,7 @@ namespace CoreLib
 		/// </summary>
 		public Task<ISessionSnapshot[]> GetUnloadedMagnetoSessions()
 		{
-			string magnetoID = bcb?.MagnetoClient?.MagnetoUniqueID;
+			string magnetoID = magHubService?.MagnetoClient?.MagnetoUniqueID;
 			if (magnetoID == null)
 			{
 				return Task.FromResult(new ISessionSnapshot[0]);
@@ -164,22 +164,22 @@ namespace CoreLib
 		/// </summary>
 		public async Task<string> GetSentinelConfigLink(string sentinelUniqueId)
 		{
-			if (bcb == null)
+			if (magHubService == null)
 			{
 				throw new Exception(EditorOptions.RegisterCommand(161005));
 			}
 
-			if (bcb.MagnetoClient == null)
+			if (magHubService.MagnetoClient == null)
 			{
 				throw new Exception(EditorOptions.RegisterCommand(161064));
 			}
 
-			SentinelInfo sentinel = (await bcb.MagnetoClient.GetClusterSentinels()).FirstOrDefault(info => info.UniqueID == sentinelUniqueId);
+			SentinelInfo sentinel = (await magHubService.MagnetoClient.GetClusterSentinels()).FirstOrDefault(info => info.UniqueID == sentinelUniqueId);
 			if (sentinel == null)
 			{
 				throw new ArgumentException("The hub has no sentinel " + sentinelUniqueId + ".", nameof(sentinelUniqueId));
 			}
-			return bcb.MagnetoClient.GetSentinelConfigLink(sentinel);
+			return magHubService.MagnetoClient.GetSentinelConfigLink(sentinel);
 		}
 
 		/// <summary>
@@ -189,17 +189,17 @@ namespace CoreLib
 		/// </summary>
 		public async Task<string> GetNewAgentConfigLink()
 		{
-			if (bcb == null)
+			if (magHubService == null)
 			{
 				throw new Exception(EditorOptions.RegisterCommand(161005));
 			}
 
-			if (bcb.MagnetoClient == null)
+			if (magHubService.MagnetoClient == null)
 			{
 				throw new Exception(EditorOptions.RegisterCommand(161064));
 			}
 
-			UriBuilder link = new UriBuilder(bcb.MagnetoClient.ConfigUrl.HubUri);
+			UriBuilder link = new UriBuilder(magHubService.MagnetoClient.ConfigUrl.HubUri);
 			link.Scheme = link.Scheme == "wss" ? Uri.UriSchemeHttps : Uri.UriSchemeHttp;
 			link.Path = Guid.NewGuid().ToString("N");
 			return await SetAutoSentinelConfigLink(link.Uri.ToString());
@@ -212,7 +212,7 @@ namespace CoreLib
 		public async Task<string> SendSentinelAutoConfigLink(string destinationEmail)
 		{
 			string link = await GetAutoSentinelConfigLink();
-			var (success, message) = await bcb.MagnetoClient.SendMagicLink(destinationEmail, link);
+			var (success, message) = await magHubService.MagnetoClient.SendMagicLink(destinationEmail, link);
 			return message;
 		}
 
@@ -225,7 +225,7 @@ namespace CoreLib
 			CloudServerSettings cloudSettings = SettingStorage.GetServerSettings().CloudServerSettings;
 			return new CloudConnectAgentConfig
 			{
-				MachineID = bcl.QuoteForm,
+				MachineID = memoryOptions.QuoteForm,
 				AgentName = cloudSettings.AgentName,
 				ConfigLinkID = cloudSettings.AgentLinkID
 			};
@@ -255,7 +255,7 @@ namespace CoreLib
 				SettingStorage.SaveMagHubClientSettings(clientSettings);
 			}
 
-			bcb.UpdateMagHubClients(false);
+			magHubService.UpdateMagHubClients(false);
 			bds?.Invoke(new CloudConnectConfigChangedArgs { MagnetoEnabled = false, SentinelEnabled = false });
 			if (wasAgent)
 			{
@@ -270,7 +270,7 @@ namespace CoreLib
 		/// </summary>
 		public async Task KeepSentinelLndAlive(long sentinelID)
 		{
-			MagnetoClient client = bcb?.MagnetoClient;
+			MagnetoClient client = magHubService?.MagnetoClient;
 			if (client == null)
 			{
 				throw new Exception(EditorOptions.RegisterCommand(160940));
@@ -284,7 +284,7 @@ namespace CoreLib
 		/// </summary>
 		public bool SendSentinelSupportTicketMessage(long sentinelID)
 		{
-			MagnetoClient client = bcb?.MagnetoClient;
+			MagnetoClient client = magHubService?.MagnetoClient;
 			if (client == null)
 			{
 				return false;

@@ -59,7 +59,7 @@ namespace CoreLib
             var selection = new SelectionProvider();
             selection.invoker = this;
             selection.previousAddress = previousAddress;
-            selection.demo = bcl.QuoteForm;
+            selection.demo = memoryOptions.QuoteForm;
             // Only free-mode licences carry the quote form into the output; any other licence gets
             // an empty string.
             if (!license.IsFreeMode())
@@ -111,7 +111,7 @@ namespace CoreLib
                 // on, so the next holder starts with nothing left over from this export.
                 lock (selection.queue.ayd)
                     selection.queue.ayd.Clear();
-                bec.IncreaseConnection(selection.queue);
+                optionsSite.IncreaseConnection(selection.queue);
             }
         }
 
@@ -122,8 +122,8 @@ namespace CoreLib
 
             internal void RegisterCommand()
             {
-                PP2Exporter.RegisterCommand(selection.queue, output, selection.demo, selection.invoker.bcl.PP2Platform,
-                    selection.invoker.bcl.AboutInfo.Platform, selection.invoker.bcl.AboutInfo.QuoteForm, selection.previousAddress, selection.filter);
+                PP2Exporter.RegisterCommand(selection.queue, output, selection.demo, selection.invoker.memoryOptions.PP2Platform,
+                    selection.invoker.memoryOptions.AboutInfo.Platform, selection.invoker.memoryOptions.AboutInfo.QuoteForm, selection.previousAddress, selection.filter);
             }
         }
 
@@ -174,7 +174,7 @@ namespace CoreLib
 
             internal void RegisterCommand()
             {
-                invoker.bca.ProcessResource(resourceId);
+                invoker.builderEvents.ProcessResource(resourceId);
             }
         }
 
@@ -233,7 +233,7 @@ namespace CoreLib
                     return EditorOptions.RegisterCommand(160658);
                 }
 
-                if (!await bcb.EnableMagnetoFromLicense(currentLicense.LicenseKeyCode, account, bcl.QuoteForm))
+                if (!await magHubService.EnableMagnetoFromLicense(currentLicense.LicenseKeyCode, account, memoryOptions.QuoteForm))
                     return EditorOptions.RegisterCommand(160658);
                 return EditorOptions.RegisterCommand(160836);
             }
@@ -257,7 +257,7 @@ namespace CoreLib
                 return;
             }
 
-            var configUrl = await bcb.GetAutoSentinelLinkFromConfig(agentConfig);
+            var configUrl = await magHubService.GetAutoSentinelLinkFromConfig(agentConfig);
             // An empty link aborts before any setting is changed, so a failed lookup leaves the
             // saved agent as it was.
             if (string.IsNullOrEmpty(configUrl))
@@ -301,7 +301,7 @@ namespace CoreLib
         public async
             Task<IEnumerable<ClientSentinelInfo>> GetSentinels()
         {
-            MagnetoClient client = bcb == null ? SolutionResolver.reasonEnabled : bcb.MagnetoClient;
+            MagnetoClient client = magHubService == null ? SolutionResolver.reasonEnabled : magHubService.MagnetoClient;
             if (client == null)
             {
                 return XmlFileSettings.reasonEnabled;

@@ -288,16 +288,16 @@ namespace CoreLib
         }
         private void CloseNode(Exception reasonEnabled)
         {
-            if (this.bcw != null)
+            if (this.CloseOutline != null)
             {
-                this.bcw(reasonEnabled);
+                this.CloseOutline(reasonEnabled);
             }
         }
         private void RebuildBuilder(Exception reasonEnabled)
         {
             // The handler is copied to a local first, so that an unsubscribe between the null
             // check and the call cannot cause a null invocation.
-            Action<Exception> actionException = this.bcy;
+            Action<Exception> actionException = this.DetachConfig;
             if (actionException == null)
             {
                 return;
@@ -306,30 +306,30 @@ namespace CoreLib
         }
         protected virtual void RegisterCommand(ITraceEventArgs reasonEnabled)
         {
-            if (this.bcr != null)
+            if (this.SelectEmulator != null)
             {
-                this.bcr(reasonEnabled);
+                this.SelectEmulator(reasonEnabled);
             }
             if (reasonEnabled.TraceComplete)
             {
-                if (this.bcs != null)
+                if (this.JoinCondition != null)
                 {
-                    this.bcs(reasonEnabled);
+                    this.JoinCondition(reasonEnabled);
                 }
             }
         }
         protected virtual void IncreaseConnection(INextTraceStartedEventArgs reasonEnabled)
         {
-            if (this.bct != null)
+            if (this.DetachForm != null)
             {
-                this.bct(reasonEnabled);
+                this.DetachForm(reasonEnabled);
             }
         }
         protected virtual void QuoteForm(ITraceEventArgs reasonEnabled)
         {
-            if (this.bcs != null)
+            if (this.JoinCondition != null)
             {
-                this.bcs(reasonEnabled);
+                this.JoinCondition(reasonEnabled);
             }
         }
         protected ConcurrentDictionary<string, Collector> Collectors
@@ -362,7 +362,7 @@ namespace CoreLib
         {
             get
             {
-                return this.beb;
+                return this.localSettingStorage;
             }
         }
         public void ListRegistry(Func<MenuItemType> reasonEnabled)
@@ -421,7 +421,7 @@ namespace CoreLib
             if (MagHubConfigUrl.TryParse(url, out configUrl))
             {
                 PingServer.SettingStorage.UseMagHubConfigUrl(url);
-                this.bcb.UpdateMagHubClients(true);
+                this.magHubService.UpdateMagHubClients(true);
                 if (this.bds != null)
                 {
                     this.bds(new CloudConnectConfigChangedArgs
@@ -485,7 +485,7 @@ namespace CoreLib
         }
         public byte[] GetMasterDataFileCopy()
         {
-            return this.bca.MasterStorage.QuoteForm();
+            return this.builderEvents.MasterStorage.QuoteForm();
         }
         private void AttachView(string reasonEnabled)
         {
@@ -519,9 +519,9 @@ namespace CoreLib
         }
         private void DetachActivator(string reasonEnabled, SessionPersistenceUpdateType previousAddress)
         {
-            if (this.bda != null)
+            if (this.SessionPersistenceUpdated != null)
             {
-                this.bda(new SessionPersistenceUpdateArgs
+                this.SessionPersistenceUpdated(new SessionPersistenceUpdateArgs
                 {
                     UpdateType = previousAddress,
                     SessionID = reasonEnabled
@@ -561,7 +561,7 @@ namespace CoreLib
         /// </summary>
         private Collector PublishImage(CollectorMode reasonEnabled, string previousAddress = null, long dataMap = 0L, string categoryEnabled = null, string lockCache = null, long queryCollection = 0L)
         {
-            Collector driveQueue = new Collector(this, this.bcc, base.Transport, reasonEnabled, previousAddress, dataMap);
+            Collector driveQueue = new Collector(this, this.bookmarkDesigner, base.Transport, reasonEnabled, previousAddress, dataMap);
             driveQueue.TraceInterval = this.DefaultTraceInterval;
             driveQueue.SetConfiguration(this.DefaultConfigurationID);
             driveQueue.SelectEmulator += new Action<ICollectorStatusEventArgs, Collector>(this.SplitEditor);
@@ -594,9 +594,9 @@ namespace CoreLib
             // The creation hook fires before the mode-specific IDs are checked. A Magneto or
             // Sentinel collector with a missing ID is therefore already registered and announced
             // when the exception is thrown.
-            if (this.bcz != null)
+            if (this.CollectorCreated != null)
             {
-                this.bcz(driveQueue);
+                this.CollectorCreated(driveQueue);
             }
             // Magneto mode needs both a sentinel ID and a magneto ID. Sentinel mode needs only the
             // sentinel ID. The hub sentinel ID is copied as given, including 0.
@@ -613,7 +613,7 @@ namespace CoreLib
                 driveQueue.SentinelID = lockCache;
                 driveQueue.HubSentinelID = queryCollection;
                 driveQueue.MagnetoID = categoryEnabled;
-                this.bcb.SetupCollectorAsMagneto(driveQueue);
+                this.magHubService.SetupCollectorAsMagneto(driveQueue);
             }
             else
             {
@@ -625,7 +625,7 @@ namespace CoreLib
                     }
                     driveQueue.SentinelID = lockCache;
                     driveQueue.HubSentinelID = queryCollection;
-                    this.bcb.SetupCollectorAsSentinel(driveQueue);
+                    this.magHubService.SetupCollectorAsSentinel(driveQueue);
                 }
             }
             return driveQueue;
@@ -683,7 +683,7 @@ namespace CoreLib
             }
             catch (Exception ex)
             {
-                this.bcw(ex);
+                this.CloseOutline(ex);
             }
         }
         public int CollectorCount()
@@ -707,16 +707,16 @@ namespace CoreLib
             return collectors.Count((KeyValuePair<string, Collector> reasonEnabled) => reasonEnabled.Value.Status == CollectorStatus.Running);
         }
         /// <summary>
-        /// Writes the collector's session row. Non-sentinel collectors are skipped when bcf is not
-        /// set, while sentinel collectors always use bcg's DbID.
+        /// Writes the collector's session row. Non-sentinel collectors are skipped when primarySquad is not
+        /// set, while sentinel collectors always use secondarySquad's DbID.
         /// </summary>
         private void ShowToolbox(Collector reasonEnabled)
         {
-            if (reasonEnabled.aya != CollectorMode.Sentinel && this.bcf == null)
+            if (reasonEnabled.aya != CollectorMode.Sentinel && this.primarySquad == null)
             {
                 return;
             }
-            int num = (reasonEnabled.aya == CollectorMode.Sentinel) ? this.bcg.DbID : this.bcf.DbID;
+            int num = (reasonEnabled.aya == CollectorMode.Sentinel) ? this.secondarySquad.DbID : this.primarySquad.DbID;
             // A missing configuration ID is stored as the all-zero Guid string. The interval is
             // stored as whole milliseconds in an int, so an interval of 1.5 s is stored as 1500.
             SquadSession squadSession = new SquadSession
@@ -734,7 +734,7 @@ namespace CoreLib
             {
                 session.RunningState = 2;
             }
-            this.bca.MasterStorage.SquadStorage.SearchStore(session);
+            this.builderEvents.MasterStorage.SquadStorage.SearchStore(session);
         }
         public ICollector GetCollectorByID(string collectorID)
         {
@@ -806,7 +806,7 @@ namespace CoreLib
             }
             if (this.IsPersistenceInitialized())
             {
-                PackageService packageService = this.bca.QuoteForm(driveQueue.SessionID, reasonEnabled, optionsSet, parentContainer, nextManager, currentGenerator, lastUserData, !driveQueue.IsTracingFullRoute);
+                PackageService packageService = this.builderEvents.QuoteForm(driveQueue.SessionID, reasonEnabled, optionsSet, parentContainer, nextManager, currentGenerator, lastUserData, !driveQueue.IsTracingFullRoute);
                 string ip = reasonEnabled;
                 packageService.OriginalTarget = ip.Split(new char[]
                 {
@@ -852,10 +852,10 @@ namespace CoreLib
                 CollectorStatus collectorStatus = driveQueue.Start();
             }
             this.ShowToolbox(driveQueue);
-            // Sentinel collectors are never passed to bce.
-            if (lastUserData != CollectorMode.Sentinel && this.bce != null)
+            // Sentinel collectors are never passed to registryEditor.
+            if (lastUserData != CollectorMode.Sentinel && this.registryEditor != null)
             {
-                this.bce.ShowIcon(driveQueue, driveQueue.ReduceControl, 0);
+                this.registryEditor.ShowIcon(driveQueue, driveQueue.ReduceControl, 0);
             }
             return driveQueue;
         }

@@ -29,7 +29,7 @@ namespace CoreLib
 
 		public bool IsPersistenceInitialized()
 		{
-			return bca != null;
+			return builderEvents != null;
 		}
 
 		private Task<byte[]> CommandAdapter(string collectorID, DateTime startTime, DateTime endTime, int maxSampleCount, ILicense license)
@@ -228,7 +228,7 @@ namespace CoreLib
 
 		public string[] GetDatabaseIntegrity()
 		{
-			return IsPersistenceInitialized() ? bca.JoinCondition() : new string[0];
+			return IsPersistenceInitialized() ? builderEvents.JoinCondition() : new string[0];
 		}
 
 		// Squads: the saved sets of sessions. The running one is primarySquad.
@@ -240,7 +240,7 @@ namespace CoreLib
 				{
 					throw new InvalidOperationException("Persistence is not initialized.");
 				}
-				return bca.MasterStorage.SquadStorage;
+				return builderEvents.MasterStorage.SquadStorage;
 			}
 		}
 

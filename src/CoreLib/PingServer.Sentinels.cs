@@ -21,7 +21,7 @@ namespace CoreLib
         public async Task<bool> StartLndOnSentinel(long sentinelId, string requestGuid, bool useProtocolArp, bool useProtocolSsdp, bool useProtocolSubnetPing, bool useProtocolZeroconf)
         {
             LndRequestMessage request;
-            MagnetoClient client = bcb == null ? SolutionResolver.reasonEnabled : bcb.MagnetoClient;
+            MagnetoClient client = magHubService == null ? SolutionResolver.reasonEnabled : magHubService.MagnetoClient;
             if (client == null)
             {
                 throw new Exception(EditorOptions.RegisterCommand(160940));
@@ -38,7 +38,7 @@ namespace CoreLib
 
         public async Task<bool> StopLndOnSentinel(long sentinelId, string requestGuid)
         {
-            var client = bcb == null ? SolutionResolver.reasonEnabled : bcb.MagnetoClient;
+            var client = magHubService == null ? SolutionResolver.reasonEnabled : magHubService.MagnetoClient;
             if (client == null)
             {
                 throw new Exception(EditorOptions.RegisterCommand(160940));
@@ -57,9 +57,9 @@ namespace CoreLib
         /// </summary>
         public async Task<ClientSentinelInfo> CreateSentinel(string name)
         {
-            // A missing bcb or MagnetoClient leaves a null task here, and awaiting it throws a
+            // A missing magHubService or MagnetoClient leaves a null task here, and awaiting it throws a
             // NullReferenceException rather than the explicit errors used elsewhere.
-            var sentinelInfo = await bcb?.MagnetoClient?.CreateSentinel(name);
+            var sentinelInfo = await magHubService?.MagnetoClient?.CreateSentinel(name);
             var clientSentinelInfo = ClientSentinelInfo.FromSentinelInfo(sentinelInfo);
             var settings = SettingStorage.GetMagHubClientSettings();
             // Settings are locked while the new entry is added and saved, so concurrent creations
@@ -75,63 +75,63 @@ namespace CoreLib
 
         public async Task DeleteSentinel(string sentinelId)
         {
-            if (bcb == null)
+            if (magHubService == null)
             {
                 throw new Exception(EditorOptions.RegisterCommand(161005));
             }
 
-            if (bcb.MagnetoClient == null)
+            if (magHubService.MagnetoClient == null)
             {
                 throw new Exception(EditorOptions.RegisterCommand(161064));
             }
 
-            await bcb.MagnetoClient.DeleteSentinel(sentinelId);
+            await magHubService.MagnetoClient.DeleteSentinel(sentinelId);
         }
 
         public async Task<SentinelInfoWithSessionCounts> GetSentinelInfo(long sentinelId)
         {
-            if (bcb == null)
+            if (magHubService == null)
             {
                 throw new Exception(EditorOptions.RegisterCommand(161005));
             }
 
-            if (bcb.MagnetoClient == null)
+            if (magHubService.MagnetoClient == null)
             {
                 throw new Exception(EditorOptions.RegisterCommand(161064));
             }
 
             // The session counts and the sentinel details come back together from one call.
-            var (allSessions, associatedSessions, sentinelInfo) = await bcb.MagnetoClient.GetSentinelInfo(sentinelId);
+            var (allSessions, associatedSessions, sentinelInfo) = await magHubService.MagnetoClient.GetSentinelInfo(sentinelId);
             var result = new SentinelInfoWithSessionCounts { AllSessions = allSessions, AssociatedSessions = associatedSessions, Info = ClientSentinelInfo.FromSentinelInfo(sentinelInfo) };
             return result;
         }
 
         public async Task<string> SendSentinelMagicLink(string target, string recipient)
         {
-            if (bcb == null)
+            if (magHubService == null)
             {
                 throw new Exception(EditorOptions.RegisterCommand(161005));
             }
 
-            if (bcb.MagnetoClient == null)
+            if (magHubService.MagnetoClient == null)
             {
                 throw new Exception(EditorOptions.RegisterCommand(161064));
             }
 
             // The success flag is dropped, and only the message text is returned to the caller.
-            var (success, message) = await bcb.MagnetoClient.SendMagicLink(recipient, target);
+            var (success, message) = await magHubService.MagnetoClient.SendMagicLink(recipient, target);
             return message;
         }
 
         public async Task<string> TestMagnetoConfiguration(string configUrl)
         {
-            var client = bcb == null ? SolutionResolver.reasonEnabled : bcb.MagnetoClient;
+            var client = magHubService == null ? SolutionResolver.reasonEnabled : magHubService.MagnetoClient;
             if (client == null)
             {
-                // This retry still goes through bcb, so it relies on bcb being non-null whenever
+                // This retry still goes through magHubService, so it relies on magHubService being non-null whenever
                 // the client is missing.
-                bcb.UpdateMagHubClients(true);
-                client = bcb == null ? SolutionResolver.reasonEnabled : bcb.MagnetoClient;
+                magHubService.UpdateMagHubClients(true);
+                client = magHubService == null ? SolutionResolver.reasonEnabled : magHubService.MagnetoClient;
             }
 
             // Starts the connection maintainer only when disconnected, then waits one second
@@ -145,13 +145,13 @@ namespace CoreLib
 
         public async Task<string> TestSentinelConfiguration()
         {
-            var client = bcb == null ? MenuProvider.reasonEnabled : bcb.SentinelClient;
+            var client = magHubService == null ? MenuProvider.reasonEnabled : magHubService.SentinelClient;
             if (client == null)
             {
                 // The Sentinel client is refreshed the same way as in TestMagnetoConfiguration
                 // before the connection check.
-                bcb.UpdateMagHubClients(true);
-                client = bcb == null ? MenuProvider.reasonEnabled : bcb.SentinelClient;
+                magHubService.UpdateMagHubClients(true);
+                client = magHubService == null ? MenuProvider.reasonEnabled : magHubService.SentinelClient;
             }
 
             if (!client.IsConnected) client.StartConnectionMaintainer();
@@ -171,7 +171,7 @@ namespace CoreLib
 
         public async Task<string> GetAutoSentinelConfigLink()
         {
-            var client = bcb?.MagnetoClient;
+            var client = magHubService?.MagnetoClient;
             var result = await client?.GetAutoSentinelConfigLink();
 
             // Item1 is the success flag and Item2 carries either the error text or the link. A
@@ -183,7 +183,7 @@ namespace CoreLib
 
         public async Task<string> SetAutoSentinelConfigLink(string link)
         {
-            var client = bcb?.MagnetoClient;
+            var client = magHubService?.MagnetoClient;
             var result = await client?.SetAutoSentinelConfigLink(link);
 
             if (!result.Item1) throw new Exception(result.Item2);

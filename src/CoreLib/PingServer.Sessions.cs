@@ -50,7 +50,7 @@ namespace CoreLib
                 }
             }
 
-            var session = bca.IncreaseConnection(sessionID, false);
+            var session = builderEvents.IncreaseConnection(sessionID, false);
             if (session != null)
             {
                 // A sentinel session is not restored here when the check between its stored
@@ -59,7 +59,7 @@ namespace CoreLib
                 if (session.CollectorMode == CollectorMode.Sentinel)
                 {
                     var storedID = session.SentinelID;
-                    var uniqueID = this.bcb?.SentinelClient?.SentinelUniqueID ?? WindowLoader.reasonEnabled;
+                    var uniqueID = this.magHubService?.SentinelClient?.SentinelUniqueID ?? WindowLoader.reasonEnabled;
                     if (VectorEventArgs.RegisterCommand(storedID, uniqueID))
                     {
                         return null;
@@ -70,7 +70,7 @@ namespace CoreLib
                 if (session.CollectorMode == CollectorMode.Magneto)
                 {
                     var storedID = session.MagnetoID;
-                    var uniqueID = this.bcb?.MagnetoClient?.MagnetoUniqueID ?? WindowLoader.reasonEnabled;
+                    var uniqueID = this.magHubService?.MagnetoClient?.MagnetoUniqueID ?? WindowLoader.reasonEnabled;
                     if (VectorEventArgs.RegisterCommand(storedID, uniqueID))
                     {
                         return null;
@@ -89,20 +89,20 @@ namespace CoreLib
                 }
 
                 // A pending aggregation request for this collector's host and bucket size is
-                // resumed. Without one, and only when bcq is set, the collector goes to ClearPage.
+                // resumed. Without one, and only when generatorEnabled is set, the collector goes to ClearPage.
                 var activity = session.AggregateSampleRequests.InsertToolbar(collector.ShowIcon.DbID, collector.IncreaseConnection.AggregationBucketSize);
                 if (activity != null)
                 {
                     collector.QuoteVector(activity);
                 }
-                else if (bcq)
+                else if (generatorEnabled)
                 {
                     ClearPage(collector);
                 }
-                // Sentinel collectors are not passed to bce.
+                // Sentinel collectors are not passed to registryEditor.
                 if (session.CollectorMode != CollectorMode.Sentinel)
                 {
-                    this.bce?.ShowIcon(collector, collector.ReduceControl, 0);
+                    this.registryEditor?.ShowIcon(collector, collector.ReduceControl, 0);
                 }
                 // The first argument is false only on a Professional license with FinalHopOnly set
                 // on the session; every other case passes true.
@@ -114,10 +114,10 @@ namespace CoreLib
                 // There is no stored session data, so the session's target is looked up instead.
                 // An empty target means there is nothing to rebuild from, and the session ID is
                 // handed to SelectEmulator before null is returned.
-                string target = bca.ResolveSolution(sessionID);
+                string target = builderEvents.ResolveSolution(sessionID);
                 if (string.IsNullOrEmpty(target))
                 {
-                    bca.MasterStorage.SelectEmulator(sessionID);
+                    builderEvents.MasterStorage.SelectEmulator(sessionID);
                     return null;
                 }
                 else
@@ -149,7 +149,7 @@ namespace CoreLib
 
         /// <summary>
         /// Handles a collector status change. A closed collector is removed from the map that
-        /// matches its mode, and its session is passed to SaveFunction together with the bcf or bcg
+        /// matches its mode, and its session is passed to SaveFunction together with the primarySquad or secondarySquad
         /// DbID. Any other status re-registers the collector through ShowToolbox.
         /// </summary>
         public void SplitEditor(ICollectorStatusEventArgs args, Collector collector)
@@ -161,31 +161,31 @@ namespace CoreLib
                     // The save runs only if this call actually removed the collector, so a
                     // duplicate Closed event does nothing. The sentinel branch saves whether or
                     // not the removal succeeded.
-                    if (Collectors.TryRemove(args.CollectorID, out _) && this.bcf != null)
+                    if (Collectors.TryRemove(args.CollectorID, out _) && this.primarySquad != null)
                     {
-                        bca.MasterStorage.SquadStorage.SaveFunction(collector.SessionID, this.bcf.DbID);
+                        builderEvents.MasterStorage.SquadStorage.SaveFunction(collector.SessionID, this.primarySquad.DbID);
                     }
                 }
                 else
                 {
                     this.bdz.TryRemove(args.CollectorID, out _);
-                    bca.MasterStorage.SquadStorage.SaveFunction(collector.SessionID, this.bcg.DbID);
+                    builderEvents.MasterStorage.SquadStorage.SaveFunction(collector.SessionID, this.secondarySquad.DbID);
                 }
             }
             else
             {
                 ShowToolbox(collector);
             }
-            // Status events for sentinel collectors are not forwarded to bcu listeners.
+            // Status events for sentinel collectors are not forwarded to CollectionStatusEvent listeners.
             if (collector.aya != CollectorMode.Sentinel)
             {
-                this.bcu?.Invoke(args);
+                this.CollectionStatusEvent?.Invoke(args);
             }
         }
 
         public void StartFlexMigration(bool bEnabled)
         {
-            this.bca?.CloseOutline(bEnabled);
+            this.builderEvents?.CloseOutline(bEnabled);
         }
 
         public async Task<byte[]> SavePP2(string collectorID, DateTime startTime, DateTime endTime, int maxSampleCount, ILicense license)
@@ -273,8 +273,8 @@ namespace CoreLib
             {
                 progressInfo.UpdateProgress(0f, EditorOptions.RegisterCommand(91752));
                 DateTimeRange dtr;
-                PageManager pkg = bca.DisposeWindow(filePath, out string sessionID, out targetDescription, out dtr);
-                PackageService session = bca.IncreaseConnection(sessionID, false);
+                PageManager pkg = builderEvents.DisposeWindow(filePath, out string sessionID, out targetDescription, out dtr);
+                PackageService session = builderEvents.IncreaseConnection(sessionID, false);
                 // The package names a session that has no stored data, so nothing is imported and
                 // the fallback value is returned.
                 if (session == null)
@@ -316,18 +316,18 @@ namespace CoreLib
                 disp.ShowIcon.ProcessResource();
                 disp.RequiresImportToStart = true;
                 disp.Status = CollectorStatus.Paused;
-                this.bce?.ShowIcon(disp, disp.ReduceControl, 0);
+                this.registryEditor?.ShowIcon(disp, disp.ReduceControl, 0);
                 this.ShowToolbox(disp);
                 progressInfo.UpdateProgress(1f, WindowLoader.reasonEnabled);
                 return disp.CollectorID;
             }
             finally
             {
-                // Progress completion runs in the background and a failure is passed on to bcw,
-                // also on early return or exception; as in LoadPP2, only when bcw is set.
-                if (bcw != null)
+                // Progress completion runs in the background and a failure is passed on to CloseOutline,
+                // also on early return or exception; as in LoadPP2, only when CloseOutline is set.
+                if (CloseOutline != null)
                     Task.Run(progressInfo.RegisterCommand)
-                        .IncreaseConnection(bcw.Invoke);
+                        .IncreaseConnection(CloseOutline.Invoke);
             }
         }
 
@@ -358,7 +358,7 @@ namespace CoreLib
                 using (MemoryStream ms = new MemoryStream(fileBytes, 0, (int)BuilderConverter.RegisterCommand(fileBytes)))
                 {
                     progressInfo.UpdateProgress(0f, EditorOptions.RegisterCommand(91823));
-                    ActionToken.ReplaceNode(disp, ms, progressInfo, WindowTree.RegisterCommand(this.EffectiveMode()) ? bcl?.QuoteForm : string.Empty, numOfSamples);
+                    ActionToken.ReplaceNode(disp, ms, progressInfo, WindowTree.RegisterCommand(this.EffectiveMode()) ? memoryOptions?.QuoteForm : string.Empty, numOfSamples);
                 }
 
                 if (string.IsNullOrEmpty(targetDescription))
@@ -385,7 +385,7 @@ namespace CoreLib
                 // settings.
                 if (IsPersistenceInitialized())
                 {
-                    var session = bca.QuoteForm(disp.DisconnectCondition(), targetDescription, "", "", 0L, 0L, CollectorMode.Local, false);
+                    var session = builderEvents.QuoteForm(disp.DisconnectCondition(), targetDescription, "", "", 0L, 0L, CollectorMode.Local, false);
                     session.OriginalTarget = disp.OriginalTarget;
                     SessionPersistenceMode persistenceMode = SettingStorage.GetServerSettings().AdHocSettings.StartNewSessionsAdHocMode ? SessionPersistenceMode.AdHoc : SessionPersistenceMode.PersistLocally;
                     session.InsertToolbar(persistenceMode);
@@ -453,15 +453,15 @@ namespace CoreLib
                 }
 
                 disp.Status = CollectorStatus.Paused;
-                this.bce?.ShowIcon(disp, disp.ReduceControl, 0);
+                this.registryEditor?.ShowIcon(disp, disp.ReduceControl, 0);
                 progressInfo.UpdateProgress(1f, WindowLoader.reasonEnabled);
                 return disp.CollectorID;
             }
             finally
             {
-                if (bcw != null)
+                if (CloseOutline != null)
                 {
-                    Task.Run(progressInfo.RegisterCommand).IncreaseConnection(bcw.Invoke);
+                    Task.Run(progressInfo.RegisterCommand).IncreaseConnection(CloseOutline.Invoke);
                 }
             }
         }
@@ -537,12 +537,12 @@ namespace CoreLib
 
         public long GetSampleCountForSession(string sessionID)
         {
-            return bca.InsertToolbar(sessionID);
+            return builderEvents.InsertToolbar(sessionID);
         }
 
         public ISessionSnapshot GetStoredSessionSnapshot(string sessionID)
         {
-            return bca.CloseNode(sessionID);
+            return builderEvents.CloseNode(sessionID);
         }
 
         public ISessionSnapshot[] GetAllStoredSessions()
@@ -567,7 +567,7 @@ namespace CoreLib
                 throw new Exception(EditorOptions.RegisterCommand(91982));
             }
 
-            ISessionSnapshot[] stored = bca.ShowIcon();
+            ISessionSnapshot[] stored = builderEvents.ShowIcon();
             // ToDictionary throws if two live collectors return the same session key.
             var collectorDict = Collectors.Values.Concat(bdz.Values).ToDictionary(collector => collector.SearchStore(), collector => collector);
             foreach (ISessionSnapshot snapshot in stored)
@@ -598,7 +598,7 @@ namespace CoreLib
 
         public bool HasStoredSessions()
         {
-            return bca.DisconnectCondition();
+            return builderEvents.DisconnectCondition();
         }
 
         public void IncrementAdHocLoadCycles(int deleteThreshold, bool blocking = true)
@@ -612,20 +612,20 @@ namespace CoreLib
             // exceptions from it are not seen here.
             if (blocking)
             {
-                bca.ProcessResource(deleteThreshold);
+                builderEvents.ProcessResource(deleteThreshold);
             }
             else
             {
                 Task.Run(() =>
                 {
-                    bca.ProcessResource(deleteThreshold);
+                    builderEvents.ProcessResource(deleteThreshold);
                 });
             }
         }
 
         public void ResolveCommand()
         {
-            this.bcc.CloseOutline();
+            this.bookmarkDesigner.CloseOutline();
         }
 
         public ICollector[] OrderAssembly()
@@ -684,7 +684,7 @@ namespace CoreLib
             {
                 NavigateConfig(collector.CollectorID);
             }
-            return bca.ReplaceNode(sessionID);
+            return builderEvents.ReplaceNode(sessionID);
         }
 
         public IMetaStuff GetSettingMetaUI(string metaUIType)
@@ -723,13 +723,13 @@ namespace CoreLib
                     Task task = keyValuePair.Value.SetPersistenceMode(SessionPersistenceMode.PersistLocally);
                 }
             }
-            if (bcv != null)
+            if (SettingsChangedEvent != null)
             {
                 SettingsChangedEventArgs settingsChangedEventArgs = new SettingsChangedEventArgs();
-                this.bcv(settingsChangedEventArgs);
+                this.SettingsChangedEvent(settingsChangedEventArgs);
             }
-            // bcb is dereferenced without a null check here, unlike the connection-info methods.
-            this.bcb.UpdateMagHubClients(true);
+            // magHubService is dereferenced without a null check here, unlike the connection-info methods.
+            this.magHubService.UpdateMagHubClients(true);
             bool flexMigrationEnabled = SettingStorage.GetServerSettings().FlexMigrationEnabled;
             StartFlexMigration(flexMigrationEnabled);
         }
@@ -749,8 +749,8 @@ namespace CoreLib
             // With no sentinel client, the state is reported as Disabled.
             var state = new SentinelConnectionInfo
             {
-                ConnectionState = (bcb?.SentinelClient?.ConnectionState ?? MagHubClientConnectionState.Disabled),
-                LastConnectionErrorMessage = bcb?.SentinelClient?.LastConnectionErrorMessage,
+                ConnectionState = (magHubService?.SentinelClient?.ConnectionState ?? MagHubClientConnectionState.Disabled),
+                LastConnectionErrorMessage = magHubService?.SentinelClient?.LastConnectionErrorMessage,
                 OpenSentinelSessions = bdz.Count
             };
             return Task.FromResult<ISentinelConnectionInfo>(state);
@@ -760,8 +760,8 @@ namespace CoreLib
         {
             var state = new MagnetoConnectionInfo
             {
-                ConnectionState = (this.bcb?.MagnetoClient?.ConnectionState ?? MagHubClientConnectionState.Disabled),
-                LastConnectionErrorMessage = bcb?.MagnetoClient?.LastConnectionErrorMessage,
+                ConnectionState = (this.magHubService?.MagnetoClient?.ConnectionState ?? MagHubClientConnectionState.Disabled),
+                LastConnectionErrorMessage = magHubService?.MagnetoClient?.LastConnectionErrorMessage,
                 OpenMagnetoSessions = (from kv in Collectors where kv.Value.ReplaceNode select kv).Count()
             };
             return Task.FromResult<IMagnetoConnectionInfo>(state);

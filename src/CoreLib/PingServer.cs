@@ -252,24 +252,5 @@ namespace CoreLib
 		private ConcurrentDictionary<string, Collector> bdy;
 
 		public PageEventArgs bek;
-		private BuilderEventArgs bca => builderEvents;
-		private MagHubService bcb => magHubService;
-		private BookmarkDesigner bcc => bookmarkDesigner;
-		private RegistryEditor bce => registryEditor;
-		private ISquad bcf => primarySquad;
-		private ISquad bcg => secondarySquad;
-		private MemoryOptions bcl => memoryOptions;
-		private bool bcq => generatorEnabled;
-		private SettingStorage beb => localSettingStorage;
-		private OptionsSite bec => optionsSite;
-		private TraceHopEventHandler bcr => SelectEmulator;
-		private QueueToken bcs => JoinCondition;
-		private EditorSet bct => DetachForm;
-		private CollectorStatusEventHandler bcu => CollectionStatusEvent;
-		private SettingsChangedEventHandler bcv => SettingsChangedEvent;
-		private TextFileSerializer bcw => CloseOutline;
-		private Action<Exception> bcy => DetachConfig;
-		private Action<Collector> bcz => CollectorCreated;
-		private PersistenceStateUpdated bda => SessionPersistenceUpdated;
 	}
 }
