@@ -635,10 +635,7 @@ namespace CoreLib
                     if (item.Collector != null)
                     {
                         // No need to continue listening.
-                        item.Collector.StatusChanged -= OnCollectorStatusChanged;
-                        item.Collector.TargetHostChanged -= OnTargetHostChanged;
-                        item.Collector.ConfigurationChanged -= OnCollectorConfigurationChanged;
-                        item.Collector.TraceIntervalChanged -= OnCollectorTraceIntervalChanged;
+                        StopListening(item.Collector);
                     }
 
                     if (item.HostEvents != null)
@@ -856,10 +853,7 @@ namespace CoreLib
             {
                 if (removedItem.Collector != null)
                 {
-                    removedItem.Collector.StatusChanged -= OnCollectorStatusChanged;
-                    removedItem.Collector.TargetHostChanged -= OnTargetHostChanged;
-                    removedItem.Collector.ConfigurationChanged -= OnCollectorConfigurationChanged;
-                    removedItem.Collector.TraceIntervalChanged -= OnCollectorTraceIntervalChanged;
+                    StopListening(removedItem.Collector);
                 }
             }
 
@@ -886,6 +880,17 @@ namespace CoreLib
                 eventArgs.SummaryGuid = UniqueID;
                 summaryChanged(eventArgs);
             }
+        }
+
+        /// <summary>
+        /// Detaches the four collector handlers that ShowIcon attaches for each host.
+        /// </summary>
+        private void StopListening(Seldevel.Controller.ICollector collector)
+        {
+            collector.StatusChanged -= OnCollectorStatusChanged;
+            collector.TargetHostChanged -= OnTargetHostChanged;
+            collector.ConfigurationChanged -= OnCollectorConfigurationChanged;
+            collector.TraceIntervalChanged -= OnCollectorTraceIntervalChanged;
         }
 
         public bool AnyRequireEntireDataAggregation()
