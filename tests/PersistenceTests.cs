@@ -332,6 +332,7 @@ namespace Engine.Tests
 				session.FreeFunction(kept);
 				session.FreeFunction(dropped);
 				session.FreeFunction(context.Comments.ReduceControl(dropped.CommentID));
+				Assert.True(Assert.Single(context.Comments.JoinCondition(kept.UpdateNumber)).Deleted);
 				var announced = new List<ComponentTree>();
 				session.ShowIcon += announced.Add;
 

@@ -789,7 +789,7 @@ namespace CoreLib
 
         public IList<IComment> GetComments()
         {
-            return Entities.Comments.SaveFunction<IComment>(comment => true);
+            return Entities.Comments.SaveFunction<IComment>(comment => !comment.Deleted);
         }
 
         /// <summary>
@@ -816,7 +816,7 @@ namespace CoreLib
         /// </summary>
         public IComment GetComment(DateTime date, double maxDiffMinutes)
         {
-            return Entities.Comments.SaveFunction(comment => Math.Abs((comment.Date - date).TotalMinutes) <= maxDiffMinutes)
+            return Entities.Comments.SaveFunction(comment => !comment.Deleted && Math.Abs((comment.Date - date).TotalMinutes) <= maxDiffMinutes)
                 .OrderBy(comment => Math.Abs((comment.Date - date).Ticks))
                 .FirstOrDefault();
         }

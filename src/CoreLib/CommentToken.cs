@@ -158,11 +158,10 @@ namespace CoreLib
                     return ContextDesigner.reasonEnabled;
                 }
 
-                // The removed comment gets a new update number and the Deleted flag so the caller
-                // can pass the deletion on.
+                // The comment stays in the list with a new update number and the Deleted flag, so
+                // JoinCondition passes the deletion on to clients that ask for later changes.
                 v.UpdateNumber = IncreaseConnection();
                 v.Deleted = true;
-                comments.Remove(v);
             }
 
             return v;
