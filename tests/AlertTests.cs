@@ -167,17 +167,17 @@ namespace Engine.Tests
 		}
 
 		[Fact]
-		public void RouteHasIPPassesWhileTheRouteHoldsTheAddressOrTheMask()
+		public void RouteHasIPFailsWhileTheRouteHoldsTheAddressOrTheMask()
 		{
 			Collector collector = Collector();
 			Host a = Host(collector, RouterA), b = Host(collector, RouterB);
 			var exact = Condition(new RouteHasIPCondition { UserEnteredIP = RouterA.ToString() }, collector);
 			var masked = Condition(new RouteHasIPCondition { UserEnteredIP = RouterA.ToString(), AlertIPMask = "10.2.0.0/16" }, collector);
 			Sample(collector, 0, new[] { a, collector.ReduceControl }, 5f, 20f);
-			Assert.False(Fails(exact, 0));
+			Assert.True(Fails(exact, 0));
 			Sample(collector, 1, new[] { b, collector.ReduceControl }, 5f, 20f);
-			Assert.True(Fails(exact, 1));
-			Assert.False(Fails(masked, 1));
+			Assert.False(Fails(exact, 1));
+			Assert.True(Fails(masked, 1));
 		}
 
 		[Fact]
@@ -185,15 +185,17 @@ namespace Engine.Tests
 		{
 			// The equation is a scripted stat column's source whose config keys and function name
 			// are hidden strings; this column is made here under their placeholders.
-			string source = "function " + F.MOSEquationConfig + "() { return 4.5 - Average / 100; }";
-			engine.StatDefs.RegisterCommand(new MenuItemTable(new JObject
+			void Column(string name, string source, string dependency) => engine.StatDefs.RegisterCommand(new MenuItemTable(new JObject
 			{
-				["RegisterCommand"] = "MOS",
-				["token"] = new JArray("Average"),
+				["RegisterCommand"] = name,
+				["token"] = new JArray(dependency),
 				["send"] = source,
 				[F.Source] = source,
-				[F.MetaData] = new JObject { [F.StatDefDependencies] = new JArray("Average") }
+				[F.MetaData] = new JObject { [F.StatDefDependencies] = new JArray(dependency) }
 			}));
+			Column("MOS", "function " + F.MOSEquationConfig + "() { return 4.5 - Average / 100; }", "Average");
+			// The dependency of a column loaded after it is bound too, and the equation's own stays.
+			Column("Spread", "var spread;", "Jitter");
 			Collector collector = Collector();
 			Host[] route = { collector.ReduceControl };
 			var condition = Condition(new MOSCondition { MOS = 3, SecondsToExamine = 10, PercentOver = 50 }, collector);

@@ -72,14 +72,14 @@ namespace Seldevel.Alerts.Conditions
 						// entered address exactly.
 						CurrentConditionState = sampleSet.RegisterCommand.Hosts.Any(s =>
 							mask.Contains(s.Value.IPAddress) || s.Value.IPAddress.Equals(ipAddress))
-							? XmlFileLoader.previousAddress
-							: XmlFileLoader.dataMap;
+							? XmlFileLoader.dataMap
+							: XmlFileLoader.previousAddress;
 					}
 					else
 					{
 						CurrentConditionState = sampleSet.RegisterCommand.Hosts.Any(s => s.Value.IPAddress.Equals(ipAddress))
-							? XmlFileLoader.previousAddress
-							: XmlFileLoader.dataMap;
+							? XmlFileLoader.dataMap
+							: XmlFileLoader.previousAddress;
 					}
 				}
 			}
