@@ -133,14 +133,14 @@ namespace Seldevel.Alerts.Conditions
 		{
 			var jsFuncsCfgsToLoad = StatDefs.QuoteForm().Concat(StatDefs.ScriptedDefs).Where(d => d is IJSFuncStat).ToList();
 
+			StatsNeeded = new string[0];
 			foreach (var cfgToLoad in jsFuncsCfgsToLoad.ToList())
 			{
 				var jsCfg = Config.GetSourceCfg(cfgToLoad);
 				Engine.Execute(jsCfg.Value<string>(F.Source));
 
-				// StatsNeeded is overwritten for each definition, so the dependencies of the last
-				// definition loaded are the ones bound below.
-				StatsNeeded = jsCfg[F.MetaData][F.StatDefDependencies].Values<string>().ToArray();
+				// The dependencies of every definition loaded are bound below, each once.
+				StatsNeeded = StatsNeeded.Union(jsCfg[F.MetaData][F.StatDefDependencies].Values<string>()).ToArray();
 			}
 
 			lock (Engine)
