@@ -82,6 +82,7 @@ namespace CoreLib
                     catch
                     {
                         transaction?.Rollback();
+                        throw;
                     }
                 }
             });
@@ -453,7 +454,7 @@ namespace CoreLib
         {
             return ShowIcon(sessionDbID, bucketSize, null);
         }
-        public int? CloseOutline(SqliteConnection connection, long sessionDbID, TimeSpan minimumDuration)
+        public int? CloseOutline(SqliteConnection connection, long sessionDbID, TimeSpan minimumDuration, long hostDbID)
         {
             int? value = null;
             long milliseconds = minimumDuration.Ticks / TimeSpan.TicksPerMillisecond * 1000;
@@ -464,6 +465,7 @@ namespace CoreLib
                 {
                     command.CommandText ="SELECT MAX(e.Timestamp) FROM Condition c INNER JOIN Collector e ON e.ConditionDbID=c.DbID WHERE c.SessionDbID=@pSessionDbID AND HostDbID=@pHostDbID AND e.Microseconds >= @pMicroseconds;";
                     command.Parameters.AddWithValue("@pSessionDbID", sessionDbID);
+                    command.Parameters.AddWithValue("@pHostDbID", hostDbID);
                     SqliteParameter pMicroseconds = command.Parameters.AddWithValue("@pMicroseconds", milliseconds);
                     object result = command.ExecuteScalar();
                     command.Parameters.Clear();
@@ -475,12 +477,13 @@ namespace CoreLib
             return value;
         }
         
-        public int ResolveSolution(SqliteCommand command, long conditionDbID, TimeSpan minimumDuration)
+        public int ResolveSolution(SqliteCommand command, long conditionDbID, TimeSpan minimumDuration, long hostDbID)
         {
             long milliseconds = minimumDuration.Ticks / TimeSpan.TicksPerMillisecond * 1000;
 
             command.CommandText = "SELECT MAX(e.Timestamp) FROM Condition c INNER JOIN Collector e ON e.ConditionDbID=c.DbID WHERE c.DbID=@pDbID AND HostDbID=@pHostDbID AND e.Microseconds >= @pMicroseconds;";
             SqliteParameter pDbID = command.Parameters.AddWithValue("@pDbID", conditionDbID);
+            command.Parameters.AddWithValue("@pHostDbID", hostDbID);
             SqliteParameter pMicroseconds = command.Parameters.AddWithValue("@pMicroseconds", milliseconds);
 
             object result = command.ExecuteScalar();
@@ -664,7 +667,7 @@ namespace CoreLib
                 lastValue = currentValue;
                 lastOutlier = currentOutlier.ToList();
             }
-            byte[] array = new byte[8];
+            byte[] array = new byte[Math.Max(8, (maxLength + 7) / 8)];
             bitArray.CopyTo(array, 0);
             return BitConverter.ToInt64(array, 0);
         }
@@ -770,6 +773,7 @@ SELECT last_insert_rowid();";
                         catch
                         {
                             transaction?.Rollback();
+                            throw;
                         }
                     }
                 });
