@@ -275,8 +275,12 @@ namespace CoreLib
 				}
 				catch(Exception ex)
 				{
-					// Threads waiting on this ID see the same exception rethrown from GetResult.
-					// This thread rethrows the original exception as well.
+					// As with a null result, the entry is dropped so a later call retries the
+					// lookup. Threads waiting on this ID see the same exception rethrown from
+					// GetResult. This thread rethrows the original exception as well.
+					lock (collectors) {
+						collectors.Remove(collectorID);
+					}
 					ai.SetException(ex);
 					throw;
 				}
