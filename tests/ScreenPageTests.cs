@@ -126,6 +126,18 @@ namespace Engine.Tests
 			Assert.Equal("<p>one</p>", Encoding.UTF8.GetString(bundle.DisconnectCondition("sub/page.html")));
 
 			Assert.ThrowsAny<Exception>(() => new TemplateConverter("pages", bytes, true));
+
+			// A package loaded from a stream has no name; its read reaches the integrity check.
+			File.WriteAllText(Path.Combine(folder, "Signature.txt"), "sub/page.html = AA==");
+			var loaded = new TemplateConverter();
+			loaded.QuoteForm(new MemoryStream(MenuItemInfo.ShowIcon(folder, false)));
+			Assert.Throws<SymbolScope>(() => loaded.DisconnectCondition("sub/page.html"));
+
+			// A signed folder lists each file under its entry name, a space kept as it is.
+			File.WriteAllText(Path.Combine(folder, "sub", "a b.html"), "<p>two</p>");
+			MenuItemInfo.RegisterCommand(folder, folder + ".part");
+			File.Delete(folder + ".part");
+			Assert.Contains("sub/a b.html = ", File.ReadAllText(Path.Combine(folder, "Signature.txt")));
 		}
 
 		[Fact]

@@ -173,7 +173,7 @@ namespace CoreLib
         public byte[] DisconnectCondition(string entryName)
         {
             string up = entryName.ToUpper();
-            string BaseColor = "PARTNERS" + "/" + so.ToUpper() + "/";
+            string BaseColor = "PARTNERS" + "/" + so?.ToUpper() + "/";
             if (up.StartsWith(BaseColor))
             {
                 entryName = entryName.Substring(BaseColor.Length);
@@ -369,7 +369,7 @@ namespace CoreLib
             foreach (var pt in options)
             {
                 var ruri = new Uri(pt, UriKind.Absolute);
-                string partname = Ruri.MakeRelativeUri(ruri).ToString();
+                string partname = Uri.UnescapeDataString(Ruri.MakeRelativeUri(ruri).ToString());
                 string content = Utils.ComponentInfoSelectionType.IncreaseConnection(File.ReadAllBytes(pt), categoryEnabled);
                 
                 lst.Add(partname + " = " + content); // pair partname and content using =, do not allow multiline fields
