@@ -459,9 +459,8 @@ namespace Seldevel.Alerts.Actions
                     settingsLevel = Convert.ToInt32(ofLastArg);
                 }
 
-                // The data export defaults to a range of "+60 seconds" measured from the end of
-                // the collector's data. Start is computed as End plus the parsed span, so the sign
-                // of of_last decides on which side of End the range begins.
+                // The data export defaults to the last "+60 seconds" of the collector's data:
+                // Start lies the parsed span before End.
                 string tspan = "+60 seconds";
 
                 if (!attachToken.Params.TryGetValue("of_last", out var histLast))
@@ -476,7 +475,7 @@ namespace Seldevel.Alerts.Actions
                 FocusRange range = new FocusRange
                 {
                     End = defaultTemporals.End.Ticks,
-                    Start = defaultTemporals.End.Add(history).Ticks
+                    Start = defaultTemporals.End.Subtract(history).Ticks
                 };
 
                 var name = GetAttachmentFilename(templateDataSource.Collector, attachToken.Token);
