@@ -105,7 +105,7 @@ namespace Seldevel.Alerts
 
         private AlertStorage _storage;
 
-        private bool _addingNewAlertFlag;
+        private readonly ThreadLocal<bool> _addingNewAlertFlag = new ThreadLocal<bool>();
 
         private AlertConfigCollections __configCollections;
 
@@ -458,7 +458,7 @@ namespace Seldevel.Alerts
 
             // An alert saved through FinishAlert starts in the Passed state, so it does not act at
             // once as if the condition had just changed.
-            if (_addingNewAlertFlag)
+            if (_addingNewAlertFlag.Value)
             {
                 alertCondition.CurrentConditionState = XmlFileLoader.previousAddress;
             }
@@ -876,23 +876,29 @@ namespace Seldevel.Alerts
 
         public void FinishAlert(Alert alert, object rawTargets)
         {
-            // This flag is shared by the whole service and read in CreateAlertFromConfig, so
-            // alerts started on other threads meanwhile also begin in the Passed state.
-            _addingNewAlertFlag = true;
-            AlertComponentConfigBundle componentConfigBundle = alert.GetComponentConfigBundle();
-            UpsertAlertComponentConfigBundle(componentConfigBundle);
-            // The stored bundle carries the ID, and the hosts are bound under that ID.
-            alert.AlertID = componentConfigBundle.AlertConfig.ID;
-            if (rawTargets != null)
+            // The flag is this thread's and read in CreateAlertFromConfig, so only the alerts
+            // this call starts begin in the Passed state; it is cleared even when saving throws.
+            _addingNewAlertFlag.Value = true;
+            try
             {
-                var rawTargetsArray = ((IEnumerable<object>)rawTargets).Cast<object>().Select(o => ConvertExpando<AlertTarget>(o));
-                // Hosts are bound only when the target list has at least one entry.
-                if (rawTargetsArray.Any())
+                AlertComponentConfigBundle componentConfigBundle = alert.GetComponentConfigBundle();
+                UpsertAlertComponentConfigBundle(componentConfigBundle);
+                // The stored bundle carries the ID, and the hosts are bound under that ID.
+                alert.AlertID = componentConfigBundle.AlertConfig.ID;
+                if (rawTargets != null)
                 {
-                    AddHostsToAlert(componentConfigBundle.AlertConfig.ID, rawTargets);
+                    var rawTargetsArray = ((IEnumerable<object>)rawTargets).Cast<object>().Select(o => ConvertExpando<AlertTarget>(o));
+                    // Hosts are bound only when the target list has at least one entry.
+                    if (rawTargetsArray.Any())
+                    {
+                        AddHostsToAlert(componentConfigBundle.AlertConfig.ID, rawTargets);
+                    }
                 }
             }
-            _addingNewAlertFlag = false;
+            finally
+            {
+                _addingNewAlertFlag.Value = false;
+            }
         }
 
         public void SaveAlertConfigs(IEnumerable<AlertComponentConfigBundle> configBundles)
@@ -936,11 +942,11 @@ namespace Seldevel.Alerts
                 var dependentAlerts = this.ReadConfigsLocked((a, runningAlerts) => { return runningAlerts.Where(alert => alert.AlertID == config.ID).ToList(); });
                 foreach (Alert alert in dependentAlerts)
                 {
-                    // Running alerts lose the action at once; the config edits happen on the
-                    // object held in the shared collection, outside the write lock.
-                    var removed = alert.Actions.RemoveAll(a => a.ConfigID == actionID);
+                    // Running alerts lose the action at once; this and the config edit on the
+                    // object held in the shared collection happen under the write lock.
+                    this.ModifyConfigsLocked(c => { var removed = alert.Actions.RemoveAll(a => a.ConfigID == actionID); });
                 }
-                config.ActionIDs.Remove(actionID);
+                this.ModifyConfigsLocked(c => config.ActionIDs.Remove(actionID));
                 _storage?.ShowIcon(config);
             }
             ModifyConfigsLocked((c) => 
