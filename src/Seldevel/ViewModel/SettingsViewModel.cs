@@ -423,9 +423,10 @@ namespace Seldevel.ViewModel
             // Hidden configurations are added back so data that was filtered out by licence is not
             // lost on save.
             _clientSettings.Configurations.AddRange(_hiddenClientConfigs);
+            _storage.SaveClientSettings(_clientSettings);
 
             var traitTree = Settings.GetSetting(Setting.ServerLayout);
-            // Without a server layout branch, nothing is written, not even the local settings.
+            // Without a server layout branch, only the local settings are written.
             if (traitTree != null) {
 
                 //save client configs back into server
@@ -444,8 +445,6 @@ namespace Seldevel.ViewModel
                         }
                     }
                 }
-
-                _storage.SaveClientSettings(_clientSettings);
 
                 var server              = new MetaSettings();
                 server.Root             = traitTree;
