@@ -471,11 +471,12 @@ namespace Seldevel.Settings
         }
 
         /// <summary>
-        /// Overwrites only the keys present in json and does not call Initialize.
+        /// Overwrites only the keys present in json and does not call Initialize; a list in json
+        /// replaces the object's list rather than adding to it.
         /// </summary>
         public static void DeserializeInto(string json, Object intoObject)
         {
-            JsonConvert.PopulateObject(json, intoObject);
+            JsonConvert.PopulateObject(json, intoObject, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
         }
     }
 
