@@ -315,8 +315,9 @@ namespace MetaUI
                 }
             }//if not the value we want, attemp to convert it
 
-            // If parsing failed the string remains and this cast throws InvalidCastException.
-            return (T)value;
+            // Other types are converted here; text that does not convert throws, as a failed
+            // conversion of a JSON value does.
+            return value is T ? (T)value : (T)Convert.ChangeType(value, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
         }
 
    
