@@ -527,6 +527,11 @@ namespace CoreLib
             relationHash = 0;
 
             var generatorList = generatorProvider.JoinOutline(package.SessionID, normalizedStart, normalizedEnd, false);
+            if (generatorList == null)
+            {
+                representativeCondition = 0;
+                return conditionDBs;
+            }
             var conditionDBCount = new ConcurrentDictionary<int, int>();
 
             foreach (var generator in generatorList)
@@ -683,6 +688,7 @@ namespace CoreLib
             var generatorList = new List<PageManager>();
             if (currentGenerator != null) generatorList.Add(currentGenerator);
             else generatorList = generatorProvider.JoinOutline(settings.SessionID, start, start, false);
+            if (generatorList == null || generatorList.Count == 0) return;
 
             var soloGenerator = generatorList.FirstOrDefault();
             // When several generators cover the window, one is chosen through
