@@ -940,13 +940,16 @@ namespace Seldevel.Alerts
             foreach (AlertConfig config in dependentConfigs)
             {
                 var dependentAlerts = this.ReadConfigsLocked((a, runningAlerts) => { return runningAlerts.Where(alert => alert.AlertID == config.ID).ToList(); });
-                foreach (Alert alert in dependentAlerts)
+                // Running alerts lose the action at once; this and the config edit on the object
+                // held in the shared collection happen under the write lock.
+                this.ModifyConfigsLocked(c =>
                 {
-                    // Running alerts lose the action at once; this and the config edit on the
-                    // object held in the shared collection happen under the write lock.
-                    this.ModifyConfigsLocked(c => { var removed = alert.Actions.RemoveAll(a => a.ConfigID == actionID); });
-                }
-                this.ModifyConfigsLocked(c => config.ActionIDs.Remove(actionID));
+                    foreach (Alert alert in dependentAlerts)
+                    {
+                        var removed = alert.Actions.RemoveAll(a => a.ConfigID == actionID);
+                    }
+                    config.ActionIDs.Remove(actionID);
+                });
                 _storage?.ShowIcon(config);
             }
             ModifyConfigsLocked((c) => 
